@@ -1,0 +1,532 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using System.IO;
+using System.Threading;
+using App;
+using App.Forms;
+using App.Records;
+using App.Resources;
+using Archive;
+using Core;
+
+namespace Adapters {
+    public class Ext4Volume : UnixFileBase {
+
+        public VolumeSuperblock superBlock;     //Contains superblock
+        public ObjectHeader[] groupDescriptors;   //Contains block group descriptors. Useful when we want to skip to the next group
+        private FileSystemBase.CompletedHandler completedHandlers;
+        private FileSystemBase.ProgressHandler progressHandlers;
+        public FileEntry rootEntry;       //Root dir
+        private byte[] inodeBuffer;   //Holds a single raw inode
+        // Length of an inode is in superBlock
+
+        private List<InodeRecord> inodeCache;      //inode cache
+        private const int MaxInodeCache = 0xFFFF; //Max size of inode cache
+
+        public override void AddCompletedHandler(FileSystemBase.CompletedHandler handler)
+        {
+            FileSystemBase.CompletedHandler a, a2;
+            a2 = this.completedHandlers;
+            do
+            {
+                a = a2;
+                a2 = Interlocked.CompareExchange(ref this.completedHandlers, (FileSystemBase.CompletedHandler)Delegate.Combine(a, handler), a);
+            }
+            while ((object)a2 != (object)a);
+        }
+
+        public override void RemoveCompletedHandler(FileSystemBase.CompletedHandler handler)
+        {
+            FileSystemBase.CompletedHandler a, a2;
+            a2 = this.completedHandlers;
+            do
+            {
+                a = a2;
+                a2 = Interlocked.CompareExchange(ref this.completedHandlers, (FileSystemBase.CompletedHandler)Delegate.Remove(a, handler), a);
+            }
+            while ((object)a2 != (object)a);
+        }
+
+        public override void AddProgressHandler(FileSystemBase.ProgressHandler handler)
+        {
+            FileSystemBase.ProgressHandler a, a2;
+            a2 = this.progressHandlers;
+            do
+            {
+                a = a2;
+                a2 = Interlocked.CompareExchange(ref this.progressHandlers, (FileSystemBase.ProgressHandler)Delegate.Combine(a, handler), a);
+            }
+            while ((object)a2 != (object)a);
+        }
+
+        public override void RemoveProgressHandler(FileSystemBase.ProgressHandler handler)
+        {
+            FileSystemBase.ProgressHandler a, a2;
+            a2 = this.progressHandlers;
+            do
+            {
+                a = a2;
+                a2 = Interlocked.CompareExchange(ref this.progressHandlers, (FileSystemBase.ProgressHandler)Delegate.Remove(a, handler), a);
+            }
+            while ((object)a2 != (object)a);
+        }
+
+
+        public Ext4Volume(DiskStream valet, long baseOff) : base(valet, baseOff) {
+            ((FileSystemBase)this).A(DiskDigger.PartitionType.ext4);
+
+
+            lock (valet) {
+                this.superBlock = this.ReadSuperblock(0);
+
+                this.aio = this.superBlock.GetVolumeName();
+                ((FileSystemBase)this).a((int)superBlock.ChunkSize);
+
+
+                //Load our cache
+                this.inodeBuffer = new byte[superBlock.MountCount];
+                this.inodeCache = new List<InodeRecord>();
+
+                //Load block group descriptors
+                long bgcount = this.superBlock.GetLargestSize();
+                this.groupDescriptors = new ObjectHeader[bgcount];
+                byte[] minicacheTemp = new byte[(this.superBlock.EntryCount > 32 ? this.superBlock.EntryCount : 32)]; //We should never get one smaller than 32 bytes. Ext4 standard says so
+                //Either way, we need the space
+                if (superBlock.ChunkSize > 2048) {
+                    valet.Seek((long)(this.D() + this.superBlock.ChunkSize));
+                } else {
+                    valet.Seek((long)(this.D() + 2048));
+                }
+                for (int i = 0; i < bgcount; i++) {
+                    valet.Read(minicacheTemp, 0, minicacheTemp.Length);
+                    this.groupDescriptors[i] = new ObjectHeader(minicacheTemp, 0);
+                }
+
+            }
+
+            //Make our root node
+            rootEntry = FromUnixTime(2);
+            this.rootEntry.Name = StringTable.CachedText101();
+            
+        }
+        
+        public override System.Collections.Generic.List<Record> GetEntries()
+        {
+            //Load the root directory
+            this.ReadDirectoryEntries(rootEntry);
+
+            //ensure our node cache isn't bad
+            if (this.rootEntry.Children == null) {
+                this.rootEntry.Children = new List<Record>();
+            }
+            return rootEntry.Children;
+        }
+
+        public override void LoadChildren(Record n)
+        {
+            this.ReadDirectoryEntries((FileEntry)n);
+        }
+
+        public override long GetCapacity()
+        {
+            return (long)(superBlock.UsedBytes * superBlock.ChunkSize);
+        }
+
+        public override Record GetNode(long inode)
+        {
+            return FromUnixTime((uint)inode);
+        }
+
+        public FileEntry FromUnixTime(uint inode)
+        {
+            FileEntry newN = new FileEntry(this);
+            newN.Inode = LoadBlock((long)inode);
+            this.ReadDirectoryEntries(newN);
+            return newN;
+        }
+
+        public void ReadDirectoryEntries(FileEntry node)
+        {
+            //Make sure file exists and has extents
+            if (node.Inode.Extents == null || node.Inode.Extents.Count == 0 || !this.IsDirectoryNode((Record)node)) {
+                return;
+            }
+            node.Children = new List<Record>();
+
+            //Memory register our records
+            long totalLen = 0;
+            foreach (Extent2 l in node.Inode.Extents) {
+                totalLen += l.Length * this.superBlock.ChunkSize;
+            }
+
+            //Clamp to the directory's size
+            if (totalLen > node.Inode.CompressedSize) {
+                totalLen = node.Inode.CompressedSize;
+            }
+            if (totalLen <= 0 || totalLen > int.MaxValue) {
+                return;
+            }
+
+            byte[] contents = new byte[totalLen];
+            int indexer;
+            lock (d()) {
+                indexer = 0;
+                foreach (Extent2 s in node.Inode.Extents) {
+                    long extentBytes = (long)(s.Length * superBlock.ChunkSize);
+                    int count = (int)Math.Min(extentBytes, totalLen - indexer);
+                    if (count <= 0) {
+                        break;
+                    }
+                    this.d().Seek((long)(GetBlockOffset((long)s.StartBlock)));
+                    this.d().Read(contents, indexer, count);
+                    indexer += count;
+                } //end foreach
+            }
+
+            ///Begin formulating file tree as we go down the rabbit hole
+            indexer = 0;
+            while (indexer + 8 <= totalLen) {
+
+                /////Inode is read first because it's a known chunk
+                uint inode = Utilities.ToLittleEndian32(BitConverter.ToUInt32(contents, indexer));       //4 bytes
+                indexer += 4;
+                if (inode > superBlock.TotalBytes) {
+                    break;  //If this happens, something is really broken with the file system OR it's corrupt
+                }
+
+                //Holds the overall length of the chunk, including header
+                ushort nodeLength = Utilities.ToLittleEndian16(BitConverter.ToUInt16(contents, indexer));    //Two bytes
+                indexer += 2;
+                if (nodeLength < 8) {       //This means something's wrong, because (4 + 2 + 1 + 1 + 0) is the absolute minimum size of a chunk
+                    break;
+                }
+
+                //Check for our version to see if name length is 8-bits or 16-bits. If it's not set, it's 16-bits.
+                ushort nameLen;
+                if (superBlock.IsSealed()) {
+                    nameLen = (ushort)contents[indexer++];
+
+                    //File type is stored 
+                    indexer++;
+                } else {
+                    nameLen = Utilities.ToLittleEndian16(BitConverter.ToUInt16(contents, indexer));      //2 bytes
+                    indexer += 2;
+                }
+
+                ////Sanity check
+                if (nameLen > 255) {
+                    break;
+                }
+
+                FileEntry f = new FileEntry(this);
+                f.Inode = LoadBlock((long)inode);           //Attach the inode to the nodes name
+
+
+                //Fix name length
+                if (nodeLength - 8 < nameLen) {
+                    nameLen = (ushort)(nodeLength - 8);
+                }
+                if (nameLen > totalLen - indexer) {
+                    nameLen = (ushort)(totalLen - indexer);
+                }
+                if (nameLen > 0) {
+                    f.Name = Encoding.UTF8.GetString(contents, indexer, nameLen).Replace(StringTable.CachedText22(), StringTable.CachedText15());
+                }
+
+                indexer += (int)(nodeLength - 8);       //Force indexer to the next chunk. Compensate for cruft
+
+                /////
+                //Done. Add in our node. Ignore the two reserved names
+                ////
+                if (inode > 0 && !f.Name.Equals(StringTable.CachedText171()) && !f.Name.Equals(StringTable.Vb())) {
+                    node.Children.Add(f);
+                }
+
+
+            }
+
+            //Fill in sizes and timestamps
+            foreach (FileEntry r in node.Children) {
+                r.ParentId = (long)r.Inode.CompressedSize;
+                r.Accessed = r.Inode.Accessed;
+                r.Created = r.Inode.Modified;
+                r.Modified = r.Inode.Changed;
+            }
+        }
+
+        //Reads a superblock copy
+        private VolumeSuperblock ReadSuperblock(int index){
+            byte[] bin;
+            VolumeSuperblock bN;
+            lock (this.d()) {
+                bin = new byte[1024];
+
+                //For the superblock, it's the ONLY way
+                if (index == 0) {
+                    this.d().Seek((long)(this.D() + 1024));
+                    this.d().Read(bin, 0, 1024);
+                    return new VolumeSuperblock(bin, 0);
+                }
+                //for everything else.....
+
+                long seek = (long)(superBlock.ClusterSize * superBlock.ChunkSize * index);
+
+                this.d().Seek((long)(this.D() + seek));
+                this.d().Read(bin, 0, 1024);
+
+                bN = new VolumeSuperblock(bin, 0);
+            } //end lock
+            return bN;
+        }
+
+        public override int CountItems()
+        {
+            return (int)superBlock.TotalBytes;   //inode count
+        }
+
+        public override FileRecord GetRecord(long inode)
+        {
+            return LoadBlock(inode);
+        }
+
+        public InodeRecord LoadBlock(long inode) {
+
+            EntryFinder finder = new EntryFinder();
+            finder.Inode = (long)inode;
+            //Cache related code
+            InodeRecord md = this.inodeCache.Find(new Predicate<InodeRecord>(finder.MatchesInode));
+            if (md != null) {
+                //Require that the requested inode is at the END of the cache, so we can filter out stale entries. FIFO
+                inodeCache.Remove(md);
+                inodeCache.Add(md);
+                return md;
+            }
+            //get pos if not cached
+
+            long pos = GetBlockAddress((long)finder.Inode);
+            if (pos == 0) {
+                Utilities.WriteLog(StringTable.Yi() + finder.Inode.ToString(StringTable.CachedText38()));
+                return null;
+            }
+            lock (this.d()) {
+                this.d().Seek((long)pos);
+                this.d().Read(inodeBuffer, 0, (int)superBlock.MountCount);
+            }
+            md = new InodeRecord((long)finder.Inode, inodeBuffer, 0, this);
+
+            //Evict the oldest cached inode
+            if (inodeCache.Count > MaxInodeCache) {
+                inodeCache.RemoveAt(0);
+            }
+
+            inodeCache.Add(md);
+            return md;
+        }
+
+        public long GetBlockAddress(long inode) {
+            int pos = (int)((inode - 1) / superBlock.BlockSize);
+            if (pos >= groupDescriptors.Length) {
+                return 0;   //Impossible
+            }
+            long sp = ((inode - 1) % superBlock.BlockSize) * superBlock.MountCount;
+
+            return GetBlockOffset(groupDescriptors[pos].ObjectCount) + sp;     //We'll assume that the pos check we did earlier worked
+        }
+
+        public int GetGroupIndex(long inode) {
+            return (int)((inode - 1) / superBlock.BlockSize);
+        }
+
+        public long GetBlockOffset(long block) {
+            return this.D() + block * superBlock.ChunkSize;
+        }
+
+        public void ReadBlockInto(long block, byte[] d, int dOff) {
+            lock (this.d()) {
+                this.d().Seek((long)(this.GetBlockOffset(block)));
+                this.d().Read(d, dOff, (int)superBlock.ChunkSize);
+            } //end lock
+        }
+
+        public string ReadEntryText(FileEntry node)
+        {
+            if (!UnixFileBase.IsSymbolicLink(node.Inode)) {
+                return StringTable.CachedText15();
+            }
+            if (node.Inode.InlineData == null) {
+                if (node.Inode.Extents == null || node.Inode.Extents.Count == 0) {
+                    return StringTable.CachedText15();
+                }
+                byte[] foo = new byte[superBlock.ChunkSize];
+                this.ReadBlockInto(node.Inode.Extents[0].StartBlock, foo, 0);
+
+                int len = (int)Math.Min(Math.Max(node.ParentId, 0L), (long)foo.Length);
+                return Encoding.UTF8.GetString(foo, 0, len).Replace(StringTable.CachedText22(), StringTable.CachedText15()).Trim();
+            } //end if symlink
+            return Encoding.UTF8.GetString(node.Inode.InlineData, 0, node.Inode.InlineData.Length).Replace(StringTable.CachedText22(), StringTable.CachedText15()).Trim();
+        }
+
+        public override void LoadTree()
+        {
+            this.progressHandlers(StringTable.CachedText15(), 0, ProgressStage.A);
+            try {
+                G();
+                rootEntry.Label = StringTable.CachedText15();
+                this.TraverseDirectory(rootEntry, 0);
+                
+            } catch (Exception e) {
+                Utilities.WriteLog(StringTable.YJ() + e.Message);
+            }
+            this.completedHandlers(this.g());
+
+            this.progressHandlers(StringTable.CachedText15(), 100, ProgressStage.B);
+        }
+
+        private void TraverseDirectory(FileEntry stick, int depth) {
+            if (stick.Children == null) {
+                return;
+            }
+            //Never traverse beyond 64 folders deep
+            //  This doesn't happen normally unless the file system HAS to be bulk removed
+            if(depth > 64){
+                return;
+            }
+
+            for (int i = 0; i < stick.Children.Count; i++) {
+                FileEntry adj = (FileEntry)stick.Children[i];
+                adj.Label = stick.Label + stick.Name + Utilities.PathSeparator;
+
+                //Descend into directories, register everything else
+                if (this.IsDirectoryNode((Record)adj))
+                {
+                    if(progressHandlers != null)
+                    {
+                        if (!this.progressHandlers(StringTable.uh() + adj.Name, i * 100d / stick.Children.Count, ProgressStage.a))
+                        {
+                            return;
+                        }
+                    }
+                    
+                    this.ReadDirectoryEntries(adj);
+                    this.TraverseDirectory(adj, depth + 1);
+                }else{
+                    this.E(adj);
+                }
+            }
+        }
+
+        /// Shoves us file contents from an inode directly into an output stream
+        public override void ReadContent(Record node, Stream outputStream, ulong maxSize) {
+            FileEntry i = (FileEntry)node;
+
+            //Inline string was processed
+            if (i.Inode.InlineData != null) {
+                outputStream.Write(i.Inode.InlineData, 0, i.Inode.InlineData.Length);
+                return;
+            }
+
+            //Do some sanity checking 
+            if (i.Inode.Extents == null || i.Inode.Extents.Count == 0) {
+                return;
+            }
+
+            long remain = 0;
+            for (int m = 0; m < i.Inode.Extents.Count; m++) {
+                if (i.Inode.Extents[m].Length > 0) {
+                    remain += (long)(i.Inode.Extents[m].Length * this.superBlock.ChunkSize);
+                }
+            }
+            //Compensate for extra sectors in there
+            if (remain > i.ParentId) {
+                remain = (long)i.ParentId;
+            }
+
+            //Cap the output at the requested maximum size
+            if (maxSize > 0 && remain > (long)maxSize) {
+                remain = (long)maxSize;
+            }
+
+            lock (this.d()) {
+                for (int n = 0; n < i.Inode.Extents.Count; n++) {
+
+                    long seekPos = (long)this.GetBlockOffset(i.Inode.Extents[n].StartBlock);
+                    this.d().Seek(seekPos);
+                    long nr;
+                    nr = (long)(i.Inode.Extents[n].Length * this.superBlock.ChunkSize);
+                    
+
+                    //If our reads would go past the "end" of the file, force it to be properly cut off
+                    if(nr > remain) {
+                        nr = remain;
+                    }
+                    this.d().CopyTo(outputStream, nr);
+
+                    /////
+                    //Test to see if we're done. Ignore null sectors at the tail end of a cluster.
+                    ////
+                    remain -= nr;
+
+                    if (remain <= 0) {
+                        break;
+                    }
+                } //end for
+            } //end lock
+            outputStream.Flush();
+        }
+
+        //Uses our extents tree on a per-file basis
+        public override long GetDataOffset(Record node)
+        {
+            FileEntry b = (FileEntry)node;
+            if (b.Inode.Extents != null && b.Inode.Extents.Count > 0) {
+                return ((long)(this.GetBlockOffset(b.Inode.Extents[0].StartBlock)));
+            }
+            return this.GetBlockAddress((long)b.Inode.Size);
+        }
+        /// Fragmented if it spans more than one extent
+        public override bool IsFragmented(Record node)
+        {
+            FileEntry b = (FileEntry)node;
+            return b.Inode.Extents != null && b.Inode.Extents.Count > 1;
+        }
+
+        public override string GetPath(Record node)
+        {
+            return node.Label;
+        }
+
+
+        public override void WriteProperties(MetadataSink sink)
+        {
+            base.WriteProperties(sink);
+            superBlock.WriteTo(sink);
+        }
+
+        public override void WriteEntryProperties(Record node, MetadataSink sink)
+        {
+            FileEntry e = (FileEntry)node;
+            if (e != null) {
+                e.WriteSize(sink);
+            }
+            if (e.Inode != null) {
+                InodeRecord.Serialize(e.Inode, sink);
+
+                //Block group that holds the inode
+                sink.A(StringTable.Yj(), (long)this.GetGroupIndex(e.Inode.Size), true);
+            }
+        }
+
+        private sealed class EntryFinder
+        {
+            public long Inode;
+
+            public EntryFinder() { }
+
+            internal bool MatchesInode(InodeRecord c)
+            {
+                return c.Size == Inode;
+            }
+        }
+    }
+}

@@ -1,0 +1,68 @@
+using System;
+using App;
+using App.Resources;
+using Core;
+
+namespace Adapters
+{
+	/// <summary>
+	/// Common header shared by the on-disk records. Derived records begin their own fields at start
+	/// + HeaderSize.
+	/// </summary>
+	public class RecordBase : Record
+	{
+		/// <summary>
+		/// Derived constructors hard-code 32 as their first offset. Change them together with this
+		/// constant.
+		/// </summary>
+		public const int HeaderSize = 32;
+
+		public long BaseOffset;
+
+		public ulong ObjectId;
+
+		public ulong ParentId2;
+
+		public ulong Size;
+
+		public d KindA;
+
+		public d KindB;
+
+		public ushort Reserved;
+
+		public RecordBase(long offset, byte[] data, int start)
+		{
+			BaseOffset = offset;
+			// The header is read from index 0 of the buffer, not from start.
+			int num = 0;
+			ObjectId = Utilities.ToLittleEndian64(BitConverter.ToUInt64(data, num));
+			checked { num += 8; }
+			ParentId2 = Utilities.ToLittleEndian64(BitConverter.ToUInt64(data, num));
+			checked { num += 8; }
+			Size = Utilities.ToLittleEndian64(BitConverter.ToUInt64(data, num));
+			checked { num += 8; }
+			// Raw 16-bit values are cast straight to the enum. Values with no named member still
+			// display as their number.
+			KindA = (d)Utilities.ToLittleEndian16(BitConverter.ToUInt16(data, num));
+			checked { num += 2; }
+			Reserved = Utilities.ToLittleEndian16(BitConverter.ToUInt16(data, num));
+			checked { num += 2; }
+			KindB = (d)Utilities.ToLittleEndian16(BitConverter.ToUInt16(data, num));
+			checked { num += 2; }
+		}
+
+		/// <summary>
+		/// Derived Serialize overrides call this first. ObjectId and BaseOffset are not emitted
+		/// here.
+		/// </summary>
+		public virtual void Serialize(MetadataSink sink)
+		{
+			sink.A(StringTable.YK(), (long)ParentId2, true);
+			sink.A(StringTable.Yk(), (long)Size, true);
+			sink.A(StringTable.YL(), KindA.ToString());
+			sink.A(StringTable.Yl(), (long)Reserved, true);
+			sink.A(StringTable.YM(), KindB.ToString());
+		}
+	}
+}

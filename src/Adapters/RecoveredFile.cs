@@ -1,0 +1,25 @@
+using App;
+using App.Resources;
+using Archive;
+using Core;
+
+namespace Adapters {
+  /// <summary>
+  /// A record that carries the recovery state of a file: its size, content buffer, deleted flag and
+  /// status bytes.
+  /// </summary>
+  public class RecoveredFile : Record {
+    public byte recoveryFlags;
+    public const int DefaultSize = 32;
+    public string DisplayName = StringTable.CachedText15();
+    public InfoKind ExtendedInfo = InfoKind.Default;
+    public long fileSize;
+    public byte[] contentBuffer;
+    public bool isDeleted;
+    public byte kind;
+    public byte status;
+
+    public RecoveredFile(FileSystemBase fileSystem) : base(fileSystem) {
+    }
+  }
+}

@@ -1,0 +1,348 @@
+using App;
+using App.Resources;
+using Core;
+using System.Text;
+using System.IO;
+using DiskDigger;
+using System;
+using System.Collections.Generic;
+
+namespace App.Forms
+{
+    public class D64Volume : FileSystemBase
+    {
+        private CompletedHandler itemsHandler;
+        private ProgressHandler progressHandler;
+
+        public override void AddItemsHandler(CompletedHandler value)
+        {
+            CompletedHandler previous;
+            var current = itemsHandler;
+            do
+            {
+                previous = current;
+                var combined = (CompletedHandler)Delegate.Combine(previous, value);
+                current = System.Threading.Interlocked.CompareExchange(ref itemsHandler, combined, previous);
+            }
+            while (current != previous);
+        }
+
+        public override void RemoveItemsHandler(CompletedHandler value)
+        {
+            CompletedHandler previous;
+            var current = itemsHandler;
+            do
+            {
+                previous = current;
+                var remaining = (CompletedHandler)Delegate.Remove(previous, value);
+                current = System.Threading.Interlocked.CompareExchange(ref itemsHandler, remaining, previous);
+            }
+            while (current != previous);
+        }
+
+        public override void AddProgressHandler(ProgressHandler value)
+        {
+            ProgressHandler previous;
+            var current = progressHandler;
+            do
+            {
+                previous = current;
+                var combined = (ProgressHandler)Delegate.Combine(previous, value);
+                current = System.Threading.Interlocked.CompareExchange(ref progressHandler, combined, previous);
+            }
+            while (current != previous);
+        }
+
+        public override void RemoveProgressHandler(ProgressHandler value)
+        {
+            ProgressHandler previous;
+            var current = progressHandler;
+            do
+            {
+                previous = current;
+                var remaining = (ProgressHandler)Delegate.Remove(previous, value);
+                current = System.Threading.Interlocked.CompareExchange(ref progressHandler, remaining, previous);
+            }
+            while (current != previous);
+        }
+
+        private List<Record> entries = new List<Record>();
+        private const int BlockSize = 256;
+        private const int EntriesPerBlock = 8;
+        private DiskHeader header;
+
+        public D64Volume(DiskStream portableDevice, long offset) : base(portableDevice, offset)
+        {
+            A(PartitionType.CommodoreD64);
+            a(256);
+
+            var block = new byte[F()];
+            ReadBlock(block, 18, 0);
+
+            header = new DiskHeader(block, 0);
+
+            aio = header.diskName;
+
+            var track = 18;
+            var sector = 1;
+            while (track > 0)
+            {
+                ReadBlock(block, track, sector);
+                for (var i = 0; i < 8; i++)
+                {
+                    var entry = new DirectoryEntry(this, block, i * 32);
+                    if (i == 0)
+                    {
+                        track = entry.fileType;
+                        sector = entry.reserved;
+                    }
+
+
+                    if (!entry.isComplete)
+                    {
+                        break;
+                    }
+                    entries.Add(entry);
+                }
+            }
+        }
+
+        private void ReadBlock(byte[] bufferContainingBlock, int trackNum, int blockNum)
+        {
+            lock (d())
+            {
+                d().Seek(GetBlockOffset(trackNum, blockNum));
+                d().Read(bufferContainingBlock, 0, F());
+            }
+        }
+        private long GetBlockOffset(int track, int sector)
+        {
+            var blockIndex = 0;
+            for (var i = 0; i < track; i++)
+            {
+                blockIndex += sectorsPerTrack[i];
+            }
+            blockIndex += sector;
+            return D() + F() * blockIndex;
+        }
+        public override long GetStreamLength()
+        {
+            return d().Length();
+        }
+        public override List<Record> GetEntries()
+        {
+            return entries;
+        }
+        public override void WriteMetadata(MetadataSink writer)
+        {
+            writer.A(StringTable.Vc(), header.diskName);
+            writer.A(StringTable.VD(), (long)header.freeBlocks, true);
+            writer.A(StringTable.Vd(), header.diskFormat, true);
+            writer.A(StringTable.VE(), header.diskId);
+        }
+        public override void WriteEntryMetadata(Record item, MetadataSink writer)
+        {
+            var entry = (DirectoryEntry)item;
+            writer.A(StringTable.Ve(), (long)entry.firstTrack, true);
+            writer.A(StringTable.VF(), (long)entry.firstSector, true);
+            writer.A(StringTable.Vf(), (long)entry.lockFlag, true);
+        }
+        public override void WriteEntryData(Record item, Stream outStream, ulong offset)
+        {
+            var entry = (DirectoryEntry)item;
+            if (entry.contents == null || entry.contents.Length <= 0)
+            {
+                return;
+            }
+            outStream.Write(entry.contents, 0, entry.contents.Length);
+        }
+        private static string ReadPetsciiString(byte[] array, int index, int length)
+        {
+            var position = index;
+            while (position < index + length)
+            {
+                if (array[position] == 160)
+                {
+                    array[position] = 0;
+                }
+                position++;
+            }
+            return Utilities.TruncateAtNull(Encoding.ASCII.GetString(array, index, length));
+        }
+        public override string GetEntryName(Record item)
+        {
+            return item.Label;
+        }
+        public override long GetEntrySize(Record item)
+        {
+            var entry = (DirectoryEntry)item;
+            return GetBlockOffset(entry.firstTrack, entry.firstSector);
+        }
+        public override bool IsDirectory(Record item)
+        {
+            return false;
+        }
+        public override void PrepareEntry(Record item)
+        {
+        }
+        public override bool HasChildren(Record item)
+        {
+            return false;
+        }
+        public override void Extract()
+        {
+            progressHandler(StringTable.h(), 0.0, ProgressStage.A);
+            try
+            {
+                G();
+                foreach (var current in entries)
+                {
+                    E(current);
+                }
+            }
+            catch (Exception ex)
+            {
+                Utilities.WriteLog(ex.Message);
+                Utilities.WriteLog(ex.StackTrace);
+            }
+            itemsHandler(g());
+            progressHandler(StringTable.h(), 100.0, ProgressStage.B);
+        }
+        private static int[] sectorsPerTrack = {
+			0,
+			21,
+			21,
+			21,
+			21,
+			21,
+			21,
+			21,
+			21,
+			21,
+			21,
+			21,
+			21,
+			21,
+			21,
+			21,
+			21,
+			21,
+			19,
+			19,
+			19,
+			19,
+			19,
+			19,
+			19,
+			18,
+			18,
+			18,
+			18,
+			18,
+			18,
+			17,
+			17,
+			17,
+			17,
+			17,
+			17,
+			17,
+			17,
+			17,
+			17,
+			17,
+			17
+		};
+
+        public class DiskHeader
+        {
+            public bool isValid;
+            public int diskFormat;
+            public string diskId;
+            public int freeBlocks;
+            public string diskName;
+            public DiskHeader(byte[] array, int offset)
+            {
+                var position = offset;
+                position += 2;
+                diskFormat = array[position++];
+                position = offset + 144;
+                diskName = ReadPetsciiString(array, position, 16);
+                position += 16;
+                position += 2;
+                freeBlocks = Utilities.ToLittleEndian16(BitConverter.ToUInt16(array, position));
+                position += 2;
+                position++;
+                diskId = Encoding.ASCII.GetString(array, position, 2);
+                isValid = true;
+            }
+        }
+        public class DirectoryEntry : Record
+        {
+            public bool isComplete;
+            public int fileType;
+            public int reserved;
+            public int lockFlag;
+            public int firstTrack;
+            public int firstSector;
+            public int sideIndex;
+            public int sideSectorNumber;
+            public int relativeRecordLength;
+            public byte[] contents = new byte[0];
+            public const int entrySize = 32;
+            public DirectoryEntry(D64Volume filesystem, byte[] array, int offset
+               ) : base(filesystem)
+            {
+                var position = offset;
+                fileType = array[position++];
+                reserved = array[position++];
+                lockFlag = array[position++];
+                firstTrack = array[position++];
+                firstSector = array[position++];
+                if (firstTrack == 0)
+                {
+                    return;
+                }
+                Name = ReadPetsciiString(array, position, 16);
+                position += 16;
+                sideIndex = array[position++];
+                sideSectorNumber = array[position++];
+                relativeRecordLength = array[position++];
+                position += 6;
+                var blockCount = Utilities.ToLittleEndian16(BitConverter.ToUInt16(array, position));
+                ParentId = blockCount * 254;
+                try
+                {
+                    ReadContents(filesystem);
+                }
+                catch
+                {
+                }
+                ParentId = contents.Length;
+                isComplete = true;
+            }
+            private void ReadContents(D64Volume fs)
+            {
+                var block = new byte[fs.F()];
+                using (var memoryStream = new MemoryStream())
+                {
+                    var track = firstTrack;
+                    var sector = firstSector;
+                    while (track > 0)
+                    {
+                        fs.ReadBlock(block, track, sector);
+                        track = block[0];
+                        sector = block[1];
+                        var count = (track == 0) ? sector : (block.Length - 2);
+                        if (count > block.Length - 2)
+                        {
+                            count = block.Length - 2;
+                        }
+                        memoryStream.Write(block, 2, count);
+                    }
+                    contents = memoryStream.ToArray();
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,127 @@
+using App;
+using App.Resources;
+using Core;
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+namespace App.Forms
+{
+    public class HpfsVolume : FileSystemBase
+    {
+        private CompletedHandler itemsHandler;
+
+        private ProgressHandler progressHandler;
+        private long totalSize;
+
+        public override void AddItemsHandler(CompletedHandler value)
+        {
+            CompletedHandler previous;
+            var current = itemsHandler;
+            do
+            {
+                previous = current;
+                var combined = (CompletedHandler)Delegate.Combine(previous, value);
+                current = System.Threading.Interlocked.CompareExchange(ref itemsHandler, combined, previous);
+            }
+            while (current != previous);
+        }
+
+        public override void RemoveItemsHandler(CompletedHandler value)
+        {
+            CompletedHandler previous;
+            var current = itemsHandler;
+            do
+            {
+                previous = current;
+                var remaining = (CompletedHandler)Delegate.Remove(previous, value);
+                current = System.Threading.Interlocked.CompareExchange(ref itemsHandler, remaining, previous);
+            }
+            while (current != previous);
+        }
+
+        public override void AddProgressHandler(ProgressHandler value)
+        {
+            ProgressHandler previous;
+            var current = progressHandler;
+            do
+            {
+                previous = current;
+                var combined = (ProgressHandler)Delegate.Combine(previous, value);
+                current = System.Threading.Interlocked.CompareExchange(ref progressHandler, combined, previous);
+            }
+            while (current != previous);
+        }
+
+        public override void RemoveProgressHandler(ProgressHandler value)
+        {
+            ProgressHandler previous;
+            var current = progressHandler;
+            do
+            {
+                previous = current;
+                var remaining = (ProgressHandler)Delegate.Remove(previous, value);
+                current = System.Threading.Interlocked.CompareExchange(ref progressHandler, remaining, previous);
+            }
+            while (current != previous);
+        }
+
+        public HpfsVolume(DiskStream portableDevice, long offset) : base(portableDevice, offset)
+        {
+            A(DiskDigger.PartitionType.HPFS);
+
+            var array = new byte[portableDevice.SectorSize()];
+            lock (portableDevice)
+            {
+                portableDevice.Seek(offset);
+                portableDevice.Read(array, 0, portableDevice.SectorSize());
+            }
+
+            totalSize = 0L;
+        }
+        public override long GetTotalSize()
+        {
+            return 0L;
+        }
+        public override List<Record> GetEntries()
+        {
+            return new List<Record>();
+        }
+        public override void WriteMetadata(MetadataSink writer)
+        {
+        }
+        public override void WriteEntryMetadata(Record item, MetadataSink writer)
+        {
+        }
+        public override void WriteEntryData(Record item, Stream outStream, ulong offset)
+        {
+        }
+        public override string GetEntryName(Record item)
+        {
+            return StringTable.h();
+        }
+        public override long GetEntrySize(Record item)
+        {
+            return totalSize;
+        }
+        public override void Extract()
+        {
+            progressHandler(StringTable.h(), 0.0, ProgressStage.A);
+            try
+            {
+                itemsHandler(new List<Record>
+                {
+                    new Record(
+                       this
+                       )
+                });
+            }
+            catch (Exception ex)
+            {
+                Utilities.WriteLog(StringTable.VC() + ex.Message);
+                Utilities.WriteLog(ex.StackTrace);
+            }
+            progressHandler(StringTable.h(), 100.0, ProgressStage.B);
+        }
+    }
+}

@@ -1,0 +1,318 @@
+namespace Archive
+{
+    using System;
+    using System.Text;
+    using App.Forms;
+    using App.Resources;
+    using Core;
+
+    public class VolumeSuperblock
+    {
+		public const int DefaultChunkSize = 1024;
+
+		/// <summary>
+		/// Largest block size exponent defined by the format (1024 &lt;&lt; 6 = 64 KiB).
+		/// </summary>
+		private const uint MaxLogChunkSize = 6;
+
+		public long TotalBytes;
+		public long UsedBytes;
+		private long reservedCount;
+		private long freeCount;
+		private long freeInodes;
+		private long firstDataBlock;
+		public long ChunkSize;
+		private long fragmentSize;
+		public long ClusterSize;
+		private long fragmentsPerGroup;
+		public long BlockSize;
+
+		private DateTime mountTime;
+		private DateTime writeTime;
+		private DateTime lastCheckTime;
+		private DateTime createdTime;
+
+		private int mounts;
+		private int maxMounts;
+		private int state;
+		private int errorBehavior;
+		private int minorRevision;
+
+		private long checkInterval;
+		private long creatorOs;
+		private long revision;
+		private ushort reservedUid;
+		private ushort reservedGid;
+		private long firstInode;
+		public int MountCount;
+		private int groupNumber;
+
+		private long compatibleFeatures;
+		private long incompatibleFeatures;
+		private long readOnlyFeatures;
+
+		private Guid volumeId;
+		private Guid journalId;
+
+		private string volumeName;
+		private string lastMountPath;
+
+		private long compressionAlgorithms;
+		private byte preallocBlocks;
+		private byte preallocDirBlocks;
+		private int reservedGdtBlocks;
+
+		private long journalInode;
+		private long journalDevice;
+		private long lastOrphan;
+
+		private byte hashVersion;
+		private byte journalBackupType;
+		public int EntryCount;
+		private long defaultMountOptions;
+		private long firstMetaGroup;
+
+		private uint[] hashSeed = new uint[4];
+		private uint[] journalBlocks = new uint[17];
+
+		public string GetVolumeName()
+		{
+			return volumeName;
+		}
+
+		private void SetVolumeName(string value)
+		{
+			volumeName = value;
+		}
+
+		public VolumeSuperblock(byte[] data, int start)
+		{
+			int offset = start;
+
+			this.TotalBytes = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, offset));
+			offset += 4;
+
+			this.UsedBytes = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, offset));
+			offset += 4;
+
+			this.reservedCount = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, offset));
+			offset += 4;
+
+			this.freeCount = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, offset));
+			offset += 4;
+
+			this.freeInodes = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, offset));
+			offset += 4;
+
+			this.firstDataBlock = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, offset));
+			offset += 4;
+
+			uint logChunkSize = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, offset));
+			this.ChunkSize = logChunkSize <= MaxLogChunkSize
+				? (UInt32)(1 << (int)logChunkSize + 10)
+				: DefaultChunkSize;
+			offset += 4;
+
+			this.fragmentSize = (UInt32)(1 << (int)Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, offset)));
+			offset += 4;
+
+			this.ClusterSize = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, offset));
+			offset += 4;
+
+			this.fragmentsPerGroup = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, offset));
+			offset += 4;
+
+			this.BlockSize = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, offset));
+			offset += 4;
+
+			this.mountTime = UnixFileBase.FromUnixTime(Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, offset)));
+			offset += 4;
+
+			this.writeTime = UnixFileBase.FromUnixTime(Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, offset)));
+			offset += 4;
+
+			this.mounts = Utilities.ToLittleEndian16(BitConverter.ToUInt16(data, offset));
+			offset += 2;
+
+			this.maxMounts = Utilities.ToLittleEndian16(BitConverter.ToUInt16(data, offset));
+			offset += 2;
+
+			Utilities.ToLittleEndian16(BitConverter.ToUInt16(data, offset));
+			offset += 2;
+
+			this.state = Utilities.ToLittleEndian16(BitConverter.ToUInt16(data, offset));
+			offset += 2;
+
+			this.errorBehavior = Utilities.ToLittleEndian16(BitConverter.ToUInt16(data, offset));
+			offset += 2;
+
+			this.minorRevision = Utilities.ToLittleEndian16(BitConverter.ToUInt16(data, offset));
+			offset += 2;
+
+			this.lastCheckTime = UnixFileBase.FromUnixTime(Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, offset)));
+			offset += 4;
+
+			this.checkInterval = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, offset));
+			offset += 4;
+
+			this.creatorOs = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, offset));
+			offset += 4;
+
+			this.revision = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, offset));
+			offset += 4;
+
+			this.reservedUid = Utilities.ToLittleEndian16(BitConverter.ToUInt16(data, offset));
+			offset += 2;
+
+			this.reservedGid = Utilities.ToLittleEndian16(BitConverter.ToUInt16(data, offset));
+			offset += 2;
+
+			this.firstInode = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, offset));
+			offset += 4;
+
+			this.MountCount = Utilities.ToLittleEndian16(BitConverter.ToUInt16(data, offset));
+			offset += 2;
+
+			this.groupNumber = Utilities.ToLittleEndian16(BitConverter.ToUInt16(data, offset));
+			offset += 2;
+
+			this.compatibleFeatures = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, offset));
+			offset += 4;
+
+			this.incompatibleFeatures = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, offset));
+			offset += 4;
+
+			this.readOnlyFeatures = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, offset));
+			offset += 4;
+
+			byte[] uuidArray = new byte[16];
+			Array.Copy(data, offset, uuidArray, 0, 16);
+			this.volumeId = new Guid(uuidArray);
+			offset += 16;
+
+			this.SetVolumeName(Encoding.UTF8.GetString(data, offset, 16).Replace(StringTable.CachedText22(), StringTable.CachedText15()).Trim());
+			offset += 16;
+
+			this.lastMountPath = Encoding.UTF8.GetString(data, offset, 64).Replace(StringTable.CachedText22(), StringTable.CachedText15()).Trim();
+			offset += 64;
+
+			this.compressionAlgorithms = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, offset));
+			offset += 4;
+
+			this.preallocBlocks = data[offset++];
+			this.preallocDirBlocks = data[offset++];
+
+			this.reservedGdtBlocks = Utilities.ToLittleEndian16(BitConverter.ToUInt16(data, offset));
+			offset += 2;
+
+			Array.Copy(data, offset, uuidArray, 0, 16);
+			this.journalId = new Guid(uuidArray);
+			offset += 16;
+
+			this.journalInode = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, offset));
+			offset += 4;
+
+			this.journalDevice = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, offset));
+			offset += 4;
+
+			this.lastOrphan = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, offset));
+			offset += 4;
+
+			for (int i1 = 0; i1 < this.hashSeed.Length; i1++)
+			{
+				this.hashSeed[i1] = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, offset));
+				offset += 4;
+			}
+
+			this.hashVersion = data[offset++];
+			this.journalBackupType = data[offset++];
+
+			this.EntryCount = Utilities.ToLittleEndian16(BitConverter.ToUInt16(data, offset));
+			offset += 2;
+
+			this.defaultMountOptions = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, offset));
+			offset += 4;
+
+			this.firstMetaGroup = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, offset));
+			offset += 4;
+
+			this.createdTime = UnixFileBase.FromUnixTime(Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, offset)));
+			offset += 4;
+
+			for (int i1 = 0; i1 < this.journalBlocks.Length; i1++)
+			{
+				this.journalBlocks[i1] = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, offset));
+				offset += 4;
+			}
+		}
+
+		public bool IsEncrypted()
+		{
+			return (this.incompatibleFeatures & 0x00000080) != 0;
+		}
+
+		public bool IsSealed()
+		{
+			return (this.incompatibleFeatures & 0x00000002) != 0;
+		}
+
+		public long GetLargestSize()
+		{
+			return Math.Max(
+				(this.TotalBytes / this.BlockSize),
+				(this.UsedBytes / this.ClusterSize)
+			);
+		}
+
+		public void WriteTo(MetadataSink item)
+		{
+			item.Add(StringTable.VolumeNameTag(), this.GetVolumeName());
+			item.Add(StringTable.LastMountPathTag(), this.lastMountPath);
+			item.Add(StringTable.MountTimeTag(), this.mountTime.ToString());
+			item.Add(StringTable.WriteTimeTag(), this.writeTime.ToString());
+			item.Add(StringTable.TotalBytesTag(), this.TotalBytes, true);
+			item.Add(StringTable.UsedBytesTag(), this.UsedBytes, true);
+			item.Add(StringTable.ReservedCountTag(), this.reservedCount, true);
+			item.Add(StringTable.FreeCountTag(), this.freeCount, true);
+            item.Add(StringTable.FreeInodesTag(), this.freeInodes, true);
+            item.Add(StringTable.FirstDataBlockTag(), this.firstDataBlock, true);
+            item.Add(StringTable.ChunkSizeTag(), this.ChunkSize, true);
+            item.Add(StringTable.FragmentSizeTag(), this.fragmentSize, true);
+            item.Add(StringTable.ClusterSizeTag(), this.ClusterSize, true);
+            item.Add(StringTable.FragmentsPerGroupTag(), this.fragmentsPerGroup, true);
+            item.Add(StringTable.BlockSizeTag(), this.BlockSize, true);
+            item.Add(StringTable.MountsTag(), (long)this.mounts, true);
+            item.Add(StringTable.MaxMountsTag(), (long)this.maxMounts, true);
+            item.Add(StringTable.StateTag(), (long)this.state, true);
+            item.Add(StringTable.ErrorBehaviorTag(), (long)this.errorBehavior, true);
+            item.Add(StringTable.MinorRevisionTag(), (long)this.minorRevision, true);
+            item.Add(StringTable.LastCheckTimeTag(), this.lastCheckTime.ToString());
+            item.Add(StringTable.CheckIntervalTag(), this.checkInterval, true);
+            item.Add(StringTable.CreatorOsTag(), this.creatorOs, true);
+            item.Add(StringTable.RevisionTag(), this.revision, true);
+            item.Add(StringTable.ReservedUidTag(), (long)this.reservedUid, true);
+            item.Add(StringTable.ReservedGidTag(), (long)this.reservedGid, true);
+            item.Add(StringTable.FirstInodeTag(), this.firstInode, true);
+            item.Add(StringTable.MountCountTag(), (long)this.MountCount, true);
+            item.Add(StringTable.GroupNumberTag(), (long)this.groupNumber, true);
+            item.Add(StringTable.CompatibleFeaturesTag(), this.compatibleFeatures, true);
+            item.Add(StringTable.IncompatibleFeaturesTag(), this.incompatibleFeatures, true);
+            item.Add(StringTable.ReadOnlyFeaturesTag(), this.readOnlyFeatures, true);
+            item.Add(StringTable.VolumeIdTag(), this.volumeId.ToString());
+            item.Add(StringTable.CompressionTag(), this.compressionAlgorithms, true);
+            item.Add(StringTable.PreallocBlocksTag(), (long)this.preallocBlocks, true);
+            item.Add(StringTable.PreallocDirBlocksTag(), (long)this.preallocDirBlocks, true);
+            item.Add(StringTable.ReservedGdtBlocksTag(), (long)this.reservedGdtBlocks, true);
+            item.Add(StringTable.JournalIdTag(), this.journalId.ToString());
+            item.Add(StringTable.JournalInodeTag(), this.journalInode, true);
+            item.Add(StringTable.JournalDeviceTag(), this.journalDevice, true);
+            item.Add(StringTable.LastOrphanTag(), this.lastOrphan, true);
+            item.Add(StringTable.HashVersionTag(), (long)this.hashVersion, true);
+            item.Add(StringTable.JournalBackupTypeTag(), (long)this.journalBackupType, true);
+            item.Add(StringTable.EntryCountTag(), (long)this.EntryCount, true);
+            item.Add(StringTable.DefaultMountOptionsTag(), this.defaultMountOptions, true);
+            item.Add(StringTable.FirstMetaGroupTag(), this.firstMetaGroup, true);
+            item.Add(StringTable.CreatedTimeTag(), this.createdTime.ToString());
+        }
+    }
+}

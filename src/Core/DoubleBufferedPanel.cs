@@ -1,0 +1,22 @@
+using System.Windows.Forms;
+
+namespace Core
+{
+  // Double buffered controls.
+  public class DiscListView : ListView
+  {
+    public DiscListView()
+    {
+      if (Utilities.SuppressConsole)
+        this.DoubleBuffered = true;
+    }
+  }
+  public class BufferedPanel : Panel
+  {
+    public BufferedPanel()
+    {
+      if (Utilities.SuppressConsole)
+        this.DoubleBuffered = true;
+    }
+  }
+}

@@ -1,0 +1,139 @@
+using System;
+using System.Text;
+namespace Core {
+	public class ArchiveHeader {
+		public bool Loaded = false;
+		public long Revision;
+		public long Offset;
+		public int Version;
+		public string Title;
+		public string Author;
+		public long Size;
+		public long Checksum;
+
+		public ArchiveHeader(byte[] aa, int ab) {
+			int ac = ab;
+			// The buffer must hold at least ab + 80 bytes once the two marker bytes match; a
+			// shorter buffer throws rather than leaving Loaded false.
+			if (aa[ac] != 'P' || aa[ac+1] != 'M') {
+				return;
+			}
+			// Skips the two marker bytes and two more bytes that are never read.
+			ac += 4;
+			// Fields are stored big-endian; each 32-bit value is read then byte-swapped.
+			this.Version = (int) Utilities.ToBigEndian32(BitConverter.ToUInt32(aa, ac));
+			ac += 4;
+			// The cast to int makes values above 0x7FFFFFFF come out negative even though Revision
+			// and Offset are long.
+			this.Revision = (int) Utilities.ToBigEndian32(BitConverter.ToUInt32(aa, ac));
+			ac += 4;
+			this.Offset = (int) Utilities.ToBigEndian32(BitConverter.ToUInt32(aa, ac));
+			ac += 4;
+			// Each text field is a fixed 32-byte ASCII slot; text after the first null is dropped
+			// before trimming.
+			this.Title = Utilities.TruncateAtNull(ASCIIEncoding.ASCII.GetString(aa, ac, 32)).Trim();
+			ac += 32;
+			this.Author = Utilities.TruncateAtNull(ASCIIEncoding.ASCII.GetString(aa, ac, 32)).Trim();
+			ac += 32;
+			// Loaded is set only after every field has been read, so a marker mismatch leaves it
+			// false and all fields at defaults.
+			this.Loaded = true;
+		}
+	}
+	public class RecordBase {
+		public long Id;
+		public long ParentId;
+		public string Name = Localization.StringTable.CachedText15();
+		public FormatDefinition Owner;
+		public ThumbnailState Category;
+		public volatile int Generation = 0;
+		/// <summary>
+		/// All six state bits share this one field; each property sets or clears only its own bit.
+		/// </summary>
+		private volatile RecordFlags flags;
+
+		public RecordBase() {
+		}
+		public RecordBase(long aa) {
+			this.Id = aa;
+		}
+		public bool Visible {
+			get {
+				return (this.flags & RecordFlags.Visible) == RecordFlags.Visible;
+			}
+			set {
+				if (value) {
+					this.flags |= RecordFlags.Visible;
+				}
+				else {
+					this.flags &= ~RecordFlags.Visible;
+				}
+			}
+		}
+		public bool Enabled {
+			get {
+				return (this.flags & RecordFlags.Enabled) == RecordFlags.Enabled;
+			}
+			set {
+				if (value) {
+					this.flags |= RecordFlags.Enabled;
+				}
+				else {
+					this.flags &= ~ RecordFlags.Enabled;
+				}
+			}
+		}
+		public bool Pinned {
+			get {
+				return (this.flags & RecordFlags.Pinned) == RecordFlags.Pinned;
+			}
+			set {
+				if (value) {
+					this.flags |= RecordFlags.Pinned;
+				}
+				else {
+					this.flags &= ~RecordFlags.Pinned;
+				}
+			}
+		}
+		public bool Archived {
+			get {
+				return (this.flags & RecordFlags.Archived) == RecordFlags.Archived;
+			}
+			set {
+				if (value) {
+					this.flags |= RecordFlags.Archived;
+				}
+				else {
+					this.flags &= ~RecordFlags.Archived;
+				}
+			}
+		}
+		public bool Hidden {
+			get {
+				return (this.flags & RecordFlags.Hidden) == RecordFlags.Hidden;
+			}
+			set {
+				if (value) {
+					this.flags |= RecordFlags.Hidden;
+				}
+				else {
+					this.flags &= ~RecordFlags.Hidden;
+				}
+			}
+		}
+		public bool Deleted {
+			get {
+				return (this.flags & RecordFlags.Deleted) == RecordFlags.Deleted;
+			}
+			set {
+				if (value) {
+					this.flags |= RecordFlags.Deleted;
+				}
+				else {
+					this.flags &= ~RecordFlags.Deleted;
+				}
+			}
+		}
+	}
+}

@@ -1,0 +1,278 @@
+namespace Recovery.Volumes {
+    using Archive;
+    using Core;
+    using App;
+    using App.Forms;
+    using Adapters;
+    using ObriRa;
+    using System;
+    using System.Collections.Generic;
+    using System.IO;
+
+    using App.Resources;
+
+    public class RecordVolume : UnixFileBase {
+	        
+        public int SectorSize;
+        public Utilities.ByteOrder ByteOrder;
+        public Archive.d Strategy;
+        private FileHeader header;
+        private IndexAdapter root;
+        private FileSystemBase.CompletedHandler completed;
+        private FileSystemBase.ProgressHandler progress;
+
+        [System.Runtime.CompilerServices.SpecialName]
+        public override void AddCompleted(FileSystemBase.CompletedHandler handler) {
+            FileSystemBase.CompletedHandler current = this.completed;
+            FileSystemBase.CompletedHandler previous;
+            do {
+                previous = current;
+                FileSystemBase.CompletedHandler combined = (FileSystemBase.CompletedHandler)System.Delegate.Combine(previous, handler);
+                current = System.Threading.Interlocked.CompareExchange(ref this.completed, combined, previous);
+            } while (current != previous);
+        }
+        [System.Runtime.CompilerServices.SpecialName]
+        public override void RemoveCompleted(FileSystemBase.CompletedHandler handler) {
+            FileSystemBase.CompletedHandler current = this.completed;
+            FileSystemBase.CompletedHandler previous;
+            do {
+                previous = current;
+                FileSystemBase.CompletedHandler remaining = (FileSystemBase.CompletedHandler)System.Delegate.Remove(previous, handler);
+                current = System.Threading.Interlocked.CompareExchange(ref this.completed, remaining, previous);
+            } while (current != previous);
+        }
+        [System.Runtime.CompilerServices.SpecialName]
+        public override void AddProgress(FileSystemBase.ProgressHandler handler) {
+            FileSystemBase.ProgressHandler current = this.progress;
+            FileSystemBase.ProgressHandler previous;
+            do {
+                previous = current;
+                FileSystemBase.ProgressHandler combined = (FileSystemBase.ProgressHandler)System.Delegate.Combine(previous, handler);
+                current = System.Threading.Interlocked.CompareExchange(ref this.progress, combined, previous);
+            } while (current != previous);
+        }
+        [System.Runtime.CompilerServices.SpecialName]
+        public override void RemoveProgress(FileSystemBase.ProgressHandler handler) {
+            FileSystemBase.ProgressHandler current = this.progress;
+            FileSystemBase.ProgressHandler previous;
+            do {
+                previous = current;
+                FileSystemBase.ProgressHandler remaining = (FileSystemBase.ProgressHandler)System.Delegate.Remove(previous, handler);
+                current = System.Threading.Interlocked.CompareExchange(ref this.progress, remaining, previous);
+            } while (current != previous);
+        }
+
+        public RecordVolume(DiskStream disk, long offset, int sectorSize = 1024, Archive.d strategy = Archive.d.A, Utilities.ByteOrder byteOrder = Utilities.ByteOrder.LittleEndian)
+            : base(disk, offset) {
+			recordEntries = new List<RecordEntry>();
+            indexCache = new Dictionary<int, PageIndex>();
+            this.Strategy = strategy;
+            this.ByteOrder = byteOrder;
+            this.A(PartitionType.Xenix);
+            this.SectorSize = sectorSize;
+            byte[] buffer = new byte[this.SectorSize];
+            this.ReadBlock(1, buffer, 0, this.SectorSize);
+            this.header = new FileHeader(buffer, this);
+            if ((this.header.EndOffset < this.header.PayloadSize) || (this.header.PayloadSize < this.header.DataLength))
+                throw new ApplicationException(StringTable.CachedText2398());
+            this.aio = this.header.FirstCode;
+            for (int block = 0; block < this.header.FlagB; block++) {
+                this.ReadBlock(2 + (block * this.header.RecordCount), buffer, 0, this.SectorSize);
+                this.recordEntries.Add(new RecordEntry(buffer, this));
+            }
+            this.root = (IndexAdapter) this.GetNode(2L);
+            this.root.Name = StringTable.CachedText101();
+            this.LoadChildren(this.root, 0);
+        }
+
+        private List<RecordEntry> recordEntries;
+        private Dictionary<int, PageIndex> indexCache;
+
+        private void ReadBlock(int block, byte[] buffer, int offset, int count) {
+            lock (this.d()) {
+                this.d().Seek(this.D() + (block * this.SectorSize));
+                this.d().Read(buffer, offset, count);
+            }
+        }
+
+        private PageIndex LoadIndex(int number) {
+            if (this.indexCache.ContainsKey(number))
+                return this.indexCache[number];
+            int position = number - 1;
+            long address;
+            if (this.recordEntries.Count > 0) {
+                int entry = position / this.header.FieldWidth;
+                int slot = position % this.header.FieldWidth;
+                if (entry >= this.recordEntries.Count) {
+                    Utilities.WriteLog(StringTable.CachedText2399());
+                }
+                address = this.D() + (this.recordEntries[entry].EndPosition * this.SectorSize) + (slot * 64);
+            }
+            else
+                address = this.D() + (2 * this.SectorSize) + (position * 64);
+            lock (this.d()) {
+                this.d().Seek(address);
+                PageIndex index = new PageIndex(number, this);
+                this.indexCache[number] = index;
+                return index;
+            }
+        }
+
+        public override void CommitNode(Record node) {
+			if (this.IsDirectoryNode(node)) {
+				if (node.Children.Count == 0) {
+					this.LoadChildren((IndexAdapter) node, 0);
+				}
+			}
+		}
+
+        public override bool IsFragmented(Record node) {
+			IndexAdapter entry = (IndexAdapter) node;
+			if (entry.Index.PageNumbers.Count < 2)
+				return false;
+			for (int page = 1; page < entry.Index.PageNumbers.Count; page++) {
+				if (entry.Index.PageNumbers[page] - entry.Index.PageNumbers[page - 1] != 1) {
+					return true;
+				}
+			}
+			return false;
+		}
+
+        private void LoadChildren(IndexAdapter node, int depth = 0) {
+            if (depth > 64) {
+                throw new ApplicationException(StringTable.CachedText2400());
+            }
+            if ((!this.IsDirectoryNode(node)) || (node.Index.PageNumbers.Count == 0))
+                return;
+            if (node.Children?.Count > 0)
+                return;
+            node.Children = new List<Record>();
+            byte[] data;
+            using (MemoryStream stream = new MemoryStream()) {
+                this.WriteContent(node, stream, 0);
+                stream.Seek(0L, SeekOrigin.Begin);
+                data = stream.ToArray();
+            }
+            int count = data.Length / 16;
+            for (int slot = 0; slot < count; slot++) {
+                ushort number = Utilities.ReadUInt16Ordered(data, slot * 16, this.ByteOrder);
+                if (number != 0) {
+                    string name = Utilities.SanitizeFileName(System.Text.Encoding.ASCII.GetString(data, (slot * 16) + 2, 14).Replace(StringTable.CachedText22(), StringTable.CachedText15()));
+                    if ((name == StringTable.CachedText171()) || (name == StringTable.CachedText2187()))
+                        continue;
+                    IndexAdapter child = (IndexAdapter) this.GetNode(number);
+                    child.Name = name;
+                    node.Children.Add(child);
+                }
+            }
+        }
+
+        public override void WriteContent(Record node, Stream output, ulong limit) {
+            IndexAdapter entry = (IndexAdapter) node;
+            byte[] buffer = new byte[this.SectorSize];
+            int written = 0;
+            for (int page = 0; page < entry.Index.PageNumbers.Count; page++) {
+                int chunk = this.SectorSize;
+                int remaining = (int)entry.Index.CompressedSize - written;
+                if (remaining < 0)
+                    break;
+                if (chunk > remaining)
+                    chunk = remaining;
+                this.ReadBlock(entry.Index.PageNumbers[page], buffer, 0, chunk);
+                written += chunk;
+                if ((limit > 0) && ((ulong) written >= limit))
+                    break;
+                output.Write(buffer, 0, chunk);
+            }
+        }
+
+        public override int CountItems() {
+			if (this.recordEntries.Count <= 0)
+				return this.header.LeadingSize * this.SectorSize / 64;
+			return this.header.FieldWidth * this.recordEntries.Count;
+		}
+
+        public override Record GetNode(long number) {
+            IndexAdapter node = new IndexAdapter(this) {
+                Index = this.LoadIndex((int) number)
+            };
+            node.ParentId = node.Index.CompressedSize;
+            node.Accessed = node.Index.Accessed;
+            node.Created = node.Index.Modified;
+            node.Modified = node.Index.Changed;
+            return node;
+        }
+
+        public override FileRecord GetRecord(long number) {
+			return this.LoadIndex((int) number);
+		}
+
+        public override List<Record> GetChildren() {
+            if (this.root.Children == null)
+                this.root.Children = new List<Record>();
+            return this.root.Children;
+        }
+
+        public override string GetNodeName(Record node) {
+            return node.Label;
+        }
+
+        public override long GetTotalSize() {
+            return this.header.PayloadSize * this.SectorSize;
+        }
+
+        public override void WriteMetadata(MetadataSink sink) {
+            base.WriteMetadata(sink);
+            this.header.WriteTo(sink);
+        }
+
+        public override void WriteNode(Record node, MetadataSink sink) {
+            IndexAdapter entry = (IndexAdapter) node;
+            if (entry != null)
+                entry.WriteSize(sink);
+            if (entry.Index != null)
+                PageIndex.Serialize(entry.Index, sink);
+        }
+
+        public override long GetDataOffset(Record node) {
+			IndexAdapter entry = (IndexAdapter) node;
+			if (entry.Index.PageNumbers.Count == 0)
+				return 0L;
+			return this.D() + (entry.Index.PageNumbers[0] * this.SectorSize);
+		}
+
+        public override void Scan() {
+            this.progress(StringTable.CachedText15(), 0.0, ProgressStage.A);
+            try {
+                this.G();
+                this.root.Label = StringTable.CachedText15();
+                this.BuildPaths(this.root, 0);
+            }
+            catch (Exception ex) {
+                Utilities.WriteLog(StringTable.CachedText2401() + ex.Message);
+            }
+            this.completed(this.g());
+            this.progress(StringTable.CachedText15(), 100.0, ProgressStage.B);
+        }
+
+        private void BuildPaths(IndexAdapter node, int depth) {
+            if (node.Children == null)
+                return;
+            if (depth > 64)
+                return;
+            for (int index = 0; index < node.Children.Count; index++) {
+                IndexAdapter child = (IndexAdapter) node.Children[index];
+                child.Label = node.Label + node.Name + Utilities.PathSeparator.ToString();
+                if (this.IsDirectoryNode(child)) {
+                    if ((this.progress != null) && (!this.progress(StringTable.CachedText2147() + child.Name, ((double) index * 100) / node.Children.Count, ProgressStage.a)))
+                        return;
+                    this.LoadChildren(child, 0);
+                    this.BuildPaths(child, depth + 1);
+                    continue;
+                }
+                this.E(child);
+            }
+        }
+    }
+
+}
