@@ -105,7 +105,7 @@ namespace Adapters {
 
         public ExFatVolume(DiskStream disk, long baseOffset)
             : base(disk, baseOffset) {
-            ((FileSystemBase)this).A(DiskDigger.PartitionType.exFAT);
+            ((FileSystemBase)this).A(ObriRa.PartitionType.exFAT);
             this.A(true);
             byte[] vbr = new byte[512];
             int offset = 0;
@@ -503,7 +503,7 @@ namespace Adapters {
         /// Will go through an entire root directory
         public override void LoadTree()
         {
-            this.progressHandlers(StringTable.CachedText15(), 0, ProgressStage.A);
+            this.progressHandlers(StringTable.CachedText15(), 0, ProgressStage.Started);
 
             // Walk the directory tree from the root
             try {
@@ -516,7 +516,7 @@ namespace Adapters {
                 Utilities.WriteLog(e.StackTrace);
             }
             this.completedHandlers(this.g());
-            this.progressHandlers(StringTable.CachedText15(), 100, ProgressStage.B);
+            this.progressHandlers(StringTable.CachedText15(), 100, ProgressStage.Finished);
         }
 
         private void TraverseTree(EntryRecord dir, int depth)
@@ -547,7 +547,7 @@ namespace Adapters {
                     this.E(ruffles);
                 }
                 if (ruffles.Attributes == EntryKind.a) {
-                    if (!this.progressHandlers(StringTable.uh() + ruffles.Name, su * 100d / dir.Children.Count, ProgressStage.a)) {
+                    if (!this.progressHandlers(StringTable.uh() + ruffles.Name, su * 100d / dir.Children.Count, ProgressStage.Running)) {
                         return;
                     }
                     try {

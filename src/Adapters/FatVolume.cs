@@ -814,7 +814,7 @@ namespace Adapters
 				Utilities.WriteLog(ex.StackTrace);
 			}
 			this.finishedHandler(this.GetResult());
-			this.progressHandler(StringTable.h(), 100.0, ProgressStage.Completed);
+			this.progressHandler(StringTable.h(), 100.0, ProgressStage.Finished);
 		}
 
 		private void LoadChildren(RecoveredFile h, int depth)

@@ -71,7 +71,7 @@ namespace Adapters {
     /// </summary>
     public HfsPartition(DiskStream disk, long offset)
         : base(disk, offset) {
-      SetPartitionType(DiskDigger.PartitionType.HFS);
+      SetPartitionType(ObriRa.PartitionType.HFS);
       byte[] array = new byte[512];
       disk.Seek(base.GetPartitionOffset() + 1024);
       disk.Read(array, 0, 512);

@@ -8,7 +8,7 @@ using App.Records;
 using App.Resources;
 using Archive;
 using Core;
-using DiskDigger;
+using ObriRa;
 
 namespace Adapters
 {
@@ -204,7 +204,7 @@ namespace Adapters
 				{
 					record.Children = new List<Record>();
 					this.CollectChildren(record.StartCluster, record.Children, root, 0);
-					if (this.progressHandler != null && !this.progressHandler(StringTable.CachedText2147() + record.Name, (double)i * 100.0 / (double)list.Count, ProgressStage.Scanning))
+					if (this.progressHandler != null && !this.progressHandler(StringTable.CachedText2147() + record.Name, (double)i * 100.0 / (double)list.Count, ProgressStage.Running))
 					{
 						return;
 					}

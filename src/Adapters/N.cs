@@ -74,7 +74,7 @@ namespace Adapters {
 
 
         public Ext4Volume(DiskStream valet, long baseOff) : base(valet, baseOff) {
-            ((FileSystemBase)this).A(DiskDigger.PartitionType.ext4);
+            ((FileSystemBase)this).A(ObriRa.PartitionType.ext4);
 
 
             lock (valet) {
@@ -369,7 +369,7 @@ namespace Adapters {
 
         public override void LoadTree()
         {
-            this.progressHandlers(StringTable.CachedText15(), 0, ProgressStage.A);
+            this.progressHandlers(StringTable.CachedText15(), 0, ProgressStage.Started);
             try {
                 G();
                 rootEntry.Label = StringTable.CachedText15();
@@ -380,7 +380,7 @@ namespace Adapters {
             }
             this.completedHandlers(this.g());
 
-            this.progressHandlers(StringTable.CachedText15(), 100, ProgressStage.B);
+            this.progressHandlers(StringTable.CachedText15(), 100, ProgressStage.Finished);
         }
 
         private void TraverseDirectory(FileEntry stick, int depth) {
@@ -402,7 +402,7 @@ namespace Adapters {
                 {
                     if(progressHandlers != null)
                     {
-                        if (!this.progressHandlers(StringTable.uh() + adj.Name, i * 100d / stick.Children.Count, ProgressStage.a))
+                        if (!this.progressHandlers(StringTable.uh() + adj.Name, i * 100d / stick.Children.Count, ProgressStage.Running))
                         {
                             return;
                         }

@@ -4,7 +4,7 @@ using Core;
 namespace App {
 	public class Record : RecordBase {
 		public FileSystemBase Sink = null;
-		public string Label = Localization.StringTable.CachedText15();
+		public string Label = App.Resources.StringTable.CachedText15();
 		/// <summary>
 		/// Timestamps default to 1 January 1980 until set.
 		/// </summary>
@@ -25,7 +25,7 @@ namespace App {
 			this.Sink = null;
 			this.Owner = h.Owner;
 			// A null snapshot name falls back to the same default text as a new record.
-			this.Name = h.Name == null ? Localization.StringTable.CachedText15() : h.Name;
+			this.Name = h.Name == null ? App.Resources.StringTable.CachedText15() : h.Name;
 			this.ParentId = h.ParentId;
 			this.Visible = true;
 			this.Id = h.Id;
@@ -41,10 +41,10 @@ namespace App {
 			string ab = null;
 			if (h.Owner != null) {
 				if (h.Name != null && h.Name.Length > 0) {
-					ab = h.Name + Localization.StringTable.CachedText171() + h.Owner.Name();
+					ab = h.Name + App.Resources.StringTable.CachedText171() + h.Owner.Name();
 				}
 				else {
-					ab = h.Id.ToString() + Localization.StringTable.CachedText171() + h.Owner.Name();
+					ab = h.Id.ToString() + App.Resources.StringTable.CachedText171() + h.Owner.Name();
 				}
 			}
 			else {

@@ -7,12 +7,12 @@ namespace Core
 {
     public class FormatDefinition
     {
-        private DiskDigger.Formats.FormatType kind;
-        public DiskDigger.Formats.FormatType Kind()
+        private ObriRa.Formats.FormatType kind;
+        public ObriRa.Formats.FormatType Kind()
         {
             return this.kind;
         }
-        private void SetKind(DiskDigger.Formats.FormatType value)
+        private void SetKind(ObriRa.Formats.FormatType value)
         {
             this.kind = value;
         }
@@ -38,7 +38,7 @@ namespace Core
         /// <summary>
         /// The priority defaults to 0.
         /// </summary>
-        public FormatDefinition(Carver carver, DiskDigger.Formats.FormatType kind, bool isPreferred, string extension, string name) : this(carver, kind, isPreferred, extension, name, 0)
+        public FormatDefinition(Carver carver, ObriRa.Formats.FormatType kind, bool isPreferred, string extension, string name) : this(carver, kind, isPreferred, extension, name, 0)
         {
         }
 
@@ -81,7 +81,7 @@ namespace Core
 
         public Carver carver;
 
-        public FormatDefinition(Carver carver, DiskDigger.Formats.FormatType kind, bool isPreferred, string extension, string name, int priority)
+        public FormatDefinition(Carver carver, ObriRa.Formats.FormatType kind, bool isPreferred, string extension, string name, int priority)
         {
             this.SetKind(kind);
             this.SetName(name);

@@ -18,7 +18,7 @@ using App.Resources;
 using Archive;
 using Adapters;
 using Recovery.Volumes;
-using DiskDigger;
+using ObriRa;
 
 namespace Core
 {
@@ -493,13 +493,13 @@ namespace Core
             }
         }
 
-        private DiskDigger.PartitionType partitionKind;
+        private ObriRa.PartitionType partitionKind;
 
-        public DiskDigger.PartitionType PartitionKind()
+        public ObriRa.PartitionType PartitionKind()
         {
             return this.partitionKind;
         }
-        protected void PartitionKind(DiskDigger.PartitionType value)
+        protected void PartitionKind(ObriRa.PartitionType value)
         {
             this.partitionKind = value;
         }

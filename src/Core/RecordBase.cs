@@ -43,7 +43,7 @@ namespace Core {
 	public class RecordBase {
 		public long Id;
 		public long ParentId;
-		public string Name = Localization.StringTable.CachedText15();
+		public string Name = App.Resources.StringTable.CachedText15();
 		public FormatDefinition Owner;
 		public ThumbnailState Category;
 		public volatile int Generation = 0;

@@ -72,7 +72,7 @@ namespace Core {
        // dot segment, lower-cased, equals the new record's Owner name.
        while(depth++<16) {
         string[]parts=global::App.Record.Describe(current).Split('.');
-        string extension=parts.Length==0?Localization.StringTable.CachedText15():parts[parts.Length-1].ToLower();
+        string extension=parts.Length==0?App.Resources.StringTable.CachedText15():parts[parts.Length-1].ToLower();
         if(record.Owner!=null&&extension==record.Owner.Name().ToLower()) {
          duplicate=true;
          if(current.Visible)current.State=global::Core.d.B;
@@ -93,14 +93,14 @@ namespace Core {
         global::App.Record ownedRecord=record;
         separator=Path.DirectorySeparatorChar;
         string leading=separator.ToString();
-        string folder=Localization.StringTable.CachedText39();
+        string folder=App.Resources.StringTable.CachedText39();
         separator=Path.DirectorySeparatorChar;
         ownedRecord.Label=leading+folder+separator.ToString()+record.Owner.Name().ToUpper();
        }else if(record.Sink==null) {
         global::App.Record looseRecord=record;
         separator=Path.DirectorySeparatorChar;
         string leading=separator.ToString();
-        string folder=Localization.StringTable.CachedText39();
+        string folder=App.Resources.StringTable.CachedText39();
         separator=Path.DirectorySeparatorChar;
         looseRecord.Label=leading+folder+separator.ToString();
        }
@@ -112,7 +112,7 @@ namespace Core {
     // in both lists.
     pending.Clear();
    }
-   Console.WriteLine(Localization.StringTable.CachedText40()+(Environment.TickCount-start).ToString()+Localization.StringTable.CachedText41());
+   Console.WriteLine(App.Resources.StringTable.CachedText40()+(Environment.TickCount-start).ToString()+App.Resources.StringTable.CachedText41());
    return true;
   }
   /// <summary>
@@ -142,7 +142,7 @@ namespace Core {
        // Size limits are compared against ParentId, the same field the size sort uses.
        if(filter.UseMinSize&&current.ParentId<filter.MinSize)continue;
        if(filter.UseMaxSize&&current.ParentId>filter.MaxSize)continue;
-       if(filter.RequireVolumeMatch&&current.Sink!=null&&!current.Sink.A(current).ToLower().Contains(Localization.StringTable.CachedText42()))continue;
+       if(filter.RequireVolumeMatch&&current.Sink!=null&&!current.Sink.A(current).ToLower().Contains(App.Resources.StringTable.CachedText42()))continue;
        // With a null format list every record passing the other filters is kept; with an empty
        // list none are.
        if(formats==null) {
@@ -181,7 +181,7 @@ namespace Core {
   public void NumberResults() {
    for(int index=0;index<results.Count;index++) {
     results[index].Generation=index;
-    results[index].Category=global::Core.ThumbnailState.A;
+    results[index].Category=global::Core.ThumbnailState.None;
     results[index].Archived=false;
    }
   }
@@ -196,7 +196,7 @@ namespace Core {
    long start=Environment.TickCount;
    root=new DirectoryNode();
    root.LastIndex=root.FirstIndex=0;
-   root.Name=Localization.StringTable.CachedText43();
+   root.Name=App.Resources.StringTable.CachedText43();
    root.ChildDirectories=new List<DirectoryNode>();
    Dictionary<string,DirectoryNode>folders=new Dictionary<string,DirectoryNode>{{root.Name,root}};
    for(int index=0;index<results.Count;index++) {
@@ -211,7 +211,7 @@ namespace Core {
      for(int segment=0;segment<segments.Length;segment++) {
       // Empty segments from leading, trailing or doubled separators are skipped, so "\a\\b" lands
       // in a\b.
-      if(segments[segment]!=Localization.StringTable.CachedText15()) {
+      if(segments[segment]!=App.Resources.StringTable.CachedText15()) {
        DirectoryNode child=folder==null?root.FindChild(segments[segment]):folder.FindChild(segments[segment]);
        if(child==null) {
         child=new DirectoryNode();
@@ -245,7 +245,7 @@ namespace Core {
    // Expanding the root renumbers the tree and clears the row cache, so row lookups are valid
    // right after a build.
    this.ExpandNode(root);
-   Console.WriteLine(Localization.StringTable.CachedText44()+(Environment.TickCount-start).ToString()+Localization.StringTable.CachedText41());
+   Console.WriteLine(App.Resources.StringTable.CachedText44()+(Environment.TickCount-start).ToString()+App.Resources.StringTable.CachedText41());
   }
   /// <summary>
   /// Adds one record to the results and into the existing tree, using the same path rules as
@@ -258,7 +258,7 @@ namespace Core {
    DirectoryNode folder=null;
    string[]segments=(record.Sink!=null?record.Sink.A(record):record.Label).Split(Path.DirectorySeparatorChar);
    for(int segment=0;segment<segments.Length;segment++) {
-    if(segments[segment]!=Localization.StringTable.CachedText15()) {
+    if(segments[segment]!=App.Resources.StringTable.CachedText15()) {
      DirectoryNode child=folder==null?root.FindChild(segments[segment]):folder.FindChild(segments[segment]);
      if(child==null) {
       child=new DirectoryNode();
@@ -322,12 +322,12 @@ namespace Core {
   List<global::App.Record>pending=new List<global::App.Record>();
   List<global::App.Record>results=new List<global::App.Record>();
   LruCache<int,DirectoryNode>nodeCache=new LruCache<int,DirectoryNode>(1024);
-  string[]keywordGroup1= {Localization.StringTable.CachedText45(),Localization.StringTable.CachedText46(),Localization.StringTable.CachedText47(),Localization.StringTable.CachedText48(),Localization.StringTable.CachedText49(),Localization.StringTable.CachedText50(),Localization.StringTable.CachedText51(),Localization.StringTable.CachedText52(),Localization.StringTable.CachedText53(),Localization.StringTable.CachedText54(),Localization.StringTable.CachedText55(),Localization.StringTable.CachedText56(),Localization.StringTable.CachedText57(),Localization.StringTable.CachedText58()};
-  string[]keywordGroup2= {Localization.StringTable.CachedText59(),Localization.StringTable.CachedText60(),Localization.StringTable.CachedText61(),Localization.StringTable.CachedText62(),Localization.StringTable.CachedText63(),Localization.StringTable.CachedText64(),Localization.StringTable.CachedText65(),Localization.StringTable.CachedText66(),Localization.StringTable.CachedText67(),Localization.StringTable.CachedText68(),Localization.StringTable.CachedText69()};
-  string[]keywordGroup3= {Localization.StringTable.CachedText63(),Localization.StringTable.CachedText64(),Localization.StringTable.CachedText69()};
-  string[]keywordGroup4= {Localization.StringTable.CachedText61(),Localization.StringTable.CachedText62(),Localization.StringTable.CachedText67()};
-  string[]keywordGroup5= {Localization.StringTable.CachedText70(),Localization.StringTable.CachedText71(),Localization.StringTable.CachedText72(),Localization.StringTable.CachedText73(),Localization.StringTable.CachedText74(),Localization.StringTable.CachedText75(),Localization.StringTable.CachedText76(),Localization.StringTable.CachedText77(),Localization.StringTable.CachedText78(),Localization.StringTable.CachedText79(),Localization.StringTable.CachedText80(),Localization.StringTable.CachedText81()};
-  string[]keywordGroup6= {Localization.StringTable.CachedText82(),Localization.StringTable.CachedText83(),Localization.StringTable.CachedText84(),Localization.StringTable.CachedText85(),Localization.StringTable.CachedText86(),Localization.StringTable.CachedText87(),Localization.StringTable.CachedText88()};
+  string[]keywordGroup1= {App.Resources.StringTable.CachedText45(),App.Resources.StringTable.CachedText46(),App.Resources.StringTable.CachedText47(),App.Resources.StringTable.CachedText48(),App.Resources.StringTable.CachedText49(),App.Resources.StringTable.CachedText50(),App.Resources.StringTable.CachedText51(),App.Resources.StringTable.CachedText52(),App.Resources.StringTable.CachedText53(),App.Resources.StringTable.CachedText54(),App.Resources.StringTable.CachedText55(),App.Resources.StringTable.CachedText56(),App.Resources.StringTable.CachedText57(),App.Resources.StringTable.CachedText58()};
+  string[]keywordGroup2= {App.Resources.StringTable.CachedText59(),App.Resources.StringTable.CachedText60(),App.Resources.StringTable.CachedText61(),App.Resources.StringTable.CachedText62(),App.Resources.StringTable.CachedText63(),App.Resources.StringTable.CachedText64(),App.Resources.StringTable.CachedText65(),App.Resources.StringTable.CachedText66(),App.Resources.StringTable.CachedText67(),App.Resources.StringTable.CachedText68(),App.Resources.StringTable.CachedText69()};
+  string[]keywordGroup3= {App.Resources.StringTable.CachedText63(),App.Resources.StringTable.CachedText64(),App.Resources.StringTable.CachedText69()};
+  string[]keywordGroup4= {App.Resources.StringTable.CachedText61(),App.Resources.StringTable.CachedText62(),App.Resources.StringTable.CachedText67()};
+  string[]keywordGroup5= {App.Resources.StringTable.CachedText70(),App.Resources.StringTable.CachedText71(),App.Resources.StringTable.CachedText72(),App.Resources.StringTable.CachedText73(),App.Resources.StringTable.CachedText74(),App.Resources.StringTable.CachedText75(),App.Resources.StringTable.CachedText76(),App.Resources.StringTable.CachedText77(),App.Resources.StringTable.CachedText78(),App.Resources.StringTable.CachedText79(),App.Resources.StringTable.CachedText80(),App.Resources.StringTable.CachedText81()};
+  string[]keywordGroup6= {App.Resources.StringTable.CachedText82(),App.Resources.StringTable.CachedText83(),App.Resources.StringTable.CachedText84(),App.Resources.StringTable.CachedText85(),App.Resources.StringTable.CachedText86(),App.Resources.StringTable.CachedText87(),App.Resources.StringTable.CachedText88()};
   /// <summary>
   /// Mode 1 is unhandled and, like any unknown mode, treats all records as equal. Mode 5 assumes
   /// every record has a Sink.
@@ -448,7 +448,7 @@ namespace Core {
   public static ScanProgress Progress=new ScanProgress();
   public static ByteEncoder Encoder=new ByteEncoder();
   public static bool UseCache=false;
-  public static string RootPrefix=Localization.StringTable.CachedText15();
+  public static string RootPrefix=App.Resources.StringTable.CachedText15();
   public static bool HasErrors=false;
   public static bool IncludeHidden=false;
   public static long MaxBytes=50000000;
@@ -472,8 +472,8 @@ namespace Core {
   public bool NameCaseSensitive;
   public bool UsePathFilter;
   public bool PathCaseSensitive;
-  public string NameFilterText=Localization.StringTable.CachedText15();
-  public string PathFilterText=Localization.StringTable.CachedText15();
+  public string NameFilterText=App.Resources.StringTable.CachedText15();
+  public string PathFilterText=App.Resources.StringTable.CachedText15();
  }
  public class ByteEncoder {
   public int Revision;
@@ -484,14 +484,14 @@ namespace Core {
   public const int Encoded=4;
   public static byte[]EncodeText(string text,int encoding) {
    // Removes two configured strings from the text before reading it as hex.
-   if(encoding==Encoded)return Utilities.HexToBytes(text.Replace(Localization.StringTable.CachedText89(),Localization.StringTable.CachedText15()).Replace(Localization.StringTable.CachedText90(),Localization.StringTable.CachedText15()));
+   if(encoding==Encoded)return Utilities.HexToBytes(text.Replace(App.Resources.StringTable.CachedText89(),App.Resources.StringTable.CachedText15()).Replace(App.Resources.StringTable.CachedText90(),App.Resources.StringTable.CachedText15()));
    if(encoding==Utf8)return System.Text.Encoding.UTF8.GetBytes(text);
    if(encoding==Unicode)return System.Text.Encoding.Unicode.GetBytes(text);
    if(encoding==BigEndianUnicode)return System.Text.Encoding.BigEndianUnicode.GetBytes(text);
    // Any encoding value outside 1 to 4 falls back to ASCII, where characters beyond it become '?'.
    return System.Text.Encoding.ASCII.GetBytes(text);
   }
-  public string BlankText=Localization.StringTable.CachedText15();
+  public string BlankText=App.Resources.StringTable.CachedText15();
  }
  public static class DriveScanner {
   /// <summary>
@@ -505,17 +505,17 @@ namespace Core {
     names.Add(GlobalSettings.RootPrefix);
    }
    if(Utilities.SuppressConsole) {
-    for(int drive=0;drive<16;drive++)names.Add(Localization.StringTable.CachedText91()+drive);
-    for(int cdrom=0;cdrom<4;cdrom++)names.Add(Localization.StringTable.CachedText92()+cdrom);
-    names.Add(Localization.StringTable.CachedText93());
-    names.Add(Localization.StringTable.CachedText94());
+    for(int drive=0;drive<16;drive++)names.Add(App.Resources.StringTable.CachedText91()+drive);
+    for(int cdrom=0;cdrom<4;cdrom++)names.Add(App.Resources.StringTable.CachedText92()+cdrom);
+    names.Add(App.Resources.StringTable.CachedText93());
+    names.Add(App.Resources.StringTable.CachedText94());
    }else {
-    for(char letter='a';letter<'n';letter++)names.Add(Localization.StringTable.CachedText95()+letter);
-    for(char letter='a';letter<'n';letter++)names.Add(Localization.StringTable.CachedText96()+letter);
-    for(char digit='0';digit<'8';digit++)names.Add(Localization.StringTable.CachedText97()+digit);
-    for(char digit='0';digit<'8';digit++)names.Add(Localization.StringTable.CachedText98()+digit);
-    for(char digit='0';digit<'8';digit++)names.Add(Localization.StringTable.CachedText99()+digit);
-    for(char digit='0';digit<'8';digit++)names.Add(Localization.StringTable.CachedText100()+digit);
+    for(char letter='a';letter<'n';letter++)names.Add(App.Resources.StringTable.CachedText95()+letter);
+    for(char letter='a';letter<'n';letter++)names.Add(App.Resources.StringTable.CachedText96()+letter);
+    for(char digit='0';digit<'8';digit++)names.Add(App.Resources.StringTable.CachedText97()+digit);
+    for(char digit='0';digit<'8';digit++)names.Add(App.Resources.StringTable.CachedText98()+digit);
+    for(char digit='0';digit<'8';digit++)names.Add(App.Resources.StringTable.CachedText99()+digit);
+    for(char digit='0';digit<'8';digit++)names.Add(App.Resources.StringTable.CachedText100()+digit);
    }
    foreach(string name in names) {
     try {
@@ -539,9 +539,9 @@ namespace Core {
        var label=NativeMethods2.ReadVolumeLabel(drive);
        if(label.Length==0)continue;
        if(!groups.ContainsKey(label))groups.Add(label,new List<string>());
-       groups[label].Add(drive.Name.Replace(Localization.StringTable.CachedText101(),Localization.StringTable.CachedText15()));
+       groups[label].Add(drive.Name.Replace(App.Resources.StringTable.CachedText101(),App.Resources.StringTable.CachedText15()));
       }catch(Exception ex) {
-       Utilities.WriteLog(Localization.StringTable.CachedText102()+ex.Message);
+       Utilities.WriteLog(App.Resources.StringTable.CachedText102()+ex.Message);
       }
      }
     }catch {}
@@ -556,9 +556,9 @@ namespace Core {
       try {
        if(drive.DriveType==DriveType.Network)continue;
        // Dictionary.Add throws on a repeated name; the catch logs it and the first value stays.
-       freeSpace.Add(drive.Name.Replace(Localization.StringTable.CachedText101(),Localization.StringTable.CachedText15()),drive.AvailableFreeSpace);
+       freeSpace.Add(drive.Name.Replace(App.Resources.StringTable.CachedText101(),App.Resources.StringTable.CachedText15()),drive.AvailableFreeSpace);
       }catch(Exception ex) {
-       Utilities.WriteLog(Localization.StringTable.CachedText102()+ex.Message);
+       Utilities.WriteLog(App.Resources.StringTable.CachedText102()+ex.Message);
       }
      }
     }catch {}
@@ -566,22 +566,22 @@ namespace Core {
    return freeSpace;
   }
   public static string GetDriveKind(DiskStream stream) {
-   string kind=Localization.StringTable.CachedText103();
-   if(stream.MediaType().ToLower().Contains(Localization.StringTable.CachedText104())) {
-    kind=Localization.StringTable.CachedText105();
-   }else if(stream.MediaType().ToLower().Contains(Localization.StringTable.CachedText106())) {
-    kind=Localization.StringTable.CachedText106();
-   }else if(stream.MediaType().ToLower().Contains(Localization.StringTable.CachedText107())) {
-    kind=Localization.StringTable.CachedText107();
-   }else if(stream.MediaType().ToLower().Contains(Localization.StringTable.CachedText108())) {
-    kind=Localization.StringTable.CachedText104();
-   }else if(stream.MediaType().ToLower().Contains(Localization.StringTable.CachedText109())) {
-    kind=Localization.StringTable.CachedText109();
+   string kind=App.Resources.StringTable.CachedText103();
+   if(stream.MediaType().ToLower().Contains(App.Resources.StringTable.CachedText104())) {
+    kind=App.Resources.StringTable.CachedText105();
+   }else if(stream.MediaType().ToLower().Contains(App.Resources.StringTable.CachedText106())) {
+    kind=App.Resources.StringTable.CachedText106();
+   }else if(stream.MediaType().ToLower().Contains(App.Resources.StringTable.CachedText107())) {
+    kind=App.Resources.StringTable.CachedText107();
+   }else if(stream.MediaType().ToLower().Contains(App.Resources.StringTable.CachedText108())) {
+    kind=App.Resources.StringTable.CachedText104();
+   }else if(stream.MediaType().ToLower().Contains(App.Resources.StringTable.CachedText109())) {
+    kind=App.Resources.StringTable.CachedText109();
    }
    return kind;
   }
   public static bool IsRemovableDrive(DiskStream stream) {
-   return stream.MediaType().ToLower().Contains(Localization.StringTable.CachedText104())||stream.MediaType().ToLower().Contains(Localization.StringTable.CachedText108())||stream.MediaType().ToLower().Contains(Localization.StringTable.CachedText107());
+   return stream.MediaType().ToLower().Contains(App.Resources.StringTable.CachedText104())||stream.MediaType().ToLower().Contains(App.Resources.StringTable.CachedText108())||stream.MediaType().ToLower().Contains(App.Resources.StringTable.CachedText107());
   }
  }
 }

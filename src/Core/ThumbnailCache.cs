@@ -206,7 +206,7 @@ namespace Core
 				context.CurrentEntry = null;
 				Image image = null;
 				string text = null;
-				ExtractStatus status = ExtractStatus.Unknown;
+				ExtractStatus status = ExtractStatus.None;
 				while (!this.stopRequested)
 				{
 					// A fresh completion object per item keeps the result for this entry apart
@@ -247,7 +247,7 @@ namespace Core
 					{
 						image = null;
 						text = null;
-						status = ExtractStatus.Unknown;
+						status = ExtractStatus.None;
 						try
 						{
 							if (completion.Context.CurrentEntry is Record)
@@ -353,7 +353,7 @@ namespace Core
 			{
 				if (!this.entries.Contains(entry))
 				{
-					entry.Category = ThumbnailState.Queued;
+					entry.Category = ThumbnailState.Requested;
 					this.entries.Add(entry);
 				}
 			}
@@ -376,7 +376,7 @@ namespace Core
 				{
 					if (!current.Archived)
 					{
-						current.Category = ThumbnailState.Queued;
+						current.Category = ThumbnailState.Requested;
 					}
 				}
 				this.entries.RemoveAll(PredicateCache.PendingFilter ?? (PredicateCache.PendingFilter = new Predicate<RecordBase>(PredicateCache.Instance.IsPending)));

@@ -34,8 +34,8 @@ namespace FileFormats
         public AsfCarver()
         {
             // add file types supported by this wrapper
-            Formats.Add(new FormatDefinition(this, DiskDigger.Formats.FormatType.AudioVideo, true, StringTable.CachedText933(), StringTable.CachedText952()));
-            Formats.Add(new FormatDefinition(this, DiskDigger.Formats.FormatType.AudioVideo, true, StringTable.CachedText953(), StringTable.CachedText954()));
+            Formats.Add(new FormatDefinition(this, ObriRa.Formats.FormatType.AudioVideo, true, StringTable.CachedText933(), StringTable.CachedText952()));
+            Formats.Add(new FormatDefinition(this, ObriRa.Formats.FormatType.AudioVideo, true, StringTable.CachedText953(), StringTable.CachedText954()));
         }
 
         /// <summary>
@@ -102,7 +102,7 @@ namespace FileFormats
         public override void Extract(Stream readFileObject, ref Image thumbnail, ref string title, ref ExtractStatus status, MetadataSink attribs, bool optimizeForThumbnails)
         {
             thumbnail = null;
-            status = ExtractStatus.Ok;
+            status = ExtractStatus.None;
             long fileSize = 0;
             FormatDefinition format = null;
             string localTitle = StringTable.CachedText15();

@@ -15,7 +15,7 @@ namespace FileFormats
     {
         public AuCarver()
         {
-            Formats.Add(new FormatDefinition(this, DiskDigger.Formats.FormatType.AudioVideo, true, StringTable.CachedText966(), StringTable.CachedText967()));
+            Formats.Add(new FormatDefinition(this, ObriRa.Formats.FormatType.AudioVideo, true, StringTable.CachedText966(), StringTable.CachedText967()));
         }
 
         public override FormatDefinition Detect(byte[] data, DiskStream f, long offset)
@@ -32,7 +32,7 @@ namespace FileFormats
         public override void Extract(Stream readFileObject, ref Image thumbnail, ref string title, ref ExtractStatus status, MetadataSink attribs, bool optimizeForThumbnails)
         {
             thumbnail = null;
-            status = ExtractStatus.Ok;
+            status = ExtractStatus.None;
             long fileSize = 0;
             ExamineFile(readFileObject, ref fileSize, attribs);
         }

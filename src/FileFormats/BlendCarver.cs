@@ -19,7 +19,7 @@ namespace FileFormats
         public BlendCarver()
         {
             // add file types supported by this wrapper
-            Formats.Add(new FormatDefinition(this, DiskDigger.Formats.FormatType.Other, true, StringTable.CachedText936(), StringTable.CachedText1002()));
+            Formats.Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Other, true, StringTable.CachedText936(), StringTable.CachedText1002()));
         }
 
         public override FormatDefinition Detect(byte[] data, DiskStream f, long offset)
@@ -41,7 +41,7 @@ namespace FileFormats
         public override void Extract(Stream readFileObject, ref Image thumbnail, ref string title, ref ExtractStatus status, MetadataSink attribs, bool optimizeForThumbnails)
         {
             thumbnail = null;
-            status = ExtractStatus.Ok;
+            status = ExtractStatus.None;
         }
 
         public override void Carve(DiskStream disk, RecordSnapshot record)

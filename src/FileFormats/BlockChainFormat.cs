@@ -1,7 +1,7 @@
 using App;
 using App.Resources;
 using Core;
-using DiskDigger.Formats;
+using ObriRa.Formats;
 using System;
 using System.Drawing;
 using System.IO;
@@ -31,7 +31,7 @@ namespace FileFormats
 		public override void Extract(Stream stream, ref Image image, ref string text, ref ExtractStatus status, MetadataSink metadata, bool preview)
 		{
 			image = null;
-			status = ExtractStatus.Unknown;
+			status = ExtractStatus.None;
 		}
 
 		/// <summary>

@@ -15,7 +15,7 @@ namespace FileFormats
     {
         public BmpCarver()
         {
-            Formats.Add(new FormatDefinition(this, DiskDigger.Formats.FormatType.Pictures, true, StringTable.CachedText936(), StringTable.CachedText1003()));
+            Formats.Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Pictures, true, StringTable.CachedText936(), StringTable.CachedText1003()));
         }
 
         public override FormatDefinition Detect(byte[] data, DiskStream d, long offset)

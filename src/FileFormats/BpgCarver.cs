@@ -17,7 +17,7 @@ namespace FileFormats
 
         public BpgCarver()
         {
-            Formats.Add(new FormatDefinition(this, DiskDigger.Formats.FormatType.Pictures, true, StringTable.CachedText936(), StringTable.CachedText1005()));
+            Formats.Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Pictures, true, StringTable.CachedText936(), StringTable.CachedText1005()));
         }
 
         public override FormatDefinition Detect(byte[] data, DiskStream f, long offset)
@@ -33,7 +33,7 @@ namespace FileFormats
         public override void Extract(Stream readFileObject, ref Image thumbnail, ref string title, ref ExtractStatus status, MetadataSink attribs, bool optimizeForThumbnails)
         {
             thumbnail = null;
-            status = ExtractStatus.Ok;
+            status = ExtractStatus.None;
             long fileSize = 0;
             int width = 0, height = 0;
             string localTitle = StringTable.CachedText15();

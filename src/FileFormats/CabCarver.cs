@@ -14,7 +14,7 @@ namespace FileFormats
     {
         public CabCarver()
         {
-            Formats.Add(new FormatDefinition(this, DiskDigger.Formats.FormatType.Other, true, StringTable.CachedText930(), StringTable.CachedText1006()));
+            Formats.Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Other, true, StringTable.CachedText930(), StringTable.CachedText1006()));
         }
 
         public override FormatDefinition Detect(byte[] data, DiskStream f, long offset)
@@ -32,7 +32,7 @@ namespace FileFormats
         public override void Extract(Stream readFileObject, ref Image thumbnail, ref string title, ref ExtractStatus status, MetadataSink attribs, bool optimizeForThumbnails)
         {
             thumbnail = null;
-            status = ExtractStatus.Ok;
+            status = ExtractStatus.None;
         }
 
         public override void Carve(DiskStream disk, RecordSnapshot record)

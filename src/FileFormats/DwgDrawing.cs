@@ -11,7 +11,7 @@ namespace FileFormats
     {
         public DwgDrawing()
         {
-            Formats.Add(new FormatDefinition(this, DiskDigger.Formats.FormatType.Other, false,
+            Formats.Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Other, false,
                 StringTable.CachedText1109(), StringTable.CachedText1148()));
             
         }
@@ -34,7 +34,7 @@ namespace FileFormats
         {
             previewImage = null;
             // No content is parsed, so every detected drawing is reported as confirmed.
-            resultPreview = ExtractStatus.Confirmed;
+            resultPreview = ExtractStatus.None;
         }
 
         public override void Carve(DiskStream disk, RecordSnapshot record)

@@ -12,11 +12,11 @@ namespace FileFormats
     {
         public ElfBinary()
         {
-            Formats.Add(new FormatDefinition(this, DiskDigger.Formats.FormatType.Other, true,
+            Formats.Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Other, true,
                 StringTable.CachedText1154(), StringTable.CachedText1155()));
-            Formats.Add(new FormatDefinition(this, DiskDigger.Formats.FormatType.Other, true,
+            Formats.Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Other, true,
                 StringTable.CachedText1154(), StringTable.CachedText1156()));
-            Formats.Add(new FormatDefinition(this, DiskDigger.Formats.FormatType.Other, true,
+            Formats.Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Other, true,
                 StringTable.CachedText1154(), StringTable.CachedText1157()));
         }
 
@@ -58,7 +58,7 @@ namespace FileFormats
         public override void Extract(System.IO.Stream streamIn, ref System.Drawing.Image previewImage, ref string hashInfo, ref ExtractStatus resultPreview, MetadataSink metadata, bool suppressConfirmation)
         {
             previewImage = null;
-            resultPreview = ExtractStatus.Confirmed;
+            resultPreview = ExtractStatus.None;
         }
 
         public override void Carve(DiskStream disk, RecordSnapshot record)

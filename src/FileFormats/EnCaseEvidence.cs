@@ -15,7 +15,7 @@ namespace FileFormats
     {
         public EnCaseEvidence()
         {
-            Formats.Add(new FormatDefinition(this, DiskDigger.Formats.FormatType.Other, true,
+            Formats.Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Other, true,
                 StringTable.CachedText930(), StringTable.CachedText1164()));
         }
 
@@ -35,7 +35,7 @@ namespace FileFormats
             ref string hashInfo, ref ExtractStatus resultPreview, MetadataSink sink, bool suppressConfirmation)
         {
             previewImage = null;
-            resultPreview = ExtractStatus.Confirmed;
+            resultPreview = ExtractStatus.None;
 
             Int64 length = 0;
             Preview(streamIn, ref length, sink);

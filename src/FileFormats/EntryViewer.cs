@@ -208,7 +208,7 @@ namespace FileFormats
 			RecordBase entry = (RecordBase)token.Value;
 			Image previewImage = null;
 			string previewText = StringTable.CachedText15();
-			ExtractStatus contentKind = ExtractStatus.a;
+			ExtractStatus contentKind = ExtractStatus.None;
 			long startPosition = 0L;
 			MetadataSink entryDetails = new MetadataSink();
 			byte[] buffer = new byte[DiskStream.DefaultSectorSize];
@@ -332,20 +332,20 @@ namespace FileFormats
 				// With no recognised type and no image, the raw first sector is tried as text. It
 				// counts as text only if it decodes to more than 8 characters and lacks the marker
 				// string.
-				if (contentKind == ExtractStatus.a && previewImage == null)
+				if (contentKind == ExtractStatus.None && previewImage == null)
 				{
 					previewText = DecodeText(buffer, 0, buffer.Length);
 					if (previewText.Length > 8 && !previewText.Contains(StringTable.ws()))
-						contentKind = ExtractStatus.A;
+						contentKind = ExtractStatus.Text;
 				}
-				if (contentKind == ExtractStatus.A)
+				if (contentKind == ExtractStatus.Text)
 				{
 					panelDibf.Visible = false;
 					panel1.Visible = false;
 					textToRFB.Visible = false;
 					textboxCodeObf.Visible = true;
 				}
-				else if (contentKind == ExtractStatus.C)
+				else if (contentKind == ExtractStatus.RichText)
 				{
 					panelDibf.Visible = false;
 					textboxCodeObf.Visible = false;
@@ -360,7 +360,7 @@ namespace FileFormats
 						Utilities.WriteLog(StringTable.wT() + eX.Message);
 					}
 				}
-				else if (contentKind == ExtractStatus.B)
+				else if (contentKind == ExtractStatus.Other)
 				{
 					panelDibf.Visible = false;
 					textboxCodeObf.Visible = false;

@@ -4,7 +4,7 @@ using System.IO;
 using App;
 using App.Resources;
 using Core;
-using DiskDigger.Formats;
+using ObriRa.Formats;
 
 namespace FileFormats
 {

@@ -15,7 +15,7 @@ namespace FileFormats
     {
         public FlacCarver()
         {
-            Formats().Add(new Core.FormatDefinition(this, DiskDigger.Formats.FormatType.AudioVideo, true, StringTable.CachedText933(), StringTable.CachedText1183()));
+            Formats().Add(new Core.FormatDefinition(this, ObriRa.Formats.FormatType.AudioVideo, true, StringTable.CachedText933(), StringTable.CachedText1183()));
         }
 
         public override Core.FormatDefinition Detect(byte[] bytes, Core.DiskStream diskReader, long startpos)
@@ -34,7 +34,7 @@ namespace FileFormats
         public override void Extract(Stream ws, ref Image thumbnail, ref string thumbInfo, ref Core.ExtractStatus thumbStatus, Core.MetadataSink properties, bool createThumbnail)
         {
             thumbnail = null;
-            thumbStatus = Core.ExtractStatus.Ready;
+            thumbStatus = Core.ExtractStatus.None;
             long totalread = 0;
             string sTitle = StringTable.CachedText15();
 

@@ -13,7 +13,7 @@ namespace FileFormats
         const int MAX_DISPLAY_HEIGHT = 50000000;
         public FlifCarver()
         {
-            Formats().Add(new Core.FormatDefinition(this, DiskDigger.Formats.FormatType.Pictures, false, StringTable.CachedText936(), StringTable.CachedText1190()));
+            Formats().Add(new Core.FormatDefinition(this, ObriRa.Formats.FormatType.Pictures, false, StringTable.CachedText936(), StringTable.CachedText1190()));
         }
 
         public override Core.FormatDefinition Detect(byte[] bytes, Core.DiskStream diskReader, long startpos)
@@ -38,7 +38,7 @@ namespace FileFormats
         public override void Extract(Stream ws, ref Image thumbnail, ref string thumbInfo, ref Core.ExtractStatus thumbStatus, Core.MetadataSink properties, bool createThumbnail)
         {
             thumbnail = null;
-            thumbStatus = Core.ExtractStatus.Ready;
+            thumbStatus = Core.ExtractStatus.None;
             long totalread = 0;
             ReadMetadata(ws, ref totalread, properties);
         }

@@ -13,7 +13,7 @@ namespace FileFormats
     {
         public FlvCarver()
         {
-            Formats().Add(new Core.FormatDefinition(this, DiskDigger.Formats.FormatType.AudioVideo, true, StringTable.CachedText953(), StringTable.CachedText1193()));
+            Formats().Add(new Core.FormatDefinition(this, ObriRa.Formats.FormatType.AudioVideo, true, StringTable.CachedText953(), StringTable.CachedText1193()));
         }
 
         public override Core.FormatDefinition Detect(byte[] bytes, Core.DiskStream diskReader, long startpos)
@@ -32,7 +32,7 @@ namespace FileFormats
         public override void Extract(Stream ws, ref Image thumbnail, ref string thumbInfo, ref Core.ExtractStatus thumbStatus, Core.MetadataSink properties, bool createThumbnail)
         {
             thumbnail = null;
-            thumbStatus = Core.ExtractStatus.Ready;
+            thumbStatus = Core.ExtractStatus.None;
         }
 
         public override void Carve(Core.DiskStream d, App.RecordSnapshot fi)

@@ -6,7 +6,7 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows.Forms;
-using DiskDigger.Formats;
+using ObriRa.Formats;
 using App;
 using App.Resources;
 using Core;

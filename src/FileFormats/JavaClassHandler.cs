@@ -6,7 +6,7 @@ using System.Text;
 using App;
 using App.Resources;
 using Core;
-using DiskDigger.Formats;
+using ObriRa.Formats;
 
 namespace FileFormats
 {

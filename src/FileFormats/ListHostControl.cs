@@ -18,7 +18,7 @@ namespace FileFormats
 
         public ListHostControl()
         {
-            Formats.Add(new FormatDefinition(this, DiskDigger.Formats.FormatType.AudioVideo, true, StringTable.CachedText966(), StringTable.CachedText1026()));
+            Formats.Add(new FormatDefinition(this, ObriRa.Formats.FormatType.AudioVideo, true, StringTable.CachedText966(), StringTable.CachedText1026()));
         }
 
         public override FormatDefinition Detect(byte[] data, DiskStream f, long offset)
@@ -34,7 +34,7 @@ namespace FileFormats
         public override void Extract(Stream readFileObject, ref Image thumbnail, ref string title, ref ExtractStatus status, MetadataSink attribs, bool optimizeForThumbnails)
         {
             thumbnail = null;
-            status = ExtractStatus.Ok;
+            status = ExtractStatus.None;
         }
 
         public override void Carve(DiskStream disk, RecordSnapshot record)

@@ -13,9 +13,9 @@ namespace FileFormats
 
         public MatroskaFile()
         {
-            Formats.Add(new FormatDefinition(this, DiskDigger.Formats.FormatType.AudioVideo, true,
+            Formats.Add(new FormatDefinition(this, ObriRa.Formats.FormatType.AudioVideo, true,
                 StringTable.CachedText953(), StringTable.CachedText1150()));
-            Formats.Add(new FormatDefinition(this, DiskDigger.Formats.FormatType.AudioVideo, true,
+            Formats.Add(new FormatDefinition(this, ObriRa.Formats.FormatType.AudioVideo, true,
                 StringTable.CachedText953(), StringTable.CachedText1151()));
             
         }
@@ -50,7 +50,7 @@ namespace FileFormats
         public override void Extract(System.IO.Stream streamIn, ref System.Drawing.Image previewImage, ref string hashInfo, ref ExtractStatus resultPreview, MetadataSink metadata, bool suppressConfirmation)
         {
             previewImage = null;
-            resultPreview = ExtractStatus.Confirmed;
+            resultPreview = ExtractStatus.None;
         }
 
         public override void Carve(DiskStream disk, RecordSnapshot record)

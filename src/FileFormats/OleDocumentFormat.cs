@@ -1,7 +1,7 @@
 using App;
 using App.Resources;
 using Core;
-using DiskDigger.Formats;
+using ObriRa.Formats;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

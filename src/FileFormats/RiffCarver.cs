@@ -20,8 +20,8 @@ namespace FileFormats
         public RiffCarver()
         {
             // add file types supported by this wrapper
-            Formats.Add(new FormatDefinition(this, DiskDigger.Formats.FormatType.Other, false, StringTable.CachedText997(), StringTable.CachedText998()));
-            Formats.Add(new FormatDefinition(this, DiskDigger.Formats.FormatType.Other, false, StringTable.CachedText997(), StringTable.CachedText999()));
+            Formats.Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Other, false, StringTable.CachedText997(), StringTable.CachedText998()));
+            Formats.Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Other, false, StringTable.CachedText997(), StringTable.CachedText999()));
         }
 
         public override FormatDefinition Detect(byte[] data, DiskStream f, long offset)
@@ -75,7 +75,7 @@ namespace FileFormats
 
         public override void Extract(Stream readFileObject, ref Image thumbnail, ref string title, ref ExtractStatus status, MetadataSink attribs, bool optimizeForThumbnails)
         {
-            status = ExtractStatus.Ok;
+            status = ExtractStatus.None;
             thumbnail = null;
         }
 

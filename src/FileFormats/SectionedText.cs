@@ -19,7 +19,7 @@ namespace FileFormats
 
         public SectionedText()
         {
-            Formats.Add(new FormatDefinition(this, DiskDigger.Formats.FormatType.Other, true,
+            Formats.Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Other, true,
                 StringTable.CachedText1109(), StringTable.CachedText1149()));
             
         }
@@ -53,7 +53,7 @@ namespace FileFormats
         public override void Extract(System.IO.Stream streamIn, ref System.Drawing.Image previewImage, ref string hashInfo, ref ExtractStatus resultPreview, MetadataSink metadata, bool suppressConfirmation)
         {
             previewImage = null;
-            resultPreview = ExtractStatus.Confirmed;
+            resultPreview = ExtractStatus.None;
         }
 
         public override void Carve(DiskStream disk, RecordSnapshot record)

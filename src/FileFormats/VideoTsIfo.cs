@@ -17,9 +17,9 @@ namespace FileFormats
 
         public VideoTsIfo()
         {
-            Formats.Add(new FormatDefinition(this, DiskDigger.Formats.FormatType.AudioVideo, true,
+            Formats.Add(new FormatDefinition(this, ObriRa.Formats.FormatType.AudioVideo, true,
                 StringTable.CachedText365(), StringTable.CachedText1139()));
-            Formats.Add(new FormatDefinition(this, DiskDigger.Formats.FormatType.AudioVideo, true,
+            Formats.Add(new FormatDefinition(this, ObriRa.Formats.FormatType.AudioVideo, true,
                 StringTable.CachedText953(), StringTable.CachedText1140()));
         }
 
@@ -41,7 +41,7 @@ namespace FileFormats
             ref string hashInfo, ref ExtractStatus resultPreview, MetadataSink metadata, bool suppressConfirmation)
         {
             previewImage = null;
-            resultPreview = ExtractStatus.Confirmed;
+            resultPreview = ExtractStatus.None;
 
             Int64 length = streamIn.Length;
 

@@ -7,7 +7,7 @@ using System.Collections.Generic;
 using App;
 using App.Resources;
 using Core;
-using DiskDigger.Formats;
+using ObriRa.Formats;
 
 namespace FileFormats
 {

@@ -10,8 +10,8 @@ namespace FormatHandlers
 	{
 		public AccessDatabaseHandler()
 		{
-			Formats().Add(new FormatDefinition(this, DiskDigger.Formats.FormatType.Documents, false, StringTable.DatabaseExtension(), StringTable.JetDatabaseDescription()));
-			Formats().Add(new FormatDefinition(this, DiskDigger.Formats.FormatType.Documents, false, StringTable.DatabaseExtension(), StringTable.AceDatabaseDescription()));
+			Formats().Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Documents, false, StringTable.DatabaseExtension(), StringTable.JetDatabaseDescription()));
+			Formats().Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Documents, false, StringTable.DatabaseExtension(), StringTable.AceDatabaseDescription()));
 		}
 
 		public override FormatDefinition Detect(byte[] headerBuffer, DiskStream f, long imageSize)
@@ -34,7 +34,7 @@ namespace FormatHandlers
 		public override void Extract(Stream bwOut, ref Image bitmapImage, ref string strExtensionRealDot, ref ExtractStatus result, MetadataSink metaData, bool previewMode)
 		{
 			bitmapImage = null;
-			result = ExtractStatus.Copied;
+			result = ExtractStatus.None;
 		}
 
 		public override void Carve(DiskStream f, RecordSnapshot metaData)

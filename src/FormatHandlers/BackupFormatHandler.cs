@@ -10,7 +10,7 @@ namespace FormatHandlers
     {
         public BackupFormatHandler() : base()
         {
-            FormatDefinition filetype = new FormatDefinition(this, DiskDigger.Formats.FormatType.Pictures,
+            FormatDefinition filetype = new FormatDefinition(this, ObriRa.Formats.FormatType.Pictures,
     true, StringTable.CachedText936(), StringTable.CachedText1499()
     );
             Formats().Add(filetype);
@@ -28,7 +28,7 @@ namespace FormatHandlers
         public override void Extract(Stream stream, ref System.Drawing.Image image, ref string imagedate, ref ExtractStatus resolution, MetadataSink filemetadata, bool fastmode)
         {
             image = null;
-            resolution = ExtractStatus.Low;
+            resolution = ExtractStatus.None;
         }
         public override void Carve(DiskStream imagefile, RecordSnapshot dataRun)
         {

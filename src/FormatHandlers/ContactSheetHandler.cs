@@ -11,7 +11,7 @@ namespace FormatHandlers
 	{
 		public ContactSheetHandler()
 		{
-			this.Formats().Add(new Core.FormatDefinition(this, DiskDigger.Formats.FormatType.Pictures, true, App.Resources.StringTable.CachedText1040(), App.Resources.StringTable.CachedText1672()));
+			this.Formats().Add(new Core.FormatDefinition(this, ObriRa.Formats.FormatType.Pictures, true, App.Resources.StringTable.CachedText1040(), App.Resources.StringTable.CachedText1672()));
 		}
 
 		public override Core.FormatDefinition Detect(byte[] b , Core.DiskStream context, long blockOffset)

@@ -1,8 +1,8 @@
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
-using DiskDigger;
-using DiskDigger.Formats;
+using ObriRa;
+using ObriRa.Formats;
 using Core;
 using App;
 using App.Resources;

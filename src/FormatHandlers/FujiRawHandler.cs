@@ -11,7 +11,7 @@ namespace FormatHandlers
     {
         public FujiRawHandler () : base()
         {
-            FormatDefinition filetype = new FormatDefinition(this, DiskDigger.Formats.FormatType.Pictures,
+            FormatDefinition filetype = new FormatDefinition(this, ObriRa.Formats.FormatType.Pictures,
     true, StringTable.CachedText1260(), StringTable.CachedText1502()
     );
             Formats().Add(filetype);
@@ -34,7 +34,7 @@ namespace FormatHandlers
         public override void Extract(Stream stream, ref System.Drawing.Image image, ref string imagedate, ref ExtractStatus resolution, MetadataSink filemetadata, bool fastmode)
         {
             image = null;
-            resolution = ExtractStatus.Low;
+            resolution = ExtractStatus.None;
 
             stream.Read(SharedBuffer, 0, 128);
             string guid = System.Text.Encoding.ASCII.GetString(SharedBuffer, 0, 16);

@@ -22,7 +22,7 @@ namespace FormatHandlers
 
         public GifCarver()
         {
-            Formats().Add(new Core.FormatDefinition(this, DiskDigger.Formats.FormatType.Pictures, true, StringTable.CachedText936(), StringTable.CachedText1194()));
+            Formats().Add(new Core.FormatDefinition(this, ObriRa.Formats.FormatType.Pictures, true, StringTable.CachedText936(), StringTable.CachedText1194()));
         }
 
         public override Core.FormatDefinition Detect(byte[] bytes, Core.DiskStream diskReader, long startpos)
@@ -39,7 +39,7 @@ namespace FormatHandlers
         public override void Extract(Stream ws, ref Image thumbnail, ref string thumbInfo, ref Core.ExtractStatus thumbStatus, Core.MetadataSink properties, bool createThumbnail)
         {
             thumbnail = null;
-            thumbStatus = Core.ExtractStatus.Ready;
+            thumbStatus = Core.ExtractStatus.None;
 
             if (!createThumbnail)
             {

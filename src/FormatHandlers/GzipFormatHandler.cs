@@ -7,7 +7,7 @@ using System.IO.Compression;
 using App;
 using App.Resources;
 using Core;
-using DiskDigger.Formats;
+using ObriRa.Formats;
 
 namespace FormatHandlers
 {

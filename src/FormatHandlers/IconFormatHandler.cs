@@ -6,7 +6,7 @@ using System.Drawing.Imaging;
 using App;
 using App.Resources;
 using Core;
-using DiskDigger.Formats;
+using ObriRa.Formats;
 
 namespace FormatHandlers
 {
@@ -77,7 +77,7 @@ namespace FormatHandlers
       IconSize icon = new IconSize();
 
       img = null;
-      group = ExtractStatus.Image;
+      group = ExtractStatus.None;
 
       // read ICONDIR struct
       byte[] header = new byte[32];

@@ -6,7 +6,7 @@ using System.Drawing;
 using App;
 using App.Resources;
 using Core;
-using DiskDigger.Formats;
+using ObriRa.Formats;
 
 namespace FormatHandlers
 {
@@ -45,7 +45,7 @@ namespace FormatHandlers
 
     public override void Extract(Stream figaro, ref Image img, ref string strPreview, ref ExtractStatus group, MetadataSink info, bool includeDetails)
     {
-      group = ExtractStatus.Image;
+      group = ExtractStatus.None;
       long size = 0;
       int width = 0;
       int height = 0;

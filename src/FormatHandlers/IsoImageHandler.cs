@@ -12,7 +12,7 @@ namespace FormatHandlers
 	{
 		public IsoImageHandler()
 		{
-			Formats().Add(new FormatDefinition(this, DiskDigger.Formats.FormatType.Other, true, StringTable.IsoExtension(), StringTable.IsoDescription(), 32768));
+			Formats().Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Other, true, StringTable.IsoExtension(), StringTable.IsoDescription(), 32768));
 		}
 
 		public override FormatDefinition Detect(byte[] headerBuffer, DiskStream f, long imageSize)
@@ -28,7 +28,7 @@ namespace FormatHandlers
 		public override void Extract(Stream bwOut, ref Image bitmapImage, ref string strExtensionRealDot, ref ExtractStatus result, MetadataSink metaData, bool previewMode)
 		{
 			bitmapImage = null;
-			result = ExtractStatus.Copied;
+			result = ExtractStatus.None;
 			long totalSize = 0;
 			ReadVolumeDescriptor(bwOut, ref totalSize, metaData);
 		}

@@ -17,9 +17,9 @@ namespace FormatHandlers
 
 		public JpegHandler()
 		{
-			Formats().Add(new FormatDefinition(this, DiskDigger.Formats.FormatType.Pictures, true, StringTable.JpegExtension(), StringTable.JpegDescription()));
-			Formats().Add(new FormatDefinition(this, DiskDigger.Formats.FormatType.Pictures, true, StringTable.JpegExtension(), StringTable.MultiPictureJpegDescription()));
-			Formats().Add(new FormatDefinition(this, DiskDigger.Formats.FormatType.Pictures, true, StringTable.JpegExtension(), StringTable.PrefixedJpegDescription()));
+			Formats().Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Pictures, true, StringTable.JpegExtension(), StringTable.JpegDescription()));
+			Formats().Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Pictures, true, StringTable.JpegExtension(), StringTable.MultiPictureJpegDescription()));
+			Formats().Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Pictures, true, StringTable.JpegExtension(), StringTable.PrefixedJpegDescription()));
 		}
 
 		public override FormatDefinition Detect(byte[] headerBuffer, DiskStream f, long imageSize)
@@ -64,7 +64,7 @@ namespace FormatHandlers
 		public override void Extract(Stream bwOut, ref Image bitmapImage, ref string strExtensionRealDot, ref ExtractStatus result, MetadataSink metaData, bool previewMode)
 		{
 			bitmapImage = null;
-			result = ExtractStatus.Copied;
+			result = ExtractStatus.None;
 			List<int> scanSections = new List<int>();
 			int totalImageSize = 0;
 			bool isSequential = false;

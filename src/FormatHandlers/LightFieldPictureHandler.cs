@@ -12,7 +12,7 @@ namespace FormatHandlers
 	{
 		public LightFieldPictureHandler()
 		{
-			Formats().Add(new FormatDefinition(this, DiskDigger.Formats.FormatType.Pictures, true, StringTable.JpegExtension(), StringTable.LightFieldPicture()));
+			Formats().Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Pictures, true, StringTable.JpegExtension(), StringTable.LightFieldPicture()));
 		}
 
 		public override FormatDefinition Detect(byte[] headerBuffer, DiskStream f, long imageSize)
@@ -28,7 +28,7 @@ namespace FormatHandlers
 		public override void Extract(Stream bwOut, ref Image bitmapImage, ref string strExtensionRealDot, ref ExtractStatus result, MetadataSink metaData, bool previewMode)
 		{
 			bitmapImage = null;
-			result = ExtractStatus.Copied;
+			result = ExtractStatus.None;
 		}
 
 		public override void Carve(DiskStream f, RecordSnapshot metaData)

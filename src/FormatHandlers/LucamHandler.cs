@@ -13,7 +13,7 @@ namespace FormatHandlers
 
 		public LucamHandler()
 		{
-			this.Formats().Add(new Core.FormatDefinition(this, DiskDigger.Formats.FormatType.AudioVideo, true, App.Resources.StringTable.CachedText1057(), App.Resources.StringTable.CachedText1559()));
+			this.Formats().Add(new Core.FormatDefinition(this, ObriRa.Formats.FormatType.AudioVideo, true, App.Resources.StringTable.CachedText1057(), App.Resources.StringTable.CachedText1559()));
 		}
 
 		public override Core.FormatDefinition Detect(byte[] b , Core.DiskStream context, long blockOffset)

@@ -6,7 +6,7 @@ using System.Text;
 using App;
 using App.Resources;
 using Core;
-using DiskDigger.Formats;
+using ObriRa.Formats;
 
 namespace FormatHandlers
 {
@@ -182,7 +182,7 @@ namespace FormatHandlers
         public override void Extract(Stream stream, ref Image image, ref string containerPath, ref ExtractStatus status, MetadataSink metadata, bool scanMode)
         {
             image = null;
-            status = ExtractStatus.Ok;
+            status = ExtractStatus.None;
             long lastPosition = 0L;
             List<string> atomNames = new List<string>();
             List<object> atoms = new List<object>();

@@ -13,7 +13,7 @@ namespace FormatHandlers
         public MovieAtomHandler()
             : base()
         {
-            FormatDefinition filetype = new FormatDefinition(this, DiskDigger.Formats.FormatType.AudioVideo,
+            FormatDefinition filetype = new FormatDefinition(this, ObriRa.Formats.FormatType.AudioVideo,
     true, StringTable.CachedText953(), StringTable.CachedText1518()
     );
             Formats().Add(filetype);
@@ -34,7 +34,7 @@ namespace FormatHandlers
         public override void Extract(Stream stream, ref System.Drawing.Image image, ref string imagedate, ref ExtractStatus resolution, MetadataSink filemetadata, bool fastmode)
         {
             image = null;
-            resolution = ExtractStatus.Low;
+            resolution = ExtractStatus.None;
             
 
 

@@ -11,12 +11,12 @@ namespace FormatHandlers
         public OutlookStoreHandler() : base()
         {
             FormatDefinition filetype;
-            filetype = new FormatDefinition(this, DiskDigger.Formats.FormatType.Other,
+            filetype = new FormatDefinition(this, ObriRa.Formats.FormatType.Other,
     true, StringTable.CachedText930(), StringTable.CachedText1500()
     );
             Formats().Add(filetype);
 
-            filetype = new FormatDefinition(this, DiskDigger.Formats.FormatType.Other,
+            filetype = new FormatDefinition(this, ObriRa.Formats.FormatType.Other,
     true, StringTable.CachedText930(), StringTable.CachedText1501()
     );
             Formats().Add(filetype);
@@ -39,7 +39,7 @@ namespace FormatHandlers
         public override void Extract(Stream stream, ref System.Drawing.Image image, ref string imagedate, ref ExtractStatus resolution, MetadataSink filemetadata, bool fastmode)
         {
             image = null;
-            resolution = ExtractStatus.Low;
+            resolution = ExtractStatus.None;
         }
         public override void Carve(DiskStream imagefile, RecordSnapshot dataRun)
         {

@@ -15,8 +15,8 @@ namespace FormatHandlers
 
         public PdfCarver()
         {
-            Formats.Add(new FormatDefinition(this, DiskDigger.Formats.FormatType.Documents, true, StringTable.CachedText1475() , StringTable.CachedText1494() ));
-            Formats.Add(new FormatDefinition(this, DiskDigger.Formats.FormatType.Documents, true, StringTable.CachedText1475(), StringTable.CachedText1495()));
+            Formats.Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Documents, true, StringTable.CachedText1475() , StringTable.CachedText1494() ));
+            Formats.Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Documents, true, StringTable.CachedText1475(), StringTable.CachedText1495()));
         }
 
         public override FormatDefinition Detect(byte[] buff, DiskStream disk, long pos)
@@ -36,7 +36,7 @@ namespace FormatHandlers
         public override void Extract(Stream s, ref Image retImage, ref string retExt, ref ExtractStatus retQuality, MetadataSink item, bool remdups)
         {
             retImage = null;
-            retQuality = ExtractStatus.Good;
+            retQuality = ExtractStatus.None;
         }
 
         public override void Carve(DiskStream disk, RecordSnapshot carveItem)

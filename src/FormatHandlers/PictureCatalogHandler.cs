@@ -11,7 +11,7 @@ namespace FormatHandlers
 	{
 		public PictureCatalogHandler()
 		{
-			Formats().Add(new FormatDefinition(this, DiskDigger.Formats.FormatType.Pictures, true, StringTable.PictureCatalogExtension(), StringTable.PictureCatalogDescription()));
+			Formats().Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Pictures, true, StringTable.PictureCatalogExtension(), StringTable.PictureCatalogDescription()));
 		}
 
 		public override FormatDefinition Detect(byte[] headerBuffer, DiskStream f, long imageSize)
@@ -48,7 +48,7 @@ namespace FormatHandlers
 		public override void Extract(Stream bwOut, ref Image bitmapImage, ref string strExtensionRealDot, ref ExtractStatus result, MetadataSink metaData, bool previewMode)
 		{
 			bitmapImage = null;
-			result = ExtractStatus.Copied;
+			result = ExtractStatus.None;
 		}
 
 		public override void Carve(DiskStream f, RecordSnapshot metaData)

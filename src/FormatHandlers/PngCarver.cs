@@ -13,8 +13,8 @@ namespace FormatHandlers
         private const int maxBytes = 50000000;
         public PngCarver()
         {
-            Formats.Add(new FormatDefinition(this, DiskDigger.Formats.FormatType.Pictures, true, StringTable.CachedText936() , StringTable.CachedText1489() ));
-            Formats.Add(new FormatDefinition(this, DiskDigger.Formats.FormatType.Pictures, true, StringTable.CachedText936() , StringTable.CachedText1490() ));
+            Formats.Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Pictures, true, StringTable.CachedText936() , StringTable.CachedText1489() ));
+            Formats.Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Pictures, true, StringTable.CachedText936() , StringTable.CachedText1490() ));
         }
 
         public override FormatDefinition Detect(byte[] buff, DiskStream disk, long pos)
@@ -34,7 +34,7 @@ namespace FormatHandlers
         public override void Extract(Stream s, ref Image retImage, ref string retExt, ref ExtractStatus retQuality, MetadataSink item, bool remdups)
         {
             retImage = null;
-            retQuality = ExtractStatus.Good;
+            retQuality = ExtractStatus.None;
             retImage = new Bitmap(s);
             item.Add(Localizer.Translate(StringTable.CachedText938()), ((Bitmap)retImage).Width.ToString());
             item.Add(Localizer.Translate(StringTable.CachedText939()), ((Bitmap)retImage).Height.ToString());

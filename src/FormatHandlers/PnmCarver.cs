@@ -13,7 +13,7 @@ namespace FormatHandlers
     {
         public PnmCarver()
         {
-            Formats.Add(new FormatDefinition(this, DiskDigger.Formats.FormatType.Pictures, true, StringTable.CachedText936() , StringTable.CachedText1493() ));
+            Formats.Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Pictures, true, StringTable.CachedText936() , StringTable.CachedText1493() ));
         }
 
         public override FormatDefinition Detect(byte[] buff, DiskStream disk, long pos)
@@ -76,7 +76,7 @@ namespace FormatHandlers
         public override void Extract(Stream s, ref Image retImage, ref string retExt, ref ExtractStatus retQuality, MetadataSink item, bool remdups)
         {
             retImage = null;
-            retQuality = ExtractStatus.Good;
+            retQuality = ExtractStatus.None;
             s.Seek(0, SeekOrigin.Begin);
             retImage = NetpbmDecoder.Decode(s);
             item.Add(Localizer.Translate(StringTable.CachedText938()), ((Bitmap)retImage).Width.ToString());

@@ -13,7 +13,7 @@ namespace FormatHandlers
     {
         public PsdCarver()
         {
-            Formats.Add(new FormatDefinition(this, DiskDigger.Formats.FormatType.Pictures, true, StringTable.CachedText936() , StringTable.CachedText1497() ));
+            Formats.Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Pictures, true, StringTable.CachedText936() , StringTable.CachedText1497() ));
         }
 
         public override FormatDefinition Detect(byte[] buff, DiskStream disk, long pos)
@@ -31,7 +31,7 @@ namespace FormatHandlers
         public override void Extract(Stream s, ref Image retImage, ref string retExt, ref ExtractStatus retQuality, MetadataSink item, bool remdups)
         {
             retImage = null;
-            retQuality = ExtractStatus.Good;
+            retQuality = ExtractStatus.None;
 
             long l = 0;
             int width = 0;

@@ -10,7 +10,7 @@ namespace FormatHandlers
     {
         public RarArchiveHandler() : base()
         {
-            FormatDefinition filetype = new FormatDefinition(this, DiskDigger.Formats.FormatType.Other,
+            FormatDefinition filetype = new FormatDefinition(this, ObriRa.Formats.FormatType.Other,
     true, StringTable.CachedText930(), StringTable.CachedText1504()
     );
             Formats().Add(filetype);
@@ -31,7 +31,7 @@ namespace FormatHandlers
         public override void Extract(Stream stream, ref System.Drawing.Image image, ref string imagedate, ref ExtractStatus resolution, MetadataSink filemetadata, bool fastmode)
         {
             image = null;
-            resolution = ExtractStatus.Low;
+            resolution = ExtractStatus.None;
         }
         public override void Carve(DiskStream imagefile, RecordSnapshot dataRun)
         {

@@ -12,8 +12,8 @@ namespace FormatHandlers
 	{
 		public RealMediaHandler()
 		{
-			this.Formats().Add(new Core.FormatDefinition(this, DiskDigger.Formats.FormatType.AudioVideo, true, App.Resources.StringTable.CachedText1057(), App.Resources.StringTable.CachedText1540()));
-			this.Formats().Add(new Core.FormatDefinition(this, DiskDigger.Formats.FormatType.AudioVideo, true, App.Resources.StringTable.CachedText1057(), App.Resources.StringTable.CachedText1541()));
+			this.Formats().Add(new Core.FormatDefinition(this, ObriRa.Formats.FormatType.AudioVideo, true, App.Resources.StringTable.CachedText1057(), App.Resources.StringTable.CachedText1540()));
+			this.Formats().Add(new Core.FormatDefinition(this, ObriRa.Formats.FormatType.AudioVideo, true, App.Resources.StringTable.CachedText1057(), App.Resources.StringTable.CachedText1541()));
 		}
 
 		public override Core.FormatDefinition Detect(byte[] b , Core.DiskStream context, long blockOffset)

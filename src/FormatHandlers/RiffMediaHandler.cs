@@ -14,37 +14,37 @@ namespace FormatHandlers
         {
             FormatDefinition filetype;
 
-            filetype = new FormatDefinition(this, DiskDigger.Formats.FormatType.AudioVideo,
+            filetype = new FormatDefinition(this, ObriRa.Formats.FormatType.AudioVideo,
     true, StringTable.CachedText953(), StringTable.CachedText1521()
     );
             Formats().Add(filetype);
 
-            filetype = new FormatDefinition(this, DiskDigger.Formats.FormatType.AudioVideo,
+            filetype = new FormatDefinition(this, ObriRa.Formats.FormatType.AudioVideo,
     true, StringTable.CachedText966(), StringTable.CachedText1522()
     );
             Formats().Add(filetype);
 
-            filetype = new FormatDefinition(this, DiskDigger.Formats.FormatType.Pictures,
+            filetype = new FormatDefinition(this, ObriRa.Formats.FormatType.Pictures,
     true, StringTable.CachedText936(), StringTable.CachedText1523()
     );
             Formats().Add(filetype);
 
-            filetype = new FormatDefinition(this, DiskDigger.Formats.FormatType.AudioVideo,
+            filetype = new FormatDefinition(this, ObriRa.Formats.FormatType.AudioVideo,
     true, StringTable.CachedText966(), StringTable.CachedText1524()
     );
             Formats().Add(filetype);
 
-            filetype = new FormatDefinition(this, DiskDigger.Formats.FormatType.AudioVideo,
+            filetype = new FormatDefinition(this, ObriRa.Formats.FormatType.AudioVideo,
     true, StringTable.CachedText953(), StringTable.CachedText1525()
     );
             Formats().Add(filetype);
 
-            filetype = new FormatDefinition(this, DiskDigger.Formats.FormatType.Pictures,
+            filetype = new FormatDefinition(this, ObriRa.Formats.FormatType.Pictures,
     true, StringTable.CachedText936(), StringTable.CachedText1526()
     );
             Formats().Add(filetype);
 
-            filetype = new FormatDefinition(this, DiskDigger.Formats.FormatType.Pictures,
+            filetype = new FormatDefinition(this, ObriRa.Formats.FormatType.Pictures,
     true, StringTable.CachedText936(), StringTable.CachedText1527()
     );
             Formats().Add(filetype);
@@ -96,7 +96,7 @@ namespace FormatHandlers
 
             if (format == StringTable.CachedText1528()) // *.avi
             {
-                resolution = ExtractStatus.High;
+                resolution = ExtractStatus.None;
 
                 // locate avih chunk
                 Int32 ptr = Utilities.IndexOfAscii(SharedBuffer, StringTable.CachedText1533(), 0, 1024);
@@ -152,7 +152,7 @@ namespace FormatHandlers
             }
             else if ((format == StringTable.CachedText1529()) || (format == StringTable.CachedText1530())) // *.wav
             {
-                resolution = ExtractStatus.Medium;
+                resolution = ExtractStatus.None;
 
                 // locate fmt chunk
                 Int32 ptr = Utilities.IndexOfAscii(SharedBuffer, StringTable.CachedText1534(), 0, 1024);
@@ -183,7 +183,7 @@ namespace FormatHandlers
             }
             else if (format == StringTable.CachedText1531()) // *.ani
             {
-                 resolution = ExtractStatus.High;
+                 resolution = ExtractStatus.None;
 
                 // locate Artist chunk
                 Int32 ptr = Utilities.IndexOfAscii(SharedBuffer, StringTable.CachedText1536(), 0, 1024);

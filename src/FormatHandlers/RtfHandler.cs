@@ -10,7 +10,7 @@ namespace FormatHandlers
 	{
 		public RtfHandler()
 		{
-			this.Formats().Add(new Core.FormatDefinition(this, DiskDigger.Formats.FormatType.Documents, true, App.Resources.StringTable.CachedText365(), App.Resources.StringTable.CachedText1558()));
+			this.Formats().Add(new Core.FormatDefinition(this, ObriRa.Formats.FormatType.Documents, true, App.Resources.StringTable.CachedText365(), App.Resources.StringTable.CachedText1558()));
 		}
 
 		public override Core.FormatDefinition Detect(byte[] b , Core.DiskStream context, long blockOffset)

@@ -11,7 +11,7 @@ namespace FormatHandlers
 	{
 		public SqliteHandler()
 		{
-			this.Formats().Add(new Core.FormatDefinition(this, DiskDigger.Formats.FormatType.Other, true, App.Resources.StringTable.CachedText997(), App.Resources.StringTable.CachedText1670()));
+			this.Formats().Add(new Core.FormatDefinition(this, ObriRa.Formats.FormatType.Other, true, App.Resources.StringTable.CachedText997(), App.Resources.StringTable.CachedText1670()));
 		}
 
 		public override Core.FormatDefinition Detect(byte[] b , Core.DiskStream context, long blockOffset)

@@ -11,7 +11,7 @@ namespace FormatHandlers
     {
         public SunRasterHandler() : base()
         {
-            FormatDefinition filetype = new FormatDefinition(this, DiskDigger.Formats.FormatType.Pictures,
+            FormatDefinition filetype = new FormatDefinition(this, ObriRa.Formats.FormatType.Pictures,
     true, StringTable.CachedText936(), StringTable.CachedText1505()
     );
             Formats().Add(filetype);
@@ -42,7 +42,7 @@ namespace FormatHandlers
         public override void Extract(Stream stream, ref System.Drawing.Image image, ref string imagedate, ref ExtractStatus resolution, MetadataSink filemetadata, bool fastmode)
         {
             image = null;
-            resolution = ExtractStatus.Low;
+            resolution = ExtractStatus.None;
             
             stream.Seek(0, SeekOrigin.Begin);
 

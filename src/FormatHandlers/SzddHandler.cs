@@ -11,7 +11,7 @@ namespace FormatHandlers
 	{
 		public SzddHandler()
 		{
-			this.Formats().Add(new Core.FormatDefinition(this, DiskDigger.Formats.FormatType.Other, true, App.Resources.StringTable.CachedText930(), App.Resources.StringTable.CachedText1671()));
+			this.Formats().Add(new Core.FormatDefinition(this, ObriRa.Formats.FormatType.Other, true, App.Resources.StringTable.CachedText930(), App.Resources.StringTable.CachedText1671()));
 		}
 
 		public override Core.FormatDefinition Detect(byte[] b , Core.DiskStream context, long blockOffset)

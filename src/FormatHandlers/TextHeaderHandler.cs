@@ -14,8 +14,8 @@ namespace FormatHandlers
 
 		public TextHeaderHandler()
 		{
-			this.Formats().Add(new Core.FormatDefinition(this, DiskDigger.Formats.FormatType.Other, true, App.Resources.StringTable.CachedText365(), App.Resources.StringTable.CachedText1552()));
-			this.Formats().Add(new Core.FormatDefinition(this, DiskDigger.Formats.FormatType.Other, true, App.Resources.StringTable.CachedText365(), App.Resources.StringTable.CachedText1553()));
+			this.Formats().Add(new Core.FormatDefinition(this, ObriRa.Formats.FormatType.Other, true, App.Resources.StringTable.CachedText365(), App.Resources.StringTable.CachedText1552()));
+			this.Formats().Add(new Core.FormatDefinition(this, ObriRa.Formats.FormatType.Other, true, App.Resources.StringTable.CachedText365(), App.Resources.StringTable.CachedText1553()));
 		}
 
 		public override Core.FormatDefinition Detect(byte[] b , Core.DiskStream context, long blockOffset)
@@ -43,7 +43,7 @@ namespace FormatHandlers
 		public override void Extract(Stream stream, ref Image content, ref string textContent, ref Core.ExtractStatus linkedFile, Core.MetadataSink metaData, bool firstSectorOnly)
 		{
 			content = null;
-			linkedFile = Core.ExtractStatus.PlainText;
+			linkedFile = Core.ExtractStatus.Text;
 
 			stream.Read(Core.Carver.SharedBuffer, 0, maxBytesPerFile);
 			long size = 0;

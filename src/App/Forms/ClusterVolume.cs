@@ -270,7 +270,7 @@ namespace App.Forms
 
         public override void ScanTree()
         {
-            this.progress(StringTable.CachedText15(), 0.0, ProgressStage.A);
+            this.progress(StringTable.CachedText15(), 0.0, ProgressStage.Started);
             try
             {
                 this.G();
@@ -282,7 +282,7 @@ namespace App.Forms
                 Utilities.WriteLog(ex.StackTrace);
             }
             this.completed(this.g());
-            this.progress(StringTable.CachedText15(), 100.0, ProgressStage.B);
+            this.progress(StringTable.CachedText15(), 100.0, ProgressStage.Finished);
         }
 
         private void ScanNodes(List<Record> nodes, string path, int depth)
@@ -305,7 +305,7 @@ namespace App.Forms
                 }
                 else
                 {
-                    if (this.progress != null && !this.progress(StringTable.uh() + volumeNode.Name, (double)i * 100.0 / (double)nodes.Count, ProgressStage.a))
+                    if (this.progress != null && !this.progress(StringTable.uh() + volumeNode.Name, (double)i * 100.0 / (double)nodes.Count, ProgressStage.Running))
                     {
                         break;
                     }

@@ -28,7 +28,7 @@ namespace App.Forms
 		public ContainerReader(DiskStream stream, long offset)
 			: base(stream, offset)
 		{
-			PartitionType = DiskDigger.PartitionType.APFS;
+			PartitionType = ObriRa.PartitionType.APFS;
 			blockSize = DefaultBlockSize;
 			buffer = new byte[DefaultBlockSize];
 

@@ -3,7 +3,7 @@ using App.Resources;
 using Core;
 using System.Text;
 using System.IO;
-using DiskDigger;
+using ObriRa;
 using System;
 using System.Collections.Generic;
 
@@ -191,7 +191,7 @@ namespace App.Forms
         }
         public override void Extract()
         {
-            progressHandler(StringTable.h(), 0.0, ProgressStage.A);
+            progressHandler(StringTable.h(), 0.0, ProgressStage.Started);
             try
             {
                 G();
@@ -206,7 +206,7 @@ namespace App.Forms
                 Utilities.WriteLog(ex.StackTrace);
             }
             itemsHandler(g());
-            progressHandler(StringTable.h(), 100.0, ProgressStage.B);
+            progressHandler(StringTable.h(), 100.0, ProgressStage.Finished);
         }
         private static int[] sectorsPerTrack = {
 			0,

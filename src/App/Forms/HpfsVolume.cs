@@ -68,7 +68,7 @@ namespace App.Forms
 
         public HpfsVolume(DiskStream portableDevice, long offset) : base(portableDevice, offset)
         {
-            A(DiskDigger.PartitionType.HPFS);
+            A(ObriRa.PartitionType.HPFS);
 
             var array = new byte[portableDevice.SectorSize()];
             lock (portableDevice)
@@ -106,7 +106,7 @@ namespace App.Forms
         }
         public override void Extract()
         {
-            progressHandler(StringTable.h(), 0.0, ProgressStage.A);
+            progressHandler(StringTable.h(), 0.0, ProgressStage.Started);
             try
             {
                 itemsHandler(new List<Record>
@@ -121,7 +121,7 @@ namespace App.Forms
                 Utilities.WriteLog(StringTable.VC() + ex.Message);
                 Utilities.WriteLog(ex.StackTrace);
             }
-            progressHandler(StringTable.h(), 100.0, ProgressStage.B);
+            progressHandler(StringTable.h(), 100.0, ProgressStage.Finished);
         }
     }
 }

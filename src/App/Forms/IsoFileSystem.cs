@@ -1,6 +1,6 @@
 using App.Resources;
 using Core;
-using DiskDigger;
+using ObriRa;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -134,7 +134,7 @@ namespace App.Forms
 
         public LinearVolume(DiskStream stream, long offset) : base(stream, offset)
         {
-            this.A(DiskDigger.PartitionType.RedSea);
+            this.A(ObriRa.PartitionType.RedSea);
             byte[] buffer = new byte[stream.SectorSize()];
             int position = 0;
             lock (stream)
@@ -300,7 +300,7 @@ namespace App.Forms
 
         public override void ScanTree()
         {
-            this.progress(StringTable.CachedText15(), 0.0, ProgressStage.A);
+            this.progress(StringTable.CachedText15(), 0.0, ProgressStage.Started);
             try
             {
                 this.G();
@@ -313,7 +313,7 @@ namespace App.Forms
                 Utilities.WriteLog(ex.StackTrace);
             }
             this.completed(this.g());
-            this.progress(StringTable.CachedText15(), 100.0, ProgressStage.B);
+            this.progress(StringTable.CachedText15(), 100.0, ProgressStage.Finished);
         }
 
         private void ScanNodes(LinearNode node, int depth)
@@ -336,7 +336,7 @@ namespace App.Forms
                 }
                 else
                 {
-                    if (this.progress != null && !this.progress(StringTable.uh() + child.Name, (double)i * 100.0 / (double)node.Children.Count, ProgressStage.a))
+                    if (this.progress != null && !this.progress(StringTable.uh() + child.Name, (double)i * 100.0 / (double)node.Children.Count, ProgressStage.Running))
                     {
                         break;
                     }

@@ -30,20 +30,20 @@ namespace App.Forms
         /// </summary>
         public TiffImageFormat()
         {
-            base.Formats().Add(new FormatDefinition(this, DiskDigger.Formats.FormatType.Pictures, true, StringTable.MG(), StringTable.Pe()));
-            base.Formats().Add(new FormatDefinition(this, DiskDigger.Formats.FormatType.Pictures, true, StringTable.MG(), StringTable.PF()));
-            base.Formats().Add(new FormatDefinition(this, DiskDigger.Formats.FormatType.Pictures, true, StringTable.MG(), StringTable.Pf()));
-            base.Formats().Add(new FormatDefinition(this, DiskDigger.Formats.FormatType.Pictures, true, StringTable.MG(), StringTable.PG()));
-            base.Formats().Add(new FormatDefinition(this, DiskDigger.Formats.FormatType.Pictures, true, StringTable.MG(), StringTable.Pg()));
-            base.Formats().Add(new FormatDefinition(this, DiskDigger.Formats.FormatType.Pictures, true, StringTable.MG(), StringTable.PH()));
-            base.Formats().Add(new FormatDefinition(this, DiskDigger.Formats.FormatType.Pictures, true, StringTable.MG(), StringTable.Ph()));
-            base.Formats().Add(new FormatDefinition(this, DiskDigger.Formats.FormatType.Pictures, true, StringTable.MG(), StringTable.PI()));
+            base.Formats().Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Pictures, true, StringTable.MG(), StringTable.Pe()));
+            base.Formats().Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Pictures, true, StringTable.MG(), StringTable.PF()));
+            base.Formats().Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Pictures, true, StringTable.MG(), StringTable.Pf()));
+            base.Formats().Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Pictures, true, StringTable.MG(), StringTable.PG()));
+            base.Formats().Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Pictures, true, StringTable.MG(), StringTable.Pg()));
+            base.Formats().Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Pictures, true, StringTable.MG(), StringTable.PH()));
+            base.Formats().Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Pictures, true, StringTable.MG(), StringTable.Ph()));
+            base.Formats().Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Pictures, true, StringTable.MG(), StringTable.PI()));
             // This one entry is registered with the flag set false, unlike the rest.
-            base.Formats().Add(new FormatDefinition(this, DiskDigger.Formats.FormatType.Pictures, false, StringTable.MG(), StringTable.Pi()));
-            base.Formats().Add(new FormatDefinition(this, DiskDigger.Formats.FormatType.Pictures, true, StringTable.MG(), StringTable.PJ()));
-            base.Formats().Add(new FormatDefinition(this, DiskDigger.Formats.FormatType.Pictures, true, StringTable.MG(), StringTable.Pj()));
-            base.Formats().Add(new FormatDefinition(this, DiskDigger.Formats.FormatType.Pictures, true, StringTable.MG(), StringTable.PK()));
-            base.Formats().Add(new FormatDefinition(this, DiskDigger.Formats.FormatType.Pictures, true, StringTable.MG(), StringTable.Pk()));
+            base.Formats().Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Pictures, false, StringTable.MG(), StringTable.Pi()));
+            base.Formats().Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Pictures, true, StringTable.MG(), StringTable.PJ()));
+            base.Formats().Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Pictures, true, StringTable.MG(), StringTable.Pj()));
+            base.Formats().Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Pictures, true, StringTable.MG(), StringTable.PK()));
+            base.Formats().Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Pictures, true, StringTable.MG(), StringTable.Pk()));
         }
 
         /// <summary>
@@ -159,7 +159,7 @@ namespace App.Forms
         public override void Extract(Stream stream, ref Image image, ref string text, ref ExtractStatus status, MetadataSink metadata, bool thumbnailOnly)
         {
             image = null;
-            status = ExtractStatus.a;
+            status = ExtractStatus.None;
             long length = 0L;
             List<TagValue> tags = new List<TagValue>();
             this.ReadTiffEntries(stream, 0, ref tags, ref length);

@@ -785,7 +785,7 @@ namespace App.Forms
         // constructors /////////////////////////////////////////////////////
         public UdfVolume(DiskStream disk, long offset) : base(disk, offset)
         {
-            SetPartitionType(DiskDigger.PartitionType.UDF);
+            SetPartitionType(ObriRa.PartitionType.UDF);
 
             SetSectorSize(disk.SectorSize());
 

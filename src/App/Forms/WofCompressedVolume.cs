@@ -58,7 +58,7 @@ namespace App.Forms
 
         public WofCompressedVolume(DiskStream disk, long offset) : base(disk, offset)
         {
-            SetPartitionType(DiskDigger.PartitionType.NTFS);
+            SetPartitionType(ObriRa.PartitionType.NTFS);
             SetSupported(true);
 
             SetMftRunLength(0);

@@ -106,7 +106,7 @@ namespace App.Forms {
         }
 
         public override void Extract(Stream stream, ref Image preview, ref string text, ref ExtractStatus status, MetadataSink sink, bool full) {
-            status = ExtractStatus.A;
+            status = ExtractStatus.Text;
             long length = 0L;
             List<string> names = new List<string>();
             text = Localizer.Translate(StringTable.CachedText2130()) + StringTable.CachedText168();

@@ -242,7 +242,7 @@ namespace Recovery.Volumes {
 		}
 
         public override void Scan() {
-            this.progress(StringTable.CachedText15(), 0.0, ProgressStage.A);
+            this.progress(StringTable.CachedText15(), 0.0, ProgressStage.Started);
             try {
                 this.G();
                 this.root.Label = StringTable.CachedText15();
@@ -252,7 +252,7 @@ namespace Recovery.Volumes {
                 Utilities.WriteLog(StringTable.CachedText2401() + ex.Message);
             }
             this.completed(this.g());
-            this.progress(StringTable.CachedText15(), 100.0, ProgressStage.B);
+            this.progress(StringTable.CachedText15(), 100.0, ProgressStage.Finished);
         }
 
         private void BuildPaths(IndexAdapter node, int depth) {
@@ -264,7 +264,7 @@ namespace Recovery.Volumes {
                 IndexAdapter child = (IndexAdapter) node.Children[index];
                 child.Label = node.Label + node.Name + Utilities.PathSeparator.ToString();
                 if (this.IsDirectoryNode(child)) {
-                    if ((this.progress != null) && (!this.progress(StringTable.CachedText2147() + child.Name, ((double) index * 100) / node.Children.Count, ProgressStage.a)))
+                    if ((this.progress != null) && (!this.progress(StringTable.CachedText2147() + child.Name, ((double) index * 100) / node.Children.Count, ProgressStage.Running)))
                         return;
                     this.LoadChildren(child, 0);
                     this.BuildPaths(child, depth + 1);
