@@ -12,8 +12,8 @@ namespace Adapters
         public ushort flags;
         public byte version;
         public uint sequenceNumber;
-        public Dictionary<string, H> attributesByName;
-        public g? singleAttribute;
+        public Dictionary<string, DataStream> attributesByName;
+        public ClusterRun? singleAttribute;
         public byte typeCode;
         public long dataLength;
         public long compressedSize;
@@ -28,9 +28,11 @@ namespace Adapters
             dataLength = length;
         }
 
-        public new List<g> get_Visible()
+        public new List<ClusterRun> Visible
         {
-            var runs = new List<g>();
+            get
+            {
+            var runs = new List<ClusterRun>();
             if (singleAttribute.HasValue)
             {
                 runs.Add(singleAttribute.Value);
@@ -39,18 +41,19 @@ namespace Adapters
             {
                 if (attributesByName.ContainsKey(StringTable.h()))
                 {
-                    runs = attributesByName[StringTable.h()].bmm;
+                    runs = attributesByName[StringTable.h()].Runs;
                 }
                 else
                 {
                     foreach (var attribute in attributesByName.Values)
                     {
-                        runs = attribute.bmm;
+                        runs = attribute.Runs;
                         break;
                     }
                 }
             }
             return runs;
+            }
         }
     }
 }

@@ -14,52 +14,56 @@ namespace Adapters {
         private FileSystemBase.CompletedHandler completedHandlers;
         private FileSystemBase.ProgressHandler progressHandlers;
 
-        public override void AddCompletedHandler(FileSystemBase.CompletedHandler handler)
+        public override event FileSystemBase.CompletedHandler FileFound
         {
-            FileSystemBase.CompletedHandler a, a2;
-            a2 = this.completedHandlers;
-            do
+            add
             {
-                a = a2;
-                a2 = Interlocked.CompareExchange(ref this.completedHandlers, (FileSystemBase.CompletedHandler)Delegate.Combine(a, handler), a);
+                FileSystemBase.CompletedHandler a, a2;
+                a2 = this.completedHandlers;
+                do
+                {
+                    a = a2;
+                    a2 = Interlocked.CompareExchange(ref this.completedHandlers, (FileSystemBase.CompletedHandler)Delegate.Combine(a, value), a);
+                }
+                while ((object)a2 != (object)a);
             }
-            while ((object)a2 != (object)a);
+            remove
+            {
+                FileSystemBase.CompletedHandler a, a2;
+                a2 = this.completedHandlers;
+                do
+                {
+                    a = a2;
+                    a2 = Interlocked.CompareExchange(ref this.completedHandlers, (FileSystemBase.CompletedHandler)Delegate.Remove(a, value), a);
+                }
+                while ((object)a2 != (object)a);
+            }
         }
 
-        public override void RemoveCompletedHandler(FileSystemBase.CompletedHandler handler)
+        public override event FileSystemBase.ProgressHandler Progress
         {
-            FileSystemBase.CompletedHandler a, a2;
-            a2 = this.completedHandlers;
-            do
+            add
             {
-                a = a2;
-                a2 = Interlocked.CompareExchange(ref this.completedHandlers, (FileSystemBase.CompletedHandler)Delegate.Remove(a, handler), a);
+                FileSystemBase.ProgressHandler a, a2;
+                a2 = this.progressHandlers;
+                do
+                {
+                    a = a2;
+                    a2 = Interlocked.CompareExchange(ref this.progressHandlers, (FileSystemBase.ProgressHandler)Delegate.Combine(a, value), a);
+                }
+                while ((object)a2 != (object)a);
             }
-            while ((object)a2 != (object)a);
-        }
-
-        public override void AddProgressHandler(FileSystemBase.ProgressHandler handler)
-        {
-            FileSystemBase.ProgressHandler a, a2;
-            a2 = this.progressHandlers;
-            do
+            remove
             {
-                a = a2;
-                a2 = Interlocked.CompareExchange(ref this.progressHandlers, (FileSystemBase.ProgressHandler)Delegate.Combine(a, handler), a);
+                FileSystemBase.ProgressHandler a, a2;
+                a2 = this.progressHandlers;
+                do
+                {
+                    a = a2;
+                    a2 = Interlocked.CompareExchange(ref this.progressHandlers, (FileSystemBase.ProgressHandler)Delegate.Remove(a, value), a);
+                }
+                while ((object)a2 != (object)a);
             }
-            while ((object)a2 != (object)a);
-        }
-
-        public override void RemoveProgressHandler(FileSystemBase.ProgressHandler handler)
-        {
-            FileSystemBase.ProgressHandler a, a2;
-            a2 = this.progressHandlers;
-            do
-            {
-                a = a2;
-                a2 = Interlocked.CompareExchange(ref this.progressHandlers, (FileSystemBase.ProgressHandler)Delegate.Remove(a, handler), a);
-            }
-            while ((object)a2 != (object)a);
         }
 
         //////////////////////////////////////////
@@ -105,8 +109,8 @@ namespace Adapters {
 
         public ExFatVolume(DiskStream disk, long baseOffset)
             : base(disk, baseOffset) {
-            ((FileSystemBase)this).A(ObriRa.PartitionType.exFAT);
-            this.A(true);
+            this.PartitionKind(ObriRa.PartitionType.exFAT);
+            this.IsActive(true);
             byte[] vbr = new byte[512];
             int offset = 0;
 
@@ -157,8 +161,8 @@ namespace Adapters {
 
             //Figure stuff out
             this.bytesPerSector = 1 << this.bytesPerSectorShift;
-            if (this.partitionOffset != (this.D()) / this.bytesPerSector) {
-                Utilities.WriteLog(StringTable.YA() + partitionOffset + StringTable.Ya() + ((this.D()) / this.bytesPerSector) + StringTable.iP());
+            if (this.partitionOffset != (this.Offset()) / this.bytesPerSector) {
+                Utilities.WriteLog(StringTable.YA() + partitionOffset + StringTable.Ya() + ((this.Offset()) / this.bytesPerSector) + StringTable.iP());
             }
             if (this.bytesPerSector != disk.SectorSize()) {
                 Utilities.WriteLog(StringTable.YB() + this.bytesPerSector + StringTable.Vg() + disk.SectorSize());
@@ -173,9 +177,9 @@ namespace Adapters {
             ////Set up all useful pointers
             /////
                         
-            this.fatStart = this.D() + fatFirstSector * this.bytesPerSector;
-            this.clusterHeapStart = this.D() + clusterHeapOffset * this.bytesPerSector;
-            ((FileSystemBase)this).a(this.sectorsPerCluster * this.bytesPerSector);    //Set chunk size
+            this.fatStart = this.Offset() + fatFirstSector * this.bytesPerSector;
+            this.clusterHeapStart = this.Offset() + clusterHeapOffset * this.bytesPerSector;
+            this.Index(this.sectorsPerCluster * this.bytesPerSector);    //Set chunk size
             this.fatCache = new byte[this.bytesPerSector * 2];                        //Set our persistent FAT read temp
             
             /////
@@ -183,60 +187,60 @@ namespace Adapters {
             /////
             
             rootEntry = new EntryRecord(this);
-            this.rootEntry.Attributes = EntryKind.a;
+            this.rootEntry.Attributes = EntryKind.Directory;
             this.rootEntry.Name = StringTable.CachedText15();
             this.rootEntry.Size = (long)rootCluster;
             this.ReadDirectory(rootEntry, true);
         }
 
 
-        public override long GetCapacity()
+        public override long GetSize()
         {
-            return (clusterCount * F());
+            return (clusterCount * Index());
         }
 
         public override void WriteProperties(MetadataSink sink)
         {
             base.WriteProperties(sink);
-            sink.A(StringTable.Vh(), (string)this.fileSystemName);
-            sink.A(StringTable.VI(), (long)this.bytesPerSector, true);
-            sink.A(StringTable.Vi(), (long)this.sectorsPerCluster, true);
-            sink.A(StringTable.xp(), (long)this.clusterCount, true);
-            sink.A(StringTable.YC(), (long)this.partitionOffset, true);
-            sink.A(StringTable.ur(), (long)this.volumeLength, true);
-            sink.A(StringTable.Yc(), (long)this.fatFirstSector, true);
-            sink.A(StringTable.YD(), (long)this.fatLength, true);
-            sink.A(StringTable.Yd(), (long)this.clusterHeapOffset, true);
-            sink.A(StringTable.YE(), (long)this.rootCluster, true);
-            sink.A(StringTable.Ye(), (long)this.serialNumber, true);
-            sink.A(StringTable.LA(), (long)this.revision, true);
-            sink.A(StringTable.YF(), (long)this.volumeFlagsLow, true);
-            sink.A(StringTable.Yf(), (long)this.volumeFlagsHigh, true);
-            sink.A(StringTable.YG(), (long)this.bytesPerSectorShift, true);
-            sink.A(StringTable.Yg(), (long)this.sectorsPerClusterShift, true);
-            sink.A(StringTable.xQ(), (long)this.fatCount, true);
-            sink.A(StringTable.YH(), (long)this.percentInUse, true);
+            sink.Add3(StringTable.Vh(), (string)this.fileSystemName);
+            sink.Add4(StringTable.VI(), (long)this.bytesPerSector, true);
+            sink.Add4(StringTable.Vi(), (long)this.sectorsPerCluster, true);
+            sink.Add4(StringTable.xp(), (long)this.clusterCount, true);
+            sink.Add4(StringTable.YC(), (long)this.partitionOffset, true);
+            sink.Add4(StringTable.ur(), (long)this.volumeLength, true);
+            sink.Add4(StringTable.Yc(), (long)this.fatFirstSector, true);
+            sink.Add4(StringTable.YD(), (long)this.fatLength, true);
+            sink.Add4(StringTable.Yd(), (long)this.clusterHeapOffset, true);
+            sink.Add4(StringTable.YE(), (long)this.rootCluster, true);
+            sink.Add4(StringTable.Ye(), (long)this.serialNumber, true);
+            sink.Add4(StringTable.LA(), (long)this.revision, true);
+            sink.Add4(StringTable.YF(), (long)this.volumeFlagsLow, true);
+            sink.Add4(StringTable.Yf(), (long)this.volumeFlagsHigh, true);
+            sink.Add4(StringTable.YG(), (long)this.bytesPerSectorShift, true);
+            sink.Add4(StringTable.Yg(), (long)this.sectorsPerClusterShift, true);
+            sink.Add4(StringTable.xQ(), (long)this.fatCount, true);
+            sink.Add4(StringTable.YH(), (long)this.percentInUse, true);
 
         }
 
-        public override void WriteEntryProperties(Record node, MetadataSink sink)
+        public override void WriteFileProperties(Record node, MetadataSink sink)
         {
             EntryRecord c = (EntryRecord)node;
-            sink.A(StringTable.xW(), c.Size, true);
-            sink.A(StringTable.fE(), (long)(c.Ordinal), true);
-            sink.A(StringTable.ff(), c.Created.ToString());
-            sink.A(StringTable.fG(), c.Modified.ToString());
-            sink.A(StringTable.uF(), c.Accessed.ToString());
+            sink.Add4(StringTable.xW(), c.Size, true);
+            sink.Add4(StringTable.fE(), (long)(c.Ordinal), true);
+            sink.Add3(StringTable.ff(), c.Created.ToString());
+            sink.Add3(StringTable.fG(), c.Modified.ToString());
+            sink.Add3(StringTable.uF(), c.Accessed.ToString());
 
         }
         
-        public override List<Record> GetEntries()
+        public override List<Record> ListFiles()
         {
             this.ReadDirectory(rootEntry, false);
             return rootEntry.Children;
         }
 
-        public override void LoadChildren(Record n)
+        public override void OnFileFound(Record n)
         {
             this.ReadDirectory((EntryRecord)n, false);
         }
@@ -258,7 +262,7 @@ namespace Adapters {
 
             //Get our entry stream in memory
             using (MemoryStream dirStream = new MemoryStream()) {
-                this.ReadContent((Record)leaf, (Stream)dirStream, (ulong)leaf.ParentId);
+                this.Extract((Record)leaf, (Stream)dirStream, (ulong)leaf.ParentId);
                 int cycles = (int)(dirStream.Length / 32);
 
                 //Start going through our entries
@@ -279,7 +283,7 @@ namespace Adapters {
                         byte charCount = entryData[1];      //Good to know what you're REALLY supposed to get off of it
 
                         try {
-                            aio = Encoding.Unicode.GetString(entryData, 2, 2 * charCount).Replace(StringTable.CachedText22(), StringTable.CachedText15());
+                            Label = Encoding.Unicode.GetString(entryData, 2, 2 * charCount).Replace(StringTable.CachedText22(), StringTable.CachedText15());
                         } catch { }
                         if (!isRoot) {
                             continue;
@@ -313,9 +317,9 @@ namespace Adapters {
 
                         //pull out the directory attribute
                         if ((currFile.Ordinal & 0x10) != 0) {
-                            currFile.Attributes = EntryKind.a;
+                            currFile.Attributes = EntryKind.Directory;
                         } else {
-                            currFile.Attributes = EntryKind.A;
+                            currFile.Attributes = EntryKind.Normal;
                         }
 
                         scroll += 2;    //Reserved
@@ -389,7 +393,7 @@ namespace Adapters {
             } //end using
         }
 
-        public override void ReadContent(Record node, Stream outputStream, ulong filesize) {
+        public override void Extract(Record node, Stream outputStream, ulong filesize) {
            EntryRecord file = (EntryRecord)node;
 
             //get file data length
@@ -403,21 +407,21 @@ namespace Adapters {
                 }
             }
 
-            byte[] data = new byte[this.F()];
-            lock (this.d()) {
+            byte[] data = new byte[this.Index()];
+            lock (this.Disk()) {
                 long currentSec = file.Size;     //Current cluster
                 bool frag = false;      //Is file contiguous past the FAT
                 while (true) {
 
                     int copyCount;
-                    if (length > this.F()) {
-                        copyCount = this.F();
+                    if (length > this.Index()) {
+                        copyCount = this.Index();
                     } else {
                         copyCount = (int)length;
                     }
                     long shifter = (long)(this.clusterHeapStart + ((currentSec - 2) * this.sectorsPerCluster * this.bytesPerSector));
-                    d().Seek((long)shifter);
-                    d().Read(data, 0, copyCount);
+                    Disk().Seek((long)shifter);
+                    Disk().Read(data, 0, copyCount);
                     length -= copyCount;
                     outputStream.Write(data, 0, copyCount);
 
@@ -459,9 +463,9 @@ namespace Adapters {
             long fatSector = (this.fatStart / this.bytesPerSector) + fatOffset;
             if (fatSector != this.cachedFatSector) {
                 this.cachedFatSector = fatSector;
-                lock (this.d()) {
-                    d().Seek((long)(fatSector * this.bytesPerSector));
-                    d().Read(fatCache, 0, 2 * this.bytesPerSector);
+                lock (this.Disk()) {
+                    Disk().Seek((long)(fatSector * this.bytesPerSector));
+                    Disk().Read(fatCache, 0, 2 * this.bytesPerSector);
                 }
             }
             return Utilities.ToLittleEndian32(BitConverter.ToUInt32(this.fatCache, (int)byteSeek));
@@ -471,19 +475,19 @@ namespace Adapters {
             return (int)this.clusterCount;
         }
 
-        public override string GetPath(Record file)
+        public override string Describe(Record file)
         {
             return file.Label;
         }
-        public override long GetDataOffset(Record file)
+        public override long GetFileSize(Record file)
         {
             EntryRecord filed = (EntryRecord)file;
             return ((long)(this.clusterHeapStart + (filed.Size - 2) * this.sectorsPerCluster * this.bytesPerSector));
         }
 
-        public override bool IsDirectory2(Record file)
+        public override bool Accepts(Record file)
         {
-            return (((EntryRecord)file).Attributes == EntryKind.a);
+            return (((EntryRecord)file).Attributes == EntryKind.Directory);
         }
         public override int IndexOf(Record file)
         {
@@ -501,13 +505,13 @@ namespace Adapters {
         }
 
         /// Will go through an entire root directory
-        public override void LoadTree()
+        public override void Reset()
         {
             this.progressHandlers(StringTable.CachedText15(), 0, ProgressStage.Started);
 
             // Walk the directory tree from the root
             try {
-                G();
+                ClearFiles();
                 rootEntry.Label = StringTable.CachedText15();
                 this.TraverseTree(rootEntry, 0);
                 
@@ -515,7 +519,7 @@ namespace Adapters {
                 Utilities.WriteLog(StringTable.Yh() + e.Message);
                 Utilities.WriteLog(e.StackTrace);
             }
-            this.completedHandlers(this.g());
+            this.completedHandlers(this.Files());
             this.progressHandlers(StringTable.CachedText15(), 100, ProgressStage.Finished);
         }
 
@@ -528,7 +532,7 @@ namespace Adapters {
             }
 
             //ensure stuff is done
-            if (dir.Attributes == EntryKind.a) {
+            if (dir.Attributes == EntryKind.Directory) {
                 this.ReadDirectory(dir, false);
             }
             //directories exist
@@ -544,9 +548,9 @@ namespace Adapters {
                     ruffles.Deleted = true;
                 }
                 if (ruffles.Attributes == 0) {
-                    this.E(ruffles);
+                    this.AddMatchingFile(ruffles);
                 }
-                if (ruffles.Attributes == EntryKind.a) {
+                if (ruffles.Attributes == EntryKind.Directory) {
                     if (!this.progressHandlers(StringTable.uh() + ruffles.Name, su * 100d / dir.Children.Count, ProgressStage.Running)) {
                         return;
                     }
@@ -569,10 +573,10 @@ namespace Adapters {
             n.Accessed = n.Created;
             n.Size = (long)seek;
             n.Name = StringTable.xz();
-            n.Attributes = EntryKind.A;
+            n.Attributes = EntryKind.Normal;
             using (MemoryStream s = new MemoryStream()) {
                 //A cap on our memory usage: maximum allowed file length is 256MB
-                this.ReadContent(n, s, 268435456);
+                this.Extract(n, s, 268435456);
                 n.ParentId = s.Length;
             }
             return n;

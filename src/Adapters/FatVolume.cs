@@ -67,66 +67,66 @@ namespace Adapters
 
 		private int fatBits;
 
-		[SpecialName]
-		public override void AddFinished(FileSystemBase.CompletedHandler h)
+		public override event FileSystemBase.CompletedHandler FileFound
 		{
-			FileSystemBase.CompletedHandler current = finishedHandler;
-			FileSystemBase.CompletedHandler expected;
-			do
+			add
 			{
-				expected = current;
-				FileSystemBase.CompletedHandler combined = (FileSystemBase.CompletedHandler)Delegate.Combine(expected, h);
-				current = Interlocked.CompareExchange<FileSystemBase.CompletedHandler>(ref finishedHandler, combined, expected);
+				FileSystemBase.CompletedHandler current = finishedHandler;
+				FileSystemBase.CompletedHandler expected;
+				do
+				{
+					expected = current;
+					FileSystemBase.CompletedHandler combined = (FileSystemBase.CompletedHandler)Delegate.Combine(expected, value);
+					current = Interlocked.CompareExchange<FileSystemBase.CompletedHandler>(ref finishedHandler, combined, expected);
+				}
+				while (current != expected);
 			}
-			while (current != expected);
+			remove
+			{
+				FileSystemBase.CompletedHandler current = finishedHandler;
+				FileSystemBase.CompletedHandler expected;
+				do
+				{
+					expected = current;
+					FileSystemBase.CompletedHandler combined = (FileSystemBase.CompletedHandler)Delegate.Remove(expected, value);
+					current = Interlocked.CompareExchange<FileSystemBase.CompletedHandler>(ref finishedHandler, combined, expected);
+				}
+				while (current != expected);
+			}
 		}
 
-		[SpecialName]
-		public override void RemoveFinished(FileSystemBase.CompletedHandler h)
+		public override event FileSystemBase.ProgressHandler Progress
 		{
-			FileSystemBase.CompletedHandler current = finishedHandler;
-			FileSystemBase.CompletedHandler expected;
-			do
+			add
 			{
-				expected = current;
-				FileSystemBase.CompletedHandler combined = (FileSystemBase.CompletedHandler)Delegate.Remove(expected, h);
-				current = Interlocked.CompareExchange<FileSystemBase.CompletedHandler>(ref finishedHandler, combined, expected);
+				FileSystemBase.ProgressHandler current = progressHandler;
+				FileSystemBase.ProgressHandler expected;
+				do
+				{
+					expected = current;
+					FileSystemBase.ProgressHandler combined = (FileSystemBase.ProgressHandler)Delegate.Combine(expected, value);
+					current = Interlocked.CompareExchange<FileSystemBase.ProgressHandler>(ref progressHandler, combined, expected);
+				}
+				while (current != expected);
 			}
-			while (current != expected);
-		}
-
-		[SpecialName]
-		public override void AddProgress(FileSystemBase.ProgressHandler h)
-		{
-			FileSystemBase.ProgressHandler current = progressHandler;
-			FileSystemBase.ProgressHandler expected;
-			do
+			remove
 			{
-				expected = current;
-				FileSystemBase.ProgressHandler combined = (FileSystemBase.ProgressHandler)Delegate.Combine(expected, h);
-				current = Interlocked.CompareExchange<FileSystemBase.ProgressHandler>(ref progressHandler, combined, expected);
+				FileSystemBase.ProgressHandler current = progressHandler;
+				FileSystemBase.ProgressHandler expected;
+				do
+				{
+					expected = current;
+					FileSystemBase.ProgressHandler combined = (FileSystemBase.ProgressHandler)Delegate.Remove(expected, value);
+					current = Interlocked.CompareExchange<FileSystemBase.ProgressHandler>(ref progressHandler, combined, expected);
+				}
+				while (current != expected);
 			}
-			while (current != expected);
-		}
-
-		[SpecialName]
-		public override void RemoveProgress(FileSystemBase.ProgressHandler h)
-		{
-			FileSystemBase.ProgressHandler current = progressHandler;
-			FileSystemBase.ProgressHandler expected;
-			do
-			{
-				expected = current;
-				FileSystemBase.ProgressHandler combined = (FileSystemBase.ProgressHandler)Delegate.Remove(expected, h);
-				current = Interlocked.CompareExchange<FileSystemBase.ProgressHandler>(ref progressHandler, combined, expected);
-			}
-			while (current != expected);
 		}
 
 		public FatVolume(DiskStream disk, long offset) : base(disk, offset)
 		{
 			this.fatBits = 16;
-			this.SetReadOnly(true);
+			this.IsActive(true);
 			this.sectorBuffer = new byte[512];
 			int num = 0;
 			lock (disk)
@@ -167,7 +167,7 @@ namespace Adapters
 				Utilities.WriteLog(StringTable.xM() + disk.SectorSize());
 				this.bytesPerSector = (ushort)disk.SectorSize();
 			}
-			this.SetClusterSize(this.sectorsPerCluster * this.bytesPerSector);
+			this.Index(this.sectorsPerCluster * this.bytesPerSector);
 			if (this.sectorBuffer[54] == 70 && this.sectorBuffer[55] == 65 && this.sectorBuffer[56] == 84 && this.sectorBuffer[57] == 49 && this.sectorBuffer[58] == 50)
 			{
 				this.fatBits = 12;
@@ -202,7 +202,7 @@ namespace Adapters
 			{
 				throw new Exception(StringTable.xm());
 			}
-			this.SetPartitionType((this.fatBits == 32) ? PartitionType.FAT32 : ((this.fatBits == 12) ? PartitionType.FAT12 : PartitionType.FAT16));
+			this.PartitionKind((this.fatBits == 32) ? PartitionType.FAT32 : ((this.fatBits == 12) ? PartitionType.FAT12 : PartitionType.FAT16));
 			this.root = new RecoveredFile(this);
 			this.root.ExtendedInfo = EntryType.Directory;
 			this.root.DisplayName = (this.root.Name = StringTable.h());
@@ -219,7 +219,7 @@ namespace Adapters
 				num += 8;
 				this.root.fileSize = 0L;
 				this.root.ParentId = (long)this.rootEntryCount * 32L;
-				this.fatOffset = this.GetStartOffset() + (long)this.reservedSectors * (long)this.bytesPerSector;
+				this.fatOffset = this.Offset() + (long)this.reservedSectors * (long)this.bytesPerSector;
 				long num4 = (long)this.fatCount * (long)this.sectorsPerFat * (long)this.bytesPerSector + this.fatOffset;
 				this.dataOffset = num4 + (long)this.rootEntryCount * 32L;
 				if ((long)this.rootEntryCount * 32L % (long)this.bytesPerSector > 0L)
@@ -251,18 +251,18 @@ namespace Adapters
 				num += 11;
 				this.fileSystemType = Encoding.ASCII.GetString(this.sectorBuffer, num, 8).Trim();
 				num += 8;
-				long num7 = this.GetStartOffset() / (long)this.bytesPerSector;
+				long num7 = this.Offset() / (long)this.bytesPerSector;
 				if ((int)num6 == num7 && num7 >= 6L)
 				{
 					Utilities.WriteLog(StringTable.xN() + num7 + StringTable.xn() + (num7 - 6L));
-					base.SetStartOffset((num7 - 6L) * (long)this.bytesPerSector);
+					base.Offset((num7 - 6L) * (long)this.bytesPerSector);
 				}
 				this.root.fileSize = (num5 & 268435455L);
 				this.root.ParentId = 0L;
-				this.fatOffset = this.GetStartOffset() + (long)this.reservedSectors * (long)this.bytesPerSector;
+				this.fatOffset = this.Offset() + (long)this.reservedSectors * (long)this.bytesPerSector;
 				this.dataOffset = (long)this.fatCount * (long)this.sectorsPerFat * (long)this.bytesPerSector + this.fatOffset;
 			}
-			this.clusterBuffer = new byte[this.GetClusterSize()];
+			this.clusterBuffer = new byte[this.Index()];
 			if (this.fatCount < 0)
 			{
 				Utilities.WriteLog(StringTable.xO());
@@ -312,13 +312,13 @@ namespace Adapters
 				this.clusterCount = (long)(num8 / 4);
 			}
 			this.ReadDirectory(this.root);
-			if (this.volumeName == null || this.volumeName.Equals(StringTable.h()))
+			if (this.Label == null || this.Label.Equals(StringTable.h()))
 			{
-				this.volumeName = this.volumeLabel;
+				this.Label = this.volumeLabel;
 			}
 		}
 
-		public override long GetTotalSize()
+		public override long GetSize()
 		{
 			return this.totalSectors * (long)this.bytesPerSector;
 		}
@@ -326,43 +326,43 @@ namespace Adapters
 		public override void WriteProperties(MetadataSink h)
 		{
 			base.WriteProperties(h);
-			h.Add(StringTable.Vh(), this.oemName);
-			h.Add(StringTable.VI(), (long)this.bytesPerSector, true);
-			h.Add(StringTable.xP(), (long)this.GetClusterSize(), true);
-			h.Add(StringTable.VJ(), (long)this.reservedSectors, true);
-			h.Add(StringTable.xp(), this.clusterCount, true);
-			h.Add(StringTable.xQ(), (long)this.fatCount, true);
-			h.Add(StringTable.xq(), (long)this.rootEntryCount, true);
-			h.Add(StringTable.xR(), (long)this.mediaDescriptor, true);
-			h.Add(StringTable.xr(), (long)this.sectorsPerFat, true);
-			h.Add(StringTable.xS(), (long)this.sectorsPerTrack, true);
-			h.Add(StringTable.xs(), (long)this.headCount, true);
-			h.Add(StringTable.xT(), this.hiddenSectors, true);
-			h.Add(StringTable.xt(), this.fatOffset, true);
-			h.Add(StringTable.xU(), this.dataOffset, true);
-			h.Add(StringTable.xu(), this.volumeLabel);
-			h.Add(StringTable.xV(), this.fileSystemType);
+			h.Add3(StringTable.Vh(), this.oemName);
+			h.Add4(StringTable.VI(), (long)this.bytesPerSector, true);
+			h.Add4(StringTable.xP(), (long)this.Index(), true);
+			h.Add4(StringTable.VJ(), (long)this.reservedSectors, true);
+			h.Add4(StringTable.xp(), this.clusterCount, true);
+			h.Add4(StringTable.xQ(), (long)this.fatCount, true);
+			h.Add4(StringTable.xq(), (long)this.rootEntryCount, true);
+			h.Add4(StringTable.xR(), (long)this.mediaDescriptor, true);
+			h.Add4(StringTable.xr(), (long)this.sectorsPerFat, true);
+			h.Add4(StringTable.xS(), (long)this.sectorsPerTrack, true);
+			h.Add4(StringTable.xs(), (long)this.headCount, true);
+			h.Add4(StringTable.xT(), this.hiddenSectors, true);
+			h.Add4(StringTable.xt(), this.fatOffset, true);
+			h.Add4(StringTable.xU(), this.dataOffset, true);
+			h.Add3(StringTable.xu(), this.volumeLabel);
+			h.Add3(StringTable.xV(), this.fileSystemType);
 		}
 
-		public override void WriteEntryProperties(Record h, MetadataSink i)
+		public override void WriteFileProperties(Record h, MetadataSink i)
 		{
 			RecoveredFile file = (RecoveredFile)h;
-			i.Add(StringTable.xv(), file.DisplayName);
-			i.Add(StringTable.xW(), file.fileSize, true);
-			i.Add(StringTable.fE(), (long)file.recoveryFlags, true);
-			i.Add(StringTable.ff(), file.Created.ToString());
-			i.Add(StringTable.fG(), file.Modified.ToString());
-			i.Add(StringTable.uF(), file.Accessed.ToString());
+			i.Add3(StringTable.xv(), file.DisplayName);
+			i.Add4(StringTable.xW(), file.fileSize, true);
+			i.Add4(StringTable.fE(), (long)file.recoveryFlags, true);
+			i.Add3(StringTable.ff(), file.Created.ToString());
+			i.Add3(StringTable.fG(), file.Modified.ToString());
+			i.Add3(StringTable.uF(), file.Accessed.ToString());
 		}
 
-		public override void ExpandDirectory(Record h)
+		public override void OnFileFound(Record h)
 		{
 			bool flag = false;
 			try
 			{
 				using (MemoryStream memoryStream = new MemoryStream())
 				{
-					this.ReadContent(h, memoryStream, 256uL);
+					this.Extract(h, memoryStream, 256uL);
 					byte[] array = memoryStream.ToArray();
 					if (Encoding.ASCII.GetString(array, 0, 11) == StringTable.xw() && (array[11] & 16) != 0)
 					{
@@ -446,13 +446,13 @@ namespace Adapters
 			if ((entry.recoveryFlags & 8) != 0 && entry.fileSize == 0L && entry.ParentId == 0L)
 			{
 				entry.Name = (text + text2).Replace(StringTable.CachedText22(), StringTable.h()).Trim();
-				if (this.volumeName == null || this.volumeName.Equals(StringTable.h()))
+				if (this.Label == null || this.Label.Equals(StringTable.h()))
 				{
-					this.volumeName = entry.Name;
+					this.Label = entry.Name;
 				}
 				else
 				{
-					this.volumeName = this.volumeName + StringTable.CachedText144() + entry.Name;
+					this.Label = this.Label + StringTable.CachedText144() + entry.Name;
 				}
 			}
 			else
@@ -507,26 +507,26 @@ namespace Adapters
 			h.Children.Clear();
 			try
 			{
-				lock (this.GetDisk())
+				lock (this.Disk())
 				{
 					try
 					{
 						if (h.fileSize == 0L)
 						{
-							long num = this.GetStartOffset() + ((long)(this.fatCount * this.sectorsPerFat + this.reservedSectors) * (long)this.bytesPerSector);
-							this.GetDisk().Seek(num);
+							long num = this.Offset() + ((long)(this.fatCount * this.sectorsPerFat + this.reservedSectors) * (long)this.bytesPerSector);
+							this.Disk().Seek(num);
 							array = new RecoveredFile[this.rootEntryCount];
 							for (int i = 0; i < this.rootEntryCount; i++)
 							{
 								array[i] = new RecoveredFile(this);
-								this.ParseEntry(this.GetDisk(), null, array[i]);
+								this.ParseEntry(this.Disk(), null, array[i]);
 							}
 						}
 						else
 						{
 							using (MemoryStream memoryStream = new MemoryStream())
 							{
-								this.ReadContent(h, memoryStream, 1000000uL);
+								this.Extract(h, memoryStream, 1000000uL);
 								int num2 = (int)(memoryStream.Length / 32L);
 								memoryStream.Seek(0L, SeekOrigin.Begin);
 								array = new RecoveredFile[num2];
@@ -608,7 +608,7 @@ namespace Adapters
 			}
 		}
 
-		public override void ReadContent(Record h, Stream i, ulong j)
+		public override void Extract(Record h, Stream i, ulong j)
 		{
 			RecoveredFile file = (RecoveredFile)h;
 			long num = file.ParentId;
@@ -620,7 +620,7 @@ namespace Adapters
 			{
 				num = (long)j;
 			}
-			lock (this.GetDisk())
+			lock (this.Disk())
 			{
 				long num2 = file.fileSize;
 				if (num2 == 0L)
@@ -632,16 +632,16 @@ namespace Adapters
 				bool finished = false;
 				do
 				{
-					if (num > (long)this.GetClusterSize())
+					if (num > (long)this.Index())
 					{
-						num3 = this.GetClusterSize();
+						num3 = this.Index();
 					}
 					else
 					{
 						num3 = (int)num;
 					}
-					this.GetDisk().Seek(this.ClusterToOffset(num2));
-					this.GetDisk().Read(this.clusterBuffer, 0, num3);
+					this.Disk().Seek(this.ClusterToOffset(num2));
+					this.Disk().Read(this.clusterBuffer, 0, num3);
 					num -= (long)num3;
 					i.Write(this.clusterBuffer, 0, num3);
 					if (num <= 0L)
@@ -701,8 +701,8 @@ namespace Adapters
 					num3 = (int)num;
 					if (num3 > 0)
 					{
-						this.GetDisk().Seek(this.ClusterToOffset(num2));
-						this.GetDisk().CopyTo(i, (long)num3);
+						this.Disk().Seek(this.ClusterToOffset(num2));
+						this.Disk().CopyTo(i, (long)num3);
 					}
 				}
 				i.Flush();
@@ -752,12 +752,12 @@ namespace Adapters
 			}
 		}
 
-		public override string GetPath(Record h)
+		public override string Describe(Record h)
 		{
 			return h.Label;
 		}
 
-		public override long GetDataOffset(Record h)
+		public override long GetFileSize(Record h)
 		{
 			RecoveredFile file = (RecoveredFile)h;
 			return this.ClusterToOffset(file.fileSize);
@@ -773,13 +773,13 @@ namespace Adapters
 			return (int)this.clusterCount;
 		}
 
-		public override List<Record> GetRootEntries()
+		public override List<Record> ListFiles()
 		{
 			this.ReadDirectory(this.root);
 			return this.root.Children;
 		}
 
-		public override bool IsFile(Record h)
+		public override bool Accepts(Record h)
 		{
 			return ((RecoveredFile)h).ExtendedInfo == EntryType.Directory;
 		}
@@ -799,12 +799,12 @@ namespace Adapters
 			return ((RecoveredFile)h).ExtendedInfo == EntryType.VolumeLabel;
 		}
 
-		public override void LoadTree()
+		public override void Reset()
 		{
 			this.progressHandler(StringTable.h(), 0.0, ProgressStage.Started);
 			try
 			{
-				ClearResults();
+				ClearFiles();
 				this.root.Label = StringTable.h();
 				this.LoadChildren(this.root, 0);
 			}
@@ -813,7 +813,7 @@ namespace Adapters
 				Utilities.WriteLog(StringTable.xy() + ex.Message);
 				Utilities.WriteLog(ex.StackTrace);
 			}
-			this.finishedHandler(this.GetResult());
+			this.finishedHandler(this.Files());
 			this.progressHandler(StringTable.h(), 100.0, ProgressStage.Finished);
 		}
 
@@ -837,7 +837,7 @@ namespace Adapters
 				}
 				if (child.ExtendedInfo == default(EntryType))
 				{
-					this.MarkEmpty(child);
+					this.AddMatchingFile(child);
 				}
 				if (child.ExtendedInfo == EntryType.Directory && child.fileSize != h.fileSize)
 				{
@@ -846,7 +846,7 @@ namespace Adapters
 					{
 						using (MemoryStream memoryStream = new MemoryStream())
 						{
-							this.ReadContent(child, memoryStream, 256uL);
+							this.Extract(child, memoryStream, 256uL);
 							byte[] array = memoryStream.ToArray();
 							if (Encoding.ASCII.GetString(array, 0, 11) == StringTable.xw() && (array[11] & 16) != 0)
 							{
@@ -890,7 +890,7 @@ namespace Adapters
 			file.ExtendedInfo = EntryType.File;
 			using (MemoryStream memoryStream = new MemoryStream())
 			{
-				this.ReadContent(file, memoryStream, 268435456uL);
+				this.Extract(file, memoryStream, 268435456uL);
 				file.ParentId = memoryStream.Length;
 			}
 			return file;

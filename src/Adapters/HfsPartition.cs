@@ -20,48 +20,50 @@ namespace Adapters {
     /// Lock-free add: retries the CompareExchange until no other thread has replaced the delegate
     /// between the read and the swap. The other three accessors use the same loop.
     /// </summary>
-    public override void AddCompleted(FileSystemBase.CompletedHandler value) {
-      FileSystemBase.CompletedHandler current = completedHandler;
-      FileSystemBase.CompletedHandler previous;
-      do {
-        previous = current;
-        FileSystemBase.CompletedHandler combined = previous + value;
-        current = Interlocked.CompareExchange(ref completedHandler, combined, previous);
+    public override event FileSystemBase.CompletedHandler FileFound {
+      add {
+        FileSystemBase.CompletedHandler current = completedHandler;
+        FileSystemBase.CompletedHandler previous;
+        do {
+          previous = current;
+          FileSystemBase.CompletedHandler combined = previous + value;
+          current = Interlocked.CompareExchange(ref completedHandler, combined, previous);
+        }
+        while (current != previous);
       }
-      while (current != previous);
+      remove {
+        FileSystemBase.CompletedHandler current = completedHandler;
+        FileSystemBase.CompletedHandler previous;
+        do {
+          previous = current;
+          FileSystemBase.CompletedHandler combined = previous - value;
+          current = Interlocked.CompareExchange(ref completedHandler, combined, previous);
+        }
+        while (current != previous);
+      }
     }
 
-    public override void RemoveCompleted(FileSystemBase.CompletedHandler value) {
-      FileSystemBase.CompletedHandler current = completedHandler;
-      FileSystemBase.CompletedHandler previous;
-      do {
-        previous = current;
-        FileSystemBase.CompletedHandler combined = previous - value;
-        current = Interlocked.CompareExchange(ref completedHandler, combined, previous);
+    public override event FileSystemBase.ProgressHandler Progress {
+      add {
+        FileSystemBase.ProgressHandler current = progressHandler;
+        FileSystemBase.ProgressHandler previous;
+        do {
+          previous = current;
+          FileSystemBase.ProgressHandler combined = previous + value;
+          current = Interlocked.CompareExchange(ref progressHandler, combined, previous);
+        }
+        while (current != previous);
       }
-      while (current != previous);
-    }
-
-    public override void AddProgress(FileSystemBase.ProgressHandler value) {
-      FileSystemBase.ProgressHandler current = progressHandler;
-      FileSystemBase.ProgressHandler previous;
-      do {
-        previous = current;
-        FileSystemBase.ProgressHandler combined = previous + value;
-        current = Interlocked.CompareExchange(ref progressHandler, combined, previous);
+      remove {
+        FileSystemBase.ProgressHandler current = progressHandler;
+        FileSystemBase.ProgressHandler previous;
+        do {
+          previous = current;
+          FileSystemBase.ProgressHandler combined = previous - value;
+          current = Interlocked.CompareExchange(ref progressHandler, combined, previous);
+        }
+        while (current != previous);
       }
-      while (current != previous);
-    }
-
-    public override void RemoveProgress(FileSystemBase.ProgressHandler value) {
-      FileSystemBase.ProgressHandler current = progressHandler;
-      FileSystemBase.ProgressHandler previous;
-      do {
-        previous = current;
-        FileSystemBase.ProgressHandler combined = previous - value;
-        current = Interlocked.CompareExchange(ref progressHandler, combined, previous);
-      }
-      while (current != previous);
     }
 
     /// <summary>
@@ -71,20 +73,20 @@ namespace Adapters {
     /// </summary>
     public HfsPartition(DiskStream disk, long offset)
         : base(disk, offset) {
-      SetPartitionType(ObriRa.PartitionType.HFS);
+      PartitionKind(ObriRa.PartitionType.HFS);
       byte[] array = new byte[512];
-      disk.Seek(base.GetPartitionOffset() + 1024);
+      disk.Seek(base.Offset() + 1024);
       disk.Read(array, 0, 512);
       VolumeHeader = new VolumeHeader(array, 0, 512);
-      VolumeLabel = VolumeHeader.VolumeName;
-      SetBlockSize((int)VolumeHeader.allocationBlockSize);
+      Label = VolumeHeader.VolumeName;
+      Index((int)VolumeHeader.allocationBlockSize);
       Catalog = new CatalogTree(disk, this);
       TreeNode dir = Catalog.GetNode((int)Catalog.Header.rootNode);
       // Parent ID 1 yields the top-level entries. When exactly one is found it is taken as the
       // volume's root folder, and its name replaces the header's volume name.
       CollectChildren(1u, entries, dir, 0);
       if (entries.Count > 0) {
-        VolumeLabel = entries[0].Name;
+        Label = entries[0].Name;
       }
       if (entries.Count == 1) {
         // Failures while descending into the single root are swallowed, so the partition still
@@ -109,7 +111,7 @@ namespace Adapters {
       return VolumeHeader.GetExtentsOverflowOffset() + VolumeHeader.allocationBlocksOffset;
     }
 
-    public override void LoadEntry(Record record) {
+    public override void OnFileFound(Record record) {
       LoadChildren((CatalogEntry)record);
     }
 
@@ -168,16 +170,16 @@ namespace Adapters {
       }
     }
 
-    public override void ScanVolume() {
+    public override void Reset() {
       progressHandler?.Invoke(StringTable.CachedText15(), 0.0, ProgressStage.Started);
       try {
-        ResetResults();
+        ClearFiles();
         ScanEntries(entries, StringTable.CachedText15(), 0);
       } catch (Exception ex) {
         Utilities.WriteLog(StringTable.ScanFailedText() + ex.Message);
         Utilities.LogException(ex);
       }
-      completedHandler?.Invoke(GetResults());
+      completedHandler?.Invoke(Files());
       progressHandler?.Invoke(StringTable.CachedText15(), 100.0, ProgressStage.Finished);
     }
 
@@ -208,7 +210,7 @@ namespace Adapters {
             Utilities.WriteLog(ex.StackTrace);
           }
         } else {
-          AddResult(entry);
+          AddMatchingFile(entry);
         }
       }
     }
@@ -218,7 +220,7 @@ namespace Adapters {
     /// length here) and by maxLength when it is nonzero. For example, extents of 3 and 2 blocks at
     /// 512 bytes give 2560, then a length of 2000 caps it at 2000.
     /// </summary>
-    public override void CopyContents(Record record, Stream output, ulong maxLength) {
+    public override void Extract(Record record, Stream output, ulong maxLength) {
       FileEntry2 file = (FileEntry2)record;
       ExtentSet extents = file.Visible;
       long remaining = 0L;
@@ -235,15 +237,15 @@ namespace Adapters {
       }
       // Locked on the shared disk stream, because the Seek and the CopyTo must not interleave with
       // catalog reads on other threads.
-      lock (GetDiskStream()) {
+      lock (Disk()) {
         for (int j = 0; j < extents.Extents.Length; j++) {
           long position = ToAbsoluteOffset(extents.Extents[j].StartBlock);
-          GetDiskStream().Seek(position);
+          Disk().Seek(position);
           long length = extents.Extents[j].BlockCount * VolumeHeader.allocationBlockSize;
           if (length > remaining) {
             length = remaining;
           }
-          GetDiskStream().CopyTo(output, length);
+          Disk().CopyTo(output, length);
           remaining -= length;
           if (remaining <= 0) {
             break;
@@ -253,7 +255,7 @@ namespace Adapters {
       output.Flush();
     }
 
-    public override long GetFirstBlockOffset(Record record) {
+    public override long GetFileSize(Record record) {
       if (!(record is FileEntry2)) {
         return 0L;
       }
@@ -264,14 +266,14 @@ namespace Adapters {
       return ToAbsoluteOffset(extents.Extents[0].StartBlock);
     }
 
-    public override bool IsFragmented(Record record) {
+    public override bool SupportsFile(Record record) {
       if (!(record is FileEntry2)) {
         return false;
       }
       int usedExtents = 0;
       // Only extents with a nonzero block count are counted, so one used extent plus empty slots
       // is not fragmented.
-      foreach (Extent extent in ((FileEntry2)record).Visible.Extents) {
+      foreach (Archive.Extent extent in ((FileEntry2)record).Visible.Extents) {
         if (extent.BlockCount > 0) {
           usedExtents++;
         }
@@ -279,38 +281,38 @@ namespace Adapters {
       return usedExtents > 1;
     }
 
-    public override long GetVolumeSize() {
+    public override long GetSize() {
       // For example, 1000 blocks of 4096 bytes make 4,096,000 bytes.
       return VolumeHeader.allocationBlockSize * VolumeHeader.allocationBlockCount;
     }
 
-    public override bool IsFolder(Record record) {
+    public override bool Accepts(Record record) {
       return record is FolderEntry;
     }
 
-    public override void FillProperties(MetadataSink sink) {
-      base.FillProperties(sink);
+    public override void WriteProperties(MetadataSink sink) {
+      base.WriteProperties(sink);
       VolumeHeader.FillProperties(sink);
       Catalog?.Header.FillProperties(sink);
     }
 
-    public override void FillEntryProperties(Record record, MetadataSink sink) {
+    public override void WriteFileProperties(Record record, MetadataSink sink) {
       CatalogEntry entry = (CatalogEntry)record;
-      sink.Add(StringTable.CreatedText(), entry.Created.ToString());
-      sink.Add(StringTable.ModifiedText(), entry.Modified.ToString());
-      sink.Add(StringTable.AccessedText(), entry.Accessed.ToString());
+      sink.Add3(StringTable.CreatedText(), entry.Created.ToString());
+      sink.Add3(StringTable.ModifiedText(), entry.Modified.ToString());
+      sink.Add3(StringTable.AccessedText(), entry.Accessed.ToString());
       // The Checksum field holds the record's backup date in Mac epoch seconds.
-      sink.Add(StringTable.BackupDateText(), Utilities.FromMacEpochSeconds((ulong)entry.Checksum).ToString());
-      sink.Add(StringTable.CatalogIdText(), (long)entry.StartCluster, true);
+      sink.Add3(StringTable.BackupDateText(), Utilities.FromMacEpochSeconds((ulong)entry.Checksum).ToString());
+      sink.Add4(StringTable.CatalogIdText(), (long)entry.StartCluster, true);
       if (entry.folderInfo != null) {
-        sink.Add(StringTable.LocationText(), StringTable.OpenParenText() + entry.folderInfo.location.Width.ToString() + StringTable.CachedText144() + entry.folderInfo.location.Height.ToString() + StringTable.CachedText9());
-        sink.Add(StringTable.BoundsText(), StringTable.OpenParenText() + entry.folderInfo.bounds.Left.ToString() + StringTable.CachedText144() + entry.folderInfo.bounds.Top.ToString() + StringTable.CornerSeparatorText() + entry.folderInfo.bounds.Right.ToString() + StringTable.CachedText144() + entry.folderInfo.bounds.Bottom.ToString() + StringTable.CachedText9());
-        sink.Add(StringTable.FinderFlagsText(), (long)entry.folderInfo.finderFlags, true);
+        sink.Add3(StringTable.LocationText(), StringTable.OpenParenText() + entry.folderInfo.location.Width.ToString() + StringTable.CachedText144() + entry.folderInfo.location.Height.ToString() + StringTable.CachedText9());
+        sink.Add3(StringTable.BoundsText(), StringTable.OpenParenText() + entry.folderInfo.bounds.Left.ToString() + StringTable.CachedText144() + entry.folderInfo.bounds.Top.ToString() + StringTable.CornerSeparatorText() + entry.folderInfo.bounds.Right.ToString() + StringTable.CachedText144() + entry.folderInfo.bounds.Bottom.ToString() + StringTable.CachedText9());
+        sink.Add4(StringTable.FinderFlagsText(), (long)entry.folderInfo.finderFlags, true);
       }
       if (entry.fileInfo != null) {
-        sink.Add(StringTable.ExtendedFlagsText(), (long)entry.fileInfo.finderFlags, true);
-        sink.Add(StringTable.FileIdText(), (long)entry.fileInfo.fileId, true);
-        sink.Add(StringTable.LocationText(), StringTable.OpenParenText() + entry.fileInfo.location.Width.ToString() + StringTable.CachedText144() + entry.fileInfo.location.Height.ToString() + StringTable.CachedText9());
+        sink.Add4(StringTable.ExtendedFlagsText(), (long)entry.fileInfo.finderFlags, true);
+        sink.Add4(StringTable.FileIdText(), (long)entry.fileInfo.fileId, true);
+        sink.Add3(StringTable.LocationText(), StringTable.OpenParenText() + entry.fileInfo.location.Width.ToString() + StringTable.CachedText144() + entry.fileInfo.location.Height.ToString() + StringTable.CachedText9());
       }
     }
 
@@ -319,7 +321,7 @@ namespace Adapters {
     /// 0 + 1536 + 10×512 = 6656.
     /// </summary>
     public long ToAbsoluteOffset(long block) {
-      return base.GetPartitionOffset() + VolumeHeader.allocationBlocksOffset + block * VolumeHeader.allocationBlockSize;
+      return base.Offset() + VolumeHeader.allocationBlocksOffset + block * VolumeHeader.allocationBlockSize;
     }
   }
 }

@@ -22,72 +22,76 @@ namespace Adapters
 
 		private FileSystemBase.ProgressHandler progressHandler;
 
-		public override void AddMessageHandler(FileSystemBase.CompletedHandler handler)
+		public override event FileSystemBase.CompletedHandler FileFound
 		{
-			FileSystemBase.CompletedHandler current = this.messageHandler;
-			FileSystemBase.CompletedHandler previous;
-			do
+			add
 			{
-				previous = current;
-				FileSystemBase.CompletedHandler combined = (FileSystemBase.CompletedHandler)Delegate.Combine(previous, handler);
-				current = Interlocked.CompareExchange<FileSystemBase.CompletedHandler>(ref this.messageHandler, combined, previous);
+				FileSystemBase.CompletedHandler current = this.messageHandler;
+				FileSystemBase.CompletedHandler previous;
+				do
+				{
+					previous = current;
+					FileSystemBase.CompletedHandler combined = (FileSystemBase.CompletedHandler)Delegate.Combine(previous, value);
+					current = Interlocked.CompareExchange<FileSystemBase.CompletedHandler>(ref this.messageHandler, combined, previous);
+				}
+				while (!object.ReferenceEquals(current, previous));
 			}
-			while (!object.ReferenceEquals(current, previous));
+			remove
+			{
+				FileSystemBase.CompletedHandler current = this.messageHandler;
+				FileSystemBase.CompletedHandler previous;
+				do
+				{
+					previous = current;
+					FileSystemBase.CompletedHandler combined = (FileSystemBase.CompletedHandler)Delegate.Remove(previous, value);
+					current = Interlocked.CompareExchange<FileSystemBase.CompletedHandler>(ref this.messageHandler, combined, previous);
+				}
+				while (!object.ReferenceEquals(current, previous));
+			}
 		}
 
-		public override void RemoveMessageHandler(FileSystemBase.CompletedHandler handler)
+		public override event FileSystemBase.ProgressHandler Progress
 		{
-			FileSystemBase.CompletedHandler current = this.messageHandler;
-			FileSystemBase.CompletedHandler previous;
-			do
+			add
 			{
-				previous = current;
-				FileSystemBase.CompletedHandler combined = (FileSystemBase.CompletedHandler)Delegate.Remove(previous, handler);
-				current = Interlocked.CompareExchange<FileSystemBase.CompletedHandler>(ref this.messageHandler, combined, previous);
+				FileSystemBase.ProgressHandler current = this.progressHandler;
+				FileSystemBase.ProgressHandler previous;
+				do
+				{
+					previous = current;
+					FileSystemBase.ProgressHandler combined = (FileSystemBase.ProgressHandler)Delegate.Combine(previous, value);
+					current = Interlocked.CompareExchange<FileSystemBase.ProgressHandler>(ref this.progressHandler, combined, previous);
+				}
+				while (!object.ReferenceEquals(current, previous));
 			}
-			while (!object.ReferenceEquals(current, previous));
-		}
-
-		public override void AddProgressHandler(FileSystemBase.ProgressHandler handler)
-		{
-			FileSystemBase.ProgressHandler current = this.progressHandler;
-			FileSystemBase.ProgressHandler previous;
-			do
+			remove
 			{
-				previous = current;
-				FileSystemBase.ProgressHandler combined = (FileSystemBase.ProgressHandler)Delegate.Combine(previous, handler);
-				current = Interlocked.CompareExchange<FileSystemBase.ProgressHandler>(ref this.progressHandler, combined, previous);
+				FileSystemBase.ProgressHandler current = this.progressHandler;
+				FileSystemBase.ProgressHandler previous;
+				do
+				{
+					previous = current;
+					FileSystemBase.ProgressHandler combined = (FileSystemBase.ProgressHandler)Delegate.Remove(previous, value);
+					current = Interlocked.CompareExchange<FileSystemBase.ProgressHandler>(ref this.progressHandler, combined, previous);
+				}
+				while (!object.ReferenceEquals(current, previous));
 			}
-			while (!object.ReferenceEquals(current, previous));
-		}
-
-		public override void RemoveProgressHandler(FileSystemBase.ProgressHandler handler)
-		{
-			FileSystemBase.ProgressHandler current = this.progressHandler;
-			FileSystemBase.ProgressHandler previous;
-			do
-			{
-				previous = current;
-				FileSystemBase.ProgressHandler combined = (FileSystemBase.ProgressHandler)Delegate.Remove(previous, handler);
-				current = Interlocked.CompareExchange<FileSystemBase.ProgressHandler>(ref this.progressHandler, combined, previous);
-			}
-			while (!object.ReferenceEquals(current, previous));
 		}
 
 		public HfsPlusFileSystem(DiskStream stream, long offset) : base(stream, offset)
 		{
-			this.SetPartitionType(PartitionType.HFSPlus);
+			this.PartitionKind(PartitionType.HFSPlus);
 			byte[] array = new byte[512];
-			stream.Seek(this.PartitionOffset() + 1024L);
+			stream.Seek(this.Offset() + 1024L);
 			stream.Read(array, 0, 512);
 			this.volumeHeader = new VolumeHeader2(array, 0);
-			this.SetBlockSize((int)this.volumeHeader.blockSize);
-			this.catalogTree = new BTreeFile(stream, this.PartitionOffset(), this.volumeHeader.blockSize, this.volumeHeader.catalogFile);
+			this.Index((int)this.volumeHeader.blockSize);
+			this.catalogTree = new BTreeFile(stream, this.Offset(), this.volumeHeader.blockSize, this.volumeHeader.catalogFile);
 			BTreeNode root = this.catalogTree.GetNode(this, (int)this.catalogTree.header.rootNode);
 			this.CollectChildren(1u, this.entries, root, 0);
 			if (this.entries.Count > 0)
 			{
-				this.VolumeName = this.entries[0].Name;
+				this.Label = this.entries[0].Name;
 			}
 			if (this.entries.Count == 1)
 			{
@@ -105,7 +109,7 @@ namespace Adapters
 			}
 		}
 
-		public override void ExpandEntry(Record entry)
+		public override void OnFileFound(Record entry)
 		{
 			this.LoadChildren((CatalogRecord2)entry);
 		}
@@ -172,12 +176,12 @@ namespace Adapters
 			}
 		}
 
-		public override void ScanVolume()
+		public override void Reset()
 		{
 			this.progressHandler(StringTable.CachedText15(), 0d, ProgressStage.Started);
 			try
 			{
-				this.ClearResults();
+				this.ClearFiles();
 				this.ScanEntries(this.entries, StringTable.CachedText15(), 0);
 			}
 			catch (Exception ex)
@@ -185,7 +189,7 @@ namespace Adapters
 				Utilities.WriteLog(StringTable.CachedText2454() + ex.Message);
 				Utilities.LogException(ex);
 			}
-			this.messageHandler(this.GetResults());
+			this.messageHandler(this.Files());
 			this.progressHandler(StringTable.CachedText15(), 100d, ProgressStage.Finished);
 		}
 
@@ -220,12 +224,12 @@ namespace Adapters
 				}
 				else
 				{
-					this.AddResult(record);
+					this.AddMatchingFile(record);
 				}
 			}
 		}
 
-		public override void ExtractData(Record entry, Stream output, ulong maxLength)
+		public override void Extract(Record entry, Stream output, ulong maxLength)
 		{
 			CatalogFile file = (CatalogFile)entry;
 			long remaining = 0L;
@@ -244,18 +248,18 @@ namespace Adapters
 			{
 				remaining = (long)maxLength;
 			}
-			lock (this.GetStream())
+			lock (this.Disk())
 			{
 				for (int j = 0; j < file.dataFork.extents.Length; j++)
 				{
-					long position = file.dataFork.extents[j].startBlock * this.volumeHeader.blockSize + this.PartitionOffset();
-					this.GetStream().Seek(position);
+					long position = file.dataFork.extents[j].startBlock * this.volumeHeader.blockSize + this.Offset();
+					this.Disk().Seek(position);
 					long count = file.dataFork.extents[j].blockCount * this.volumeHeader.blockSize;
 					if (count > remaining)
 					{
 						count = remaining;
 					}
-					this.GetStream().CopyTo(output, count);
+					this.Disk().CopyTo(output, count);
 					remaining -= count;
 					if (remaining <= 0L)
 					{
@@ -266,7 +270,7 @@ namespace Adapters
 			output.Flush();
 		}
 
-		public override long GetDataOffset(Record entry)
+		public override long GetFileSize(Record entry)
 		{
 			if (!(entry is CatalogFile))
 			{
@@ -277,10 +281,10 @@ namespace Adapters
 			{
 				return 0L;
 			}
-			return this.PartitionOffset() + file.dataFork.extents[0].startBlock * this.volumeHeader.blockSize;
+			return this.Offset() + file.dataFork.extents[0].startBlock * this.volumeHeader.blockSize;
 		}
 
-		public override bool HasResourceFork(Record entry)
+		public override bool SupportsFile(Record entry)
 		{
 			if (!(entry is CatalogFile))
 			{
@@ -290,35 +294,35 @@ namespace Adapters
 			return file.dataFork.extents != null && file.dataFork.extents.Length >= 2 && file.dataFork.extents[1].startBlock > 0L;
 		}
 
-		public override long GetTotalSize()
+		public override long GetSize()
 		{
 			return this.volumeHeader.blockSize * this.volumeHeader.totalBlocks;
 		}
 
-		public override bool IsFolder(Record entry)
+		public override bool Accepts(Record entry)
 		{
 			return entry is CatalogFolder;
 		}
 
-		public override void WriteVolumeInfo(MetadataSink sink)
+		public override void WriteProperties(MetadataSink sink)
 		{
-			base.WriteVolumeInfo(sink);
+			base.WriteProperties(sink);
 			this.volumeHeader.WriteHeaderInfo(sink);
 			this.catalogTree.header.WriteHeaderInfo(sink);
 		}
 
-		public override void WriteEntryInfo(Record entry, MetadataSink sink)
+		public override void WriteFileProperties(Record entry, MetadataSink sink)
 		{
 			CatalogRecord2 record = (CatalogRecord2)entry;
-			sink.Add(StringTable.CachedText583(), record.Created.ToString());
-			sink.Add(StringTable.CachedText584(), record.Modified.ToString());
-			sink.Add(StringTable.CachedText2142(), record.Accessed.ToString());
-			sink.Add(StringTable.CachedText2456(), Utilities.FromMacEpochSeconds((ulong)record.accessDate).ToString());
-			sink.Add(StringTable.CachedText585(), Utilities.FromMacEpochSeconds((ulong)record.Checksum).ToString());
-			sink.Add(StringTable.CachedText555(), UnixFileBase.FormatPermissions((int)record.bsdInfo.fileMode) + StringTable.CachedText8() + Convert.ToString(record.bsdInfo.fileMode & 511, 8) + StringTable.CachedText9(), (long)record.bsdInfo.fileMode, true);
-			sink.Add(StringTable.CachedText2457(), (long)record.bsdInfo.ownerId, true);
-			sink.Add(StringTable.CachedText2458(), (long)record.bsdInfo.groupId, true);
-			sink.Add(StringTable.CachedText2459(), string.Concat(new string[]
+			sink.Add3(StringTable.CachedText583(), record.Created.ToString());
+			sink.Add3(StringTable.CachedText584(), record.Modified.ToString());
+			sink.Add3(StringTable.CachedText2142(), record.Accessed.ToString());
+			sink.Add3(StringTable.CachedText2456(), Utilities.FromMacEpochSeconds((ulong)record.accessDate).ToString());
+			sink.Add3(StringTable.CachedText585(), Utilities.FromMacEpochSeconds((ulong)record.Checksum).ToString());
+			sink.Add2(StringTable.CachedText555(), UnixFileBase.FormatPermissions((int)record.bsdInfo.fileMode) + StringTable.CachedText8() + Convert.ToString(record.bsdInfo.fileMode & 511, 8) + StringTable.CachedText9(), (long)record.bsdInfo.fileMode, true);
+			sink.Add4(StringTable.CachedText2457(), (long)record.bsdInfo.ownerId, true);
+			sink.Add4(StringTable.CachedText2458(), (long)record.bsdInfo.groupId, true);
+			sink.Add3(StringTable.CachedText2459(), string.Concat(new string[]
 			{
 				StringTable.CachedText2460(),
 				record.folderInfo.location.Width.ToString(),
@@ -326,7 +330,7 @@ namespace Adapters
 				record.folderInfo.location.Height.ToString(),
 				StringTable.CachedText9()
 			}));
-			sink.Add(StringTable.CachedText2461(), string.Concat(new string[]
+			sink.Add3(StringTable.CachedText2461(), string.Concat(new string[]
 			{
 				StringTable.CachedText2460(),
 				record.folderInfo.windowBounds.Left.ToString(),
@@ -338,10 +342,10 @@ namespace Adapters
 				record.folderInfo.windowBounds.Bottom.ToString(),
 				StringTable.CachedText9()
 			}));
-			sink.Add(StringTable.CachedText2463(), (long)record.folderInfo.finderFlags, true);
-			sink.Add(StringTable.CachedText2464(), (long)record.extendedFolderInfo.extendedFlags, true);
-			sink.Add(StringTable.CachedText2465(), (long)record.extendedFolderInfo.putAwayFolderId, true);
-			sink.Add(StringTable.CachedText2459(), string.Concat(new string[]
+			sink.Add4(StringTable.CachedText2463(), (long)record.folderInfo.finderFlags, true);
+			sink.Add4(StringTable.CachedText2464(), (long)record.extendedFolderInfo.extendedFlags, true);
+			sink.Add4(StringTable.CachedText2465(), (long)record.extendedFolderInfo.putAwayFolderId, true);
+			sink.Add3(StringTable.CachedText2459(), string.Concat(new string[]
 			{
 				StringTable.CachedText2460(),
 				record.extendedFolderInfo.scrollPosition.Width.ToString(),
@@ -349,7 +353,7 @@ namespace Adapters
 				record.extendedFolderInfo.scrollPosition.Height.ToString(),
 				StringTable.CachedText9()
 			}));
-			sink.Add(StringTable.CachedText2466(), (long)record.StartCluster, true);
+			sink.Add4(StringTable.CachedText2466(), (long)record.StartCluster, true);
 		}
 	}
 }

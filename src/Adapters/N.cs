@@ -17,71 +17,75 @@ namespace Adapters {
         public ObjectHeader[] groupDescriptors;   //Contains block group descriptors. Useful when we want to skip to the next group
         private FileSystemBase.CompletedHandler completedHandlers;
         private FileSystemBase.ProgressHandler progressHandlers;
-        public FileEntry rootEntry;       //Root dir
+        public App.Records.FileEntry rootEntry;       //Root dir
         private byte[] inodeBuffer;   //Holds a single raw inode
         // Length of an inode is in superBlock
 
         private List<InodeRecord> inodeCache;      //inode cache
         private const int MaxInodeCache = 0xFFFF; //Max size of inode cache
 
-        public override void AddCompletedHandler(FileSystemBase.CompletedHandler handler)
+        public override event FileSystemBase.CompletedHandler FileFound
         {
-            FileSystemBase.CompletedHandler a, a2;
-            a2 = this.completedHandlers;
-            do
+            add
             {
-                a = a2;
-                a2 = Interlocked.CompareExchange(ref this.completedHandlers, (FileSystemBase.CompletedHandler)Delegate.Combine(a, handler), a);
+                FileSystemBase.CompletedHandler a, a2;
+                a2 = this.completedHandlers;
+                do
+                {
+                    a = a2;
+                    a2 = Interlocked.CompareExchange(ref this.completedHandlers, (FileSystemBase.CompletedHandler)Delegate.Combine(a, value), a);
+                }
+                while ((object)a2 != (object)a);
             }
-            while ((object)a2 != (object)a);
+            remove
+            {
+                FileSystemBase.CompletedHandler a, a2;
+                a2 = this.completedHandlers;
+                do
+                {
+                    a = a2;
+                    a2 = Interlocked.CompareExchange(ref this.completedHandlers, (FileSystemBase.CompletedHandler)Delegate.Remove(a, value), a);
+                }
+                while ((object)a2 != (object)a);
+            }
         }
 
-        public override void RemoveCompletedHandler(FileSystemBase.CompletedHandler handler)
+        public override event FileSystemBase.ProgressHandler Progress
         {
-            FileSystemBase.CompletedHandler a, a2;
-            a2 = this.completedHandlers;
-            do
+            add
             {
-                a = a2;
-                a2 = Interlocked.CompareExchange(ref this.completedHandlers, (FileSystemBase.CompletedHandler)Delegate.Remove(a, handler), a);
+                FileSystemBase.ProgressHandler a, a2;
+                a2 = this.progressHandlers;
+                do
+                {
+                    a = a2;
+                    a2 = Interlocked.CompareExchange(ref this.progressHandlers, (FileSystemBase.ProgressHandler)Delegate.Combine(a, value), a);
+                }
+                while ((object)a2 != (object)a);
             }
-            while ((object)a2 != (object)a);
-        }
-
-        public override void AddProgressHandler(FileSystemBase.ProgressHandler handler)
-        {
-            FileSystemBase.ProgressHandler a, a2;
-            a2 = this.progressHandlers;
-            do
+            remove
             {
-                a = a2;
-                a2 = Interlocked.CompareExchange(ref this.progressHandlers, (FileSystemBase.ProgressHandler)Delegate.Combine(a, handler), a);
+                FileSystemBase.ProgressHandler a, a2;
+                a2 = this.progressHandlers;
+                do
+                {
+                    a = a2;
+                    a2 = Interlocked.CompareExchange(ref this.progressHandlers, (FileSystemBase.ProgressHandler)Delegate.Remove(a, value), a);
+                }
+                while ((object)a2 != (object)a);
             }
-            while ((object)a2 != (object)a);
-        }
-
-        public override void RemoveProgressHandler(FileSystemBase.ProgressHandler handler)
-        {
-            FileSystemBase.ProgressHandler a, a2;
-            a2 = this.progressHandlers;
-            do
-            {
-                a = a2;
-                a2 = Interlocked.CompareExchange(ref this.progressHandlers, (FileSystemBase.ProgressHandler)Delegate.Remove(a, handler), a);
-            }
-            while ((object)a2 != (object)a);
         }
 
 
         public Ext4Volume(DiskStream valet, long baseOff) : base(valet, baseOff) {
-            ((FileSystemBase)this).A(ObriRa.PartitionType.ext4);
+            this.PartitionKind(ObriRa.PartitionType.ext4);
 
 
             lock (valet) {
                 this.superBlock = this.ReadSuperblock(0);
 
-                this.aio = this.superBlock.GetVolumeName();
-                ((FileSystemBase)this).a((int)superBlock.ChunkSize);
+                this.Label = this.superBlock.GetVolumeName();
+                this.Index((int)superBlock.ChunkSize);
 
 
                 //Load our cache
@@ -94,9 +98,9 @@ namespace Adapters {
                 byte[] minicacheTemp = new byte[(this.superBlock.EntryCount > 32 ? this.superBlock.EntryCount : 32)]; //We should never get one smaller than 32 bytes. Ext4 standard says so
                 //Either way, we need the space
                 if (superBlock.ChunkSize > 2048) {
-                    valet.Seek((long)(this.D() + this.superBlock.ChunkSize));
+                    valet.Seek((long)(this.Offset() + this.superBlock.ChunkSize));
                 } else {
-                    valet.Seek((long)(this.D() + 2048));
+                    valet.Seek((long)(this.Offset() + 2048));
                 }
                 for (int i = 0; i < bgcount; i++) {
                     valet.Read(minicacheTemp, 0, minicacheTemp.Length);
@@ -111,7 +115,7 @@ namespace Adapters {
             
         }
         
-        public override System.Collections.Generic.List<Record> GetEntries()
+        public override System.Collections.Generic.List<Record> ListFiles()
         {
             //Load the root directory
             this.ReadDirectoryEntries(rootEntry);
@@ -123,12 +127,12 @@ namespace Adapters {
             return rootEntry.Children;
         }
 
-        public override void LoadChildren(Record n)
+        public override void OnFileFound(Record n)
         {
-            this.ReadDirectoryEntries((FileEntry)n);
+            this.ReadDirectoryEntries((App.Records.FileEntry)n);
         }
 
-        public override long GetCapacity()
+        public override long GetSize()
         {
             return (long)(superBlock.UsedBytes * superBlock.ChunkSize);
         }
@@ -138,18 +142,18 @@ namespace Adapters {
             return FromUnixTime((uint)inode);
         }
 
-        public FileEntry FromUnixTime(uint inode)
+        public App.Records.FileEntry FromUnixTime(uint inode)
         {
-            FileEntry newN = new FileEntry(this);
+            App.Records.FileEntry newN = new App.Records.FileEntry(this);
             newN.Inode = LoadBlock((long)inode);
             this.ReadDirectoryEntries(newN);
             return newN;
         }
 
-        public void ReadDirectoryEntries(FileEntry node)
+        public void ReadDirectoryEntries(App.Records.FileEntry node)
         {
             //Make sure file exists and has extents
-            if (node.Inode.Extents == null || node.Inode.Extents.Count == 0 || !this.IsDirectoryNode((Record)node)) {
+            if (node.Inode.Extents == null || node.Inode.Extents.Count == 0 || !this.Accepts((Record)node)) {
                 return;
             }
             node.Children = new List<Record>();
@@ -170,7 +174,7 @@ namespace Adapters {
 
             byte[] contents = new byte[totalLen];
             int indexer;
-            lock (d()) {
+            lock (this.Disk()) {
                 indexer = 0;
                 foreach (Extent2 s in node.Inode.Extents) {
                     long extentBytes = (long)(s.Length * superBlock.ChunkSize);
@@ -178,8 +182,8 @@ namespace Adapters {
                     if (count <= 0) {
                         break;
                     }
-                    this.d().Seek((long)(GetBlockOffset((long)s.StartBlock)));
-                    this.d().Read(contents, indexer, count);
+                    this.Disk().Seek((long)(GetBlockOffset((long)s.StartBlock)));
+                    this.Disk().Read(contents, indexer, count);
                     indexer += count;
                 } //end foreach
             }
@@ -219,7 +223,7 @@ namespace Adapters {
                     break;
                 }
 
-                FileEntry f = new FileEntry(this);
+                App.Records.FileEntry f = new App.Records.FileEntry(this);
                 f.Inode = LoadBlock((long)inode);           //Attach the inode to the nodes name
 
 
@@ -247,7 +251,7 @@ namespace Adapters {
             }
 
             //Fill in sizes and timestamps
-            foreach (FileEntry r in node.Children) {
+            foreach (App.Records.FileEntry r in node.Children) {
                 r.ParentId = (long)r.Inode.CompressedSize;
                 r.Accessed = r.Inode.Accessed;
                 r.Created = r.Inode.Modified;
@@ -259,21 +263,21 @@ namespace Adapters {
         private VolumeSuperblock ReadSuperblock(int index){
             byte[] bin;
             VolumeSuperblock bN;
-            lock (this.d()) {
+            lock (this.Disk()) {
                 bin = new byte[1024];
 
                 //For the superblock, it's the ONLY way
                 if (index == 0) {
-                    this.d().Seek((long)(this.D() + 1024));
-                    this.d().Read(bin, 0, 1024);
+                    this.Disk().Seek((long)(this.Offset() + 1024));
+                    this.Disk().Read(bin, 0, 1024);
                     return new VolumeSuperblock(bin, 0);
                 }
                 //for everything else.....
 
                 long seek = (long)(superBlock.ClusterSize * superBlock.ChunkSize * index);
 
-                this.d().Seek((long)(this.D() + seek));
-                this.d().Read(bin, 0, 1024);
+                this.Disk().Seek((long)(this.Offset() + seek));
+                this.Disk().Read(bin, 0, 1024);
 
                 bN = new VolumeSuperblock(bin, 0);
             } //end lock
@@ -309,9 +313,9 @@ namespace Adapters {
                 Utilities.WriteLog(StringTable.Yi() + finder.Inode.ToString(StringTable.CachedText38()));
                 return null;
             }
-            lock (this.d()) {
-                this.d().Seek((long)pos);
-                this.d().Read(inodeBuffer, 0, (int)superBlock.MountCount);
+            lock (this.Disk()) {
+                this.Disk().Seek((long)pos);
+                this.Disk().Read(inodeBuffer, 0, (int)superBlock.MountCount);
             }
             md = new InodeRecord((long)finder.Inode, inodeBuffer, 0, this);
 
@@ -339,17 +343,17 @@ namespace Adapters {
         }
 
         public long GetBlockOffset(long block) {
-            return this.D() + block * superBlock.ChunkSize;
+            return this.Offset() + block * superBlock.ChunkSize;
         }
 
         public void ReadBlockInto(long block, byte[] d, int dOff) {
-            lock (this.d()) {
-                this.d().Seek((long)(this.GetBlockOffset(block)));
-                this.d().Read(d, dOff, (int)superBlock.ChunkSize);
+            lock (this.Disk()) {
+                this.Disk().Seek((long)(this.GetBlockOffset(block)));
+                this.Disk().Read(d, dOff, (int)superBlock.ChunkSize);
             } //end lock
         }
 
-        public string ReadEntryText(FileEntry node)
+        public string ReadEntryText(App.Records.FileEntry node)
         {
             if (!UnixFileBase.IsSymbolicLink(node.Inode)) {
                 return StringTable.CachedText15();
@@ -367,23 +371,23 @@ namespace Adapters {
             return Encoding.UTF8.GetString(node.Inode.InlineData, 0, node.Inode.InlineData.Length).Replace(StringTable.CachedText22(), StringTable.CachedText15()).Trim();
         }
 
-        public override void LoadTree()
+        public override void Reset()
         {
             this.progressHandlers(StringTable.CachedText15(), 0, ProgressStage.Started);
             try {
-                G();
+                ClearFiles();
                 rootEntry.Label = StringTable.CachedText15();
                 this.TraverseDirectory(rootEntry, 0);
                 
             } catch (Exception e) {
                 Utilities.WriteLog(StringTable.YJ() + e.Message);
             }
-            this.completedHandlers(this.g());
+            this.completedHandlers(this.Files());
 
             this.progressHandlers(StringTable.CachedText15(), 100, ProgressStage.Finished);
         }
 
-        private void TraverseDirectory(FileEntry stick, int depth) {
+        private void TraverseDirectory(App.Records.FileEntry stick, int depth) {
             if (stick.Children == null) {
                 return;
             }
@@ -394,11 +398,11 @@ namespace Adapters {
             }
 
             for (int i = 0; i < stick.Children.Count; i++) {
-                FileEntry adj = (FileEntry)stick.Children[i];
+                App.Records.FileEntry adj = (App.Records.FileEntry)stick.Children[i];
                 adj.Label = stick.Label + stick.Name + Utilities.PathSeparator;
 
                 //Descend into directories, register everything else
-                if (this.IsDirectoryNode((Record)adj))
+                if (this.Accepts((Record)adj))
                 {
                     if(progressHandlers != null)
                     {
@@ -411,14 +415,14 @@ namespace Adapters {
                     this.ReadDirectoryEntries(adj);
                     this.TraverseDirectory(adj, depth + 1);
                 }else{
-                    this.E(adj);
+                    this.AddMatchingFile(adj);
                 }
             }
         }
 
         /// Shoves us file contents from an inode directly into an output stream
-        public override void ReadContent(Record node, Stream outputStream, ulong maxSize) {
-            FileEntry i = (FileEntry)node;
+        public override void Extract(Record node, Stream outputStream, ulong maxSize) {
+            App.Records.FileEntry i = (App.Records.FileEntry)node;
 
             //Inline string was processed
             if (i.Inode.InlineData != null) {
@@ -447,11 +451,11 @@ namespace Adapters {
                 remain = (long)maxSize;
             }
 
-            lock (this.d()) {
+            lock (this.Disk()) {
                 for (int n = 0; n < i.Inode.Extents.Count; n++) {
 
                     long seekPos = (long)this.GetBlockOffset(i.Inode.Extents[n].StartBlock);
-                    this.d().Seek(seekPos);
+                    this.Disk().Seek(seekPos);
                     long nr;
                     nr = (long)(i.Inode.Extents[n].Length * this.superBlock.ChunkSize);
                     
@@ -460,7 +464,7 @@ namespace Adapters {
                     if(nr > remain) {
                         nr = remain;
                     }
-                    this.d().CopyTo(outputStream, nr);
+                    this.Disk().CopyTo(outputStream, nr);
 
                     /////
                     //Test to see if we're done. Ignore null sectors at the tail end of a cluster.
@@ -476,22 +480,22 @@ namespace Adapters {
         }
 
         //Uses our extents tree on a per-file basis
-        public override long GetDataOffset(Record node)
+        public override long GetFileSize(Record node)
         {
-            FileEntry b = (FileEntry)node;
+            App.Records.FileEntry b = (App.Records.FileEntry)node;
             if (b.Inode.Extents != null && b.Inode.Extents.Count > 0) {
                 return ((long)(this.GetBlockOffset(b.Inode.Extents[0].StartBlock)));
             }
             return this.GetBlockAddress((long)b.Inode.Size);
         }
         /// Fragmented if it spans more than one extent
-        public override bool IsFragmented(Record node)
+        public override bool SupportsFile(Record node)
         {
-            FileEntry b = (FileEntry)node;
+            App.Records.FileEntry b = (App.Records.FileEntry)node;
             return b.Inode.Extents != null && b.Inode.Extents.Count > 1;
         }
 
-        public override string GetPath(Record node)
+        public override string Describe(Record node)
         {
             return node.Label;
         }
@@ -503,9 +507,9 @@ namespace Adapters {
             superBlock.WriteTo(sink);
         }
 
-        public override void WriteEntryProperties(Record node, MetadataSink sink)
+        public override void WriteFileProperties(Record node, MetadataSink sink)
         {
-            FileEntry e = (FileEntry)node;
+            App.Records.FileEntry e = (App.Records.FileEntry)node;
             if (e != null) {
                 e.WriteSize(sink);
             }
@@ -513,7 +517,7 @@ namespace Adapters {
                 InodeRecord.Serialize(e.Inode, sink);
 
                 //Block group that holds the inode
-                sink.A(StringTable.Yj(), (long)this.GetGroupIndex(e.Inode.Size), true);
+                sink.Add4(StringTable.Yj(), (long)this.GetGroupIndex(e.Inode.Size), true);
             }
         }
 

@@ -25,9 +25,9 @@ namespace Adapters
 
 		public ulong Size;
 
-		public d KindA;
+		public ObjectType KindA;
 
-		public d KindB;
+		public ObjectType KindB;
 
 		public ushort Reserved;
 
@@ -44,11 +44,11 @@ namespace Adapters
 			checked { num += 8; }
 			// Raw 16-bit values are cast straight to the enum. Values with no named member still
 			// display as their number.
-			KindA = (d)Utilities.ToLittleEndian16(BitConverter.ToUInt16(data, num));
+			KindA = (ObjectType)Utilities.ToLittleEndian16(BitConverter.ToUInt16(data, num));
 			checked { num += 2; }
 			Reserved = Utilities.ToLittleEndian16(BitConverter.ToUInt16(data, num));
 			checked { num += 2; }
-			KindB = (d)Utilities.ToLittleEndian16(BitConverter.ToUInt16(data, num));
+			KindB = (ObjectType)Utilities.ToLittleEndian16(BitConverter.ToUInt16(data, num));
 			checked { num += 2; }
 		}
 
@@ -58,11 +58,11 @@ namespace Adapters
 		/// </summary>
 		public virtual void Serialize(MetadataSink sink)
 		{
-			sink.A(StringTable.YK(), (long)ParentId2, true);
-			sink.A(StringTable.Yk(), (long)Size, true);
-			sink.A(StringTable.YL(), KindA.ToString());
-			sink.A(StringTable.Yl(), (long)Reserved, true);
-			sink.A(StringTable.YM(), KindB.ToString());
+			sink.Add4(StringTable.YK(), (long)ParentId2, true);
+			sink.Add4(StringTable.Yk(), (long)Size, true);
+			sink.Add3(StringTable.YL(), KindA.ToString());
+			sink.Add4(StringTable.Yl(), (long)Reserved, true);
+			sink.Add3(StringTable.YM(), KindB.ToString());
 		}
 	}
 }

@@ -12,7 +12,7 @@ namespace Adapters {
     public byte recoveryFlags;
     public const int DefaultSize = 32;
     public string DisplayName = StringTable.CachedText15();
-    public InfoKind ExtendedInfo = InfoKind.Default;
+    public EntryType ExtendedInfo = EntryType.Invalid;
     public long fileSize;
     public byte[] contentBuffer;
     public bool isDeleted;

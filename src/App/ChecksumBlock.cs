@@ -28,10 +28,10 @@ namespace App
 
 		public void Serialize(string prefix, MetadataSink _metaDataMap)
 		{
-			_metaDataMap.Add(prefix + StringTable.Word0Tag(), (long)this.Word0, true);
-			_metaDataMap.Add(prefix + StringTable.Word1Tag(), (long)this.Word1, true);
-			_metaDataMap.Add(prefix + StringTable.Word2Tag(), (long)this.Word2, true);
-			_metaDataMap.Add(prefix + StringTable.Word3Tag(), (long)this.Word3, true);
+			_metaDataMap.Add4(prefix + StringTable.Word0Tag(), (long)this.Word0, true);
+			_metaDataMap.Add4(prefix + StringTable.Word1Tag(), (long)this.Word1, true);
+			_metaDataMap.Add4(prefix + StringTable.Word2Tag(), (long)this.Word2, true);
+			_metaDataMap.Add4(prefix + StringTable.Word3Tag(), (long)this.Word3, true);
 		}
 	}
 

@@ -34,9 +34,9 @@ namespace App
 
 		public void Write(string prefix, MetadataSink sink)
 		{
-			sink.A(prefix + StringTable.Gu(), Name);
-			sink.A(prefix + StringTable.GV(), Date.ToString());
-			sink.A(prefix + StringTable.Gv(), (long)Stamp, true);
+			sink.Add3(prefix + StringTable.Gu(), Name);
+			sink.Add3(prefix + StringTable.GV(), Date.ToString());
+			sink.Add4(prefix + StringTable.Gv(), (long)Stamp, true);
 		}
 	}
 }

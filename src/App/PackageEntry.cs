@@ -10,7 +10,7 @@ public class PackageEntry
 {
 	public const int EntrySize = 40;
 
-	public d Kind;
+	public ObjectType Kind;
 
 	public ushort Reserved;
 
@@ -31,7 +31,7 @@ public class PackageEntry
 		// Unlike RecordBase, this reads from the given start, so callers pass the exact entry
 		// position.
 		int num = start;
-		Kind = (d)global::Core.Utilities.ToLittleEndian16(BitConverter.ToUInt16(data, num));
+		Kind = (ObjectType)global::Core.Utilities.ToLittleEndian16(BitConverter.ToUInt16(data, num));
 		checked { num += 2; }
 		Reserved = global::Core.Utilities.ToLittleEndian16(BitConverter.ToUInt16(data, num));
 		checked { num += 2; }

@@ -49,12 +49,12 @@ namespace App
 		/// </summary>
 		public void Write(string prefix, MetadataSink sink)
 		{
-			sink.A(prefix + StringTable.GW(), (long)Index, true);
-			sink.A(prefix + StringTable.Gw(), (long)Count, true);
-			sink.A(prefix + StringTable.GX(), (long)First, true);
-			sink.A(prefix + StringTable.Gx(), (long)Last, true);
-			sink.A(prefix + StringTable.GY(), (long)Total, true);
-			sink.A(prefix + StringTable.Gy(), (long)Attributes, true);
+			sink.Add4(prefix + StringTable.GW(), (long)Index, true);
+			sink.Add4(prefix + StringTable.Gw(), (long)Count, true);
+			sink.Add4(prefix + StringTable.GX(), (long)First, true);
+			sink.Add4(prefix + StringTable.Gx(), (long)Last, true);
+			sink.Add4(prefix + StringTable.GY(), (long)Total, true);
+			sink.Add4(prefix + StringTable.Gy(), (long)Attributes, true);
 		}
 	}
 }

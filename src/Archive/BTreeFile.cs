@@ -47,7 +47,7 @@ namespace Archive
 				return node;
 			}
 
-			lock (fileSystem.GetStream())
+			lock (fileSystem.Disk())
 			{
 				long position = 0L;
 				long remaining = (long)nodeIndex * this.header.nodeSize;
@@ -67,9 +67,9 @@ namespace Archive
 					}
 				}
 				
-				fileSystem.GetStream().Seek(position);
+				fileSystem.Disk().Seek(position);
 				
-				fileSystem.GetStream().Read(this.buffer, 0, this.header.nodeSize);
+				fileSystem.Disk().Read(this.buffer, 0, this.header.nodeSize);
 			}
 
 			node = new BTreeNode(fileSystem, nodeIndex, this.buffer, 0, this.header.nodeSize);

@@ -45,15 +45,15 @@ namespace Archive {
     }
 
     public void FillProperties(MetadataSink sink) {
-      sink.Add(StringTable.TreeDepthText(), (long)treeDepth, true);
-      sink.Add(StringTable.RootNodeText(), (long)rootNode, true);
-      sink.Add(StringTable.RecordCountText(), (long)recordCount, true);
-      sink.Add(StringTable.FirstLeafNodeText(), (long)firstLeafNode, true);
-      sink.Add(StringTable.LastLeafNodeText(), (long)lastLeafNode, true);
-      sink.Add(StringTable.NodeSizeText(), (long)nodeSize, true);
-      sink.Add(StringTable.MaxKeyLengthText(), (long)maxKeyLength, true);
-      sink.Add(StringTable.TotalNodesText(), (long)totalNodeCount, true);
-      sink.Add(StringTable.FreeNodesText(), freeNodeCount, true);
+      sink.Add4(StringTable.TreeDepthText(), (long)treeDepth, true);
+      sink.Add4(StringTable.RootNodeText(), (long)rootNode, true);
+      sink.Add4(StringTable.RecordCountText(), (long)recordCount, true);
+      sink.Add4(StringTable.FirstLeafNodeText(), (long)firstLeafNode, true);
+      sink.Add4(StringTable.LastLeafNodeText(), (long)lastLeafNode, true);
+      sink.Add4(StringTable.NodeSizeText(), (long)nodeSize, true);
+      sink.Add4(StringTable.MaxKeyLengthText(), (long)maxKeyLength, true);
+      sink.Add4(StringTable.TotalNodesText(), (long)totalNodeCount, true);
+      sink.Add4(StringTable.FreeNodesText(), freeNodeCount, true);
     }
   }
 }

@@ -69,19 +69,19 @@ namespace Archive
 
 		public void WriteHeaderInfo(MetadataSink sink)
 		{
-			sink.Add(StringTable.CachedText597(), (long)this.treeDepth, true);
-			sink.Add(StringTable.CachedText598(), this.rootNode, true);
-			sink.Add(StringTable.CachedText599(), this.leafRecords, true);
-			sink.Add(StringTable.CachedText600(), this.firstLeafNode, true);
-			sink.Add(StringTable.CachedText601(), this.lastLeafNode, true);
-			sink.Add(StringTable.CachedText602(), (long)this.nodeSize, true);
-			sink.Add(StringTable.CachedText603(), (long)this.maxKeyLength, true);
-			sink.Add(StringTable.CachedText604(), (long)this.totalNodes, true);
-			sink.Add(StringTable.CachedText605(), this.freeNodes, true);
-			sink.Add(StringTable.CachedText606(), this.clumpSize, true);
-			sink.Add(StringTable.CachedText607(), (long)this.btreeType, true);
-			sink.Add(StringTable.CachedText608(), (long)this.keyCompareType, true);
-			sink.Add(StringTable.CachedText609(), this.attributes, true);
+			sink.Add4(StringTable.CachedText597(), (long)this.treeDepth, true);
+			sink.Add4(StringTable.CachedText598(), this.rootNode, true);
+			sink.Add4(StringTable.CachedText599(), this.leafRecords, true);
+			sink.Add4(StringTable.CachedText600(), this.firstLeafNode, true);
+			sink.Add4(StringTable.CachedText601(), this.lastLeafNode, true);
+			sink.Add4(StringTable.CachedText602(), (long)this.nodeSize, true);
+			sink.Add4(StringTable.CachedText603(), (long)this.maxKeyLength, true);
+			sink.Add4(StringTable.CachedText604(), (long)this.totalNodes, true);
+			sink.Add4(StringTable.CachedText605(), this.freeNodes, true);
+			sink.Add4(StringTable.CachedText606(), this.clumpSize, true);
+			sink.Add4(StringTable.CachedText607(), (long)this.btreeType, true);
+			sink.Add4(StringTable.CachedText608(), (long)this.keyCompareType, true);
+			sink.Add4(StringTable.CachedText609(), this.attributes, true);
 		}
 	}
 }

@@ -46,7 +46,7 @@ namespace Archive {
         nodeCache.Add(node);
         return node;
       }
-      lock (partition.GetDiskStream()) {
+      lock (partition.Disk()) {
         long position = 0L;
         // Maps the node index to a byte offset inside the catalog's three extents. If the offset
         // lies beyond all three, the position stays 0.
@@ -62,8 +62,8 @@ namespace Archive {
           }
           remaining -= extentLength;
         }
-        partition.GetDiskStream().Seek(position);
-        partition.GetDiskStream().Read(nodeBuffer, 0, Header.nodeSize);
+        partition.Disk().Seek(position);
+        partition.Disk().Read(nodeBuffer, 0, Header.nodeSize);
       }
       // Parsed while the lock is no longer held, even though nodeBuffer is shared between calls.
       node = new TreeNode(partition, index, nodeBuffer, 0, Header.nodeSize);

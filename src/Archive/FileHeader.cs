@@ -162,20 +162,20 @@ namespace Archive
 
     public void WriteTo (MetadataSink sink)
     {
-      sink.Add (StringTable.FirstCodeLabel (), FirstCode);
-      sink.Add (StringTable.SecondCodeLabel (), SecondCode);
-      sink.Add (StringTable.CreatedLabel (), Created.ToString ());
-      sink.Add (StringTable.PayloadSizeLabel (), PayloadSize, true);
-      sink.Add (StringTable.RecordCountLabel (), RecordCount, true);
-      sink.Add (StringTable.FieldWidthLabel (), FieldWidth, true);
-      sink.Add (StringTable.FlagBLabel (), FlagB, true);
-      sink.Add (StringTable.KindLabel (), Kind, true);
-      sink.Add (StringTable.RevisionLabel (), Revision, true);
-      sink.Add (StringTable.ModeLabel (), Mode, true);
-      sink.Add (StringTable.VariantLabel (), Variant, true);
-      sink.Add (StringTable.DataLengthLabel (), DataLength, true);
-      sink.Add (StringTable.SpacingLabel (), Spacing, true);
-      sink.Add (StringTable.MarkerLabel (), Marker, true);
+      sink.Add3 (StringTable.FirstCodeLabel (), FirstCode);
+      sink.Add3 (StringTable.SecondCodeLabel (), SecondCode);
+      sink.Add3 (StringTable.CreatedLabel (), Created.ToString ());
+      sink.Add4 (StringTable.PayloadSizeLabel (), PayloadSize, true);
+      sink.Add4 (StringTable.RecordCountLabel (), RecordCount, true);
+      sink.Add4 (StringTable.FieldWidthLabel (), FieldWidth, true);
+      sink.Add4 (StringTable.FlagBLabel (), FlagB, true);
+      sink.Add4 (StringTable.KindLabel (), Kind, true);
+      sink.Add4 (StringTable.RevisionLabel (), Revision, true);
+      sink.Add4 (StringTable.ModeLabel (), Mode, true);
+      sink.Add4 (StringTable.VariantLabel (), Variant, true);
+      sink.Add4 (StringTable.DataLengthLabel (), DataLength, true);
+      sink.Add4 (StringTable.SpacingLabel (), Spacing, true);
+      sink.Add4 (StringTable.MarkerLabel (), Marker, true);
     }
   }
 }

@@ -8,22 +8,22 @@ namespace Archive
 {
     class FileRecord2
     {
-        public I recordKind;
+        public AttributeType recordKind;
         public bool isValid = true;
         public int linkCount;
         public uint recordNumber;
         public string name = StringTable.h();
         public byte[] residentData;
         public int dataOffset;
-        public List<g> dataRuns;
+        public List<ClusterRun> dataRuns;
         public long dataLength;
         public int clusterSize;
         public FileRecord2(byte[] array, int offset)
         {
             var position = offset;
-            recordKind = (I)Utilities.ToLittleEndian32(BitConverter.ToUInt32(array, position));
+            recordKind = (AttributeType)Utilities.ToLittleEndian32(BitConverter.ToUInt32(array, position));
             position += 4;
-            if (recordKind == (I)(-1))
+            if (recordKind == (AttributeType)(-1))
             {
                 isValid = false;
                 return;
@@ -95,7 +95,7 @@ namespace Archive
                 position += 8;
 
                 position = offset + runsOffset;
-                dataRuns = new List<g>();
+                dataRuns = new List<ClusterRun>();
 
                 var header = array[position];
                 position++;
@@ -103,8 +103,8 @@ namespace Archive
                 long previousCluster = 0L;
                 while (header != 0)
                 {
-                    var run = default(g);
-                    run.A = false;
+                    var run = default(ClusterRun);
+                    run.IsResident = false;
                     var lengthBytes = header & 15;
                     var offsetBytes = (header & 240) >> 4;
 
@@ -115,7 +115,7 @@ namespace Archive
                     {
                         var value = array[position];
                         position++;
-                        run.bml |= (long)((ulong)value << 8 * index);
+                        run.Length |= (long)((ulong)value << 8 * index);
                     }
 
                     long delta = 0L;
@@ -134,12 +134,12 @@ namespace Archive
                             delta |= ~((1L << offsetBytes * 8) - 1L);
                         }
 
-                        run.a = previousCluster + delta;
-                        previousCluster = run.a;
+                        run.Start = previousCluster + delta;
+                        previousCluster = run.Start;
                     }
                     else
                     {
-                        run.a = -1L;
+                        run.Start = -1L;
                     }
                     dataRuns.Add(run);
                     header = array[position];

@@ -32,10 +32,10 @@ namespace Archive
 		public void WriteFields(String prefix, MetadataSink _metaDataMap)
 		{
 			Header.Serialize(prefix + StringTable.HeaderTag(), _metaDataMap);
-			_metaDataMap.Add(prefix + StringTable.TypeTag(), (long)Type, true);
-			_metaDataMap.Add(prefix + StringTable.SubtypeTag(), (long)Subtype, true);
-			_metaDataMap.Add(prefix + StringTable.OidTag(), (long)Oid, true);
-			_metaDataMap.Add(prefix + StringTable.XidTag(), (long)Xid, true);
+			_metaDataMap.Add4(prefix + StringTable.TypeTag(), (long)Type, true);
+			_metaDataMap.Add4(prefix + StringTable.SubtypeTag(), (long)Subtype, true);
+			_metaDataMap.Add4(prefix + StringTable.OidTag(), (long)Oid, true);
+			_metaDataMap.Add4(prefix + StringTable.XidTag(), (long)Xid, true);
 		}
 	}
 }

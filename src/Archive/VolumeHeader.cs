@@ -115,20 +115,20 @@ namespace Archive {
     }
 
     public void FillProperties(MetadataSink sink) {
-      sink.Add(StringTable.AttributesText(), (long)attributes, true);
-      sink.Add(StringTable.CreatedText(), createdDate.ToString());
-      sink.Add(StringTable.ModifiedText(), modifiedDate.ToString());
-      sink.Add(StringTable.BackupDateText(), backupDate.ToString());
-      sink.Add(StringTable.FileCountText(), fileCount, true);
-      sink.Add(StringTable.FolderCountText(), folderCount, true);
-      sink.Add(StringTable.AllocationBlockSizeText(), allocationBlockSize, true);
-      sink.Add(StringTable.AllocationBlockCountText(), allocationBlockCount, true);
-      sink.Add(StringTable.FreeBlocksText(), freeBlocks, true);
-      sink.Add(StringTable.NextCatalogNodeIdText(), nextCatalogNodeId, true);
-      sink.Add(StringTable.FreeBlockCountText(), freeBlockCount, true);
-      sink.Add(StringTable.ClumpSizeText(), clumpSize, true);
-      sink.Add(StringTable.NextFileIdText(), nextFileId, true);
-      sink.Add(StringTable.WriteCountText(), writeCount, true);
+      sink.Add4(StringTable.AttributesText(), (long)attributes, true);
+      sink.Add3(StringTable.CreatedText(), createdDate.ToString());
+      sink.Add3(StringTable.ModifiedText(), modifiedDate.ToString());
+      sink.Add3(StringTable.BackupDateText(), backupDate.ToString());
+      sink.Add4(StringTable.FileCountText(), fileCount, true);
+      sink.Add4(StringTable.FolderCountText(), folderCount, true);
+      sink.Add4(StringTable.AllocationBlockSizeText(), allocationBlockSize, true);
+      sink.Add4(StringTable.AllocationBlockCountText(), allocationBlockCount, true);
+      sink.Add4(StringTable.FreeBlocksText(), freeBlocks, true);
+      sink.Add4(StringTable.NextCatalogNodeIdText(), nextCatalogNodeId, true);
+      sink.Add4(StringTable.FreeBlockCountText(), freeBlockCount, true);
+      sink.Add4(StringTable.ClumpSizeText(), clumpSize, true);
+      sink.Add4(StringTable.NextFileIdText(), nextFileId, true);
+      sink.Add4(StringTable.WriteCountText(), writeCount, true);
     }
   }
 }

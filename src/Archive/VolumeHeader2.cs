@@ -119,25 +119,25 @@ namespace Archive
 
 		public void WriteHeaderInfo(MetadataSink sink)
 		{
-			sink.Add(StringTable.CachedText579(), (long)this.version, true);
-			sink.Add(StringTable.CachedText580(), (long)this.attributes, true);
-			sink.Add(StringTable.CachedText581(), this.lastMountedVersion);
-			sink.Add(StringTable.CachedText582(), (long)this.journalInfoBlock, true);
-			sink.Add(StringTable.CachedText583(), this.createDate.ToString());
-			sink.Add(StringTable.CachedText584(), this.modifyDate.ToString());
-			sink.Add(StringTable.CachedText585(), this.backupDate.ToString());
-			sink.Add(StringTable.CachedText586(), this.checkedDate.ToString());
-			sink.Add(StringTable.CachedText587(), (long)this.fileCount, true);
-			sink.Add(StringTable.CachedText588(), (long)this.folderCount, true);
-			sink.Add(StringTable.CachedText589(), this.blockSize, true);
-			sink.Add(StringTable.CachedText565(), this.totalBlocks, true);
-			sink.Add(StringTable.CachedText590(), (long)this.freeBlocks, true);
-			sink.Add(StringTable.CachedText591(), (long)this.nextAllocation, true);
-			sink.Add(StringTable.CachedText592(), (long)this.resourceClumpSize, true);
-			sink.Add(StringTable.CachedText593(), (long)this.dataClumpSize, true);
-			sink.Add(StringTable.CachedText594(), (long)this.nextCatalogId, true);
-			sink.Add(StringTable.CachedText595(), (long)this.writeCount, true);
-			sink.Add(StringTable.CachedText596(), (long)this.encodingsBitmap, true);
+			sink.Add4(StringTable.CachedText579(), (long)this.version, true);
+			sink.Add4(StringTable.CachedText580(), (long)this.attributes, true);
+			sink.Add3(StringTable.CachedText581(), this.lastMountedVersion);
+			sink.Add4(StringTable.CachedText582(), (long)this.journalInfoBlock, true);
+			sink.Add3(StringTable.CachedText583(), this.createDate.ToString());
+			sink.Add3(StringTable.CachedText584(), this.modifyDate.ToString());
+			sink.Add3(StringTable.CachedText585(), this.backupDate.ToString());
+			sink.Add3(StringTable.CachedText586(), this.checkedDate.ToString());
+			sink.Add4(StringTable.CachedText587(), (long)this.fileCount, true);
+			sink.Add4(StringTable.CachedText588(), (long)this.folderCount, true);
+			sink.Add4(StringTable.CachedText589(), this.blockSize, true);
+			sink.Add4(StringTable.CachedText565(), this.totalBlocks, true);
+			sink.Add4(StringTable.CachedText590(), (long)this.freeBlocks, true);
+			sink.Add4(StringTable.CachedText591(), (long)this.nextAllocation, true);
+			sink.Add4(StringTable.CachedText592(), (long)this.resourceClumpSize, true);
+			sink.Add4(StringTable.CachedText593(), (long)this.dataClumpSize, true);
+			sink.Add4(StringTable.CachedText594(), (long)this.nextCatalogId, true);
+			sink.Add4(StringTable.CachedText595(), (long)this.writeCount, true);
+			sink.Add4(StringTable.CachedText596(), (long)this.encodingsBitmap, true);
 		}
 	}
 }

@@ -76,18 +76,18 @@ namespace Core
 
         private static List<Carver> CreateCarvers()
         {
-            var carvers = new List<Carver>() {new FormatHandlers.JpegHandler(), new FormatHandlers.GenericHandler1(),
-                new FormatHandlers.GifCarver(), new FileFormats.GenericFormat1(), new FormatHandlers.GenericHandler2(), new FileFormats.OleDocumentFormat(), new App.Forms.ZipArchiveFormat(), new FormatHandlers.RiffMediaHandler(),
-                new FormatHandlers.MidiFileHandler(), new App.Forms.TiffImageFormat(), new FormatHandlers.FujiRawHandler(), new FormatHandlers.GenericHandler3(),
-                new FormatHandlers.BackupFormatHandler(), new FormatHandlers.GenericHandler4(), new App.Forms.XmlParser(), new FormatHandlers.RtfHandler(), new App.Forms.WordPerfectParser(), new FormatHandlers.AccessDatabaseHandler(),
-                new FileFormats.FlvCarver(), new FormatHandlers.IconFormatHandler(), new FileFormats.GenericFormat2(), new FormatHandlers.MediaFileCarver(), new FormatHandlers.IsoImageHandler(), new FormatHandlers.RarArchiveHandler(), new FormatHandlers.OutlookStoreHandler(),
+            var carvers = new List<Carver>() {new FormatHandlers.JpegHandler(), new FormatHandlers.PngCarver(),
+                new FormatHandlers.GifCarver(), new FileFormats.BmpCarver(), new FileFormats.OleDocumentFormat(), new App.Forms.ZipArchiveFormat(), new FormatHandlers.RiffMediaHandler(),
+                new FormatHandlers.MidiFileHandler(), new App.Forms.TiffImageFormat(), new FormatHandlers.FujiRawHandler(), new FormatHandlers.PsdCarver(),
+                new FormatHandlers.BackupFormatHandler(), new FormatHandlers.PdfCarver(), new App.Forms.XmlParser(), new FormatHandlers.RtfHandler(), new App.Forms.WordPerfectParser(), new FormatHandlers.AccessDatabaseHandler(),
+                new FileFormats.FlvCarver(), new FormatHandlers.IconFormatHandler(), new FileFormats.AsfCarver(), new FormatHandlers.MediaFileCarver(), new FormatHandlers.IsoImageHandler(), new FormatHandlers.RarArchiveHandler(), new FormatHandlers.OutlookStoreHandler(),
                 new FileFormats.ArchiveHeaderFormat(), new FileFormats.IconResourceExtractor(), new FormatHandlers.StuffItHandler(), new FormatHandlers.SunRasterHandler(), new FormatHandlers.ContactSheetHandler(), new FormatHandlers.HtmlFormatHandler(), new FormatHandlers.GzipFormatHandler(),
-                new FileFormats.DwgDrawing(), new FileFormats.SectionedText(), new FormatHandlers.RealMediaHandler(), new FileFormats.MatroskaFile(), new FormatHandlers.GenericHandler5(), new FormatHandlers.GenericHandler6(), new FileFormats.GenericFormat3(), new FileFormats.GenericFormat4(),
-                new FormatHandlers.SzddHandler(), new FormatHandlers.DocumentHeaderHandler(), new FormatHandlers.PalmDocumentHandler(), new FormatHandlers.GenericHandler7(), new FileFormats.FlacCarver(), new FormatHandlers.GenericHandler8(), new FileFormats.GenericFormat5(), new FormatHandlers.IffFormatHandler(),
-                new App.Forms.DocumentSignatureParser(), new FileFormats.ScanningFormat(), new App.Forms.MetafileParser(), new FormatHandlers.MovieAtomHandler(), new FileFormats.FixedHeaderFormat(), new FormatHandlers.GenericHandler9(),
-                new FileFormats.BlockChainFormat(), new FileFormats.JavaClassHandler(), new App.Forms.TrueTypeFontParser(), new FormatHandlers.GenericHandler10(), new FileFormats.PictureHandler(), new FormatHandlers.GenericHandler11(), new FormatHandlers.PictureCatalogHandler(), new FormatHandlers.GenericHandler12(),
-                new FileFormats.ElfBinary(), new FileFormats.ScannedStreamFormat(), new FileFormats.GenericFormat6(), new App.Forms.VCardParser(), new FormatHandlers.LightFieldPictureHandler(), new FormatHandlers.SqliteHandler(), new FileFormats.ListHostControl(), new FileFormats.GenericFormat7(),
-                new FileFormats.FlifCarver(), new FileFormats.EnCaseEvidence(), new FormatHandlers.TextHeaderHandler(), new FormatHandlers.LucamHandler(), new FileFormats.FitsExtractor(), new FileFormats.GenericFormat8(), new FileFormats.VideoTsIfo(), new FormatHandlers.GenericHandler13(),
+                new FileFormats.DwgDrawing(), new FileFormats.SectionedText(), new FormatHandlers.RealMediaHandler(), new FileFormats.MatroskaFile(), new FileFormats.CabCarver(), new FileFormats.ChmCarver(),
+                new FormatHandlers.SzddHandler(), new FormatHandlers.DocumentHeaderHandler(), new FormatHandlers.PalmDocumentHandler(), new FileFormats.FlacCarver(), new FileFormats.AuCarver(), new FormatHandlers.IffFormatHandler(),
+                new App.Forms.DocumentSignatureParser(), new FileFormats.ScanningFormat(), new App.Forms.MetafileParser(), new FormatHandlers.MovieAtomHandler(), new FileFormats.FixedHeaderFormat(),
+                new FileFormats.BlockChainFormat(), new FileFormats.JavaClassHandler(), new App.Forms.TrueTypeFontParser(), new FileFormats.PictureHandler(), new FormatHandlers.PnmCarver(), new FormatHandlers.PictureCatalogHandler(),
+                new FileFormats.ElfBinary(), new FileFormats.ScannedStreamFormat(), new FileFormats.RiffCarver(), new App.Forms.VCardParser(), new FormatHandlers.LightFieldPictureHandler(), new FormatHandlers.SqliteHandler(), new FileFormats.ListHostControl(), new FileFormats.BpgCarver(),
+                new FileFormats.FlifCarver(), new FileFormats.EnCaseEvidence(), new FormatHandlers.TextHeaderHandler(), new FormatHandlers.LucamHandler(), new FileFormats.FitsExtractor(), new FileFormats.BlendCarver(), new FileFormats.VideoTsIfo(),
             };
 
             // The carver built from signature data is added only if that data defines at least one

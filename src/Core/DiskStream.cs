@@ -133,7 +133,7 @@ namespace Core
                     Utilities.WriteLog(StringTable.CachedText116());
                     // Size sources are tried from richest to simplest. Each later step runs only
                     // while Length is still zero.
-                    if (NativeMethods2.DeviceIoControl(handle, NativeMethods2.IoControlCode.DiskGetDriveGeometryEx, IntPtr.Zero, 0, request, Marshal.SizeOf(geometryEx), ref returned, IntPtr.Zero) == true)
+                    if (NativeMethods2.DeviceIoControl(handle, NativeMethods2.IoControlCode.Disk00A0, IntPtr.Zero, 0, request, Marshal.SizeOf(geometryEx), ref returned, IntPtr.Zero) == true)
                     {
                         geometryEx = (NativeMethods2.ExtendedInfo)Marshal.PtrToStructure(request, geometryEx.GetType());
 
@@ -176,7 +176,7 @@ namespace Core
                 if (this.Length() == 0)
                 {
                     Utilities.WriteLog(StringTable.CachedText120());
-                    if (NativeMethods2.DeviceIoControl(handle, NativeMethods2.IoControlCode.DiskGetDriveGeometry, IntPtr.Zero, 0, request, Marshal.SizeOf(geometry), ref returned, IntPtr.Zero) == true)
+                    if (NativeMethods2.DeviceIoControl(handle, NativeMethods2.IoControlCode.Disk0000, IntPtr.Zero, 0, request, Marshal.SizeOf(geometry), ref returned, IntPtr.Zero) == true)
                     {
                         geometry = (NativeMethods2.VolumeInfo)Marshal.PtrToStructure(request, geometry.GetType());
 
@@ -1025,15 +1025,7 @@ namespace Core
             {
                 try
                 {
-                    stream = new FileDiskStream(path, sectorSize);
-                }
-                catch { }
-            }
-            if (stream == null)
-            {
-                try
-                {
-                    stream = new VolumeDiskStream(path, sectorSize);
+                    stream = new BlockImageReader(path, sectorSize);
                 }
                 catch { }
             }
@@ -1049,7 +1041,7 @@ namespace Core
             {
                 try
                 {
-                    stream = new ScsiDiskStream(path, sectorSize);
+                    stream = new DeflateImageReader(path, sectorSize);
                 }
                 catch { }
             }

@@ -44,6 +44,8 @@ namespace Core
     public enum EntryState
     {
         Live,
-        Recovered
+        Recovered,
+        // A volume entry not marked deleted (Visible false), set by SearchIndex.QueueEntries.
+        Existing
     }
 }

@@ -196,7 +196,7 @@ namespace Core
       {
         item.Sequence = level;
         target.Add(item);
-        if (item.Children != null && item.Children.Count > 0 && item.IsExpanded())
+        if (item.Children != null && item.Children.Count > 0 && item.Pinned)
         {
           // This is an expanded item with children, recurse!
           FlattenItems(target, item.Children, level + 1);
@@ -301,7 +301,7 @@ namespace Core
       e.Item.Tag = item;
 
       // Add the size.
-      e.Item.SubItems.Add(kind == ItemKind.Branch || kind == ItemKind.Leaf ? StringTable.CachedText15() : Utilities.FormatSecondsRounded(item.Size));
+      e.Item.SubItems.Add(kind == ItemKind.Branch || kind == ItemKind.Leaf ? StringTable.CachedText15() : Utilities.FormatSecondsRounded(item.ParentId));
 
       // Add the remaining columns.
       e.Item.SubItems.Add(item.Modified.ToString());
@@ -352,7 +352,7 @@ namespace Core
     #region Helper methods
     private void ExpandItem(Record item)
     {
-      if (item.Sink.CanExpand(item))
+      if (item.Sink.Accepts(item))
       {
         // Only for first time expanding.
         if (item.Children == null || item.Children.Count == 0)
@@ -368,7 +368,7 @@ namespace Core
           // Perform the read.
           try
           {
-            item.Sink.LoadChildren(item);
+            item.Sink.OnFileFound(item);
             loaded = true;
           }
           catch (Exception ex)
@@ -386,14 +386,14 @@ namespace Core
             foreach (Record child in item.Children)
             {
               // If the parent is checked, check the child.
-              child.SetChecked(item.IsChecked());
+              child.Enabled = item.Enabled;
             }
             SortItems(item.Children);
           }
         }
 
         // Toggle the visibility of the child items and invalidate the list.
-        item.SetExpanded(!item.IsExpanded());
+        item.Pinned = !item.Pinned;
 
         if (item.Children.Count > 0)
         {
@@ -438,7 +438,7 @@ namespace Core
       else if (kind == ItemKind.Branch)
       {
         // Expanded or closed.
-        image = item.IsExpanded() ? listView.SmallImageList.Images[StringTable.CachedText361()] : listView.SmallImageList.Images[StringTable.CachedText360()];
+        image = item.Pinned ? listView.SmallImageList.Images[StringTable.CachedText361()] : listView.SmallImageList.Images[StringTable.CachedText360()];
       }
       else if (kind == ItemKind.Leaf)
       {
@@ -460,7 +460,7 @@ namespace Core
       // Does the user want to see check boxes?
       if (CheckBoxes)
       {
-        CheckBoxRenderer.DrawCheckBox(e.Graphics, new Point(x + e.Bounds.X + item.Sequence * IndentWidth, e.Bounds.Y + 2), item.IsChecked() ? CheckBoxState.CheckedNormal : CheckBoxState.UncheckedNormal);
+        CheckBoxRenderer.DrawCheckBox(e.Graphics, new Point(x + e.Bounds.X + item.Sequence * IndentWidth, e.Bounds.Y + 2), item.Enabled ? CheckBoxState.CheckedNormal : CheckBoxState.UncheckedNormal);
 
         // Move the image to the right.
         x += iconWidth;
@@ -564,14 +564,14 @@ namespace Core
     // Checks or unchecks an entry and all its sub entries.
     private void ToggleCheck(Record item)
     {
-      SetCheckedRecursive(item, !item.IsChecked());
+      SetCheckedRecursive(item, !item.Enabled);
 
       // Redraw.
       listView.Invalidate();
     }
     private void SetCheckedRecursive(Record item, bool value)
     {
-      item.SetChecked(value);
+      item.Enabled = value;
       if (item.Children != null)
       {
         foreach (Record child in item.Children)
@@ -610,9 +610,9 @@ namespace Core
       {
         if (!sortDescending)
         {
-          return first.Size.CompareTo(second.Size);
+          return first.ParentId.CompareTo(second.ParentId);
         }
-        return second.Size.CompareTo(first.Size);
+        return second.ParentId.CompareTo(first.ParentId);
       }
       else if (sortColumn == SortColumn.Modified)
       {

@@ -568,7 +568,7 @@ namespace Core
             }
             else // quickly look for filenames ending in these extensions
             {
-                string[] parts = record.FileName.Split(new char[] { '.' });
+                string[] parts = record.Name.Split(new char[] { '.' });
                 if (parts.Length > 1)
                 {
                     string extension = parts[parts.Length - 1].ToLower();

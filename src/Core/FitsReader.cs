@@ -56,7 +56,7 @@ namespace Core
 							name_value[0] = name_value[0].Trim();
 							name_value[1] = name_value[1].Trim();
 
-							settingsX.AddListFilter(name_value[0], name_value[1]);
+							settingsX.Add3(name_value[0], name_value[1]);
 							try
 							{
 								if (name_value[0] == StringTable.ED()) Int32.TryParse(name_value[1], out naxis);

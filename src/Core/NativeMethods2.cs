@@ -52,7 +52,7 @@ namespace Core
 		/// Win32 CreateFile returns -1, not zero, on failure, so handles must be compared against
 		/// this value rather than IntPtr.Zero.
 		/// </summary>
-		public static nint InvalidHandle = new nint(-1);
+		public static nint InvalidHandle = new IntPtr(-1);
 
 		/// <summary>
 		/// Pack = 8 with byte fields followed by a uint places Total at offset 4, so the struct is

@@ -29,17 +29,17 @@ namespace Core {
    lock(pending) {
     foreach(global::App.Record record in records) {
      record.Name=Utilities.SanitizeFileName(record.Name);
-     record.Sink.A(record);
+     record.Sink.OnFileFound(record);
      if(record.Label.StartsWith(Utilities.PathSeparator.ToString())) {
       record.Label=record.Label.Substring(1);
      }
      if(record.Label.EndsWith(Utilities.PathSeparator.ToString()))record.Label=record.Label.Substring(0,record.Label.Length-1);
      global::App.Record target=record;
-     string prefix=record.Sink.E();
+     string prefix=record.Sink.GetLabel();
      char separator=Path.DirectorySeparatorChar;
      target.Label=prefix+separator.ToString()+record.Label;
-     record.Id=record.Sink.B(record);
-     if(!record.Visible)record.State=global::Core.d.C;
+     record.Id=record.Sink.GetFileSize(record);
+     if(!record.Visible)record.State=global::Core.EntryState.Existing;
      pending.Add(record);
     }
    }
@@ -75,7 +75,7 @@ namespace Core {
         string extension=parts.Length==0?App.Resources.StringTable.CachedText15():parts[parts.Length-1].ToLower();
         if(record.Owner!=null&&extension==record.Owner.Name().ToLower()) {
          duplicate=true;
-         if(current.Visible)current.State=global::Core.d.B;
+         if(current.Visible)current.State=global::Core.EntryState.Recovered;
         }
         if(duplicate||current.Parent==null)break;
         current=current.Parent;
@@ -136,13 +136,13 @@ namespace Core {
        }
        if(filter.UsePathFilter&&current.Sink!=null) {
         if(filter.PathCaseSensitive) {
-         if(!current.Sink.A(current).Contains(filter.PathFilterText))continue;
-        }else if(!current.Sink.A(current).ToLower().Contains(filter.PathFilterText.ToLower()))continue;
+         if(!current.Sink.Describe(current).Contains(filter.PathFilterText))continue;
+        }else if(!current.Sink.Describe(current).ToLower().Contains(filter.PathFilterText.ToLower()))continue;
        }
        // Size limits are compared against ParentId, the same field the size sort uses.
        if(filter.UseMinSize&&current.ParentId<filter.MinSize)continue;
        if(filter.UseMaxSize&&current.ParentId>filter.MaxSize)continue;
-       if(filter.RequireVolumeMatch&&current.Sink!=null&&!current.Sink.A(current).ToLower().Contains(App.Resources.StringTable.CachedText42()))continue;
+       if(filter.RequireVolumeMatch&&current.Sink!=null&&!current.Sink.Describe(current).ToLower().Contains(App.Resources.StringTable.CachedText42()))continue;
        // With a null format list every record passing the other filters is kept; with an empty
        // list none are.
        if(formats==null) {
@@ -204,7 +204,7 @@ namespace Core {
     DirectoryNode fileNode=new DirectoryNode();
     fileNode.Entry=record;
     DirectoryNode folder=null;
-    string path=record.Sink!=null?record.Sink.A(record):record.Label;
+    string path=record.Sink!=null?record.Sink.Describe(record):record.Label;
     folders.TryGetValue(path,out folder);
     if(folder==null) {
      string[]segments=path.Split(Path.DirectorySeparatorChar);
@@ -256,7 +256,7 @@ namespace Core {
    DirectoryNode fileNode=new DirectoryNode();
    fileNode.Entry=record;
    DirectoryNode folder=null;
-   string[]segments=(record.Sink!=null?record.Sink.A(record):record.Label).Split(Path.DirectorySeparatorChar);
+   string[]segments=(record.Sink!=null?record.Sink.Describe(record):record.Label).Split(Path.DirectorySeparatorChar);
    for(int segment=0;segment<segments.Length;segment++) {
     if(segments[segment]!=App.Resources.StringTable.CachedText15()) {
      DirectoryNode child=folder==null?root.FindChild(segments[segment]):folder.FindChild(segments[segment]);
@@ -353,8 +353,8 @@ namespace Core {
      if(!ascending)return right.Modified.CompareTo(left.Modified);
      return left.Modified.CompareTo(right.Modified);
     }else if(mode==5) {
-     if(!ascending)return right.Sink.A(right).CompareTo(left.Sink.A(left));
-     return left.Sink.A(left).CompareTo(right.Sink.A(right));
+     if(!ascending)return right.Sink.Describe(right).CompareTo(left.Sink.Describe(left));
+     return left.Sink.Describe(left).CompareTo(right.Sink.Describe(right));
     }
     return 0;
    }

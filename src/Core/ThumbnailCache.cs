@@ -254,7 +254,7 @@ namespace Core
 							{
 								using (MemoryStream stream = new MemoryStream())
 								{
-									(completion.Context.CurrentEntry as Record).Sink.A(completion.Context.CurrentEntry as Record, stream, (ulong)((long)this.disk.SectorSize()));
+									(completion.Context.CurrentEntry as Record).Sink.Extract(completion.Context.CurrentEntry as Record, stream, (ulong)((long)this.disk.SectorSize()));
 									byte[] header = new byte[this.disk.SectorSize()];
 									// Reads at most one sector for detection, or fewer bytes when
 									// the entry's ParentId is smaller than a sector.
@@ -273,7 +273,7 @@ namespace Core
 									if (carver != null)
 									{
 										stream.Seek(0L, SeekOrigin.Begin);
-										(completion.Context.CurrentEntry as Record).Sink.A(completion.Context.CurrentEntry as Record, stream, 20000000uL);
+										(completion.Context.CurrentEntry as Record).Sink.Extract(completion.Context.CurrentEntry as Record, stream, 20000000uL);
 										stream.Seek(0L, SeekOrigin.Begin);
 										carver.Extract(stream, ref image, ref text, ref status, new MetadataSink(), true);
 									}

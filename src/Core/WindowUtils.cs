@@ -80,10 +80,10 @@ namespace Core
             for (int ad = 0; ad < aa.Columns.Count; ad++) aa.Columns[ad].Width = (int)(aa.Columns[ad].Width * ac);
         }
 
-        public static void ScaleGridColumns(RecordListPanel aa, System.Windows.Forms.ContainerControl ab)
+        public static void ScaleGridColumns(FileListView aa, System.Windows.Forms.ContainerControl ab)
         {
             float ac = GetDpiScale(ab);
-            for (int ad = 0; ad < aa.GetListView().Columns.Count; ad++) aa.GetListView().Columns[ad].Width = (int)(aa.GetListView().Columns[ad].Width * ac);
+            for (int ad = 0; ad < aa.ListControl().Columns.Count; ad++) aa.ListControl().Columns[ad].Width = (int)(aa.ListControl().Columns[ad].Width * ac);
         }
 
         public static int ScaleIconSize(int aa, System.Windows.Forms.ContainerControl ab)
@@ -147,9 +147,9 @@ namespace Core
                 ((TrackBar)aa).RightToLeftLayout = ab;
             else if (aa is Ribbon)
                 ((Ribbon)aa).RightToLeft = ab ? RightToLeft.Yes : RightToLeft.No;
-            // The recursion stops at RecordListPanel, so its child controls keep their own layout
+            // The recursion stops at FileListView, so its child controls keep their own layout
             // direction.
-            if (aa is RecordListPanel) return;
+            if (aa is FileListView) return;
             if (aa.Controls.Count > 0) foreach (var c in aa.Controls) ApplyRightToLeftRecursive((Control)c, ab);
         }
 
@@ -436,9 +436,9 @@ namespace Core
                     cb.WriteLine(StringTable.CachedText378() + DateTime.Now.ToString());
                     cb.WriteLine(StringTable.CachedText379());
                     cb.WriteLine(StringTable.CachedText380());
-                    cb.WriteLine(StringTable.CachedText381() + aa[0].Sink.GetDisk().Label());
-                    cb.WriteLine(StringTable.CachedText382() + aa[0].Sink.GetDisk().Length().ToString());
-                    cb.WriteLine(StringTable.CachedText383() + aa[0].Sink.GetDisk().SectorCount().ToString());
+                    cb.WriteLine(StringTable.CachedText381() + aa[0].Sink.Disk().Label());
+                    cb.WriteLine(StringTable.CachedText382() + aa[0].Sink.Disk().Length().ToString());
+                    cb.WriteLine(StringTable.CachedText383() + aa[0].Sink.Disk().SectorCount().ToString());
                     cb.WriteLine(StringTable.CachedText379());
                     string vt = StringTable.CachedText384();
                     cb.WriteLine(vt);
@@ -449,7 +449,7 @@ namespace Core
                         vt += c.Modified.ToString() + StringTable.CachedText385();
                         vt += c.Accessed.ToString() + StringTable.CachedText385();
                         vt += c.Label + StringTable.CachedText385();
-                        vt += c.Sink.GetDetails(c).ToString();
+                        vt += c.Sink.GetFileSize(c).ToString();
                         cb.WriteLine(vt);
                     }
                     cb.Flush();

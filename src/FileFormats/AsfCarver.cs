@@ -34,8 +34,8 @@ namespace FileFormats
         public AsfCarver()
         {
             // add file types supported by this wrapper
-            Formats.Add(new FormatDefinition(this, ObriRa.Formats.FormatType.AudioVideo, true, StringTable.CachedText933(), StringTable.CachedText952()));
-            Formats.Add(new FormatDefinition(this, ObriRa.Formats.FormatType.AudioVideo, true, StringTable.CachedText953(), StringTable.CachedText954()));
+            Formats().Add(new FormatDefinition(this, ObriRa.Formats.FormatType.AudioVideo, true, StringTable.CachedText933(), StringTable.CachedText952()));
+            Formats().Add(new FormatDefinition(this, ObriRa.Formats.FormatType.AudioVideo, true, StringTable.CachedText953(), StringTable.CachedText954()));
         }
 
         /// <summary>
@@ -77,14 +77,14 @@ namespace FileFormats
                     }
                     else
                     {
-                        format = Formats[1];
+                        format = Formats()[1];
                     }
                 }
                 catch (Exception ex)
                 {
                     // A failed examination is logged and any format already set is kept, so a
                     // damaged header can still count as a match.
-                    Utilities.WriteLog(string.Format(StringTable.CachedText955(), Formats[0].Name, offset.ToString(), ex.Message));
+                    Utilities.WriteLog(string.Format(StringTable.CachedText955(), Formats()[0].Name(), offset.ToString(), ex.Message));
                 }
             }
             return format;
@@ -221,14 +221,14 @@ namespace FileFormats
                         // unit as DateTime ticks, so adding the two gives the date. An
                         // out-of-range value throws and is ignored.
                         dateCreated = new DateTime(new DateTime(1601, 1, 1).Ticks + timeCreated);
-                        attribs.AddAttribute(Localizer.Translate(StringTable.CachedText956()), dateCreated.ToString());
+                        attribs.Add3(Localizer.Translate(StringTable.CachedText956()), dateCreated.ToString());
                     }
                     catch
                     {
                     }
 
 
-                    attribs.AddAttribute(Localizer.Translate(StringTable.CachedText957()), realFileSize.ToString());
+                    attribs.Add3(Localizer.Translate(StringTable.CachedText957()), realFileSize.ToString());
                     // Turns 100-ns units into whole seconds, then splits them into hours, minutes
                     // and seconds. For example, 36,650,000,000 units is 3665 s, shown as 1, 1, 5
                     // in the three parts.
@@ -238,7 +238,7 @@ namespace FileFormats
                     playDurationString = (playDuration % 60).ToString(StringTable.CachedText166()) + StringTable.CachedText16() + playDurationString;
                     playDuration /= 60; // hours
                     playDurationString = (playDuration).ToString(StringTable.CachedText166()) + StringTable.CachedText16() + playDurationString;
-                    attribs.AddAttribute(Localizer.Translate(StringTable.CachedText958()), playDurationString);
+                    attribs.Add3(Localizer.Translate(StringTable.CachedText958()), playDurationString);
 
                     // Skips any bytes past the fixed 104, so the next read lands on the next
                     // object header.
@@ -297,13 +297,13 @@ namespace FileFormats
 
                     // should be "Title"
                     string title1 = Utilities.TruncateAtNull(Encoding.Unicode.GetString(Carver.SharedBuffer, 0, read1)).Trim();
-                    attribs.AddAttribute(Localizer.Translate(StringTable.CachedText959()), title1);
+                    attribs.Add3(Localizer.Translate(StringTable.CachedText959()), title1);
                     offset += i1;
 
                     int read2 = ReadIntoSharedBuffer(readFileObject, i2);
 
                     string val = Utilities.TruncateAtNull(Encoding.Unicode.GetString(Carver.SharedBuffer, 0, read2)).Trim();
-                    attribs.AddAttribute(Localizer.Translate(StringTable.CachedText960()), val);
+                    attribs.Add3(Localizer.Translate(StringTable.CachedText960()), val);
                     offset += i2;
 
                     // The title becomes "second field + separator + first field", or just the
@@ -319,16 +319,16 @@ namespace FileFormats
 
 
                     int read3 = ReadIntoSharedBuffer(readFileObject, i3);
-                    attribs.AddAttribute(Localizer.Translate(StringTable.CachedText961()), Encoding.Unicode.GetString(Carver.SharedBuffer, 0, read3).Trim());
+                    attribs.Add3(Localizer.Translate(StringTable.CachedText961()), Encoding.Unicode.GetString(Carver.SharedBuffer, 0, read3).Trim());
                     offset += i3;
 
 
                     int read4 = ReadIntoSharedBuffer(readFileObject, i4);
-                    attribs.AddAttribute(Localizer.Translate(StringTable.CachedText962()), Encoding.Unicode.GetString(Carver.SharedBuffer, 0, read4).Trim());
+                    attribs.Add3(Localizer.Translate(StringTable.CachedText962()), Encoding.Unicode.GetString(Carver.SharedBuffer, 0, read4).Trim());
                     offset += i4;
 
                     int read5 = ReadIntoSharedBuffer(readFileObject, i5);
-                    attribs.AddAttribute(Localizer.Translate(StringTable.CachedText963()), Encoding.Unicode.GetString(Carver.SharedBuffer, 0, read5).Trim());
+                    attribs.Add3(Localizer.Translate(StringTable.CachedText963()), Encoding.Unicode.GetString(Carver.SharedBuffer, 0, read5).Trim());
                     offset += i5;
 
                     // offset now equals 34 plus the five string lengths, so the seek lands exactly
@@ -393,7 +393,7 @@ namespace FileFormats
                             {
                                 val = val.Substring(0, index);
                             }
-                            attribs.AddAttribute(name, val);
+                            attribs.Add3(name, val);
                         }
                         else if (name == StringTable.CachedText964() && nameType == 1 && optimizeForThumbnails)
                         {
@@ -433,11 +433,11 @@ namespace FileFormats
             // With neither, format stays as passed in.
             if (containsVideo)
             {
-                format = Formats[1];
+                format = Formats()[1];
             }
             else if (containsAudio)
             {
-                format = Formats[0];
+                format = Formats()[0];
             }
 
             if (quickMode)

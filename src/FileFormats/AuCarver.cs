@@ -15,7 +15,7 @@ namespace FileFormats
     {
         public AuCarver()
         {
-            Formats.Add(new FormatDefinition(this, ObriRa.Formats.FormatType.AudioVideo, true, StringTable.CachedText966(), StringTable.CachedText967()));
+            Formats().Add(new FormatDefinition(this, ObriRa.Formats.FormatType.AudioVideo, true, StringTable.CachedText966(), StringTable.CachedText967()));
         }
 
         public override FormatDefinition Detect(byte[] data, DiskStream f, long offset)
@@ -24,7 +24,7 @@ namespace FileFormats
             if (data[0] == 0x2E && data[1] == 0x73 && data[2] == 0x6E && data[3] == 0x64 &&
                     data[4] == 0x00 && data[5] == 0x00)
             {
-                format = Formats[0];
+                format = Formats()[0];
             }
             return format;
         }
@@ -169,10 +169,10 @@ namespace FileFormats
             uint streamsCount = Utilities.ToBigEndian32(BitConverter.ToUInt32(Carver.SharedBuffer, offset));
             offset += 4;
 
-            attribs.AddAttribute(Localizer.Translate(StringTable.CachedText990()), streamsCount.ToString());
-            attribs.AddAttribute(Localizer.Translate(StringTable.CachedText991()), framesTotal.ToString());
+            attribs.Add3(Localizer.Translate(StringTable.CachedText990()), streamsCount.ToString());
+            attribs.Add3(Localizer.Translate(StringTable.CachedText991()), framesTotal.ToString());
             // The word at offset 12 is read as the codec code that is passed to ToVkCodec.
-            attribs.AddAttribute(StringTable.CachedText898(), ToVkCodec((int)flags));
+            attribs.Add3(StringTable.CachedText898(), ToVkCodec((int)flags));
         }
     }
 }

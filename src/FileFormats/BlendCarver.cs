@@ -19,7 +19,7 @@ namespace FileFormats
         public BlendCarver()
         {
             // add file types supported by this wrapper
-            Formats.Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Other, true, StringTable.CachedText936(), StringTable.CachedText1002()));
+            Formats().Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Other, true, StringTable.CachedText936(), StringTable.CachedText1002()));
         }
 
         public override FormatDefinition Detect(byte[] data, DiskStream f, long offset)
@@ -31,7 +31,7 @@ namespace FileFormats
                 {
                     if (data[8] == 0x76 || data[8] == 0x56)
                     {
-                        format = Formats[0];
+                        format = Formats()[0];
                     }
                 }
             }

@@ -15,7 +15,7 @@ namespace FileFormats
     {
         public BmpCarver()
         {
-            Formats.Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Pictures, true, StringTable.CachedText936(), StringTable.CachedText1003()));
+            Formats().Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Pictures, true, StringTable.CachedText936(), StringTable.CachedText1003()));
         }
 
         public override FormatDefinition Detect(byte[] data, DiskStream d, long offset)
@@ -23,7 +23,7 @@ namespace FileFormats
             FormatDefinition format = null;
             if (data[0] == 66 && data[1] == 77 && data[6] == 0 && data[8] == 0)
             {
-                format = Formats[0];
+                format = Formats()[0];
             }
             return format;
         }
@@ -40,9 +40,9 @@ namespace FileFormats
                 ms.Seek(0, SeekOrigin.Begin);
                 thumbnail = new Bitmap(ms);
             }
-            attribs.AddAttribute(Localizer.Translate(StringTable.CachedText938()), thumbnail.Width.ToString());
-            attribs.AddAttribute(Localizer.Translate(StringTable.CachedText939()), thumbnail.Height.ToString());
-            attribs.AddAttribute(Localizer.Translate(StringTable.CachedText1004()), thumbnail.PixelFormat.ToString());
+            attribs.Add3(Localizer.Translate(StringTable.CachedText938()), thumbnail.Width.ToString());
+            attribs.Add3(Localizer.Translate(StringTable.CachedText939()), thumbnail.Height.ToString());
+            attribs.Add3(Localizer.Translate(StringTable.CachedText1004()), thumbnail.PixelFormat.ToString());
         }
 
         public override void Carve(DiskStream disk, RecordSnapshot record)

@@ -17,7 +17,7 @@ namespace FileFormats
 
         public BpgCarver()
         {
-            Formats.Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Pictures, true, StringTable.CachedText936(), StringTable.CachedText1005()));
+            Formats().Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Pictures, true, StringTable.CachedText936(), StringTable.CachedText1005()));
         }
 
         public override FormatDefinition Detect(byte[] data, DiskStream f, long offset)
@@ -25,7 +25,7 @@ namespace FileFormats
             FormatDefinition format = null;
             if (data[0] == 66 && data[1] == 80 && data[2] == 71 && data[3] == 251)
             {
-                format = Formats[0];
+                format = Formats()[0];
             }
             return format;
         }
@@ -98,8 +98,8 @@ namespace FileFormats
                 realFileSize = 50000000;
             }
 
-            attribs.AddAttribute(Localizer.Translate(StringTable.CachedText938()), width.ToString());
-            attribs.AddAttribute(Localizer.Translate(StringTable.CachedText939()), height.ToString());
+            attribs.Add3(Localizer.Translate(StringTable.CachedText938()), width.ToString());
+            attribs.Add3(Localizer.Translate(StringTable.CachedText939()), height.ToString());
 
         }
     }

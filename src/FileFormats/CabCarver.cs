@@ -14,7 +14,7 @@ namespace FileFormats
     {
         public CabCarver()
         {
-            Formats.Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Other, true, StringTable.CachedText930(), StringTable.CachedText1006()));
+            Formats().Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Other, true, StringTable.CachedText930(), StringTable.CachedText1006()));
         }
 
         public override FormatDefinition Detect(byte[] data, DiskStream f, long offset)
@@ -24,7 +24,7 @@ namespace FileFormats
             // the match.
             if (data[0] == 0x4d && data[1] == 0x53 && data[2] == 0x43 && data[3] == 0x46 && data[24] == 0x03 && data[25] == 0x01)
             {
-                format = Formats[0];
+                format = Formats()[0];
             }
             return format;
         }

@@ -14,7 +14,7 @@ namespace FileFormats
     {
         public ChmCarver()
         {
-            Formats.Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Other, true, StringTable.CachedText930(), StringTable.CachedText1027()));
+            Formats().Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Other, true, StringTable.CachedText930(), StringTable.CachedText1027()));
         }
 
         public override FormatDefinition Detect(byte[] data, DiskStream f, long offset)
@@ -25,7 +25,7 @@ namespace FileFormats
             // equal to 1 must all match.
             if (data[0] == 73 && data[1] == 84 && data[2] == 83 && data[3] == 70 && data[4] == 3 && data[5] == 0 && data[8] == 96 && data[12] == 1)
             {
-                format = Formats[0];
+                format = Formats()[0];
             }
             return format;
         }

@@ -11,7 +11,7 @@ namespace FileFormats
     {
         public DwgDrawing()
         {
-            Formats.Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Other, false,
+            Formats().Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Other, false,
                 StringTable.CachedText1109(), StringTable.CachedText1148()));
             
         }
@@ -24,7 +24,7 @@ namespace FileFormats
             if ((headerBuffer[0] == (byte)'A') && (headerBuffer[1] == (byte)'C') && (headerBuffer[2] == (byte)'1') && (headerBuffer[3] == (byte)'0') &&
                 (headerBuffer[4] >= '0') && (headerBuffer[4] <= '9') && (headerBuffer[5] >= '0') && (headerBuffer[5] <= '9'))
             {
-                fi = Formats[0];
+                fi = Formats()[0];
             }
 
             return fi;

@@ -12,11 +12,11 @@ namespace FileFormats
     {
         public ElfBinary()
         {
-            Formats.Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Other, true,
+            Formats().Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Other, true,
                 StringTable.CachedText1154(), StringTable.CachedText1155()));
-            Formats.Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Other, true,
+            Formats().Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Other, true,
                 StringTable.CachedText1154(), StringTable.CachedText1156()));
-            Formats.Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Other, true,
+            Formats().Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Other, true,
                 StringTable.CachedText1154(), StringTable.CachedText1157()));
         }
 
@@ -30,7 +30,7 @@ namespace FileFormats
             // Search ELF file format
             if ((headerBuffer[0] == 0x7f) && (headerBuffer[1] == 'E') && (headerBuffer[2] == 'L') && (headerBuffer[3] == 'F'))
             {
-                fi = Formats[0];
+                fi = Formats()[0];
                 // Byte 5 is the data encoding; 2 means big-endian, any other value is read as
                 // little-endian.
                 Boolean bigEndian = (headerBuffer[5] == 2);
@@ -44,11 +44,11 @@ namespace FileFormats
                 // first.
                 if (fileType == 3)
                 {
-                    fi = Formats[1];
+                    fi = Formats()[1];
                 }
                 else if (fileType == 4)
                 {
-                    fi = Formats[2];
+                    fi = Formats()[2];
                 }
             }
 
@@ -81,8 +81,8 @@ namespace FileFormats
 
             int index = 16;
 
-            metadata.Add(StringTable.CachedText1158(), (SharedBuffer[4] == 1) ? StringTable.CachedText1161() : ((SharedBuffer[4] == 2) ? StringTable.CachedText1160() : StringTable.CachedText1159()));
-            metadata.Add(StringTable.CachedText898(), (SharedBuffer[5] == 1) ? StringTable.CachedText1163() : (SharedBuffer[5] == 2) ? StringTable.CachedText1162() : StringTable.CachedText1159());
+            metadata.Add3(StringTable.CachedText1158(), (SharedBuffer[4] == 1) ? StringTable.CachedText1161() : ((SharedBuffer[4] == 2) ? StringTable.CachedText1160() : StringTable.CachedText1159()));
+            metadata.Add3(StringTable.CachedText898(), (SharedBuffer[5] == 1) ? StringTable.CachedText1163() : (SharedBuffer[5] == 2) ? StringTable.CachedText1162() : StringTable.CachedText1159());
 
             UInt64 e_phoff = 0;
             UInt64 e_shoff = 0;

@@ -15,7 +15,7 @@ namespace FileFormats
     {
         public EnCaseEvidence()
         {
-            Formats.Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Other, true,
+            Formats().Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Other, true,
                 StringTable.CachedText930(), StringTable.CachedText1164()));
         }
 
@@ -25,7 +25,7 @@ namespace FileFormats
 
             if ((headerBuffer[0] == (byte)'E') && (headerBuffer[1] == (byte)'V') && (headerBuffer[2] == (byte)'F') && (headerBuffer[3] == 9) && (headerBuffer[4] == 13) && (headerBuffer[5] == 10))
             {
-                fi = Formats[0];
+                fi = Formats()[0];
             }
 
             return fi;
@@ -193,13 +193,13 @@ namespace FileFormats
 
                     // Each section is recorded once under its type name, with empty text when
                     // nothing was parsed.
-                    sink.Add(recordIdentification, metadata);
+                    sink.Add3(recordIdentification, metadata);
                 }
             }
             catch (System.Exception exp)
             {
                 // Errors such as reads past the end are logged; the length counted so far is kept.
-                Utilities.WriteLog(String.Format(StringTable.CachedText1176(), Formats[0].Name, exp.Message));
+                Utilities.WriteLog(String.Format(StringTable.CachedText1176(), Formats()[0].Name(), exp.Message));
             }
         }
     }

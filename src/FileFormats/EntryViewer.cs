@@ -51,7 +51,7 @@ namespace FileFormats
 		private TabPage tabPageObf;
 		private Panel panelObf;
 		private Panel panelDibf;
-		private Core.t pictureBoxDibf;
+		private Core.SafePictureBox pictureBoxDibf;
 		private Splitter splitterObf;
 		private DiscListView listViewObf;
 		private ColumnHeader columnId;
@@ -229,37 +229,37 @@ namespace FileFormats
 						// Byte offset to sector number, e.g. offset 1536 with 512-byte sectors
 						// gives sector 3.
 						startPosition = entry.Id / diskStream.SectorSize();
-						App.Forms.W fragmented = entry as App.Forms.W;
+						App.Forms.FragmentedFile fragmented = entry as App.Forms.FragmentedFile;
 						if (fragmented != null)
 						{
 							using (MemoryStream fragments = new MemoryStream())
 							{
 								// Each fragment is read at its index times the fragment size and
 								// appended in order, so the extractor sees one contiguous stream.
-								foreach (Core.F fragment in fragmented.ahp)
+								foreach (Core.Fragment fragment in fragmented.Fragments)
 								{
-									diskStream.Seek(fragment.A * fragmented.aho);
-									diskStream.CopyTo(fragments, fragmented.aho);
+									diskStream.Seek(fragment.Cluster * fragmented.ClusterSize);
+									diskStream.CopyTo(fragments, fragmented.ClusterSize);
 								}
 								fragments.Seek(0L, SeekOrigin.Begin);
 								// The first sector is kept for the text fallback; the stream is
 								// rewound so the extractor starts at byte 0.
 								fragments.Read(buffer, 0, buffer.Length);
 								fragments.Seek(0L, SeekOrigin.Begin);
-								entry.Owner.ayp.Extract(fragments, ref previewImage, ref previewText, ref contentKind, entryDetails, false);
+								entry.Owner.carver.Extract(fragments, ref previewImage, ref previewText, ref contentKind, entryDetails, false);
 							}
 						}
 						else
 						{
-							// When Owner.C() is true the slice is ParentId bytes but never shorter
+							// When Owner.IsPreferred() is true the slice is ParentId bytes but never shorter
 							// than the buffer, e.g. ParentId 100 with a 512-byte buffer gives 512.
 							// Otherwise the slice runs from the entry to the end of the disk.
-							long length = entry.Owner.C() ? (entry.ParentId < buffer.Length ? buffer.Length : entry.ParentId) : diskStream.Length() - entry.Id;
+							long length = entry.Owner.IsPreferred() ? (entry.ParentId < buffer.Length ? buffer.Length : entry.ParentId) : diskStream.Length() - entry.Id;
 							using (SliceStream slice = new SliceStream(diskStream, entry.Id, length))
 							{
 								slice.Read(buffer, 0, buffer.Length);
 								slice.Seek(0L, SeekOrigin.Begin);
-								entry.Owner.ayp.Extract(slice, ref previewImage, ref previewText, ref contentKind, entryDetails, false);
+								entry.Owner.carver.Extract(slice, ref previewImage, ref previewText, ref contentKind, entryDetails, false);
 							}
 						}
 					}
@@ -268,12 +268,12 @@ namespace FileFormats
 						Record record = entry as Record;
 						if (record != null)
 						{
-							long recordOffset = record.Sink.B(record);
+							long recordOffset = record.Sink.GetFileSize(record);
 							startPosition = recordOffset / diskStream.SectorSize();
 							recordStream = new MemoryStream();
-							// The read is capped at 65536 bytes when a(record) is true and at
+							// The read is capped at 65536 bytes when Accepts(record) is true and at
 							// 32000000 bytes otherwise.
-							record.Sink.A(record, recordStream, (ulong)(record.Sink.a(record) ? 65536 : 32000000));
+							record.Sink.Extract(record, recordStream, (ulong)(record.Sink.Accepts(record) ? 65536 : 32000000));
 							recordStream.Seek(0L, SeekOrigin.Begin);
 							recordStream.Read(buffer, 0, buffer.Length);
 							Carver carver = null;
@@ -323,10 +323,10 @@ namespace FileFormats
 				// Paired with the unlock in the finally block, which also runs when filling the
 				// list throws.
 				WindowUtils.LockControlUpdate(this);
-				foreach (MetadataSink.zr detail in entryDetails.A())
+				foreach (MetadataSink.ReportEntry detail in entryDetails.Entries())
 				{
-					ListViewItem item = listViewObf.Items.Add(detail.A());
-					item.SubItems.Add(detail.a());
+					ListViewItem item = listViewObf.Items.Add(detail.Key());
+					item.SubItems.Add(detail.Value());
 					item.ImageKey = StringTable.wS();
 				}
 				// With no recognised type and no image, the raw first sector is tried as text. It
@@ -624,7 +624,7 @@ namespace FileFormats
 					Record record = entry as Record;
 					if (record != null)
 					{
-						record.Sink.A(record, audioStream, maxAudioBytes);
+						record.Sink.Extract(record, audioStream, maxAudioBytes);
 					}
 				}
 			}
@@ -859,7 +859,7 @@ namespace FileFormats
 			panelDibf = new System.Windows.Forms.Panel();
 			contextMenuStripImage = new System.Windows.Forms.ContextMenuStrip(components);
 			scaleImageToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
-			pictureBoxDibf = new Core.t();
+			pictureBoxDibf = new Core.SafePictureBox();
 			panel1 = new System.Windows.Forms.Panel();
 			button3 = new System.Windows.Forms.Button();
 			button2 = new System.Windows.Forms.Button();

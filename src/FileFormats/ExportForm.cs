@@ -432,8 +432,8 @@ namespace FileFormats
         Record entry = vdall[index];
         // Details are loaded before IsDirectory is checked, so that the check sees the loaded
         // state.
-        entry.Sink.LoadDetails(entry);
-        if (entry.Sink.IsDirectory(entry))
+        entry.Sink.OnFileFound(entry);
+        if (entry.Sink.Accepts(entry))
         {
           // this one is a folder
           if (entry.Children != null && entry.Children.Count > 0 && RecurseFolders)
@@ -493,7 +493,7 @@ namespace FileFormats
           using (FileStream dstStream = new(destinationFileName, FileMode.Create))
           {
             Utilities.WriteLog(StringTable.CachedText921() + destinationFileName + StringTable.CachedText30());
-            entry.Sink.WriteContent(entry, dstStream, 0);
+            entry.Sink.Extract(entry, dstStream, 0);
           }
 
           // Each timestamp is set in its own try block, so a bad value in one field does not stop
@@ -757,7 +757,7 @@ namespace FileFormats
         Record entry = bketoc[index].Entry;
         if (entry != null)
         {
-          entry.Sink?.LoadDetails(entry);
+          entry.Sink?.OnFileFound(entry);
           bool keepGoing2 = true;
           if (ShouldContinue != null)
           {
@@ -811,7 +811,7 @@ namespace FileFormats
               using (FileStream dstStream = new(destinationFileName2, FileMode.Create))
               {
                 Utilities.WriteLog(StringTable.CachedText921() + destinationFileName2 + StringTable.CachedText30());
-                entry.Sink.WriteContent(entry, dstStream, 0);
+                entry.Sink.Extract(entry, dstStream, 0);
               }
 
               try

@@ -15,7 +15,7 @@ namespace FileFormats
 	{
 		public FitsExtractor()
 		{
-			Formats.Add(new FormatDefinition(this, FormatType.Pictures, true, StringTable.JA(), StringTable.LT()));
+			Formats().Add(new FormatDefinition(this, FormatType.Pictures, true, StringTable.JA(), StringTable.LT()));
 		}
 
 		public override FormatDefinition Detect(byte[] buffer, DiskStream diskReader, long cluster)
@@ -25,7 +25,7 @@ namespace FileFormats
 			// Each header card is 80 characters with "=" in column 9 and a logical value
 			// right-aligned in column 30, so "T" at index 29 means SIMPLE = T.
 			if (buffer[0] == 'S' && buffer[1] == 'I' && buffer[2] == 'M' && buffer[3] == 'P' && buffer[4] == 'L' && buffer[5] == 'E' && buffer[8] == '=' && buffer[29] == 'T')
-					rtn = Formats[0];
+					rtn = Formats()[0];
 					
 				
 			return rtn;

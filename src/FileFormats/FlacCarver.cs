@@ -139,7 +139,7 @@ namespace FileFormats
                             string tagName = Encoding.UTF8.GetString(SharedBuffer, buffOffset, thisSize);
                             buffOffset += thisSize;
 
-                            properties.Add(StringTable.CachedText1185(), tagName);
+                            properties.Add3(StringTable.CachedText1185(), tagName);
                             if (bodylength - buffOffset >= 4)
                             {
                                 int j = (int)Utilities.ToLittleEndian32(BitConverter.ToUInt32(SharedBuffer, buffOffset));
@@ -165,7 +165,7 @@ namespace FileFormats
                                     string[] parts = tagName.Split(new char[] { '=' });
                                     if (parts.Length > 1)
                                     {
-                                        properties.Add(parts[0], parts[1]);
+                                        properties.Add3(parts[0], parts[1]);
                                         if (parts[0] == StringTable.CachedText1186())
                                         {
                                             sTitle = parts[1];
@@ -173,7 +173,7 @@ namespace FileFormats
                                     }
                                     else
                                     {
-                                        properties.Add(StringTable.CachedText1187(), tagName);
+                                        properties.Add3(StringTable.CachedText1187(), tagName);
                                     }
                                 }
                             }
@@ -216,7 +216,7 @@ namespace FileFormats
                             {
                                 string metadata = Encoding.ASCII.GetString(SharedBuffer, buffOffset, (int)metadataLength);
                                 buffOffset += (int)metadataLength;
-                                properties.Add(StringTable.CachedText1188(), metadata);
+                                properties.Add3(StringTable.CachedText1188(), metadata);
 
                                 uint tableStart = Utilities.ToBigEndian32(BitConverter.ToUInt32(SharedBuffer, buffOffset));
                                 buffOffset += 4;

@@ -79,11 +79,11 @@ namespace FileFormats
 
             if (properties != null)
             {
-                properties.Add(StringTable.CachedText1191(), numberFramesMinus1Curry.ToString());
-                properties.Add(StringTable.CachedText1192(), bitsPerPixel.ToString());
+                properties.Add3(StringTable.CachedText1191(), numberFramesMinus1Curry.ToString());
+                properties.Add3(StringTable.CachedText1192(), bitsPerPixel.ToString());
 
-                properties.Add(Localizer.Translate(StringTable.CachedText938()), width.ToString());
-                properties.Add(Localizer.Translate(StringTable.CachedText939()), height.ToString());
+                properties.Add3(Localizer.Translate(StringTable.CachedText938()), width.ToString());
+                properties.Add3(Localizer.Translate(StringTable.CachedText939()), height.ToString());
             }
         }
 

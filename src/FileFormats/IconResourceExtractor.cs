@@ -21,8 +21,8 @@ namespace FileFormats
 	{
 		public IconResourceExtractor()
 		{
-			Formats.Add(new FormatDefinition(this, FormatType.Other, true, StringTable.LF(), StringTable.Lq()));
-			Formats.Add(new FormatDefinition(this, FormatType.Other, true, StringTable.LF(), StringTable.LR()));
+			Formats().Add(new FormatDefinition(this, FormatType.Other, true, StringTable.LF(), StringTable.Lq()));
+			Formats().Add(new FormatDefinition(this, FormatType.Other, true, StringTable.LF(), StringTable.LR()));
 		}
 
 		/// <summary>
@@ -83,9 +83,9 @@ namespace FileFormats
 					// The DLL bit (0x2000) is tested before the executable bit (0x2) because a DLL
 					// carries both.
 					if ((characteristics & 0x2000) != 0) //is DLL
-						rtn = Formats[1];
+						rtn = Formats()[1];
 					else if ((characteristics & 0x2) != 0) //is EXE
-						rtn = Formats[0];
+						rtn = Formats()[0];
 				}
 			}
 
@@ -332,7 +332,7 @@ namespace FileFormats
 								found = true;
 							}
 						}
-						settingsX.AddListFilter(file.Name, file.Path);
+						settingsX.Add3(file.Name, file.Path);
 					}
 					if (found) break;
 				}

@@ -182,7 +182,7 @@ namespace FileFormats
                     // Internal names use '/' as a separator. For example "java/lang/String"
                     // becomes "java.lang.String", and the file name becomes "String".
                     nameEntry.Text = nameEntry.Text.Replace('/', '.');
-                    fileInfo.Add(StringTable.CachedText1030(), nameEntry.Text);
+                    fileInfo.Add3(StringTable.CachedText1030(), nameEntry.Text);
                     try
                     {
                         string[] split = nameEntry.Text.Split('.');

@@ -18,7 +18,7 @@ namespace FileFormats
 
         public ListHostControl()
         {
-            Formats.Add(new FormatDefinition(this, ObriRa.Formats.FormatType.AudioVideo, true, StringTable.CachedText966(), StringTable.CachedText1026()));
+            Formats().Add(new FormatDefinition(this, ObriRa.Formats.FormatType.AudioVideo, true, StringTable.CachedText966(), StringTable.CachedText1026()));
         }
 
         public override FormatDefinition Detect(byte[] data, DiskStream f, long offset)
@@ -26,7 +26,7 @@ namespace FileFormats
             FormatDefinition format = null;
             if (data[0] == 0x63 && data[1] == 0x61 && data[2] == 0x66 && data[3] == 0x66 && data[4] == 0x00 && data[5] == 0x01)
             {
-                format = Formats[0];
+                format = Formats()[0];
             }
             return format;
         }

@@ -13,9 +13,9 @@ namespace FileFormats
 
         public MatroskaFile()
         {
-            Formats.Add(new FormatDefinition(this, ObriRa.Formats.FormatType.AudioVideo, true,
+            Formats().Add(new FormatDefinition(this, ObriRa.Formats.FormatType.AudioVideo, true,
                 StringTable.CachedText953(), StringTable.CachedText1150()));
-            Formats.Add(new FormatDefinition(this, ObriRa.Formats.FormatType.AudioVideo, true,
+            Formats().Add(new FormatDefinition(this, ObriRa.Formats.FormatType.AudioVideo, true,
                 StringTable.CachedText953(), StringTable.CachedText1151()));
             
         }
@@ -31,11 +31,11 @@ namespace FileFormats
                 // the first 64 bytes.
                 if (Utilities.IndexOfAscii(headerBuffer, StringTable.CachedText1152(), 0, headerBuffer.Length) > 0)
                 {
-                    fi = Formats[0];
+                    fi = Formats()[0];
                 }
                 else if (Utilities.IndexOfAscii(headerBuffer, StringTable.CachedText469(), 0, 64) > 0)
                 {
-                    fi = Formats[1];
+                    fi = Formats()[1];
                 }
             }
 

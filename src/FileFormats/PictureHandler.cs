@@ -275,27 +275,27 @@ namespace FileFormats
 							input.Read(SharedBuffer, 0, (int)valueLength);
 							string value = Encoding.GetEncoding(1252).GetString(SharedBuffer, 0, (int)valueLength).Trim();
 							if (valueRepresentation == StringTable.CachedText1059())
-								fileInfo.Add(StringTable.CachedText1086(), value);
+								fileInfo.Add3(StringTable.CachedText1086(), value);
 							else if (valueRepresentation == StringTable.CachedText1061())
-								fileInfo.Add(StringTable.CachedText1087(), value);
+								fileInfo.Add3(StringTable.CachedText1087(), value);
 							else if (valueRepresentation == StringTable.CachedText1062())
-								fileInfo.Add(StringTable.CachedText1088(), value);
+								fileInfo.Add3(StringTable.CachedText1088(), value);
 							else if (valueRepresentation == StringTable.CachedText1064())
-								fileInfo.Add(StringTable.CachedText1089(), value);
+								fileInfo.Add3(StringTable.CachedText1089(), value);
 							else if (valueRepresentation == StringTable.CachedText1068())
-								fileInfo.Add(StringTable.CachedText1090(), value);
+								fileInfo.Add3(StringTable.CachedText1090(), value);
 							else if (valueRepresentation == StringTable.CachedText1069())
-								fileInfo.Add(StringTable.CachedText1091(), value);
+								fileInfo.Add3(StringTable.CachedText1091(), value);
 							else if (valueRepresentation == StringTable.CachedText1073())
-								fileInfo.Add(StringTable.CachedText1092(), value);
+								fileInfo.Add3(StringTable.CachedText1092(), value);
 							else if (valueRepresentation == StringTable.CachedText1074())
-								fileInfo.Add(StringTable.CachedText1093(), value);
+								fileInfo.Add3(StringTable.CachedText1093(), value);
 							else if (valueRepresentation == StringTable.CachedText1078())
-								fileInfo.Add(StringTable.CachedText1094(), value);
+								fileInfo.Add3(StringTable.CachedText1094(), value);
 							else if (valueRepresentation == StringTable.CachedText1079())
-								fileInfo.Add(StringTable.CachedText1095(), value);
+								fileInfo.Add3(StringTable.CachedText1095(), value);
 							else if (valueRepresentation == StringTable.CachedText1084())
-								fileInfo.Add(StringTable.CachedText1096(), value);
+								fileInfo.Add3(StringTable.CachedText1096(), value);
 						}
 						else
 						{

@@ -20,8 +20,8 @@ namespace FileFormats
         public RiffCarver()
         {
             // add file types supported by this wrapper
-            Formats.Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Other, false, StringTable.CachedText997(), StringTable.CachedText998()));
-            Formats.Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Other, false, StringTable.CachedText997(), StringTable.CachedText999()));
+            Formats().Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Other, false, StringTable.CachedText997(), StringTable.CachedText998()));
+            Formats().Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Other, false, StringTable.CachedText997(), StringTable.CachedText999()));
         }
 
         public override FormatDefinition Detect(byte[] data, DiskStream f, long offset)
@@ -54,7 +54,7 @@ namespace FileFormats
             // when no pattern matched, gives null.
             if (sizeFromHeader >= 8 && sizeFromHeader <= 11)
             {
-                format = Formats[0];
+                format = Formats()[0];
                 if (f != null)
                 {
                     try
@@ -62,7 +62,7 @@ namespace FileFormats
                         // A scan failure is swallowed, leaving the first format in place.
                         if (ExamineFile(f, offset).Count >= minTagCount)
                         {
-                            format = Formats[1];
+                            format = Formats()[1];
                         }
                     }
                     catch

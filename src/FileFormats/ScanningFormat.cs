@@ -42,8 +42,8 @@ namespace FileFormats
 			stream.Read(Carver.SharedBuffer, 0, 64);
 			ushort width = Utilities.ToLittleEndian16(BitConverter.ToUInt16(Carver.SharedBuffer, 13));
 			ushort height = Utilities.ToLittleEndian16(BitConverter.ToUInt16(Carver.SharedBuffer, 15));
-			metadata.A(Localizer.Translate(StringTable.JB()), width.ToString());
-			metadata.A(Localizer.Translate(StringTable.Jb()), height.ToString());
+			metadata.Add3(Localizer.Translate(StringTable.JB()), width.ToString());
+			metadata.Add3(Localizer.Translate(StringTable.Jb()), height.ToString());
 		}
 
 		/// <summary>

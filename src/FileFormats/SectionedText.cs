@@ -19,7 +19,7 @@ namespace FileFormats
 
         public SectionedText()
         {
-            Formats.Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Other, true,
+            Formats().Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Other, true,
                 StringTable.CachedText1109(), StringTable.CachedText1149()));
             
         }
@@ -44,7 +44,7 @@ namespace FileFormats
                 headerBuffer[i+4]==(byte)'T')
                 if(headerBuffer[i+8]==(byte)0xA ||//if the ending lineend
                     headerBuffer[i+8]==(byte)0xD)
-                    fi = Formats[0];
+                    fi = Formats()[0];
             
 
             return fi;

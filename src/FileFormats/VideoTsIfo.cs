@@ -17,9 +17,9 @@ namespace FileFormats
 
         public VideoTsIfo()
         {
-            Formats.Add(new FormatDefinition(this, ObriRa.Formats.FormatType.AudioVideo, true,
+            Formats().Add(new FormatDefinition(this, ObriRa.Formats.FormatType.AudioVideo, true,
                 StringTable.CachedText365(), StringTable.CachedText1139()));
-            Formats.Add(new FormatDefinition(this, ObriRa.Formats.FormatType.AudioVideo, true,
+            Formats().Add(new FormatDefinition(this, ObriRa.Formats.FormatType.AudioVideo, true,
                 StringTable.CachedText953(), StringTable.CachedText1140()));
         }
 
@@ -31,7 +31,7 @@ namespace FileFormats
             if ((headerBuffer[0] == (byte)'D') && (headerBuffer[1] == (byte)'V') && (headerBuffer[2] == (byte)'D') && (headerBuffer[8] == (byte)'-')
                 && (headerBuffer[9] == (byte)'V') && (headerBuffer[10] == (byte)'T') && (headerBuffer[11] == (byte)'S'))
             {
-                fi = Formats[0];
+                fi = Formats()[0];
             }
 
             return fi;
@@ -88,12 +88,12 @@ namespace FileFormats
 
             imageLength = HeaderSize;
 
-            metadata.Add(StringTable.CachedText1142(), LastSector.ToString());
-            metadata.Add(StringTable.CachedText1143(), LastIfoSector.ToString());
-            metadata.Add(StringTable.CachedText1144(), Version.ToString());
-            metadata.Add(StringTable.CachedText1145(), Category.ToString());
-            metadata.Add(StringTable.CachedText1146(), MenuVobSector.ToString());
-            metadata.Add(StringTable.CachedText1147(), TitleVobSector.ToString());
+            metadata.Add3(StringTable.CachedText1142(), LastSector.ToString());
+            metadata.Add3(StringTable.CachedText1143(), LastIfoSector.ToString());
+            metadata.Add3(StringTable.CachedText1144(), Version.ToString());
+            metadata.Add3(StringTable.CachedText1145(), Category.ToString());
+            metadata.Add3(StringTable.CachedText1146(), MenuVobSector.ToString());
+            metadata.Add3(StringTable.CachedText1147(), TitleVobSector.ToString());
         }
 
         public RecordSnapshot BuildSegment(DiskStream disk, RecordSnapshot record, byte[] header)
@@ -103,7 +103,7 @@ namespace FileFormats
 
             // The segment starts TitleVobSector sectors past this record; with 2048-byte sectors
             // and TitleVobSector 10 it begins 20480 bytes in.
-            RecordSnapshot segment = new RecordSnapshot(Formats[1], record.Id + TitleVobSector * disk.SectorSize());
+            RecordSnapshot segment = new RecordSnapshot(Formats()[1], record.Id + TitleVobSector * disk.SectorSize());
             // The cast to Int64 keeps the subtraction signed, so a title sector past the last
             // sector gives a negative length instead of wrapping.
             segment.ParentId = ((Int64)LastSector - TitleVobSector) * disk.SectorSize();

@@ -59,8 +59,8 @@ namespace FormatHandlers
 
 				using (global::Archive.ArchiveReader movie = new global::Archive.ArchiveReader(stream))
 				{
-					if(maxFrames > movie.Count())
-						maxFrames = movie.Count();
+					if(maxFrames > movie.Count)
+						maxFrames = movie.Count;
 
 					for(int i = 0; i < maxFrames; i++)
 					{
@@ -109,7 +109,7 @@ namespace FormatHandlers
 
 			using (global::Archive.ArchiveReader movie = new global::Archive.ArchiveReader(new Core.SliceStream(l, info.Id)))
 			{
-				info.ParentId = movie.ScannedLength();
+				info.ParentId = movie.ScannedLength;
 			}
 			if(info.ParentId <= 0)
 				info.ParentId = 0;

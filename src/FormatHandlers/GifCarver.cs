@@ -55,8 +55,8 @@ namespace FormatHandlers
             {
                 thumbnail = new Bitmap(ws);
             }
-            properties.Add(Localizer.Translate(StringTable.CachedText938()), thumbnail.Width.ToString());
-            properties.Add(Localizer.Translate(StringTable.CachedText939()), thumbnail.Height.ToString());
+            properties.Add3(Localizer.Translate(StringTable.CachedText938()), thumbnail.Width.ToString());
+            properties.Add3(Localizer.Translate(StringTable.CachedText939()), thumbnail.Height.ToString());
         }
 
         public override void Carve(Core.DiskStream d, App.RecordSnapshot fi)
@@ -131,7 +131,7 @@ namespace FormatHandlers
                     else if (label == 0xFE) //COMMENT EXTENSION
                     {
                         string comment = ReadSubBlocks(d, ref fi.ParentId, true);
-                        properties.Add(StringTable.CachedText1187(), comment);
+                        properties.Add3(StringTable.CachedText1187(), comment);
                     }
                     else if (label == 0x01)//PLAIN TEXT EXTENSION
                     {
@@ -143,7 +143,7 @@ namespace FormatHandlers
                         fi.ParentId += ptSize;
 
                         string comment = ReadSubBlocks(d, ref fi.ParentId, true);
-                        properties.Add(StringTable.CachedText1195(), comment);
+                        properties.Add3(StringTable.CachedText1195(), comment);
                     }
                     else if (label == 0xFF)//APPLICATION EXTENSION
                     {
@@ -158,10 +158,10 @@ namespace FormatHandlers
                         // identifier.
                         string appName = Encoding.ASCII.GetString(SharedBuffer, 0, 8);
 
-                        properties.Add(StringTable.CachedText1196(), appName);
+                        properties.Add3(StringTable.CachedText1196(), appName);
                         appName = ReadSubBlocks(d, ref fi.ParentId, true);
 
-                        properties.Add(StringTable.CachedText1197(), appName);
+                        properties.Add3(StringTable.CachedText1197(), appName);
                     }
                     else
                     {
@@ -177,8 +177,8 @@ namespace FormatHandlers
                     ushort width = Utilities.ToLittleEndian16(BitConverter.ToUInt16(SharedBuffer, 4));
                     ushort height = Utilities.ToLittleEndian16(BitConverter.ToUInt16(SharedBuffer, 6));
 
-                    properties.Add(Localizer.Translate(StringTable.CachedText938()), width.ToString());
-                    properties.Add(Localizer.Translate(StringTable.CachedText939()), height.ToString());
+                    properties.Add3(Localizer.Translate(StringTable.CachedText938()), width.ToString());
+                    properties.Add3(Localizer.Translate(StringTable.CachedText939()), height.ToString());
 
                     packed = SharedBuffer[8];
 

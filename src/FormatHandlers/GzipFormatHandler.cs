@@ -119,7 +119,7 @@ namespace FormatHandlers
               }
             }
             isFirstRead = false;
-            if (fileInfo.Owner != null && !fileInfo.Owner.Archived)
+            if (fileInfo.Owner != null && !fileInfo.Owner.IsPreferred())
             {
               fileInfo.ParentId = 0;
               return;

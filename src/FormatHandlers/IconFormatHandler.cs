@@ -83,7 +83,7 @@ namespace FormatHandlers
       byte[] header = new byte[32];
       figaro.Read(header, 0, 6);
       ushort count = Utilities.ToLittleEndian16(BitConverter.ToUInt16(header, 4));
-      info.AddProperty(Localizer.Translate(StringTable.CachedText1217()), count.ToString());
+      info.Add3(Localizer.Translate(StringTable.CachedText1217()), count.ToString());
 
       // read ICONDIRENTRY structs
       List<Size> unique = new List<Size>();

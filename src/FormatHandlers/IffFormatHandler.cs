@@ -133,17 +133,17 @@ namespace FormatHandlers
         {
           string chunkText = Encoding.GetEncoding(1252).GetString(SharedBuffer, 0, (int)subChunkLength);
           chunkText = chunkText.Replace('\0', ' ');
-          info.AddProperty(StringTable.CachedText1291(), chunkText);
+          info.Add3(StringTable.CachedText1291(), chunkText);
         }
         else if (type == StringTable.CachedText510())
         {
           width = Utilities.ToBigEndian16(BitConverter.ToUInt16(SharedBuffer, 0));
           height = Utilities.ToBigEndian16(BitConverter.ToUInt16(SharedBuffer, 2));
-          info.AddProperty(Localizer.Translate(StringTable.CachedText1042()), width.ToString());
-          info.AddProperty(Localizer.Translate(StringTable.CachedText1043()), height.ToString());
-          info.AddProperty(StringTable.CachedText1242(), SharedBuffer[8].ToString());
-          info.AddProperty(StringTable.CachedText1243(), SharedBuffer[9].ToString());
-          info.AddProperty(StringTable.CachedText1244(), SharedBuffer[10].ToString());
+          info.Add3(Localizer.Translate(StringTable.CachedText1042()), width.ToString());
+          info.Add3(Localizer.Translate(StringTable.CachedText1043()), height.ToString());
+          info.Add3(StringTable.CachedText1242(), SharedBuffer[8].ToString());
+          info.Add3(StringTable.CachedText1243(), SharedBuffer[9].ToString());
+          info.Add3(StringTable.CachedText1244(), SharedBuffer[10].ToString());
         }
         else if (type == StringTable.CachedText1224())
         {
@@ -157,11 +157,11 @@ namespace FormatHandlers
           catch
           {
           }
-          info.AddProperty(Localizer.Translate(StringTable.CachedText990()), channels.ToString());
-          info.AddProperty(Localizer.Translate(StringTable.CachedText991()), sampleRate.ToString());
+          info.Add3(Localizer.Translate(StringTable.CachedText990()), channels.ToString());
+          info.Add3(Localizer.Translate(StringTable.CachedText991()), sampleRate.ToString());
           try
           {
-            info.AddProperty(Localizer.Translate(StringTable.CachedText1062()), (sampleFrames / sampleRate).ToString(StringTable.CachedText1245()));
+            info.Add3(Localizer.Translate(StringTable.CachedText1062()), (sampleFrames / sampleRate).ToString(StringTable.CachedText1245()));
           }
           catch
           {

@@ -117,55 +117,55 @@ namespace FormatHandlers
 			curPos = curPos + 17;
 			if (systemId != StringTable.CachedText15())
 			{
-				metaData.Add(StringTable.IsoSystemId(), systemId);
+				metaData.Add3(StringTable.IsoSystemId(), systemId);
 			}
 			if (volumeName != StringTable.CachedText15())
 			{
-				metaData.Add(StringTable.IsoVolumeName(), volumeName);
+				metaData.Add3(StringTable.IsoVolumeName(), volumeName);
 			}
 			if (volumeSet != StringTable.CachedText15())
 			{
-				metaData.Add(StringTable.IsoVolumeSet(), volumeSet);
+				metaData.Add3(StringTable.IsoVolumeSet(), volumeSet);
 			}
 			if (publisher != StringTable.CachedText15())
 			{
-				metaData.Add(StringTable.IsoPublisher(), publisher);
+				metaData.Add3(StringTable.IsoPublisher(), publisher);
 			}
 			if (dataPreparer != StringTable.CachedText15())
 			{
-				metaData.Add(StringTable.IsoDataPreparer(), dataPreparer);
+				metaData.Add3(StringTable.IsoDataPreparer(), dataPreparer);
 			}
 			if (application != StringTable.CachedText15())
 			{
-				metaData.Add(StringTable.IsoApplication(), application);
+				metaData.Add3(StringTable.IsoApplication(), application);
 			}
 			if (copyright != StringTable.CachedText15())
 			{
-				metaData.Add(Localizer.Translate(StringTable.CopyrightLabel()), copyright);
+				metaData.Add3(Localizer.Translate(StringTable.CopyrightLabel()), copyright);
 			}
 			if (summary != StringTable.CachedText15())
 			{
-				metaData.Add(StringTable.IsoAbstractFile(), summary);
+				metaData.Add3(StringTable.IsoAbstractFile(), summary);
 			}
 			if (bibliography != StringTable.CachedText15())
 			{
-				metaData.Add(StringTable.IsoBibliographicFile(), bibliography);
+				metaData.Add3(StringTable.IsoBibliographicFile(), bibliography);
 			}
 			if (creationDate != StringTable.CachedText15())
 			{
-				metaData.Add(Localizer.Translate(StringTable.CreatedLabel()), creationDate);
+				metaData.Add3(Localizer.Translate(StringTable.CreatedLabel()), creationDate);
 			}
 			if (modifyDate != StringTable.CachedText15())
 			{
-				metaData.Add(StringTable.IsoModifiedDate(), modifyDate);
+				metaData.Add3(StringTable.IsoModifiedDate(), modifyDate);
 			}
 			if (expirationDate != StringTable.CachedText15())
 			{
-				metaData.Add(StringTable.IsoExpirationDate(), expirationDate);
+				metaData.Add3(StringTable.IsoExpirationDate(), expirationDate);
 			}
 			if (effectiveDate != StringTable.CachedText15())
 			{
-				metaData.Add(StringTable.IsoEffectiveDate(), effectiveDate);
+				metaData.Add3(StringTable.IsoEffectiveDate(), effectiveDate);
 			}
 		}
 	}

@@ -75,7 +75,7 @@ namespace FormatHandlers
 			{
 				foreach (TiffImageFormat.TagValue tag in tiffTags)
 				{
-					metaData.Add(TiffImageFormat.GetTagName(tag.Tag, tag.IfdIndex, tag.Source), tag.Value);
+					metaData.Add3(TiffImageFormat.GetTagName(tag.Tag, tag.IfdIndex, tag.Source), tag.Value);
 				}
 			}
 			if (previewMode && bitmapImage != null && GlobalSettings.IndexEnabled)
@@ -131,8 +131,8 @@ namespace FormatHandlers
 					firstStream.Dispose();
 					secondStream.Dispose();
 				}
-				metaData.Add(Localizer.Translate(StringTable.WidthLabel()), bitmapImage.Width.ToString());
-				metaData.Add(Localizer.Translate(StringTable.HeightLabel()), bitmapImage.Height.ToString());
+				metaData.Add3(Localizer.Translate(StringTable.WidthLabel()), bitmapImage.Width.ToString());
+				metaData.Add3(Localizer.Translate(StringTable.HeightLabel()), bitmapImage.Height.ToString());
 			}
 			catch (Exception ex)
 			{
@@ -319,14 +319,14 @@ namespace FormatHandlers
 						{
 							try
 							{
-								metaData.Add(StringTable.JpegVersion(), SharedBuffer[5].ToString() + StringTable.CachedText171() + SharedBuffer[6].ToString());
+								metaData.Add3(StringTable.JpegVersion(), SharedBuffer[5].ToString() + StringTable.CachedText171() + SharedBuffer[6].ToString());
 								int pixelX = Utilities.ToBigEndian16(BitConverter.ToUInt16(SharedBuffer, 8));
 								int pixelY = Utilities.ToBigEndian16(BitConverter.ToUInt16(SharedBuffer, 10));
-								metaData.Add(StringTable.JpegXResolution(), pixelX.ToString() + StringTable.CachedText89() + (SharedBuffer[7] == 0 ? StringTable.CachedText15() : (SharedBuffer[7] == 1 ? StringTable.DotsPerInch() : StringTable.DotsPerCentimeter())));
-								metaData.Add(StringTable.JpegYResolution(), pixelY.ToString() + StringTable.CachedText89() + (SharedBuffer[7] == 0 ? StringTable.CachedText15() : (SharedBuffer[7] == 1 ? StringTable.DotsPerInch() : StringTable.DotsPerCentimeter())));
+								metaData.Add3(StringTable.JpegXResolution(), pixelX.ToString() + StringTable.CachedText89() + (SharedBuffer[7] == 0 ? StringTable.CachedText15() : (SharedBuffer[7] == 1 ? StringTable.DotsPerInch() : StringTable.DotsPerCentimeter())));
+								metaData.Add3(StringTable.JpegYResolution(), pixelY.ToString() + StringTable.CachedText89() + (SharedBuffer[7] == 0 ? StringTable.CachedText15() : (SharedBuffer[7] == 1 ? StringTable.DotsPerInch() : StringTable.DotsPerCentimeter())));
 								if (SharedBuffer[12] > 0)
 								{
-									metaData.Add(StringTable.JpegThumbnail(), SharedBuffer[12].ToString() + StringTable.JpegThumbnailSeparator() + SharedBuffer[13].ToString());
+									metaData.Add3(StringTable.JpegThumbnail(), SharedBuffer[12].ToString() + StringTable.JpegThumbnailSeparator() + SharedBuffer[13].ToString());
 								}
 							}
 							catch (Exception ex)
@@ -472,15 +472,15 @@ namespace FormatHandlers
 								{
 									if (type == 1)
 									{
-										metaData.Add(StringTable.JpegQuality(), Utilities.ToBigEndian32(BitConverter.ToUInt32(SharedBuffer, p)).ToString());
+										metaData.Add3(StringTable.JpegQuality(), Utilities.ToBigEndian32(BitConverter.ToUInt32(SharedBuffer, p)).ToString());
 									}
 									else if (type == 2)
 									{
-										metaData.Add(StringTable.JpegCommentUnicode(), Encoding.UTF8.GetString(SharedBuffer, p, len));
+										metaData.Add3(StringTable.JpegCommentUnicode(), Encoding.UTF8.GetString(SharedBuffer, p, len));
 									}
 									else if (type == 3)
 									{
-										metaData.Add(StringTable.JpegCommentAscii(), Encoding.UTF8.GetString(SharedBuffer, p, len));
+										metaData.Add3(StringTable.JpegCommentAscii(), Encoding.UTF8.GetString(SharedBuffer, p, len));
 									}
 								}
 								// update pointers
@@ -519,7 +519,7 @@ namespace FormatHandlers
 								{
 									break;
 								}
-								metaData.Add(type + StringTable.JpegSectionType(), sectionType.ToString());
+								metaData.Add3(type + StringTable.JpegSectionType(), sectionType.ToString());
 								p += dataLength;
 								// align to even
 								p += dataLength % 2;
@@ -535,7 +535,7 @@ namespace FormatHandlers
 					{
 						try
 						{
-							metaData.Add(StringTable.CommentLabel(), Encoding.GetEncoding(1252).GetString(SharedBuffer, 0, markerLength));
+							metaData.Add3(StringTable.CommentLabel(), Encoding.GetEncoding(1252).GetString(SharedBuffer, 0, markerLength));
 						}
 						catch (Exception ex)
 						{

@@ -115,16 +115,16 @@ namespace FormatHandlers
 				size += (frameCount * 8);
 				try
 				{
-					metaData.Add(App.Resources.StringTable.CachedText1192(), new DateTime(dateTicks).ToString());
+					metaData.Add3(App.Resources.StringTable.CachedText1192(), new DateTime(dateTicks).ToString());
 				}catch{}
 			}
 
-			metaData.Add(App.Resources.StringTable.CachedText1665(), sourceURL);
-			metaData.Add(App.Resources.StringTable.CachedText1666(), finalURL);
-			metaData.Add(App.Resources.StringTable.CachedText1667(), referer);
-			metaData.Add(Core.Localizer.Translate(App.Resources.StringTable.CachedText1042()), height.ToString());
-			metaData.Add(Core.Localizer.Translate(App.Resources.StringTable.CachedText1043()), width.ToString());
-			metaData.Add(App.Resources.StringTable.CachedText1668(), frameCount.ToString());
+			metaData.Add3(App.Resources.StringTable.CachedText1665(), sourceURL);
+			metaData.Add3(App.Resources.StringTable.CachedText1666(), finalURL);
+			metaData.Add3(App.Resources.StringTable.CachedText1667(), referer);
+			metaData.Add3(Core.Localizer.Translate(App.Resources.StringTable.CachedText1042()), height.ToString());
+			metaData.Add3(Core.Localizer.Translate(App.Resources.StringTable.CachedText1043()), width.ToString());
+			metaData.Add3(App.Resources.StringTable.CachedText1668(), frameCount.ToString());
 		}
 	}
 }

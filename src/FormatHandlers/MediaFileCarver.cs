@@ -196,34 +196,34 @@ namespace FormatHandlers
             {
                 if (metadataAtom != null)
                 {
-                    metadata.Add(StringTable.CachedText354(), metadataAtom.Title);
-                    metadata.Add(StringTable.CachedText1399(), metadataAtom.Description);
-                    metadata.Add(StringTable.CachedText1400(), metadataAtom.Comment);
-                    metadata.Add(StringTable.CachedText1401(), metadataAtom.Copyright);
-                    metadata.Add(StringTable.CachedText1402(), metadataAtom.Software);
+                    metadata.Add3(StringTable.CachedText354(), metadataAtom.Title);
+                    metadata.Add3(StringTable.CachedText1399(), metadataAtom.Description);
+                    metadata.Add3(StringTable.CachedText1400(), metadataAtom.Comment);
+                    metadata.Add3(StringTable.CachedText1401(), metadataAtom.Copyright);
+                    metadata.Add3(StringTable.CachedText1402(), metadataAtom.Software);
                 }
                 GenericStreamInfo genericInfo = (GenericStreamInfo)atoms.Find(el => el is GenericStreamInfo);
                 if (genericInfo != null)
                 {
-                    metadata.Add(StringTable.CachedText1403(), Utilities.FormatDuration(genericInfo.SampleSize));
-                    metadata.Add(StringTable.CachedText1404(), genericInfo.FirstSeen.ToShortDateString());
-                    metadata.Add(StringTable.CachedText1405(), genericInfo.LastSeen.ToShortDateString());
+                    metadata.Add3(StringTable.CachedText1403(), Utilities.FormatDuration(genericInfo.SampleSize));
+                    metadata.Add3(StringTable.CachedText1404(), genericInfo.FirstSeen.ToShortDateString());
+                    metadata.Add3(StringTable.CachedText1405(), genericInfo.LastSeen.ToShortDateString());
                 }
                 AudioStreamInfo audioInfo = (AudioStreamInfo)atoms.Find(el => el is AudioStreamInfo);
                 if (audioInfo != null)
                 {
-                    metadata.Add(StringTable.CachedText1406(), Utilities.FormatDuration(audioInfo.AverageSize));
-                    metadata.Add(StringTable.CachedText1407(), audioInfo.Started.ToShortDateString());
-                    metadata.Add(StringTable.CachedText1408(), audioInfo.Ended.ToShortDateString());
+                    metadata.Add3(StringTable.CachedText1406(), Utilities.FormatDuration(audioInfo.AverageSize));
+                    metadata.Add3(StringTable.CachedText1407(), audioInfo.Started.ToShortDateString());
+                    metadata.Add3(StringTable.CachedText1408(), audioInfo.Ended.ToShortDateString());
                 }
                 VideoStreamInfo videoInfo = (VideoStreamInfo)atoms.Find(el => el is VideoStreamInfo);
                 if (videoInfo != null)
                 {
-                    metadata.Add(StringTable.CachedText1409(), videoInfo.ResolutionX.ToString());
-                    metadata.Add(StringTable.CachedText1410(), videoInfo.Created.ToShortDateString());
-                    metadata.Add(StringTable.CachedText1411(), videoInfo.Modified.ToShortDateString());
-                    metadata.Add(StringTable.CachedText1412(), videoInfo.Width.ToString());
-                    metadata.Add(StringTable.CachedText1413(), videoInfo.Height.ToString());
+                    metadata.Add3(StringTable.CachedText1409(), videoInfo.ResolutionX.ToString());
+                    metadata.Add3(StringTable.CachedText1410(), videoInfo.Created.ToShortDateString());
+                    metadata.Add3(StringTable.CachedText1411(), videoInfo.Modified.ToShortDateString());
+                    metadata.Add3(StringTable.CachedText1412(), videoInfo.Width.ToString());
+                    metadata.Add3(StringTable.CachedText1413(), videoInfo.Height.ToString());
                 }
                 List<object> embeddedList = atoms.FindAll(el => el is EmbeddedOffsets);
                 if (embeddedList != null && embeddedList.Count > 0)

@@ -125,11 +125,11 @@ namespace FormatHandlers
                     pFramerate = takeString.Replace(StringTable.CachedText1519(), StringTable.CachedText15());
 
 
-                    metadata.Set(Localizer.Translate(StringTable.CachedText938()), redWidth.ToString());
-                    metadata.Set(Localizer.Translate(StringTable.CachedText939()), redHeight.ToString());
-                    metadata.Set(Localizer.Translate(StringTable.CachedText1442()), frameRate.ToString(StringTable.CachedText156()));
-                    metadata.Set(Localizer.Translate(StringTable.CachedText991()), numFrames.ToString());
-                    metadata.Set(StringTable.CachedText1520(), takeString);
+                    metadata.Add3(Localizer.Translate(StringTable.CachedText938()), redWidth.ToString());
+                    metadata.Add3(Localizer.Translate(StringTable.CachedText939()), redHeight.ToString());
+                    metadata.Add3(Localizer.Translate(StringTable.CachedText1442()), frameRate.ToString(StringTable.CachedText156()));
+                    metadata.Add3(Localizer.Translate(StringTable.CachedText991()), numFrames.ToString());
+                    metadata.Add3(StringTable.CachedText1520(), takeString);
 
                     sizeToSkip -= rmdlAtomSize - 8;
                 }

@@ -173,7 +173,7 @@ namespace FormatHandlers
                 prevOffset = localChunkId;
             }
 
-            recoverOptions.Add(StringTable.CachedText1329(), dbName);
+            recoverOptions.Add3(StringTable.CachedText1329(), dbName);
             name = dbName;
             // With no records, or only zero offsets, the size stays 0.
             filesize = startOffset;

@@ -15,8 +15,8 @@ namespace FormatHandlers
 
         public PdfCarver()
         {
-            Formats.Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Documents, true, StringTable.CachedText1475() , StringTable.CachedText1494() ));
-            Formats.Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Documents, true, StringTable.CachedText1475(), StringTable.CachedText1495()));
+            Formats().Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Documents, true, StringTable.CachedText1475() , StringTable.CachedText1494() ));
+            Formats().Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Documents, true, StringTable.CachedText1475(), StringTable.CachedText1495()));
         }
 
         public override FormatDefinition Detect(byte[] buff, DiskStream disk, long pos)
@@ -24,10 +24,10 @@ namespace FormatHandlers
             FormatDefinition format = null;
             if (buff[0] == '%' && buff[1] == '!' && buff[2] == 'P' && buff[3] == 'S' && buff[4] == '-' && buff[5] == 'A' && buff[6] == 'd' && buff[7] == 'o' && buff[8] == 'b' && buff[9] == 'e')
             {
-                format = Formats[0];
+                format = Formats()[0];
                 if (Encoding.ASCII.GetString(buff, 0, 32).Contains(StringTable.CachedText1496()))
                 {
-                    format = Formats[1];
+                    format = Formats()[1];
                 }
             }
             return format;
@@ -41,7 +41,7 @@ namespace FormatHandlers
 
         public override void Carve(DiskStream disk, RecordSnapshot carveItem)
         {
-            FindEofMarker(carveItem.ImagePos, disk, ref carveItem.ByteLength, ref carveItem.Ext);
+            FindEofMarker(carveItem.Id, disk, ref carveItem.ParentId, ref carveItem.Name);
         }
 
         public void FindEofMarker(long pos, DiskStream disk, ref long l, ref string retExt)

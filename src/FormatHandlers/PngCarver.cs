@@ -13,8 +13,8 @@ namespace FormatHandlers
         private const int maxBytes = 50000000;
         public PngCarver()
         {
-            Formats.Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Pictures, true, StringTable.CachedText936() , StringTable.CachedText1489() ));
-            Formats.Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Pictures, true, StringTable.CachedText936() , StringTable.CachedText1490() ));
+            Formats().Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Pictures, true, StringTable.CachedText936() , StringTable.CachedText1489() ));
+            Formats().Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Pictures, true, StringTable.CachedText936() , StringTable.CachedText1490() ));
         }
 
         public override FormatDefinition Detect(byte[] buff, DiskStream disk, long pos)
@@ -22,11 +22,11 @@ namespace FormatHandlers
             FormatDefinition format = null;
             if (buff[0] == 137 && buff[1] == 80 && buff[2] == 78 && buff[3] == 71)
             {
-                format = Formats[0];
+                format = Formats()[0];
             }
             if (buff[0] == 138 && buff[1] == 77 && buff[2] == 78 && buff[3] == 71)
             {
-                format = Formats[1];
+                format = Formats()[1];
             }
             return format;
         }
@@ -36,14 +36,14 @@ namespace FormatHandlers
             retImage = null;
             retQuality = ExtractStatus.None;
             retImage = new Bitmap(s);
-            item.Add(Localizer.Translate(StringTable.CachedText938()), ((Bitmap)retImage).Width.ToString());
-            item.Add(Localizer.Translate(StringTable.CachedText939()), ((Bitmap)retImage).Height.ToString());
-            item.Add(Localizer.Translate(StringTable.CachedText1004()), ((Bitmap)retImage).PixelFormat.ToString());
+            item.Add3(Localizer.Translate(StringTable.CachedText938()), ((Bitmap)retImage).Width.ToString());
+            item.Add3(Localizer.Translate(StringTable.CachedText939()), ((Bitmap)retImage).Height.ToString());
+            item.Add3(Localizer.Translate(StringTable.CachedText1004()), ((Bitmap)retImage).PixelFormat.ToString());
         }
 
         public override void Carve(DiskStream disk, RecordSnapshot carveItem)
         {
-            ScanChunks(carveItem.ImagePos, disk, ref carveItem.ByteLength);
+            ScanChunks(carveItem.Id, disk, ref carveItem.ParentId);
         }
 
         public void ScanChunks(long imagePos, DiskStream disk, ref long i2)

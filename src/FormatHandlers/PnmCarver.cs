@@ -13,7 +13,7 @@ namespace FormatHandlers
     {
         public PnmCarver()
         {
-            Formats.Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Pictures, true, StringTable.CachedText936() , StringTable.CachedText1493() ));
+            Formats().Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Pictures, true, StringTable.CachedText936() , StringTable.CachedText1493() ));
         }
 
         public override FormatDefinition Detect(byte[] buff, DiskStream disk, long pos)
@@ -59,13 +59,13 @@ namespace FormatHandlers
                             if (width > 0 && width < 10000 &&
                                 height > 0 && height < 10000)
                             {
-                                format = Formats[0];
+                                format = Formats()[0];
                             }
                         }
                     }
                     catch (Exception e)
                     {
-                        Utilities.WriteLog(String.Format(StringTable.CachedText955(), Formats[0].Name, pos.ToString(), e.Message));
+                        Utilities.WriteLog(String.Format(StringTable.CachedText955(), Formats()[0].Name(), pos.ToString(), e.Message));
                     }
                 }
             }
@@ -79,15 +79,15 @@ namespace FormatHandlers
             retQuality = ExtractStatus.None;
             s.Seek(0, SeekOrigin.Begin);
             retImage = NetpbmDecoder.Decode(s);
-            item.Add(Localizer.Translate(StringTable.CachedText938()), ((Bitmap)retImage).Width.ToString());
-            item.Add(Localizer.Translate(StringTable.CachedText939()), ((Bitmap)retImage).Height.ToString());
+            item.Add3(Localizer.Translate(StringTable.CachedText938()), ((Bitmap)retImage).Width.ToString());
+            item.Add3(Localizer.Translate(StringTable.CachedText939()), ((Bitmap)retImage).Height.ToString());
         }
 
         public override void Carve(DiskStream disk, RecordSnapshot carveItem)
         {
-            using (var ms = new SliceStream(disk, carveItem.ImagePos))
+            using (var ms = new SliceStream(disk, carveItem.Id))
             {
-                NetpbmDecoder.ReadHeader(ms, ref carveItem.ByteLength, ref carveItem.Index, ref carveItem.Length);
+                NetpbmDecoder.ReadHeader(ms, ref carveItem.ParentId, ref carveItem.Index, ref carveItem.Length);
             }
         }
     }

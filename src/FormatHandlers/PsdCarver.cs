@@ -13,7 +13,7 @@ namespace FormatHandlers
     {
         public PsdCarver()
         {
-            Formats.Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Pictures, true, StringTable.CachedText936() , StringTable.CachedText1497() ));
+            Formats().Add(new FormatDefinition(this, ObriRa.Formats.FormatType.Pictures, true, StringTable.CachedText936() , StringTable.CachedText1497() ));
         }
 
         public override FormatDefinition Detect(byte[] buff, DiskStream disk, long pos)
@@ -22,7 +22,7 @@ namespace FormatHandlers
 
             if ((buff[0] == '8') && (buff[1] == 'B') && (buff[2] == 'P') && (buff[3] == 'S') && (buff[4] == 0) && (buff[5] == 1))
             {
-                format = Formats[0];
+                format = Formats()[0];
             }
 
             return format;
@@ -57,9 +57,9 @@ namespace FormatHandlers
 
         public override void Carve(DiskStream disk, RecordSnapshot carveItem)
         {
-            using (var ms = new SliceStream(disk, carveItem.ImagePos))
+            using (var ms = new SliceStream(disk, carveItem.Id))
             {
-                ReadHeaderInfo(ms, ref carveItem.ByteLength, ref carveItem.Index, ref carveItem.Length, new MetadataSink());
+                ReadHeaderInfo(ms, ref carveItem.ParentId, ref carveItem.Index, ref carveItem.Length, new MetadataSink());
             }
         }
 
@@ -84,9 +84,9 @@ namespace FormatHandlers
 
             pos += 2;
 
-            item.Add(Localizer.Translate(StringTable.CachedText938()), width.ToString());
-            item.Add(Localizer.Translate(StringTable.CachedText939()), height.ToString());
-            item.Add(Localizer.Translate(StringTable.CachedText1498()), (HChannels * depth).ToString());
+            item.Add3(Localizer.Translate(StringTable.CachedText938()), width.ToString());
+            item.Add3(Localizer.Translate(StringTable.CachedText939()), height.ToString());
+            item.Add3(Localizer.Translate(StringTable.CachedText1498()), (HChannels * depth).ToString());
 
             s.Read(SharedBuffer, 0, 4);
 

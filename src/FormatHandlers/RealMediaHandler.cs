@@ -166,7 +166,7 @@ namespace FormatHandlers
 											userValue = System.Text.Encoding.GetEncoding(1252).GetString(codeBytes, pos, userLen);
 										pos+=userLen;
 
-										metaData.Add(userName, userValue);
+										metaData.Add3(userName, userValue);
 									}
 
 								}

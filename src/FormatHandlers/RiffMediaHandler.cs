@@ -127,14 +127,14 @@ namespace FormatHandlers
                     UInt32 height = Utilities.ToLittleEndian32(BitConverter.ToUInt32(SharedBuffer, ptr));
                     ptr += 4;
 
-                    filemetadata.Set(Localizer.Translate(StringTable.CachedText938()), width.ToString());
-                    filemetadata.Set(Localizer.Translate(StringTable.CachedText939()), height.ToString());
+                    filemetadata.Add3(Localizer.Translate(StringTable.CachedText938()), width.ToString());
+                    filemetadata.Add3(Localizer.Translate(StringTable.CachedText939()), height.ToString());
 
                     double frameRate = microSecPerFrame / (1000000.0);
                     if (frameRate > 0)
                         frameRate = 1 / frameRate;
 
-                    filemetadata.Set(Localizer.Translate(StringTable.CachedText1442()), frameRate.ToString(StringTable.CachedText156()));
+                    filemetadata.Add3(Localizer.Translate(StringTable.CachedText1442()), frameRate.ToString(StringTable.CachedText156()));
 
                     Int32 seconds = 0;
                     if (frameRate > 0)
@@ -147,7 +147,7 @@ namespace FormatHandlers
                     seconds /= 60;
                     duration = seconds.ToString(StringTable.CachedText166()) + StringTable.CachedText16() + duration;
 
-                    filemetadata.Set(Localizer.Translate(StringTable.CachedText958()), duration);
+                    filemetadata.Add3(Localizer.Translate(StringTable.CachedText958()), duration);
                 }
             }
             else if ((format == StringTable.CachedText1529()) || (format == StringTable.CachedText1530())) // *.wav
@@ -176,9 +176,9 @@ namespace FormatHandlers
                     UInt16 bitsPerSample = Utilities.ToLittleEndian16(BitConverter.ToUInt16(SharedBuffer, ptr));
                     ptr += 2;
 
-                    filemetadata.Set(Localizer.Translate(StringTable.CachedText990()), channels.ToString());
-                    filemetadata.Set(Localizer.Translate(StringTable.CachedText991()), sampleRate.ToString());
-                    filemetadata.Set(Localizer.Translate(StringTable.CachedText1535()), bitsPerSample.ToString());
+                    filemetadata.Add3(Localizer.Translate(StringTable.CachedText990()), channels.ToString());
+                    filemetadata.Add3(Localizer.Translate(StringTable.CachedText991()), sampleRate.ToString());
+                    filemetadata.Add3(Localizer.Translate(StringTable.CachedText1535()), bitsPerSample.ToString());
                 }
             }
             else if (format == StringTable.CachedText1531()) // *.ani
@@ -196,7 +196,7 @@ namespace FormatHandlers
 
                     if ((label > 0) && (label < 256) && (ptr + label < SharedBuffer.Length))
                     {
-                        filemetadata.Set(StringTable.CachedText354(), Encoding.ASCII.GetString(SharedBuffer, ptr, (Int32)label)
+                        filemetadata.Add3(StringTable.CachedText354(), Encoding.ASCII.GetString(SharedBuffer, ptr, (Int32)label)
                             .Replace(StringTable.CachedText22(), StringTable.CachedText15()));
                     }
                 }
@@ -212,7 +212,7 @@ namespace FormatHandlers
 
                     if ((label > 0) && (label < 256) && (ptr + label < SharedBuffer.Length))
                     {
-                        filemetadata.Set(StringTable.CachedText1399(), Encoding.ASCII.GetString(SharedBuffer, ptr, (Int32)label)
+                        filemetadata.Add3(StringTable.CachedText1399(), Encoding.ASCII.GetString(SharedBuffer, ptr, (Int32)label)
                             .Replace(StringTable.CachedText22(), StringTable.CachedText15()));
                     }
                 }
@@ -242,20 +242,20 @@ namespace FormatHandlers
                     UInt32 displayRate = Utilities.ToLittleEndian32(BitConverter.ToUInt32(SharedBuffer, ptr));
                     ptr += 4;
 
-                    filemetadata.Set(Localizer.Translate(StringTable.CachedText938()), numSteps.ToString());
-                    filemetadata.Set(Localizer.Translate(StringTable.CachedText939()), width.ToString());
-                    filemetadata.Set(Localizer.Translate(StringTable.CachedText1498()), height.ToString());
+                    filemetadata.Add3(Localizer.Translate(StringTable.CachedText938()), numSteps.ToString());
+                    filemetadata.Add3(Localizer.Translate(StringTable.CachedText939()), width.ToString());
+                    filemetadata.Add3(Localizer.Translate(StringTable.CachedText1498()), height.ToString());
 
                     double frameRate = numColor;
                     if (frameRate > 0)
                         frameRate = 60 / frameRate;
 
-                    filemetadata.Set(Localizer.Translate(StringTable.CachedText1442()), frameRate.ToString(StringTable.CachedText156()));
+                    filemetadata.Add3(Localizer.Translate(StringTable.CachedText1442()), frameRate.ToString(StringTable.CachedText156()));
 
                     if (frameRate > 0)
                         frameRate = difWidthBytesNum / frameRate;
 
-                    filemetadata.Set(Localizer.Translate(StringTable.CachedText958()), frameRate.ToString(StringTable.CachedText154()) + StringTable.CachedText1539());
+                    filemetadata.Add3(Localizer.Translate(StringTable.CachedText958()), frameRate.ToString(StringTable.CachedText154()) + StringTable.CachedText1539());
                 }
             }
         }

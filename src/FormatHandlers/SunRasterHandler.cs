@@ -47,8 +47,8 @@ namespace FormatHandlers
             stream.Seek(0, SeekOrigin.Begin);
 
             image = Archive.RasterReader.DecodeRaster(stream);
-            filemetadata.Set(Localizer.Translate(StringTable.CachedText938()), image.Width.ToString());
-            filemetadata.Set(Localizer.Translate(StringTable.CachedText939()), image.Height.ToString());
+            filemetadata.Add3(Localizer.Translate(StringTable.CachedText938()), image.Width.ToString());
+            filemetadata.Add3(Localizer.Translate(StringTable.CachedText939()), image.Height.ToString());
         }
         public override void Carve(DiskStream imagefile, RecordSnapshot dataRun)
         {

@@ -218,7 +218,7 @@ namespace App.Forms
       {
         throw new ApplicationException(StringTable.CachedText2365());
       }
-      SetImageLength(diskSize);
+      SetLength(diskSize);
       SetSectorCount(diskSize / sectorSize);
       blockCount = diskSize / blockSize;
       sectorsPerBlock = blockSize / sectorSize;
@@ -239,14 +239,14 @@ namespace App.Forms
       {
         blockTable[k] = Utilities.ToLittleEndian64(BitConverter.ToUInt64(table, k * 8));
       }
-      SetFormatName(StringTable.CachedText2366());
+      SetLabel(StringTable.CachedText2366());
 
-      SetDescription(StringTable.CachedText2367());
+      SetModel(StringTable.CachedText2367());
 
       // Add the creator.
       if (creator.Length > 0)
       {
-        SetDescription(GetDescription() + StringTable.CachedText2368() + creator + StringTable.CachedText9());
+        SetModel(Model() + StringTable.CachedText2368() + creator + StringTable.CachedText9());
       }
     }
     #endregion
@@ -255,26 +255,26 @@ namespace App.Forms
     // Fills the cache around the current position.
     protected override void FillCache(int count)
     {
-      if (currentPosition < cacheOffset || currentPosition + count >= cacheOffset + cacheSize)
+      if (position < cacheStart || position + count >= cacheStart + cacheSize)
       {
         // Center the cache on the position and align it to a sector.
-        cacheOffset = currentPosition - cacheSize / 2;
-        cacheOffset /= sectorSize;
-        cacheOffset *= sectorSize;
+        cacheStart = position - cacheSize / 2;
+        cacheStart /= sectorSize;
+        cacheStart *= sectorSize;
 
         // Check for bounds.
-        if (cacheOffset < 0)
+        if (cacheStart < 0)
         {
-          cacheOffset = 0;
+          cacheStart = 0;
         }
-        else if (cacheOffset + cacheSize > GetImageLength())
+        else if (cacheStart + cacheSize > Length())
         {
-          cacheOffset = GetImageLength() - cacheSize;
+          cacheStart = Length() - cacheSize;
         }
 
         // Read the cache sector by sector.
         long
-          sector = cacheOffset / sectorSize;
+          sector = cacheStart / sectorSize;
         int
           remaining = cacheSize,
           offset = 0;
@@ -286,7 +286,7 @@ namespace App.Forms
           {
             chunk = remaining;
           }
-          ReadSector(sector, cacheBuffer, offset, chunk);
+          ReadSector(sector, cache, offset, chunk);
           sector++;
           offset += chunk;
           remaining -= chunk;

@@ -32,56 +32,60 @@ namespace App.Forms
 
         private ProgressHandler progress;
 
-        public override void AddCompleted(CompletedHandler handler)
+        public override event CompletedHandler FileFound
         {
-            CompletedHandler current = this.completed;
-            CompletedHandler previous;
-            do
+            add
             {
-                previous = current;
-                CompletedHandler combined = (CompletedHandler)Delegate.Combine(previous, handler);
-                current = Interlocked.CompareExchange<CompletedHandler>(ref this.completed, combined, previous);
+                CompletedHandler current = this.completed;
+                CompletedHandler previous;
+                do
+                {
+                    previous = current;
+                    CompletedHandler combined = (CompletedHandler)Delegate.Combine(previous, value);
+                    current = Interlocked.CompareExchange<CompletedHandler>(ref this.completed, combined, previous);
+                }
+                while (current != previous);
             }
-            while (current != previous);
+            remove
+            {
+                CompletedHandler current = this.completed;
+                CompletedHandler previous;
+                do
+                {
+                    previous = current;
+                    CompletedHandler reduced = (CompletedHandler)Delegate.Remove(previous, value);
+                    current = Interlocked.CompareExchange<CompletedHandler>(ref this.completed, reduced, previous);
+                }
+                while (current != previous);
+            }
         }
 
-        public override void RemoveCompleted(CompletedHandler handler)
+        public override event ProgressHandler Progress
         {
-            CompletedHandler current = this.completed;
-            CompletedHandler previous;
-            do
+            add
             {
-                previous = current;
-                CompletedHandler reduced = (CompletedHandler)Delegate.Remove(previous, handler);
-                current = Interlocked.CompareExchange<CompletedHandler>(ref this.completed, reduced, previous);
+                ProgressHandler current = this.progress;
+                ProgressHandler previous;
+                do
+                {
+                    previous = current;
+                    ProgressHandler combined = (ProgressHandler)Delegate.Combine(previous, value);
+                    current = Interlocked.CompareExchange<ProgressHandler>(ref this.progress, combined, previous);
+                }
+                while (current != previous);
             }
-            while (current != previous);
-        }
-
-        public override void AddProgress(ProgressHandler handler)
-        {
-            ProgressHandler current = this.progress;
-            ProgressHandler previous;
-            do
+            remove
             {
-                previous = current;
-                ProgressHandler combined = (ProgressHandler)Delegate.Combine(previous, handler);
-                current = Interlocked.CompareExchange<ProgressHandler>(ref this.progress, combined, previous);
+                ProgressHandler current = this.progress;
+                ProgressHandler previous;
+                do
+                {
+                    previous = current;
+                    ProgressHandler reduced = (ProgressHandler)Delegate.Remove(previous, value);
+                    current = Interlocked.CompareExchange<ProgressHandler>(ref this.progress, reduced, previous);
+                }
+                while (current != previous);
             }
-            while (current != previous);
-        }
-
-        public override void RemoveProgress(ProgressHandler handler)
-        {
-            ProgressHandler current = this.progress;
-            ProgressHandler previous;
-            do
-            {
-                previous = current;
-                ProgressHandler reduced = (ProgressHandler)Delegate.Remove(previous, handler);
-                current = Interlocked.CompareExchange<ProgressHandler>(ref this.progress, reduced, previous);
-            }
-            while (current != previous);
         }
 
         private List<Record> rootNodes;
@@ -95,22 +99,22 @@ namespace App.Forms
             long band = cluster / (this.clustersPerBand * 2L);
             long bandStart;
             this.bandOffsets.TryGetValue(band, out bandStart);
-            return this.D() + (remainder + bandStart) * (long)((ulong)this.F());
+            return this.Offset() + (remainder + bandStart) * (long)((ulong)this.Index());
         }
 
         private void ReadCluster(long cluster, byte[] buffer)
         {
-            lock (this.d())
+            lock (this.Disk())
             {
-                this.d().Seek(this.GetClusterOffset(cluster));
-                this.d().Read(buffer, 0, this.F());
+                this.Disk().Seek(this.GetClusterOffset(cluster));
+                this.Disk().Read(buffer, 0, this.Index());
             }
         }
 
         private byte[] ReadBlocks(long[] blockIds)
         {
-            byte[] buffer = new byte[blockIds.Length * (long)this.F()];
-            lock (this.d())
+            byte[] buffer = new byte[blockIds.Length * (long)this.Index()];
+            lock (this.Disk())
             {
                 for (int i = 0; i < blockIds.Length; i++)
                 {
@@ -118,8 +122,8 @@ namespace App.Forms
                     {
                         break;
                     }
-                    this.d().Seek(this.GetClusterOffset(blockIds[i]));
-                    this.d().Read(buffer, i * this.F(), this.F());
+                    this.Disk().Seek(this.GetClusterOffset(blockIds[i]));
+                    this.Disk().Read(buffer, i * this.Index(), this.Index());
                 }
             }
             return buffer;
@@ -136,15 +140,15 @@ namespace App.Forms
             new RecordTable<NamedEntry>(this, buffer, 80, children);
         }
 
-        public override List<Record> GetRootNodes()
+        public override List<Record> ListFiles()
         {
             return this.rootNodes;
         }
 
-        public override void ExpandNode(Record node)
+        public override void OnFileFound(Record node)
         {
             VolumeNode volumeNode = (VolumeNode)node;
-            if (!this.IsDirectory(volumeNode) || (volumeNode.Children != null && volumeNode.Children.Count > 0))
+            if (!this.Accepts(volumeNode) || (volumeNode.Children != null && volumeNode.Children.Count > 0))
             {
                 return;
             }
@@ -156,48 +160,48 @@ namespace App.Forms
             this.LoadDirectory(entry.block, volumeNode.Children);
         }
 
-        public override long GetTotalSize()
+        public override long GetSize()
         {
-            return this.sectorCount * (long)((ulong)this.d().SectorSize());
+            return this.sectorCount * (long)((ulong)this.Disk().SectorSize());
         }
 
         public override void WriteProperties(MetadataSink sink)
         {
             base.WriteProperties(sink);
-            sink.A(StringTable.uR(), this.volumeLabel);
-            sink.A(StringTable.ur(), this.sectorCount, true);
-            sink.A(StringTable.uS(), (long)((ulong)this.F()), true);
-            sink.A(StringTable.us(), (long)((ulong)this.majorVersion), true);
-            sink.A(StringTable.uT(), (long)((ulong)this.minorVersion), true);
-            sink.A(StringTable.ut(), this.firstReference, true);
-            sink.A(StringTable.uU(), this.secondReference, true);
+            sink.Add3(StringTable.uR(), this.volumeLabel);
+            sink.Add4(StringTable.ur(), this.sectorCount, true);
+            sink.Add4(StringTable.uS(), (long)((ulong)this.Index()), true);
+            sink.Add4(StringTable.us(), (long)((ulong)this.majorVersion), true);
+            sink.Add4(StringTable.uT(), (long)((ulong)this.minorVersion), true);
+            sink.Add4(StringTable.ut(), this.firstReference, true);
+            sink.Add4(StringTable.uU(), this.secondReference, true);
             if (this.extentTable != null)
             {
-                sink.A(StringTable.uu(), this.extentTable.totalLength, true);
+                sink.Add4(StringTable.uu(), this.extentTable.totalLength, true);
                 for (int i = 0; i < this.extentTable.extents.Length; i++)
                 {
-                    sink.A(StringTable.uV(), this.extentTable.extents[i], true);
+                    sink.Add4(StringTable.uV(), this.extentTable.extents[i], true);
                 }
             }
         }
 
-        public override void WriteNodeProperties(Record node, MetadataSink sink)
+        public override void WriteFileProperties(Record node, MetadataSink sink)
         {
             VolumeNode volumeNode = (VolumeNode)node;
-            sink.A(StringTable.fE(), (long)volumeNode.flags, true);
-            sink.A(StringTable.uv(), volumeNode.nodeId, true);
+            sink.Add4(StringTable.fE(), (long)volumeNode.flags, true);
+            sink.Add4(StringTable.uv(), volumeNode.nodeId, true);
             if (volumeNode.extentRecords != null)
             {
                 foreach (ExtentRecord extent in volumeNode.extentRecords)
                 {
-                    sink.A(StringTable.uW(), extent.offset, true);
-                    sink.A(StringTable.uw(), this.GetClusterOffset(extent.offset), true);
-                    sink.A(StringTable.uX(), extent.count, true);
+                    sink.Add4(StringTable.uW(), extent.offset, true);
+                    sink.Add4(StringTable.uw(), this.GetClusterOffset(extent.offset), true);
+                    sink.Add4(StringTable.uX(), extent.count, true);
                 }
             }
         }
 
-        public override void CopyContent(Record node, Stream output, ulong maxLength)
+        public override void Extract(Record node, Stream output, ulong maxLength)
         {
             VolumeNode volumeNode = (VolumeNode)node;
             if (volumeNode.extentRecords == null)
@@ -209,7 +213,7 @@ namespace App.Forms
             {
                 if (volumeNode.extentRecords[i].count > 0L)
                 {
-                    remaining += volumeNode.extentRecords[i].count * (long)((ulong)this.F());
+                    remaining += volumeNode.extentRecords[i].count * (long)((ulong)this.Index());
                 }
             }
             if (remaining > (long)volumeNode.ParentId)
@@ -220,18 +224,18 @@ namespace App.Forms
             {
                 remaining = (long)maxLength;
             }
-            lock (this.d())
+            lock (this.Disk())
             {
                 for (int i = 0; i < volumeNode.extentRecords.Count; i++)
                 {
                     long position = this.GetClusterOffset(volumeNode.extentRecords[i].offset);
-                    this.d().Seek(position);
-                    long chunk = volumeNode.extentRecords[i].count * (long)((ulong)this.F());
+                    this.Disk().Seek(position);
+                    long chunk = volumeNode.extentRecords[i].count * (long)((ulong)this.Index());
                     if (chunk > remaining)
                     {
                         chunk = remaining;
                     }
-                    this.d().CopyTo(output, chunk);
+                    this.Disk().CopyTo(output, chunk);
                     remaining -= chunk;
                     if (remaining <= 0L)
                     {
@@ -242,12 +246,12 @@ namespace App.Forms
             output.Flush();
         }
 
-        public override string GetNodePath(Record node)
+        public override string Describe(Record node)
         {
             return ((VolumeNode)node).Label;
         }
 
-        public override long GetNodeOffset(Record node)
+        public override long GetFileSize(Record node)
         {
             VolumeNode volumeNode = (VolumeNode)node;
             if (volumeNode.extentRecords != null && volumeNode.extentRecords.Count > 0)
@@ -257,23 +261,23 @@ namespace App.Forms
             return 0L;
         }
 
-        public override bool HasMultipleExtents(Record node)
+        public override bool SupportsFile(Record node)
         {
             VolumeNode volumeNode = (VolumeNode)node;
             return volumeNode.extentRecords != null && volumeNode.extentRecords.Count > 1;
         }
 
-        public override bool IsDirectory(Record node)
+        public override bool Accepts(Record node)
         {
             return (((VolumeNode)node).flags & 268435456) != 0;
         }
 
-        public override void ScanTree()
+        public override void Reset()
         {
             this.progress(StringTable.CachedText15(), 0.0, ProgressStage.Started);
             try
             {
-                this.G();
+                this.ClearFiles();
                 this.ScanNodes(this.rootNodes, StringTable.CachedText15(), 0);
             }
             catch (Exception ex)
@@ -281,7 +285,7 @@ namespace App.Forms
                 Utilities.WriteLog(StringTable.ux() + ex.Message);
                 Utilities.WriteLog(ex.StackTrace);
             }
-            this.completed(this.g());
+            this.completed(this.Files());
             this.progress(StringTable.CachedText15(), 100.0, ProgressStage.Finished);
         }
 
@@ -299,9 +303,9 @@ namespace App.Forms
             {
                 VolumeNode volumeNode = (VolumeNode)nodes[i];
                 volumeNode.Label = path + Utilities.PathSeparator;
-                if (!this.IsDirectory(volumeNode))
+                if (!this.Accepts(volumeNode))
                 {
-                    this.E(volumeNode);
+                    this.AddMatchingFile(volumeNode);
                 }
                 else
                 {

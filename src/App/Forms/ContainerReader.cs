@@ -8,7 +8,7 @@ namespace App.Forms
 
 	public class ContainerReader : FileSystemBase
 	{
-		public override event CompletedHandler ObjectsLoaded;
+		public override event CompletedHandler FileFound;
 
 		public override event ProgressHandler Progress;
 
@@ -21,39 +21,39 @@ namespace App.Forms
 
 		byte[] buffer;
 
-		public ArchiveHeader Superblock;
+		public App.Records.ArchiveHeader Superblock;
 
 		public DirectoryHeader CheckpointMap;
 
 		public ContainerReader(DiskStream stream, long offset)
 			: base(stream, offset)
 		{
-			PartitionType = ObriRa.PartitionType.APFS;
+			PartitionKind(ObriRa.PartitionType.APFS);
 			blockSize = DefaultBlockSize;
 			buffer = new byte[DefaultBlockSize];
 
 			ReadBlock(0, buffer);
 
-			Superblock = new ArchiveHeader(0, buffer, 0);
+			Superblock = new App.Records.ArchiveHeader(0, buffer, 0);
 
 			blockSize = Superblock.Version > 0 ? (int)Superblock.Version : DefaultBlockSize;
 			buffer = new byte[blockSize];
-			SetBlockSize(blockSize);
+			Index(blockSize);
 
-			CheckpointMap = (DirectoryHeader)ReadObject(Superblock.blocksInCheckpointDescriptorArea - 1);
-			volumeLabel = CheckpointMap.Title;
+			CheckpointMap = (DirectoryHeader)ReadObject(Superblock.DescriptorBlocks - 1);
+			Label = CheckpointMap.Title;
 		}
 
 		private void ReadBlock(long sector, byte[] bytes)
 		{
-			lock (Device())
+			lock (Disk())
 			{
-				Device().Seek(GetBlockOffset(sector));
-				Device().Read(bytes, 0, blockSize);
+				Disk().Seek(GetBlockOffset(sector));
+				Disk().Read(bytes, 0, blockSize);
 			}
 		}
 
-		public override List<Record> GetObjects()
+		public override List<Record> ListFiles()
 		{
 			List<Record> items = new List<Record>();
 			return items;
@@ -61,41 +61,41 @@ namespace App.Forms
 
 		public override long GetSize()
 		{
-			return Superblock.Created2 * GetPartitionSectorSize();
+			return Superblock.Created2 * Index();
 		}
 
-		public override void WriteTo(MetadataSink w)
+		public override void WriteProperties(MetadataSink w)
 		{
 			Superblock.Serialize(w);
 		}
 
-		public override void WriteObject(Record _item, MetadataSink outputPath)
+		public override void WriteFileProperties(Record _item, MetadataSink outputPath)
 		{
 			((Adapters.RecordBase)_item).Serialize(outputPath);
 		}
 
-		public override void ReadObjectData(Record _item, System.IO.Stream _zipFile, ulong uncompressedSize)
+		public override void Extract(Record _item, System.IO.Stream _zipFile, ulong uncompressedSize)
 		{
 
 		}
 
-		public override string GetObjectName(Record _item)
+		public override string Describe(Record _item)
 		{
 			return StringTable.CachedText15();
 		}
 
-		public override long GetObjectSize(Record _item)
+		public override long GetFileSize(Record _item)
 		{
 			return 0;
 		}
 
-		public override void Enumerate()
+		public override void Reset()
 		{
 			Progress(StringTable.CachedText15(), 0, ProgressStage.Started);
 
 			try
 			{
-				ObjectsLoaded(
+				FileFound(
 					new List<Record>()
 					{
 						new Record(this)
@@ -133,7 +133,7 @@ namespace App.Forms
 
 			if (nxsb.KindA == ObjectType.NxSuperblock)
 			{
-				nxsb = new ArchiveHeader(sector, buffer, 0);
+				nxsb = new App.Records.ArchiveHeader(sector, buffer, 0);
 			}
 			else if (nxsb.KindA == ObjectType.ApfsSuperblock)
 			{
@@ -157,7 +157,7 @@ namespace App.Forms
 
 		public long GetBlockOffset(long sector)
 		{
-			return GetPartitionOffset() + sector * blockSize;
+			return Offset() + sector * blockSize;
 		}
 	}
 }

@@ -14,56 +14,60 @@ namespace App.Forms
         private CompletedHandler itemsHandler;
         private ProgressHandler progressHandler;
 
-        public override void AddItemsHandler(CompletedHandler value)
+        public override event CompletedHandler FileFound
         {
-            CompletedHandler previous;
-            var current = itemsHandler;
-            do
+            add
             {
-                previous = current;
-                var combined = (CompletedHandler)Delegate.Combine(previous, value);
-                current = System.Threading.Interlocked.CompareExchange(ref itemsHandler, combined, previous);
+                CompletedHandler previous;
+                var current = itemsHandler;
+                do
+                {
+                    previous = current;
+                    var combined = (CompletedHandler)Delegate.Combine(previous, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref itemsHandler, combined, previous);
+                }
+                while (current != previous);
             }
-            while (current != previous);
+            remove
+            {
+                CompletedHandler previous;
+                var current = itemsHandler;
+                do
+                {
+                    previous = current;
+                    var remaining = (CompletedHandler)Delegate.Remove(previous, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref itemsHandler, remaining, previous);
+                }
+                while (current != previous);
+            }
         }
 
-        public override void RemoveItemsHandler(CompletedHandler value)
+        public override event ProgressHandler Progress
         {
-            CompletedHandler previous;
-            var current = itemsHandler;
-            do
+            add
             {
-                previous = current;
-                var remaining = (CompletedHandler)Delegate.Remove(previous, value);
-                current = System.Threading.Interlocked.CompareExchange(ref itemsHandler, remaining, previous);
+                ProgressHandler previous;
+                var current = progressHandler;
+                do
+                {
+                    previous = current;
+                    var combined = (ProgressHandler)Delegate.Combine(previous, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref progressHandler, combined, previous);
+                }
+                while (current != previous);
             }
-            while (current != previous);
-        }
-
-        public override void AddProgressHandler(ProgressHandler value)
-        {
-            ProgressHandler previous;
-            var current = progressHandler;
-            do
+            remove
             {
-                previous = current;
-                var combined = (ProgressHandler)Delegate.Combine(previous, value);
-                current = System.Threading.Interlocked.CompareExchange(ref progressHandler, combined, previous);
+                ProgressHandler previous;
+                var current = progressHandler;
+                do
+                {
+                    previous = current;
+                    var remaining = (ProgressHandler)Delegate.Remove(previous, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref progressHandler, remaining, previous);
+                }
+                while (current != previous);
             }
-            while (current != previous);
-        }
-
-        public override void RemoveProgressHandler(ProgressHandler value)
-        {
-            ProgressHandler previous;
-            var current = progressHandler;
-            do
-            {
-                previous = current;
-                var remaining = (ProgressHandler)Delegate.Remove(previous, value);
-                current = System.Threading.Interlocked.CompareExchange(ref progressHandler, remaining, previous);
-            }
-            while (current != previous);
         }
 
         private List<Record> entries = new List<Record>();
@@ -73,15 +77,15 @@ namespace App.Forms
 
         public D64Volume(DiskStream portableDevice, long offset) : base(portableDevice, offset)
         {
-            A(PartitionType.CommodoreD64);
-            a(256);
+            PartitionKind(PartitionType.CommodoreD64);
+            Index(256);
 
-            var block = new byte[F()];
+            var block = new byte[Index()];
             ReadBlock(block, 18, 0);
 
             header = new DiskHeader(block, 0);
 
-            aio = header.diskName;
+            Label = header.diskName;
 
             var track = 18;
             var sector = 1;
@@ -109,10 +113,10 @@ namespace App.Forms
 
         private void ReadBlock(byte[] bufferContainingBlock, int trackNum, int blockNum)
         {
-            lock (d())
+            lock (Disk())
             {
-                d().Seek(GetBlockOffset(trackNum, blockNum));
-                d().Read(bufferContainingBlock, 0, F());
+                Disk().Seek(GetBlockOffset(trackNum, blockNum));
+                Disk().Read(bufferContainingBlock, 0, Index());
             }
         }
         private long GetBlockOffset(int track, int sector)
@@ -123,31 +127,31 @@ namespace App.Forms
                 blockIndex += sectorsPerTrack[i];
             }
             blockIndex += sector;
-            return D() + F() * blockIndex;
+            return Offset() + Index() * blockIndex;
         }
-        public override long GetStreamLength()
+        public override long GetSize()
         {
-            return d().Length();
+            return Disk().Length();
         }
-        public override List<Record> GetEntries()
+        public override List<Record> ListFiles()
         {
             return entries;
         }
-        public override void WriteMetadata(MetadataSink writer)
+        public override void WriteProperties(MetadataSink writer)
         {
-            writer.A(StringTable.Vc(), header.diskName);
-            writer.A(StringTable.VD(), (long)header.freeBlocks, true);
-            writer.A(StringTable.Vd(), header.diskFormat, true);
-            writer.A(StringTable.VE(), header.diskId);
+            writer.Add3(StringTable.Vc(), header.diskName);
+            writer.Add4(StringTable.VD(), (long)header.freeBlocks, true);
+            writer.Add4(StringTable.Vd(), header.diskFormat, true);
+            writer.Add3(StringTable.VE(), header.diskId);
         }
-        public override void WriteEntryMetadata(Record item, MetadataSink writer)
+        public override void WriteFileProperties(Record item, MetadataSink writer)
         {
             var entry = (DirectoryEntry)item;
-            writer.A(StringTable.Ve(), (long)entry.firstTrack, true);
-            writer.A(StringTable.VF(), (long)entry.firstSector, true);
-            writer.A(StringTable.Vf(), (long)entry.lockFlag, true);
+            writer.Add4(StringTable.Ve(), (long)entry.firstTrack, true);
+            writer.Add4(StringTable.VF(), (long)entry.firstSector, true);
+            writer.Add4(StringTable.Vf(), (long)entry.lockFlag, true);
         }
-        public override void WriteEntryData(Record item, Stream outStream, ulong offset)
+        public override void Extract(Record item, Stream outStream, ulong offset)
         {
             var entry = (DirectoryEntry)item;
             if (entry.contents == null || entry.contents.Length <= 0)
@@ -169,35 +173,35 @@ namespace App.Forms
             }
             return Utilities.TruncateAtNull(Encoding.ASCII.GetString(array, index, length));
         }
-        public override string GetEntryName(Record item)
+        public override string Describe(Record item)
         {
             return item.Label;
         }
-        public override long GetEntrySize(Record item)
+        public override long GetFileSize(Record item)
         {
             var entry = (DirectoryEntry)item;
             return GetBlockOffset(entry.firstTrack, entry.firstSector);
         }
-        public override bool IsDirectory(Record item)
+        public override bool Accepts(Record item)
         {
             return false;
         }
-        public override void PrepareEntry(Record item)
+        public override void OnFileFound(Record item)
         {
         }
-        public override bool HasChildren(Record item)
+        public override bool SupportsFile(Record item)
         {
             return false;
         }
-        public override void Extract()
+        public override void Reset()
         {
             progressHandler(StringTable.h(), 0.0, ProgressStage.Started);
             try
             {
-                G();
+                ClearFiles();
                 foreach (var current in entries)
                 {
-                    E(current);
+                    AddMatchingFile(current);
                 }
             }
             catch (Exception ex)
@@ -205,7 +209,7 @@ namespace App.Forms
                 Utilities.WriteLog(ex.Message);
                 Utilities.WriteLog(ex.StackTrace);
             }
-            itemsHandler(g());
+            itemsHandler(Files());
             progressHandler(StringTable.h(), 100.0, ProgressStage.Finished);
         }
         private static int[] sectorsPerTrack = {
@@ -323,7 +327,7 @@ namespace App.Forms
             }
             private void ReadContents(D64Volume fs)
             {
-                var block = new byte[fs.F()];
+                var block = new byte[fs.Index()];
                 using (var memoryStream = new MemoryStream())
                 {
                     var track = firstTrack;

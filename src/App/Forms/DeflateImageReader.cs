@@ -82,7 +82,7 @@ namespace App.Forms
       SetSectorCount(sectors);
 
       // Image length in bytes.
-      SetImageLength(GetSectorCount() * sectorSize);
+      SetLength(SectorCount() * sectorSize);
 
       // Store the number of sectors in a block.
       sectorsPerBlock = (long)Utilities.ToLittleEndian64(BitConverter.ToUInt64(headerBuffer, position));
@@ -100,7 +100,7 @@ namespace App.Forms
       blockBuffer = new byte[blockSize];
 
       // Compute number of blocks.
-      blockCount = GetImageLength() / blockSize;
+      blockCount = Length() / blockSize;
 
       // Skip unused fields.
       position += 8;
@@ -142,8 +142,8 @@ namespace App.Forms
 
       // Calculate the number of pages.
       long
-        pageCount = GetImageLength() / (entriesPerPage * blockSize);
-      if (GetImageLength() % (entriesPerPage * blockSize) > 0)
+        pageCount = Length() / (entriesPerPage * blockSize);
+      if (Length() % (entriesPerPage * blockSize) > 0)
       {
         pageCount++;
       }
@@ -166,9 +166,9 @@ namespace App.Forms
       // Convert the data into 4 byte entries.
       Buffer.BlockCopy(directory, 0, pageDirectory, 0, directory.Length);
 
-      SetFormatName(StringTable.CachedText2370());
+      SetLabel(StringTable.CachedText2370());
 
-      SetDescription(StringTable.CachedText2371() + (compressed ? StringTable.CachedText2373() : StringTable.CachedText2372()) + StringTable.CachedText2374());
+      SetModel(StringTable.CachedText2371() + (compressed ? StringTable.CachedText2373() : StringTable.CachedText2372()) + StringTable.CachedText2374());
     }
     #endregion
 
@@ -176,26 +176,26 @@ namespace App.Forms
     // Fills the cache around the current position.
     protected override void FillCache(int count)
     {
-      if (currentPosition < cacheOffset || currentPosition + count >= cacheOffset + cacheSize)
+      if (position < cacheStart || position + count >= cacheStart + cacheSize)
       {
         // Center the cache on the position and align it to a sector.
-        cacheOffset = currentPosition - cacheSize / 2;
-        cacheOffset /= sectorSize;
-        cacheOffset *= sectorSize;
+        cacheStart = position - cacheSize / 2;
+        cacheStart /= sectorSize;
+        cacheStart *= sectorSize;
 
         // Check for bounds.
-        if (cacheOffset < 0)
+        if (cacheStart < 0)
         {
-          cacheOffset = 0;
+          cacheStart = 0;
         }
-        else if (cacheOffset + cacheSize > GetImageLength())
+        else if (cacheStart + cacheSize > Length())
         {
-          cacheOffset = GetImageLength() - cacheSize;
+          cacheStart = Length() - cacheSize;
         }
 
         // Read the cache sector by sector.
         long
-          sector = cacheOffset / sectorSize;
+          sector = cacheStart / sectorSize;
         int
           remaining = cacheSize,
           offset = 0;
@@ -207,7 +207,7 @@ namespace App.Forms
           {
             chunk = remaining;
           }
-          ReadSector(sector, cacheBuffer, offset, chunk);
+          ReadSector(sector, cache, offset, chunk);
           sector++;
           offset += chunk;
           remaining -= chunk;

@@ -12,11 +12,11 @@ namespace App.Forms {
         public DirectoryBase(DiskStream disk, long offset) : base(disk, offset) {
         }
 
-        public override List<Record> GetChildren() {
+        public override List<Record> ListFiles() {
             return this.entries;
         }
 
-        public override string GetNodeName(Record node)
+        public override string Describe(Record node)
         {
             return node.Label;
         }

@@ -989,7 +989,7 @@ namespace App.Forms
 
             this.aboutButton.Anchor = (AnchorStyles.Bottom | AnchorStyles.Left);
 
-            this.aboutButton.Image = global::App.Resources2.BitmapResource058();
+            this.aboutButton.Image = global::App.Resources2.BitmapResource058;
             this.aboutButton.ImageAlign = ContentAlignment.MiddleRight;
             this.aboutButton.ImeMode = ImeMode.NoControl;
             this.aboutButton.Location = new Point(12, 354);
@@ -1015,7 +1015,7 @@ namespace App.Forms
             this.mainPanel.TabIndex = 0;
 
             this.cancelButton.Anchor = (AnchorStyles.Bottom | AnchorStyles.Right);
-            this.cancelButton.Image = global::App.Resources2.BitmapResource100();
+            this.cancelButton.Image = global::App.Resources2.BitmapResource100;
             this.cancelButton.ImageAlign = ContentAlignment.MiddleRight;
             this.cancelButton.ImeMode = ImeMode.NoControl;
             this.cancelButton.Location = new Point(424, 313);
@@ -1065,7 +1065,7 @@ namespace App.Forms
             this.backupButton.Anchor = AnchorStyles.Bottom;
 
             this.backupButton.Font = new Font(StringTable.CachedText845(), 9F, FontStyle.Bold, GraphicsUnit.Point, ((byte)(0)));
-            this.backupButton.Image = global::App.Resources2.BitmapResource018();
+            this.backupButton.Image = global::App.Resources2.BitmapResource018;
             this.backupButton.ImageAlign = ContentAlignment.MiddleRight;
             this.backupButton.Location = new Point(145, 187);
             this.backupButton.Name = StringTable.CachedText2293();
@@ -1173,7 +1173,7 @@ namespace App.Forms
             this.restoreButton.Anchor = AnchorStyles.Bottom;
 
             this.restoreButton.Font = new Font(StringTable.CachedText845(), 9F, FontStyle.Bold, GraphicsUnit.Point, ((byte)(0)));
-            this.restoreButton.Image = global::App.Resources2.BitmapResource018();
+            this.restoreButton.Image = global::App.Resources2.BitmapResource018;
             this.restoreButton.ImageAlign = ContentAlignment.MiddleRight;
             this.restoreButton.Location = new Point(144, 185);
             this.restoreButton.Name = StringTable.CachedText2313();

@@ -14,61 +14,65 @@ namespace App.Forms
         private ProgressHandler progressHandler;
         private long totalSize;
 
-        public override void AddItemsHandler(CompletedHandler value)
+        public override event CompletedHandler FileFound
         {
-            CompletedHandler previous;
-            var current = itemsHandler;
-            do
+            add
             {
-                previous = current;
-                var combined = (CompletedHandler)Delegate.Combine(previous, value);
-                current = System.Threading.Interlocked.CompareExchange(ref itemsHandler, combined, previous);
+                CompletedHandler previous;
+                var current = itemsHandler;
+                do
+                {
+                    previous = current;
+                    var combined = (CompletedHandler)Delegate.Combine(previous, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref itemsHandler, combined, previous);
+                }
+                while (current != previous);
             }
-            while (current != previous);
+            remove
+            {
+                CompletedHandler previous;
+                var current = itemsHandler;
+                do
+                {
+                    previous = current;
+                    var remaining = (CompletedHandler)Delegate.Remove(previous, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref itemsHandler, remaining, previous);
+                }
+                while (current != previous);
+            }
         }
 
-        public override void RemoveItemsHandler(CompletedHandler value)
+        public override event ProgressHandler Progress
         {
-            CompletedHandler previous;
-            var current = itemsHandler;
-            do
+            add
             {
-                previous = current;
-                var remaining = (CompletedHandler)Delegate.Remove(previous, value);
-                current = System.Threading.Interlocked.CompareExchange(ref itemsHandler, remaining, previous);
+                ProgressHandler previous;
+                var current = progressHandler;
+                do
+                {
+                    previous = current;
+                    var combined = (ProgressHandler)Delegate.Combine(previous, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref progressHandler, combined, previous);
+                }
+                while (current != previous);
             }
-            while (current != previous);
-        }
-
-        public override void AddProgressHandler(ProgressHandler value)
-        {
-            ProgressHandler previous;
-            var current = progressHandler;
-            do
+            remove
             {
-                previous = current;
-                var combined = (ProgressHandler)Delegate.Combine(previous, value);
-                current = System.Threading.Interlocked.CompareExchange(ref progressHandler, combined, previous);
+                ProgressHandler previous;
+                var current = progressHandler;
+                do
+                {
+                    previous = current;
+                    var remaining = (ProgressHandler)Delegate.Remove(previous, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref progressHandler, remaining, previous);
+                }
+                while (current != previous);
             }
-            while (current != previous);
-        }
-
-        public override void RemoveProgressHandler(ProgressHandler value)
-        {
-            ProgressHandler previous;
-            var current = progressHandler;
-            do
-            {
-                previous = current;
-                var remaining = (ProgressHandler)Delegate.Remove(previous, value);
-                current = System.Threading.Interlocked.CompareExchange(ref progressHandler, remaining, previous);
-            }
-            while (current != previous);
         }
 
         public HpfsVolume(DiskStream portableDevice, long offset) : base(portableDevice, offset)
         {
-            A(ObriRa.PartitionType.HPFS);
+            PartitionKind(ObriRa.PartitionType.HPFS);
 
             var array = new byte[portableDevice.SectorSize()];
             lock (portableDevice)
@@ -79,32 +83,32 @@ namespace App.Forms
 
             totalSize = 0L;
         }
-        public override long GetTotalSize()
+        public override long GetSize()
         {
             return 0L;
         }
-        public override List<Record> GetEntries()
+        public override List<Record> ListFiles()
         {
             return new List<Record>();
         }
-        public override void WriteMetadata(MetadataSink writer)
+        public override void WriteProperties(MetadataSink writer)
         {
         }
-        public override void WriteEntryMetadata(Record item, MetadataSink writer)
+        public override void WriteFileProperties(Record item, MetadataSink writer)
         {
         }
-        public override void WriteEntryData(Record item, Stream outStream, ulong offset)
+        public override void Extract(Record item, Stream outStream, ulong offset)
         {
         }
-        public override string GetEntryName(Record item)
+        public override string Describe(Record item)
         {
             return StringTable.h();
         }
-        public override long GetEntrySize(Record item)
+        public override long GetFileSize(Record item)
         {
             return totalSize;
         }
-        public override void Extract()
+        public override void Reset()
         {
             progressHandler(StringTable.h(), 0.0, ProgressStage.Started);
             try

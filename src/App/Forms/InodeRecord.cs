@@ -335,22 +335,22 @@ namespace App.Forms
 		public static void Serialize(InodeRecord item, MetadataSink wtr)
 		{
 			FileRecord.WriteFields(item, wtr);
-			wtr.Add(StringTable.ChangedAtTag(), item.ChangedAt.ToString());
-			wtr.Add(StringTable.ModifiedAtTag(), item.ModifiedAt.ToString());
-			wtr.Add(StringTable.LinkCountTag(), (long)item.linkCount, true);
-			wtr.Add(StringTable.BlockCountTag(), item.blockCount, true);
-			wtr.Add(StringTable.InodeFlagsTag(), (long)item.inodeFlags, true);
-			wtr.Add(StringTable.GenerationTag(), item.generation, true);
-			wtr.Add(StringTable.ProjectIdTag(), (long)item.projectId, true);
-			wtr.Add(StringTable.FileAclTag(), item.fileAcl, true);
+			wtr.Add3(StringTable.ChangedAtTag(), item.ChangedAt.ToString());
+			wtr.Add3(StringTable.ModifiedAtTag(), item.ModifiedAt.ToString());
+			wtr.Add4(StringTable.LinkCountTag(), (long)item.linkCount, true);
+			wtr.Add4(StringTable.BlockCountTag(), item.blockCount, true);
+			wtr.Add4(StringTable.InodeFlagsTag(), (long)item.inodeFlags, true);
+			wtr.Add4(StringTable.GenerationTag(), item.generation, true);
+			wtr.Add4(StringTable.ProjectIdTag(), (long)item.projectId, true);
+			wtr.Add4(StringTable.FileAclTag(), item.fileAcl, true);
 
 			if (item.Extents != null)
 			{
 				for (int i = 0; i < item.Extents.Count; i++)
 				{
-					wtr.Add(StringTable.ExtentPrefixTag() + i.ToString() + StringTable.ExtentOffsetTag(), item.Extents[i].PhysicalOffset, true);
-					wtr.Add(StringTable.ExtentPrefixTag() + i.ToString() + StringTable.ExtentStartTag(), item.Extents[i].StartBlock, true);
-					wtr.Add(StringTable.ExtentPrefixTag() + i.ToString() + StringTable.ExtentLengthTag(), item.Extents[i].Length, true);
+					wtr.Add4(StringTable.ExtentPrefixTag() + i.ToString() + StringTable.ExtentOffsetTag(), item.Extents[i].PhysicalOffset, true);
+					wtr.Add4(StringTable.ExtentPrefixTag() + i.ToString() + StringTable.ExtentStartTag(), item.Extents[i].StartBlock, true);
+					wtr.Add4(StringTable.ExtentPrefixTag() + i.ToString() + StringTable.ExtentLengthTag(), item.Extents[i].Length, true);
 				}
 			}
 		}

@@ -17,7 +17,9 @@ namespace App.Forms
     private IsoFileSystem.VolumeDescriptor descriptor;
     private readonly bool hasUdf;
 
-    public override void AddCompletedHandler(FileSystemBase.CompletedHandler handler)
+    public override event FileSystemBase.CompletedHandler FileFound
+    {
+    add
     {
       // Lock-free subscribe: the compare-exchange is retried until no other thread has swapped the
       // delegate in between, so no handler is lost.
@@ -26,49 +28,53 @@ namespace App.Forms
       do
       {
         previous = current;
-        FileSystemBase.CompletedHandler combined = (FileSystemBase.CompletedHandler) Delegate.Combine(previous, handler);
+        FileSystemBase.CompletedHandler combined = (FileSystemBase.CompletedHandler) Delegate.Combine(previous, value);
         current = Interlocked.CompareExchange(ref this.completedHandler, combined, previous);
       }
       while (current != previous);
     }
 
-    public override void RemoveCompletedHandler(FileSystemBase.CompletedHandler handler)
+    remove
     {
       FileSystemBase.CompletedHandler current = this.completedHandler;
       FileSystemBase.CompletedHandler previous;
       do
       {
         previous = current;
-        FileSystemBase.CompletedHandler remaining = (FileSystemBase.CompletedHandler) Delegate.Remove(previous, handler);
+        FileSystemBase.CompletedHandler remaining = (FileSystemBase.CompletedHandler) Delegate.Remove(previous, value);
         current = Interlocked.CompareExchange(ref this.completedHandler, remaining, previous);
       }
       while (current != previous);
     }
+    }
 
-    public override void AddProgressHandler(FileSystemBase.ProgressHandler handler)
+    public override event FileSystemBase.ProgressHandler Progress
+    {
+    add
     {
       FileSystemBase.ProgressHandler current = this.progressHandler;
       FileSystemBase.ProgressHandler previous;
       do
       {
         previous = current;
-        FileSystemBase.ProgressHandler combined = (FileSystemBase.ProgressHandler) Delegate.Combine(previous, handler);
+        FileSystemBase.ProgressHandler combined = (FileSystemBase.ProgressHandler) Delegate.Combine(previous, value);
         current = Interlocked.CompareExchange(ref this.progressHandler, combined, previous);
       }
       while (current != previous);
     }
 
-    public override void RemoveProgressHandler(FileSystemBase.ProgressHandler handler)
+    remove
     {
       FileSystemBase.ProgressHandler current = this.progressHandler;
       FileSystemBase.ProgressHandler previous;
       do
       {
         previous = current;
-        FileSystemBase.ProgressHandler remaining = (FileSystemBase.ProgressHandler) Delegate.Remove(previous, handler);
+        FileSystemBase.ProgressHandler remaining = (FileSystemBase.ProgressHandler) Delegate.Remove(previous, value);
         current = Interlocked.CompareExchange(ref this.progressHandler, remaining, previous);
       }
       while (current != previous);
+    }
     }
 
     public bool HasUdf()
@@ -79,12 +85,12 @@ namespace App.Forms
     public IsoFileSystem(DiskStream disk, long offset, bool scanDescriptors = true)
       : base(disk, offset)
     {
-      this.SetPartitionType(PartitionType.ISO9660);
-      this.SetSectorSize(disk.SectorSize());
-      byte[] buffer = new byte[this.GetSectorSize()];
+      this.PartitionKind(PartitionType.ISO9660);
+      this.Index(disk.SectorSize());
+      byte[] buffer = new byte[this.Index()];
       // Volume descriptors start at sector 16 of the volume. Sector 16 is always parsed as the
       // base descriptor.
-      this.ReadSectors(16L, buffer, this.GetSectorSize());
+      this.ReadSectors(16L, buffer, this.Index());
       this.descriptor = new IsoFileSystem.VolumeDescriptor(this, buffer, 0);
       if (scanDescriptors)
       {
@@ -94,12 +100,12 @@ namespace App.Forms
           // replaces the primary, so names are then read as UTF-16 big-endian.
           for (int index = 1; index < 100; ++index)
           {
-            this.ReadSectors(16 + index, buffer, this.GetSectorSize());
+            this.ReadSectors(16 + index, buffer, this.Index());
             IsoFileSystem.VolumeDescriptor next = new IsoFileSystem.VolumeDescriptor(this, buffer, 0);
             if (next.IsValid() && next.DescriptorType == IsoFileSystem.VolumeDescriptorType.SupplementaryVolume)
             {
               this.descriptor = next;
-              this.SetPartitionType(PartitionType.Joliet);
+              this.PartitionKind(PartitionType.Joliet);
             }
             // Recognized identifiers keep the scan going, and the UDF ones set hasUdf. Any other
             // identifier ends the descriptor set. Read errors are swallowed so the primary
@@ -116,7 +122,7 @@ namespace App.Forms
       }
       // Root children are loaded during construction, so GetRootEntries works right away; it also
       // reloads them itself.
-      this.VolumeLabel = this.descriptor.VolumeName;
+      this.Label = this.descriptor.VolumeName;
       this.ReadDirectoryRecords(this.descriptor.RootDirectory);
     }
 
@@ -124,19 +130,19 @@ namespace App.Forms
     {
       // Seek and read share one stream position, so both run under the disk lock so that
       // concurrent readers cannot interleave.
-      lock (this.GetDisk())
+      lock (this.Disk())
       {
-        this.GetDisk().Seek(this.GetOffset() + sector * this.GetSectorSize());
-        this.GetDisk().Read(buffer, 0, count);
+        this.Disk().Seek(this.Offset() + sector * this.Index());
+        this.Disk().Read(buffer, 0, count);
       }
     }
 
-    public override void LoadChildren(Record record)
+    public override void OnFileFound(Record record)
     {
       this.ReadDirectoryRecords((IsoFileSystem.DirectoryRecord) record);
     }
 
-    public override List<Record> GetRootEntries()
+    public override List<Record> ListFiles()
     {
       this.ReadDirectoryRecords(this.descriptor.RootDirectory);
       return this.descriptor.RootDirectory.Children;
@@ -144,7 +150,7 @@ namespace App.Forms
 
     public void ReadDirectoryRecords(IsoFileSystem.DirectoryRecord directory)
     {
-      if (!this.IsDirectory(directory))
+      if (!this.Accepts(directory))
         return;
       directory.Children = new List<Record>();
       // Directory sizes of 256 MiB or more are taken as corrupt; the directory is left with an
@@ -163,11 +169,11 @@ namespace App.Forms
         {
           // A record too short to parse means padding up to the next sector boundary. At a sector
           // start there is nothing left to skip to, so the walk ends.
-          if (position % this.GetSectorSize() <= 0)
+          if (position % this.Index() <= 0)
             break;
           // Moves to the next sector boundary. With 2048-byte sectors and position 2100, this adds
           // 1996 to reach 4096.
-          position += this.GetSectorSize() - position % this.GetSectorSize();
+          position += this.Index() - position % this.Index();
         }
         else
         {
@@ -182,11 +188,11 @@ namespace App.Forms
       }
     }
 
-    public override long GetVolumeSize()
+    public override long GetSize()
     {
       // VolumeSpaceSize counts in sectors. For example, 1000 sectors at 2048 bytes gives 2,048,000
       // bytes.
-      return this.descriptor.VolumeSpaceSize * this.GetSectorSize();
+      return this.descriptor.VolumeSpaceSize * this.Index();
     }
 
     public override void WriteProperties(MetadataSink sink)
@@ -195,16 +201,16 @@ namespace App.Forms
       this.descriptor.WriteFields(sink);
     }
 
-    public override void WriteEntryProperties(Record record, MetadataSink sink)
+    public override void WriteFileProperties(Record record, MetadataSink sink)
     {
       IsoFileSystem.DirectoryRecord entry = (IsoFileSystem.DirectoryRecord) record;
-      sink.Add(StringTable.uM(), entry.VersionNumber);
-      sink.Add(StringTable.um(), (long) entry.FileFlags, true);
-      sink.Add(StringTable.uN(), (long) entry.ExtendedAttributeLength, true);
-      sink.Add(StringTable.ff(), entry.Created.ToString());
+      sink.Add3(StringTable.uM(), entry.VersionNumber);
+      sink.Add4(StringTable.um(), (long) entry.FileFlags, true);
+      sink.Add4(StringTable.uN(), (long) entry.ExtendedAttributeLength, true);
+      sink.Add3(StringTable.ff(), entry.Created.ToString());
     }
 
-    public override void ExtractContent(Record record, Stream output, ulong maxLength)
+    public override void Extract(Record record, Stream output, ulong maxLength)
     {
       IsoFileSystem.DirectoryRecord entry = (IsoFileSystem.DirectoryRecord) record;
       long length = entry.ParentId;
@@ -213,42 +219,42 @@ namespace App.Forms
       // A maxLength of 0 means no limit; otherwise the copy is cut to maxLength bytes.
       if (maxLength > 0UL && length > (long) maxLength)
         length = (long) maxLength;
-      lock (this.GetDisk())
+      lock (this.Disk())
       {
         // Seek and copy stay under the disk lock so other readers cannot move the shared position
         // mid-copy. The flush happens after the lock is released.
-        this.GetDisk().Seek(this.GetEntryOffset(entry));
-        this.GetDisk().CopyTo(output, length);
+        this.Disk().Seek(this.GetFileSize(entry));
+        this.Disk().CopyTo(output, length);
       }
       output.Flush();
     }
 
-    public override string GetEntryName(Record record)
+    public override string Describe(Record record)
     {
       return ((IsoFileSystem.DirectoryRecord) record).Label;
     }
 
-    public override long GetEntryOffset(Record record)
+    public override long GetFileSize(Record record)
     {
       IsoFileSystem.DirectoryRecord entry = (IsoFileSystem.DirectoryRecord) record;
       // Extent locations count in sectors from the start of the volume, not from the start of the
       // disk.
-      return this.GetOffset() + entry.ExtentLocation * this.GetSectorSize();
+      return this.Offset() + entry.ExtentLocation * this.Index();
     }
 
-    public override bool IsDirectory(Record record)
+    public override bool Accepts(Record record)
     {
       return (((IsoFileSystem.DirectoryRecord) record).FileFlags & 2) != 0;
     }
 
-    public override void ScanVolume()
+    public override void Reset()
     {
       // progressHandler and completedHandler are invoked without a null check, so a handler must
       // be registered before ScanVolume is called.
       this.progressHandler(StringTable.CachedText15(), 0.0, ProgressStage.Started);
       try
       {
-        this.ClearEntries();
+        this.ClearFiles();
         // The root label is reset so the child paths built in ScanDirectory start from the root.
         this.descriptor.RootDirectory.Label = StringTable.CachedText15();
         this.ScanDirectory(this.descriptor.RootDirectory, 0);
@@ -258,7 +264,7 @@ namespace App.Forms
         Utilities.WriteLog(StringTable.un() + ex.Message);
         Utilities.WriteLog(ex.StackTrace);
       }
-      this.completedHandler(this.GetEntries());
+      this.completedHandler(this.Files());
       this.progressHandler(StringTable.CachedText15(), 100.0, ProgressStage.Finished);
     }
 
@@ -273,9 +279,9 @@ namespace App.Forms
         // An entry's Label is its parent's path plus the parent's name and a separator. It is the
         // folder path only, not including the entry's own name.
         entry.Label = directory.Label + directory.Name + Utilities.PathSeparator.ToString();
-        if (!this.IsDirectory(entry))
+        if (!this.Accepts(entry))
         {
-          this.AddEntry(entry);
+          this.AddMatchingFile(entry);
         }
         else
         {
@@ -475,28 +481,28 @@ namespace App.Forms
 
       public void WriteFields(MetadataSink sink)
       {
-        sink.Add(StringTable.uR(), this.StandardId);
-        sink.Add(StringTable.Xw(), (long) (int) this.DescriptorType, true);
-        sink.Add(StringTable.Ma(), this.SystemName);
-        sink.Add(StringTable.MB(), this.VolumeName);
-        sink.Add(StringTable.XX(), this.VolumeSpaceSize, true);
-        sink.Add(StringTable.Xx(), this.VolumeSetSize, true);
-        sink.Add(StringTable.XY(), (long) this.VolumeSequenceNumber, true);
-        sink.Add(StringTable.Xh(), this.LogicalBlockSize, true);
-        sink.Add(StringTable.Xy(), this.PathTableSize, true);
-        sink.Add(StringTable.XZ(), this.PathTableLocation, true);
-        sink.Add(StringTable.Xz(), this.BigEndianPathTableLocation, true);
-        sink.Add(StringTable.Xm(), this.VolumeSetId);
-        sink.Add(StringTable.xA(), this.PublisherId);
-        sink.Add(StringTable.xa(), this.DataPreparerId);
-        sink.Add(StringTable.lA(), this.ApplicationId);
-        sink.Add(StringTable.xB(), this.CopyrightFileId);
-        sink.Add(StringTable.xb(), this.AbstractFileId);
-        sink.Add(StringTable.xC(), this.BibliographicFileId);
-        sink.Add(StringTable.xc(), this.CreatedAt);
-        sink.Add(StringTable.xD(), this.ModifiedAt);
-        sink.Add(StringTable.xd(), this.ExpiresAt);
-        sink.Add(StringTable.xE(), this.EffectiveAt);
+        sink.Add3(StringTable.uR(), this.StandardId);
+        sink.Add4(StringTable.Xw(), (long) (int) this.DescriptorType, true);
+        sink.Add3(StringTable.Ma(), this.SystemName);
+        sink.Add3(StringTable.MB(), this.VolumeName);
+        sink.Add4(StringTable.XX(), this.VolumeSpaceSize, true);
+        sink.Add4(StringTable.Xx(), this.VolumeSetSize, true);
+        sink.Add4(StringTable.XY(), (long) this.VolumeSequenceNumber, true);
+        sink.Add4(StringTable.Xh(), this.LogicalBlockSize, true);
+        sink.Add4(StringTable.Xy(), this.PathTableSize, true);
+        sink.Add4(StringTable.XZ(), this.PathTableLocation, true);
+        sink.Add4(StringTable.Xz(), this.BigEndianPathTableLocation, true);
+        sink.Add3(StringTable.Xm(), this.VolumeSetId);
+        sink.Add3(StringTable.xA(), this.PublisherId);
+        sink.Add3(StringTable.xa(), this.DataPreparerId);
+        sink.Add3(StringTable.lA(), this.ApplicationId);
+        sink.Add3(StringTable.xB(), this.CopyrightFileId);
+        sink.Add3(StringTable.xb(), this.AbstractFileId);
+        sink.Add3(StringTable.xC(), this.BibliographicFileId);
+        sink.Add3(StringTable.xc(), this.CreatedAt);
+        sink.Add3(StringTable.xD(), this.ModifiedAt);
+        sink.Add3(StringTable.xd(), this.ExpiresAt);
+        sink.Add3(StringTable.xE(), this.EffectiveAt);
       }
     }
 
@@ -545,7 +551,7 @@ namespace App.Forms
         {
           // Under Joliet, single-byte names are still read as ASCII; these are the one-byte self
           // and parent identifiers.
-          if (fileSystem.GetPartitionType() == PartitionType.Joliet && nameLength > 1)
+          if (fileSystem.PartitionKind() == PartitionType.Joliet && nameLength > 1)
             this.Name = Encoding.BigEndianUnicode.GetString(data, position, nameLength).Trim();
           else
             this.Name = Encoding.ASCII.GetString(data, position, nameLength).Trim();

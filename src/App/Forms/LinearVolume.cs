@@ -80,61 +80,65 @@ namespace App.Forms
 
         private LinearNode root;
 
-        public override void AddCompleted(CompletedHandler handler)
+        public override event CompletedHandler FileFound
         {
-            CompletedHandler current = this.completed;
-            CompletedHandler previous;
-            do
+            add
             {
-                previous = current;
-                CompletedHandler combined = (CompletedHandler)Delegate.Combine(previous, handler);
-                current = Interlocked.CompareExchange<CompletedHandler>(ref this.completed, combined, previous);
+                CompletedHandler current = this.completed;
+                CompletedHandler previous;
+                do
+                {
+                    previous = current;
+                    CompletedHandler combined = (CompletedHandler)Delegate.Combine(previous, value);
+                    current = Interlocked.CompareExchange<CompletedHandler>(ref this.completed, combined, previous);
+                }
+                while (current != previous);
             }
-            while (current != previous);
+            remove
+            {
+                CompletedHandler current = this.completed;
+                CompletedHandler previous;
+                do
+                {
+                    previous = current;
+                    CompletedHandler reduced = (CompletedHandler)Delegate.Remove(previous, value);
+                    current = Interlocked.CompareExchange<CompletedHandler>(ref this.completed, reduced, previous);
+                }
+                while (current != previous);
+            }
         }
 
-        public override void RemoveCompleted(CompletedHandler handler)
+        public override event ProgressHandler Progress
         {
-            CompletedHandler current = this.completed;
-            CompletedHandler previous;
-            do
+            add
             {
-                previous = current;
-                CompletedHandler reduced = (CompletedHandler)Delegate.Remove(previous, handler);
-                current = Interlocked.CompareExchange<CompletedHandler>(ref this.completed, reduced, previous);
+                ProgressHandler current = this.progress;
+                ProgressHandler previous;
+                do
+                {
+                    previous = current;
+                    ProgressHandler combined = (ProgressHandler)Delegate.Combine(previous, value);
+                    current = Interlocked.CompareExchange<ProgressHandler>(ref this.progress, combined, previous);
+                }
+                while (current != previous);
             }
-            while (current != previous);
-        }
-
-        public override void AddProgress(ProgressHandler handler)
-        {
-            ProgressHandler current = this.progress;
-            ProgressHandler previous;
-            do
+            remove
             {
-                previous = current;
-                ProgressHandler combined = (ProgressHandler)Delegate.Combine(previous, handler);
-                current = Interlocked.CompareExchange<ProgressHandler>(ref this.progress, combined, previous);
+                ProgressHandler current = this.progress;
+                ProgressHandler previous;
+                do
+                {
+                    previous = current;
+                    ProgressHandler reduced = (ProgressHandler)Delegate.Remove(previous, value);
+                    current = Interlocked.CompareExchange<ProgressHandler>(ref this.progress, reduced, previous);
+                }
+                while (current != previous);
             }
-            while (current != previous);
-        }
-
-        public override void RemoveProgress(ProgressHandler handler)
-        {
-            ProgressHandler current = this.progress;
-            ProgressHandler previous;
-            do
-            {
-                previous = current;
-                ProgressHandler reduced = (ProgressHandler)Delegate.Remove(previous, handler);
-                current = Interlocked.CompareExchange<ProgressHandler>(ref this.progress, reduced, previous);
-            }
-            while (current != previous);
         }
 
         public LinearVolume(DiskStream stream, long offset) : base(stream, offset)
         {
-            this.A(ObriRa.PartitionType.RedSea);
+            this.PartitionKind(ObriRa.PartitionType.RedSea);
             byte[] buffer = new byte[stream.SectorSize()];
             int position = 0;
             lock (stream)
@@ -156,7 +160,7 @@ namespace App.Forms
             position += 8;
             this.bitmapSize = (long)Utilities.ToLittleEndian64(BitConverter.ToUInt64(buffer, position));
             position += 8;
-            this.a(stream.SectorSize());
+            this.Index(stream.SectorSize());
             LinearNode rootNode = new LinearNode();
             rootNode.offset = this.rootBlock;
             rootNode.attributes = 16;
@@ -166,12 +170,12 @@ namespace App.Forms
             this.LoadChildren(this.root, true);
         }
 
-        public override long GetTotalSize()
+        public override long GetSize()
         {
-            return this.blockCount * (long)((ulong)this.F());
+            return this.blockCount * (long)((ulong)this.Index());
         }
 
-        public override List<Record> GetRootNodes()
+        public override List<Record> ListFiles()
         {
             return this.root.Children;
         }
@@ -179,34 +183,34 @@ namespace App.Forms
         public override void WriteProperties(MetadataSink sink)
         {
             base.WriteProperties(sink);
-            sink.A(StringTable.uR(), (long)this.signature, true);
-            sink.A(StringTable.Fw(), this.blockCount, true);
-            sink.A(StringTable.uY(), this.bootBlock, true);
-            sink.A(StringTable.uy(), this.rootBlock, true);
-            sink.A(StringTable.uZ(), this.bitmapBlock, true);
-            sink.A(StringTable.uz(), this.bitmapSize, true);
+            sink.Add4(StringTable.uR(), (long)this.signature, true);
+            sink.Add4(StringTable.Fw(), this.blockCount, true);
+            sink.Add4(StringTable.uY(), this.bootBlock, true);
+            sink.Add4(StringTable.uy(), this.rootBlock, true);
+            sink.Add4(StringTable.uZ(), this.bitmapBlock, true);
+            sink.Add4(StringTable.uz(), this.bitmapSize, true);
         }
 
-        public override void WriteNodeProperties(Record node, MetadataSink sink)
+        public override void WriteFileProperties(Record node, MetadataSink sink)
         {
             LinearNode linearNode = (LinearNode)node;
-            sink.A(StringTable.fE(), (long)linearNode.attributes, true);
-            sink.A(StringTable.VA(), linearNode.offset, true);
+            sink.Add4(StringTable.fE(), (long)linearNode.attributes, true);
+            sink.Add4(StringTable.VA(), linearNode.offset, true);
         }
 
-        public override void CopyContent(Record node, Stream output, ulong maxLength)
+        public override void Extract(Record node, Stream output, ulong maxLength)
         {
             LinearNode linearNode = (LinearNode)node;
-            lock (this.d())
+            lock (this.Disk())
             {
                 try
                 {
                     if (linearNode.Name.ToLower().EndsWith(StringTable.Va()))
                     {
-                        this.d().Seek(linearNode.offset * (long)((ulong)this.F()));
+                        this.Disk().Seek(linearNode.offset * (long)((ulong)this.Index()));
                         using (MemoryStream memoryStream = new MemoryStream())
                         {
-                            this.d().CopyTo(memoryStream, linearNode.ParentId);
+                            this.Disk().CopyTo(memoryStream, linearNode.ParentId);
                             byte[] compressed = memoryStream.ToArray();
                             new LzwDecoder().Decompress(compressed, compressed.Length, output);
                         }
@@ -218,59 +222,59 @@ namespace App.Forms
                     Utilities.WriteLog(StringTable.VB());
                     Utilities.LogException(ex);
                 }
-                this.d().Seek(linearNode.offset * (long)((ulong)this.F()));
-                this.d().CopyTo(output, linearNode.ParentId);
+                this.Disk().Seek(linearNode.offset * (long)((ulong)this.Index()));
+                this.Disk().CopyTo(output, linearNode.ParentId);
             }
         }
 
-        public override string GetNodePath(Record node)
+        public override string Describe(Record node)
         {
             return node.Label;
         }
 
-        public override long GetNodeOffset(Record node)
+        public override long GetFileSize(Record node)
         {
-            return ((LinearNode)node).offset * (long)((ulong)this.F());
+            return ((LinearNode)node).offset * (long)((ulong)this.Index());
         }
 
-        public override bool IsDirectory(Record node)
+        public override bool Accepts(Record node)
         {
             return (((LinearNode)node).attributes & 16) != 0;
         }
 
-        public override void ExpandNode(Record node)
+        public override void OnFileFound(Record node)
         {
             LinearNode linearNode = (LinearNode)node;
-            if (!this.IsDirectory(linearNode) || (linearNode.Children != null && linearNode.Children.Count > 0))
+            if (!this.Accepts(linearNode) || (linearNode.Children != null && linearNode.Children.Count > 0))
             {
                 return;
             }
             this.LoadChildren(linearNode, false);
         }
 
-        public override bool HasMultipleExtents(Record node)
+        public override bool SupportsFile(Record node)
         {
             return false;
         }
 
         private void LoadChildren(LinearNode node, bool includeAll = false)
         {
-            if (!this.IsDirectory(node) || (node.Children != null && node.Children.Count > 0))
+            if (!this.Accepts(node) || (node.Children != null && node.Children.Count > 0))
             {
                 return;
             }
             node.Children = new List<Record>();
-            lock (this.d())
+            lock (this.Disk())
             {
                 byte[] buffer = new byte[4096];
-                this.d().Seek(node.offset * (long)((ulong)this.F()));
-                int entriesPerSector = this.F() / 64;
+                this.Disk().Seek(node.offset * (long)((ulong)this.Index()));
+                int entriesPerSector = this.Index() / 64;
                 bool reading = true;
                 int entryIndex = 0;
                 int bytesRead = 0;
                 while (reading)
                 {
-                    this.d().Read(buffer, 0, this.F());
+                    this.Disk().Read(buffer, 0, this.Index());
                     for (int i = 0; i < entriesPerSector; i++)
                     {
                         if (node.ParentId > 0L && (long)bytesRead >= node.ParentId)
@@ -298,12 +302,12 @@ namespace App.Forms
             }
         }
 
-        public override void ScanTree()
+        public override void Reset()
         {
             this.progress(StringTable.CachedText15(), 0.0, ProgressStage.Started);
             try
             {
-                this.G();
+                this.ClearFiles();
                 this.root.Label = StringTable.CachedText15();
                 this.ScanNodes(this.root, 0);
             }
@@ -312,7 +316,7 @@ namespace App.Forms
                 Utilities.WriteLog(ex.Message);
                 Utilities.WriteLog(ex.StackTrace);
             }
-            this.completed(this.g());
+            this.completed(this.Files());
             this.progress(StringTable.CachedText15(), 100.0, ProgressStage.Finished);
         }
 
@@ -330,9 +334,9 @@ namespace App.Forms
             {
                 LinearNode child = (LinearNode)node.Children[i];
                 child.Label = node.Label + node.Name + Utilities.PathSeparator;
-                if (!this.IsDirectory(child))
+                if (!this.Accepts(child))
                 {
-                    this.E(child);
+                    this.AddMatchingFile(child);
                 }
                 else
                 {

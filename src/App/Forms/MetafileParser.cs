@@ -107,7 +107,7 @@ namespace App.Forms
                 stream.Read(SharedBuffer, 0, (int)descriptionLength);
                 string description = Encoding.Unicode.GetString(SharedBuffer, 0, (int)descriptionLength);
                 description = description.Replace(StringTable.CachedText22(), StringTable.CachedText89());
-                metadata.Add(StringTable.CachedText2070(), description);
+                metadata.Add3(StringTable.CachedText2070(), description);
                 return;
             }
             if (SharedBuffer[0] == 215 && SharedBuffer[1] == 205 && SharedBuffer[2] == 198 && SharedBuffer[3] == 154 && SharedBuffer[22] == 1 && SharedBuffer[23] == 0)

@@ -21,7 +21,7 @@ namespace App.Forms
       Size = size;
 
       byte [] header = new byte [64];
-      volume.GetReader ().Read (header, 0, header.Length);
+      volume.Disk ().Read (header, 0, header.Length);
       int offset = 0;
 
       Mode = Utilities.ReadUInt16Ordered (header, offset, volume.ByteOrder);
@@ -59,8 +59,8 @@ namespace App.Forms
       if (block != 0)
       {
         byte [] blockData = new byte [volume.SectorSize];
-        volume.GetReader ().Seek (volume.GetPartitionStart () + block * volume.SectorSize);
-        volume.GetReader ().Read (blockData, 0, blockData.Length);
+        volume.Disk ().Seek (volume.Offset () + block * volume.SectorSize);
+        volume.Disk ().Read (blockData, 0, blockData.Length);
 
         for (int index = 0; index < blockData.Length / 4; index++)
         {
@@ -80,8 +80,8 @@ namespace App.Forms
       if (block != 0)
       {
         byte [] indirectData = new byte [volume.SectorSize];
-        volume.GetReader ().Seek (volume.GetPartitionStart () + block * volume.SectorSize);
-        volume.GetReader ().Read (indirectData, 0, indirectData.Length);
+        volume.Disk ().Seek (volume.Offset () + block * volume.SectorSize);
+        volume.Disk ().Read (indirectData, 0, indirectData.Length);
 
         for (int i = 0; i < indirectData.Length / 4; i++)
         {
@@ -92,8 +92,8 @@ namespace App.Forms
           }
 
           byte [] pageData = new byte [volume.SectorSize];
-          volume.GetReader ().Seek (volume.GetPartitionStart () + indirectBlock * volume.SectorSize);
-          volume.GetReader ().Read (pageData, 0, pageData.Length);
+          volume.Disk ().Seek (volume.Offset () + indirectBlock * volume.SectorSize);
+          volume.Disk ().Read (pageData, 0, pageData.Length);
 
           for (int j = 0; j < pageData.Length / 4; j++)
           {
@@ -132,8 +132,8 @@ namespace App.Forms
     {
       FileRecord.WriteFields (index, sink);
 
-      sink.Add (StringTable.ItemCountLabel (), index.ItemCount, true);
-      sink.Add (StringTable.PageNumbersLabel (), string.Join (StringTable.ListSeparator (), index.PageNumbers));
+      sink.Add4 (StringTable.ItemCountLabel (), index.ItemCount, true);
+      sink.Add3 (StringTable.PageNumbersLabel (), string.Join (StringTable.ListSeparator (), index.PageNumbers));
     }
   }
 }

@@ -165,7 +165,7 @@ namespace App.Forms
             this.ReadTiffEntries(stream, 0, ref tags, ref length);
             foreach (TagValue tag in tags)
             {
-                metadata.A(GetTagName(tag.Tag, tag.IfdIndex, tag.Source), tag.Value);
+                metadata.Add3(GetTagName(tag.Tag, tag.IfdIndex, tag.Source), tag.Value);
             }
             try
             {
@@ -244,21 +244,21 @@ namespace App.Forms
                 // fallback. If none is found or none parses, the result is 0.
                 record.Index = FindIntValue(tags, new int[] { 0x100, 0xa002 });
                 record.Length = FindIntValue(tags, new int[] { 0x101, 0xa003 });
-                W details;
-                if (((object) record) is W)
+                FileEntry details;
+                if (((object) record) is FileEntry)
                 {
-                    details = (W)(object) record;
+                    details = (FileEntry)(object) record;
                     // The date comes from the original date tag first, then the digitized date,
                     // then the file modification date.
-                    details.A = FindValue(tags, new int[] { 0x9003, 0x9004, 0x132 });
-                    if (details.A != null)
+                    details.Name = FindValue(tags, new int[] { 0x9003, 0x9004, 0x132 });
+                    if (details.Name != null)
                     {
-                        details.A = details.A.Replace(StringTable.CachedText22(), StringTable.CachedText15()).Replace(StringTable.CachedText16(), StringTable.PP());
+                        details.Name = details.Name.Replace(StringTable.CachedText22(), StringTable.CachedText15()).Replace(StringTable.CachedText16(), StringTable.PP());
                     }
-                    details.B = FindValue(tags, new int[] { 0x829d });
-                    details.a = FindValue(tags, new int[] { 0x110 });
-                    details.b = FindValue(tags, new int[] { 0x8827, 0x8833 });
-                    details.C = FindValue(tags, new int[] { 0x13b });
+                    details.DisplayName = FindValue(tags, new int[] { 0x829d });
+                    details.Owner = FindValue(tags, new int[] { 0x110 });
+                    details.OwnerName = FindValue(tags, new int[] { 0x8827, 0x8833 });
+                    details.Comment = FindValue(tags, new int[] { 0x13b });
                 }
                 else
                 {

@@ -331,7 +331,7 @@ namespace App.Forms
                         if (nameID == 2 && subfamily == StringTable.CachedText15())
                             subfamily = name;
 
-                        metadata.Add(nameIdName, name);
+                        metadata.Add3(nameIdName, name);
                     }
                 }
 

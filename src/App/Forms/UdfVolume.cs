@@ -14,7 +14,7 @@ namespace App.Forms
     {
         public const int AnchorLocation = 256; // the block number where we search for the anchor volume structure. Relative to the start of the partition.
 
-        public override event CompletedHandler Completed;
+        public override event CompletedHandler FileFound;
         public override event ProgressHandler Progress;
         private PrimaryVolumeDescriptor primaryVolume;   // primary volume descriptor
         private List<PartitionDescriptor> partitions = new List<PartitionDescriptor>();   // partition descriptors
@@ -340,11 +340,11 @@ namespace App.Forms
             public void WriteMetadata(MetadataSink fileInfo)
             {
 
-                fileInfo.Add(StringTable.LogicalVolumeIdentifierLabel(), this.LogicalVolumeIdentifier);
-                fileInfo.Add(StringTable.LogicalVolumeSequenceNumberLabel(), (long)VolumeDescriptorSequenceNumber, true);
-                fileInfo.Add(StringTable.LogicalBlockSizeLabel(), LogicalBlockSize, true);
-                fileInfo.Add(StringTable.MapTableLengthLabel(), MapTableLength, true);
-                fileInfo.Add(StringTable.PartitionMapCountLabel(), NumberOfPartitionMaps, true);
+                fileInfo.Add3(StringTable.LogicalVolumeIdentifierLabel(), this.LogicalVolumeIdentifier);
+                fileInfo.Add4(StringTable.LogicalVolumeSequenceNumberLabel(), (long)VolumeDescriptorSequenceNumber, true);
+                fileInfo.Add4(StringTable.LogicalBlockSizeLabel(), LogicalBlockSize, true);
+                fileInfo.Add4(StringTable.MapTableLengthLabel(), MapTableLength, true);
+                fileInfo.Add4(StringTable.PartitionMapCountLabel(), NumberOfPartitionMaps, true);
             }
         }
 
@@ -443,18 +443,18 @@ namespace App.Forms
             public void WriteMetadata(MetadataSink fileInfo)
             {
 
-                fileInfo.Add(StringTable.VolumeIdentifierLabel(), this.VolumeIdentifier);
-                fileInfo.Add(StringTable.VolumeSequenceNumberLabel(), VolumeSequenceNumber, true);
-                fileInfo.Add(StringTable.MaximumVolumeSequenceNumberLabel(), MaximumVolumeSequenceNumber, true);
-                fileInfo.Add(StringTable.InterchangeLevelLabel(), (long)this.InterchangeLevel, true);
-                fileInfo.Add(StringTable.MaximumInterchangeLevelLabel(), MaximumInterchangeLevel, true);
-                fileInfo.Add(StringTable.CharacterSetListLabel(), CharacterSetList, true);
-                fileInfo.Add(StringTable.MaximumCharacterSetListLabel(), MaximumCharacterSetList, true);
-                fileInfo.Add(StringTable.VolumeSetIdentifierLabel(), VolumeSetIdentifier);
-                fileInfo.Add(StringTable.DescriptorCharacterSetLabel(), VolumeDescriptorCharacterSet);
-                fileInfo.Add(StringTable.ExplanatoryCharacterSetLabel(), ExplanatoryCharacterSet);
-                fileInfo.Add(StringTable.VolumeRecordingTimeLabel(), RecordingTime.ToString());
-                fileInfo.Add(StringTable.VolumeFlagsLabel(), Flags, true);
+                fileInfo.Add3(StringTable.VolumeIdentifierLabel(), this.VolumeIdentifier);
+                fileInfo.Add4(StringTable.VolumeSequenceNumberLabel(), VolumeSequenceNumber, true);
+                fileInfo.Add4(StringTable.MaximumVolumeSequenceNumberLabel(), MaximumVolumeSequenceNumber, true);
+                fileInfo.Add4(StringTable.InterchangeLevelLabel(), (long)this.InterchangeLevel, true);
+                fileInfo.Add4(StringTable.MaximumInterchangeLevelLabel(), MaximumInterchangeLevel, true);
+                fileInfo.Add4(StringTable.CharacterSetListLabel(), CharacterSetList, true);
+                fileInfo.Add4(StringTable.MaximumCharacterSetListLabel(), MaximumCharacterSetList, true);
+                fileInfo.Add3(StringTable.VolumeSetIdentifierLabel(), VolumeSetIdentifier);
+                fileInfo.Add3(StringTable.DescriptorCharacterSetLabel(), VolumeDescriptorCharacterSet);
+                fileInfo.Add3(StringTable.ExplanatoryCharacterSetLabel(), ExplanatoryCharacterSet);
+                fileInfo.Add3(StringTable.VolumeRecordingTimeLabel(), RecordingTime.ToString());
+                fileInfo.Add4(StringTable.VolumeFlagsLabel(), Flags, true);
             }
         }
 
@@ -542,17 +542,17 @@ namespace App.Forms
 
             public void WriteMetadata(MetadataSink fileInfo)
             {
-                fileInfo.Add(StringTable.FileSetIdentifierLabel(), FileSetIdentifier);
-                fileInfo.Add(StringTable.FileSetInterchangeLevelLabel(), (long)InterchangeLevel, true);
-                fileInfo.Add(StringTable.FileSetMaximumInterchangeLevelLabel(), (long)MaximumInterchangeLevel, true);
-                fileInfo.Add(StringTable.FileSetCharacterSetListLabel(), CharacterSetList, true);
-                fileInfo.Add(StringTable.FileSetMaximumCharacterSetListLabel(), MaximumCharacterSetList, true);
-                fileInfo.Add(StringTable.FileSetVolumeIdentifierLabel(), LogicalVolumeIdentifier);
-                fileInfo.Add(StringTable.CopyrightFileIdentifierLabel(), CopyrightFileIdentifier);
-                fileInfo.Add(StringTable.AbstractFileIdentifierLabel(), AbstractFileIdentifier);
-                fileInfo.Add(StringTable.DomainIdentifierLabel(), DomainIdentifier);
-                fileInfo.Add(StringTable.EntityIdentifierLabel(), EntityIdentifier);
-                fileInfo.Add(StringTable.FileSetRecordingTimeLabel(), RecordingTime.ToString());
+                fileInfo.Add3(StringTable.FileSetIdentifierLabel(), FileSetIdentifier);
+                fileInfo.Add4(StringTable.FileSetInterchangeLevelLabel(), (long)InterchangeLevel, true);
+                fileInfo.Add4(StringTable.FileSetMaximumInterchangeLevelLabel(), (long)MaximumInterchangeLevel, true);
+                fileInfo.Add4(StringTable.FileSetCharacterSetListLabel(), CharacterSetList, true);
+                fileInfo.Add4(StringTable.FileSetMaximumCharacterSetListLabel(), MaximumCharacterSetList, true);
+                fileInfo.Add3(StringTable.FileSetVolumeIdentifierLabel(), LogicalVolumeIdentifier);
+                fileInfo.Add3(StringTable.CopyrightFileIdentifierLabel(), CopyrightFileIdentifier);
+                fileInfo.Add3(StringTable.AbstractFileIdentifierLabel(), AbstractFileIdentifier);
+                fileInfo.Add3(StringTable.DomainIdentifierLabel(), DomainIdentifier);
+                fileInfo.Add3(StringTable.EntityIdentifierLabel(), EntityIdentifier);
+                fileInfo.Add3(StringTable.FileSetRecordingTimeLabel(), RecordingTime.ToString());
             }
 
 
@@ -785,17 +785,17 @@ namespace App.Forms
         // constructors /////////////////////////////////////////////////////
         public UdfVolume(DiskStream disk, long offset) : base(disk, offset)
         {
-            SetPartitionType(ObriRa.PartitionType.UDF);
+            PartitionKind(ObriRa.PartitionType.UDF);
 
-            SetSectorSize(disk.SectorSize());
+            Index(disk.SectorSize());
 
-            byte[] bytes = new byte[SectorSize()];
-            ReadSector(AnchorLocation, bytes, SectorSize());
+            byte[] bytes = new byte[Index()];
+            ReadSector(AnchorLocation, bytes, Index());
             AnchorDescriptor avdp = new AnchorDescriptor(this, bytes, 0);
 
             for (long i = avdp.MainSequenceExtent.Location; i < avdp.MainSequenceExtent.Location + 64; i++)
             {
-                ReadSector(i, bytes, SectorSize());
+                ReadSector(i, bytes, Index());
                 int type = Utilities.ToLittleEndian16(BitConverter.ToUInt16(bytes, 0));
                 if (type == 0x0001)
                 {
@@ -826,16 +826,16 @@ namespace App.Forms
 
             if (partitions.Count == 0) throw new ApplicationException(StringTable.NoPartitionsFound());
 
-            ReadPartitionBlock(0, 0, bytes, 0, SectorSize());
+            ReadPartitionBlock(0, 0, bytes, 0, Index());
             this.fileSet = new FileSetDescriptor(this, bytes, 0);
 
-            ReadPartitionBlock(0, this.fileSet.RootDirectoryIcb.Position, bytes, 0, SectorSize());
+            ReadPartitionBlock(0, this.fileSet.RootDirectoryIcb.Position, bytes, 0, Index());
             this.root = new FileEntry(this, bytes, 0);
             this.root.Name = StringTable.CachedText15();
             ReadDirectory(this.root);
 
             if (this.logicalVolume != null)
-                VolumeLabel = this.logicalVolume.LogicalVolumeIdentifier;
+                Label = this.logicalVolume.LogicalVolumeIdentifier;
 
         }
 
@@ -845,7 +845,7 @@ namespace App.Forms
         {
             lock (Disk())
             {
-                Disk().Seek(this.PartitionOffset() + sector * this.SectorSize());
+                Disk().Seek(this.Offset() + sector * this.Index());
                 Disk().Read(buffer, 0, length);
             }
         }
@@ -854,26 +854,26 @@ namespace App.Forms
         {
             lock (Disk())
             {
-                Disk().Seek(this.PartitionBlockToSector(block) * this.SectorSize());
+                Disk().Seek(this.PartitionBlockToSector(block) * this.Index());
                 Disk().Read(buffer, offset, count);
             }
         }
 
         private long PartitionBlockToSector(long block, int partition = 0)
         {
-            return (PartitionOffset() / SectorSize()) + partitions[partition].StartingLocation + block;
+            return (Offset() / Index()) + partitions[partition].StartingLocation + block;
         }
 
 
 
 
 
-        public override void ExpandEntry(Record entry)
+        public override void OnFileFound(Record entry)
         {
             this.ReadDirectory((FileEntry)entry);
         }
 
-        public override List<Record> GetRootEntries()
+        public override List<Record> ListFiles()
         {
 
             ReadDirectory(this.root);
@@ -882,7 +882,7 @@ namespace App.Forms
 
         public void ReadDirectory(FileEntry directory)
         {
-            if (!IsDirectory(directory)) return;
+            if (!Accepts(directory)) return;
 
             directory.Children = new List<Record>();
 
@@ -891,7 +891,7 @@ namespace App.Forms
 
             byte[] data = new byte[directory.ParentId];
             using (MemoryStream ms = new MemoryStream(data))
-                    WriteEntryContent(directory, ms, (ulong)directory.ParentId);
+                    Extract(directory, ms, (ulong)directory.ParentId);
 
             int i = 0;
             while (i < data.Length)
@@ -899,7 +899,7 @@ namespace App.Forms
                 FileIdentifier file = new FileIdentifier(data, i);
                 i += file.TotalLength;
 
-                byte[] bytes = new byte[SectorSize()];
+                byte[] bytes = new byte[Index()];
                 this.ReadPartitionBlock(0, file.FileIcb.Position, bytes, 0, bytes.Length);
 
                 FileEntry child = new FileEntry(this, bytes, 0);
@@ -919,14 +919,14 @@ namespace App.Forms
 
 
 
-        public override long GetVolumeSize()
+        public override long GetSize()
         {
-            return partitions[0].Length * SectorSize();
+            return partitions[0].Length * Index();
         }
 
-        public override void WriteMetadata(MetadataSink sink)
+        public override void WriteProperties(MetadataSink sink)
         {
-            base.WriteMetadata(sink);
+            base.WriteProperties(sink);
 
             if (this.primaryVolume != null)
                 this.primaryVolume.WriteMetadata(sink);
@@ -938,28 +938,28 @@ namespace App.Forms
                 this.fileSet.WriteMetadata(sink);
         }
 
-        public override void WriteEntryAttributes(Record record, MetadataSink fileInfo)
+        public override void WriteFileProperties(Record record, MetadataSink fileInfo)
         {
             FileEntry pa = (FileEntry)record;
-            fileInfo.Add(StringTable.UidLabel(), pa.Uid, true);
-            fileInfo.Add(StringTable.GidLabel(), pa.Gid, true);
-            fileInfo.Add(StringTable.PermissionsLabel(), pa.Permissions, true);
-            fileInfo.Add(StringTable.IcbFlagsLabel(), pa.IcbTag.IcbFlags, true);
-            fileInfo.Add(StringTable.CreatedLabel(), pa.Created.ToString());
-            fileInfo.Add(StringTable.ModifiedLabel(), record.Modified.ToString());
-            fileInfo.Add(StringTable.AccessedLabel(), record.Accessed.ToString());
+            fileInfo.Add4(StringTable.UidLabel(), pa.Uid, true);
+            fileInfo.Add4(StringTable.GidLabel(), pa.Gid, true);
+            fileInfo.Add4(StringTable.PermissionsLabel(), pa.Permissions, true);
+            fileInfo.Add4(StringTable.IcbFlagsLabel(), pa.IcbTag.IcbFlags, true);
+            fileInfo.Add3(StringTable.CreatedLabel(), pa.Created.ToString());
+            fileInfo.Add3(StringTable.ModifiedLabel(), record.Modified.ToString());
+            fileInfo.Add3(StringTable.AccessedLabel(), record.Accessed.ToString());
 
             for (int j = 0; j < pa.Allocations.Count; j++)
             {
-                fileInfo.Add(StringTable.ExtentPrefix() + j.ToString() + StringTable.ExtentPositionSuffix(), pa.Allocations[j].Position, true);
-                fileInfo.Add(StringTable.ExtentPrefix() + j.ToString() + StringTable.ExtentLengthSuffix(), pa.Allocations[j].Length, true);
+                fileInfo.Add4(StringTable.ExtentPrefix() + j.ToString() + StringTable.ExtentPositionSuffix(), pa.Allocations[j].Position, true);
+                fileInfo.Add4(StringTable.ExtentPrefix() + j.ToString() + StringTable.ExtentLengthSuffix(), pa.Allocations[j].Length, true);
             }
         }
 
         /// <summary>
         /// Puts the data of a file in the byte stream, up to a maximum of length bytes.
         /// </summary>
-        public override void WriteEntryContent(Record file, Stream output, ulong length)
+        public override void Extract(Record file, Stream output, ulong length)
         {
             FileEntry fileEntry = (FileEntry)file;
 
@@ -988,7 +988,7 @@ namespace App.Forms
                         long chunk = fileEntry.Allocations[i].Length;
                         if (chunk > remaining) chunk = remaining;
 
-                        Disk().Seek(this.PartitionBlockToSector(fileEntry.Allocations[i].Position) * this.SectorSize());
+                        Disk().Seek(this.PartitionBlockToSector(fileEntry.Allocations[i].Position) * this.Index());
                         Disk().CopyTo(output, chunk);
 
                         remaining = remaining - chunk;
@@ -1000,32 +1000,32 @@ namespace App.Forms
             output.Flush();
         }
 
-        public override string GetEntryPath(Record file)
+        public override string Describe(Record file)
         {
             return ((FileEntry)file).Label;
         }
 
-        public override long GetEntryOffset(Record file)
+        public override long GetFileSize(Record file)
         {
             FileEntry fileEntry = (FileEntry)file;
 
             if (fileEntry.Allocations.Count <= 0) return 0;
 
-            return this.PartitionBlockToSector(fileEntry.Allocations[0].Position) * this.SectorSize();
+            return this.PartitionBlockToSector(fileEntry.Allocations[0].Position) * this.Index();
         }
 
-        public override bool IsDirectory(Record file)
+        public override bool Accepts(Record file)
         {
             return ((FileEntry)file).IcbTag.FileType == 4;
         }
 
-        public override void ScanVolume()
+        public override void Reset()
         {
             Progress.Invoke(StringTable.CachedText15(), 0, ProgressStage.Started);
 
             try
             {
-                ResetScan();
+                ClearFiles();
                 this.root.Label = StringTable.CachedText15();
                 this.ScanDirectory(this.root, 0);
             }
@@ -1035,7 +1035,7 @@ namespace App.Forms
                 Utilities.WriteLog(ex.StackTrace);
             }
 
-            Completed.Invoke(ScanResults());
+            FileFound.Invoke(Files());
          
             Progress.Invoke(StringTable.CachedText15(), 100, ProgressStage.Finished);
         }
@@ -1049,7 +1049,7 @@ namespace App.Forms
             {
                 FileEntry child = (FileEntry)directory.Children[i];
                 child.Label = directory.Label + directory.Name + Utilities.PathSeparator;
-                if (IsDirectory(child))
+                if (Accepts(child))
                 {
                     if (Progress != null)
                         if (!Progress.Invoke(StringTable.ScanningDirectoryPrefix() + child.Name, i * 100.0 / directory.Children.Count, ProgressStage.Running))
@@ -1067,7 +1067,7 @@ namespace App.Forms
                     }
                 }
                 else
-                    AddFile(child);
+                    AddMatchingFile(child);
             }
         }
 

@@ -14,7 +14,7 @@ namespace App.Forms {
         public UnixFileBase(DiskStream disk, long offset) : base(disk, offset) {
         }
 
-        public override bool IsDirectoryNode(Record node) {
+        public override bool Accepts(Record node) {
             return (((VolumeEntry) node).LoadRecord().Mode & 16384) != 0;
         }
 

@@ -41,8 +41,8 @@ namespace App.Forms
         private const uint ReparseTagSymlink = 0xA000000C;
         private const uint ReparseTagWof = 0x80000017;
 
-        public override event FileSystemBase.CompletedHandler ScanCompleted;
-        public override event FileSystemBase.ProgressHandler ProgressChanged;
+        public override event FileSystemBase.CompletedHandler FileFound;
+        public override event FileSystemBase.ProgressHandler Progress;
 
         public long GetMftRunLength()
         {
@@ -58,8 +58,8 @@ namespace App.Forms
 
         public WofCompressedVolume(DiskStream disk, long offset) : base(disk, offset)
         {
-            SetPartitionType(ObriRa.PartitionType.NTFS);
-            SetSupported(true);
+            PartitionKind(ObriRa.PartitionType.NTFS);
+            IsActive(true);
 
             SetMftRunLength(0);
 
@@ -104,7 +104,7 @@ namespace App.Forms
                 bytesPerSector = (ushort)disk.SectorSize();
             }
 
-            SetClusterSize(sectorsPerCluster * bytesPerSector);
+            Index(sectorsPerCluster * bytesPerSector);
 
             driveNumber = (byte)buffer[i++];
             i += 3;
@@ -165,54 +165,54 @@ namespace App.Forms
             parentCache = new Dictionary<long, long>();
         }
 
-        public override long GetVolumeSize()
+        public override long GetSize()
         {
             return totalSectors * bytesPerSector;
         }
 
-        public override void WriteVolumeMetadata(MetadataSink sink)
+        public override void WriteProperties(MetadataSink sink)
         {
-            base.WriteVolumeMetadata(sink);
-            sink.Add(StringTable.OemIdLabel(), oemId);
-            sink.Add(StringTable.BytesPerSectorLabel(), bytesPerSector, true);
-            sink.Add(StringTable.SectorsPerClusterLabel(), sectorsPerCluster, true);
-            sink.Add(StringTable.ReservedSectorsLabel(), reservedSectors, true);
-            sink.Add(StringTable.TotalSectorsLabel(), totalSectors, true);
-            sink.Add(StringTable.MftClusterLabel(), mftCluster, true);
-            sink.Add(StringTable.MftMirrorClusterLabel(), mftMirrorCluster, true);
-            sink.Add(StringTable.MftRecordCountLabel(), GetMftRunLength(), true);
-            sink.Add(StringTable.RecordSizeLabel(), recordSize, true);
-            sink.Add(StringTable.IndexBlockSizeLabel(), indexBlockSize, true);
-            sink.Add(StringTable.SerialNumberLabel(), serialNumber, true);
+            base.WriteProperties(sink);
+            sink.Add3(StringTable.OemIdLabel(), oemId);
+            sink.Add4(StringTable.BytesPerSectorLabel(), bytesPerSector, true);
+            sink.Add4(StringTable.SectorsPerClusterLabel(), sectorsPerCluster, true);
+            sink.Add4(StringTable.ReservedSectorsLabel(), reservedSectors, true);
+            sink.Add4(StringTable.TotalSectorsLabel(), totalSectors, true);
+            sink.Add4(StringTable.MftClusterLabel(), mftCluster, true);
+            sink.Add4(StringTable.MftMirrorClusterLabel(), mftMirrorCluster, true);
+            sink.Add4(StringTable.MftRecordCountLabel(), GetMftRunLength(), true);
+            sink.Add4(StringTable.RecordSizeLabel(), recordSize, true);
+            sink.Add4(StringTable.IndexBlockSizeLabel(), indexBlockSize, true);
+            sink.Add4(StringTable.SerialNumberLabel(), serialNumber, true);
         }
 
-        public override void WriteNodeMetadata(Record record, MetadataSink sink)
+        public override void WriteFileProperties(Record record, MetadataSink sink)
         {
             DiskEntry entry = (DiskEntry)record;
-            sink.Add(StringTable.FlagsLabel(), (long)entry.flags, true);
-            sink.Add(StringTable.AttributesLabel(), (long)entry.sequenceNumber, true);
-            sink.Add(StringTable.ParentReferenceLabel(), entry.compressedSize & 0xFFFFFFFF, true);
-            sink.Add(StringTable.CreatedLabel(), entry.Created.ToString());
-            sink.Add(StringTable.ModifiedLabel(), entry.Modified.ToString());
-            sink.Add(StringTable.AccessedLabel(), entry.Accessed.ToString());
-            sink.Add(StringTable.RecordModifiedLabel(), Utilities.FromFileTimeToLocal(entry.uncompressedSize).ToString());
+            sink.Add4(StringTable.FlagsLabel(), (long)entry.flags, true);
+            sink.Add4(StringTable.AttributesLabel(), (long)entry.sequenceNumber, true);
+            sink.Add4(StringTable.ParentReferenceLabel(), entry.compressedSize & 0xFFFFFFFF, true);
+            sink.Add3(StringTable.CreatedLabel(), entry.Created.ToString());
+            sink.Add3(StringTable.ModifiedLabel(), entry.Modified.ToString());
+            sink.Add3(StringTable.AccessedLabel(), entry.Accessed.ToString());
+            sink.Add3(StringTable.RecordModifiedLabel(), Utilities.FromFileTimeToLocal(entry.uncompressedSize).ToString());
             if (entry.attributesByName != null)
             {
                 foreach (string key in entry.attributesByName.Keys)
                 {
                     DataStream stream = entry.attributesByName[key];
-                    sink.Add((key.Length > 0 ? StringTable.StreamNamePrefix() + key + StringTable.StreamNameSuffix() : StringTable.DefaultStreamLabel()) + StringTable.StreamSizeLabel(), stream.Size, true);
+                    sink.Add4((key.Length > 0 ? StringTable.StreamNamePrefix() + key + StringTable.StreamNameSuffix() : StringTable.DefaultStreamLabel()) + StringTable.StreamSizeLabel(), stream.Size, true);
                     for (int i = 0; i < stream.Runs.Count; i++)
                     {
-                        sink.Add((key.Length > 0 ? StringTable.StreamNamePrefix() + key + StringTable.StreamNameSuffix() : StringTable.CachedText15()) + StringTable.RunStartLabel(), stream.Runs[i].Start, true);
-                        sink.Add((key.Length > 0 ? StringTable.StreamNamePrefix() + key + StringTable.StreamNameSuffix() : StringTable.CachedText15()) + StringTable.RunLengthLabel(), stream.Runs[i].Length, true);
+                        sink.Add4((key.Length > 0 ? StringTable.StreamNamePrefix() + key + StringTable.StreamNameSuffix() : StringTable.CachedText15()) + StringTable.RunStartLabel(), stream.Runs[i].Start, true);
+                        sink.Add4((key.Length > 0 ? StringTable.StreamNamePrefix() + key + StringTable.StreamNameSuffix() : StringTable.CachedText15()) + StringTable.RunLengthLabel(), stream.Runs[i].Length, true);
                     }
                 }
             }
             else if (entry.singleAttribute.HasValue)
             {
-                sink.Add(StringTable.RunStartLabel(), entry.singleAttribute.Value.Start, true);
-                sink.Add(StringTable.RunLengthLabel(), entry.singleAttribute.Value.Length, true);
+                sink.Add4(StringTable.RunStartLabel(), entry.singleAttribute.Value.Start, true);
+                sink.Add4(StringTable.RunLengthLabel(), entry.singleAttribute.Value.Length, true);
             }
         }
 
@@ -252,7 +252,7 @@ namespace App.Forms
                 entry.Children = new List<Record>();
             }
 
-            ParseRecord(GetDisk(), entry, loadChildren && entry.Children != null && entry.Children.Count == 0, depth);
+            ParseRecord(Disk(), entry, loadChildren && entry.Children != null && entry.Children.Count == 0, depth);
             recordCache.Put(recordNumber, entry);
 
             return entry;
@@ -307,7 +307,7 @@ namespace App.Forms
             Utilities.ToLittleEndian16(BitConverter.ToUInt16(record, offset));
             offset += 2;
 
-            ((RecordBase)entry).Visible = (entry.flags & 1) == 0;
+            ((Core.RecordBase)entry).Visible = (entry.flags & 1) == 0;
             entry.isCompressed = true;
 
             byte[] indexData, allocationData;
@@ -473,11 +473,11 @@ namespace App.Forms
             else if (header.recordKind == AttributeType.VolumeName)
             {
                 byte[] data = ReadAttributeData(header, 0x1000000);
-                volumeLabel = Encoding.Unicode.GetString(data);
-                int end = volumeLabel.IndexOf('\0');
+                Label = Encoding.Unicode.GetString(data);
+                int end = Label.IndexOf('\0');
                 if (end >= 0)
                 {
-                    volumeLabel = volumeLabel.Substring(0, end);
+                    Label = Label.Substring(0, end);
                 }
             }
             else if (loadChildren && header.recordKind == AttributeType.IndexRoot)
@@ -732,7 +732,7 @@ namespace App.Forms
             {
                 length = (long)maxLength;
             }
-            lock (GetDisk())
+            lock (Disk())
             {
                 CopyRuns(runs, output, length);
             }
@@ -756,7 +756,7 @@ namespace App.Forms
 
             using (MemoryStream j3 = new MemoryStream())
             {
-                lock (GetDisk())
+                lock (Disk())
                 {
                     CopyRuns(header.dataRuns, j3, length);
                 }
@@ -835,7 +835,7 @@ namespace App.Forms
                     long vcn = (long)Utilities.ToLittleEndian64(BitConverter.ToUInt64(data, V));
                     V += 8;  // VCN of the sub-node
 
-                    int blockStart = (int)(GetClusterSize() * vcn);
+                    int blockStart = (int)(Index() * vcn);
                     int position = blockStart;
                     if (allocationData != null && position >= 0 && position <= allocationData.Length - 4)
                     {
@@ -875,12 +875,12 @@ namespace App.Forms
 
         private long ClusterToOffset(long cluster)
         {
-            return GetPartitionOffset() + cluster * sectorsPerCluster * bytesPerSector;
+            return Offset() + cluster * sectorsPerCluster * bytesPerSector;
         }
 
         private long ClustersToBytes(long clusters)
         {
-            return clusters * GetClusterSize();
+            return clusters * Index();
         }
 
         public void ReadNamedContent(Record record, Stream output, ulong maxLength, string streamName)
@@ -890,7 +890,7 @@ namespace App.Forms
             // need entire directory structure parsed in order to copy file
             if (!entry.isCompressed)
             {
-                ParseRecord(GetDisk(), entry, true, 0);
+                ParseRecord(Disk(), entry, true, 0);
             }
 
             List<ClusterRun> runs = null;
@@ -944,7 +944,7 @@ namespace App.Forms
                 length = (long)maxLength;
             }
 
-            lock (GetDisk())
+            lock (Disk())
             {
                 if (isWofCompressed)
                 {
@@ -1037,11 +1037,11 @@ namespace App.Forms
 
                         long position = ClusterToOffset(runs[e].Start);
 
-                        GetDisk().Seek(position);
+                        Disk().Seek(position);
 
                         for (int c = 0; c < count; c++)
                         {
-                            GetDisk().Read(unitBuffer, (int)ClustersToBytes(clusters), (int)clusterBytes);
+                            Disk().Read(unitBuffer, (int)ClustersToBytes(clusters), (int)clusterBytes);
                             clusters++;
                             if (clusters >= entry.maxDepth)
                             {
@@ -1112,10 +1112,10 @@ namespace App.Forms
                         long position = ClusterToOffset(runs[i].Start);
 
                         // seek to the start of the data
-                        GetDisk().Seek(position);
+                        Disk().Seek(position);
 
                         // copy the data
-                        GetDisk().CopyTo(output, count);
+                        Disk().CopyTo(output, count);
                     }
                 }
                 else
@@ -1123,10 +1123,10 @@ namespace App.Forms
                     count = runs[i].Length;
 
                     // seek to the start of the data
-                    GetDisk().Seek(runs[i].Start);
+                    Disk().Seek(runs[i].Start);
 
                     // copy the data
-                    GetDisk().CopyTo(output, count);
+                    Disk().CopyTo(output, count);
                 }
 
                 remaining -= count;
@@ -1137,12 +1137,12 @@ namespace App.Forms
             }
         }
 
-        public override void ReadContent(Record record, Stream output, ulong maxLength)
+        public override void Extract(Record record, Stream output, ulong maxLength)
         {
             ReadNamedContent(record, output, maxLength, StringTable.CachedText15());
         }
 
-        public override string GetNodePath(Record record)
+        public override string Describe(Record record)
         {
             DiskEntry entry = (DiskEntry)record;
             if (entry.Label.Length == 0)
@@ -1191,7 +1191,7 @@ namespace App.Forms
             return Utilities.PathSeparator.ToString() + path;
         }
 
-        public override long GetStartOffset(Record record)
+        public override long GetFileSize(Record record)
         {
             DiskEntry entry = (DiskEntry)record;
 
@@ -1212,23 +1212,23 @@ namespace App.Forms
             return entry.offset;
         }
 
-        public override bool HasHardLinks(Record record)
+        public override bool SupportsFile(Record record)
         {
             // more than one data run
             return ((DiskEntry)record).Visible.Count > 1;
         }
 
-        public override bool IsDirectory(Record record)
+        public override bool Accepts(Record record)
         {
             return (((DiskEntry)record).flags & 0x2) != 0 || (((DiskEntry)record).sequenceNumber & 0x10000000) != 0;
         }
 
-        public override void LoadRecord(Record record)
+        public override void OnFileFound(Record record)
         {
-            ParseRecord(GetDisk(), (DiskEntry)record, (record.Children == null || record.Children.Count == 0), 0);
+            ParseRecord(Disk(), (DiskEntry)record, (record.Children == null || record.Children.Count == 0), 0);
         }
 
-        public override List<Record> GetRootEntries()
+        public override List<Record> ListFiles()
         {
             return GetRecord(5, 0, true).Children;
         }
@@ -1236,15 +1236,15 @@ namespace App.Forms
         /// <summary>
         /// Parses the entire MFT looking for file record segments.
         /// </summary>
-        public override void ScanVolume()
+        public override void Reset()
         {
-            ProgressChanged(StringTable.CachedText15(), 0.0, ProgressStage.Started);
+            Progress(StringTable.CachedText15(), 0.0, ProgressStage.Started);
 
             try
             {
                 nameCache.Clear();
                 parentCache.Clear();
-                ClearFoundRecords();
+                ClearFiles();
 
                 List<DiskEntry> prefixedFiles = new List<DiskEntry>();
                 List<DiskEntry> orphanFiles = new List<DiskEntry>();
@@ -1268,7 +1268,7 @@ namespace App.Forms
                         continue;
                     }
 
-                    if (IsDirectory(t))
+                    if (Accepts(t))
                     {
                         if (t.Name.Length > 0 && t.Name != StringTable.CachedText169() && !nameCache.ContainsKey(recordNumber & 0xFFFFFFFF))
                         {
@@ -1280,7 +1280,7 @@ namespace App.Forms
                     }
                     else if (t.Name != StringTable.CachedText15())
                     {
-                        AddFoundRecord(t);
+                        AddMatchingFile(t);
                     }
 
                     if (t.Name.StartsWith(StringTable.TempFilePrefix()) && !t.Name.Contains(StringTable.ExcludedNamePart()))
@@ -1297,7 +1297,7 @@ namespace App.Forms
                     if (Environment.TickCount - lastUpdate > 250)
                     {       // every .25 seconds
                         lastUpdate = Environment.TickCount;
-                        if (!ProgressChanged(string.Format(Localizer.Translate(StringTable.ScanProgressFormat()),
+                        if (!Progress(string.Format(Localizer.Translate(StringTable.ScanProgressFormat()),
                             recordNumber.ToString(), GetMftRunLength().ToString()),
                             recordNumber * 100.0 / GetMftRunLength(), ProgressStage.Running))
                             return;
@@ -1318,7 +1318,7 @@ namespace App.Forms
                                     string storedPath = ReadStoredPath(r);
                                     if (storedPath.Length > 0)
                                     {
-                                        ((RecordBase)q).Visible = true;
+                                        ((Core.RecordBase)q).Visible = true;
                                         q.Name = System.IO.Path.GetFileName(storedPath);
                                         q.Label = System.IO.Path.GetDirectoryName(storedPath);
                                         if (q.Label.Length > 2 && q.Label[1] == ':')
@@ -1342,9 +1342,9 @@ namespace App.Forms
                 Utilities.WriteLog(StringTable.ScanErrorPrefix() + ex.Message);
                 Utilities.WriteLog(ex.StackTrace);
             }
-            ScanCompleted(GetFoundRecords());
+            FileFound(Files());
 
-            ProgressChanged(StringTable.CachedText15(), 100.0, ProgressStage.Finished);
+            Progress(StringTable.CachedText15(), 100.0, ProgressStage.Finished);
         }
 
         /// <summary>
@@ -1364,7 +1364,7 @@ namespace App.Forms
             long kind;
             using (MemoryStream V = new MemoryStream())
             {
-                ReadContent(entry, V, (ulong)entry.ParentId);
+                Extract(entry, V, (ulong)entry.ParentId);
                 data = V.ToArray();
             }
 

@@ -233,56 +233,56 @@ namespace App.Records
 		public override void Serialize(MetadataSink sink)
 		{
 			base.Serialize(sink);
-			sink.A(StringTable.uR(), Magic);
-			sink.A(StringTable.Yx(), (long)Version, true);
-			sink.A(StringTable.YY(), Created2, true);
-			sink.A(StringTable.Yy(), (long)Modified2, true);
-			sink.A(StringTable.YZ(), (long)Accessed2, true);
-			sink.A(StringTable.Yz(), (long)Capacity, true);
-			sink.A(StringTable.js(), Identifier.ToString());
-			sink.A(StringTable.yA(), (long)NextObjectId, true);
-			sink.A(StringTable.ya(), (long)NextTransactionId, true);
-			sink.A(StringTable.yB(), (long)DescriptorBlocks, true);
-			sink.A(StringTable.yb(), (long)DataBlocks, true);
-			sink.A(StringTable.yC(), (long)DescriptorBase, true);
-			sink.A(StringTable.yc(), (long)DataBase, true);
-			sink.A(StringTable.yD(), (long)DescriptorNext, true);
-			sink.A(StringTable.yd(), (long)DataNext, true);
-			sink.A(StringTable.yE(), (long)DescriptorIndex, true);
-			sink.A(StringTable.ye(), (long)DescriptorLength, true);
-			sink.A(StringTable.yF(), (long)DataIndex, true);
-			sink.A(StringTable.yf(), (long)DataLength, true);
-			sink.A(StringTable.yG(), SpaceManagerId, true);
-			sink.A(StringTable.yg(), ObjectMapId, true);
-			sink.A(StringTable.yH(), ReaperId, true);
-			sink.A(StringTable.yh(), (long)TestType, true);
-			sink.A(StringTable.yI(), (long)SlotCount, true);
+			sink.Add3(StringTable.uR(), Magic);
+			sink.Add4(StringTable.Yx(), (long)Version, true);
+			sink.Add4(StringTable.YY(), Created2, true);
+			sink.Add4(StringTable.Yy(), (long)Modified2, true);
+			sink.Add4(StringTable.YZ(), (long)Accessed2, true);
+			sink.Add4(StringTable.Yz(), (long)Capacity, true);
+			sink.Add3(StringTable.js(), Identifier.ToString());
+			sink.Add4(StringTable.yA(), (long)NextObjectId, true);
+			sink.Add4(StringTable.ya(), (long)NextTransactionId, true);
+			sink.Add4(StringTable.yB(), (long)DescriptorBlocks, true);
+			sink.Add4(StringTable.yb(), (long)DataBlocks, true);
+			sink.Add4(StringTable.yC(), (long)DescriptorBase, true);
+			sink.Add4(StringTable.yc(), (long)DataBase, true);
+			sink.Add4(StringTable.yD(), (long)DescriptorNext, true);
+			sink.Add4(StringTable.yd(), (long)DataNext, true);
+			sink.Add4(StringTable.yE(), (long)DescriptorIndex, true);
+			sink.Add4(StringTable.ye(), (long)DescriptorLength, true);
+			sink.Add4(StringTable.yF(), (long)DataIndex, true);
+			sink.Add4(StringTable.yf(), (long)DataLength, true);
+			sink.Add4(StringTable.yG(), SpaceManagerId, true);
+			sink.Add4(StringTable.yg(), ObjectMapId, true);
+			sink.Add4(StringTable.yH(), ReaperId, true);
+			sink.Add4(StringTable.yh(), (long)TestType, true);
+			sink.Add4(StringTable.yI(), (long)SlotCount, true);
 			// Every slot is emitted, including those beyond SlotCount.
 			for (int i = 0; i < Slots.Length; i++)
 			{
-				sink.A(StringTable.yi() + i.ToString(), Slots[i], true);
+				sink.Add4(StringTable.yi() + i.ToString(), Slots[i], true);
 			}
 			for (int i = 0; i < Marks.Length; i++)
 			{
-				sink.A(StringTable.yJ() + i.ToString(), Marks[i], true);
+				sink.Add4(StringTable.yJ() + i.ToString(), Marks[i], true);
 			}
-			sink.A(StringTable.yj(), (long)BlockedOutStart, true);
-			sink.A(StringTable.yK(), (long)BlockedOutCount, true);
-			sink.A(StringTable.yk(), (long)EvictMappingTreeId, true);
-			sink.A(StringTable.yL(), (long)ArchiveFlags, true);
-			sink.A(StringTable.yl(), (long)BootJumpstart, true);
-			sink.A(StringTable.yM(), SecondaryIdentifier.ToString());
-			sink.A(StringTable.ym(), (long)KeyStoreStart, true);
-			sink.A(StringTable.yN(), (long)KeyStoreCount, true);
+			sink.Add4(StringTable.yj(), (long)BlockedOutStart, true);
+			sink.Add4(StringTable.yK(), (long)BlockedOutCount, true);
+			sink.Add4(StringTable.yk(), (long)EvictMappingTreeId, true);
+			sink.Add4(StringTable.yL(), (long)ArchiveFlags, true);
+			sink.Add4(StringTable.yl(), (long)BootJumpstart, true);
+			sink.Add3(StringTable.yM(), SecondaryIdentifier.ToString());
+			sink.Add4(StringTable.ym(), (long)KeyStoreStart, true);
+			sink.Add4(StringTable.yN(), (long)KeyStoreCount, true);
 			for (int i = 0; i < Extras.Length; i++)
 			{
-				sink.A(StringTable.yn() + i.ToString(), (long)Extras[i], true);
+				sink.Add4(StringTable.yn() + i.ToString(), (long)Extras[i], true);
 			}
-			sink.A(StringTable.yO(), (long)TestId, true);
-			sink.A(StringTable.yo(), (long)FusionTreeId, true);
-			sink.A(StringTable.yP(), (long)FusionCacheId, true);
-			sink.A(StringTable.yp(), (long)FusionCacheStart, true);
-			sink.A(StringTable.yQ(), (long)FusionCacheCount, true);
+			sink.Add4(StringTable.yO(), (long)TestId, true);
+			sink.Add4(StringTable.yo(), (long)FusionTreeId, true);
+			sink.Add4(StringTable.yP(), (long)FusionCacheId, true);
+			sink.Add4(StringTable.yp(), (long)FusionCacheStart, true);
+			sink.Add4(StringTable.yQ(), (long)FusionCacheCount, true);
 		}
 	}
 }

@@ -61,15 +61,15 @@ namespace App.Records
 			// Base fields are emitted first, so every record type lists the common header before
 			// its own values.
 			base.Serialize(sink);
-			sink.A(StringTable.yq(), (long)ChunkId, true);
-			sink.A(StringTable.yR(), (long)ChunkSize, true);
-			sink.A(StringTable.yr(), (long)ChunkFlags, true);
-			sink.A(StringTable.yS(), (long)ChunkLevel, true);
-			sink.A(StringTable.ys(), (long)TreeId, true);
-			sink.A(StringTable.yT(), (long)SnapshotTreeId, true);
-			sink.A(StringTable.yt(), (long)LatestSnapshot, true);
-			sink.A(StringTable.yU(), (long)RevertStart, true);
-			sink.A(StringTable.yu(), (long)ChunkOffset, true);
+			sink.Add4(StringTable.yq(), (long)ChunkId, true);
+			sink.Add4(StringTable.yR(), (long)ChunkSize, true);
+			sink.Add4(StringTable.yr(), (long)ChunkFlags, true);
+			sink.Add4(StringTable.yS(), (long)ChunkLevel, true);
+			sink.Add4(StringTable.ys(), (long)TreeId, true);
+			sink.Add4(StringTable.yT(), (long)SnapshotTreeId, true);
+			sink.Add4(StringTable.yt(), (long)LatestSnapshot, true);
+			sink.Add4(StringTable.yU(), (long)RevertStart, true);
+			sink.Add4(StringTable.yu(), (long)ChunkOffset, true);
 		}
 	}
 }

@@ -196,8 +196,8 @@ public class DirectoryHeader : Adapters.RecordBase
 	public override void Serialize(MetadataSink sink)
 	{
 		base.Serialize(sink);
-		sink.A(StringTable.uR(), Signature);
-		sink.A(StringTable.yv(), Title);
+		sink.Add3(StringTable.uR(), Signature);
+		sink.Add3(StringTable.yv(), Title);
 		// The prefix plus index names each name record separately, so the entries do not overwrite
 		// each other in the sink.
 		Primary.Write(StringTable.yW(), sink);
@@ -207,38 +207,38 @@ public class DirectoryHeader : Adapters.RecordBase
 			Secondaries[i].Write(StringTable.yw() + i.ToString(), sink);
 			i++;
 		}
-		sink.A(StringTable.yX(), (long)VolumeIndex, true);
-		sink.A(StringTable.yx(), (long)Features, true);
-		sink.A(StringTable.yY(), (long)ReadOnlyFeatures, true);
-		sink.A(StringTable.yy(), (long)IncompatibleFeatures, true);
-		sink.A(StringTable.yZ(), UnmountTime.ToString());
-		sink.A(StringTable.yz(), (long)ReservedBlocks, true);
-		sink.A(StringTable.ZA(), (long)QuotaBlocks, true);
-		sink.A(StringTable.Za(), (long)AllocatedBlocks, true);
+		sink.Add4(StringTable.yX(), (long)VolumeIndex, true);
+		sink.Add4(StringTable.yx(), (long)Features, true);
+		sink.Add4(StringTable.yY(), (long)ReadOnlyFeatures, true);
+		sink.Add4(StringTable.yy(), (long)IncompatibleFeatures, true);
+		sink.Add3(StringTable.yZ(), UnmountTime.ToString());
+		sink.Add4(StringTable.yz(), (long)ReservedBlocks, true);
+		sink.Add4(StringTable.ZA(), (long)QuotaBlocks, true);
+		sink.Add4(StringTable.Za(), (long)AllocatedBlocks, true);
 		Volume.Write(StringTable.ZB(), sink);
-		sink.A(StringTable.Zb(), (long)RootTreeType, true);
-		sink.A(StringTable.ZC(), (long)ExtentTreeType, true);
-		sink.A(StringTable.Zc(), (long)SnapshotTreeType, true);
-		sink.A(StringTable.ZD(), (long)ObjectMapId, true);
-		sink.A(StringTable.Zd(), (long)RootTreeId, true);
-		sink.A(StringTable.ZE(), (long)ExtentTreeId, true);
-		sink.A(StringTable.Ze(), (long)SnapshotTreeId, true);
-		sink.A(StringTable.ZF(), (long)RevertTransactionId, true);
-		sink.A(StringTable.Zf(), (long)RevertSuperblockId, true);
-		sink.A(StringTable.ZG(), (long)NextObjectId, true);
-		sink.A(StringTable.Zg(), (long)FileCount, true);
-		sink.A(StringTable.ZH(), (long)DirectoryCount, true);
-		sink.A(StringTable.Zh(), (long)SymlinkCount, true);
-		sink.A(StringTable.ZI(), (long)OtherCount, true);
-		sink.A(StringTable.Zi(), (long)SnapshotCount, true);
-		sink.A(StringTable.ZJ(), (long)BlocksAllocated, true);
-		sink.A(StringTable.Zj(), (long)BlocksFreed, true);
-		sink.A(StringTable.ZK(), Identifier.ToString());
-		sink.A(StringTable.Zk(), ModifiedTime.ToString());
-		sink.A(StringTable.ZL(), (long)VolumeFlags, true);
-		sink.A(StringTable.Zl(), (long)NextDocumentId, true);
-		sink.A(StringTable.ZM(), (long)Role, true);
-		sink.A(StringTable.Zm(), (long)RootTransactionId, true);
-		sink.A(StringTable.ZN(), (long)EncryptionStateId, true);
+		sink.Add4(StringTable.Zb(), (long)RootTreeType, true);
+		sink.Add4(StringTable.ZC(), (long)ExtentTreeType, true);
+		sink.Add4(StringTable.Zc(), (long)SnapshotTreeType, true);
+		sink.Add4(StringTable.ZD(), (long)ObjectMapId, true);
+		sink.Add4(StringTable.Zd(), (long)RootTreeId, true);
+		sink.Add4(StringTable.ZE(), (long)ExtentTreeId, true);
+		sink.Add4(StringTable.Ze(), (long)SnapshotTreeId, true);
+		sink.Add4(StringTable.ZF(), (long)RevertTransactionId, true);
+		sink.Add4(StringTable.Zf(), (long)RevertSuperblockId, true);
+		sink.Add4(StringTable.ZG(), (long)NextObjectId, true);
+		sink.Add4(StringTable.Zg(), (long)FileCount, true);
+		sink.Add4(StringTable.ZH(), (long)DirectoryCount, true);
+		sink.Add4(StringTable.Zh(), (long)SymlinkCount, true);
+		sink.Add4(StringTable.ZI(), (long)OtherCount, true);
+		sink.Add4(StringTable.Zi(), (long)SnapshotCount, true);
+		sink.Add4(StringTable.ZJ(), (long)BlocksAllocated, true);
+		sink.Add4(StringTable.Zj(), (long)BlocksFreed, true);
+		sink.Add3(StringTable.ZK(), Identifier.ToString());
+		sink.Add3(StringTable.Zk(), ModifiedTime.ToString());
+		sink.Add4(StringTable.ZL(), (long)VolumeFlags, true);
+		sink.Add4(StringTable.Zl(), (long)NextDocumentId, true);
+		sink.Add4(StringTable.ZM(), (long)Role, true);
+		sink.Add4(StringTable.Zm(), (long)RootTransactionId, true);
+		sink.Add4(StringTable.ZN(), (long)EncryptionStateId, true);
 	}
 }

@@ -20,7 +20,7 @@ namespace App.Records
             base.WriteSize(writer);
             if (App.Forms.UnixFileBase.IsSymbolicLink(Inode))
             {
-                writer.Add(App.Resources.StringTable.ClusterListTag(), ((Adapters.Ext4Volume)Sink).ReadEntryText(this));
+                writer.Add3(App.Resources.StringTable.ClusterListTag(), ((Adapters.Ext4Volume)Sink).ReadEntryText(this));
             }
         }
     }

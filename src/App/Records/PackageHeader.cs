@@ -45,18 +45,18 @@ public class PackageHeader : Adapters.RecordBase
 	public override void Serialize(MetadataSink sink)
 	{
 		base.Serialize(sink);
-		sink.A(StringTable.um(), (long)Flags, true);
+		sink.Add4(StringTable.um(), (long)Flags, true);
 		int i = 0;
 		while (i < Entries.Length)
 		{
 			// Each entry's keys are built as prefix + index + suffix, so indices keep the names of
 			// different entries apart.
-			sink.A(StringTable.Ys() + i.ToString() + StringTable.YT(), (long)Entries[i].StartTime, true);
-			sink.A(StringTable.Ys() + i.ToString() + StringTable.Yt(), (long)Entries[i].EndTime, true);
-			sink.A(StringTable.Ys() + i.ToString() + StringTable.YU(), (long)Entries[i].Pad, true);
-			sink.A(StringTable.Ys() + i.ToString() + StringTable.Yu(), (long)Entries[i].Length, true);
-			sink.A(StringTable.Ys() + i.ToString() + StringTable.YV(), Entries[i].Kind.ToString());
-			sink.A(StringTable.Ys() + i.ToString() + StringTable.Yv(), (long)Entries[i].Offset, true);
+			sink.Add4(StringTable.Ys() + i.ToString() + StringTable.YT(), (long)Entries[i].StartTime, true);
+			sink.Add4(StringTable.Ys() + i.ToString() + StringTable.Yt(), (long)Entries[i].EndTime, true);
+			sink.Add4(StringTable.Ys() + i.ToString() + StringTable.YU(), (long)Entries[i].Pad, true);
+			sink.Add4(StringTable.Ys() + i.ToString() + StringTable.Yu(), (long)Entries[i].Length, true);
+			sink.Add3(StringTable.Ys() + i.ToString() + StringTable.YV(), Entries[i].Kind.ToString());
+			sink.Add4(StringTable.Ys() + i.ToString() + StringTable.Yv(), (long)Entries[i].Offset, true);
 			i++;
 		}
 	}

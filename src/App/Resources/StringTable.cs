@@ -1366,6 +1366,7 @@ namespace App.Resources
         public static string CreatedText() { return "CreatedText"; }
         public static string CreatedTimeTag() { return "CreatedTimeTag"; }
         public static string CreatorOsTag() { return "CreatorOsTag"; }
+        public static string DataLengthLabel() { return "DataLengthLabel"; }
         public static string DatabaseExtension() { return "DatabaseExtension"; }
         public static string DefaultMountOptionsTag() { return "DefaultMountOptionsTag"; }
         public static string DefaultStreamLabel() { return "DefaultStreamLabel"; }
@@ -1423,6 +1424,7 @@ namespace App.Resources
         public static string FP() { return "FP"; }
         public static string FQ() { return "FQ"; }
         public static string FR() { return "FR"; }
+        public static string FieldWidthLabel() { return "FieldWidthLabel"; }
         public static string FileAclTag() { return "FileAclTag"; }
         public static string FileCountText() { return "FileCountText"; }
         public static string FileIdText() { return "FileIdText"; }
@@ -1434,11 +1436,13 @@ namespace App.Resources
         public static string FileSetRecordingTimeLabel() { return "FileSetRecordingTimeLabel"; }
         public static string FileSetVolumeIdentifierLabel() { return "FileSetVolumeIdentifierLabel"; }
         public static string FinderFlagsText() { return "FinderFlagsText"; }
+        public static string FirstCodeLabel() { return "FirstCodeLabel"; }
         public static string FirstDataBlockTag() { return "FirstDataBlockTag"; }
         public static string FirstInodeTag() { return "FirstInodeTag"; }
         public static string FirstLeafNodeText() { return "FirstLeafNodeText"; }
         public static string FirstMetaGroupTag() { return "FirstMetaGroupTag"; }
         public static string Fl() { return "Fl"; }
+        public static string FlagBLabel() { return "FlagBLabel"; }
         public static string FlagsLabel() { return "FlagsLabel"; }
         public static string Fm() { return "Fm"; }
         public static string Fn() { return "Fn"; }
@@ -1573,6 +1577,7 @@ namespace App.Resources
         public static string IsoSystemId() { return "IsoSystemId"; }
         public static string IsoVolumeName() { return "IsoVolumeName"; }
         public static string IsoVolumeSet() { return "IsoVolumeSet"; }
+        public static string ItemCountLabel() { return "ItemCountLabel"; }
         public static string JA() { return "JA"; }
         public static string JB() { return "JB"; }
         public static string JK() { return "JK"; }
@@ -1607,6 +1612,7 @@ namespace App.Resources
         public static string JpegVersion() { return "JpegVersion"; }
         public static string JpegXResolution() { return "JpegXResolution"; }
         public static string JpegYResolution() { return "JpegYResolution"; }
+        public static string KindLabel() { return "KindLabel"; }
         public static string LA() { return "LA"; }
         public static string LF() { return "LF"; }
         public static string LL() { return "LL"; }
@@ -1622,6 +1628,7 @@ namespace App.Resources
         public static string LightFieldMetaTag() { return "LightFieldMetaTag"; }
         public static string LightFieldPicture() { return "LightFieldPicture"; }
         public static string LinkCountTag() { return "LinkCountTag"; }
+        public static string ListSeparator() { return "ListSeparator"; }
         public static string Lk() { return "Lk"; }
         public static string Lm() { return "Lm"; }
         public static string Ln() { return "Ln"; }
@@ -1638,6 +1645,7 @@ namespace App.Resources
         public static string MG() { return "MG"; }
         public static string Ma() { return "Ma"; }
         public static string MapTableLengthLabel() { return "MapTableLengthLabel"; }
+        public static string MarkerLabel() { return "MarkerLabel"; }
         public static string MaxKeyLengthText() { return "MaxKeyLengthText"; }
         public static string MaxMountsTag() { return "MaxMountsTag"; }
         public static string MaximumCharacterSetListLabel() { return "MaximumCharacterSetListLabel"; }
@@ -1649,6 +1657,7 @@ namespace App.Resources
         public static string MftRecordCountLabel() { return "MftRecordCountLabel"; }
         public static string Mi() { return "Mi"; }
         public static string MinorRevisionTag() { return "MinorRevisionTag"; }
+        public static string ModeLabel() { return "ModeLabel"; }
         public static string ModifiedAtTag() { return "ModifiedAtTag"; }
         public static string ModifiedLabel() { return "ModifiedLabel"; }
         public static string ModifiedText() { return "ModifiedText"; }
@@ -1687,8 +1696,10 @@ namespace App.Resources
         public static string PX() { return "PX"; }
         public static string PY() { return "PY"; }
         public static string PZ() { return "PZ"; }
+        public static string PageNumbersLabel() { return "PageNumbersLabel"; }
         public static string ParentReferenceLabel() { return "ParentReferenceLabel"; }
         public static string PartitionMapCountLabel() { return "PartitionMapCountLabel"; }
+        public static string PayloadSizeLabel() { return "PayloadSizeLabel"; }
         public static string Pe() { return "Pe"; }
         public static string PermissionsLabel() { return "PermissionsLabel"; }
         public static string Pf() { return "Pf"; }
@@ -1802,6 +1813,7 @@ namespace App.Resources
         public static string Rd() { return "Rd"; }
         public static string Re() { return "Re"; }
         public static string ReadOnlyFeaturesTag() { return "ReadOnlyFeaturesTag"; }
+        public static string RecordCountLabel() { return "RecordCountLabel"; }
         public static string RecordCountText() { return "RecordCountText"; }
         public static string RecordModifiedLabel() { return "RecordModifiedLabel"; }
         public static string RecordSizeLabel() { return "RecordSizeLabel"; }
@@ -1810,6 +1822,7 @@ namespace App.Resources
         public static string ReservedGidTag() { return "ReservedGidTag"; }
         public static string ReservedSectorsLabel() { return "ReservedSectorsLabel"; }
         public static string ReservedUidTag() { return "ReservedUidTag"; }
+        public static string RevisionLabel() { return "RevisionLabel"; }
         public static string RevisionTag() { return "RevisionTag"; }
         public static string Rf() { return "Rf"; }
         public static string Rg() { return "Rg"; }
@@ -1871,7 +1884,9 @@ namespace App.Resources
         public static string ScanningFolderText() { return "ScanningFolderText"; }
         public static string Sd() { return "Sd"; }
         public static string Se() { return "Se"; }
+        public static string SecondCodeLabel() { return "SecondCodeLabel"; }
         public static string SectorSizeMismatch() { return "SectorSizeMismatch"; }
+        public static string SectorSizeMismatchMessage() { return "SectorSizeMismatchMessage"; }
         public static string SectorsPerClusterLabel() { return "SectorsPerClusterLabel"; }
         public static string SerialNumberLabel() { return "SerialNumberLabel"; }
         public static string Sf() { return "Sf"; }
@@ -1885,6 +1900,7 @@ namespace App.Resources
         public static string Sn() { return "Sn"; }
         public static string So() { return "So"; }
         public static string Sp() { return "Sp"; }
+        public static string SpacingLabel() { return "SpacingLabel"; }
         public static string Sq() { return "Sq"; }
         public static string Sr() { return "Sr"; }
         public static string Ss() { return "Ss"; }
@@ -1953,6 +1969,7 @@ namespace App.Resources
         public static string Tq() { return "Tq"; }
         public static string Tr() { return "Tr"; }
         public static string TreeDepthText() { return "TreeDepthText"; }
+        public static string TripleIndirectBlockMessage() { return "TripleIndirectBlockMessage"; }
         public static string Ts() { return "Ts"; }
         public static string Tt() { return "Tt"; }
         public static string Tu() { return "Tu"; }
@@ -1976,6 +1993,7 @@ namespace App.Resources
         public static string VY() { return "VY"; }
         public static string VZ() { return "VZ"; }
         public static string Va() { return "Va"; }
+        public static string VariantLabel() { return "VariantLabel"; }
         public static string Vb() { return "Vb"; }
         public static string Vc() { return "Vc"; }
         public static string Vd() { return "Vd"; }
@@ -2094,6 +2112,7 @@ namespace App.Resources
         public static string dY() { return "dY"; }
         public static string dm() { return "dm"; }
         public static string dn() { return "dn"; }
+        public static string @do() { return "do"; }
         public static string fC() { return "fC"; }
         public static string fD() { return "fD"; }
         public static string fE() { return "fE"; }

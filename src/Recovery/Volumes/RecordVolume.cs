@@ -15,67 +15,67 @@ namespace Recovery.Volumes {
 	        
         public int SectorSize;
         public Utilities.ByteOrder ByteOrder;
-        public Archive.d Strategy;
+        public Archive.VolumeLayout Strategy;
         private FileHeader header;
         private IndexAdapter root;
         private FileSystemBase.CompletedHandler completed;
         private FileSystemBase.ProgressHandler progress;
 
-        [System.Runtime.CompilerServices.SpecialName]
-        public override void AddCompleted(FileSystemBase.CompletedHandler handler) {
-            FileSystemBase.CompletedHandler current = this.completed;
-            FileSystemBase.CompletedHandler previous;
-            do {
-                previous = current;
-                FileSystemBase.CompletedHandler combined = (FileSystemBase.CompletedHandler)System.Delegate.Combine(previous, handler);
-                current = System.Threading.Interlocked.CompareExchange(ref this.completed, combined, previous);
-            } while (current != previous);
+        public override event FileSystemBase.CompletedHandler FileFound {
+            add {
+                FileSystemBase.CompletedHandler current = this.completed;
+                FileSystemBase.CompletedHandler previous;
+                do {
+                    previous = current;
+                    FileSystemBase.CompletedHandler combined = (FileSystemBase.CompletedHandler)System.Delegate.Combine(previous, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref this.completed, combined, previous);
+                } while (current != previous);
+            }
+            remove {
+                FileSystemBase.CompletedHandler current = this.completed;
+                FileSystemBase.CompletedHandler previous;
+                do {
+                    previous = current;
+                    FileSystemBase.CompletedHandler remaining = (FileSystemBase.CompletedHandler)System.Delegate.Remove(previous, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref this.completed, remaining, previous);
+                } while (current != previous);
+            }
         }
-        [System.Runtime.CompilerServices.SpecialName]
-        public override void RemoveCompleted(FileSystemBase.CompletedHandler handler) {
-            FileSystemBase.CompletedHandler current = this.completed;
-            FileSystemBase.CompletedHandler previous;
-            do {
-                previous = current;
-                FileSystemBase.CompletedHandler remaining = (FileSystemBase.CompletedHandler)System.Delegate.Remove(previous, handler);
-                current = System.Threading.Interlocked.CompareExchange(ref this.completed, remaining, previous);
-            } while (current != previous);
-        }
-        [System.Runtime.CompilerServices.SpecialName]
-        public override void AddProgress(FileSystemBase.ProgressHandler handler) {
-            FileSystemBase.ProgressHandler current = this.progress;
-            FileSystemBase.ProgressHandler previous;
-            do {
-                previous = current;
-                FileSystemBase.ProgressHandler combined = (FileSystemBase.ProgressHandler)System.Delegate.Combine(previous, handler);
-                current = System.Threading.Interlocked.CompareExchange(ref this.progress, combined, previous);
-            } while (current != previous);
-        }
-        [System.Runtime.CompilerServices.SpecialName]
-        public override void RemoveProgress(FileSystemBase.ProgressHandler handler) {
-            FileSystemBase.ProgressHandler current = this.progress;
-            FileSystemBase.ProgressHandler previous;
-            do {
-                previous = current;
-                FileSystemBase.ProgressHandler remaining = (FileSystemBase.ProgressHandler)System.Delegate.Remove(previous, handler);
-                current = System.Threading.Interlocked.CompareExchange(ref this.progress, remaining, previous);
-            } while (current != previous);
+        public override event FileSystemBase.ProgressHandler Progress {
+            add {
+                FileSystemBase.ProgressHandler current = this.progress;
+                FileSystemBase.ProgressHandler previous;
+                do {
+                    previous = current;
+                    FileSystemBase.ProgressHandler combined = (FileSystemBase.ProgressHandler)System.Delegate.Combine(previous, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref this.progress, combined, previous);
+                } while (current != previous);
+            }
+            remove {
+                FileSystemBase.ProgressHandler current = this.progress;
+                FileSystemBase.ProgressHandler previous;
+                do {
+                    previous = current;
+                    FileSystemBase.ProgressHandler remaining = (FileSystemBase.ProgressHandler)System.Delegate.Remove(previous, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref this.progress, remaining, previous);
+                } while (current != previous);
+            }
         }
 
-        public RecordVolume(DiskStream disk, long offset, int sectorSize = 1024, Archive.d strategy = Archive.d.A, Utilities.ByteOrder byteOrder = Utilities.ByteOrder.LittleEndian)
+        public RecordVolume(DiskStream disk, long offset, int sectorSize = 1024, Archive.VolumeLayout strategy = Archive.VolumeLayout.Embedded, Utilities.ByteOrder byteOrder = Utilities.ByteOrder.LittleEndian)
             : base(disk, offset) {
 			recordEntries = new List<RecordEntry>();
             indexCache = new Dictionary<int, PageIndex>();
             this.Strategy = strategy;
             this.ByteOrder = byteOrder;
-            this.A(PartitionType.Xenix);
+            this.PartitionKind(PartitionType.Xenix);
             this.SectorSize = sectorSize;
             byte[] buffer = new byte[this.SectorSize];
             this.ReadBlock(1, buffer, 0, this.SectorSize);
             this.header = new FileHeader(buffer, this);
             if ((this.header.EndOffset < this.header.PayloadSize) || (this.header.PayloadSize < this.header.DataLength))
                 throw new ApplicationException(StringTable.CachedText2398());
-            this.aio = this.header.FirstCode;
+            this.Label = this.header.FirstCode;
             for (int block = 0; block < this.header.FlagB; block++) {
                 this.ReadBlock(2 + (block * this.header.RecordCount), buffer, 0, this.SectorSize);
                 this.recordEntries.Add(new RecordEntry(buffer, this));
@@ -89,9 +89,9 @@ namespace Recovery.Volumes {
         private Dictionary<int, PageIndex> indexCache;
 
         private void ReadBlock(int block, byte[] buffer, int offset, int count) {
-            lock (this.d()) {
-                this.d().Seek(this.D() + (block * this.SectorSize));
-                this.d().Read(buffer, offset, count);
+            lock (this.Disk()) {
+                this.Disk().Seek(this.Offset() + (block * this.SectorSize));
+                this.Disk().Read(buffer, offset, count);
             }
         }
 
@@ -106,27 +106,27 @@ namespace Recovery.Volumes {
                 if (entry >= this.recordEntries.Count) {
                     Utilities.WriteLog(StringTable.CachedText2399());
                 }
-                address = this.D() + (this.recordEntries[entry].EndPosition * this.SectorSize) + (slot * 64);
+                address = this.Offset() + (this.recordEntries[entry].EndPosition * this.SectorSize) + (slot * 64);
             }
             else
-                address = this.D() + (2 * this.SectorSize) + (position * 64);
-            lock (this.d()) {
-                this.d().Seek(address);
+                address = this.Offset() + (2 * this.SectorSize) + (position * 64);
+            lock (this.Disk()) {
+                this.Disk().Seek(address);
                 PageIndex index = new PageIndex(number, this);
                 this.indexCache[number] = index;
                 return index;
             }
         }
 
-        public override void CommitNode(Record node) {
-			if (this.IsDirectoryNode(node)) {
+        public override void OnFileFound(Record node) {
+			if (this.Accepts(node)) {
 				if (node.Children.Count == 0) {
 					this.LoadChildren((IndexAdapter) node, 0);
 				}
 			}
 		}
 
-        public override bool IsFragmented(Record node) {
+        public override bool SupportsFile(Record node) {
 			IndexAdapter entry = (IndexAdapter) node;
 			if (entry.Index.PageNumbers.Count < 2)
 				return false;
@@ -142,14 +142,14 @@ namespace Recovery.Volumes {
             if (depth > 64) {
                 throw new ApplicationException(StringTable.CachedText2400());
             }
-            if ((!this.IsDirectoryNode(node)) || (node.Index.PageNumbers.Count == 0))
+            if ((!this.Accepts(node)) || (node.Index.PageNumbers.Count == 0))
                 return;
             if (node.Children?.Count > 0)
                 return;
             node.Children = new List<Record>();
             byte[] data;
             using (MemoryStream stream = new MemoryStream()) {
-                this.WriteContent(node, stream, 0);
+                this.Extract(node, stream, 0);
                 stream.Seek(0L, SeekOrigin.Begin);
                 data = stream.ToArray();
             }
@@ -167,7 +167,7 @@ namespace Recovery.Volumes {
             }
         }
 
-        public override void WriteContent(Record node, Stream output, ulong limit) {
+        public override void Extract(Record node, Stream output, ulong limit) {
             IndexAdapter entry = (IndexAdapter) node;
             byte[] buffer = new byte[this.SectorSize];
             int written = 0;
@@ -207,26 +207,26 @@ namespace Recovery.Volumes {
 			return this.LoadIndex((int) number);
 		}
 
-        public override List<Record> GetChildren() {
+        public override List<Record> ListFiles() {
             if (this.root.Children == null)
                 this.root.Children = new List<Record>();
             return this.root.Children;
         }
 
-        public override string GetNodeName(Record node) {
+        public override string Describe(Record node) {
             return node.Label;
         }
 
-        public override long GetTotalSize() {
+        public override long GetSize() {
             return this.header.PayloadSize * this.SectorSize;
         }
 
-        public override void WriteMetadata(MetadataSink sink) {
-            base.WriteMetadata(sink);
+        public override void WriteProperties(MetadataSink sink) {
+            base.WriteProperties(sink);
             this.header.WriteTo(sink);
         }
 
-        public override void WriteNode(Record node, MetadataSink sink) {
+        public override void WriteFileProperties(Record node, MetadataSink sink) {
             IndexAdapter entry = (IndexAdapter) node;
             if (entry != null)
                 entry.WriteSize(sink);
@@ -234,24 +234,24 @@ namespace Recovery.Volumes {
                 PageIndex.Serialize(entry.Index, sink);
         }
 
-        public override long GetDataOffset(Record node) {
+        public override long GetFileSize(Record node) {
 			IndexAdapter entry = (IndexAdapter) node;
 			if (entry.Index.PageNumbers.Count == 0)
 				return 0L;
-			return this.D() + (entry.Index.PageNumbers[0] * this.SectorSize);
+			return this.Offset() + (entry.Index.PageNumbers[0] * this.SectorSize);
 		}
 
-        public override void Scan() {
+        public override void Reset() {
             this.progress(StringTable.CachedText15(), 0.0, ProgressStage.Started);
             try {
-                this.G();
+                this.ClearFiles();
                 this.root.Label = StringTable.CachedText15();
                 this.BuildPaths(this.root, 0);
             }
             catch (Exception ex) {
                 Utilities.WriteLog(StringTable.CachedText2401() + ex.Message);
             }
-            this.completed(this.g());
+            this.completed(this.Files());
             this.progress(StringTable.CachedText15(), 100.0, ProgressStage.Finished);
         }
 
@@ -263,14 +263,14 @@ namespace Recovery.Volumes {
             for (int index = 0; index < node.Children.Count; index++) {
                 IndexAdapter child = (IndexAdapter) node.Children[index];
                 child.Label = node.Label + node.Name + Utilities.PathSeparator.ToString();
-                if (this.IsDirectoryNode(child)) {
+                if (this.Accepts(child)) {
                     if ((this.progress != null) && (!this.progress(StringTable.CachedText2147() + child.Name, ((double) index * 100) / node.Children.Count, ProgressStage.Running)))
                         return;
                     this.LoadChildren(child, 0);
                     this.BuildPaths(child, depth + 1);
                     continue;
                 }
-                this.E(child);
+                this.AddMatchingFile(child);
             }
         }
     }

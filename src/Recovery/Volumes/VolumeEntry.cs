@@ -22,7 +22,7 @@ namespace Recovery.Volumes {
         }
 
         public virtual void WriteSize(MetadataSink sink) {
-            sink.A(StringTable.CachedText2397(), this.LoadRecord().Size, true);
+            sink.Add4(StringTable.CachedText2397(), this.LoadRecord().Size, true);
         }
     }
 
