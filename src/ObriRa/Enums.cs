@@ -18,7 +18,8 @@ namespace ObriRa
         UDF,
         Xenix,
         RedSea,
-        CommodoreD64
+        CommodoreD64,
+        ReFS
     }
 }
 
