@@ -1,0 +1,79 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using App;
+using Core;
+
+namespace Example
+{
+    /// <summary>
+    /// Plays the part of the recovery window that would host the library: opens a disk image,
+    /// finds its volumes, lists their files and writes one file's content out.
+    /// Usage: Example IMAGE [OUTPUT-FOLDER]
+    /// </summary>
+    static class Program
+    {
+        static int Main(string[] args)
+        {
+            if (args.Length < 1)
+            {
+                Console.Error.WriteLine("usage: Example IMAGE [OUTPUT-FOLDER]");
+                return 2;
+            }
+            string output = args.Length > 1 ? args[1] : Directory.GetCurrentDirectory();
+            DiskStream disk = DiskStream.Create(args[0], DiskStream.DefaultSectorSize, false) ?? new FileFormats.VolumeDevice(args[0], DiskStream.DefaultSectorSize);
+            disk.Open();
+            FileSystemBase.Scan(disk);
+            int number = 0;
+            foreach (FileSystemBase volume in disk.Observers)
+            {
+                number++;
+                Console.WriteLine("volume: " + volume + " at " + volume.Offset() + ", " + volume.GetSize() + " bytes");
+                volume.Reset();
+                Record first = null;
+                foreach (Record record in volume.ListFiles())
+                {
+                    Print(volume, record, 1, ref first);
+                }
+                if (first != null)
+                {
+                    string path = Path.Combine(output, number + "-" + Path.GetFileName(first.Name));
+                    using (FileStream file = File.Create(path))
+                    {
+                        volume.Extract(first, file, (ulong)first.ParentId);
+                    }
+                    Console.WriteLine("extracted: " + volume.Describe(first) + " -> " + path);
+                }
+            }
+            disk.Close();
+            return 0;
+        }
+
+        /// <summary>
+        /// Prints a record and, for a folder, its children; the first file met is kept for
+        /// extraction.
+        /// </summary>
+        static void Print(FileSystemBase volume, Record record, int depth, ref Record first)
+        {
+            bool folder = volume.Accepts(record);
+            Console.WriteLine(new string(' ', depth * 2) + (folder ? "[" + record.Name + "]" : record.Name)
+                + (folder ? "" : " " + record.ParentId + " bytes") + " " + record.Modified.ToString("yyyy-MM-dd HH:mm")
+                + (record.Visible ? " (deleted)" : ""));
+            if (folder)
+            {
+                volume.OnFileFound(record);
+                if (record.Children != null)
+                {
+                    foreach (Record child in record.Children)
+                    {
+                        Print(volume, child, depth + 1, ref first);
+                    }
+                }
+            }
+            else if (first == null && !record.Visible && record.ParentId > 0)
+            {
+                first = record;
+            }
+        }
+    }
+}
