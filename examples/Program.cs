@@ -20,6 +20,8 @@ namespace Example
                 Console.Error.WriteLine("usage: Example IMAGE [OUTPUT-FOLDER]");
                 return 2;
             }
+            // As the program's own start does, the translations come from the embedded resource.
+            Localizer.Loader = () => Resources2.BinaryResource;
             string output = args.Length > 1 ? args[1] : Directory.GetCurrentDirectory();
             DiskStream disk = DiskStream.Create(args[0], DiskStream.DefaultSectorSize, false) ?? new FileFormats.VolumeDevice(args[0], DiskStream.DefaultSectorSize);
             disk.Open();
@@ -29,6 +31,10 @@ namespace Example
             {
                 number++;
                 Console.WriteLine("volume: " + volume + " at " + volume.Offset() + ", " + volume.GetSize() + " bytes");
+                // A host follows the scan through these events; the scan asks the progress
+                // handler whether to go on.
+                volume.Progress += (message, progress, stage) => true;
+                volume.FileFound += records => Console.WriteLine("found: " + records.Count + " entries");
                 volume.Reset();
                 Record first = null;
                 foreach (Record record in volume.ListFiles())
