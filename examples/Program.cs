@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using App;
 using Core;
 
@@ -9,15 +10,18 @@ namespace Example
     /// <summary>
     /// Plays the part of the recovery window that would host the library: opens a disk image,
     /// finds its volumes, lists their files and writes one file's content out.
-    /// Usage: Example IMAGE [OUTPUT-FOLDER]
+    /// Usage: Example IMAGE [OUTPUT-FOLDER]; Example carve IMAGE [OUTPUT-FOLDER] scans the image's raw
+    /// sectors for files instead (see Carving).
     /// </summary>
     static class Program
     {
         static int Main(string[] args)
         {
+            bool carve = args.Length > 0 && args[0] == "carve";
+            args = carve ? args.Skip(1).ToArray() : args;
             if (args.Length < 1)
             {
-                Console.Error.WriteLine("usage: Example IMAGE [OUTPUT-FOLDER]");
+                Console.Error.WriteLine("usage: Example [carve] IMAGE [OUTPUT-FOLDER]");
                 return 2;
             }
             // As the program's own start does, the translations come from the embedded resource.
@@ -25,6 +29,10 @@ namespace Example
             string output = args.Length > 1 ? args[1] : Directory.GetCurrentDirectory();
             DiskStream disk = DiskStream.Create(args[0], DiskStream.DefaultSectorSize, false) ?? new FileFormats.VolumeDevice(args[0], DiskStream.DefaultSectorSize);
             disk.Open();
+            if (carve)
+            {
+                return Carving.Scan(disk, output);
+            }
             FileSystemBase.Scan(disk);
             int number = 0;
             foreach (FileSystemBase volume in disk.Observers)
@@ -64,7 +72,7 @@ namespace Example
             bool folder = volume.Accepts(record);
             Console.WriteLine(new string(' ', depth * 2) + (folder ? "[" + record.Name + "]" : record.Name)
                 + (folder ? "" : " " + record.ParentId + " bytes") + " " + record.Modified.ToString("yyyy-MM-dd HH:mm")
-                + (record.Visible ? " (deleted)" : ""));
+                + (record.Visible ? " (deleted)" : "") + (folder || record.ParentId == 0 ? "" : " " + Carving.Identify(volume, record, DiskStream.DefaultSectorSize)));
             if (folder)
             {
                 volume.OnFileFound(record);

@@ -141,7 +141,7 @@ namespace Core
 			{
 				this.position = this.end;
 			}
-			return this.position;
+			return this.position - this.start;
 		}
 		
 		public override int Read(byte[] buffer, int offset, int count)
