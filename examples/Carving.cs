@@ -76,19 +76,20 @@ namespace Example
                         format.carver.Carve(disk, record);
                         if (record.ParentId <= 0)
                         {
-                            Console.WriteLine("recognised: " + format.Name() + " at " + offset + ", but Carve measured no length");
-                            offset = next;
-                            continue;
+                            Console.WriteLine("recognised: " + format.Name() + " at " + record.Id + ", but Carve measured no length");
                         }
-                        string path = Path.Combine(output, record.Id + "-" + Utilities.SanitizeFileName(format.carver.GetFileName(disk, record)));
-                        using (FileStream file = File.Create(path))
+                        else
                         {
-                            Carver.WriteRange(disk, record, file, record.ParentId);
+                            string path = Path.Combine(output, record.Id + "-" + Utilities.SanitizeFileName(format.carver.GetFileName(disk, record)));
+                            using (FileStream file = File.Create(path))
+                            {
+                                Carver.WriteRange(disk, record, file, record.ParentId);
+                            }
+                            carved++;
+                            Console.WriteLine("carved: " + format.Name() + " at " + record.Id + ", " + record.ParentId + " bytes -> " + path);
+                            Thumbnail(disk, record, path + ".png");
+                            next = Math.Max(next, record.Id + (record.ParentId + sectorSize - 1) / sectorSize * sectorSize);
                         }
-                        carved++;
-                        Console.WriteLine("carved: " + format.Name() + " at " + record.Id + ", " + record.ParentId + " bytes -> " + path);
-                        Thumbnail(disk, record, path + ".png");
-                        next = Math.Max(next, record.Id + (record.ParentId + sectorSize - 1) / sectorSize * sectorSize);
                     }
                 }
                 catch (Exception e)
