@@ -1,7 +1,5 @@
 // Stand-in for the program's hidden string table, which is not in the first commit and is not
 // decoded here: every member returns its own name. Generated from the call sites, one line each.
-// The members that AsfCarver parses as GUIDs (CachedText940 to 951) return their name's ASCII bytes
-// in GUID form instead, since a name does not parse as a GUID; they are not the hidden GUIDs.
 namespace App.Resources
 {
     public static class StringTable
@@ -1284,19 +1282,19 @@ namespace App.Resources
         public static string CachedText938() { return "CachedText938"; }
         public static string CachedText939() { return "CachedText939"; }
         public static string CachedText94() { return "CachedText94"; }
-        public static string CachedText940() { return "68636143-6465-6554-7874-393430000000"; }
-        public static string CachedText941() { return "68636143-6465-6554-7874-393431000000"; }
-        public static string CachedText942() { return "68636143-6465-6554-7874-393432000000"; }
-        public static string CachedText943() { return "68636143-6465-6554-7874-393433000000"; }
-        public static string CachedText944() { return "68636143-6465-6554-7874-393434000000"; }
-        public static string CachedText945() { return "68636143-6465-6554-7874-393435000000"; }
-        public static string CachedText946() { return "68636143-6465-6554-7874-393436000000"; }
-        public static string CachedText947() { return "68636143-6465-6554-7874-393437000000"; }
-        public static string CachedText948() { return "68636143-6465-6554-7874-393438000000"; }
-        public static string CachedText949() { return "68636143-6465-6554-7874-393439000000"; }
+        public static string CachedText940() { return "CachedText940"; }
+        public static string CachedText941() { return "CachedText941"; }
+        public static string CachedText942() { return "CachedText942"; }
+        public static string CachedText943() { return "CachedText943"; }
+        public static string CachedText944() { return "CachedText944"; }
+        public static string CachedText945() { return "CachedText945"; }
+        public static string CachedText946() { return "CachedText946"; }
+        public static string CachedText947() { return "CachedText947"; }
+        public static string CachedText948() { return "CachedText948"; }
+        public static string CachedText949() { return "CachedText949"; }
         public static string CachedText95() { return "CachedText95"; }
-        public static string CachedText950() { return "68636143-6465-6554-7874-393530000000"; }
-        public static string CachedText951() { return "68636143-6465-6554-7874-393531000000"; }
+        public static string CachedText950() { return "CachedText950"; }
+        public static string CachedText951() { return "CachedText951"; }
         public static string CachedText952() { return "CachedText952"; }
         public static string CachedText953() { return "CachedText953"; }
         public static string CachedText954() { return "CachedText954"; }
