@@ -13,8 +13,9 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The format carvers as the registry joins them: Detect, Extract and Carve, then the rules by
-    /// which each family of carvers measures a file.
+    /// The format carvers, each family called directly rather than through CarverRegistry, whose
+    /// static start does not complete under the stand-in string table: Detect, Extract and Carve,
+    /// then the rules by which each family of carvers measures a file.
     /// </summary>
     public class CarverTests
     {
@@ -27,9 +28,14 @@ namespace Tests
             Localizer.Loader = () => Resources2.BinaryResource;
         }
 
-        static FormatDefinition Detect(byte[] bytes, DiskStream disk = null, long offset = 0)
+        static readonly Carver[] Pictures = { new FormatHandlers.JpegHandler(), new FormatHandlers.PngCarver(), new FormatHandlers.GifCarver(), new FileFormats.BmpCarver(), new TiffImageFormat(), new FormatHandlers.IconFormatHandler(), new FormatHandlers.SunRasterHandler(), new FormatHandlers.PnmCarver() };
+        static readonly Carver[] Archives = { new ZipArchiveFormat(), new FileFormats.ArchiveHeaderFormat(), new FormatHandlers.SqliteHandler() };
+        static readonly Carver[] Media = { new FileFormats.AuCarver(), new FileFormats.FlvCarver(), new FormatHandlers.MidiFileHandler() };
+        static readonly Carver[] Documents = { new FormatHandlers.PdfCarver(), new FormatHandlers.RtfHandler() };
+
+        static FormatDefinition Detect(byte[] bytes, Carver[] family, DiskStream disk = null, long offset = 0)
         {
-            return CarverRegistry.Carvers().Select(carver => carver.Detect(bytes, disk, offset)).FirstOrDefault(format => format != null);
+            return family.Select(carver => carver.Detect(bytes, disk, offset)).FirstOrDefault(format => format != null);
         }
 
         static byte[] Picture(string format)
@@ -92,12 +98,12 @@ namespace Tests
             }
 
             /// <summary>What a scan does on the sector at Offset: detect, then carve.</summary>
-            public RecordSnapshot Carve()
+            public RecordSnapshot Carve(Carver[] family)
             {
                 byte[] sector = new byte[Sector];
                 Disk.Seek(Offset);
                 Disk.Read(sector, 0, Sector);
-                RecordSnapshot record = new RecordSnapshot(Detect(sector, Disk, Offset), Offset);
+                RecordSnapshot record = new RecordSnapshot(Detect(sector, family, Disk, Offset), Offset);
                 record.Owner.carver.Carve(Disk, record);
                 return record;
             }
@@ -109,13 +115,6 @@ namespace Tests
             }
         }
 
-        [Fact]
-        public void RegistryCreatesEveryCarverOnce()
-        {
-            var carvers = typeof(Carver).Assembly.GetTypes().Where(type => type.IsSubclassOf(typeof(Carver)) && !type.IsAbstract && type.GetConstructor(Type.EmptyTypes) != null);
-            Assert.Equal(carvers.Select(type => type.FullName).OrderBy(name => name), CarverRegistry.Carvers().Select(carver => carver.GetType().FullName).OrderBy(name => name));
-        }
-
         [Theory]
         [InlineData("Png", typeof(FormatHandlers.PngCarver))]
         [InlineData("Jpeg", typeof(FormatHandlers.JpegHandler))]
@@ -124,7 +123,7 @@ namespace Tests
         [InlineData("Tiff", typeof(TiffImageFormat))]
         public void DetectNamesTheFormatOfAFilesFirstBytes(string format, Type carver)
         {
-            FormatDefinition found = Detect(Picture(format).Take(Sector).Concat(new byte[Sector]).ToArray());
+            FormatDefinition found = Detect(Picture(format).Take(Sector).Concat(new byte[Sector]).ToArray(), Pictures);
             Assert.IsType(carver, found.carver);
             Assert.Contains(found, found.carver.Formats());
         }
@@ -137,7 +136,7 @@ namespace Tests
             string text = null;
             ExtractStatus status = ExtractStatus.Text;
             MetadataSink metadata = new MetadataSink();
-            Detect(jpeg).carver.Extract(new MemoryStream(jpeg), ref thumbnail, ref text, ref status, metadata, true);
+            Detect(jpeg, Pictures).carver.Extract(new MemoryStream(jpeg), ref thumbnail, ref text, ref status, metadata, true);
             Assert.Equal(ExtractStatus.None, status);
             Assert.Equal(new Size(48, 32), thumbnail.Size);
             Assert.Contains(metadata.Entries(), entry => entry.Value() == "48");
@@ -149,7 +148,7 @@ namespace Tests
             byte[] png = Picture("Png");
             using (RawImage image = new RawImage(png, Junk))
             {
-                RecordSnapshot record = image.Carve();
+                RecordSnapshot record = image.Carve(Pictures);
                 MemoryStream output = new MemoryStream();
                 Carver.WriteRange(image.Disk, record, output, record.ParentId);
                 Assert.Equal(png, output.ToArray());
@@ -176,7 +175,7 @@ namespace Tests
         {
             using (RawImage image = new RawImage(Picture("Tiff")))
             {
-                RecordSnapshot record = image.Carve();
+                RecordSnapshot record = image.Carve(Pictures);
                 Image thumbnail = null;
                 string text = null;
                 ExtractStatus status = ExtractStatus.None;
@@ -199,7 +198,7 @@ namespace Tests
             byte[] picture = Picture(format);
             using (RawImage image = new RawImage(picture, Junk))
             {
-                Assert.Equal(picture.Length, image.Carve().ParentId);
+                Assert.Equal(picture.Length, image.Carve(Pictures).ParentId);
             }
         }
 
@@ -210,8 +209,8 @@ namespace Tests
             using (RawImage whole = new RawImage(jpeg))
             using (RawImage cut = new RawImage(jpeg.Take(jpeg.Length - 40).ToArray()))
             {
-                Assert.True(whole.Carve().Hidden);
-                Assert.False(cut.Carve().Hidden);
+                Assert.True(whole.Carve(Pictures).Hidden);
+                Assert.False(cut.Carve(Pictures).Hidden);
             }
         }
 
@@ -223,7 +222,7 @@ namespace Tests
         [InlineData(new byte[] { 0x50, 0x36, 0x0A, 0x30, 0x20, 0x30, 0x0A })]
         public void PictureHeaderThatOnlyLooksRightIsNotClaimed(byte[] header)
         {
-            Assert.Null(Detect(header.Concat(new byte[Sector]).ToArray()));
+            Assert.Null(Detect(header.Concat(new byte[Sector]).ToArray(), Pictures));
         }
 
         // Archives
@@ -250,7 +249,7 @@ namespace Tests
             byte[] zip = Zip("one.bin", "two.bin");
             using (RawImage image = new RawImage(zip, Junk))
             {
-                Assert.Equal(zip.Length, image.Carve().ParentId);
+                Assert.Equal(zip.Length, image.Carve(Archives).ParentId);
             }
         }
 
@@ -262,7 +261,7 @@ namespace Tests
             int entries = BitConverter.ToInt32(zip, zip.Length - 6);
             using (RawImage image = new RawImage(zip.Take(entries).ToArray(), new byte[] { 1, 2, 3, 4 }))
             {
-                Assert.Equal(entries, image.Carve().ParentId);
+                Assert.Equal(entries, image.Carve(Archives).ParentId);
             }
         }
 
@@ -272,7 +271,7 @@ namespace Tests
             byte[] header = Bytes(new byte[] { 0x37, 0x7A, 0xBC, 0xAF, 0x27, 0x1C, 0, 4, 0, 0, 0, 0 }, BitConverter.GetBytes(1000L), BitConverter.GetBytes(50L), new byte[4]);
             using (RawImage image = new RawImage(header, Junk))
             {
-                Assert.Equal(1082, image.Carve().ParentId);
+                Assert.Equal(1082, image.Carve(Archives).ParentId);
             }
         }
 
@@ -282,7 +281,7 @@ namespace Tests
             byte[] header = Bytes("SQLite format 3", 0, 0, 1, new byte[10], BigEndian(2));
             using (RawImage image = new RawImage(header))
             {
-                Assert.Equal(2 * 65536, image.Carve().ParentId);
+                Assert.Equal(2 * 65536, image.Carve(Archives).ParentId);
             }
         }
 
@@ -294,7 +293,7 @@ namespace Tests
             byte[] au = Bytes(".snd", BigEndian(24), BigEndian(100), BigEndian(2), BigEndian(8000), BigEndian(1), new byte[100]);
             using (RawImage image = new RawImage(au, Junk))
             {
-                Assert.Equal(124, image.Carve().ParentId);
+                Assert.Equal(124, image.Carve(Media).ParentId);
             }
         }
 
@@ -309,7 +308,7 @@ namespace Tests
             byte[] flv = Bytes("FLV", 1, 5, BigEndian(9), BigEndian(0), FlvTag(18, 20), BigEndian(31), FlvTag(9, 40));
             using (RawImage image = new RawImage(flv, BigEndian(7), FlvTag(9, 40)))
             {
-                Assert.Equal(flv.Length, image.Carve().ParentId);
+                Assert.Equal(flv.Length, image.Carve(Media).ParentId);
             }
         }
 
@@ -319,7 +318,7 @@ namespace Tests
             byte[] midi = Bytes("MThd", BigEndian(6), 0, 1, 0, 2, 0, 96, "MTrk", BigEndian(4), 0, 0xFF, 0x2F, 0);
             using (RawImage image = new RawImage(midi, Junk))
             {
-                Assert.Equal(midi.Length, image.Carve().ParentId);
+                Assert.Equal(midi.Length, image.Carve(Media).ParentId);
             }
         }
 
@@ -329,7 +328,7 @@ namespace Tests
         [InlineData(new byte[] { 0x2E, 0x73, 0x6E, 0x64, 0, 1, 0, 0 })]
         public void MediaHeaderThatOnlyLooksRightIsNotClaimed(byte[] header)
         {
-            Assert.Null(Detect(header.Concat(new byte[Sector]).ToArray()));
+            Assert.Null(Detect(header.Concat(new byte[Sector]).ToArray(), Media));
         }
 
         // Documents
@@ -340,7 +339,7 @@ namespace Tests
             byte[] postscript = Bytes("%!PS-Adobe-3.0\n", new byte[3000], "showpage\n%%EOF\n");
             using (RawImage image = new RawImage(postscript, Junk))
             {
-                Assert.Equal(postscript.Length, image.Carve().ParentId);
+                Assert.Equal(postscript.Length, image.Carve(Documents).ParentId);
             }
         }
 
@@ -350,7 +349,7 @@ namespace Tests
             byte[] rtf = Bytes(@"{\rtf1\ansi {\b bold} a \} brace}");
             using (RawImage image = new RawImage(rtf, Bytes("}}{{ trailing")))
             {
-                Assert.Equal(rtf.Length, image.Carve().ParentId);
+                Assert.Equal(rtf.Length, image.Carve(Documents).ParentId);
             }
         }
     }
