@@ -9,7 +9,7 @@ namespace Example
     /// <summary>
     /// Plays the part of the recovery window that would host the library: opens a disk image,
     /// finds its volumes, lists their files and writes one file's content out.
-    /// Usage: Example IMAGE [OUTPUT-FOLDER]
+    /// Usage: Example IMAGE [OUTPUT-FOLDER], or Example window IMAGE to open the recovery window.
     /// </summary>
     static class Program
     {
@@ -22,10 +22,18 @@ namespace Example
             }
             // As the program's own start does, the translations come from the embedded resource.
             Localizer.Loader = () => Resources2.BinaryResource;
+            bool window = args[0] == "window" && args.Length > 1;
+            if (window) args = new[] { args[1] };
             string output = args.Length > 1 ? args[1] : Directory.GetCurrentDirectory();
             DiskStream disk = DiskStream.Create(args[0], DiskStream.DefaultSectorSize, false) ?? new FileFormats.VolumeDevice(args[0], DiskStream.DefaultSectorSize);
             disk.Open();
             FileSystemBase.Scan(disk);
+            if (window)
+            {
+                System.Windows.Forms.Application.Run(new Window(disk));
+                disk.Close();
+                return 0;
+            }
             int number = 0;
             foreach (FileSystemBase volume in disk.Observers)
             {

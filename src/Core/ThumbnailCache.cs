@@ -152,13 +152,14 @@ namespace Core
 				TransparentColor = Color.Transparent
 			});
 			// Slots 0 to 255 are reused in rotation by list index modulo 256. The two images
-			// appended after them land at indexes 256 and 257.
+			// appended after them land at indexes 256 (failed) and 257 (loading), the indexes
+			// ApplyState gives.
 			for (int i = 0; i < 256; i++)
 			{
 				this.GetImageList().Images.Add(loadingImage);
 			}
-			this.GetImageList().Images.Add(loadingImage);
 			this.GetImageList().Images.Add(failedImage);
+			this.GetImageList().Images.Add(loadingImage);
 		}
 
 		public void StartWorker()
