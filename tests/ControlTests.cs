@@ -440,6 +440,71 @@ namespace Tests
         }
 
         [Fact]
+        public void ExportOfACarvedFileOfUnknownLengthWritesTheLengthAskedFor()
+        {
+            DiskStream disk = OpenImage();
+            FormatDefinition gzip = new FormatHandlers.GzipFormatHandler().Formats()[0];
+            Dictionary<FormatDefinition, List<RecordSnapshot>> carved = new Dictionary<FormatDefinition, List<RecordSnapshot>> { { gzip, new List<RecordSnapshot> { new RecordSnapshot(gzip, NotesOffset) } } };
+            string folder = NewFolder();
+            long maxBytes = GlobalSettings.MaxBytes;
+            new Thread(() =>
+            {
+                for (int tries = 0; tries < 300; tries++)
+                {
+                    Thread.Sleep(100);
+                    InputDialog dialog = Application.OpenForms.OfType<InputDialog>().FirstOrDefault(form => form.Visible);
+                    if (dialog != null)
+                    {
+                        dialog.Invoke(new MethodInvoker(() =>
+                        {
+                            dialog.ValueBox.Text = "20";
+                            MainWindowTests.Field<Button>(dialog, "okButton").PerformClick();
+                        }));
+                        return;
+                    }
+                }
+            }) { IsBackground = true }.Start();
+            try
+            {
+                OnUiThread(() =>
+                {
+                    using (ExportForm export = new ExportForm(folder, null, carved, null, null, disk) { OpenOnFinish = false })
+                    {
+                        export.ShowDialog();
+                        Assert.Null(export.ErrorMessage);
+                    }
+                });
+                Assert.Equal(Notes.Substring(0, 20), File.ReadAllText(Directory.GetFiles(Path.Combine(folder, StringTable.CachedText910())).Single()));
+            }
+            finally
+            {
+                GlobalSettings.MaxBytes = maxBytes;
+            }
+        }
+
+        [Fact]
+        public void ExportOfTheIndexTreeRecreatesItsFolders()
+        {
+            DiskStream disk = OpenImage();
+            SearchIndex index = Index(disk);
+            index.FilterResults(new SearchFilter(), null, true);
+            index.BuildTree();
+            DirectoryNode folder = index.GetNodeAt(0);
+            string destination = NewFolder();
+            OnUiThread(() =>
+            {
+                using (ExportForm export = new ExportForm(destination, null, null, null, new List<DirectoryNode> { folder }, disk) { OpenOnFinish = false })
+                {
+                    export.ShowDialog();
+                    Assert.Null(export.ErrorMessage);
+                }
+            });
+            string saved = Path.Combine(destination, StringTable.CachedText910(), folder.Name);
+            Assert.Equal(PicMd5, Md5(Path.Combine(saved, FatName("pic", "png"))));
+            Assert.Equal(Notes, File.ReadAllText(Path.Combine(saved, FatName("_ld", "txt"))));
+        }
+
+        [Fact]
         public void ExportReportsADestinationThatCannotBeMade()
         {
             DiskStream disk = OpenImage();
