@@ -38,6 +38,8 @@ namespace Tests
             Localizer.Loader = () => Resources2.BinaryResource;
             DiskStream disk = DiskStream.Create(path, DiskStream.DefaultSectorSize, false) ?? new VolumeDevice(path, DiskStream.DefaultSectorSize);
             disk.Open();
+            // The open image stays readable once its name is removed.
+            File.Delete(path);
             FileSystemBase.Scan(disk);
             return disk;
         }
@@ -104,21 +106,19 @@ namespace Tests
             Assert.True(done(), "timed out");
         }
 
-        /// <summary>Answers each ErrorDialog that opens with the next result, from a background thread.</summary>
-        static List<string> AnswerErrorDialogs(params DialogResult[] answers)
+        /// <summary>Answers the next dialogs of a kind that open, on their thread, from a background thread.</summary>
+        static void Answer<T>(int count, Action<T> answer) where T : Form
         {
-            List<string> messages = new List<string>();
             new Thread(() =>
             {
-                int answered = 0;
                 DateTime end = DateTime.Now.AddSeconds(30);
-                while (answered < answers.Length && DateTime.Now < end)
+                while (count > 0 && DateTime.Now < end)
                 {
                     Thread.Sleep(100);
-                    ErrorDialog dialog;
+                    T dialog;
                     try
                     {
-                        dialog = Application.OpenForms.OfType<ErrorDialog>().FirstOrDefault(form => form.Visible && form.DialogResult == DialogResult.None);
+                        dialog = Application.OpenForms.OfType<T>().FirstOrDefault(form => form.Visible && form.DialogResult == DialogResult.None);
                     }
                     catch (InvalidOperationException)
                     {
@@ -126,25 +126,27 @@ namespace Tests
                     }
                     if (dialog != null)
                     {
-                        DialogResult answer = answers[answered++];
-                        dialog.Invoke(new MethodInvoker(() =>
-                        {
-                            messages.Add(MainWindowTests.Field<Label>(dialog, "messageLabel").Text);
-                            dialog.DialogResult = answer;
-                        }));
+                        count--;
+                        dialog.Invoke(new MethodInvoker(() => answer(dialog)));
                     }
                 }
             }) { IsBackground = true }.Start();
-            return messages;
         }
 
         static string Export(DiskStream disk, List<Record> records, string folder)
         {
+            return Export(() => new ExportForm(folder, records, null, null, null, disk));
+        }
+
+        /// <summary>Shows the export dialog until it closes and returns its error message.</summary>
+        static string Export(Func<ExportForm> create)
+        {
             string error = null;
             OnUiThread(() =>
             {
-                using (ExportForm export = new ExportForm(folder, records, null, null, null, disk) { OpenOnFinish = false })
+                using (ExportForm export = create())
                 {
+                    export.OpenOnFinish = false;
                     export.ShowDialog();
                     error = export.ErrorMessage;
                 }
@@ -173,11 +175,9 @@ namespace Tests
             return name + StringTable.CachedText171() + extension;
         }
 
-        [Fact]
-        public void PreviewShowsTheSelectedFilesSectorInTheHexView()
+        /// <summary>Loads the entry into an EntryViewer and runs the checks on the UI thread.</summary>
+        static void Preview(DiskStream disk, RecordBase entry, Action<EntryViewer> check)
         {
-            DiskStream disk = OpenImage();
-            Record notes = Named(Files(disk), "notes");
             OnUiThread(() =>
             {
                 using (BaseForm window = new BaseForm())
@@ -185,17 +185,26 @@ namespace Tests
                     EntryViewer viewer = new EntryViewer(window, disk, new Bitmap(16, 16), Resources2.ResourceManager);
                     window.Controls.Add(viewer);
                     window.Show();
-                    viewer.LoadEntry(notes);
-                    NumericUpDown sector = MainWindowTests.Field<NumericUpDown>(viewer, "numericHexKbyte");
-                    WaitFor(() => sector.Value != 0);
-                    Assert.Equal(NotesOffset / 512, sector.Value);
-                    TabControl tabs = MainWindowTests.Field<TabControl>(viewer, "tabControl1");
-                    tabs.SelectedTab = MainWindowTests.Field<TabPage>(viewer, "tabPageHex");
-                    TextBox hex = MainWindowTests.Field<TextBox>(viewer, "textboxHex");
-                    // The character column shows the file's first bytes, 16 a row, control codes as dots.
-                    WaitFor(() => hex.Text.Contains("Hello from the r"));
-                    Assert.Contains("ecovery window..", hex.Text);
+                    viewer.LoadEntry(entry);
+                    check(viewer);
                 }
+            });
+        }
+
+        [Fact]
+        public void PreviewShowsTheSelectedFilesSectorInTheHexView()
+        {
+            DiskStream disk = OpenImage();
+            Preview(disk, Named(Files(disk), "notes"), viewer =>
+            {
+                NumericUpDown sector = MainWindowTests.Field<NumericUpDown>(viewer, "numericHexKbyte");
+                WaitFor(() => sector.Value != 0);
+                Assert.Equal(NotesOffset / 512, sector.Value);
+                MainWindowTests.Field<TabControl>(viewer, "tabControl1").SelectedTab = MainWindowTests.Field<TabPage>(viewer, "tabPageHex");
+                TextBox hex = MainWindowTests.Field<TextBox>(viewer, "textboxHex");
+                // The character column shows the file's first bytes, 16 a row, control codes as dots.
+                WaitFor(() => hex.Text.Contains("Hello from the r"));
+                Assert.Contains("ecovery window..", hex.Text);
             });
         }
 
@@ -203,58 +212,36 @@ namespace Tests
         public void PreviewShowsACarvedPicture()
         {
             DiskStream disk = OpenImage();
-            FormatDefinition png = new FormatHandlers.PngCarver().Formats()[0];
-            RecordSnapshot carved = new RecordSnapshot(png, PicOffset) { ParentId = 352 };
-            OnUiThread(() =>
+            Preview(disk, new RecordSnapshot(new FormatHandlers.PngCarver().Formats()[0], PicOffset) { ParentId = 352 }, viewer =>
             {
-                using (BaseForm window = new BaseForm())
-                {
-                    EntryViewer viewer = new EntryViewer(window, disk, new Bitmap(16, 16), Resources2.ResourceManager);
-                    window.Controls.Add(viewer);
-                    window.Show();
-                    viewer.LoadEntry(carved);
-                    PictureBox picture = MainWindowTests.Field<SafePictureBox>(viewer, "pictureBoxDibf");
-                    WaitFor(() => picture.Image != null && picture.Image.Width == 32);
-                    Assert.Equal(24, picture.Image.Height);
-                    Assert.Equal(PicOffset / 512, MainWindowTests.Field<NumericUpDown>(viewer, "numericHexKbyte").Value);
-                }
+                PictureBox picture = MainWindowTests.Field<SafePictureBox>(viewer, "pictureBoxDibf");
+                WaitFor(() => picture.Image != null && picture.Image.Width == 32);
+                Assert.Equal(24, picture.Image.Height);
+                Assert.Equal(PicOffset / 512, MainWindowTests.Field<NumericUpDown>(viewer, "numericHexKbyte").Value);
             });
         }
 
-        [Fact]
-        public void ListShowsTheFoundFilesAndOpensTheSelectedOne()
+        /// <summary>Shows the files in a FileListView and runs the checks on the UI thread.</summary>
+        static void ShowList(List<Record> files, List<Record> opened, Action<FileListView> check)
         {
-            DiskStream disk = OpenImage();
-            List<Record> files = Files(disk);
-            List<Record> opened = new List<Record>();
             OnUiThread(() =>
             {
                 using (Form window = new Form())
                 {
                     FileListView list = new FileListView();
                     list.SetActionHandler(new Actions { Opened = opened });
-                    list.SetSmallImageList(Icons());
+                    ImageList icons = new ImageList();
+                    foreach (string name in new[] { StringTable.CachedText359(), StringTable.CachedText360(), StringTable.CachedText361(), StringTable.CachedText362(), StringTable.CachedText363(), StringTable.CachedText364(), StringTable.CachedText365() })
+                    {
+                        icons.Images.Add(name, new Bitmap(16, 16));
+                    }
+                    list.SetSmallImageList(icons);
                     window.Controls.Add(list);
                     window.Show();
                     list.SetItems(files);
-                    Assert.Equal(3, list.ListControl().VirtualListSize);
-                    list.ListControl().SelectedIndices.Add(1);
-                    WaitFor(() => opened.Count > 0);
-                    Assert.Same(files[1], opened[0]);
-                    Assert.Same(files[1], list.GetSelectedItems().Single());
+                    check(list);
                 }
             });
-            Assert.Equal(new[] { FatName("_ld", "txt"), FatName("notes", "txt"), FatName("pic", "png") }, files.Select(file => file.Name));
-        }
-
-        static ImageList Icons()
-        {
-            ImageList icons = new ImageList();
-            foreach (string name in new[] { StringTable.CachedText359(), StringTable.CachedText360(), StringTable.CachedText361(), StringTable.CachedText362(), StringTable.CachedText363(), StringTable.CachedText364(), StringTable.CachedText365() })
-            {
-                icons.Images.Add(name, new Bitmap(16, 16));
-            }
-            return icons;
         }
 
         class Actions : FileListView.IItemActions
@@ -277,28 +264,36 @@ namespace Tests
         }
 
         [Fact]
+        public void ListShowsTheFoundFilesAndOpensTheSelectedOne()
+        {
+            DiskStream disk = OpenImage();
+            List<Record> files = Files(disk);
+            List<Record> opened = new List<Record>();
+            ShowList(files, opened, list =>
+            {
+                Assert.Equal(3, list.ListControl().VirtualListSize);
+                list.ListControl().SelectedIndices.Add(1);
+                WaitFor(() => opened.Count > 0);
+                Assert.Same(files[1], opened[0]);
+                Assert.Same(files[1], list.GetSelectedItems().Single());
+            });
+            Assert.Equal(new[] { FatName("_ld", "txt"), FatName("notes", "txt"), FatName("pic", "png") }, files.Select(file => file.Name));
+        }
+
+        [Fact]
         public void ListSortsByTheClickedColumnAndReversesOnTheSecondClick()
         {
             DiskStream disk = OpenImage();
             List<Record> files = Files(disk);
-            OnUiThread(() =>
+            ShowList(files, new List<Record>(), list =>
             {
-                using (Form window = new Form())
-                {
-                    FileListView list = new FileListView();
-                    list.SetActionHandler(new Actions { Opened = new List<Record>() });
-                    list.SetSmallImageList(Icons());
-                    window.Controls.Add(list);
-                    window.Show();
-                    list.SetItems(files);
-                    MethodInfo click = typeof(ListView).GetMethod("OnColumnClick", BindingFlags.Instance | BindingFlags.NonPublic);
-                    click.Invoke(list.ListControl(), new object[] { new ColumnClickEventArgs((int)FileListView.SortColumn.Size) });
-                    Assert.Equal(new long[] { 90, 90, 352 }, files.Select(file => file.ParentId));
-                    click.Invoke(list.ListControl(), new object[] { new ColumnClickEventArgs((int)FileListView.SortColumn.Size) });
-                    Assert.Equal(FatName("pic", "png"), files[0].Name);
-                    click.Invoke(list.ListControl(), new object[] { new ColumnClickEventArgs((int)FileListView.SortColumn.Title) });
-                    Assert.Equal(FatName("_ld", "txt"), files[0].Name);
-                }
+                MethodInfo click = typeof(ListView).GetMethod("OnColumnClick", BindingFlags.Instance | BindingFlags.NonPublic);
+                click.Invoke(list.ListControl(), new object[] { new ColumnClickEventArgs((int)FileListView.SortColumn.Size) });
+                Assert.Equal(new long[] { 90, 90, 352 }, files.Select(file => file.ParentId));
+                click.Invoke(list.ListControl(), new object[] { new ColumnClickEventArgs((int)FileListView.SortColumn.Size) });
+                Assert.Equal(FatName("pic", "png"), files[0].Name);
+                click.Invoke(list.ListControl(), new object[] { new ColumnClickEventArgs((int)FileListView.SortColumn.Title) });
+                Assert.Equal(FatName("_ld", "txt"), files[0].Name);
             });
         }
 
@@ -430,7 +425,12 @@ namespace Tests
             // A folder in the place of the first file makes its write fail.
             string blocked = Path.Combine(saved, FatName("notes", "txt"));
             Directory.CreateDirectory(blocked);
-            List<string> messages = answer == DialogResult.Retry ? AnswerErrorDialogs(DialogResult.Retry, DialogResult.Abort) : AnswerErrorDialogs(answer);
+            List<string> messages = new List<string>();
+            Answer<ErrorDialog>(answer == DialogResult.Retry ? 2 : 1, dialog =>
+            {
+                messages.Add(MainWindowTests.Field<Label>(dialog, "messageLabel").Text);
+                dialog.DialogResult = messages.Count == 1 ? answer : DialogResult.Abort;
+            });
             string error = Export(disk, new List<Record> { Named(files, "notes"), Named(files, "pic") }, folder);
             Assert.Contains(StringTable.CachedText2381() + FatName("notes", "txt") + StringTable.CachedText2382(), messages[0]);
             Assert.Equal(answer == DialogResult.Ignore, File.Exists(Path.Combine(saved, FatName("pic", "png"))));
@@ -447,33 +447,14 @@ namespace Tests
             Dictionary<FormatDefinition, List<RecordSnapshot>> carved = new Dictionary<FormatDefinition, List<RecordSnapshot>> { { gzip, new List<RecordSnapshot> { new RecordSnapshot(gzip, NotesOffset) } } };
             string folder = NewFolder();
             long maxBytes = GlobalSettings.MaxBytes;
-            new Thread(() =>
+            Answer<InputDialog>(1, dialog =>
             {
-                for (int tries = 0; tries < 300; tries++)
-                {
-                    Thread.Sleep(100);
-                    InputDialog dialog = Application.OpenForms.OfType<InputDialog>().FirstOrDefault(form => form.Visible);
-                    if (dialog != null)
-                    {
-                        dialog.Invoke(new MethodInvoker(() =>
-                        {
-                            dialog.ValueBox.Text = "20";
-                            MainWindowTests.Field<Button>(dialog, "okButton").PerformClick();
-                        }));
-                        return;
-                    }
-                }
-            }) { IsBackground = true }.Start();
+                dialog.ValueBox.Text = "20";
+                MainWindowTests.Field<Button>(dialog, "okButton").PerformClick();
+            });
             try
             {
-                OnUiThread(() =>
-                {
-                    using (ExportForm export = new ExportForm(folder, null, carved, null, null, disk) { OpenOnFinish = false })
-                    {
-                        export.ShowDialog();
-                        Assert.Null(export.ErrorMessage);
-                    }
-                });
+                Assert.Null(Export(() => new ExportForm(folder, null, carved, null, null, disk)));
                 Assert.Equal(Notes.Substring(0, 20), File.ReadAllText(Directory.GetFiles(Path.Combine(folder, StringTable.CachedText910())).Single()));
             }
             finally
@@ -491,14 +472,7 @@ namespace Tests
             index.BuildTree();
             DirectoryNode folder = index.GetNodeAt(0);
             string destination = NewFolder();
-            OnUiThread(() =>
-            {
-                using (ExportForm export = new ExportForm(destination, null, null, null, new List<DirectoryNode> { folder }, disk) { OpenOnFinish = false })
-                {
-                    export.ShowDialog();
-                    Assert.Null(export.ErrorMessage);
-                }
-            });
+            Assert.Null(Export(() => new ExportForm(destination, null, null, null, new List<DirectoryNode> { folder }, disk)));
             string saved = Path.Combine(destination, StringTable.CachedText910(), folder.Name);
             Assert.Equal(PicMd5, Md5(Path.Combine(saved, FatName("pic", "png"))));
             Assert.Equal(Notes, File.ReadAllText(Path.Combine(saved, FatName("_ld", "txt"))));
