@@ -11,17 +11,18 @@ namespace Example
     /// Plays the part of the recovery window that would host the library: opens a disk image,
     /// finds its volumes, lists their files and writes one file's content out.
     /// Usage: Example IMAGE [OUTPUT-FOLDER]; Example carve IMAGE [OUTPUT-FOLDER] scans the image's raw
-    /// sectors for files instead (see Carving).
+    /// sectors for files instead (see Carving); Example window IMAGE opens the recovery window.
     /// </summary>
     static class Program
     {
         static int Main(string[] args)
         {
             bool carve = args.Length > 0 && args[0] == "carve";
-            args = carve ? args.Skip(1).ToArray() : args;
+            bool window = args.Length > 0 && args[0] == "window";
+            args = carve || window ? args.Skip(1).ToArray() : args;
             if (args.Length < 1)
             {
-                Console.Error.WriteLine("usage: Example [carve] IMAGE [OUTPUT-FOLDER]");
+                Console.Error.WriteLine("usage: Example [carve|window] IMAGE [OUTPUT-FOLDER]");
                 return 2;
             }
             // As the program's own start does, the translations come from the embedded resource.
@@ -34,6 +35,12 @@ namespace Example
                 return Carving.Scan(disk, output);
             }
             FileSystemBase.Scan(disk);
+            if (window)
+            {
+                System.Windows.Forms.Application.Run(new Window(disk));
+                disk.Close();
+                return 0;
+            }
             int number = 0;
             foreach (FileSystemBase volume in disk.Observers)
             {
