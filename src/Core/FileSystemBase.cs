@@ -333,8 +333,9 @@ namespace Core
                                             // Replacing ebr does not disturb the running foreach,
                                             // which already holds the previous Entries array; the
                                             // newly read record is walked on the next depth step.
-                                            ebr = new ExtendedBootRecord(disk, baseSector + logical.RelativeStart);
-                                            baseSector = baseSector + logical.RelativeStart;
+                                            // A link counts from the extended partition's start.
+                                            ebr = new ExtendedBootRecord(disk, entry.RelativeStart + logical.RelativeStart);
+                                            baseSector = entry.RelativeStart + logical.RelativeStart;
                                             descended = true;
                                         }
                                     }

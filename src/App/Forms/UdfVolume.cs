@@ -826,7 +826,7 @@ namespace App.Forms
 
             if (partitions.Count == 0) throw new ApplicationException(StringTable.NoPartitionsFound());
 
-            ReadPartitionBlock(0, 0, bytes, 0, Index());
+            ReadPartitionBlock(0, this.logicalVolume.LogicalVolumeContentsUse.Position, bytes, 0, Index());
             this.fileSet = new FileSetDescriptor(this, bytes, 0);
 
             ReadPartitionBlock(0, this.fileSet.RootDirectoryIcb.Position, bytes, 0, Index());
