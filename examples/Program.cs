@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using App;
 using Core;
@@ -13,6 +14,18 @@ namespace Example
     /// </summary>
     static class Program
     {
+        /// <summary>
+        /// Folders are opened this many levels deep. A folder's "." and ".." entries are told
+        /// apart by hidden strings, so on some volumes they are listed as folders of their own.
+        /// </summary>
+        const int MaxDepth = 3;
+
+        /// <summary>
+        /// A window would stop a volume's scan from its Cancel button; this host stops it after
+        /// this many seconds.
+        /// </summary>
+        const int ScanSeconds = 5;
+
         static int Main(string[] args)
         {
             if (args.Length < 1)
@@ -25,16 +38,30 @@ namespace Example
             string output = args.Length > 1 ? args[1] : Directory.GetCurrentDirectory();
             DiskStream disk = DiskStream.Create(args[0], DiskStream.DefaultSectorSize, false) ?? new FileFormats.VolumeDevice(args[0], DiskStream.DefaultSectorSize);
             disk.Open();
+            ListVolumes(disk, output);
+            disk.Close();
+            return 0;
+        }
+
+        /// <summary>
+        /// Finds the disk's volumes; for each one prints its properties, the files its scan finds
+        /// and its folder tree, then writes the first file of the tree out.
+        /// </summary>
+        static void ListVolumes(DiskStream disk, string output)
+        {
             FileSystemBase.Scan(disk);
             int number = 0;
             foreach (FileSystemBase volume in disk.Observers)
             {
                 number++;
-                Console.WriteLine("volume: " + volume + " at " + volume.Offset() + ", " + volume.GetSize() + " bytes");
+                Console.WriteLine("volume " + number + ": " + volume.GetType().Name + " " + volume + " at " + volume.Offset() + ", "
+                    + volume.GetSize() + " bytes" + (volume.FoundByScan ? " (found by the sector scan)" : ""));
+                PrintProperties("volume property", volume.WriteProperties);
                 // A host follows the scan through these events; the scan asks the progress
                 // handler whether to go on.
-                volume.Progress += (message, progress, stage) => true;
-                volume.FileFound += records => Console.WriteLine("found: " + records.Count + " entries");
+                Stopwatch clock = Stopwatch.StartNew();
+                volume.Progress += (message, progress, stage) => clock.Elapsed.TotalSeconds < ScanSeconds;
+                volume.FileFound += records => Console.WriteLine("  scan found " + records.Count + " files");
                 volume.Reset();
                 Record first = null;
                 foreach (Record record in volume.ListFiles())
@@ -43,21 +70,20 @@ namespace Example
                 }
                 if (first != null)
                 {
-                    string path = Path.Combine(output, number + "-" + Path.GetFileName(first.Name));
+                    string path = Path.Combine(output, number + "-" + Utilities.SanitizeFileName(first.Name));
                     using (FileStream file = File.Create(path))
                     {
                         volume.Extract(first, file, (ulong)first.ParentId);
                     }
-                    Console.WriteLine("extracted: " + volume.Describe(first) + " -> " + path);
+                    Console.WriteLine("extracted: " + first.Name + " -> " + path);
+                    PrintProperties("file property", sink => volume.WriteFileProperties(first, sink));
                 }
             }
-            disk.Close();
-            return 0;
         }
 
         /// <summary>
-        /// Prints a record and, for a folder, its children; the first file met is kept for
-        /// extraction.
+        /// Prints a record and, for a folder, its children; the first file met that is not
+        /// deleted is kept for extraction.
         /// </summary>
         static void Print(FileSystemBase volume, Record record, int depth, ref Record first)
         {
@@ -65,7 +91,7 @@ namespace Example
             Console.WriteLine(new string(' ', depth * 2) + (folder ? "[" + record.Name + "]" : record.Name)
                 + (folder ? "" : " " + record.ParentId + " bytes") + " " + record.Modified.ToString("yyyy-MM-dd HH:mm")
                 + (record.Visible ? " (deleted)" : ""));
-            if (folder)
+            if (folder && depth < MaxDepth)
             {
                 volume.OnFileFound(record);
                 if (record.Children != null)
@@ -76,9 +102,22 @@ namespace Example
                     }
                 }
             }
-            else if (first == null && !record.Visible && record.ParentId > 0)
+            else if (first == null && !folder && !record.Visible && record.ParentId > 0)
             {
                 first = record;
+            }
+        }
+
+        /// <summary>
+        /// Prints what a volume writes into a MetadataSink, one name and value a line.
+        /// </summary>
+        static void PrintProperties(string title, Action<MetadataSink> write)
+        {
+            MetadataSink sink = new MetadataSink();
+            write(sink);
+            foreach (MetadataSink.ReportEntry entry in sink.Entries())
+            {
+                Console.WriteLine("  " + title + ": " + entry.Key() + " = " + entry.Value());
             }
         }
     }
