@@ -321,7 +321,10 @@ namespace Core
                                     // Each logical start is added to the sector of the record
                                     // being read, e.g. a record at sector 1000 with RelativeStart
                                     // 63 probes sector 1063, byte 544256 with 512-byte sectors.
-                                    found = FileSystemBase.Create(disk, (baseSector + logical.RelativeStart) * disk.SectorSize(), false);
+                                    // A link to the next record (types 0x05 and 0x0F) counts
+                                    // from the extended partition's start instead.
+                                    Int64 origin = logical.Type == 0x0F || logical.Type == 0x05 ? entry.RelativeStart : baseSector;
+                                    found = FileSystemBase.Create(disk, (origin + logical.RelativeStart) * disk.SectorSize(), false);
                                     if (found != null)
                                     {
                                         partitions.Add(found);
@@ -333,9 +336,8 @@ namespace Core
                                             // Replacing ebr does not disturb the running foreach,
                                             // which already holds the previous Entries array; the
                                             // newly read record is walked on the next depth step.
-                                            // A link counts from the extended partition's start.
-                                            ebr = new ExtendedBootRecord(disk, entry.RelativeStart + logical.RelativeStart);
-                                            baseSector = entry.RelativeStart + logical.RelativeStart;
+                                            ebr = new ExtendedBootRecord(disk, origin + logical.RelativeStart);
+                                            baseSector = origin + logical.RelativeStart;
                                             descended = true;
                                         }
                                     }

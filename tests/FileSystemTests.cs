@@ -1,0 +1,226 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Text;
+using Adapters;
+using App;
+using App.Forms;
+using Core;
+using Xunit;
+using Record = App.Record;
+
+namespace Tests
+{
+    /// <summary>
+    /// The volume library: finding volumes on a disk, listing a volume, reading a file out.
+    /// tests/data/volumes holds a FAT12 and a UDF image (see make-images.sh there); the partition
+    /// tables around them are written by the tests.
+    /// </summary>
+    public class FileSystemTests : IDisposable
+    {
+        const string Hello = "Hello from the image\n";
+        const string Gone = "this file will be deleted\n";
+        static readonly string Multi = string.Concat(Enumerable.Range(1, 300).Select(i => "line " + i.ToString("0000") + "\n"));
+        readonly List<DiskStream> disks = new List<DiskStream>();
+        readonly List<string> paths = new List<string>();
+
+        static byte[] Image(string name)
+        {
+            using (GZipStream zip = new GZipStream(File.OpenRead(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "volumes", name + ".gz")), CompressionMode.Decompress))
+            using (MemoryStream image = new MemoryStream())
+            {
+                zip.CopyTo(image);
+                return image.ToArray();
+            }
+        }
+
+        /// <summary>A disk of the given sectors holding the FAT12 image at each given sector.</summary>
+        static byte[] Disk(long sectors, params long[] fatAt)
+        {
+            byte[] fat = Image("fat12.img");
+            byte[] disk = new byte[sectors * 512];
+            foreach (long sector in fatAt)
+            {
+                Array.Copy(fat, 0, disk, sector * 512, fat.Length);
+            }
+            return disk;
+        }
+
+        /// <summary>Writes entry slot of the MBR-style table in the given sector.</summary>
+        static void Entry(byte[] disk, long table, int slot, byte type, long start)
+        {
+            int at = (int)(table * 512);
+            disk[at + 510] = 0x55;
+            disk[at + 511] = 0xaa;
+            disk[at + 446 + slot * 16 + 4] = type;
+            BitConverter.GetBytes((uint)start).CopyTo(disk, at + 446 + slot * 16 + 8);
+            BitConverter.GetBytes(720u).CopyTo(disk, at + 446 + slot * 16 + 12);
+        }
+
+        DiskStream Open(byte[] content)
+        {
+            string path = Path.GetTempFileName();
+            paths.Add(path);
+            File.WriteAllBytes(path, content);
+            DiskStream disk = new FileFormats.VolumeDevice(path, DiskStream.DefaultSectorSize);
+            disk.Open();
+            disks.Add(disk);
+            return disk;
+        }
+
+        List<FileSystemBase> Scan(byte[] content)
+        {
+            DiskStream disk = Open(content);
+            FileSystemBase.Scan(disk);
+            return disk.Observers;
+        }
+
+        static string Read(FileSystemBase volume, Record record)
+        {
+            using (MemoryStream output = new MemoryStream())
+            {
+                volume.Extract(record, output, (ulong)record.ParentId);
+                return Encoding.ASCII.GetString(output.ToArray());
+            }
+        }
+
+        static Record Named(FileSystemBase volume, string start)
+        {
+            return volume.ListFiles().Single(record => record.Name.StartsWith(start));
+        }
+
+        public void Dispose()
+        {
+            disks.ForEach(disk => disk.Close());
+            paths.ForEach(File.Delete);
+        }
+
+        [Fact]
+        public void ScanFindsThePrimaryAndEveryLogicalPartitionOfAnMbr()
+        {
+            byte[] disk = Disk(3184, 64, 864, 1664, 2464);
+            Entry(disk, 0, 0, 0x06, 64);
+            Entry(disk, 0, 1, 0x05, 800);
+            // Each boot record's logical start counts from the record, its link from sector 800.
+            Entry(disk, 800, 0, 0x01, 64);
+            Entry(disk, 800, 1, 0x05, 800);
+            Entry(disk, 1600, 0, 0x01, 64);
+            Entry(disk, 1600, 1, 0x05, 1600);
+            Entry(disk, 2400, 0, 0x01, 64);
+
+            List<FileSystemBase> volumes = Scan(disk);
+
+            Assert.Equal(new long[] { 64 * 512, 864 * 512, 1664 * 512, 2464 * 512 }, volumes.Select(volume => volume.Offset()));
+            Assert.All(volumes, volume => Assert.IsType<FatVolume>(volume));
+            Assert.All(volumes, volume => Assert.False(volume.FoundByScan));
+        }
+
+        [Fact]
+        public void AVolumeListsItsFilesWithSizesDatesAndDeletedState()
+        {
+            FileSystemBase volume = Scan(Image("fat12.img")).Single();
+            List<ProgressStage> stages = new List<ProgressStage>();
+            List<Record> found = null;
+            volume.Progress += (message, progress, stage) => { stages.Add(stage); return true; };
+            volume.FileFound += records => found = records;
+
+            volume.Reset();
+
+            Assert.Equal(ProgressStage.Started, stages.First());
+            Assert.Equal(ProgressStage.Finished, stages.Last());
+            Assert.Equal(new long[] { 21, 3000, 26 }, found.Select(record => record.ParentId));
+            Record hello = Named(volume, "hello"), gone = Named(volume, "_one");
+            Assert.Equal(21, hello.ParentId);
+            Assert.Equal(new DateTime(2020, 5, 6, 7, 8, 10), hello.Modified);
+            Assert.False(hello.Visible);
+            Assert.True(gone.Visible);
+            Assert.True(volume.Accepts(Named(volume, "docs")));
+            Assert.False(volume.Accepts(hello));
+        }
+
+        [Fact]
+        public void ExtractReadsAFilesContentAndTheSinksTakeTheProperties()
+        {
+            FileSystemBase volume = Scan(Image("fat12.img")).Single();
+            MetadataSink volumeProperties = new MetadataSink(), fileProperties = new MetadataSink();
+
+            volume.WriteProperties(volumeProperties);
+            volume.WriteFileProperties(Named(volume, "hello"), fileProperties);
+
+            Assert.Equal(Hello, Read(volume, Named(volume, "hello")));
+            Assert.Equal(Multi, Read(volume, Named(volume, "multi")));
+            Assert.Equal(Gone, Read(volume, Named(volume, "_one")));
+            Assert.Contains(volumeProperties.Entries(), entry => entry.Value() == "TESTVOL");
+            Assert.Contains(fileProperties.Entries(), entry => entry.Value() == Named(volume, "hello").Name);
+        }
+
+        [Fact]
+        public void UdfVolumeReadsTheFileSetWhereTheLogicalVolumeDescriptorPlacesIt()
+        {
+            FileSystemBase volume = Scan(Image("udf.img")).Single();
+
+            Assert.IsType<UdfVolume>(volume);
+            Assert.True(volume.FoundByScan);
+            Assert.Equal(21, Named(volume, "hello.txt").ParentId);
+            Assert.Equal(Multi, Read(volume, Named(volume, "multi.txt")));
+        }
+
+        [Theory]
+        [InlineData(2, 128, 4, 1)]
+        [InlineData(100000, 128, 4, 0)]
+        [InlineData(2, 64, 4, 0)]
+        [InlineData(2, 128, 20000, 0)]
+        public void GptEntriesGiveTheirFirstLbaTimesTheSectorSizeUnlessTheHeaderIsDamaged(long entryLba, int entrySize, int entryCount, int expected)
+        {
+            byte[] disk = Disk(784, 64);
+            BitConverter.GetBytes(34L).CopyTo(disk, 512 + 40);
+            BitConverter.GetBytes(entryLba).CopyTo(disk, 512 + 72);
+            BitConverter.GetBytes(entryCount).CopyTo(disk, 512 + 80);
+            BitConverter.GetBytes(entrySize).CopyTo(disk, 512 + 84);
+            BitConverter.GetBytes(64L).CopyTo(disk, 1024 + 32);
+
+            List<FileSystemBase> volumes = GptHeader.Load(Open(disk));
+
+            Assert.Equal(expected, volumes.Count);
+            Assert.All(volumes, volume => Assert.Equal(64 * 512, volume.Offset()));
+        }
+
+        [Fact]
+        public void WithoutATableTheSectorScanFindsTheVolume()
+        {
+            FileSystemBase volume = Scan(Disk(820, 100)).Single();
+
+            Assert.Equal(100 * 512, volume.Offset());
+            Assert.True(volume.FoundByScan);
+        }
+
+        [Fact]
+        public void TwoEntriesAtOneOffsetGiveOneVolume()
+        {
+            byte[] disk = Disk(784, 64);
+            Entry(disk, 0, 0, 0x06, 64);
+            Entry(disk, 0, 1, 0x06, 64);
+
+            Assert.Single(Scan(disk));
+        }
+
+        [Theory]
+        [InlineData(0x06, 0xFFFFFF00)]
+        [InlineData(0x05, 784)]
+        public void ADamagedEntryLeavesTheOtherPartitionsFound(byte type, long start)
+        {
+            // The second case is an extended partition whose boot record links to itself.
+            byte[] disk = Disk(1024, 64);
+            Entry(disk, 0, 0, type, start);
+            Entry(disk, 0, 1, 0x06, 64);
+            Entry(disk, 784, 0, 0x05, 0);
+
+            FileSystemBase volume = Scan(disk).Single();
+
+            Assert.Equal(64 * 512, volume.Offset());
+            Assert.False(volume.FoundByScan);
+        }
+    }
+}

@@ -1,0 +1,17 @@
+#!/bin/bash
+# Remakes fat12.img.gz and udf.img.gz in this folder (dosfstools, mtools, udftools, udfclient).
+set -e
+D=$(cd "$(dirname "$0")" && pwd); W=$(mktemp -d); cd $W; export MTOOLS_SKIP_CHECK=1
+printf 'Hello from the image\n' > hello.txt
+for i in $(seq 1 300); do printf 'line %04d\n' $i; done > multi.txt
+printf 'this file will be deleted\n' > gone.txt
+printf 'A note in a folder\n' > note.txt
+touch -d '2020-05-06 07:08:10' hello.txt multi.txt gone.txt note.txt
+mkfs.vfat -C -n TESTVOL fat12.img 360 >/dev/null
+mcopy -m -i fat12.img hello.txt multi.txt gone.txt ::/
+mmd -i fat12.img ::/docs; mcopy -m -i fat12.img note.txt ::/docs/
+mdel -i fat12.img ::/gone.txt
+dd if=/dev/zero of=udf.img bs=1K count=4096 2>/dev/null; mkudffs --label=TESTVOL udf.img >/dev/null
+V=$(printf 'ls\nquit\n' | udfclient udf.img 2>&1 | grep '^drwx' | awk '{print $NF}' | head -1)
+printf "cd $V\nput hello.txt\nput multi.txt\nsync\nquit\n" | udfclient -W udf.img >/dev/null 2>&1
+gzip -9n fat12.img udf.img; mv fat12.img.gz udf.img.gz "$D"/; rm -rf $W
