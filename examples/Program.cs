@@ -38,18 +38,18 @@ namespace Example
             string output = args.Length > 1 ? args[1] : Directory.GetCurrentDirectory();
             DiskStream disk = DiskStream.Create(args[0], DiskStream.DefaultSectorSize, false) ?? new FileFormats.VolumeDevice(args[0], DiskStream.DefaultSectorSize);
             disk.Open();
+            FileSystemBase.Scan(disk);
             ListVolumes(disk, output);
             disk.Close();
             return 0;
         }
 
         /// <summary>
-        /// Finds the disk's volumes; for each one prints its properties, the files its scan finds
-        /// and its folder tree, then writes the first file of the tree out.
+        /// For each volume the scan found, prints its properties, the number of files its own scan
+        /// finds and its folder tree, then writes the first file of the tree out.
         /// </summary>
         static void ListVolumes(DiskStream disk, string output)
         {
-            FileSystemBase.Scan(disk);
             int number = 0;
             foreach (FileSystemBase volume in disk.Observers)
             {

@@ -28,7 +28,7 @@ namespace Tests
 
         static byte[] Image(string name)
         {
-            using (GZipStream zip = new GZipStream(File.OpenRead(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "volumes", name + ".gz")), CompressionMode.Decompress))
+            using (GZipStream zip = new GZipStream(File.OpenRead(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "data", "volumes", name + ".gz")), CompressionMode.Decompress))
             using (MemoryStream image = new MemoryStream())
             {
                 zip.CopyTo(image);
