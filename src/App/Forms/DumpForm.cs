@@ -223,7 +223,7 @@ namespace App.Forms
                     driveInfos.AddRange(DriveInfo.GetDrives());
                 }
 
-                Dictionary<string, List<string>> driveNames = global::Core.DriveScanner.GroupDriveNames(driveInfos);
+                Dictionary<string, List<string>> driveNames = mountedVolumes = global::Core.DriveScanner.GroupDriveNames(driveInfos);
 
                 foreach (Core.DiskStream drive in drives)
                 {
