@@ -249,7 +249,7 @@ namespace Tests
                     copyright = Field<Label>(about, "copyrightLabel").Text;
                     Field<Button>(about, "okButton").PerformClick();
                 });
-                WaitUntil(() => !about.Visible);
+                WaitUntil(() => !about.Modal);
             });
             Assert.Equal(Application.ProductVersion, version);
             Assert.Equal(typeof(DumpForm).Assembly.GetCustomAttribute<AssemblyCopyrightAttribute>().Copyright, copyright);
@@ -290,14 +290,17 @@ namespace Tests
         }
 
         /// <summary>
-        /// Clicks without waiting, as the click opens a modal dialog.
+        /// Shows the button's tab, as a hidden button takes no click, and clicks without waiting,
+        /// as the click opens a modal dialog.
         /// </summary>
         private static void Click(DumpForm window, string button)
         {
             window.BeginInvoke(new MethodInvoker(() =>
             {
                 Button target = Field<Button>(window, button);
-                Field<TabControl>(window, "tabs").SelectedTab = target.Parent as TabPage ?? Field<TabControl>(window, "tabs").SelectedTab;
+                TabPage page = target.Parent as TabPage;
+                if (page != null)
+                    Field<TabControl>(window, "tabs").SelectedTab = page;
                 target.PerformClick();
             }));
         }

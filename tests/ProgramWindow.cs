@@ -53,6 +53,9 @@ namespace Tests
             ui.SetApartmentState(ApartmentState.STA);
             ui.Start();
             DumpForm window = (DumpForm)WaitForForm(form => form is DumpForm);
+            // Mono shows the window before its Load handler runs, and sets is_loaded once it has.
+            FieldInfo loaded = typeof(Form).GetField("is_loaded", BindingFlags.Instance | BindingFlags.NonPublic);
+            WaitUntil(() => (bool)loaded.GetValue(window));
             try
             {
                 script(window);
@@ -87,7 +90,8 @@ namespace Tests
                 box.DialogResult = result;
                 return Field<string>(box, "msgbox_text");
             });
-            WaitUntil(() => Array.IndexOf(OpenForms(), box) < 0);
+            // Modal turns false once ShowDialog has left its message loop.
+            WaitUntil(() => !box.Modal);
             return text;
         }
 
