@@ -91,7 +91,7 @@ namespace Tests
             Run(new string[0], window =>
             {
                 StartBackup(window, Select(window, "backupList", drive), image);
-                Assert.Equal(StringTable.CachedText2332(), Answer(DialogResult.OK));
+                Assert.Equal(StringTable.CachedText2332(), Answer(window, DialogResult.OK));
             });
             Assert.Equal(data, File.ReadAllBytes(image));
         }
@@ -104,7 +104,7 @@ namespace Tests
             Run(new string[0], window =>
             {
                 Click(window, "backupButton");
-                Assert.Equal(StringTable.CachedText2260(), Answer(DialogResult.OK));
+                Assert.Equal(StringTable.CachedText2260(), Answer(window, DialogResult.OK));
                 OnUi(window, () =>
                 {
                     Field<CheckBox>(window, "showAllDrivesBox").Checked = true;
@@ -112,7 +112,7 @@ namespace Tests
                 });
                 Select(window, "restoreList", drive);
                 Click(window, "restoreButton");
-                Assert.Equal(StringTable.CachedText2278(), Answer(DialogResult.OK));
+                Assert.Equal(StringTable.CachedText2278(), Answer(window, DialogResult.OK));
             });
             Assert.Equal(data, File.ReadAllBytes(drive));
         }
@@ -134,9 +134,9 @@ namespace Tests
                 });
                 Select(window, "restoreList", drive);
                 Click(window, "restoreButton");
-                Assert.StartsWith(StringTable.CachedText2279(), Answer(DialogResult.Yes));
-                Assert.Equal(StringTable.CachedText2281(), Answer(DialogResult.Yes));
-                Assert.Equal(StringTable.CachedText2333(), Answer(DialogResult.OK));
+                Assert.StartsWith(StringTable.CachedText2279(), Answer(window, DialogResult.Yes));
+                Assert.Equal(StringTable.CachedText2281(), Answer(window, DialogResult.Yes));
+                Assert.Equal(StringTable.CachedText2333(), Answer(window, DialogResult.OK));
             });
             Assert.Equal(image.Concat(new byte[16 * 512 - image.Length]), File.ReadAllBytes(drive));
         }
@@ -165,7 +165,7 @@ namespace Tests
             Run(new string[0], window =>
             {
                 StartBackup(window, Core.DiskStream.Create(container, 512, false), image);
-                Assert.Equal(StringTable.CachedText2332(), Answer(DialogResult.OK));
+                Assert.Equal(StringTable.CachedText2332(), Answer(window, DialogResult.OK));
             });
             Assert.Equal(data, File.ReadAllBytes(image));
         }
@@ -199,7 +199,7 @@ namespace Tests
                     Field<CheckBox>(window, "zeroFillBox").Checked = zeroFill;
                 });
                 StartBackup(window, Core.DiskStream.Create(container, 512, false), image);
-                Assert.Equal(StringTable.CachedText2332(), Answer(DialogResult.OK));
+                Assert.Equal(StringTable.CachedText2332(), Answer(window, DialogResult.OK));
                 errors = Field<int>(window, "errorCount");
             });
             Assert.Equal(1, errors);
@@ -220,7 +220,7 @@ namespace Tests
                 StartBackup(window, source, image);
                 WaitUntil(() => OnUi(window, () => Field<Label>(window, "statusLabel").Text != StringTable.CachedText2288()));
                 Click(window, "cancelButton");
-                Assert.Equal(StringTable.CachedText2271(), Answer(DialogResult.Yes));
+                Assert.Equal(StringTable.CachedText2271(), Answer(window, DialogResult.Yes));
                 WaitUntil(() => OnUi(window, () => Field<Thread>(window, "workerThread") == null));
                 OnUi(window, () =>
                 {

@@ -80,11 +80,11 @@ namespace Tests
         }
 
         /// <summary>
-        /// Waits for a message box, answers it and returns its text.
+        /// Waits for a message box that the window shows, answers it and returns its text.
         /// </summary>
-        internal static string Answer(DialogResult result)
+        internal static string Answer(Form window, DialogResult result)
         {
-            Form box = WaitForForm(form => form.GetType().Name == "MessageBoxForm");
+            Form box = WaitForForm(form => form.GetType().Name == "MessageBoxForm" && form.Owner == window);
             string text = OnUi(box, () =>
             {
                 box.DialogResult = result;
