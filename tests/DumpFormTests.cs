@@ -9,6 +9,7 @@ using System.Windows.Forms;
 using App.Forms;
 using App.Resources;
 using Xunit;
+using static Tests.MainWindowTests;
 using static Tests.ProgramWindow;
 
 namespace Tests

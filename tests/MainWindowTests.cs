@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 using static Tests.ProgramWindow;
@@ -7,6 +8,11 @@ namespace Tests
     [Collection("Window")]
     public class MainWindowTests
     {
+        internal static T Field<T>(object owner, string name)
+        {
+            return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
+        }
+
         [Fact]
         public void MainOpensTheWindowWithItsTabsAndDriveLists()
         {

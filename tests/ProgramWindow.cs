@@ -5,6 +5,7 @@ using System.Threading;
 using System.Windows.Forms;
 using App.Forms;
 using Xunit;
+using static Tests.MainWindowTests;
 
 namespace Tests
 {
@@ -16,11 +17,6 @@ namespace Tests
     internal static class ProgramWindow
     {
         private const BindingFlags Members = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
-
-        internal static T Field<T>(object owner, string name)
-        {
-            return (T)owner.GetType().GetField(name, Members).GetValue(owner);
-        }
 
         internal static void SetField(object owner, string name, object value)
         {
