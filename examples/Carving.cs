@@ -43,16 +43,8 @@ namespace Example
                 byte[] header = new byte[sectorSize];
                 stream.Seek(0, SeekOrigin.Begin);
                 stream.Read(header, 0, sectorSize);
-                try
-                {
-                    FormatDefinition format = Detect(header, null, 0);
-                    return format == null ? "unknown" : format.Name();
-                }
-                catch (TypeInitializationException e)
-                {
-                    // The registry could not start: the listing goes on without format names.
-                    return "(no carvers: " + e.InnerException.Message + ")";
-                }
+                FormatDefinition format = Detect(header, null, 0);
+                return format == null ? "unknown" : format.Name();
             }
         }
 

@@ -13,9 +13,8 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The format carvers, each family called directly rather than through CarverRegistry, whose
-    /// static start does not complete under the stand-in string table: Detect, Extract and Carve,
-    /// then the rules by which each family of carvers measures a file.
+    /// The format carvers: Detect, Extract and Carve through CarverRegistry's list, as a recovery
+    /// window joins them, then the rules by which each family of carvers measures a file.
     /// </summary>
     public class CarverTests
     {
@@ -32,6 +31,8 @@ namespace Tests
         static readonly Carver[] Archives = { new ZipArchiveFormat(), new FileFormats.ArchiveHeaderFormat(), new FormatHandlers.SqliteHandler() };
         static readonly Carver[] Media = { new FileFormats.AuCarver(), new FileFormats.FlvCarver(), new FormatHandlers.MidiFileHandler() };
         static readonly Carver[] Documents = { new FormatHandlers.PdfCarver(), new FormatHandlers.RtfHandler() };
+
+        static readonly Carver[] Registered = CarverRegistry.Carvers().ToArray();
 
         static FormatDefinition Detect(byte[] bytes, Carver[] family, DiskStream disk = null, long offset = 0)
         {
@@ -123,7 +124,7 @@ namespace Tests
         [InlineData("Tiff", typeof(TiffImageFormat))]
         public void DetectNamesTheFormatOfAFilesFirstBytes(string format, Type carver)
         {
-            FormatDefinition found = Detect(Picture(format).Take(Sector).Concat(new byte[Sector]).ToArray(), Pictures);
+            FormatDefinition found = Detect(Picture(format).Take(Sector).Concat(new byte[Sector]).ToArray(), Registered);
             Assert.IsType(carver, found.carver);
             Assert.Contains(found, found.carver.Formats());
         }
@@ -136,7 +137,7 @@ namespace Tests
             string text = null;
             ExtractStatus status = ExtractStatus.Text;
             MetadataSink metadata = new MetadataSink();
-            Detect(jpeg, Pictures).carver.Extract(new MemoryStream(jpeg), ref thumbnail, ref text, ref status, metadata, true);
+            Detect(jpeg, Registered).carver.Extract(new MemoryStream(jpeg), ref thumbnail, ref text, ref status, metadata, true);
             Assert.Equal(ExtractStatus.None, status);
             Assert.Equal(new Size(48, 32), thumbnail.Size);
             Assert.Contains(metadata.Entries(), entry => entry.Value() == "48");
@@ -148,7 +149,7 @@ namespace Tests
             byte[] png = Picture("Png");
             using (RawImage image = new RawImage(png, Junk))
             {
-                RecordSnapshot record = image.Carve(Pictures);
+                RecordSnapshot record = image.Carve(Registered);
                 MemoryStream output = new MemoryStream();
                 Carver.WriteRange(image.Disk, record, output, record.ParentId);
                 Assert.Equal(png, output.ToArray());

@@ -1,5 +1,11 @@
 // Stand-in for the program's hidden string table, which is not in the first commit and is not
 // decoded here: every member returns its own name. Generated from the call sites, one line each.
+// Where the code parses a member into a value of a fixed form, a bare name would throw, so these
+// return their own name in that form instead; they are not the hidden values:
+// - GUIDs (AsfCarver's CachedText940 to 951, BlockImageReader's CachedText2352 to 2357): the
+//   name's ASCII bytes as the GUID's bytes, padded with zeros;
+// - file dialog filters (DumpForm's CachedText2263, 2264 and 2268, WindowUtils' CachedText375):
+//   "Name|*.*".
 namespace App.Resources
 {
     public static class StringTable
@@ -686,12 +692,12 @@ namespace App.Resources
         public static string CachedText2260() { return "CachedText2260"; }
         public static string CachedText2261() { return "CachedText2261"; }
         public static string CachedText2262() { return "CachedText2262"; }
-        public static string CachedText2263() { return "CachedText2263"; }
-        public static string CachedText2264() { return "CachedText2264"; }
+        public static string CachedText2263() { return "CachedText2263|*.*"; }
+        public static string CachedText2264() { return "CachedText2264|*.*"; }
         public static string CachedText2265() { return "CachedText2265"; }
         public static string CachedText2266() { return "CachedText2266"; }
         public static string CachedText2267() { return "CachedText2267"; }
-        public static string CachedText2268() { return "CachedText2268"; }
+        public static string CachedText2268() { return "CachedText2268|*.*"; }
         public static string CachedText2269() { return "CachedText2269"; }
         public static string CachedText227() { return "CachedText227"; }
         public static string CachedText2270() { return "CachedText2270"; }
@@ -772,12 +778,12 @@ namespace App.Resources
         public static string CachedText2346() { return "CachedText2346"; }
         public static string CachedText2347() { return "CachedText2347"; }
         public static string CachedText235() { return "CachedText235"; }
-        public static string CachedText2352() { return "CachedText2352"; }
-        public static string CachedText2353() { return "CachedText2353"; }
-        public static string CachedText2354() { return "CachedText2354"; }
-        public static string CachedText2355() { return "CachedText2355"; }
-        public static string CachedText2356() { return "CachedText2356"; }
-        public static string CachedText2357() { return "CachedText2357"; }
+        public static string CachedText2352() { return "68636143-6465-6554-7874-323335320000"; }
+        public static string CachedText2353() { return "68636143-6465-6554-7874-323335330000"; }
+        public static string CachedText2354() { return "68636143-6465-6554-7874-323335340000"; }
+        public static string CachedText2355() { return "68636143-6465-6554-7874-323335350000"; }
+        public static string CachedText2356() { return "68636143-6465-6554-7874-323335360000"; }
+        public static string CachedText2357() { return "68636143-6465-6554-7874-323335370000"; }
         public static string CachedText2358() { return "CachedText2358"; }
         public static string CachedText2359() { return "CachedText2359"; }
         public static string CachedText236() { return "CachedText236"; }
@@ -988,7 +994,7 @@ namespace App.Resources
         public static string CachedText372() { return "CachedText372"; }
         public static string CachedText373() { return "CachedText373"; }
         public static string CachedText374() { return "CachedText374"; }
-        public static string CachedText375() { return "CachedText375"; }
+        public static string CachedText375() { return "CachedText375|*.*"; }
         public static string CachedText376() { return "CachedText376"; }
         public static string CachedText377() { return "CachedText377"; }
         public static string CachedText378() { return "CachedText378"; }
@@ -1282,19 +1288,19 @@ namespace App.Resources
         public static string CachedText938() { return "CachedText938"; }
         public static string CachedText939() { return "CachedText939"; }
         public static string CachedText94() { return "CachedText94"; }
-        public static string CachedText940() { return "CachedText940"; }
-        public static string CachedText941() { return "CachedText941"; }
-        public static string CachedText942() { return "CachedText942"; }
-        public static string CachedText943() { return "CachedText943"; }
-        public static string CachedText944() { return "CachedText944"; }
-        public static string CachedText945() { return "CachedText945"; }
-        public static string CachedText946() { return "CachedText946"; }
-        public static string CachedText947() { return "CachedText947"; }
-        public static string CachedText948() { return "CachedText948"; }
-        public static string CachedText949() { return "CachedText949"; }
+        public static string CachedText940() { return "68636143-6465-6554-7874-393430000000"; }
+        public static string CachedText941() { return "68636143-6465-6554-7874-393431000000"; }
+        public static string CachedText942() { return "68636143-6465-6554-7874-393432000000"; }
+        public static string CachedText943() { return "68636143-6465-6554-7874-393433000000"; }
+        public static string CachedText944() { return "68636143-6465-6554-7874-393434000000"; }
+        public static string CachedText945() { return "68636143-6465-6554-7874-393435000000"; }
+        public static string CachedText946() { return "68636143-6465-6554-7874-393436000000"; }
+        public static string CachedText947() { return "68636143-6465-6554-7874-393437000000"; }
+        public static string CachedText948() { return "68636143-6465-6554-7874-393438000000"; }
+        public static string CachedText949() { return "68636143-6465-6554-7874-393439000000"; }
         public static string CachedText95() { return "CachedText95"; }
-        public static string CachedText950() { return "CachedText950"; }
-        public static string CachedText951() { return "CachedText951"; }
+        public static string CachedText950() { return "68636143-6465-6554-7874-393530000000"; }
+        public static string CachedText951() { return "68636143-6465-6554-7874-393531000000"; }
         public static string CachedText952() { return "CachedText952"; }
         public static string CachedText953() { return "CachedText953"; }
         public static string CachedText954() { return "CachedText954"; }
