@@ -182,6 +182,28 @@ namespace Tests
             Assert.Null(Core.DiskStream.Create(WriteFile("header.qcow2", container.Take(4096).ToArray()), 512, false));
         }
 
+        [Fact]
+        public void UnallocatedQcow2ClustersAndTablesReadAsZeros()
+        {
+            const int cluster = 4096, l2Span = 512 * cluster;
+            byte[] data = Bytes(64 * 1024, 8);
+            byte[] container = Qcow2(data, false);
+            // The fifth cluster has no offset, and a second L1 entry, past the first L2 table's
+            // span, has no L2 table.
+            BigEndian(container, 2 * cluster + 8 * 5, 0, 8);
+            BigEndian(container, 24, l2Span + data.Length, 8);
+            BigEndian(container, 36, 2, 4);
+            byte[] expected = (byte[])data.Clone();
+            Array.Clear(expected, 5 * cluster, cluster);
+            Array.Resize(ref expected, l2Span + data.Length);
+            Core.DiskStream disk = Core.DiskStream.Create(WriteFile("sparse.qcow2", container), 512, false);
+            byte[] read = new byte[expected.Length];
+            disk.Seek(0);
+            disk.Read(read, 0, read.Length);
+            disk.Close();
+            Assert.Equal(expected, read);
+        }
+
         [Theory]
         [InlineData(true)]
         [InlineData(false)]

@@ -114,7 +114,8 @@ namespace App.Forms
 
 			long positionOfBlock = (long)this.l2Table[blocksCotanSection] & 0x0FFFFFFFFFFFFE00L;
 			
-			bool empty = (this.l2Table[blocksCotanSection] & 0x0000000000000001) != 0;
+			/* an unallocated cluster (no offset) reads as zeros, as a zero cluster does */
+			bool empty = positionOfBlock == 0 || (this.l2Table[blocksCotanSection] & 0x0000000000000001) != 0;
 			bool zeros = (this.l2Table[blocksCotanSection] & 0x4000000000000000) != 0;
 
 			if (zeros) throw new ApplicationException(StringTable.wB());
@@ -131,7 +132,9 @@ namespace App.Forms
 		{
 			if (pMap == this.loadedMap) return;
 			this.loadedMap = pMap;
-			this.ReadTable(this.loadedMap, this.l2Table, this.l2Size);
+			/* an unallocated L2 table (offset 0) holds only unallocated clusters */
+			if (pMap == 0) Array.Clear(this.l2Table, 0, this.l2Size);
+			else this.ReadTable(this.loadedMap, this.l2Table, this.l2Size);
 		}
 
 		private void ReadTable(long dwMap, ulong[] map, int pMap)
