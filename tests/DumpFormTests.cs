@@ -98,6 +98,25 @@ namespace Tests
         }
 
         [Fact]
+        public void ASecondBackupOfTheSameDriveReadsItAgainFromItsStart()
+        {
+            // The drive fits in one cache window, and one sector is read at a time.
+            byte[] data = Bytes(65536, 9);
+            string drive = MakeDrive('h', data);
+            string[] images = { Scratch("first.img"), Scratch("second.img") };
+            Run(new string[0], window =>
+            {
+                OnUi(window, () => Field<NumericUpDown>(window, "blockSizeBox").Value = 1);
+                foreach (string image in images)
+                {
+                    StartBackup(window, Select(window, "backupList", drive), image);
+                    Assert.Equal(StringTable.CachedText2332(), Answer(window, DialogResult.OK));
+                }
+            });
+            Assert.All(images, image => Assert.Equal(data, File.ReadAllBytes(image)));
+        }
+
+        [Fact]
         public void BackupWithoutADriveAndRestoreWithoutAnImageWarnAndWriteNothing()
         {
             byte[] data = Bytes(65536, 2);

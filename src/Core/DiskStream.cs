@@ -690,9 +690,11 @@ namespace Core
                     cacheSize = 65536;
             }
 
-            // The cache is reallocated on every Open. Any data it held is discarded, but
-            // cacheStart is not reset.
+            // The cache is reallocated on every Open. Any data it held is discarded, so nothing is
+            // marked as cached, and reading starts again at the beginning.
             cache = new byte[cacheSize];
+            cacheStart = 0x0FFFFFFFFFFFFFFF;
+            position = 0;
             Utilities.WriteLog(StringTable.CachedText10());
         }
 
