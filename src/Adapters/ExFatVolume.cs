@@ -14,56 +14,64 @@ namespace Adapters {
         private FileSystemBase.CompletedHandler completedHandlers;
         private FileSystemBase.ProgressHandler progressHandlers;
 
+        public void AddCompletedHandler(FileSystemBase.CompletedHandler handler)
+        {
+            FileSystemBase.CompletedHandler a, a2;
+            a2 = this.completedHandlers;
+            do
+            {
+                a = a2;
+                a2 = Interlocked.CompareExchange(ref this.completedHandlers, (FileSystemBase.CompletedHandler)Delegate.Combine(a, handler), a);
+            }
+            while ((object)a2 != (object)a);
+        }
+
+        public void RemoveCompletedHandler(FileSystemBase.CompletedHandler handler)
+        {
+            FileSystemBase.CompletedHandler a, a2;
+            a2 = this.completedHandlers;
+            do
+            {
+                a = a2;
+                a2 = Interlocked.CompareExchange(ref this.completedHandlers, (FileSystemBase.CompletedHandler)Delegate.Remove(a, handler), a);
+            }
+            while ((object)a2 != (object)a);
+        }
+
+        public void AddProgressHandler(FileSystemBase.ProgressHandler handler)
+        {
+            FileSystemBase.ProgressHandler a, a2;
+            a2 = this.progressHandlers;
+            do
+            {
+                a = a2;
+                a2 = Interlocked.CompareExchange(ref this.progressHandlers, (FileSystemBase.ProgressHandler)Delegate.Combine(a, handler), a);
+            }
+            while ((object)a2 != (object)a);
+        }
+
+        public void RemoveProgressHandler(FileSystemBase.ProgressHandler handler)
+        {
+            FileSystemBase.ProgressHandler a, a2;
+            a2 = this.progressHandlers;
+            do
+            {
+                a = a2;
+                a2 = Interlocked.CompareExchange(ref this.progressHandlers, (FileSystemBase.ProgressHandler)Delegate.Remove(a, handler), a);
+            }
+            while ((object)a2 != (object)a);
+        }
+
         public override event FileSystemBase.CompletedHandler FileFound
         {
-            add
-            {
-                FileSystemBase.CompletedHandler a, a2;
-                a2 = this.completedHandlers;
-                do
-                {
-                    a = a2;
-                    a2 = Interlocked.CompareExchange(ref this.completedHandlers, (FileSystemBase.CompletedHandler)Delegate.Combine(a, value), a);
-                }
-                while ((object)a2 != (object)a);
-            }
-            remove
-            {
-                FileSystemBase.CompletedHandler a, a2;
-                a2 = this.completedHandlers;
-                do
-                {
-                    a = a2;
-                    a2 = Interlocked.CompareExchange(ref this.completedHandlers, (FileSystemBase.CompletedHandler)Delegate.Remove(a, value), a);
-                }
-                while ((object)a2 != (object)a);
-            }
+            add { AddCompletedHandler(value); }
+            remove { RemoveCompletedHandler(value); }
         }
 
         public override event FileSystemBase.ProgressHandler Progress
         {
-            add
-            {
-                FileSystemBase.ProgressHandler a, a2;
-                a2 = this.progressHandlers;
-                do
-                {
-                    a = a2;
-                    a2 = Interlocked.CompareExchange(ref this.progressHandlers, (FileSystemBase.ProgressHandler)Delegate.Combine(a, value), a);
-                }
-                while ((object)a2 != (object)a);
-            }
-            remove
-            {
-                FileSystemBase.ProgressHandler a, a2;
-                a2 = this.progressHandlers;
-                do
-                {
-                    a = a2;
-                    a2 = Interlocked.CompareExchange(ref this.progressHandlers, (FileSystemBase.ProgressHandler)Delegate.Remove(a, value), a);
-                }
-                while ((object)a2 != (object)a);
-            }
+            add { AddProgressHandler(value); }
+            remove { RemoveProgressHandler(value); }
         }
 
         //////////////////////////////////////////

@@ -67,60 +67,72 @@ namespace Adapters
 
 		private int fatBits;
 
+		[SpecialName]
+		public void AddFinished(FileSystemBase.CompletedHandler h)
+		{
+			FileSystemBase.CompletedHandler current = finishedHandler;
+			FileSystemBase.CompletedHandler expected;
+			do
+			{
+				expected = current;
+				FileSystemBase.CompletedHandler combined = (FileSystemBase.CompletedHandler)Delegate.Combine(expected, h);
+				current = Interlocked.CompareExchange<FileSystemBase.CompletedHandler>(ref finishedHandler, combined, expected);
+			}
+			while (current != expected);
+		}
+
+		[SpecialName]
+		public void RemoveFinished(FileSystemBase.CompletedHandler h)
+		{
+			FileSystemBase.CompletedHandler current = finishedHandler;
+			FileSystemBase.CompletedHandler expected;
+			do
+			{
+				expected = current;
+				FileSystemBase.CompletedHandler combined = (FileSystemBase.CompletedHandler)Delegate.Remove(expected, h);
+				current = Interlocked.CompareExchange<FileSystemBase.CompletedHandler>(ref finishedHandler, combined, expected);
+			}
+			while (current != expected);
+		}
+
+		[SpecialName]
+		public void AddProgress(FileSystemBase.ProgressHandler h)
+		{
+			FileSystemBase.ProgressHandler current = progressHandler;
+			FileSystemBase.ProgressHandler expected;
+			do
+			{
+				expected = current;
+				FileSystemBase.ProgressHandler combined = (FileSystemBase.ProgressHandler)Delegate.Combine(expected, h);
+				current = Interlocked.CompareExchange<FileSystemBase.ProgressHandler>(ref progressHandler, combined, expected);
+			}
+			while (current != expected);
+		}
+
+		[SpecialName]
+		public void RemoveProgress(FileSystemBase.ProgressHandler h)
+		{
+			FileSystemBase.ProgressHandler current = progressHandler;
+			FileSystemBase.ProgressHandler expected;
+			do
+			{
+				expected = current;
+				FileSystemBase.ProgressHandler combined = (FileSystemBase.ProgressHandler)Delegate.Remove(expected, h);
+				current = Interlocked.CompareExchange<FileSystemBase.ProgressHandler>(ref progressHandler, combined, expected);
+			}
+			while (current != expected);
+		}
+
 		public override event FileSystemBase.CompletedHandler FileFound
 		{
-			add
-			{
-				FileSystemBase.CompletedHandler current = finishedHandler;
-				FileSystemBase.CompletedHandler expected;
-				do
-				{
-					expected = current;
-					FileSystemBase.CompletedHandler combined = (FileSystemBase.CompletedHandler)Delegate.Combine(expected, value);
-					current = Interlocked.CompareExchange<FileSystemBase.CompletedHandler>(ref finishedHandler, combined, expected);
-				}
-				while (current != expected);
-			}
-			remove
-			{
-				FileSystemBase.CompletedHandler current = finishedHandler;
-				FileSystemBase.CompletedHandler expected;
-				do
-				{
-					expected = current;
-					FileSystemBase.CompletedHandler combined = (FileSystemBase.CompletedHandler)Delegate.Remove(expected, value);
-					current = Interlocked.CompareExchange<FileSystemBase.CompletedHandler>(ref finishedHandler, combined, expected);
-				}
-				while (current != expected);
-			}
+			add { AddFinished(value); }
+			remove { RemoveFinished(value); }
 		}
 
 		public override event FileSystemBase.ProgressHandler Progress
 		{
-			add
-			{
-				FileSystemBase.ProgressHandler current = progressHandler;
-				FileSystemBase.ProgressHandler expected;
-				do
-				{
-					expected = current;
-					FileSystemBase.ProgressHandler combined = (FileSystemBase.ProgressHandler)Delegate.Combine(expected, value);
-					current = Interlocked.CompareExchange<FileSystemBase.ProgressHandler>(ref progressHandler, combined, expected);
-				}
-				while (current != expected);
-			}
-			remove
-			{
-				FileSystemBase.ProgressHandler current = progressHandler;
-				FileSystemBase.ProgressHandler expected;
-				do
-				{
-					expected = current;
-					FileSystemBase.ProgressHandler combined = (FileSystemBase.ProgressHandler)Delegate.Remove(expected, value);
-					current = Interlocked.CompareExchange<FileSystemBase.ProgressHandler>(ref progressHandler, combined, expected);
-				}
-				while (current != expected);
-			}
+			add { AddProgress(value); }
+			remove { RemoveProgress(value); }
 		}
 
 		public FatVolume(DiskStream disk, long offset) : base(disk, offset)

@@ -20,50 +20,58 @@ namespace Adapters {
     /// Lock-free add: retries the CompareExchange until no other thread has replaced the delegate
     /// between the read and the swap. The other three accessors use the same loop.
     /// </summary>
+    public void AddCompleted(FileSystemBase.CompletedHandler value) {
+      FileSystemBase.CompletedHandler current = completedHandler;
+      FileSystemBase.CompletedHandler previous;
+      do {
+        previous = current;
+        FileSystemBase.CompletedHandler combined = previous + value;
+        current = Interlocked.CompareExchange(ref completedHandler, combined, previous);
+      }
+      while (current != previous);
+    }
+
+    public void RemoveCompleted(FileSystemBase.CompletedHandler value) {
+      FileSystemBase.CompletedHandler current = completedHandler;
+      FileSystemBase.CompletedHandler previous;
+      do {
+        previous = current;
+        FileSystemBase.CompletedHandler combined = previous - value;
+        current = Interlocked.CompareExchange(ref completedHandler, combined, previous);
+      }
+      while (current != previous);
+    }
+
+    public void AddProgress(FileSystemBase.ProgressHandler value) {
+      FileSystemBase.ProgressHandler current = progressHandler;
+      FileSystemBase.ProgressHandler previous;
+      do {
+        previous = current;
+        FileSystemBase.ProgressHandler combined = previous + value;
+        current = Interlocked.CompareExchange(ref progressHandler, combined, previous);
+      }
+      while (current != previous);
+    }
+
+    public void RemoveProgress(FileSystemBase.ProgressHandler value) {
+      FileSystemBase.ProgressHandler current = progressHandler;
+      FileSystemBase.ProgressHandler previous;
+      do {
+        previous = current;
+        FileSystemBase.ProgressHandler combined = previous - value;
+        current = Interlocked.CompareExchange(ref progressHandler, combined, previous);
+      }
+      while (current != previous);
+    }
+
     public override event FileSystemBase.CompletedHandler FileFound {
-      add {
-        FileSystemBase.CompletedHandler current = completedHandler;
-        FileSystemBase.CompletedHandler previous;
-        do {
-          previous = current;
-          FileSystemBase.CompletedHandler combined = previous + value;
-          current = Interlocked.CompareExchange(ref completedHandler, combined, previous);
-        }
-        while (current != previous);
-      }
-      remove {
-        FileSystemBase.CompletedHandler current = completedHandler;
-        FileSystemBase.CompletedHandler previous;
-        do {
-          previous = current;
-          FileSystemBase.CompletedHandler combined = previous - value;
-          current = Interlocked.CompareExchange(ref completedHandler, combined, previous);
-        }
-        while (current != previous);
-      }
+      add { AddCompleted(value); }
+      remove { RemoveCompleted(value); }
     }
 
     public override event FileSystemBase.ProgressHandler Progress {
-      add {
-        FileSystemBase.ProgressHandler current = progressHandler;
-        FileSystemBase.ProgressHandler previous;
-        do {
-          previous = current;
-          FileSystemBase.ProgressHandler combined = previous + value;
-          current = Interlocked.CompareExchange(ref progressHandler, combined, previous);
-        }
-        while (current != previous);
-      }
-      remove {
-        FileSystemBase.ProgressHandler current = progressHandler;
-        FileSystemBase.ProgressHandler previous;
-        do {
-          previous = current;
-          FileSystemBase.ProgressHandler combined = previous - value;
-          current = Interlocked.CompareExchange(ref progressHandler, combined, previous);
-        }
-        while (current != previous);
-      }
+      add { AddProgress(value); }
+      remove { RemoveProgress(value); }
     }
 
     /// <summary>

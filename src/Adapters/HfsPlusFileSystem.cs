@@ -22,60 +22,68 @@ namespace Adapters
 
 		private FileSystemBase.ProgressHandler progressHandler;
 
+		public void AddMessageHandler(FileSystemBase.CompletedHandler handler)
+		{
+			FileSystemBase.CompletedHandler current = this.messageHandler;
+			FileSystemBase.CompletedHandler previous;
+			do
+			{
+				previous = current;
+				FileSystemBase.CompletedHandler combined = (FileSystemBase.CompletedHandler)Delegate.Combine(previous, handler);
+				current = Interlocked.CompareExchange<FileSystemBase.CompletedHandler>(ref this.messageHandler, combined, previous);
+			}
+			while (!object.ReferenceEquals(current, previous));
+		}
+
+		public void RemoveMessageHandler(FileSystemBase.CompletedHandler handler)
+		{
+			FileSystemBase.CompletedHandler current = this.messageHandler;
+			FileSystemBase.CompletedHandler previous;
+			do
+			{
+				previous = current;
+				FileSystemBase.CompletedHandler combined = (FileSystemBase.CompletedHandler)Delegate.Remove(previous, handler);
+				current = Interlocked.CompareExchange<FileSystemBase.CompletedHandler>(ref this.messageHandler, combined, previous);
+			}
+			while (!object.ReferenceEquals(current, previous));
+		}
+
+		public void AddProgressHandler(FileSystemBase.ProgressHandler handler)
+		{
+			FileSystemBase.ProgressHandler current = this.progressHandler;
+			FileSystemBase.ProgressHandler previous;
+			do
+			{
+				previous = current;
+				FileSystemBase.ProgressHandler combined = (FileSystemBase.ProgressHandler)Delegate.Combine(previous, handler);
+				current = Interlocked.CompareExchange<FileSystemBase.ProgressHandler>(ref this.progressHandler, combined, previous);
+			}
+			while (!object.ReferenceEquals(current, previous));
+		}
+
+		public void RemoveProgressHandler(FileSystemBase.ProgressHandler handler)
+		{
+			FileSystemBase.ProgressHandler current = this.progressHandler;
+			FileSystemBase.ProgressHandler previous;
+			do
+			{
+				previous = current;
+				FileSystemBase.ProgressHandler combined = (FileSystemBase.ProgressHandler)Delegate.Remove(previous, handler);
+				current = Interlocked.CompareExchange<FileSystemBase.ProgressHandler>(ref this.progressHandler, combined, previous);
+			}
+			while (!object.ReferenceEquals(current, previous));
+		}
+
 		public override event FileSystemBase.CompletedHandler FileFound
 		{
-			add
-			{
-				FileSystemBase.CompletedHandler current = this.messageHandler;
-				FileSystemBase.CompletedHandler previous;
-				do
-				{
-					previous = current;
-					FileSystemBase.CompletedHandler combined = (FileSystemBase.CompletedHandler)Delegate.Combine(previous, value);
-					current = Interlocked.CompareExchange<FileSystemBase.CompletedHandler>(ref this.messageHandler, combined, previous);
-				}
-				while (!object.ReferenceEquals(current, previous));
-			}
-			remove
-			{
-				FileSystemBase.CompletedHandler current = this.messageHandler;
-				FileSystemBase.CompletedHandler previous;
-				do
-				{
-					previous = current;
-					FileSystemBase.CompletedHandler combined = (FileSystemBase.CompletedHandler)Delegate.Remove(previous, value);
-					current = Interlocked.CompareExchange<FileSystemBase.CompletedHandler>(ref this.messageHandler, combined, previous);
-				}
-				while (!object.ReferenceEquals(current, previous));
-			}
+			add { AddMessageHandler(value); }
+			remove { RemoveMessageHandler(value); }
 		}
 
 		public override event FileSystemBase.ProgressHandler Progress
 		{
-			add
-			{
-				FileSystemBase.ProgressHandler current = this.progressHandler;
-				FileSystemBase.ProgressHandler previous;
-				do
-				{
-					previous = current;
-					FileSystemBase.ProgressHandler combined = (FileSystemBase.ProgressHandler)Delegate.Combine(previous, value);
-					current = Interlocked.CompareExchange<FileSystemBase.ProgressHandler>(ref this.progressHandler, combined, previous);
-				}
-				while (!object.ReferenceEquals(current, previous));
-			}
-			remove
-			{
-				FileSystemBase.ProgressHandler current = this.progressHandler;
-				FileSystemBase.ProgressHandler previous;
-				do
-				{
-					previous = current;
-					FileSystemBase.ProgressHandler combined = (FileSystemBase.ProgressHandler)Delegate.Remove(previous, value);
-					current = Interlocked.CompareExchange<FileSystemBase.ProgressHandler>(ref this.progressHandler, combined, previous);
-				}
-				while (!object.ReferenceEquals(current, previous));
-			}
+			add { AddProgressHandler(value); }
+			remove { RemoveProgressHandler(value); }
 		}
 
 		public HfsPlusFileSystem(DiskStream stream, long offset) : base(stream, offset)

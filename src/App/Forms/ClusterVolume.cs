@@ -32,60 +32,68 @@ namespace App.Forms
 
         private ProgressHandler progress;
 
+        public void AddCompleted(CompletedHandler handler)
+        {
+            CompletedHandler current = this.completed;
+            CompletedHandler previous;
+            do
+            {
+                previous = current;
+                CompletedHandler combined = (CompletedHandler)Delegate.Combine(previous, handler);
+                current = Interlocked.CompareExchange<CompletedHandler>(ref this.completed, combined, previous);
+            }
+            while (current != previous);
+        }
+
+        public void RemoveCompleted(CompletedHandler handler)
+        {
+            CompletedHandler current = this.completed;
+            CompletedHandler previous;
+            do
+            {
+                previous = current;
+                CompletedHandler reduced = (CompletedHandler)Delegate.Remove(previous, handler);
+                current = Interlocked.CompareExchange<CompletedHandler>(ref this.completed, reduced, previous);
+            }
+            while (current != previous);
+        }
+
+        public void AddProgress(ProgressHandler handler)
+        {
+            ProgressHandler current = this.progress;
+            ProgressHandler previous;
+            do
+            {
+                previous = current;
+                ProgressHandler combined = (ProgressHandler)Delegate.Combine(previous, handler);
+                current = Interlocked.CompareExchange<ProgressHandler>(ref this.progress, combined, previous);
+            }
+            while (current != previous);
+        }
+
+        public void RemoveProgress(ProgressHandler handler)
+        {
+            ProgressHandler current = this.progress;
+            ProgressHandler previous;
+            do
+            {
+                previous = current;
+                ProgressHandler reduced = (ProgressHandler)Delegate.Remove(previous, handler);
+                current = Interlocked.CompareExchange<ProgressHandler>(ref this.progress, reduced, previous);
+            }
+            while (current != previous);
+        }
+
         public override event CompletedHandler FileFound
         {
-            add
-            {
-                CompletedHandler current = this.completed;
-                CompletedHandler previous;
-                do
-                {
-                    previous = current;
-                    CompletedHandler combined = (CompletedHandler)Delegate.Combine(previous, value);
-                    current = Interlocked.CompareExchange<CompletedHandler>(ref this.completed, combined, previous);
-                }
-                while (current != previous);
-            }
-            remove
-            {
-                CompletedHandler current = this.completed;
-                CompletedHandler previous;
-                do
-                {
-                    previous = current;
-                    CompletedHandler reduced = (CompletedHandler)Delegate.Remove(previous, value);
-                    current = Interlocked.CompareExchange<CompletedHandler>(ref this.completed, reduced, previous);
-                }
-                while (current != previous);
-            }
+            add { AddCompleted(value); }
+            remove { RemoveCompleted(value); }
         }
 
         public override event ProgressHandler Progress
         {
-            add
-            {
-                ProgressHandler current = this.progress;
-                ProgressHandler previous;
-                do
-                {
-                    previous = current;
-                    ProgressHandler combined = (ProgressHandler)Delegate.Combine(previous, value);
-                    current = Interlocked.CompareExchange<ProgressHandler>(ref this.progress, combined, previous);
-                }
-                while (current != previous);
-            }
-            remove
-            {
-                ProgressHandler current = this.progress;
-                ProgressHandler previous;
-                do
-                {
-                    previous = current;
-                    ProgressHandler reduced = (ProgressHandler)Delegate.Remove(previous, value);
-                    current = Interlocked.CompareExchange<ProgressHandler>(ref this.progress, reduced, previous);
-                }
-                while (current != previous);
-            }
+            add { AddProgress(value); }
+            remove { RemoveProgress(value); }
         }
 
         private List<Record> rootNodes;

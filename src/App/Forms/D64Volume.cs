@@ -14,60 +14,68 @@ namespace App.Forms
         private CompletedHandler itemsHandler;
         private ProgressHandler progressHandler;
 
+        public void AddItemsHandler(CompletedHandler value)
+        {
+            CompletedHandler previous;
+            var current = itemsHandler;
+            do
+            {
+                previous = current;
+                var combined = (CompletedHandler)Delegate.Combine(previous, value);
+                current = System.Threading.Interlocked.CompareExchange(ref itemsHandler, combined, previous);
+            }
+            while (current != previous);
+        }
+
+        public void RemoveItemsHandler(CompletedHandler value)
+        {
+            CompletedHandler previous;
+            var current = itemsHandler;
+            do
+            {
+                previous = current;
+                var remaining = (CompletedHandler)Delegate.Remove(previous, value);
+                current = System.Threading.Interlocked.CompareExchange(ref itemsHandler, remaining, previous);
+            }
+            while (current != previous);
+        }
+
+        public void AddProgressHandler(ProgressHandler value)
+        {
+            ProgressHandler previous;
+            var current = progressHandler;
+            do
+            {
+                previous = current;
+                var combined = (ProgressHandler)Delegate.Combine(previous, value);
+                current = System.Threading.Interlocked.CompareExchange(ref progressHandler, combined, previous);
+            }
+            while (current != previous);
+        }
+
+        public void RemoveProgressHandler(ProgressHandler value)
+        {
+            ProgressHandler previous;
+            var current = progressHandler;
+            do
+            {
+                previous = current;
+                var remaining = (ProgressHandler)Delegate.Remove(previous, value);
+                current = System.Threading.Interlocked.CompareExchange(ref progressHandler, remaining, previous);
+            }
+            while (current != previous);
+        }
+
         public override event CompletedHandler FileFound
         {
-            add
-            {
-                CompletedHandler previous;
-                var current = itemsHandler;
-                do
-                {
-                    previous = current;
-                    var combined = (CompletedHandler)Delegate.Combine(previous, value);
-                    current = System.Threading.Interlocked.CompareExchange(ref itemsHandler, combined, previous);
-                }
-                while (current != previous);
-            }
-            remove
-            {
-                CompletedHandler previous;
-                var current = itemsHandler;
-                do
-                {
-                    previous = current;
-                    var remaining = (CompletedHandler)Delegate.Remove(previous, value);
-                    current = System.Threading.Interlocked.CompareExchange(ref itemsHandler, remaining, previous);
-                }
-                while (current != previous);
-            }
+            add { AddItemsHandler(value); }
+            remove { RemoveItemsHandler(value); }
         }
 
         public override event ProgressHandler Progress
         {
-            add
-            {
-                ProgressHandler previous;
-                var current = progressHandler;
-                do
-                {
-                    previous = current;
-                    var combined = (ProgressHandler)Delegate.Combine(previous, value);
-                    current = System.Threading.Interlocked.CompareExchange(ref progressHandler, combined, previous);
-                }
-                while (current != previous);
-            }
-            remove
-            {
-                ProgressHandler previous;
-                var current = progressHandler;
-                do
-                {
-                    previous = current;
-                    var remaining = (ProgressHandler)Delegate.Remove(previous, value);
-                    current = System.Threading.Interlocked.CompareExchange(ref progressHandler, remaining, previous);
-                }
-                while (current != previous);
-            }
+            add { AddProgressHandler(value); }
+            remove { RemoveProgressHandler(value); }
         }
 
         private List<Record> entries = new List<Record>();

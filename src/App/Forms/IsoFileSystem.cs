@@ -17,9 +17,7 @@ namespace App.Forms
     private IsoFileSystem.VolumeDescriptor descriptor;
     private readonly bool hasUdf;
 
-    public override event FileSystemBase.CompletedHandler FileFound
-    {
-    add
+    public void AddCompletedHandler(FileSystemBase.CompletedHandler handler)
     {
       // Lock-free subscribe: the compare-exchange is retried until no other thread has swapped the
       // delegate in between, so no handler is lost.
@@ -28,53 +26,61 @@ namespace App.Forms
       do
       {
         previous = current;
-        FileSystemBase.CompletedHandler combined = (FileSystemBase.CompletedHandler) Delegate.Combine(previous, value);
+        FileSystemBase.CompletedHandler combined = (FileSystemBase.CompletedHandler) Delegate.Combine(previous, handler);
         current = Interlocked.CompareExchange(ref this.completedHandler, combined, previous);
       }
       while (current != previous);
     }
 
-    remove
+    public void RemoveCompletedHandler(FileSystemBase.CompletedHandler handler)
     {
       FileSystemBase.CompletedHandler current = this.completedHandler;
       FileSystemBase.CompletedHandler previous;
       do
       {
         previous = current;
-        FileSystemBase.CompletedHandler remaining = (FileSystemBase.CompletedHandler) Delegate.Remove(previous, value);
+        FileSystemBase.CompletedHandler remaining = (FileSystemBase.CompletedHandler) Delegate.Remove(previous, handler);
         current = Interlocked.CompareExchange(ref this.completedHandler, remaining, previous);
       }
       while (current != previous);
     }
-    }
 
-    public override event FileSystemBase.ProgressHandler Progress
-    {
-    add
+    public void AddProgressHandler(FileSystemBase.ProgressHandler handler)
     {
       FileSystemBase.ProgressHandler current = this.progressHandler;
       FileSystemBase.ProgressHandler previous;
       do
       {
         previous = current;
-        FileSystemBase.ProgressHandler combined = (FileSystemBase.ProgressHandler) Delegate.Combine(previous, value);
+        FileSystemBase.ProgressHandler combined = (FileSystemBase.ProgressHandler) Delegate.Combine(previous, handler);
         current = Interlocked.CompareExchange(ref this.progressHandler, combined, previous);
       }
       while (current != previous);
     }
 
-    remove
+    public void RemoveProgressHandler(FileSystemBase.ProgressHandler handler)
     {
       FileSystemBase.ProgressHandler current = this.progressHandler;
       FileSystemBase.ProgressHandler previous;
       do
       {
         previous = current;
-        FileSystemBase.ProgressHandler remaining = (FileSystemBase.ProgressHandler) Delegate.Remove(previous, value);
+        FileSystemBase.ProgressHandler remaining = (FileSystemBase.ProgressHandler) Delegate.Remove(previous, handler);
         current = Interlocked.CompareExchange(ref this.progressHandler, remaining, previous);
       }
       while (current != previous);
     }
+
+    public override event FileSystemBase.CompletedHandler FileFound
+    {
+      add { AddCompletedHandler(value); }
+      remove { RemoveCompletedHandler(value); }
+    }
+
+    public override event FileSystemBase.ProgressHandler Progress
+    {
+      add { AddProgressHandler(value); }
+      remove { RemoveProgressHandler(value); }
     }
 
     public bool HasUdf()

@@ -21,45 +21,55 @@ namespace Recovery.Volumes {
         private FileSystemBase.CompletedHandler completed;
         private FileSystemBase.ProgressHandler progress;
 
-        public override event FileSystemBase.CompletedHandler FileFound {
-            add {
-                FileSystemBase.CompletedHandler current = this.completed;
-                FileSystemBase.CompletedHandler previous;
-                do {
-                    previous = current;
-                    FileSystemBase.CompletedHandler combined = (FileSystemBase.CompletedHandler)System.Delegate.Combine(previous, value);
-                    current = System.Threading.Interlocked.CompareExchange(ref this.completed, combined, previous);
-                } while (current != previous);
-            }
-            remove {
-                FileSystemBase.CompletedHandler current = this.completed;
-                FileSystemBase.CompletedHandler previous;
-                do {
-                    previous = current;
-                    FileSystemBase.CompletedHandler remaining = (FileSystemBase.CompletedHandler)System.Delegate.Remove(previous, value);
-                    current = System.Threading.Interlocked.CompareExchange(ref this.completed, remaining, previous);
-                } while (current != previous);
-            }
+        [System.Runtime.CompilerServices.SpecialName]
+        public void AddCompleted(FileSystemBase.CompletedHandler handler) {
+            FileSystemBase.CompletedHandler current = this.completed;
+            FileSystemBase.CompletedHandler previous;
+            do {
+                previous = current;
+                FileSystemBase.CompletedHandler combined = (FileSystemBase.CompletedHandler)System.Delegate.Combine(previous, handler);
+                current = System.Threading.Interlocked.CompareExchange(ref this.completed, combined, previous);
+            } while (current != previous);
         }
+        [System.Runtime.CompilerServices.SpecialName]
+        public void RemoveCompleted(FileSystemBase.CompletedHandler handler) {
+            FileSystemBase.CompletedHandler current = this.completed;
+            FileSystemBase.CompletedHandler previous;
+            do {
+                previous = current;
+                FileSystemBase.CompletedHandler remaining = (FileSystemBase.CompletedHandler)System.Delegate.Remove(previous, handler);
+                current = System.Threading.Interlocked.CompareExchange(ref this.completed, remaining, previous);
+            } while (current != previous);
+        }
+        [System.Runtime.CompilerServices.SpecialName]
+        public void AddProgress(FileSystemBase.ProgressHandler handler) {
+            FileSystemBase.ProgressHandler current = this.progress;
+            FileSystemBase.ProgressHandler previous;
+            do {
+                previous = current;
+                FileSystemBase.ProgressHandler combined = (FileSystemBase.ProgressHandler)System.Delegate.Combine(previous, handler);
+                current = System.Threading.Interlocked.CompareExchange(ref this.progress, combined, previous);
+            } while (current != previous);
+        }
+        [System.Runtime.CompilerServices.SpecialName]
+        public void RemoveProgress(FileSystemBase.ProgressHandler handler) {
+            FileSystemBase.ProgressHandler current = this.progress;
+            FileSystemBase.ProgressHandler previous;
+            do {
+                previous = current;
+                FileSystemBase.ProgressHandler remaining = (FileSystemBase.ProgressHandler)System.Delegate.Remove(previous, handler);
+                current = System.Threading.Interlocked.CompareExchange(ref this.progress, remaining, previous);
+            } while (current != previous);
+        }
+
+        public override event FileSystemBase.CompletedHandler FileFound {
+            add { AddCompleted(value); }
+            remove { RemoveCompleted(value); }
+        }
+
         public override event FileSystemBase.ProgressHandler Progress {
-            add {
-                FileSystemBase.ProgressHandler current = this.progress;
-                FileSystemBase.ProgressHandler previous;
-                do {
-                    previous = current;
-                    FileSystemBase.ProgressHandler combined = (FileSystemBase.ProgressHandler)System.Delegate.Combine(previous, value);
-                    current = System.Threading.Interlocked.CompareExchange(ref this.progress, combined, previous);
-                } while (current != previous);
-            }
-            remove {
-                FileSystemBase.ProgressHandler current = this.progress;
-                FileSystemBase.ProgressHandler previous;
-                do {
-                    previous = current;
-                    FileSystemBase.ProgressHandler remaining = (FileSystemBase.ProgressHandler)System.Delegate.Remove(previous, value);
-                    current = System.Threading.Interlocked.CompareExchange(ref this.progress, remaining, previous);
-                } while (current != previous);
-            }
+            add { AddProgress(value); }
+            remove { RemoveProgress(value); }
         }
 
         public RecordVolume(DiskStream disk, long offset, int sectorSize = 1024, Archive.VolumeLayout strategy = Archive.VolumeLayout.Embedded, Utilities.ByteOrder byteOrder = Utilities.ByteOrder.LittleEndian)
