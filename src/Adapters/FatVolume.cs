@@ -209,7 +209,7 @@ namespace Adapters
 			{
 				throw new Exception(StringTable.xm());
 			}
-			this.clusterCount = (this.totalSectors - this.reservedSectors - this.hiddenSectors - this.fatCount * this.sectorsPerFat) / this.sectorsPerCluster;
+			this.clusterCount = (this.totalSectors - this.reservedSectors - this.fatCount * this.sectorsPerFat) / this.sectorsPerCluster;
 			if (this.clusterCount < 0L)
 			{
 				throw new Exception(StringTable.xm());
@@ -668,7 +668,6 @@ namespace Adapters
 						bool wrapped = false;
 						while (true)
 						{
-							long next = this.GetOffset(num2);
 							num2 += 1L;
 							if (num2 >= this.clusterCount)
 							{
@@ -679,7 +678,7 @@ namespace Adapters
 								}
 								wrapped = true;
 							}
-							else
+							long next = this.GetOffset(num2);
 							{
 								if (num2 == start)
 								{
