@@ -34,8 +34,8 @@ namespace Adapters
 		public RecordBase(long offset, byte[] data, int start)
 		{
 			BaseOffset = offset;
-			// The header is read from index 0 of the buffer, not from start.
-			int num = 0;
+			// The header is read from start within the buffer.
+			int num = start;
 			ObjectId = Utilities.ToLittleEndian64(BitConverter.ToUInt64(data, num));
 			checked { num += 8; }
 			ParentId2 = Utilities.ToLittleEndian64(BitConverter.ToUInt64(data, num));
