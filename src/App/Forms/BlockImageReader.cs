@@ -220,7 +220,7 @@ namespace App.Forms
       }
       SetLength(diskSize);
       SetSectorCount(diskSize / sectorSize);
-      blockCount = diskSize / blockSize;
+      blockCount = diskSize / blockSize + (diskSize % blockSize != 0 ? 1 : 0);
       sectorsPerBlock = blockSize / sectorSize;
       blockBuffer = new byte[sectorsPerBlock * sectorSize];
       chunkRatio = (int)(ChunkRatioFactor * sectorSize / blockSize);
