@@ -50,7 +50,7 @@ namespace App.Forms
 				throw new ApplicationException(StringTable.FD());
 
 			this.SetSectorCount(this.Length() / this.SectorSize()); 
-			this.clusterCount = this.Length() / this.clusterSize;
+			this.clusterCount = (this.Length() + this.clusterSize - 1) / this.clusterSize;
 			this.sectorsPerCluster = this.clusterSize / this.SectorSize();
 			this.clusterBuffer = new byte[this.clusterSize];
 			this.l1Table = new ulong[dvatableSize];
