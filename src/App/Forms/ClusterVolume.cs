@@ -104,7 +104,7 @@ namespace App.Forms
         private long GetClusterOffset(long cluster)
         {
             long remainder = cluster % this.clustersPerBand;
-            long band = cluster / (this.clustersPerBand * 2L);
+            long band = cluster / this.clustersPerBand;
             long bandStart;
             this.bandOffsets.TryGetValue(band, out bandStart);
             return this.Offset() + (remainder + bandStart) * (long)((ulong)this.Index());
