@@ -345,7 +345,7 @@ namespace App.Forms
                         fs.ReadBlock(block, track, sector);
                         track = block[0];
                         sector = block[1];
-                        var count = (track == 0) ? sector : (block.Length - 2);
+                        var count = (track == 0) ? Math.Max(sector - 1, 0) : (block.Length - 2);
                         if (count > block.Length - 2)
                         {
                             count = block.Length - 2;
