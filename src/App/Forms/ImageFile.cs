@@ -117,8 +117,8 @@ namespace App.Forms
 		void LoadBlock(long block)
 		{
 			int entry = blockMap[block];
-			// An entry of -1 marks a block with no stored data, which reads back as zeros.
-			if (entry == -1)
+			// An entry of -1 or -2 marks a block with no stored data, which reads back as zeros.
+			if (entry == -1 || entry == -2)
 			{
 				Array.Clear(blockBuffer, 0, blockBuffer.Length);
 				return;
