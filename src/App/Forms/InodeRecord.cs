@@ -29,6 +29,12 @@ namespace App.Forms
 		/// </summary>
 		private const int MaxExtentTreeDepth = 5;
 
+		/// <summary>
+		/// Logical block number of the next block-map entry being parsed.
+		/// </summary>
+		[ThreadStatic]
+		private static long nextMapBlock;
+
 		public InodeRecord(long size, byte[] data, int offset, Ext4Volume volume)
 		{
 			Size = size;
@@ -73,11 +79,11 @@ namespace App.Forms
 				Extents = new List<Extent2>();
 				ParseExtents(Extents, data, i, volume);
 			}
-			else if ((inodeFlags & 0x10000000) != 0 && CompressedSize < 60)
+			else if ((inodeFlags & 0x10000000) != 0)
 			{
-				InlineData = new byte[CompressedSize];
-				Array.Copy(data, i, InlineData, 0, CompressedSize);
-				i += (int)CompressedSize;
+				InlineData = new byte[Math.Min(CompressedSize, 60)];
+				Array.Copy(data, i, InlineData, 0, InlineData.Length);
+				i += InlineData.Length;
 			}
 			else if ((Mode & 0xA000) == 0XA000 && CompressedSize < 60)
 			{
@@ -99,7 +105,7 @@ namespace App.Forms
 			fileAcl = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, i));
 			i += 4;
 
-			CompressedSize = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, i)) + CompressedSize;
+			CompressedSize = ((long)Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, i)) << 32) + CompressedSize;
 			i += 4;
 
 			i += 4;
@@ -194,23 +200,26 @@ namespace App.Forms
 				return;
 			}
 
-			Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, i));
-			i += 4;
-
-			long tnext = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, i));
-			i += 4;
-			tnext |= (long)Utilities.ToLittleEndian16(BitConverter.ToUInt16(data, i)) << 32;
-			i += 2;
-			i += 2;
-
 			byte[] e = new byte[volume.superBlock.ChunkSize];
-			volume.ReadBlockInto(tnext, e, 0);
-			ushort childDepth = Utilities.ToLittleEndian16(BitConverter.ToUInt16(e, 6));
-			if (childDepth >= depth)
+			for (int i1 = 0; i1 < usedCount; i1++)
 			{
-				return;
+				Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, i));
+				i += 4;
+
+				long tnext = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, i));
+				i += 4;
+				tnext |= (long)Utilities.ToLittleEndian16(BitConverter.ToUInt16(data, i)) << 32;
+				i += 2;
+				i += 2;
+
+				volume.ReadBlockInto(tnext, e, 0);
+				ushort childDepth = Utilities.ToLittleEndian16(BitConverter.ToUInt16(e, 6));
+				if (childDepth >= depth)
+				{
+					return;
+				}
+				ParseExtents(L, e, 0, volume);
 			}
-			ParseExtents(L, e, 0, volume);
 		}
 
 		private static void ParseExtents(List<Extent2> L, int level2, byte[] data, int offset, Ext4Volume volume)
@@ -220,25 +229,24 @@ namespace App.Forms
 			if (level2 == 0)
 			{
 				bool all = true;
+				nextMapBlock = 0;
 				for (int i1 = 0; i1 < 12; i1++)
 				{
 					vaddr = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, i));
 					i += 4;
+					long logical = nextMapBlock++;
 					if (vaddr == 0)
 					{
-						all = false;
-						break;
+						continue;
 					}
 
-					if (L.Count > 0 && L[L.Count - 1].StartBlock + L[L.Count - 1].Length == vaddr)
+					if (L.Count > 0 && L[L.Count - 1].StartBlock + L[L.Count - 1].Length == vaddr && L[L.Count - 1].PhysicalOffset + L[L.Count - 1].Length == logical)
 					{
 						L[L.Count - 1].Length += 1;
 					}
 					else
 					{
-						long start = L.Count == 0
-							? 0
-							: L[L.Count - 1].PhysicalOffset + L[L.Count - 1].Length;
+						long start = logical;
 						Extent2 ze = new Extent2();
 						L.Add(ze);
 						ze.PhysicalOffset = start;
@@ -289,21 +297,20 @@ namespace App.Forms
 				{
 					vaddr = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, i));
 					i += 4;
+					long logical = nextMapBlock++;
 
 					if (vaddr == 0)
 					{
-						break;
+						continue;
 					}
 
-					if (L.Count > 0 && L[L.Count - 1].StartBlock + L[L.Count - 1].Length == vaddr)
+					if (L.Count > 0 && L[L.Count - 1].StartBlock + L[L.Count - 1].Length == vaddr && L[L.Count - 1].PhysicalOffset + L[L.Count - 1].Length == logical)
 					{
 						L[L.Count - 1].Length += 1;
 					}
 					else
 					{
-						long start = L.Count == 0
-							? 0
-							: L[L.Count - 1].PhysicalOffset + L[L.Count - 1].Length;
+						long start = logical;
 						Extent2 ze = new Extent2();
 						L.Add(ze);
 						ze.PhysicalOffset = start;
@@ -315,6 +322,11 @@ namespace App.Forms
 			else
 			{
 				long length = volume.superBlock.ChunkSize / 4;
+				long span = 1;
+				for (int k = 1; k < level2; k++)
+				{
+					span *= length;
+				}
 
 				byte[] e = new byte[volume.superBlock.ChunkSize];
 				for (int j = 0; j < length; j++)
@@ -324,7 +336,8 @@ namespace App.Forms
 
 					if (vaddr == 0)
 					{
-						break;
+						nextMapBlock += span;
+						continue;
 					}
 					volume.ReadBlockInto(vaddr, e, 0);
 					ParseExtents(L, level2 - 1, e, 0, volume);
