@@ -79,7 +79,7 @@ namespace App.Forms
                 }
                 // The total size in bytes is read from the header.
                 length = Utilities.ToLittleEndian32(BitConverter.ToUInt32(SharedBuffer, 48));
-                uint descriptionLength = Utilities.ToLittleEndian32(BitConverter.ToUInt32(SharedBuffer, 60));
+                uint descriptionLength = Utilities.ToLittleEndian32(BitConverter.ToUInt32(SharedBuffer, 60)) * 2u;
                 // The description offset is relative to the start of the file. Subtracting the 88
                 // bytes already read gives the skip; an offset below 88 wraps around and fails the
                 // next check.
