@@ -94,6 +94,7 @@ namespace App.Forms
 			if (this.loadedBlock != vm)
 			{
 				this.loadedBlock = vm;
+				Array.Clear(this.blockBuffer, 0, this.blockBuffer.Length);
                 foreach (VolumePart i in this.volumes)
                 {
                     if (vm >= i.LastBlock() && vm <= i.LoadedBlockCount())
@@ -310,7 +311,7 @@ namespace App.Forms
 							pi += 4; this.SetFirstBlock((int)Utilities.ToLittleEndian32(BitConverter.ToUInt32(this.atomBuffer, pi)));
 							pi += 4; this.SetHeaderRead(true);
 							if (this.Capacity() < 0) throw new ApplicationException(StringTable.FD());
-							offsetTable = new uint[this.Capacity()];
+							if (offsetTable == null) offsetTable = new uint[this.Capacity()];
 
 						}
 						else if (atomType.Equals(StringTable.jL()) && this.HeaderRead() == false)
