@@ -24,6 +24,12 @@ namespace App.Forms
         /// 8. Type 0 has size 0.
         /// </summary>
         private int[] typeSizes = new int[] { 0, 1, 1, 2, 4, 8, 1, 1, 2, 4, 8, 4, 8 };
+        /// <summary>
+        /// Directory offsets already parsed below the current top-level directory. One set per
+        /// thread, as the registered instance is shared by the preview and thumbnail threads.
+        /// </summary>
+        [ThreadStatic]
+        private static HashSet<uint> visitedIfds;
 
         /// <summary>
         /// Registration order matters. Detect and Carve pick definitions by index into this list.
@@ -191,7 +197,10 @@ namespace App.Forms
                         stream.Seek((long)thumbnailOffset, SeekOrigin.Begin);
                         Utilities.CopyBytes(stream, thumbnail, thumbnailLength);
                         thumbnail.Seek(0L, SeekOrigin.Begin);
-                        image = new Bitmap(thumbnail);
+                        using (Bitmap decoded = new Bitmap(thumbnail))
+                        {
+                            image = new Bitmap(decoded);
+                        }
                     }
                 }
             }
@@ -210,7 +219,10 @@ namespace App.Forms
                 if (stream.Length < 0x2faf080L)
                 {
                     stream.Seek(0L, SeekOrigin.Begin);
-                    image = new Bitmap(stream);
+                    using (Bitmap decoded = new Bitmap(stream))
+                    {
+                        image = new Bitmap(decoded);
+                    }
                 }
             }
             catch
@@ -403,6 +415,14 @@ namespace App.Forms
             // Recursion depth is capped at 8. Sub-IFD and maker-note offsets come from the disk
             // and may point back at an enclosing directory. The cap bounds such cycles.
             if (depth > 8)
+            {
+                return 0;
+            }
+            if ((depth == 0) || (visitedIfds == null))
+            {
+                visitedIfds = new HashSet<uint>();
+            }
+            if (!visitedIfds.Add(offset))
             {
                 return 0;
             }
