@@ -15,7 +15,7 @@ namespace App.Forms {
         }
 
         public override bool Accepts(Record node) {
-            return (((VolumeEntry) node).LoadRecord().Mode & 16384) != 0;
+            return (((VolumeEntry) node).LoadRecord().Mode & 61440) == 16384;
         }
 
         public static bool IsSymbolicLink(FileRecord record) {
