@@ -28,10 +28,10 @@ namespace App.Records {
       }
       blocks = new CatalogRecord[descriptor.recordCount];
       for (int i = 0; i < descriptor.recordCount; i++) {
-        int recordOffset = Utilities.ToBigEndian16(BitConverter.ToUInt16(buffer, nodeSize - (i + 1) * 2));
+        int recordOffset = Utilities.ToBigEndian16(BitConverter.ToUInt16(buffer, start + nodeSize - (i + 1) * 2));
         // Offsets pointing inside the descriptor or past the node leave that slot null.
         if (recordOffset >= 14 && recordOffset < nodeSize) {
-          blocks[i] = new CatalogRecord(fileSystem, index, buffer, recordOffset, descriptor.kind == DirectoryBase.EntryKind.None);
+          blocks[i] = new CatalogRecord(fileSystem, index, buffer, start + recordOffset, descriptor.kind == DirectoryBase.EntryKind.None);
         }
       }
     }
