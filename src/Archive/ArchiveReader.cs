@@ -181,7 +181,9 @@ namespace Archive
 			}
 			stream.Read(buffer, 0, (global::System.Int32)imageLength);
 
-			image = new global::System.Drawing.Bitmap(new global::System.IO.MemoryStream(buffer));
+			global::System.Byte[] imageBytes = new global::System.Byte[imageLength];
+			global::System.Array.Copy(buffer, imageBytes, (global::System.Int32)imageLength);
+			image = new global::System.Drawing.Bitmap(new global::System.IO.MemoryStream(imageBytes));
 			return image;
 		}
 
