@@ -85,8 +85,14 @@ namespace Archive
                 source.Read(buffer, 0, (int)compressedLength);
                 Marshal.Copy(buffer, 0, inputBuffer, (int)compressedLength);
                 uint decompressedLength = 0U;
+                var expectedLength = Math.Min((long)chunkSize, imageLength - totalWritten);
 
-                if (!Decompress(decompressorHandle, inputBuffer, compressedLength, outputBuffer, (uint)chunkSize, ref decompressedLength))
+                if (compressedLength == expectedLength)
+                {
+                    Marshal.Copy(buffer, 0, outputBuffer, (int)compressedLength);
+                    decompressedLength = compressedLength;
+                }
+                else if (!Decompress(decompressorHandle, inputBuffer, compressedLength, outputBuffer, (uint)chunkSize, ref decompressedLength))
                 {
                     if (chunkIndex != chunkCount - 1)
                     {
