@@ -537,6 +537,8 @@ namespace Archive
                         {
                             byte by;
 
+                            int rowPos = 0;
+
                             int j = 0;
                             do
                             {
@@ -544,10 +546,18 @@ namespace Archive
 
                                 for (int i2 = 7; i2 >= 0; i2--)
                                 {
-                                    j++;
+                                    j += 4;
 
                                     if (j >= totalBytes)
                                         break;
+
+                                    rowPos++;
+
+                                    if (rowPos >= width)
+                                    {
+                                        rowPos = 0;
+                                        break;
+                                    }
                                 }
                             } while (j < totalBytes);
                         }
