@@ -104,7 +104,7 @@ namespace Archive
                             row[x++] = (byte)((value >> 4) & 0xF);
                             row[x] = (byte)(value & 0xF);
                         }
-                        if (width % 2 == 1)
+                        if (((width + 1) / 2) % 2 == 1)
                             input.ReadNext();
 
                         if (mapType > 0 && mapLength == 48)
