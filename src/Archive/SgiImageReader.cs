@@ -217,7 +217,7 @@ namespace Archive
                             }
                         }
                     }
-                    else if (channels == 3)
+                    else if (channels == 3 || channels == 4)
                     {
                         // get image in rgba
                         for (int scanLine = height - 1; scanLine >= 0; scanLine--)
