@@ -113,7 +113,7 @@ namespace Archive
 				: DefaultChunkSize;
 			offset += 4;
 
-			this.fragmentSize = (UInt32)(1 << (int)Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, offset)));
+			this.fragmentSize = (UInt32)(1 << (int)Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, offset)) + 10);
 			offset += 4;
 
 			this.ClusterSize = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, offset));
