@@ -232,7 +232,7 @@ namespace Core
                                     if (ibits[i] > max)
                                         max = ibits[i];
 
-                                int scaleFactor = max == 0 ? 1 : 65536 / max;
+                                int scaleFactor = max == 0 ? 1 : 65535 / max;
 
                                 int olPos = 0;
                                 for (int y = 0; y < imageHeight; y++)
