@@ -131,8 +131,8 @@ namespace Core
         }
 
         /// <summary>
-        /// This is one static buffer for every carver and thread; WriteRange and WriteFragments
-        /// hold the disk lock while using it, but the parsers do not take any lock.
+        /// This is one static buffer for every carver and thread; the parsers do not take any
+        /// lock while using it.
         /// </summary>
         protected static byte[] SharedBuffer = new byte[BufferSize];
 
@@ -141,6 +141,8 @@ namespace Core
             lock (disk)
             {
                 disk.Seek(record.Id);
+
+                var buffer = new byte[BufferSize];
 
                 var remaining = length;
 
@@ -163,8 +165,8 @@ namespace Core
                         chunk = BufferSize;
                     }
 
-                    disk.Read(SharedBuffer, 0, chunk);
-                    output.Write(SharedBuffer, 0, chunk);
+                    disk.Read(buffer, 0, chunk);
+                    output.Write(buffer, 0, chunk);
 
                     remaining -= chunk;
                 }
@@ -177,13 +179,14 @@ namespace Core
         {
             lock (disk)
             {
+                var buffer = new byte[file.ClusterSize];
                 for (var i = 0; i < file.Fragments.Count; i++)
                 {
                     // Each fragment is one whole cluster, so the output is always a whole number
                     // of clusters long.
                     disk.Seek(file.Fragments[i].Cluster * file.ClusterSize);
-                    disk.Read(SharedBuffer, 0, file.ClusterSize);
-                    output.Write(SharedBuffer, 0, file.ClusterSize);
+                    disk.Read(buffer, 0, file.ClusterSize);
+                    output.Write(buffer, 0, file.ClusterSize);
                 }
             }
             output.Flush();
