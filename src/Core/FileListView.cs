@@ -335,7 +335,7 @@ namespace Core
         // Open the item.
         ExpandItem(visibleItems[listView.SelectedIndices[0]]);
       }
-      else if (e.KeyCode == Keys.Space)
+      else if (CheckBoxes && e.KeyCode == Keys.Space)
       {
         if (listView.SelectedIndices.Count == 0)
         {
@@ -431,7 +431,11 @@ namespace Core
       // Select the image to draw.
       Image
         image;
-      if (kind == ItemKind.Drive)
+      if (listView.SmallImageList == null)
+      {
+        image = null;
+      }
+      else if (kind == ItemKind.Drive)
       {
         image = listView.SmallImageList.Images[StringTable.CachedText359()];
       }
@@ -466,7 +470,10 @@ namespace Core
         x += iconWidth;
       }
 
-      e.Graphics.DrawImageUnscaled(image, new Point(x + e.Bounds.X + item.Sequence * IndentWidth, e.Bounds.Y));
+      if (image != null)
+      {
+        e.Graphics.DrawImageUnscaled(image, new Point(x + e.Bounds.X + item.Sequence * IndentWidth, e.Bounds.Y));
+      }
 
       // Draw the text.
       Rectangle
@@ -523,7 +530,7 @@ namespace Core
         item = (Record)hit.Item.Tag;
       int
         left = item.Sequence * IndentWidth;
-      if (e.Location.X > left)
+      if (CheckBoxes && e.Location.X > left)
       {
         if (e.Location.X < left + 20)
         {
