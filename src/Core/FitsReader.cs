@@ -33,7 +33,7 @@ namespace Core
 			{
 				for (int l = 0; l < maxHeaders; l++)
 				{
-					stream.Read(buffer, 0, RecordSize);
+					if (stream.Read(buffer, 0, RecordSize) < RecordSize) return img;
 					pos += RecordSize;
 					val = System.Text.Encoding.ASCII.GetString(buffer, 0, RecordSize);
 					// Anything after "/" on a card is a comment; a slash at index 0 is not cut.
