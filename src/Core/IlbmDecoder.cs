@@ -203,7 +203,7 @@ namespace Core
       try
       {
         int rowLength = ((nWidth + 15) / 16) * 2; // row length must have an absolute byte boundary of 2
-        int arraySize = rowLength * nBitCount;
+        int arraySize = isPbm ? ((nWidth + 1) / 2) * 2 : rowLength * nBitCount;
         byte[] rowArray = new byte[arraySize];
         uint[] uiArray = new uint[nWidth]; // buffer for an entire row pixel block
 
@@ -245,7 +245,7 @@ namespace Core
 
           int r = 0, g = 0, b = 0;
 
-          if (nBitCount == 24)
+          if (nBitCount == 24 || nBitCount == 32)
           {
             // 24 bit images don't have a color map. We convert to Format32bppArgb in our output.
             for (int i = 0; i < nWidth; ++i)
@@ -338,15 +338,16 @@ namespace Core
                 }
                 else
                 {
-                  r = palette2[forced2 * 3];
-                  g = palette2[forced2 * 3 + 1];
-                  b = palette2[forced2 * 3 + 2];
+                  int nColor = (isHalfBrite && forced2 >= 32) ? forced2 - 32 : forced2;
+                  r = palette2[nColor * 3];
+                  g = palette2[nColor * 3 + 1];
+                  b = palette2[nColor * 3 + 2];
 
                   bits[(h * nWidth + i) * 4] = (byte)b;
                   bits[(h * nWidth + i) * 4 + 1] = (byte)g;
                   bits[(h * nWidth + i) * 4 + 2] = (byte)r;
                   bits[(h * nWidth + i) * 4 + 3] = 255;	// alpha
-                  if (isHalfBrite)
+                  if (isHalfBrite && forced2 >= 32)
                   {
                     bits[(h * nWidth + i) * 4] = (byte)(bits[(h * nWidth + i) * 4] >> 1);
                     bits[(h * nWidth + i) * 4 + 1] = (byte)(bits[(h * nWidth + i) * 4 + 1] >> 1);
