@@ -124,7 +124,7 @@ namespace Core {
         public static string TranslateFormat(string key, object value) {
             try {
                 var result=Translate(key+App.Resources.StringTable.CachedText172()+value.ToString());
-                if(result==null)
+                if(result==null || result==key+App.Resources.StringTable.CachedText172()+value.ToString())
                     return value.ToString();
                 else if(result==App.Resources.StringTable.CachedText15())
                     return value.ToString();
