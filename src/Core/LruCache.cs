@@ -20,8 +20,8 @@ namespace Core {
         }
         
         /// <summary>
-        /// Get and Put lock on the instance. Clear and Remove take no lock, so they are not
-        /// serialised against Get and Put.
+        /// Get and Put lock on the instance. Clear and Remove also lock on the instance, so they
+        /// are serialised against Get and Put.
         /// </summary>
         [MethodImpl(MethodImplOptions.Synchronized)]
         public TValue Get(TKey key) {
@@ -58,11 +58,13 @@ namespace Core {
             map.Add(key, added);
         }
         
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void Clear() {
             order.Clear();
             map.Clear();
         }
         
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void Remove(TKey key) {
             LinkedListNode<LruEntry<TKey, TValue>> node;
             if (map.TryGetValue(key, out node)) {
