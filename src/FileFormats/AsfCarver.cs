@@ -408,7 +408,11 @@ namespace FileFormats
                                     using (System.IO.MemoryStream ms = new System.IO.MemoryStream())
                                     {
                                         ms.Write(Carver.SharedBuffer, i3 + 1, valueRead - i3 - 1);
-                                        thumbnail = new Bitmap(ms);
+                                        ms.Position = 0;
+                                        using (Bitmap decoded = new Bitmap(ms))
+                                        {
+                                            thumbnail = new Bitmap(decoded);
+                                        }
                                     }
                                 }
                                 catch (Exception ex)
