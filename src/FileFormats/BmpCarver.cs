@@ -33,7 +33,8 @@ namespace FileFormats
             thumbnail = null;
 
             // The whole stream is copied into memory for Bitmap, so its length must fit in an int.
-            using (MemoryStream ms = new MemoryStream((int)readFileObject.Length))
+            // The stream stays open for the bitmap's lifetime, as GDI+ reads from it later.
+            MemoryStream ms = new MemoryStream((int)readFileObject.Length);
             {
                 Utilities.CopyBytes(readFileObject, ms, (int)readFileObject.Length);
                 ms.Flush();
