@@ -173,9 +173,9 @@ namespace FileFormats
                         p_offset = bigEndian ? Utilities.ToBigEndian64(BitConverter.ToUInt64(SharedBuffer, 8)) : Utilities.ToLittleEndian64(BitConverter.ToUInt64(SharedBuffer, 8));
                         p_filesz = bigEndian ? Utilities.ToBigEndian64(BitConverter.ToUInt64(SharedBuffer, 32)) : Utilities.ToLittleEndian64(BitConverter.ToUInt64(SharedBuffer, 32));
                     }
-                    // Only a segment beginning past the current extent moves the end, to that
+                    // Only a segment ending past the current extent moves the end, to that
                     // segment's end.
-                    if ((Int64)p_offset > endFile)
+                    if ((Int64)(p_offset + p_filesz) > endFile)
                         endFile = (Int64)(p_offset + p_filesz);
                 }
             }
