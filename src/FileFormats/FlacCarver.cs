@@ -238,9 +238,13 @@ namespace FileFormats
                                         // to Bitmap as encoded image data; a failure is only
                                         // logged.
                                         mstream.Write(SharedBuffer, buffOffset, bodylength - buffOffset);
+                                        mstream.Position = 0;
                                         try
                                         {
-                                            thumbnail = new Bitmap(mstream);
+                                            using (Bitmap decoded = new Bitmap(mstream))
+                                            {
+                                                thumbnail = new Bitmap(decoded);
+                                            }
                                         }
                                         catch (Exception ex)
                                         {
@@ -284,17 +288,21 @@ namespace FileFormats
             while (true)
             {
                 //read some more bytes
-                ws.Read(SharedBuffer, 0, intBuffSize);
+                int bytesRead = ws.Read(SharedBuffer, 0, intBuffSize);
+                if (bytesRead <= 0)
+                {
+                    return;
+                }
                 //find the start of the frame
-                int localPos = Utilities.IndexOfBytes(SharedBuffer, mp4ASignature, 0, SharedBuffer.Length);
+                int localPos = Utilities.IndexOfBytes(SharedBuffer, mp4ASignature, 0, bytesRead);
                 if (localPos == -1)
                 {
-                    localPos = Utilities.IndexOfBytes(SharedBuffer, mp4BSignature, 0, SharedBuffer.Length);
+                    localPos = Utilities.IndexOfBytes(SharedBuffer, mp4BSignature, 0, bytesRead);
                     if (localPos == -1)
                     {
                         // If no frame sync is found in a full buffer, that whole buffer is counted
                         // and the scan stops.
-                        totalread += intBuffSize;
+                        totalread += bytesRead;
                         return;
                     }
                 }
@@ -302,10 +310,10 @@ namespace FileFormats
                 totalread += localPos;
                 // This rewinds the stream to the sync position so the frame header can be read
                 // from there.
-                ws.Seek(-(intBuffSize - localPos), SeekOrigin.Current);
+                ws.Seek(-(bytesRead - localPos), SeekOrigin.Current);
 
                 //find the next stream signature
-                localPos = Utilities.IndexOfBytes(SharedBuffer, headerValue, 0, SharedBuffer.Length);
+                localPos = Utilities.IndexOfBytes(SharedBuffer, headerValue, 0, bytesRead);
                 if (localPos >= 0)
                 {
                     totalread += localPos;
