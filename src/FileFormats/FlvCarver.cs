@@ -76,7 +76,12 @@ namespace FileFormats
             while (true)
             {
                 //4 byte prev tag size, 1 byte tag type, 3 byte data length
-                ws.Read(SharedBuffer, 0, 15);
+                int bytesRead = ws.Read(SharedBuffer, 0, 15);
+                if (bytesRead <= 0)
+                {
+                    break;
+                }
+                Array.Clear(SharedBuffer, bytesRead, 15 - bytesRead);
                 int bufferOffset = 0;
 
                 uint prevTagSize = Utilities.ToBigEndian32(BitConverter.ToUInt32(SharedBuffer, 0));
