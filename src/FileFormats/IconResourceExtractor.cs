@@ -100,6 +100,10 @@ namespace FileFormats
 		[return: MarshalAs(UnmanagedType.Bool)]
 		private static extern bool DeleteObject(IntPtr hObject);
 
+		[DllImport("user32.dll")]
+		[return: MarshalAs(UnmanagedType.Bool)]
+		private static extern bool DestroyIcon(IntPtr hIcon);
+
 		/// <summary>
 		/// Thumbnail-only path: the whole stream is taken as the file, and the computed length and
 		/// name go into locals that are thrown away.
@@ -284,7 +288,7 @@ namespace FileFormats
 								if (hIcon == IntPtr.Zero) continue; //ignore broken images
 								img = Icon.FromHandle(hIcon).ToBitmap();
 								// The handle is freed once ToBitmap has made its own copy.
-								DeleteObject(hIcon);
+								DestroyIcon(hIcon);
 								// The icon with the most bits per pixel wins; among equal depths
 								// the wider one wins.
 								if (thumb == null)
