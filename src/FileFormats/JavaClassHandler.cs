@@ -132,6 +132,13 @@ namespace FileFormats
                             fileLength += 2;
                             break;
                         }
+                    case 15:
+                        {
+                            source.Seek(3, SeekOrigin.Current);
+                            fileLength += 3;
+                            break;
+                        }
+                    case 16:
                     case 8:
                         {
                             source.Seek(2, SeekOrigin.Current);
@@ -144,6 +151,8 @@ namespace FileFormats
                     case 10:
                     case 11:
                     case 12:
+                    case 17:
+                    case 18:
                         {
                             source.Seek(4, SeekOrigin.Current);
                             fileLength += 4;
