@@ -71,6 +71,11 @@ namespace FileFormats
             }
 
             EbmlVint smz_info = GetFieldSize(SharedBuffer, indexRet + 4);
+            if (smz_info.Value == (1L << (7 * smz_info.Length)) - 1)
+            {
+                // A Segment of unknown size (all data bits set) leaves the length at zero.
+                return;
+            }
             // Extent is the ID offset plus 4 ID bytes, the size field and the declared payload
             // size.
             record.ParentId = indexRet + 4 + smz_info.Length + smz_info.Value;
