@@ -129,7 +129,7 @@ namespace FileFormats
 
                     disk.Seek(offset + sectorOffset);
                     disk.Read(difat, difatPos, 4 * (int)(i < difatSectorCount ? 128u : (fatSectorCount - 109) % 127));
-                    difatPos += (1 << sectorShift) / 4 - 1;
+                    difatPos += 4 * ((1 << sectorShift) / 4 - 1);
                     nextSector = Utilities.ToLittleEndian32(BitConverter.ToUInt32(difat, 4 * (109 + i * ((1 << sectorShift) / 4 - 1) + 127)));
                 }
             }
