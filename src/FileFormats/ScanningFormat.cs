@@ -81,8 +81,8 @@ namespace FileFormats
 				int position;
 				if (i == 0)
 				{
-					record.Index = Utilities.ToLittleEndian16(BitConverter.ToUInt16(Carver.SharedBuffer, 13));
-					record.Length = Utilities.ToLittleEndian16(BitConverter.ToUInt16(Carver.SharedBuffer, 15));
+					record.Index = Utilities.ToLittleEndian16(BitConverter.ToUInt16(Carver.SharedBuffer, half + 13));
+					record.Length = Utilities.ToLittleEndian16(BitConverter.ToUInt16(Carver.SharedBuffer, half + 15));
 				}
 				// The search starts just before the boundary between the halves, so a pattern
 				// split across two reads is still found. The patterns are tried in a fixed order,
