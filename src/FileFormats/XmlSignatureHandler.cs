@@ -266,6 +266,9 @@ namespace FileFormats
 		                pos = ext.SignatureOffset;
 		                // A fixed-offset signature must fit inside fileSig; the bytes checked run
 		                // from SignatureOffset up to SignatureOffset plus the signature length.
+		                if (pos > fileSig.Length - ext.SignatureBytes.Length)
+		                    matched = false;
+		                else
 		                for (int v = 0; v < ext.SignatureBytes.Length; v++)
 		                {
 		                    if (fileSig[pos++] != ext.SignatureBytes[v])
