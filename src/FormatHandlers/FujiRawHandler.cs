@@ -55,7 +55,8 @@ namespace FormatHandlers
                 {
                     tms.Write(tbuf, 0, (Int32)pageSize);
                     tms.Seek(0, SeekOrigin.Begin);
-                    image = new System.Drawing.Bitmap(tms);
+                    using (System.Drawing.Bitmap tbmp = new System.Drawing.Bitmap(tms))
+                        image = new System.Drawing.Bitmap(tbmp);
                 }
                 
             }
