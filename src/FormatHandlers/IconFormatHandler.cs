@@ -114,6 +114,9 @@ namespace FormatHandlers
       foreach (Size s in unique)
         fullWidth += s.Width;
 
+      if (unique.Count == 0)
+        return;
+
       img = new Bitmap(fullWidth + unique.Count - 1, maxH, PixelFormat.Format32bppArgb);
 
       // now try to load the icons
