@@ -89,7 +89,10 @@ namespace FormatHandlers
 					if (headerOffset == 0)
 					{
 						bwOut.Seek(0, SeekOrigin.Begin);
-						bitmapImage = new Bitmap(bwOut);
+						using (Bitmap source = new Bitmap(bwOut))
+						{
+							bitmapImage = new Bitmap(source);
+						}
 					}
 					else
 					{
@@ -100,7 +103,10 @@ namespace FormatHandlers
 							bwOut.Read(data, 0, (int)bwOut.Length - headerOffset);
 							m.Write(data, 0, data.Length);
 							m.Seek(0, SeekOrigin.Begin);
-							bitmapImage = new Bitmap(m);
+							using (Bitmap source = new Bitmap(m))
+							{
+								bitmapImage = new Bitmap(source);
+							}
 						}
 					}
 				}
@@ -374,7 +380,10 @@ namespace FormatHandlers
 										{
 											thumbnailStream.Write(SharedBuffer, 6 + offset, length);
 											thumbnailStream.Seek(0, SeekOrigin.Begin);
-											bitmapImage = new Bitmap(thumbnailStream);
+											using (Bitmap source = new Bitmap(thumbnailStream))
+											{
+												bitmapImage = new Bitmap(source);
+											}
 										}
 									}
 								}
