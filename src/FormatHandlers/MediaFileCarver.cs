@@ -251,7 +251,8 @@ namespace FormatHandlers
                                     memoryStream.Seek(0L, SeekOrigin.Begin);
                                     // Any failure to decode is swallowed, so bytes that are not an
                                     // image simply leave the current image in place.
-                                    image = new Bitmap(memoryStream);
+                                    using (Bitmap decoded = new Bitmap(memoryStream))
+                                        image = new Bitmap(decoded);
                                 }
                             }
                             catch
@@ -277,7 +278,8 @@ namespace FormatHandlers
                                         stream.Seek(offsets.SecondaryOffset, SeekOrigin.Begin);
                                         Utilities.CopyBytes(stream, memoryStream, (int)copyLength);
                                         memoryStream.Seek(0L, SeekOrigin.Begin);
-                                        image = new Bitmap(memoryStream);
+                                        using (Bitmap decoded = new Bitmap(memoryStream))
+                                            image = new Bitmap(decoded);
                                     }
                                 }
                                 catch
