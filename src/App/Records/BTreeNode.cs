@@ -30,10 +30,10 @@ namespace App.Records
 			base.blocks = new BTreeRecord[this.descriptor.recordCount];
 			for (int i = 0; i < this.descriptor.recordCount; i++)
 			{
-				int recordOffset = Utilities.ToBigEndian16(BitConverter.ToUInt16(data, length - (i + 1) * 2));
+				int recordOffset = Utilities.ToBigEndian16(BitConverter.ToUInt16(data, offset + length - (i + 1) * 2));
 				if (recordOffset >= 14)
 				{
-					this.blocks[i] = new BTreeRecord(fileSystem, nodeIndex, data, recordOffset, this.descriptor.kind == DirectoryBase.EntryKind.None);
+					this.blocks[i] = new BTreeRecord(fileSystem, nodeIndex, data, offset + recordOffset, this.descriptor.kind == DirectoryBase.EntryKind.None);
 				}
 			}
 		}
