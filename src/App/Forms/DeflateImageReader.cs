@@ -100,7 +100,7 @@ namespace App.Forms
       blockBuffer = new byte[blockSize];
 
       // Compute number of blocks.
-      blockCount = Length() / blockSize;
+      blockCount = (Length() + blockSize - 1) / blockSize;
 
       // Skip unused fields.
       position += 8;
