@@ -172,6 +172,22 @@ namespace Tests
         }
 
         [Fact]
+        public void WriteFragmentsWritesClustersLargerThanTheBuffer()
+        {
+            const int cluster = 2 * Carver.BufferSize;
+            byte[] clusters = Enumerable.Range(0, 2 * cluster).Select(i => (byte)(i / 4099)).ToArray();
+            using (RawImage image = new RawImage(new byte[cluster - Offset], clusters))
+            {
+                FragmentedFile file = new FragmentedFile(null, cluster) { ClusterSize = cluster };
+                file.Fragments.Add(new Fragment { Cluster = 2 });
+                file.Fragments.Add(new Fragment { Cluster = 1 });
+                MemoryStream output = new MemoryStream();
+                Carver.WriteFragments(image.Disk, file, output);
+                Assert.Equal(clusters.Skip(cluster).Concat(clusters.Take(cluster)), output.ToArray());
+            }
+        }
+
+        [Fact]
         public void TiffThumbnailIsReadThroughTheDiskSliceThatHoldsTheFile()
         {
             using (RawImage image = new RawImage(Picture("Tiff")))
@@ -224,6 +240,17 @@ namespace Tests
         public void PictureHeaderThatOnlyLooksRightIsNotClaimed(byte[] header)
         {
             Assert.Null(Detect(header.Concat(new byte[Sector]).ToArray(), Pictures));
+        }
+
+        [Fact]
+        public void RawPbmEndsAfterItsRowsEachPaddedToAByte()
+        {
+            // Ten pixels take two bytes a row; the header is kept on one line.
+            byte[] pbm = Bytes("P4 10 2\n", new byte[] { 0xFF, 0xC0, 0x81, 0x40 });
+            long length = 0;
+            int width = 0, height = 0;
+            Archive.NetpbmDecoder.ReadHeader(new MemoryStream(Bytes(pbm, Junk)), ref length, ref width, ref height);
+            Assert.Equal(pbm.Length, length);
         }
 
         // Archives
@@ -323,6 +350,29 @@ namespace Tests
             }
         }
 
+        [Fact]
+        public void FlvThatRunsToTheEndOfTheStreamEndsThere()
+        {
+            byte[] flv = Bytes("FLV", 1, 5, BigEndian(9), BigEndian(0), FlvTag(18, 20), BigEndian(31), FlvTag(9, 40), BigEndian(51));
+            long length = 0;
+            new FileFormats.FlvCarver().ScanTags(new MemoryStream(flv), ref length, null);
+            Assert.Equal(flv.Length, length);
+        }
+
+        [Fact]
+        public void MatroskaSegmentOfUnknownSizeIsNotMeasuredPastTheDisk()
+        {
+            // A live recording writes the Segment size as "unknown": every data bit set.
+            byte[] webm = Bytes(0x1A, 0x45, 0xDF, 0xA3, 0x87, 0x42, 0x82, 0x84, "webm", 0x18, 0x53, 0x80, 0x67, 1, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, Junk);
+            using (RawImage image = new RawImage(webm))
+            {
+                Carver carver = new FileFormats.MatroskaFile();
+                RecordSnapshot record = new RecordSnapshot(carver.Formats()[0], Offset);
+                carver.Carve(image.Disk, record);
+                Assert.InRange(record.ParentId, 0L, image.Disk.Length() - Offset);
+            }
+        }
+
         [Theory]
         [InlineData(new byte[] { 0x46, 0x4C, 0x56, 1, 0x10, 0, 0, 0, 9 })]
         [InlineData(new byte[] { 0x4D, 0x54, 0x68, 0x64, 0, 0, 0, 7, 0, 0, 0, 1 })]
@@ -330,6 +380,36 @@ namespace Tests
         public void MediaHeaderThatOnlyLooksRightIsNotClaimed(byte[] header)
         {
             Assert.Null(Detect(header.Concat(new byte[Sector]).ToArray(), Media));
+        }
+
+        // Programs
+
+        [Fact]
+        public void ElfWithoutSectionTableEndsWhereItsLastSegmentEnds()
+        {
+            // 64-bit header, one program header at 64: a PT_LOAD of the whole 1000-byte file from offset 0.
+            byte[] elf = Bytes(0x7F, "ELF", 2, 1, 1, new byte[9], 2, 0, 0x3E, 0, BitConverter.GetBytes(1), BitConverter.GetBytes(0x400078L), BitConverter.GetBytes(64L), BitConverter.GetBytes(0L),
+                BitConverter.GetBytes(0), 64, 0, 56, 0, 1, 0, 64, 0, 0, 0, 0, 0,
+                BitConverter.GetBytes(1), BitConverter.GetBytes(5), BitConverter.GetBytes(0L), BitConverter.GetBytes(0x400000L), BitConverter.GetBytes(0x400000L), BitConverter.GetBytes(1000L), BitConverter.GetBytes(1000L), BitConverter.GetBytes(0x1000L), new byte[880]);
+            using (RawImage image = new RawImage(elf, Junk))
+            {
+                Assert.Equal(elf.Length, image.Carve(new Carver[] { new FileFormats.ElfBinary() }).ParentId);
+            }
+        }
+
+        [Fact]
+        public void JavaClassWithMethodHandleConstantsIsMeasuredWholeAndNamed()
+        {
+            // Pool: Utf8 "Demo", Class #1, MethodHandle, MethodType, InvokeDynamic; then flags,
+            // this_class #2, super_class 0 and empty interface, field, method and attribute lists.
+            byte[] javaClass = Bytes(0xCA, 0xFE, 0xBA, 0xBE, 0, 0, 0, 52, 0, 6, 1, 0, 4, "Demo", 7, 0, 1,
+                15, 6, 0, 2, 16, 0, 1, 18, 0, 0, 0, 2, 0, 0x21, 0, 2, 0, 0, new byte[8]);
+            using (RawImage image = new RawImage(javaClass, Junk))
+            {
+                RecordSnapshot record = image.Carve(new Carver[] { new FileFormats.JavaClassHandler() });
+                Assert.Equal(javaClass.Length, record.ParentId);
+                Assert.Equal("Demo", record.Name);
+            }
         }
 
         // Documents

@@ -223,6 +223,73 @@ namespace Tests
             Assert.Equal(expected, read);
         }
 
+        [Fact]
+        public void Qcow2WhoseSizeEndsInsideAClusterReadsToItsEnd()
+        {
+            byte[] data = Bytes(17 * 4096, 9);
+            byte[] container = Qcow2(data, false);
+            BigEndian(container, 24, 16 * 4096 + 512, 8);
+            Assert.Equal(data.Take(16 * 4096 + 512), ReadAll(WriteFile("partial.qcow2", container), 16 * 4096 + 512));
+        }
+
+        [Fact]
+        public void VdiZeroBlockReadsAsZeros()
+        {
+            // Header, block map {0, -2 (zero block)} at 512, one 64 KiB block stored at 1024.
+            byte[] data = Bytes(65536, 10);
+            byte[] file = new byte[1024 + data.Length];
+            System.Text.Encoding.ASCII.GetBytes(StringTable.CachedText2343() + StringTable.CachedText2344()).CopyTo(file, 0);
+            int[] fields = { 340, 512, 344, 1024, 360, 512, 368, 2 * 65536, 376, 65536, 384, 2, 516, -2 };
+            for (int i = 0; i < fields.Length; i += 2)
+                BitConverter.GetBytes(fields[i + 1]).CopyTo(file, fields[i]);
+            data.CopyTo(file, 1024);
+            Assert.Equal(data.Concat(new byte[65536]), ReadAll(WriteFile("zero.vdi", file), 2 * 65536));
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void MultiVolumeImageReadsEachVolumesBlockAndAMissingOneAsZeros(bool secondVolume)
+        {
+            // Two blocks of 64 KiB; each volume holds one: a header atom, a data atom and its map.
+            byte[] first = Bytes(65536, 11), second = Bytes(65536, 12);
+            string path = WriteFile("multi.img", Volume(first));
+            if (secondVolume)
+                WriteFile(Path.GetFileNameWithoutExtension(path) + StringTable.WX() + 2.ToString(StringTable.CachedText166()), Volume(second));
+            Assert.Equal(first.Concat(secondVolume ? second : new byte[65536]), ReadAll(path, 2 * 65536));
+        }
+
+        private static byte[] ReadAll(string path, int length)
+        {
+            Core.DiskStream disk = Core.DiskStream.Create(path, 512, false);
+            byte[] read = new byte[length];
+            disk.Seek(0);
+            disk.Read(read, 0, read.Length);
+            disk.Close();
+            return read;
+        }
+
+        private static byte[] Volume(byte[] block)
+        {
+            byte[] header = new byte[16], map = new byte[32];
+            BitConverter.GetBytes(2).CopyTo(header, 4);
+            BitConverter.GetBytes(128).CopyTo(header, 8);
+            BitConverter.GetBytes(512).CopyTo(header, 12);
+            BitConverter.GetBytes(1).CopyTo(map, 0);
+            BitConverter.GetBytes(76).CopyTo(map, 24);
+            return new byte[] { 0, 0, 0, 0, 0, 0, 0, 0, 1, 1, 0, 0, 0 }.Concat(Atom(StringTable.Ln(), header))
+                .Concat(Atom(StringTable.Lp(), block)).Concat(Atom(StringTable.LL(), map)).ToArray();
+        }
+
+        private static byte[] Atom(string type, byte[] payload)
+        {
+            byte[] atom = new byte[76 + payload.Length];
+            System.Text.Encoding.ASCII.GetBytes(type).CopyTo(atom, 0);
+            BitConverter.GetBytes((long)atom.Length).CopyTo(atom, 24);
+            payload.CopyTo(atom, 76);
+            return atom;
+        }
+
         [Theory]
         [InlineData(true)]
         [InlineData(false)]

@@ -206,6 +206,58 @@ namespace Tests
             Assert.Single(Scan(disk));
         }
 
+        [Fact]
+        public void AFatPartitionCountsItsClustersWithoutTheSectorsBeforeIt()
+        {
+            // mkfs.fat writes the partition's start into the boot sector's hidden sectors field.
+            byte[] disk = Disk(1600, 800);
+            BitConverter.GetBytes(800u).CopyTo(disk, 800 * 512 + 28);
+            Entry(disk, 0, 0, 0x01, 800);
+
+            FileSystemBase volume = Scan(disk).Single();
+
+            Assert.Equal(Multi, Read(volume, Named(volume, "multi")));
+        }
+
+        [Fact]
+        public void ADeletedFatFileGoesOnInTheNextFreeCluster()
+        {
+            // gone.txt (deleted, cluster 6) as if it had gone on past docs and its note (clusters 7
+            // and 8) into cluster 9.
+            byte[] image = Image("fat12.img");
+            BitConverter.GetBytes(1024u + 26).CopyTo(image, 5 * 512 + 3 * 32 + 28);
+            Encoding.ASCII.GetBytes(Gone).CopyTo(image, 12 * 512 + 7 * 1024);
+            FileSystemBase volume = Scan(image).Single();
+
+            Assert.Equal(Gone, Read(volume, Named(volume, "_one")).Substring(1024));
+        }
+
+        [Fact]
+        public void AD64FileEndsAtTheLastByteItsLastBlockNames()
+        {
+            // A 35-track image: its directory at track 18 sector 1, one file of one block at track 1
+            // sector 0, whose second byte is the index of its last byte.
+            byte[] image = new byte[174848];
+            int directory = 358 * 256;
+            image[directory + 2] = 0x82;
+            image[directory + 3] = 1;
+            Encoding.ASCII.GetBytes("HELLO").CopyTo(image, directory + 5);
+            image[directory + 30] = 1;
+            image[1] = 6;
+            Encoding.ASCII.GetBytes("HELLO").CopyTo(image, 2);
+            D64Volume volume = new D64Volume(Open(image), 0);
+
+            Assert.Equal("HELLO", Read(volume, volume.ListFiles().Single()));
+        }
+
+        [Fact]
+        public void AnExt4FileOfSixtyInlineBytesIsReadFromItsInode()
+        {
+            FileSystemBase volume = Scan(Image("ext4.img")).Single();
+
+            Assert.Equal(Multi.Substring(0, 60), Read(volume, Named(volume, "sixty")));
+        }
+
         [Theory]
         [InlineData(0x06, 0xFFFFFF00)]
         [InlineData(0x05, 784)]
