@@ -487,7 +487,7 @@ namespace Adapters {
         {
             return file.Label;
         }
-        public override long GetFileSize(Record file)
+        public override long GetFileOffset(Record file)
         {
             EntryRecord filed = (EntryRecord)file;
             return ((long)(this.clusterHeapStart + (filed.Size - 2) * this.sectorsPerCluster * this.bytesPerSector));

@@ -488,7 +488,7 @@ namespace Adapters {
         }
 
         //Uses our extents tree on a per-file basis
-        public override long GetFileSize(Record node)
+        public override long GetFileOffset(Record node)
         {
             App.Records.FileEntry b = (App.Records.FileEntry)node;
             if (b.Inode.Extents != null && b.Inode.Extents.Count > 0) {

@@ -768,7 +768,7 @@ namespace Adapters
 			return h.Label;
 		}
 
-		public override long GetFileSize(Record h)
+		public override long GetFileOffset(Record h)
 		{
 			RecoveredFile file = (RecoveredFile)h;
 			return this.ClusterToOffset(file.fileSize);

@@ -263,7 +263,7 @@ namespace Adapters {
       output.Flush();
     }
 
-    public override long GetFileSize(Record record) {
+    public override long GetFileOffset(Record record) {
       if (!(record is FileEntry2)) {
         return 0L;
       }

@@ -278,7 +278,7 @@ namespace Adapters
 			output.Flush();
 		}
 
-		public override long GetFileSize(Record entry)
+		public override long GetFileOffset(Record entry)
 		{
 			if (!(entry is CatalogFile))
 			{

@@ -608,7 +608,7 @@ namespace Core
             return false;
         }
 
-        public virtual Int64 GetFileSize(Record record)
+        public virtual Int64 GetFileOffset(Record record)
         {
             return 0;
         }

@@ -38,7 +38,7 @@ namespace Core {
      string prefix=record.Sink.GetLabel();
      char separator=Path.DirectorySeparatorChar;
      target.Label=prefix+separator.ToString()+record.Label;
-     record.Id=record.Sink.GetFileSize(record);
+     record.Id=record.Sink.GetFileOffset(record);
      if(!record.Visible)record.State=global::Core.EntryState.Existing;
      pending.Add(record);
     }

@@ -449,7 +449,7 @@ namespace Core
                         vt += c.Modified.ToString() + StringTable.CachedText385();
                         vt += c.Accessed.ToString() + StringTable.CachedText385();
                         vt += c.Label + StringTable.CachedText385();
-                        vt += c.Sink.GetFileSize(c).ToString();
+                        vt += c.Sink.GetFileOffset(c).ToString();
                         cb.WriteLine(vt);
                     }
                     cb.Flush();

@@ -268,7 +268,7 @@ namespace FileFormats
 						Record record = entry as Record;
 						if (record != null)
 						{
-							long recordOffset = record.Sink.GetFileSize(record);
+							long recordOffset = record.Sink.GetFileOffset(record);
 							startPosition = recordOffset / diskStream.SectorSize();
 							recordStream = new MemoryStream();
 							// The read is capped at 65536 bytes when Accepts(record) is true and at

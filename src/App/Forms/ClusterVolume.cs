@@ -259,7 +259,7 @@ namespace App.Forms
             return ((VolumeNode)node).Label;
         }
 
-        public override long GetFileSize(Record node)
+        public override long GetFileOffset(Record node)
         {
             VolumeNode volumeNode = (VolumeNode)node;
             if (volumeNode.extentRecords != null && volumeNode.extentRecords.Count > 0)

@@ -84,7 +84,7 @@ namespace App.Forms
 			return StringTable.CachedText15();
 		}
 
-		public override long GetFileSize(Record _item)
+		public override long GetFileOffset(Record _item)
 		{
 			return 0;
 		}

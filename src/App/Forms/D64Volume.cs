@@ -185,7 +185,7 @@ namespace App.Forms
         {
             return item.Label;
         }
-        public override long GetFileSize(Record item)
+        public override long GetFileOffset(Record item)
         {
             var entry = (DirectoryEntry)item;
             return GetBlockOffset(entry.firstTrack, entry.firstSector);

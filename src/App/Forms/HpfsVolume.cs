@@ -112,7 +112,7 @@ namespace App.Forms
         {
             return StringTable.h();
         }
-        public override long GetFileSize(Record item)
+        public override long GetFileOffset(Record item)
         {
             return totalSize;
         }

@@ -229,7 +229,7 @@ namespace App.Forms
       {
         // Seek and copy stay under the disk lock so other readers cannot move the shared position
         // mid-copy. The flush happens after the lock is released.
-        this.Disk().Seek(this.GetFileSize(entry));
+        this.Disk().Seek(this.GetFileOffset(entry));
         this.Disk().CopyTo(output, length);
       }
       output.Flush();
@@ -240,7 +240,7 @@ namespace App.Forms
       return ((IsoFileSystem.DirectoryRecord) record).Label;
     }
 
-    public override long GetFileSize(Record record)
+    public override long GetFileOffset(Record record)
     {
       IsoFileSystem.DirectoryRecord entry = (IsoFileSystem.DirectoryRecord) record;
       // Extent locations count in sectors from the start of the volume, not from the start of the

@@ -240,7 +240,7 @@ namespace App.Forms
             return node.Label;
         }
 
-        public override long GetFileSize(Record node)
+        public override long GetFileOffset(Record node)
         {
             return ((LinearNode)node).offset * (long)((ulong)this.Index());
         }

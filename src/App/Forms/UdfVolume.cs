@@ -1005,7 +1005,7 @@ namespace App.Forms
             return ((FileEntry)file).Label;
         }
 
-        public override long GetFileSize(Record file)
+        public override long GetFileOffset(Record file)
         {
             FileEntry fileEntry = (FileEntry)file;
 

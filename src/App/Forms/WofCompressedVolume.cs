@@ -1191,7 +1191,7 @@ namespace App.Forms
             return Utilities.PathSeparator.ToString() + path;
         }
 
-        public override long GetFileSize(Record record)
+        public override long GetFileOffset(Record record)
         {
             DiskEntry entry = (DiskEntry)record;
 

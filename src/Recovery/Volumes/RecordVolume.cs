@@ -244,7 +244,7 @@ namespace Recovery.Volumes {
                 PageIndex.Serialize(entry.Index, sink);
         }
 
-        public override long GetFileSize(Record node) {
+        public override long GetFileOffset(Record node) {
 			IndexAdapter entry = (IndexAdapter) node;
 			if (entry.Index.PageNumbers.Count == 0)
 				return 0L;
