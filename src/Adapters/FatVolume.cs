@@ -229,7 +229,7 @@ namespace Adapters
 				num += 11;
 				this.fileSystemType = Encoding.ASCII.GetString(this.sectorBuffer, num, 8).Trim();
 				num += 8;
-				this.root.fileSize = 0L;
+				this.root.firstCluster = 0L;
 				this.root.ParentId = (long)this.rootEntryCount * 32L;
 				this.fatOffset = this.Offset() + (long)this.reservedSectors * (long)this.bytesPerSector;
 				long num4 = (long)this.fatCount * (long)this.sectorsPerFat * (long)this.bytesPerSector + this.fatOffset;
@@ -269,7 +269,7 @@ namespace Adapters
 					Utilities.WriteLog(StringTable.xN() + num7 + StringTable.xn() + (num7 - 6L));
 					base.Offset((num7 - 6L) * (long)this.bytesPerSector);
 				}
-				this.root.fileSize = (num5 & 268435455L);
+				this.root.firstCluster = (num5 & 268435455L);
 				this.root.ParentId = 0L;
 				this.fatOffset = this.Offset() + (long)this.reservedSectors * (long)this.bytesPerSector;
 				this.dataOffset = (long)this.fatCount * (long)this.sectorsPerFat * (long)this.bytesPerSector + this.fatOffset;
@@ -360,7 +360,7 @@ namespace Adapters
 		{
 			RecoveredFile file = (RecoveredFile)h;
 			i.Add3(StringTable.xv(), file.DisplayName);
-			i.Add4(StringTable.xW(), file.fileSize, true);
+			i.Add4(StringTable.xW(), file.firstCluster, true);
 			i.Add4(StringTable.fE(), (long)file.recoveryFlags, true);
 			i.Add3(StringTable.ff(), file.Created.ToString());
 			i.Add3(StringTable.fG(), file.Modified.ToString());
@@ -438,11 +438,11 @@ namespace Adapters
 			entry.Accessed = ZipEntryBase.DosToDateTime(accessDate, 0, 0);
 			if (this.fatBits < 32)
 			{
-				entry.fileSize = (long)clusterLow;
+				entry.firstCluster = (long)clusterLow;
 			}
 			else
 			{
-				entry.fileSize = (uint)((clusterHigh << 16 | clusterLow) & 268435455);
+				entry.firstCluster = (uint)((clusterHigh << 16 | clusterLow) & 268435455);
 			}
 			if (this.sectorBuffer[0] == 229)
 			{
@@ -455,7 +455,7 @@ namespace Adapters
 			{
 				throw new ApplicationException(StringTable.xX());
 			}
-			if ((entry.recoveryFlags & 8) != 0 && entry.fileSize == 0L && entry.ParentId == 0L)
+			if ((entry.recoveryFlags & 8) != 0 && entry.firstCluster == 0L && entry.ParentId == 0L)
 			{
 				entry.Name = (text + text2).Replace(StringTable.CachedText22(), StringTable.h()).Trim();
 				if (this.Label == null || this.Label.Equals(StringTable.h()))
@@ -523,7 +523,7 @@ namespace Adapters
 				{
 					try
 					{
-						if (h.fileSize == 0L)
+						if (h.firstCluster == 0L)
 						{
 							long num = this.Offset() + ((long)(this.fatCount * this.sectorsPerFat + this.reservedSectors) * (long)this.bytesPerSector);
 							this.Disk().Seek(num);
@@ -560,7 +560,7 @@ namespace Adapters
 						entry = array[k];
 						if (entry != null && entry.ExtendedInfo != EntryType.LongName && entry.ExtendedInfo != EntryType.Invalid)
 						{
-							if (entry.fileSize < 2L && entry.ExtendedInfo == EntryType.Directory)
+							if (entry.firstCluster < 2L && entry.ExtendedInfo == EntryType.Directory)
 							{
 								entry.ExtendedInfo = EntryType.File;
 							}
@@ -593,13 +593,13 @@ namespace Adapters
 										entry.Name = text;
 									}
 								}
-								if (this.fatBits == 32 && entry.Visible && (entry.fileSize & 268369920L) == 0L)
+								if (this.fatBits == 32 && entry.Visible && (entry.firstCluster & 268369920L) == 0L)
 								{
-									for (long num5 = entry.fileSize; num5 < this.clusterCount; num5 += 65536L)
+									for (long num5 = entry.firstCluster; num5 < this.clusterCount; num5 += 65536L)
 									{
 										if (this.GetOffset(num5) == 0L)
 										{
-											entry.fileSize = num5;
+											entry.firstCluster = num5;
 											h.Children.Add(entry);
 											break;
 										}
@@ -634,7 +634,7 @@ namespace Adapters
 			}
 			lock (this.Disk())
 			{
-				long num2 = file.fileSize;
+				long num2 = file.firstCluster;
 				if (num2 == 0L)
 				{
 					return;
@@ -771,7 +771,7 @@ namespace Adapters
 		public override long GetFileOffset(Record h)
 		{
 			RecoveredFile file = (RecoveredFile)h;
-			return this.ClusterToOffset(file.fileSize);
+			return this.ClusterToOffset(file.firstCluster);
 		}
 
 		private long ClusterToOffset(long h)
@@ -797,7 +797,7 @@ namespace Adapters
 
 		public override int IndexOf(Record h)
 		{
-			return (int)((RecoveredFile)h).fileSize;
+			return (int)((RecoveredFile)h).firstCluster;
 		}
 
 		public override bool IsDirectory(Record h)
@@ -850,7 +850,7 @@ namespace Adapters
 				{
 					this.AddMatchingFile(child);
 				}
-				if (child.ExtendedInfo == EntryType.Directory && child.fileSize != h.fileSize)
+				if (child.ExtendedInfo == EntryType.Directory && child.firstCluster != h.firstCluster)
 				{
 					bool flag = false;
 					try
@@ -895,7 +895,7 @@ namespace Adapters
 			file.Created = DateTime.Now;
 			file.Modified = file.Created;
 			file.Accessed = file.Created;
-			file.fileSize = h;
+			file.firstCluster = h;
 			file.Name = StringTable.xz();
 			file.DisplayName = file.Name;
 			file.ExtendedInfo = EntryType.File;
