@@ -74,7 +74,7 @@ namespace Example
                         // that far before the sector.
                         RecordSnapshot record = new RecordSnapshot(format, offset - format.Priority());
                         format.carver.Carve(disk, record);
-                        if (record.ParentId <= 0)
+                        if (record.FileSize <= 0)
                         {
                             Console.WriteLine("recognised: " + format.Name() + " at " + record.Id + ", but Carve measured no length");
                         }
@@ -83,12 +83,12 @@ namespace Example
                             string path = Path.Combine(output, record.Id + "-" + Utilities.SanitizeFileName(format.carver.GetFileName(disk, record)));
                             using (FileStream file = File.Create(path))
                             {
-                                Carver.WriteRange(disk, record, file, record.ParentId);
+                                Carver.WriteRange(disk, record, file, record.FileSize);
                             }
                             carved++;
-                            Console.WriteLine("carved: " + format.Name() + " at " + record.Id + ", " + record.ParentId + " bytes -> " + path);
+                            Console.WriteLine("carved: " + format.Name() + " at " + record.Id + ", " + record.FileSize + " bytes -> " + path);
                             Thumbnail(disk, record, path + ".png");
-                            next = Math.Max(next, record.Id + (record.ParentId + sectorSize - 1) / sectorSize * sectorSize);
+                            next = Math.Max(next, record.Id + (record.FileSize + sectorSize - 1) / sectorSize * sectorSize);
                         }
                     }
                 }
@@ -115,7 +115,7 @@ namespace Example
             MetadataSink metadata = new MetadataSink();
             // A bitmap may read its source stream for as long as it lives, so the stream stays
             // open until the thumbnail is saved.
-            using (SliceStream stream = new SliceStream(disk, record.Id, record.ParentId))
+            using (SliceStream stream = new SliceStream(disk, record.Id, record.FileSize))
             {
                 record.Owner.carver.Extract(stream, ref thumbnail, ref text, ref status, metadata, true);
                 Console.WriteLine("  status " + status + (thumbnail == null ? ", no thumbnail" : ", thumbnail " + thumbnail.Width + "x" + thumbnail.Height + " -> " + path)

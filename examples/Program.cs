@@ -89,7 +89,7 @@ namespace Example
                     string path = Path.Combine(output, number + "-" + Utilities.SanitizeFileName(first.Name));
                     using (FileStream file = File.Create(path))
                     {
-                        volume.Extract(first, file, (ulong)first.ParentId);
+                        volume.Extract(first, file, (ulong)first.FileSize);
                     }
                     Console.WriteLine("extracted: " + first.Name + " -> " + path);
                     PrintProperties("file property", sink => volume.WriteFileProperties(first, sink));
@@ -105,8 +105,8 @@ namespace Example
         {
             bool folder = volume.Accepts(record);
             Console.WriteLine(new string(' ', depth * 2) + (folder ? "[" + record.Name + "]" : record.Name)
-                + (folder ? "" : " " + record.ParentId + " bytes") + " " + record.Modified.ToString("yyyy-MM-dd HH:mm")
-                + (record.Visible ? " (deleted)" : "") + (folder || record.ParentId == 0 ? "" : " " + Carving.Identify(volume, record, DiskStream.DefaultSectorSize)));
+                + (folder ? "" : " " + record.FileSize + " bytes") + " " + record.Modified.ToString("yyyy-MM-dd HH:mm")
+                + (record.Visible ? " (deleted)" : "") + (folder || record.FileSize == 0 ? "" : " " + Carving.Identify(volume, record, DiskStream.DefaultSectorSize)));
             if (folder && depth < MaxDepth)
             {
                 volume.OnFileFound(record);
@@ -118,7 +118,7 @@ namespace Example
                     }
                 }
             }
-            else if (first == null && !folder && !record.Visible && record.ParentId > 0)
+            else if (first == null && !folder && !record.Visible && record.FileSize > 0)
             {
                 first = record;
             }

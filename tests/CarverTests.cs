@@ -151,7 +151,7 @@ namespace Tests
             {
                 RecordSnapshot record = image.Carve(Registered);
                 MemoryStream output = new MemoryStream();
-                Carver.WriteRange(image.Disk, record, output, record.ParentId);
+                Carver.WriteRange(image.Disk, record, output, record.FileSize);
                 Assert.Equal(png, output.ToArray());
             }
         }
@@ -196,7 +196,7 @@ namespace Tests
                 Image thumbnail = null;
                 string text = null;
                 ExtractStatus status = ExtractStatus.None;
-                using (SliceStream slice = new SliceStream(image.Disk, record.Id, record.ParentId))
+                using (SliceStream slice = new SliceStream(image.Disk, record.Id, record.FileSize))
                 {
                     record.Owner.carver.Extract(slice, ref thumbnail, ref text, ref status, new MetadataSink(), true);
                     Assert.Equal(48, thumbnail.Width);
@@ -215,7 +215,7 @@ namespace Tests
             byte[] picture = Picture(format);
             using (RawImage image = new RawImage(picture, Junk))
             {
-                Assert.Equal(picture.Length, image.Carve(Pictures).ParentId);
+                Assert.Equal(picture.Length, image.Carve(Pictures).FileSize);
             }
         }
 
@@ -277,7 +277,7 @@ namespace Tests
             byte[] zip = Zip("one.bin", "two.bin");
             using (RawImage image = new RawImage(zip, Junk))
             {
-                Assert.Equal(zip.Length, image.Carve(Archives).ParentId);
+                Assert.Equal(zip.Length, image.Carve(Archives).FileSize);
             }
         }
 
@@ -289,7 +289,7 @@ namespace Tests
             int entries = BitConverter.ToInt32(zip, zip.Length - 6);
             using (RawImage image = new RawImage(zip.Take(entries).ToArray(), new byte[] { 1, 2, 3, 4 }))
             {
-                Assert.Equal(entries, image.Carve(Archives).ParentId);
+                Assert.Equal(entries, image.Carve(Archives).FileSize);
             }
         }
 
@@ -299,7 +299,7 @@ namespace Tests
             byte[] header = Bytes(new byte[] { 0x37, 0x7A, 0xBC, 0xAF, 0x27, 0x1C, 0, 4, 0, 0, 0, 0 }, BitConverter.GetBytes(1000L), BitConverter.GetBytes(50L), new byte[4]);
             using (RawImage image = new RawImage(header, Junk))
             {
-                Assert.Equal(1082, image.Carve(Archives).ParentId);
+                Assert.Equal(1082, image.Carve(Archives).FileSize);
             }
         }
 
@@ -309,7 +309,7 @@ namespace Tests
             byte[] header = Bytes("SQLite format 3", 0, 0, 1, new byte[10], BigEndian(2));
             using (RawImage image = new RawImage(header))
             {
-                Assert.Equal(2 * 65536, image.Carve(Archives).ParentId);
+                Assert.Equal(2 * 65536, image.Carve(Archives).FileSize);
             }
         }
 
@@ -321,7 +321,7 @@ namespace Tests
             byte[] au = Bytes(".snd", BigEndian(24), BigEndian(100), BigEndian(2), BigEndian(8000), BigEndian(1), new byte[100]);
             using (RawImage image = new RawImage(au, Junk))
             {
-                Assert.Equal(124, image.Carve(Media).ParentId);
+                Assert.Equal(124, image.Carve(Media).FileSize);
             }
         }
 
@@ -336,7 +336,7 @@ namespace Tests
             byte[] flv = Bytes("FLV", 1, 5, BigEndian(9), BigEndian(0), FlvTag(18, 20), BigEndian(31), FlvTag(9, 40));
             using (RawImage image = new RawImage(flv, BigEndian(7), FlvTag(9, 40)))
             {
-                Assert.Equal(flv.Length, image.Carve(Media).ParentId);
+                Assert.Equal(flv.Length, image.Carve(Media).FileSize);
             }
         }
 
@@ -346,7 +346,7 @@ namespace Tests
             byte[] midi = Bytes("MThd", BigEndian(6), 0, 1, 0, 2, 0, 96, "MTrk", BigEndian(4), 0, 0xFF, 0x2F, 0);
             using (RawImage image = new RawImage(midi, Junk))
             {
-                Assert.Equal(midi.Length, image.Carve(Media).ParentId);
+                Assert.Equal(midi.Length, image.Carve(Media).FileSize);
             }
         }
 
@@ -369,7 +369,7 @@ namespace Tests
                 Carver carver = new FileFormats.MatroskaFile();
                 RecordSnapshot record = new RecordSnapshot(carver.Formats()[0], Offset);
                 carver.Carve(image.Disk, record);
-                Assert.InRange(record.ParentId, 0L, image.Disk.Length() - Offset);
+                Assert.InRange(record.FileSize, 0L, image.Disk.Length() - Offset);
             }
         }
 
@@ -393,7 +393,7 @@ namespace Tests
                 BitConverter.GetBytes(1), BitConverter.GetBytes(5), BitConverter.GetBytes(0L), BitConverter.GetBytes(0x400000L), BitConverter.GetBytes(0x400000L), BitConverter.GetBytes(1000L), BitConverter.GetBytes(1000L), BitConverter.GetBytes(0x1000L), new byte[880]);
             using (RawImage image = new RawImage(elf, Junk))
             {
-                Assert.Equal(elf.Length, image.Carve(new Carver[] { new FileFormats.ElfBinary() }).ParentId);
+                Assert.Equal(elf.Length, image.Carve(new Carver[] { new FileFormats.ElfBinary() }).FileSize);
             }
         }
 
@@ -407,7 +407,7 @@ namespace Tests
             using (RawImage image = new RawImage(javaClass, Junk))
             {
                 RecordSnapshot record = image.Carve(new Carver[] { new FileFormats.JavaClassHandler() });
-                Assert.Equal(javaClass.Length, record.ParentId);
+                Assert.Equal(javaClass.Length, record.FileSize);
                 Assert.Equal("Demo", record.Name);
             }
         }
@@ -420,7 +420,7 @@ namespace Tests
             byte[] postscript = Bytes("%!PS-Adobe-3.0\n", new byte[3000], "showpage\n%%EOF\n");
             using (RawImage image = new RawImage(postscript, Junk))
             {
-                Assert.Equal(postscript.Length, image.Carve(Documents).ParentId);
+                Assert.Equal(postscript.Length, image.Carve(Documents).FileSize);
             }
         }
 
@@ -430,7 +430,7 @@ namespace Tests
             byte[] rtf = Bytes(@"{\rtf1\ansi {\b bold} a \} brace}");
             using (RawImage image = new RawImage(rtf, Bytes("}}{{ trailing")))
             {
-                Assert.Equal(rtf.Length, image.Carve(Documents).ParentId);
+                Assert.Equal(rtf.Length, image.Carve(Documents).FileSize);
             }
         }
     }

@@ -212,7 +212,7 @@ namespace Tests
         public void PreviewShowsACarvedPicture()
         {
             DiskStream disk = OpenImage();
-            Preview(disk, new RecordSnapshot(new FormatHandlers.PngCarver().Formats()[0], PicOffset) { ParentId = 352 }, viewer =>
+            Preview(disk, new RecordSnapshot(new FormatHandlers.PngCarver().Formats()[0], PicOffset) { FileSize = 352 }, viewer =>
             {
                 PictureBox picture = MainWindowTests.Field<SafePictureBox>(viewer, "pictureBoxDibf");
                 WaitFor(() => picture.Image != null && picture.Image.Width == 32);
@@ -289,7 +289,7 @@ namespace Tests
             {
                 MethodInfo click = typeof(ListView).GetMethod("OnColumnClick", BindingFlags.Instance | BindingFlags.NonPublic);
                 click.Invoke(list.ListControl(), new object[] { new ColumnClickEventArgs((int)FileListView.SortColumn.Size) });
-                Assert.Equal(new long[] { 90, 90, 352 }, files.Select(file => file.ParentId));
+                Assert.Equal(new long[] { 90, 90, 352 }, files.Select(file => file.FileSize));
                 click.Invoke(list.ListControl(), new object[] { new ColumnClickEventArgs((int)FileListView.SortColumn.Size) });
                 Assert.Equal(FatName("pic", "png"), files[0].Name);
                 click.Invoke(list.ListControl(), new object[] { new ColumnClickEventArgs((int)FileListView.SortColumn.Title) });
@@ -339,7 +339,7 @@ namespace Tests
         public void ThumbnailOfAPictureGoesToTheSlotOfItsListPosition()
         {
             DiskStream disk = OpenImage();
-            RecordSnapshot carved = new RecordSnapshot(new FormatHandlers.PngCarver().Formats()[0], PicOffset) { ParentId = 352, Generation = 261 };
+            RecordSnapshot carved = new RecordSnapshot(new FormatHandlers.PngCarver().Formats()[0], PicOffset) { FileSize = 352, Generation = 261 };
             ListViewItem item = new ListViewItem();
             MakeThumbnails(disk, thumbnails =>
             {
@@ -356,8 +356,8 @@ namespace Tests
         {
             DiskStream disk = OpenImage();
             FormatDefinition png = new FormatHandlers.PngCarver().Formats()[0];
-            RecordSnapshot carved = new RecordSnapshot(png, PicOffset) { ParentId = 352 };
-            RecordSnapshot broken = new RecordSnapshot(png, NotesOffset) { ParentId = 90, Generation = 1 };
+            RecordSnapshot carved = new RecordSnapshot(png, PicOffset) { FileSize = 352 };
+            RecordSnapshot broken = new RecordSnapshot(png, NotesOffset) { FileSize = 90, Generation = 1 };
             RecordSnapshot waiting = new RecordSnapshot(png, 0);
             ListViewItem item = new ListViewItem();
             MakeThumbnails(disk, thumbnails =>

@@ -81,7 +81,7 @@ namespace Tests
         {
             using (MemoryStream output = new MemoryStream())
             {
-                volume.Extract(record, output, (ulong)record.ParentId);
+                volume.Extract(record, output, (ulong)record.FileSize);
                 return Encoding.ASCII.GetString(output.ToArray());
             }
         }
@@ -130,9 +130,9 @@ namespace Tests
 
             Assert.Equal(ProgressStage.Started, stages.First());
             Assert.Equal(ProgressStage.Finished, stages.Last());
-            Assert.Equal(new long[] { 21, 3000, 26 }, found.Select(record => record.ParentId));
+            Assert.Equal(new long[] { 21, 3000, 26 }, found.Select(record => record.FileSize));
             Record hello = Named(volume, "hello"), gone = Named(volume, "_one");
-            Assert.Equal(21, hello.ParentId);
+            Assert.Equal(21, hello.FileSize);
             Assert.Equal(new DateTime(2020, 5, 6, 7, 8, 10), hello.Modified);
             Assert.False(hello.Visible);
             Assert.True(gone.Visible);
@@ -163,7 +163,7 @@ namespace Tests
 
             Assert.IsType<UdfVolume>(volume);
             Assert.True(volume.FoundByScan);
-            Assert.Equal(21, Named(volume, "hello.txt").ParentId);
+            Assert.Equal(21, Named(volume, "hello.txt").FileSize);
             Assert.Equal(Multi, Read(volume, Named(volume, "multi.txt")));
         }
 

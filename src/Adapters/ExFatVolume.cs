@@ -264,13 +264,13 @@ namespace Adapters {
 
             //Bail out if we assume somehow we got a directory length of 50MB
             //          exFAT path length should be 0xFF limited
-            if (leaf.ParentId > 50000000) {
+            if (leaf.FileSize > 50000000) {
                 return;
             }
 
             //Get our entry stream in memory
             using (MemoryStream dirStream = new MemoryStream()) {
-                this.Extract((Record)leaf, (Stream)dirStream, (ulong)leaf.ParentId);
+                this.Extract((Record)leaf, (Stream)dirStream, (ulong)leaf.FileSize);
                 int cycles = (int)(dirStream.Length / 32);
 
                 //Start going through our entries
@@ -382,7 +382,7 @@ namespace Adapters {
 
                             currFile.Size = (long)(Utilities.ToLittleEndian32(BitConverter.ToUInt32(entryData, scroll)));
                             scroll += 4;
-                            currFile.ParentId = (long)(Utilities.ToLittleEndian64(BitConverter.ToUInt64(entryData, scroll)));
+                            currFile.FileSize = (long)(Utilities.ToLittleEndian64(BitConverter.ToUInt64(entryData, scroll)));
                             scroll += 8;
                         }
                     }
@@ -405,7 +405,7 @@ namespace Adapters {
            EntryRecord file = (EntryRecord)node;
 
             //get file data length
-            long length = file.ParentId;
+            long length = file.FileSize;
             if (length == 0) {
                 length = 0xffffffff;
             }
@@ -585,7 +585,7 @@ namespace Adapters {
             using (MemoryStream s = new MemoryStream()) {
                 //A cap on our memory usage: maximum allowed file length is 256MB
                 this.Extract(n, s, 268435456);
-                n.ParentId = s.Length;
+                n.FileSize = s.Length;
             }
             return n;
         }

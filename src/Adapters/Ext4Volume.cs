@@ -260,7 +260,7 @@ namespace Adapters {
 
             //Fill in sizes and timestamps
             foreach (App.Records.FileEntry r in node.Children) {
-                r.ParentId = (long)r.Inode.CompressedSize;
+                r.FileSize = (long)r.Inode.CompressedSize;
                 r.Accessed = r.Inode.Accessed;
                 r.Created = r.Inode.Modified;
                 r.Modified = r.Inode.Changed;
@@ -373,7 +373,7 @@ namespace Adapters {
                 byte[] foo = new byte[superBlock.ChunkSize];
                 this.ReadBlockInto(node.Inode.Extents[0].StartBlock, foo, 0);
 
-                int len = (int)Math.Min(Math.Max(node.ParentId, 0L), (long)foo.Length);
+                int len = (int)Math.Min(Math.Max(node.FileSize, 0L), (long)foo.Length);
                 return Encoding.UTF8.GetString(foo, 0, len).Replace(StringTable.CachedText22(), StringTable.CachedText15()).Trim();
             } //end if symlink
             return Encoding.UTF8.GetString(node.Inode.InlineData, 0, node.Inode.InlineData.Length).Replace(StringTable.CachedText22(), StringTable.CachedText15()).Trim();
@@ -450,8 +450,8 @@ namespace Adapters {
                 }
             }
             //Compensate for extra sectors in there
-            if (remain > i.ParentId) {
-                remain = (long)i.ParentId;
+            if (remain > i.FileSize) {
+                remain = (long)i.FileSize;
             }
 
             //Cap the output at the requested maximum size

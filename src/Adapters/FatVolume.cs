@@ -230,7 +230,7 @@ namespace Adapters
 				this.fileSystemType = Encoding.ASCII.GetString(this.sectorBuffer, num, 8).Trim();
 				num += 8;
 				this.root.firstCluster = 0L;
-				this.root.ParentId = (long)this.rootEntryCount * 32L;
+				this.root.FileSize = (long)this.rootEntryCount * 32L;
 				this.fatOffset = this.Offset() + (long)this.reservedSectors * (long)this.bytesPerSector;
 				long num4 = (long)this.fatCount * (long)this.sectorsPerFat * (long)this.bytesPerSector + this.fatOffset;
 				this.dataOffset = num4 + (long)this.rootEntryCount * 32L;
@@ -270,7 +270,7 @@ namespace Adapters
 					base.Offset((num7 - 6L) * (long)this.bytesPerSector);
 				}
 				this.root.firstCluster = (num5 & 268435455L);
-				this.root.ParentId = 0L;
+				this.root.FileSize = 0L;
 				this.fatOffset = this.Offset() + (long)this.reservedSectors * (long)this.bytesPerSector;
 				this.dataOffset = (long)this.fatCount * (long)this.sectorsPerFat * (long)this.bytesPerSector + this.fatOffset;
 			}
@@ -432,7 +432,7 @@ namespace Adapters
 			num += 2;
 			ushort clusterLow = Utilities.ToLittleEndian16(BitConverter.ToUInt16(this.sectorBuffer, num));
 			num += 2;
-			entry.ParentId = (long)Utilities.ToLittleEndian32(BitConverter.ToUInt32(this.sectorBuffer, num));
+			entry.FileSize = (long)Utilities.ToLittleEndian32(BitConverter.ToUInt32(this.sectorBuffer, num));
 			entry.Created = ZipEntryBase.DosToDateTime(createDate, createTime, createTenths);
 			entry.Modified = ZipEntryBase.DosToDateTime(modifyDate, modifyTime, 0);
 			entry.Accessed = ZipEntryBase.DosToDateTime(accessDate, 0, 0);
@@ -455,7 +455,7 @@ namespace Adapters
 			{
 				throw new ApplicationException(StringTable.xX());
 			}
-			if ((entry.recoveryFlags & 8) != 0 && entry.firstCluster == 0L && entry.ParentId == 0L)
+			if ((entry.recoveryFlags & 8) != 0 && entry.firstCluster == 0L && entry.FileSize == 0L)
 			{
 				entry.Name = (text + text2).Replace(StringTable.CachedText22(), StringTable.h()).Trim();
 				if (this.Label == null || this.Label.Equals(StringTable.h()))
@@ -623,7 +623,7 @@ namespace Adapters
 		public override void Extract(Record h, Stream i, ulong j)
 		{
 			RecoveredFile file = (RecoveredFile)h;
-			long num = file.ParentId;
+			long num = file.FileSize;
 			if (num == 0L)
 			{
 				num = 4294967295L;
@@ -902,7 +902,7 @@ namespace Adapters
 			using (MemoryStream memoryStream = new MemoryStream())
 			{
 				this.Extract(file, memoryStream, 268435456uL);
-				file.ParentId = memoryStream.Length;
+				file.FileSize = memoryStream.Length;
 			}
 			return file;
 		}

@@ -224,7 +224,7 @@ namespace Adapters {
     }
 
     /// <summary>
-    /// Copies at most the sum of the extents' bytes, capped by ParentId (which holds the fork
+    /// Copies at most the sum of the extents' bytes, capped by FileSize (which holds the fork
     /// length here) and by maxLength when it is nonzero. For example, extents of 3 and 2 blocks at
     /// 512 bytes give 2560, then a length of 2000 caps it at 2000.
     /// </summary>
@@ -237,8 +237,8 @@ namespace Adapters {
           remaining += extents.Extents[i].BlockCount * VolumeHeader.allocationBlockSize;
         }
       }
-      if (remaining > file.ParentId) {
-        remaining = (long)file.ParentId;
+      if (remaining > file.FileSize) {
+        remaining = (long)file.FileSize;
       }
       if (maxLength > 0 && remaining > (long)maxLength) {
         remaining = (long)maxLength;

@@ -248,9 +248,9 @@ namespace Adapters
 					remaining += file.dataFork.extents[i].blockCount * this.volumeHeader.blockSize;
 				}
 			}
-			if (remaining > file.ParentId)
+			if (remaining > file.FileSize)
 			{
-				remaining = file.ParentId;
+				remaining = file.FileSize;
 			}
 			if (maxLength > 0uL && remaining > (long)maxLength)
 			{

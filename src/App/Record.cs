@@ -26,7 +26,7 @@ namespace App {
 			this.Owner = h.Owner;
 			// A null snapshot name falls back to the same default text as a new record.
 			this.Name = h.Name == null ? App.Resources.StringTable.CachedText15() : h.Name;
-			this.ParentId = h.ParentId;
+			this.FileSize = h.FileSize;
 			this.Visible = true;
 			this.Id = h.Id;
 			// All three timestamps share the snapshot's single tick count.

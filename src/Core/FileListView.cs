@@ -301,7 +301,7 @@ namespace Core
       e.Item.Tag = item;
 
       // Add the size.
-      e.Item.SubItems.Add(kind == ItemKind.Branch || kind == ItemKind.Leaf ? StringTable.CachedText15() : Utilities.FormatSecondsRounded(item.ParentId));
+      e.Item.SubItems.Add(kind == ItemKind.Branch || kind == ItemKind.Leaf ? StringTable.CachedText15() : Utilities.FormatSecondsRounded(item.FileSize));
 
       // Add the remaining columns.
       e.Item.SubItems.Add(item.Modified.ToString());
@@ -617,9 +617,9 @@ namespace Core
       {
         if (!sortDescending)
         {
-          return first.ParentId.CompareTo(second.ParentId);
+          return first.FileSize.CompareTo(second.FileSize);
         }
-        return second.ParentId.CompareTo(first.ParentId);
+        return second.FileSize.CompareTo(first.FileSize);
       }
       else if (sortColumn == SortColumn.Modified)
       {

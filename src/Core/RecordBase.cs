@@ -42,7 +42,7 @@ namespace Core {
 	}
 	public class RecordBase {
 		public long Id;
-		public long ParentId;
+		public long FileSize;
 		public string Name = App.Resources.StringTable.CachedText15();
 		public FormatDefinition Owner;
 		public ThumbnailState Category;

@@ -139,9 +139,9 @@ namespace Core {
          if(!current.Sink.Describe(current).Contains(filter.PathFilterText))continue;
         }else if(!current.Sink.Describe(current).ToLower().Contains(filter.PathFilterText.ToLower()))continue;
        }
-       // Size limits are compared against ParentId, the same field the size sort uses.
-       if(filter.UseMinSize&&current.ParentId<filter.MinSize)continue;
-       if(filter.UseMaxSize&&current.ParentId>filter.MaxSize)continue;
+       // Size limits are compared against FileSize, the same field the size sort uses.
+       if(filter.UseMinSize&&current.FileSize<filter.MinSize)continue;
+       if(filter.UseMaxSize&&current.FileSize>filter.MaxSize)continue;
        if(filter.RequireVolumeMatch&&current.Sink!=null&&!current.Sink.Describe(current).ToLower().Contains(App.Resources.StringTable.CachedText42()))continue;
        // With a null format list every record passing the other filters is kept; with an empty
        // list none are.
@@ -344,8 +344,8 @@ namespace Core {
      if(!ascending)return right.Name.CompareTo(left.Name);
      return left.Name.CompareTo(right.Name);
     }else if(mode==2) {
-     if(!ascending)return right.ParentId.CompareTo(left.ParentId);
-     return left.ParentId.CompareTo(right.ParentId);
+     if(!ascending)return right.FileSize.CompareTo(left.FileSize);
+     return left.FileSize.CompareTo(right.FileSize);
     }else if(mode==3) {
      if(!ascending)return right.Created.CompareTo(left.Created);
      return left.Created.CompareTo(right.Created);

@@ -258,8 +258,8 @@ namespace Core
 									(completion.Context.CurrentEntry as Record).Sink.Extract(completion.Context.CurrentEntry as Record, stream, (ulong)((long)this.disk.SectorSize()));
 									byte[] header = new byte[this.disk.SectorSize()];
 									// Reads at most one sector for detection, or fewer bytes when
-									// the entry's ParentId is smaller than a sector.
-									int count = (completion.Context.CurrentEntry.ParentId < (long)this.disk.SectorSize()) ? ((int)completion.Context.CurrentEntry.ParentId) : this.disk.SectorSize();
+									// the entry's FileSize is smaller than a sector.
+									int count = (completion.Context.CurrentEntry.FileSize < (long)this.disk.SectorSize()) ? ((int)completion.Context.CurrentEntry.FileSize) : this.disk.SectorSize();
 									stream.Seek(0L, SeekOrigin.Begin);
 									stream.Read(header, 0, count);
 									Carver carver = null;
@@ -289,7 +289,7 @@ namespace Core
 								try
 								{
 									Monitor.Enter(lockedDisk, ref flag2);
-									using (SliceStream stream = new SliceStream(this.disk, completion.Context.CurrentEntry.Id, completion.Context.CurrentEntry.ParentId))
+									using (SliceStream stream = new SliceStream(this.disk, completion.Context.CurrentEntry.Id, completion.Context.CurrentEntry.FileSize))
 									{
 										completion.Context.CurrentEntry.Owner.carver.Extract(stream, ref image, ref text, ref status, new MetadataSink(), true);
 									}

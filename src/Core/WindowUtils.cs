@@ -444,7 +444,7 @@ namespace Core
                     cb.WriteLine(vt);
                     foreach (global::App.Record c in aa)
                     {
-                        vt = c.Name + StringTable.CachedText385() + c.ParentId.ToString() + StringTable.CachedText385();
+                        vt = c.Name + StringTable.CachedText385() + c.FileSize.ToString() + StringTable.CachedText385();
                         vt += c.Created.ToString() + StringTable.CachedText385();
                         vt += c.Modified.ToString() + StringTable.CachedText385();
                         vt += c.Accessed.ToString() + StringTable.CachedText385();
@@ -499,7 +499,7 @@ namespace Core
                         foreach (global::App.RecordSnapshot c in ab[d])
                         {
                             var vt = d.Name() + StringTable.CachedText385() + c.Id.ToString() + StringTable.CachedText385();
-                            vt += c.ParentId.ToString() + StringTable.CachedText385() + (c.Name == null ? StringTable.CachedText15() : c.Name);
+                            vt += c.FileSize.ToString() + StringTable.CachedText385() + (c.Name == null ? StringTable.CachedText15() : c.Name);
                             cb.WriteLine(vt);
                         }
                     }

@@ -50,7 +50,7 @@ namespace FileFormats
 			offset += 8;
 			long nextHeaderSize = (long)Utilities.ToLittleEndian64(BitConverter.ToUInt64(Carver.SharedBuffer, offset));
 			length = (long)nextHeaderOffset + nextHeaderSize + 12L + 20L;
-			record.ParentId = length;
+			record.FileSize = length;
 		}
 	}
 }

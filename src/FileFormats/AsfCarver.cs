@@ -125,9 +125,9 @@ namespace FileFormats
             using (SliceStream diskstream = new SliceStream(disk, record.Id))
             {
 
-                // Full mode is used here, so the size stored in record.ParentId is the sum of the
+                // Full mode is used here, so the size stored in record.FileSize is the sum of the
                 // top-level objects, replacing the declared size.
-                ExamineFile(diskstream, ref format, ref record.ParentId, new MetadataSink(), ref thumbnail,
+                ExamineFile(diskstream, ref format, ref record.FileSize, new MetadataSink(), ref thumbnail,
                             false, ref record.Name, ref dateCreated, false);
             }
 

@@ -42,7 +42,7 @@ namespace FileFormats
             using (SliceStream diskstream = new SliceStream(disk, record.Id))
             {
 
-                ExamineFile(diskstream, ref record.ParentId, new MetadataSink());
+                ExamineFile(diskstream, ref record.FileSize, new MetadataSink());
 
             }
         }

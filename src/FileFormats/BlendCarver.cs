@@ -48,7 +48,7 @@ namespace FileFormats
         {
             using (SliceStream diskstream = new SliceStream(disk, record.Id))
             {
-                ExamineFile(diskstream, ref record.ParentId);
+                ExamineFile(diskstream, ref record.FileSize);
             }
         }
 

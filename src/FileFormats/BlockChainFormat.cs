@@ -41,7 +41,7 @@ namespace FileFormats
 		public override void Carve(DiskStream disk, RecordSnapshot record)
 		{
 			disk.Seek(record.Id);
-			record.ParentId = 0L;
+			record.FileSize = 0L;
 			while (true)
 			{
 				disk.Read(Carver.SharedBuffer, 0, 7);
@@ -58,7 +58,7 @@ namespace FileFormats
 				}
 				// Example: a block with size 13 and no flag adds 17 to the length and skips 10
 				// more bytes.
-				record.ParentId += 4L + (long)((ulong)headerSize);
+				record.FileSize += 4L + (long)((ulong)headerSize);
 				long remaining = (long)headerSize - 3L;
 				// Flag bit 1 means a 4-byte extra size follows. It is counted both in the length
 				// and in the bytes to skip, which needs a header size of at least 7.
@@ -71,7 +71,7 @@ namespace FileFormats
 					disk.Read(Carver.SharedBuffer, 0, 4);
 					remaining -= 4L;
 					uint addSize = Utilities.ToLittleEndian32(BitConverter.ToUInt32(Carver.SharedBuffer, 0));
-					record.ParentId += (long)((ulong)addSize);
+					record.FileSize += (long)((ulong)addSize);
 					remaining += (long)((ulong)addSize);
 				}
 				if (remaining > 0L)

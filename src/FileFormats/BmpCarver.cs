@@ -53,15 +53,15 @@ namespace FileFormats
             disk.Read(Carver.SharedBuffer, 0, 32);
             // The 32-bit size at offset 2 becomes the length; the values at 18 and 22 are stored
             // in Index and Length.
-            record.ParentId = Utilities.ToLittleEndian32(BitConverter.ToUInt32(Carver.SharedBuffer, 2));
+            record.FileSize = Utilities.ToLittleEndian32(BitConverter.ToUInt32(Carver.SharedBuffer, 2));
             record.Index = (int)Utilities.ToLittleEndian32(BitConverter.ToUInt32(Carver.SharedBuffer, 18));
             record.Length = (int)Utilities.ToLittleEndian32(BitConverter.ToUInt32(Carver.SharedBuffer, 22));
 
             // A size above 50,000,000 is clamped to that limit, so a corrupt header cannot claim a
             // huge file.
-            if (record.ParentId > 50000000)
+            if (record.FileSize > 50000000)
             {
-                record.ParentId = 50000000;
+                record.FileSize = 50000000;
             }
         }
     }

@@ -44,7 +44,7 @@ namespace FileFormats
         {
             using (SliceStream diskstream = new SliceStream(disk, record.Id))
             {
-                ExamineFile(diskstream, ref record.ParentId, ref record.Index, ref record.Length, new MetadataSink(), ref record.Name, false);
+                ExamineFile(diskstream, ref record.FileSize, ref record.Index, ref record.Length, new MetadataSink(), ref record.Name, false);
             }
         }
 

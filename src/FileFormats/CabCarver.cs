@@ -40,7 +40,7 @@ namespace FileFormats
             disk.Seek(record.Id);
 
             disk.Read(Carver.SharedBuffer, 0, 32);
-            record.ParentId = Utilities.ToLittleEndian32(BitConverter.ToUInt32(Carver.SharedBuffer, 8));
+            record.FileSize = Utilities.ToLittleEndian32(BitConverter.ToUInt32(Carver.SharedBuffer, 8));
         }
     }
 }

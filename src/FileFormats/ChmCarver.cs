@@ -41,7 +41,7 @@ namespace FileFormats
             disk.Seek(record.Id);
 
             disk.Read(Carver.SharedBuffer, 0, 128);
-            record.ParentId = Utilities.ToLittleEndian32(BitConverter.ToUInt32(Carver.SharedBuffer, 104));
+            record.FileSize = Utilities.ToLittleEndian32(BitConverter.ToUInt32(Carver.SharedBuffer, 104));
         }
     }
 }

@@ -63,7 +63,7 @@ namespace FileFormats
 
         public override void Carve(DiskStream disk, RecordSnapshot record)
         {
-            ProcessInner(record.Id, disk, null, ref record.ParentId, new MetadataSink());
+            ProcessInner(record.Id, disk, null, ref record.FileSize, new MetadataSink());
         }
 
         private void ProcessInner(Int64 positionStream, DiskStream disk, System.IO.Stream streamIn, ref Int64 endFile, MetadataSink metadata)

@@ -51,7 +51,7 @@ namespace FileFormats
             }
 
             // A failed parse still leaves the bytes counted up to the point of failure.
-            record.ParentId = length;
+            record.FileSize = length;
         }
 
         void Preview(System.IO.Stream streamIn, ref Int64 imageLength, MetadataSink sink)

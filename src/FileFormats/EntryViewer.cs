@@ -251,10 +251,10 @@ namespace FileFormats
 						}
 						else
 						{
-							// When Owner.IsPreferred() is true the slice is ParentId bytes but never shorter
-							// than the buffer, e.g. ParentId 100 with a 512-byte buffer gives 512.
+							// When Owner.IsPreferred() is true the slice is FileSize bytes but never shorter
+							// than the buffer, e.g. FileSize 100 with a 512-byte buffer gives 512.
 							// Otherwise the slice runs from the entry to the end of the disk.
-							long length = entry.Owner.IsPreferred() ? (entry.ParentId < buffer.Length ? buffer.Length : entry.ParentId) : diskStream.Length() - entry.Id;
+							long length = entry.Owner.IsPreferred() ? (entry.FileSize < buffer.Length ? buffer.Length : entry.FileSize) : diskStream.Length() - entry.Id;
 							using (SliceStream slice = new SliceStream(diskStream, entry.Id, length))
 							{
 								slice.Read(buffer, 0, buffer.Length);
@@ -617,7 +617,7 @@ namespace FileFormats
 				uint maxAudioBytes = 16777216;
 				if (entry.Owner != null)
 				{
-					Carver.WriteRange(diskStream, entry, audioStream, Math.Min(entry.ParentId, maxAudioBytes));
+					Carver.WriteRange(diskStream, entry, audioStream, Math.Min(entry.FileSize, maxAudioBytes));
 				}
 				else
 				{

@@ -311,10 +311,10 @@ namespace FileFormats
           using (FileStream dstStream = new(restoredFile, FileMode.Create))
           {
             Utilities.WriteLog(StringTable.CachedText916());
-            // A positive ParentId is passed as the length limit. Otherwise GlobalSettings.MaxBytes
+            // A positive FileSize is passed as the length limit. Otherwise GlobalSettings.MaxBytes
             // caps how much of the image range is copied.
             Carver.WriteRange(disk, current, dstStream,
-              current.ParentId > 0 ? current.ParentId : GlobalSettings.MaxBytes);
+              current.FileSize > 0 ? current.FileSize : GlobalSettings.MaxBytes);
           }
 
           // Times are set only when Ticks is positive, since a zero value carries no real date.
@@ -898,7 +898,7 @@ namespace FileFormats
             {
               Utilities.WriteLog(StringTable.CachedText916());
               Carver.WriteRange(disk, entry, dstStream,
-                  entry.ParentId > 0 ? entry.ParentId : GlobalSettings.MaxBytes);
+                  entry.FileSize > 0 ? entry.FileSize : GlobalSettings.MaxBytes);
             }
 
             try

@@ -41,14 +41,14 @@ namespace FileFormats
 		}
 
 		/// <summary>
-		/// Carving writes the byte length into ParentId; Index and Length receive the image width
+		/// Carving writes the byte length into FileSize; Index and Length receive the image width
 		/// and height.
 		/// </summary>
 		public override void Carve(DiskStream reader, RecordSnapshot recoveredFile)
 		{
 			using (SliceStream data = new SliceStream(reader, recoveredFile.Id))
 			{
-				FitsReader.ReadFitsImage(data, ref recoveredFile.ParentId, new MetadataSink(), ref recoveredFile.Index, ref recoveredFile.Length, false);
+				FitsReader.ReadFitsImage(data, ref recoveredFile.FileSize, new MetadataSink(), ref recoveredFile.Index, ref recoveredFile.Length, false);
 			}
 		}
 

@@ -41,11 +41,11 @@ namespace FileFormats
 		/// </summary>
 		public override void Carve(DiskStream disk, RecordSnapshot record)
 		{
-			record.ParentId = 0L;
+			record.FileSize = 0L;
 			disk.Seek(record.Id);
 			disk.Read(Carver.SharedBuffer, 0, 256);
-			record.ParentId = 124L;
-			record.ParentId += (long)((ulong)Utilities.ToLittleEndian32(BitConverter.ToUInt32(Carver.SharedBuffer, 24)));
+			record.FileSize = 124L;
+			record.FileSize += (long)((ulong)Utilities.ToLittleEndian32(BitConverter.ToUInt32(Carver.SharedBuffer, 24)));
 		}
 	}
 }

@@ -48,9 +48,9 @@ namespace FileFormats
 
             using (Core.SliceStream unfragger = new Core.SliceStream(d, fi.Id))
             {
-                // fi.ParentId receives the carved length, and fi.Name receives the title if one is
+                // fi.FileSize receives the carved length, and fi.Name receives the title if one is
                 // found.
-                ScanFlacStream(unfragger, ref fi.ParentId, true, new Core.MetadataSink(), ref thumb, false, ref fi.Name);
+                ScanFlacStream(unfragger, ref fi.FileSize, true, new Core.MetadataSink(), ref thumb, false, ref fi.Name);
             }
         }
 

@@ -47,11 +47,11 @@ namespace FileFormats
         {
             using (Core.SliceStream unfragged = new Core.SliceStream(d, fi.Id))
             {
-                // ReadMetadata sets ParentId to the header length, but it is cleared right after,
+                // ReadMetadata sets FileSize to the header length, but it is cleared right after,
                 // so the carved length stays 0.
-                ReadMetadata(unfragged, ref fi.ParentId, null);
+                ReadMetadata(unfragged, ref fi.FileSize, null);
             }
-            fi.ParentId = 0;
+            fi.FileSize = 0;
         }
 
         public void ReadMetadata(Stream fs, ref long totalread, Core.MetadataSink properties)

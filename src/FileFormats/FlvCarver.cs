@@ -39,7 +39,7 @@ namespace FileFormats
         {
             using (Core.SliceStream unfragged = new Core.SliceStream(d, fi.Id))
             {
-                ScanTags(unfragged, ref fi.ParentId, null);
+                ScanTags(unfragged, ref fi.FileSize, null);
             }
         }
 

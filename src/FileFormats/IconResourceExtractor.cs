@@ -118,7 +118,7 @@ namespace FileFormats
 		}
 
 		/// <summary>
-		/// Carving stores the computed length in ParentId and the name taken from the manifest in
+		/// Carving stores the computed length in FileSize and the name taken from the manifest in
 		/// Name; no thumbnail is built.
 		/// </summary>
 		public override void Carve(DiskStream reader, RecordSnapshot recoveredFile)
@@ -126,7 +126,7 @@ namespace FileFormats
 			Image thumb = null;
 			using (SliceStream data = new SliceStream(reader, recoveredFile.Id))
 			{
-				ReadPeIcons(data, ref recoveredFile.ParentId, ref thumb, false, true, new MetadataSink(), ref recoveredFile.Name);
+				ReadPeIcons(data, ref recoveredFile.FileSize, ref thumb, false, true, new MetadataSink(), ref recoveredFile.Name);
 			}
 		}
 

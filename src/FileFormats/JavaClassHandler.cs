@@ -62,8 +62,8 @@ namespace FileFormats
             using (var s = new SliceStream(source, file.Id))
             {
                 // The slice starts at the record's Id, and the parsed length and short class name
-                // are written straight into the record's ParentId and Name fields.
-                ParseClassFile(s, ref file.ParentId, new MetadataSink(), ref file.Name);
+                // are written straight into the record's FileSize and Name fields.
+                ParseClassFile(s, ref file.FileSize, new MetadataSink(), ref file.Name);
             }
         }
 

@@ -39,10 +39,10 @@ namespace FileFormats
 
         public override void Carve(DiskStream disk, RecordSnapshot record)
         {
-            record.ParentId = 0;
+            record.FileSize = 0;
             disk.Seek(record.Id);
             disk.Read(Carver.SharedBuffer, 0, 8);
-            record.ParentId += 8;
+            record.FileSize += 8;
 
             // walk the chunks as long as they are of a known type
             while (true)
@@ -71,8 +71,8 @@ namespace FileFormats
                 {
                     break;
                 }
-                record.ParentId += 12;
-                record.ParentId += chunkSize;
+                record.FileSize += 12;
+                record.FileSize += chunkSize;
                 disk.Advance(chunkSize);
             }
         }

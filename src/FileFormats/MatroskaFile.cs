@@ -56,7 +56,7 @@ namespace FileFormats
         public override void Carve(DiskStream disk, RecordSnapshot record)
         {
             disk.Seek(record.Id);
-            record.ParentId = 0;
+            record.FileSize = 0;
 
             disk.Read(SharedBuffer, 0, 256);
 
@@ -78,7 +78,7 @@ namespace FileFormats
             }
             // Extent is the ID offset plus 4 ID bytes, the size field and the declared payload
             // size.
-            record.ParentId = indexRet + 4 + smz_info.Length + smz_info.Value;
+            record.FileSize = indexRet + 4 + smz_info.Length + smz_info.Value;
         }
 
         /// <summary>

@@ -68,7 +68,7 @@ namespace FileFormats
 
         public override void Carve(DiskStream disk, RecordSnapshot snapshot)
         {
-            snapshot.ParentId = this.ComputeStreamEnd(snapshot.Id, disk);
+            snapshot.FileSize = this.ComputeStreamEnd(snapshot.Id, disk);
         }
 
         public long ComputeStreamEnd(long offset, DiskStream disk)

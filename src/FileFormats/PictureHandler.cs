@@ -166,7 +166,7 @@ namespace FileFormats
         {
             using (var s = new SliceStream(source, file.Id))
             {
-                ParseChunks(s, ref file.ParentId, new MetadataSink(), ref file.Name);
+                ParseChunks(s, ref file.FileSize, new MetadataSink(), ref file.Name);
             }
         }
 

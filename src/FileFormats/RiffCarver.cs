@@ -81,7 +81,7 @@ namespace FileFormats
 
         public override void Carve(DiskStream disk, RecordSnapshot record)
         {
-            record.ParentId = 0;
+            record.FileSize = 0;
         }
 
         /**

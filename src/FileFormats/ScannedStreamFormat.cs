@@ -83,7 +83,7 @@ namespace FileFormats
 		{
 			using (SliceStream stream = new SliceStream(disk, record.Id))
 			{
-				this.MeasureStream(stream, ref record.ParentId, null);
+				this.MeasureStream(stream, ref record.FileSize, null);
 			}
 		}
 

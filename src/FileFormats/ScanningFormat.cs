@@ -52,7 +52,7 @@ namespace FileFormats
 		/// </summary>
 		public override void Carve(DiskStream disk, RecordSnapshot record)
 		{
-			record.ParentId = 0L;
+			record.FileSize = 0L;
 			disk.Seek(record.Id);
 			Array.Clear(Carver.SharedBuffer, 0, this.bufferSize);
 			int half = this.bufferSize / 2;
@@ -92,23 +92,23 @@ namespace FileFormats
 				{
 					// Adds the bytes used from the new half up to the end of the pattern. Example:
 					// a hit at 1100 with a 3-byte pattern adds 79.
-					record.ParentId += (long)(position - half + array.Length);
+					record.FileSize += (long)(position - half + array.Length);
 					break;
 				}
 				position = Utilities.IndexOfBytes(Carver.SharedBuffer, array2, half - (array2.Length + 1), this.bufferSize);
 				if (position >= 0)
 				{
-					record.ParentId += (long)(position - half + array2.Length);
+					record.FileSize += (long)(position - half + array2.Length);
 					break;
 				}
 				position = Utilities.IndexOfBytes(Carver.SharedBuffer, array3, half - (array3.Length + 1), this.bufferSize);
 				if (position >= 0)
 				{
-					record.ParentId += (long)(position - half + array3.Length);
+					record.FileSize += (long)(position - half + array3.Length);
 					break;
 				}
 				// No terminator was found, so the whole new half counts toward the length.
-				record.ParentId += (long)half;
+				record.FileSize += (long)half;
 			}
 		}
 	}

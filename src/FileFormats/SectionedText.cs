@@ -58,7 +58,7 @@ namespace FileFormats
 
         public override void Carve(DiskStream disk, RecordSnapshot record)
         {
-            record.ParentId = 0;
+            record.FileSize = 0;
             disk.Seek(record.Id);
 
             // Zeroing the first half keeps stale bytes from matching on the first pass.
@@ -82,16 +82,16 @@ namespace FileFormats
                 {
                     // Converts a buffer index to bytes past the record start; a match at start +
                     // 10 adds 14 for the pattern's 4 bytes.
-                    record.ParentId += index_end - start + pattern.Length;
+                    record.FileSize += index_end - start + pattern.Length;
                     //Include more bytes in the end, to include trailing LF and CR
-                    record.ParentId += 2;
+                    record.FileSize += 2;
                     return;
                 }
                 else
                 {
                     // No match means a full step is counted and the scan goes on, up to 8192 steps
                     // or 8 MiB.
-                    record.ParentId += start;
+                    record.FileSize += start;
                 }
             }
         }

@@ -59,9 +59,9 @@ namespace FileFormats
         {
             using (SliceStream streamIn = new SliceStream(disk, record.Id))
             {
-                // The record fields are passed by position, so ParentId receives the header size
+                // The record fields are passed by position, so FileSize receives the header size
                 // and Index, Length and Name receive the width, height and info slots.
-                ReadIfoHeader(streamIn, ref record.ParentId, new MetadataSink(), ref record.Index, ref record.Length, ref record.Name);
+                ReadIfoHeader(streamIn, ref record.FileSize, new MetadataSink(), ref record.Index, ref record.Length, ref record.Name);
             }
         }
 
@@ -106,11 +106,11 @@ namespace FileFormats
             RecordSnapshot segment = new RecordSnapshot(Formats()[1], record.Id + TitleVobSector * disk.SectorSize());
             // The cast to Int64 keeps the subtraction signed, so a title sector past the last
             // sector gives a negative length instead of wrapping.
-            segment.ParentId = ((Int64)LastSector - TitleVobSector) * disk.SectorSize();
+            segment.FileSize = ((Int64)LastSector - TitleVobSector) * disk.SectorSize();
 
             // A zero or negative span means the header does not describe a title video area, so no
             // segment is produced.
-            if (segment.ParentId <= 0)
+            if (segment.FileSize <= 0)
                 return null;
 
             return segment;

@@ -311,7 +311,7 @@ namespace FileFormats
         {
             using (new SliceStream(source, file.Id))
             {
-                ComputeSize(source, file.Id, ref file.ParentId, null);
+                ComputeSize(source, file.Id, ref file.FileSize, null);
             }
         }
 

@@ -36,7 +36,7 @@ namespace FormatHandlers
 
             imagefile.Seek(dataRun.Id);
             imagefile.Read(SharedBuffer, 0, 36);
-            dataRun.ParentId = 36;
+            dataRun.FileSize = 36;
             numLayers = Utilities.ToLittleEndian16(BitConverter.ToUInt16(SharedBuffer, 32));
             int channels = Utilities.ToLittleEndian16(BitConverter.ToUInt16(SharedBuffer, 34));
 
@@ -51,9 +51,9 @@ namespace FormatHandlers
                     break;
 
                 if (numLayers < 4)
-                    dataRun.ParentId += 14;
+                    dataRun.FileSize += 14;
                 else
-                    dataRun.ParentId += 10;
+                    dataRun.FileSize += 10;
 
                 ushort blockType = Utilities.ToLittleEndian16(BitConverter.ToUInt16(SharedBuffer, 4));
                 uint blockSize;
@@ -65,7 +65,7 @@ namespace FormatHandlers
                 if (blockSize > 50000000)
                     break;
 
-                dataRun.ParentId += blockSize;
+                dataRun.FileSize += blockSize;
 
                 if (blockType == 0) // tile or thumbnail block
                 {

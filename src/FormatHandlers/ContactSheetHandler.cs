@@ -105,14 +105,14 @@ namespace FormatHandlers
 
 		public override void Carve(Core.DiskStream l, global::App.RecordSnapshot info)
 		{
-			info.ParentId = 0;
+			info.FileSize = 0;
 
 			using (global::Archive.ArchiveReader movie = new global::Archive.ArchiveReader(new Core.SliceStream(l, info.Id)))
 			{
-				info.ParentId = movie.ScannedLength;
+				info.FileSize = movie.ScannedLength;
 			}
-			if(info.ParentId <= 0)
-				info.ParentId = 0;
+			if(info.FileSize <= 0)
+				info.FileSize = 0;
 		}
 	}
 }

@@ -72,16 +72,16 @@ namespace FormatHandlers
 
             if (!guid.Equals(StringTable.CachedText1503()))
             {
-                dataRun.ParentId = 0;
+                dataRun.FileSize = 0;
                 return;
             }
 
             UInt32 pageOffset = (UInt32)Utilities.ToBigEndian32(BitConverter.ToUInt32(SharedBuffer, 100));
             UInt32 pageSize = (UInt32)Utilities.ToBigEndian32(BitConverter.ToUInt32(SharedBuffer, 104));
 
-            dataRun.ParentId = pageOffset + pageSize;
-            if (dataRun.ParentId > MAX_INDD_SIZE)
-                dataRun.ParentId = 0;
+            dataRun.FileSize = pageOffset + pageSize;
+            if (dataRun.FileSize > MAX_INDD_SIZE)
+                dataRun.FileSize = 0;
         }
     }
 }

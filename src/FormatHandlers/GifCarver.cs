@@ -64,12 +64,12 @@ namespace FormatHandlers
             ParseGif(d, fi, new Core.MetadataSink());
         }
         /// <summary>
-        /// fi.ParentId accumulates the carved length; fi.Index and fi.Length take the logical
+        /// fi.FileSize accumulates the carved length; fi.Index and fi.Length take the logical
         /// screen width and height.
         /// </summary>
         public void ParseGif(Core.DiskStream d, App.RecordSnapshot fi, Core.MetadataSink properties)
         {
-            fi.ParentId = 0;
+            fi.FileSize = 0;
             d.Seek(fi.Id);
             d.Read(SharedBuffer, 0, 6);
 
@@ -78,7 +78,7 @@ namespace FormatHandlers
                 //not a gif?!
                 return;
             }
-            fi.ParentId += 6;
+            fi.FileSize += 6;
 
             //read the logical screen descriptor
             d.Read(SharedBuffer, 0, 7);
@@ -86,7 +86,7 @@ namespace FormatHandlers
             fi.Length = Utilities.ToLittleEndian16(BitConverter.ToUInt16(SharedBuffer, 2));
             int packed = SharedBuffer[4];
 
-            fi.ParentId += 7;
+            fi.FileSize += 7;
 
             if ((packed & 0x80) != 0)
             {
@@ -96,7 +96,7 @@ namespace FormatHandlers
                 // 768 bytes.
                 int bytesToSkip = 3 * (2 << globalColorTableSize);
                 d.Read(SharedBuffer, 0, bytesToSkip);
-                fi.ParentId += bytesToSkip;
+                fi.FileSize += bytesToSkip;
             }
 
             //LOOP START
@@ -105,61 +105,61 @@ namespace FormatHandlers
                 //determine what kind of block we are looking at
                 //block header
                 d.Read(SharedBuffer, 0, 1);
-                fi.ParentId++;
+                fi.FileSize++;
 
                 if (SharedBuffer[0] == 0x21)
                 {
                     d.Read(SharedBuffer, 0, 1);
-                    fi.ParentId++;
+                    fi.FileSize++;
                     int label = SharedBuffer[0];
 
                     if (label == 0xF9) //GRAPHICS CONTROL EXTENSION
                     {
                         //next byte is the sub-block size (should always be 4)
                         d.Read(SharedBuffer, 0, 1);
-                        fi.ParentId++;
+                        fi.FileSize++;
 
                         int sbSize = SharedBuffer[0];
 
                         //advance past the sub-block size and the data contained within (could be more than one sub-block)
                         d.Read(SharedBuffer, 0, sbSize);
-                        fi.ParentId += sbSize;
+                        fi.FileSize += sbSize;
 
                         //skip the rest of the sub-blocks (usually only one though)
-                        ReadSubBlocks(d, ref fi.ParentId, false);
+                        ReadSubBlocks(d, ref fi.FileSize, false);
                     }
                     else if (label == 0xFE) //COMMENT EXTENSION
                     {
-                        string comment = ReadSubBlocks(d, ref fi.ParentId, true);
+                        string comment = ReadSubBlocks(d, ref fi.FileSize, true);
                         properties.Add3(StringTable.CachedText1187(), comment);
                     }
                     else if (label == 0x01)//PLAIN TEXT EXTENSION
                     {
                         d.Read(SharedBuffer, 0, 1);
-                        fi.ParentId++;
+                        fi.FileSize++;
 
                         int ptSize = SharedBuffer[0];
                         d.Read(SharedBuffer, 0, ptSize);
-                        fi.ParentId += ptSize;
+                        fi.FileSize += ptSize;
 
-                        string comment = ReadSubBlocks(d, ref fi.ParentId, true);
+                        string comment = ReadSubBlocks(d, ref fi.FileSize, true);
                         properties.Add3(StringTable.CachedText1195(), comment);
                     }
                     else if (label == 0xFF)//APPLICATION EXTENSION
                     {
                         d.Read(SharedBuffer, 0, 1);
-                        fi.ParentId++;
+                        fi.FileSize++;
 
                         int thisSize = SharedBuffer[0];//app block size
                         d.Read(SharedBuffer, 0, thisSize);
-                        fi.ParentId += thisSize;
+                        fi.FileSize += thisSize;
 
                         // The first 8 bytes of the application block are taken as the application
                         // identifier.
                         string appName = Encoding.ASCII.GetString(SharedBuffer, 0, 8);
 
                         properties.Add3(StringTable.CachedText1196(), appName);
-                        appName = ReadSubBlocks(d, ref fi.ParentId, true);
+                        appName = ReadSubBlocks(d, ref fi.FileSize, true);
 
                         properties.Add3(StringTable.CachedText1197(), appName);
                     }
@@ -182,7 +182,7 @@ namespace FormatHandlers
 
                     packed = SharedBuffer[8];
 
-                    fi.ParentId += 9;
+                    fi.FileSize += 9;
 
                     if ((packed & 0x80) != 0)
                     {
@@ -190,18 +190,18 @@ namespace FormatHandlers
                         int localColorTableSize = (packed & 0x07);
                         int bytesToSkip = 3 * (2 << localColorTableSize);
                         d.Read(SharedBuffer, 0, bytesToSkip);
-                        fi.ParentId += bytesToSkip;
+                        fi.FileSize += bytesToSkip;
                     }
 
                     //image data block
 
                     d.Read(SharedBuffer, 0, 1);
-                    fi.ParentId++;
+                    fi.FileSize++;
 
                     Int64 lzw_code_size = SharedBuffer[0];
 
                     //skip the rest of the sub-blocks
-                    ReadSubBlocks(d, ref fi.ParentId, false);
+                    ReadSubBlocks(d, ref fi.FileSize, false);
                 }
                 else if (SharedBuffer[0] == 0x3b)
                 {
@@ -214,9 +214,9 @@ namespace FormatHandlers
                     Utilities.WriteLog(string.Format(StringTable.CachedText1198(), this.Formats()[0].Name(), fi.Id.ToString()));
                     return;
                 }
-            } while (fi.ParentId <= MAX_DISPLAY_HEIGHT);
+            } while (fi.FileSize <= MAX_DISPLAY_HEIGHT);
 
-            if (fi.ParentId > MAX_DISPLAY_HEIGHT)//50 MB max size
+            if (fi.FileSize > MAX_DISPLAY_HEIGHT)//50 MB max size
             {
                 Utilities.WriteLog(string.Format(StringTable.CachedText1199(), this.Formats()[0].Name(), fi.Id.ToString()));
             }

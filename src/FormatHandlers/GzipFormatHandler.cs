@@ -96,7 +96,7 @@ namespace FormatHandlers
         SliceStream gzipDataSource = new SliceStream(dataSource, fileInfo.Id);
         int count = 0;
         bool isFirstRead = true;
-        fileInfo.ParentId = 0;
+        fileInfo.FileSize = 0;
         int bufSize = 4096;
         long startTime = Environment.TickCount;
 
@@ -121,16 +121,16 @@ namespace FormatHandlers
             isFirstRead = false;
             if (fileInfo.Owner != null && !fileInfo.Owner.IsPreferred())
             {
-              fileInfo.ParentId = 0;
+              fileInfo.FileSize = 0;
               return;
             }
           } while (count == bufSize && Environment.TickCount - startTime <= 20000 && count > 0);
-          fileInfo.ParentId = gzipDataSource.Position;
+          fileInfo.FileSize = gzipDataSource.Position;
         }
       }
       catch (Exception ex)
       {
-        fileInfo.ParentId = 0;
+        fileInfo.FileSize = 0;
         Utilities.WriteLog(string.Format(StringTable.CachedText1210(), Formats()[0].Name(), ex.Message));
       }
       return;

@@ -40,7 +40,7 @@ namespace FormatHandlers
 
     public override void Carve(DiskStream dataSource, RecordSnapshot fileInfo)
     {
-      FindEndMarker(fileInfo.Id, dataSource, ref fileInfo.ParentId);
+      FindEndMarker(fileInfo.Id, dataSource, ref fileInfo.FileSize);
     }
 
     public void FindEndMarker(long pos, DiskStream dataSource, ref long size)

@@ -148,7 +148,7 @@ namespace FormatHandlers
     public override void Carve(DiskStream dataSource, RecordSnapshot fileInfo)
     {
       // get the size; err, approximate
-      fileInfo.ParentId = 0;
+      fileInfo.FileSize = 0;
       dataSource.Seek(fileInfo.Id);
       dataSource.Read(SharedBuffer, 0, dataSource.SectorSize());
       int count = SharedBuffer[4];
@@ -174,7 +174,7 @@ namespace FormatHandlers
         if (offset > max_right)
         {
           max_right = offset;
-          fileInfo.ParentId = max_right + image_size;
+          fileInfo.FileSize = max_right + image_size;
         }
       }
     }

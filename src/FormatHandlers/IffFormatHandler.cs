@@ -60,7 +60,7 @@ namespace FormatHandlers
     {
       using (SliceStream stream = new SliceStream(dataSource, fileInfo.Id))
       {
-        GetSizeHelper(stream, ref fileInfo.ParentId, true, ref fileInfo.Index, ref fileInfo.Length, new MetadataSink());
+        GetSizeHelper(stream, ref fileInfo.FileSize, true, ref fileInfo.Index, ref fileInfo.Length, new MetadataSink());
       }
     }
 

@@ -37,7 +37,7 @@ namespace FormatHandlers
 		{
 			using (SliceStream fconvert = new SliceStream(f, metaData.Id))
 			{
-				ReadVolumeDescriptor(fconvert, ref metaData.ParentId, new MetadataSink());
+				ReadVolumeDescriptor(fconvert, ref metaData.FileSize, new MetadataSink());
 			}
 		}
 

@@ -163,7 +163,7 @@ namespace FormatHandlers
 					metaData.Hidden = true;
 				}
 			}
-			metaData.ParentId = totalImageSize;
+			metaData.FileSize = totalImageSize;
 			TiffImageFormat.ApplyMetadata(metaData, tiffTags);
 		}
 

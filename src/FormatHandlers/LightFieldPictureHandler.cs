@@ -35,7 +35,7 @@ namespace FormatHandlers
 		{
 			using (SliceStream fconvert = new SliceStream(f, metaData.Id))
 			{
-				ReadRecords(fconvert, ref metaData.ParentId, null);
+				ReadRecords(fconvert, ref metaData.FileSize, null);
 			}
 		}
 

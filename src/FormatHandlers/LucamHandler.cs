@@ -53,7 +53,7 @@ namespace FormatHandlers
 		{
 			using (Core.SliceStream stream = new Core.SliceStream(l, info.Id))
 			{
-				ParseHeader(stream, ref info.ParentId, new Core.MetadataSink(), ref info.Index, ref info.Length, ref info.Name);
+				ParseHeader(stream, ref info.FileSize, new Core.MetadataSink(), ref info.Index, ref info.Length, ref info.Name);
 			}
 		}
 

@@ -298,9 +298,9 @@ namespace FormatHandlers
             List<object> atoms = new List<object>();
             using (SliceStream slice = new SliceStream(disk, record.Id))
             {
-                // record.Id is the start of the slice and record.ParentId receives the parsed
+                // record.Id is the start of the slice and record.FileSize receives the parsed
                 // length, which is the recovered file size.
-                this.ParseChunks(slice, ref record.ParentId, atomNames, atoms, false);
+                this.ParseChunks(slice, ref record.FileSize, atomNames, atoms, false);
             }
             // For the picture-style formats, and the one detected by its 12-byte signature, the
             // length stands as parsed. The media formats must contain both required atom types, or
@@ -308,7 +308,7 @@ namespace FormatHandlers
             if (!record.Owner.Equals((object)this.Formats()[6]) && !record.Owner.Equals((object)this.Formats()[8]) && !record.Owner.Equals((object)this.Formats()[9]) && !record.Owner.Equals((object)this.Formats()[10]))
             {
                 if (!atomNames.Contains(StringTable.CachedText1332()) || !atomNames.Contains(StringTable.CachedText1331()))
-                    record.ParentId = 0L;
+                    record.FileSize = 0L;
             }
             try
             {

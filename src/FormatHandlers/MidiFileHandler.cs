@@ -57,9 +57,9 @@ namespace FormatHandlers
 
         public override void Carve(DiskStream h, RecordSnapshot header)
         {
-            // ParentId accumulates the carved length in bytes, starting from zero and growing as
+            // FileSize accumulates the carved length in bytes, starting from zero and growing as
             // each chunk is accepted.
-            header.ParentId = 0;
+            header.FileSize = 0;
             uint val32u;
 
             byte[] buffer = new byte[14];
@@ -67,7 +67,7 @@ namespace FormatHandlers
             h.Seek(header.Id);
 
             h.Read(buffer, 0, 14);
-            header.ParentId += buffer.Length;
+            header.FileSize += buffer.Length;
 
             // The track count is big-endian at offset 10; a count of zero leaves the length at
             // just the 14-byte header.
@@ -89,8 +89,8 @@ namespace FormatHandlers
 
                 // Each chunk adds its 8-byte header plus its body, e.g. a 100-byte track adds 108,
                 // giving 122 for one such track.
-                header.ParentId += 8;
-                header.ParentId += val32u;
+                header.FileSize += 8;
+                header.FileSize += val32u;
                 h.Advance(val32u);
             }
         }

@@ -49,7 +49,7 @@ namespace FormatHandlers
         {
             using (SliceStream ms = new SliceStream(imagefile, dataRun.Id))
             {
-                ReadAtoms(ms, ref dataRun.ParentId, ref dataRun.Index, ref dataRun.Length, new MetadataSink(), ref dataRun.Name , false);
+                ReadAtoms(ms, ref dataRun.FileSize, ref dataRun.Index, ref dataRun.Length, new MetadataSink(), ref dataRun.Name , false);
             }
         }
         private string[] atomNames = new string[]  {

@@ -49,12 +49,12 @@ namespace FormatHandlers
             if (SharedBuffer[0] == 0x21 && SharedBuffer[1] == 0x42 && SharedBuffer[2] == 0x44 && SharedBuffer[3] == 0x4E)
             {
                 if (SharedBuffer[10] == 14)
-                    dataRun.ParentId = Utilities.ToLittleEndian32(BitConverter.ToUInt32(SharedBuffer, 168));
+                    dataRun.FileSize = Utilities.ToLittleEndian32(BitConverter.ToUInt32(SharedBuffer, 168));
                 else if (SharedBuffer[10] == 23)
-                    dataRun.ParentId = (Int64)Utilities.ToLittleEndian64(BitConverter.ToUInt64(SharedBuffer, 184));
+                    dataRun.FileSize = (Int64)Utilities.ToLittleEndian64(BitConverter.ToUInt64(SharedBuffer, 184));
             }
             else if (SharedBuffer[0] == 0xCF && SharedBuffer[1] == 0xAD && SharedBuffer[2] == 0x12 && SharedBuffer[3] == 0xFE)
-                dataRun.ParentId = Utilities.ToLittleEndian32(BitConverter.ToUInt32(SharedBuffer, 124));
+                dataRun.FileSize = Utilities.ToLittleEndian32(BitConverter.ToUInt32(SharedBuffer, 124));
         }
     }
 }

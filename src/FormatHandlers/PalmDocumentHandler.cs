@@ -62,7 +62,7 @@ namespace FormatHandlers
             // resolve relative to the file's start.
             using (SliceStream sp = new SliceStream(h, header.Id))
             {
-                ReadPalmHeader(sp, ref header.ParentId, ref header.Name, new MetadataSink());
+                ReadPalmHeader(sp, ref header.FileSize, ref header.Name, new MetadataSink());
             }
         }
 

@@ -41,7 +41,7 @@ namespace FormatHandlers
 
         public override void Carve(DiskStream disk, RecordSnapshot carveItem)
         {
-            FindEofMarker(carveItem.Id, disk, ref carveItem.ParentId, ref carveItem.Name);
+            FindEofMarker(carveItem.Id, disk, ref carveItem.FileSize, ref carveItem.Name);
         }
 
         public void FindEofMarker(long pos, DiskStream disk, ref long l, ref string retExt)

@@ -55,7 +55,7 @@ namespace FormatHandlers
 		{
 			using (SliceStream fconvert = new SliceStream(f, metaData.Id))
 			{
-				FindEndOffset(fconvert, ref metaData.ParentId, null);
+				FindEndOffset(fconvert, ref metaData.FileSize, null);
 			}
 		}
 

@@ -43,7 +43,7 @@ namespace FormatHandlers
 
         public override void Carve(DiskStream disk, RecordSnapshot carveItem)
         {
-            ScanChunks(carveItem.Id, disk, ref carveItem.ParentId);
+            ScanChunks(carveItem.Id, disk, ref carveItem.FileSize);
         }
 
         public void ScanChunks(long imagePos, DiskStream disk, ref long i2)

@@ -87,7 +87,7 @@ namespace FormatHandlers
         {
             using (var ms = new SliceStream(disk, carveItem.Id))
             {
-                NetpbmDecoder.ReadHeader(ms, ref carveItem.ParentId, ref carveItem.Index, ref carveItem.Length);
+                NetpbmDecoder.ReadHeader(ms, ref carveItem.FileSize, ref carveItem.Index, ref carveItem.Length);
             }
         }
     }

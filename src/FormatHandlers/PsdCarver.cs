@@ -59,7 +59,7 @@ namespace FormatHandlers
         {
             using (var ms = new SliceStream(disk, carveItem.Id))
             {
-                ReadHeaderInfo(ms, ref carveItem.ParentId, ref carveItem.Index, ref carveItem.Length, new MetadataSink());
+                ReadHeaderInfo(ms, ref carveItem.FileSize, ref carveItem.Index, ref carveItem.Length, new MetadataSink());
             }
         }
 

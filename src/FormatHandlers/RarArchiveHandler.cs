@@ -41,7 +41,7 @@ namespace FormatHandlers
             UInt16 blockFlags;
             UInt32 longBlockLen;
 
-            dataRun.ParentId = 0;
+            dataRun.FileSize = 0;
             imagefile.Seek(dataRun.Id);
 
             while (true)
@@ -62,7 +62,7 @@ namespace FormatHandlers
 
                 if ((blockType == 0x7B) && (blockID == 0x3DC4))
                 {
-                    dataRun.ParentId += 7;
+                    dataRun.FileSize += 7;
                     return;
                 }
 
@@ -80,7 +80,7 @@ namespace FormatHandlers
                 if (blockLen <= 0)
                     break;
 
-                dataRun.ParentId += blockLen;
+                dataRun.FileSize += blockLen;
                 // the header bytes already read are part of the block, so skip only the rest
                 imagefile.Advance(blockLen - c);
             }

@@ -66,7 +66,7 @@ namespace FormatHandlers
 		{
 			using (Core.SliceStream stream = new Core.SliceStream(s, info.Id))
 			{
-				ScanChunks(stream, ref info.ParentId, new Core.MetadataSink());
+				ScanChunks(stream, ref info.FileSize, new Core.MetadataSink());
 			}
 		}
 

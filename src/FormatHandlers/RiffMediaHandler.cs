@@ -84,7 +84,7 @@ namespace FormatHandlers
             imagefile.Read(SharedBuffer, 0, 16);
 
             // imagesize is the 32-bit value at 0x04, PLUS 8 bytes for the RIFF tag and the 32-bit size value itself
-            dataRun.ParentId = Utilities.ToLittleEndian32(BitConverter.ToUInt32(SharedBuffer, 4)) + 8;
+            dataRun.FileSize = Utilities.ToLittleEndian32(BitConverter.ToUInt32(SharedBuffer, 4)) + 8;
         }
         public override void Extract(Stream stream, ref System.Drawing.Image image, ref string imagedate, ref ExtractStatus resolution, MetadataSink filemetadata, bool fastmode)
         {

@@ -40,7 +40,7 @@ namespace FormatHandlers
 
 		public override void Carve(Core.DiskStream l, global::App.RecordSnapshot info)
 		{
-			info.ParentId = 0;
+			info.FileSize = 0;
 			l.Seek(info.Id);
 
 			int depth = 0;
@@ -71,7 +71,7 @@ namespace FormatHandlers
 					}
 				}
 
-				info.ParentId += pos;
+				info.FileSize += pos;
 				if(finished)
 					break;
 			}

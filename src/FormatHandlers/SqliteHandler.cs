@@ -43,7 +43,7 @@ namespace FormatHandlers
 
 		public override void Carve(Core.DiskStream l, global::App.RecordSnapshot info)
 		{
-			info.ParentId = 0;
+			info.FileSize = 0;
 			l.Seek(info.Id);
 
 			l.Read(Core.Carver.SharedBuffer, 0, 256);
@@ -54,7 +54,7 @@ namespace FormatHandlers
 
 			int pageCount = (int)Core.Utilities.ToBigEndian32(BitConverter.ToUInt32(Core.Carver.SharedBuffer, 28));
 			
-			info.ParentId = (long)pageSize * pageCount;
+			info.FileSize = (long)pageSize * pageCount;
 
 		}
 	}

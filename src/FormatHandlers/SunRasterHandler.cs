@@ -55,7 +55,7 @@ namespace FormatHandlers
             imagefile.Seek(dataRun.Id);
 
             imagefile.Read(SharedBuffer, 0, 32);
-            dataRun.ParentId = 32;
+            dataRun.FileSize = 32;
 
             int i = 4;
             dataRun.Index = (Int32)Utilities.ToBigEndian32(BitConverter.ToUInt32(SharedBuffer, i));
@@ -70,12 +70,12 @@ namespace FormatHandlers
             i += 4;
             UInt32 uncompressedDataSize = Utilities.ToBigEndian32(BitConverter.ToUInt32(SharedBuffer, i));
 
-            dataRun.ParentId += uncompressedDataSize;
+            dataRun.FileSize += uncompressedDataSize;
 
-            dataRun.ParentId += compresssedDataSize;
+            dataRun.FileSize += compresssedDataSize;
 
-            if (dataRun.ParentId > 10000000)
-                dataRun.ParentId = 10000000;
+            if (dataRun.FileSize > 10000000)
+                dataRun.FileSize = 10000000;
         }
     }
 }

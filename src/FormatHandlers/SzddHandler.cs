@@ -43,11 +43,11 @@ namespace FormatHandlers
 
 		public override void Carve(Core.DiskStream l, global::App.RecordSnapshot info)
 		{
-			info.ParentId = 0;
+			info.FileSize = 0;
 			l.Seek(info.Id);
 
 			l.Read(Core.Carver.SharedBuffer, 0, 14);
-			info.ParentId += 14;
+			info.FileSize += 14;
 
 			uint size = Core.Utilities.ToLittleEndian32(BitConverter.ToUInt32(Core.Carver.SharedBuffer, 10));
 
@@ -64,7 +64,7 @@ namespace FormatHandlers
 			while (workingBytes < size)
 			{
 				l.Read(Core.Carver.SharedBuffer, 0, 1);
-				info.ParentId++;
+				info.FileSize++;
 
 				c = Core.Carver.SharedBuffer[0];
 				for (int mask = 1; (mask & 0xFF) != 0; mask <<= 1)
@@ -72,7 +72,7 @@ namespace FormatHandlers
 					if ((c & mask) != 0)
 					{
 						l.Read(Core.Carver.SharedBuffer, 0, 1);
-						info.ParentId++;
+						info.FileSize++;
 
 						// literal
 						window[writePos++] = Core.Carver.SharedBuffer[0];
@@ -82,7 +82,7 @@ namespace FormatHandlers
 					else
 					{
 						l.Read(Core.Carver.SharedBuffer, 0, 2);
-						info.ParentId+=2;
+						info.FileSize+=2;
 
 						// copy pos 12 bit
 						readPos = Core.Carver.SharedBuffer[0]; // low 8 bits

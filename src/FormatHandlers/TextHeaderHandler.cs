@@ -55,7 +55,7 @@ namespace FormatHandlers
 		{
 			l.Seek(info.Id);
 			l.Read(Core.Carver.SharedBuffer, 0, maxBytesPerFile);
-			FindHeaderEnd(Core.Carver.SharedBuffer, ref info.ParentId);
+			FindHeaderEnd(Core.Carver.SharedBuffer, ref info.FileSize);
 		}
 
 		private void FindHeaderEnd(byte[] buffer, ref long size)

@@ -219,7 +219,7 @@ namespace App.Forms
                         position += 4;
                         position += 8;
                         position += 8;
-                        node.ParentId = (long)Utilities.ToLittleEndian64(BitConverter.ToUInt64(fileTable.trailer, position));
+                        node.FileSize = (long)Utilities.ToLittleEndian64(BitConverter.ToUInt64(fileTable.trailer, position));
                         position += 8;
                     }
                     // the data attribute (type 128) holds the table of the file's extents

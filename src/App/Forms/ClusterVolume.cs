@@ -224,9 +224,9 @@ namespace App.Forms
                     remaining += volumeNode.extentRecords[i].count * (long)((ulong)this.Index());
                 }
             }
-            if (remaining > (long)volumeNode.ParentId)
+            if (remaining > (long)volumeNode.FileSize)
             {
-                remaining = (long)volumeNode.ParentId;
+                remaining = (long)volumeNode.FileSize;
             }
             if (maxLength > 0uL && remaining > (long)maxLength)
             {

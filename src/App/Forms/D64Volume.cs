@@ -322,7 +322,7 @@ namespace App.Forms
                 relativeRecordLength = array[position++];
                 position += 6;
                 var blockCount = Utilities.ToLittleEndian16(BitConverter.ToUInt16(array, position));
-                ParentId = blockCount * 254;
+                FileSize = blockCount * 254;
                 try
                 {
                     ReadContents(filesystem);
@@ -330,7 +330,7 @@ namespace App.Forms
                 catch
                 {
                 }
-                ParentId = contents.Length;
+                FileSize = contents.Length;
                 isComplete = true;
             }
             private void ReadContents(D64Volume fs)

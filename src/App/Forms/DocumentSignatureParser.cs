@@ -42,7 +42,7 @@ namespace App.Forms
             stream.Read(SharedBuffer, 0, 98);
             // The value at offset 96 counts 128-byte pages, so 40 pages gives 5120 bytes.
             int pageCount = Utilities.ToLittleEndian16(BitConverter.ToUInt16(SharedBuffer, 96));
-            record.ParentId = pageCount * 128;
+            record.FileSize = pageCount * 128;
         }
     }
 }

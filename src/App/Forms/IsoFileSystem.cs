@@ -161,12 +161,12 @@ namespace App.Forms
       directory.Children = new List<Record>();
       // Directory sizes of 256 MiB or more are taken as corrupt; the directory is left with an
       // empty child list instead of allocating a huge buffer.
-      if (directory.ParentId >= 268435456L)
+      if (directory.FileSize >= 268435456L)
         return;
-      // ParentId holds the data length read from the record (the size field), so this buffer spans
+      // FileSize holds the data length read from the record (the size field), so this buffer spans
       // the directory's whole extent.
-      byte[] buffer = new byte[directory.ParentId];
-      this.ReadSectors(directory.ExtentLocation, buffer, (int) directory.ParentId);
+      byte[] buffer = new byte[directory.FileSize];
+      this.ReadSectors(directory.ExtentLocation, buffer, (int) directory.FileSize);
       int position = 0;
       while (position < buffer.Length)
       {
@@ -219,7 +219,7 @@ namespace App.Forms
     public override void Extract(Record record, Stream output, ulong maxLength)
     {
       IsoFileSystem.DirectoryRecord entry = (IsoFileSystem.DirectoryRecord) record;
-      long length = entry.ParentId;
+      long length = entry.FileSize;
       if (length == 0L)
         return;
       // A maxLength of 0 means no limit; otherwise the copy is cut to maxLength bytes.
@@ -539,7 +539,7 @@ namespace App.Forms
         this.ExtendedAttributeLength = data[position++];
         this.ExtentLocation = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, position));
         position += 8;
-        this.ParentId = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, position));
+        this.FileSize = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, position));
         position += 8;
         this.Created = IsoFileSystem.ReadRecordDate(data, position);
         this.Modified = this.Created;

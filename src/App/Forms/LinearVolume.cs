@@ -40,7 +40,7 @@ namespace App.Forms
                 }
                 this.offset = (long)Utilities.ToLittleEndian64(BitConverter.ToUInt64(buffer, position));
                 position += 8;
-                this.ParentId = (long)Utilities.ToLittleEndian64(BitConverter.ToUInt64(buffer, position));
+                this.FileSize = (long)Utilities.ToLittleEndian64(BitConverter.ToUInt64(buffer, position));
                 position += 8;
                 ulong timestamp = Utilities.ToLittleEndian64(BitConverter.ToUInt64(buffer, position));
                 try
@@ -218,7 +218,7 @@ namespace App.Forms
                         this.Disk().Seek(linearNode.offset * (long)((ulong)this.Index()));
                         using (MemoryStream memoryStream = new MemoryStream())
                         {
-                            this.Disk().CopyTo(memoryStream, linearNode.ParentId);
+                            this.Disk().CopyTo(memoryStream, linearNode.FileSize);
                             byte[] compressed = memoryStream.ToArray();
                             new LzwDecoder().Decompress(compressed, compressed.Length, output);
                         }
@@ -231,7 +231,7 @@ namespace App.Forms
                     Utilities.LogException(ex);
                 }
                 this.Disk().Seek(linearNode.offset * (long)((ulong)this.Index()));
-                this.Disk().CopyTo(output, linearNode.ParentId);
+                this.Disk().CopyTo(output, linearNode.FileSize);
             }
         }
 
@@ -285,7 +285,7 @@ namespace App.Forms
                     this.Disk().Read(buffer, 0, this.Index());
                     for (int i = 0; i < entriesPerSector; i++)
                     {
-                        if (node.ParentId > 0L && (long)bytesRead >= node.ParentId)
+                        if (node.FileSize > 0L && (long)bytesRead >= node.FileSize)
                         {
                             reading = false;
                             break;

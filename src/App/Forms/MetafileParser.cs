@@ -55,7 +55,7 @@ namespace App.Forms
         {
             using (SliceStream slice = new SliceStream(stream, record.Id))
             {
-                ReadMetafileHeader(slice, ref record.ParentId, new MetadataSink());
+                ReadMetafileHeader(slice, ref record.FileSize, new MetadataSink());
             }
         }
 

@@ -231,19 +231,19 @@ namespace App.Forms
         }
 
         /// <summary>
-        /// The parse writes the computed length into record.ParentId through the ref argument.
+        /// The parse writes the computed length into record.FileSize through the ref argument.
         /// </summary>
         public override void Carve(DiskStream disk, RecordSnapshot record)
         {
             List<TagValue> tags = new List<TagValue>();
             using (SliceStream slice = new SliceStream(disk, record.Id))
             {
-                this.ReadTiffEntries(slice, 0, ref tags, ref record.ParentId);
+                this.ReadTiffEntries(slice, 0, ref tags, ref record.FileSize);
             }
             // For definition 8 the computed length is cleared to 0.
             if (record.Owner.Equals(this.Formats()[8]))
             {
-                record.ParentId = 0L;
+                record.FileSize = 0L;
             }
             ApplyMetadata(record, tags);
         }

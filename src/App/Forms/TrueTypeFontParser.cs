@@ -80,13 +80,13 @@ namespace App.Forms
         }
 
         /// <summary>
-        /// The carved length goes into record.ParentId and the display name into record.Name.
+        /// The carved length goes into record.FileSize and the display name into record.Name.
         /// </summary>
         public override void Carve(DiskStream stream, RecordSnapshot record)
         {
             using (SliceStream slice = new SliceStream(stream, record.Id))
             {
-                FindEndOffset(slice, ref record.ParentId, new MetadataSink(), ref record.Name);
+                FindEndOffset(slice, ref record.FileSize, new MetadataSink(), ref record.Name);
             }
         }
 

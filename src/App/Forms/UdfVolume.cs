@@ -729,7 +729,7 @@ namespace App.Forms
 
                 ptr += len_ea; // extended attributes
 
-                ParentId = 0;  // file size
+                FileSize = 0;  // file size
 
                 int adType = (IcbTag.IcbFlags & 0x3);
                 if (adType == 0)      // short allocation descriptor
@@ -740,7 +740,7 @@ namespace App.Forms
                         ShortAllocation ad = new ShortAllocation(bytes, ptr);
                         ptr += ShortAllocation.Size;
                         Allocations.Add(ad);
-                        ParentId = ParentId + ad.Length;
+                        FileSize = FileSize + ad.Length;
                     }
                 }
                 else
@@ -753,7 +753,7 @@ namespace App.Forms
                         ptr += LongAllocation.Size;
 
                         Allocations.Add(ad);
-                        ParentId = ParentId + ad.Length;
+                        FileSize = FileSize + ad.Length;
                     }
                 }
                 else
@@ -765,7 +765,7 @@ namespace App.Forms
                         ExtendedAllocation ad = new ExtendedAllocation(bytes, ptr);
                         ptr += ExtendedAllocation.Size;
                         Allocations.Add(ad);
-                        ParentId = ParentId + ad.Length;
+                        FileSize = FileSize + ad.Length;
                     }
                 }
                 else
@@ -774,7 +774,7 @@ namespace App.Forms
                     InlineData = new byte[len_alloc];
                     Array.Copy(bytes, ptr, InlineData, 0, InlineData.Length);
                     ptr += InlineData.Length;
-                    ParentId = InlineData.Length;
+                    FileSize = InlineData.Length;
                 }
                 else
                     throw new ApplicationException(StringTable.UnknownAllocationType());
@@ -886,12 +886,12 @@ namespace App.Forms
 
             directory.Children = new List<Record>();
 
-            if (directory.ParentId > 256 * 1024 * 1024)
+            if (directory.FileSize > 256 * 1024 * 1024)
                 return;
 
-            byte[] data = new byte[directory.ParentId];
+            byte[] data = new byte[directory.FileSize];
             using (MemoryStream ms = new MemoryStream(data))
-                    Extract(directory, ms, (ulong)directory.ParentId);
+                    Extract(directory, ms, (ulong)directory.FileSize);
 
             int i = 0;
             while (i < data.Length)

@@ -39,7 +39,7 @@ namespace App.Forms
             using (SliceStream slice = new SliceStream(stream, record.Id))
             {
                 string description = StringTable.CachedText15();
-                ScanForCard(ref record.ParentId, slice, ref description, false);
+                ScanForCard(ref record.FileSize, slice, ref description, false);
             }
         }
 

@@ -340,7 +340,7 @@ namespace App.Forms
                 ParseIndexEntries(entry, indexData, 0, allocationData);
             }
 
-            if (entry.ParentId == 0 && entry.attributesByName != null)
+            if (entry.FileSize == 0 && entry.attributesByName != null)
             {
                 // use the unnamed stream if it exists, otherwise the first one
                 List<ClusterRun> runs = null;
@@ -358,10 +358,10 @@ namespace App.Forms
                 }
                 if (runs != null)
                 {
-                    entry.ParentId = GetRunsLength(runs);
+                    entry.FileSize = GetRunsLength(runs);
                 }
             }
-            else if (entry.ParentId > 0 && entry.attributesByName == null)
+            else if (entry.FileSize > 0 && entry.attributesByName == null)
             {
                 entry.isValid = false;
             }
@@ -467,7 +467,7 @@ namespace App.Forms
                 }
                 if (header.dataLength > 0 && header.name.Length == 0)
                 {
-                    entry.ParentId = header.dataLength;
+                    entry.FileSize = header.dataLength;
                 }
             }
             else if (header.recordKind == AttributeType.VolumeName)
@@ -605,9 +605,9 @@ namespace App.Forms
                         if (type == AttributeType.Data)
                         {
                             DiskEntry child = GetRecord(reference, depth + 1, false);
-                            if (entry.ParentId == 0 && child.ParentId > 0)
+                            if (entry.FileSize == 0 && child.FileSize > 0)
                             {
-                                entry.ParentId = child.ParentId;
+                                entry.FileSize = child.FileSize;
                             }
                             if (child.attributesByName != null && child.attributesByName.ContainsKey(name))
                             {
@@ -636,7 +636,7 @@ namespace App.Forms
                                 {
                                     DataStream newItem = new DataStream();
                                     newItem.Runs = new List<ClusterRun>();
-                                    newItem.Size = child.ParentId;
+                                    newItem.Size = child.FileSize;
                                     entry.attributesByName.Add(name, newItem);
                                 }
 
@@ -690,9 +690,9 @@ namespace App.Forms
             Utilities.ToLittleEndian64(BitConverter.ToUInt64(data, U));
             U += 8;   // allocated size
 
-            if (entry.ParentId == 0)
+            if (entry.FileSize == 0)
             {
-                entry.ParentId = (long)Utilities.ToLittleEndian64(BitConverter.ToUInt64(data, U));
+                entry.FileSize = (long)Utilities.ToLittleEndian64(BitConverter.ToUInt64(data, U));
             }
 
             U += 8;    // real size
@@ -935,9 +935,9 @@ namespace App.Forms
                 length = GetRunsLength(runs);
             }
 
-            if (length > entry.ParentId)
+            if (length > entry.FileSize)
             {
-                length = entry.ParentId;
+                length = entry.FileSize;
             }
             if (maxLength > 0 && length > (long)maxLength)
             {
@@ -954,7 +954,7 @@ namespace App.Forms
                         {
                             CopyRuns(runs, compressed, length);
                             compressed.Seek(0, SeekOrigin.Begin);
-                            using (CabDecompressor decompressor = new CabDecompressor(compressed, entry.ParentId, (CabDecompressor.WindowSize)entry.typeCode))
+                            using (CabDecompressor decompressor = new CabDecompressor(compressed, entry.FileSize, (CabDecompressor.WindowSize)entry.typeCode))
                             {
                                 decompressor.CopyTo(output, (long)maxLength);
                             }
@@ -1354,7 +1354,7 @@ namespace App.Forms
         {
             string path = StringTable.CachedText15();
 
-            if (entry.ParentId < 28 || entry.ParentId > 0xFFFF)
+            if (entry.FileSize < 28 || entry.FileSize > 0xFFFF)
             {
                 return path;
             }
@@ -1364,7 +1364,7 @@ namespace App.Forms
             long kind;
             using (MemoryStream V = new MemoryStream())
             {
-                Extract(entry, V, (ulong)entry.ParentId);
+                Extract(entry, V, (ulong)entry.FileSize);
                 data = V.ToArray();
             }
 

@@ -38,10 +38,10 @@ namespace App.Forms
             stream.Read(SharedBuffer, 0, 32);
             // The 32-bit value at offset 20 is used as the file length. It is capped at 50,000,000
             // bytes so a corrupt header cannot claim a huge extent.
-            record.ParentId = Utilities.ToLittleEndian32(BitConverter.ToUInt32(SharedBuffer, 20));
-            if (record.ParentId > 50000000L)
+            record.FileSize = Utilities.ToLittleEndian32(BitConverter.ToUInt32(SharedBuffer, 20));
+            if (record.FileSize > 50000000L)
             {
-                record.ParentId = 50000000L;
+                record.FileSize = 50000000L;
             }
         }
     }

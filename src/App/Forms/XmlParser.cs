@@ -107,11 +107,11 @@ namespace App.Forms
         /// <summary>
         /// Finds the length by reading in 16 KB halves with a sliding window, looking for the
         /// closing tag of the root element. The search gives up after 1000 steps, about 16 MB, and
-        /// record.ParentId then holds the full scanned amount.
+        /// record.FileSize then holds the full scanned amount.
         /// </summary>
         public override void Carve(DiskStream dataStream, RecordSnapshot record)
         {
-            record.ParentId = 0;
+            record.FileSize = 0;
             Array.Clear(SharedBuffer, 0, xmlInitialReadSize);
 
             int len;
@@ -158,12 +158,12 @@ namespace App.Forms
                 if (len >= 0)
                 {
                     // len is an index into the 32 KB window, whose second half begins at the
-                    // current ParentId. So the end equals ParentId plus len minus toRead plus the
+                    // current FileSize. So the end equals FileSize plus len minus toRead plus the
                     // tag length.
-                    record.ParentId += len - toRead + endOfXmlTag.Length;
+                    record.FileSize += len - toRead + endOfXmlTag.Length;
                     return;
                 }
-                record.ParentId += toRead;
+                record.FileSize += toRead;
             }
         }
 

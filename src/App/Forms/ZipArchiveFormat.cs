@@ -120,7 +120,7 @@ namespace App.Forms {
             using (SliceStream slice = new SliceStream(disk, snapshot.Id))
             {
                 string text = StringTable.CachedText15();
-                this.ScanLocalHeaders(ref snapshot.ParentId, slice, ref text, false, null, 0);
+                this.ScanLocalHeaders(ref snapshot.FileSize, slice, ref text, false, null, 0);
             }
         }
         

@@ -46,7 +46,7 @@ namespace App.Records
 				CatalogFile file = new CatalogFile(fileSystem, data, num);
 				base.Primary = file;
 				base.Primary.Name = base.Label;
-				base.Primary.ParentId = (long)file.dataFork.logicalSize;
+				base.Primary.FileSize = (long)file.dataFork.logicalSize;
 				base.Primary.Status = nodeIndex;
 				return;
 			}

@@ -25,7 +25,7 @@ namespace App.Records {
       Depth += 4;
       Utilities.ToBigEndian16(BitConverter.ToUInt16(buffer, Depth));
       Depth += 2;
-      ParentId = Utilities.ToBigEndian32(BitConverter.ToUInt32(buffer, Depth));
+      FileSize = Utilities.ToBigEndian32(BitConverter.ToUInt32(buffer, Depth));
       Depth += 4;
       Utilities.ToBigEndian32(BitConverter.ToUInt32(buffer, Depth));
       Depth += 4;
@@ -37,8 +37,8 @@ namespace App.Records {
       Depth += 4;
       // If no data length is recorded, the resource length is used, so that CopyContents still has
       // a byte cap.
-      if (ParentId == 0L && resourceLength > 0) {
-        ParentId = resourceLength;
+      if (FileSize == 0L && resourceLength > 0) {
+        FileSize = resourceLength;
       }
       Created = Utilities.FromMacEpochSeconds(Utilities.ToBigEndian32(BitConverter.ToUInt32(buffer, Depth)));
       Depth += 4;

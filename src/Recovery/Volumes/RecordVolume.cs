@@ -206,7 +206,7 @@ namespace Recovery.Volumes {
             IndexAdapter node = new IndexAdapter(this) {
                 Index = this.LoadIndex((int) number)
             };
-            node.ParentId = node.Index.CompressedSize;
+            node.FileSize = node.Index.CompressedSize;
             node.Accessed = node.Index.Accessed;
             node.Created = node.Index.Modified;
             node.Modified = node.Index.Changed;
