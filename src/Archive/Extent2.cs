@@ -2,7 +2,7 @@ namespace Archive
 {
 	public class Extent2
 	{
-		public long PhysicalOffset;
+		public long LogicalBlock;
 		public long StartBlock;
 		public long Length;
 	}

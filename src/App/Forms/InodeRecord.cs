@@ -96,7 +96,7 @@ namespace App.Forms
 				Extents = new List<Extent2>();
 				ParseExtents(Extents, 0, data, i, volume);
 			}
-			Extents?.Sort((x, y) => x.PhysicalOffset.CompareTo(y.PhysicalOffset));
+			Extents?.Sort((x, y) => x.LogicalBlock.CompareTo(y.LogicalBlock));
 
 			i = blockStart + 60;
 			generation = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, i));
@@ -179,7 +179,7 @@ namespace App.Forms
 					Extent2 ze = new Extent2();
 					L.Add(ze);
 
-					ze.PhysicalOffset = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, i));
+					ze.LogicalBlock = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, i));
 					i += 4;
 
 					ze.Length = Utilities.ToLittleEndian16(BitConverter.ToUInt16(data, i));
@@ -240,16 +240,15 @@ namespace App.Forms
 						continue;
 					}
 
-					if (L.Count > 0 && L[L.Count - 1].StartBlock + L[L.Count - 1].Length == vaddr && L[L.Count - 1].PhysicalOffset + L[L.Count - 1].Length == logical)
+					if (L.Count > 0 && L[L.Count - 1].StartBlock + L[L.Count - 1].Length == vaddr && L[L.Count - 1].LogicalBlock + L[L.Count - 1].Length == logical)
 					{
 						L[L.Count - 1].Length += 1;
 					}
 					else
 					{
-						long start = logical;
 						Extent2 ze = new Extent2();
 						L.Add(ze);
-						ze.PhysicalOffset = start;
+						ze.LogicalBlock = logical;
 						ze.StartBlock = vaddr;
 						ze.Length = 1;
 					}
@@ -304,16 +303,15 @@ namespace App.Forms
 						continue;
 					}
 
-					if (L.Count > 0 && L[L.Count - 1].StartBlock + L[L.Count - 1].Length == vaddr && L[L.Count - 1].PhysicalOffset + L[L.Count - 1].Length == logical)
+					if (L.Count > 0 && L[L.Count - 1].StartBlock + L[L.Count - 1].Length == vaddr && L[L.Count - 1].LogicalBlock + L[L.Count - 1].Length == logical)
 					{
 						L[L.Count - 1].Length += 1;
 					}
 					else
 					{
-						long start = logical;
 						Extent2 ze = new Extent2();
 						L.Add(ze);
-						ze.PhysicalOffset = start;
+						ze.LogicalBlock = logical;
 						ze.StartBlock = vaddr;
 						ze.Length = 1;
 					}
@@ -361,7 +359,7 @@ namespace App.Forms
 			{
 				for (int i = 0; i < item.Extents.Count; i++)
 				{
-					wtr.Add4(StringTable.ExtentPrefixTag() + i.ToString() + StringTable.ExtentOffsetTag(), item.Extents[i].PhysicalOffset, true);
+					wtr.Add4(StringTable.ExtentPrefixTag() + i.ToString() + StringTable.ExtentOffsetTag(), item.Extents[i].LogicalBlock, true);
 					wtr.Add4(StringTable.ExtentPrefixTag() + i.ToString() + StringTable.ExtentStartTag(), item.Extents[i].StartBlock, true);
 					wtr.Add4(StringTable.ExtentPrefixTag() + i.ToString() + StringTable.ExtentLengthTag(), item.Extents[i].Length, true);
 				}
