@@ -25,7 +25,7 @@ namespace Core
         private static float baseDpi = 96.0f;
 
         [DllImport("uxtheme.dll", CharSet = CharSet.Unicode)]
-        private static extern int SetWindowTheme(IntPtr zd, string app, string sub);
+        private static extern int SetWindowTheme(IntPtr hWnd, string app, string sub);
 
         [DllImport("user32.dll")]
         private static extern bool LockWindowUpdate(IntPtr hWndLock);
@@ -55,124 +55,124 @@ namespace Core
         /// 13-pixel font height in Font mode, and 1.0 for any other mode. For example, 144 DPI in
         /// Dpi mode gives 1.5.
         /// </summary>
-        public static float GetDpiScale(System.Windows.Forms.ContainerControl aa)
+        public static float GetDpiScale(System.Windows.Forms.ContainerControl form)
         {
-            if (aa.AutoScaleMode == AutoScaleMode.Dpi)
+            if (form.AutoScaleMode == AutoScaleMode.Dpi)
             {
-                return aa.CurrentAutoScaleDimensions.Height / baseDpi;
+                return form.CurrentAutoScaleDimensions.Height / baseDpi;
             }
-            else if (aa.AutoScaleMode == AutoScaleMode.Font)
+            else if (form.AutoScaleMode == AutoScaleMode.Font)
             {
-                return aa.CurrentAutoScaleDimensions.Height / baseFontDimensions.Height;
+                return form.CurrentAutoScaleDimensions.Height / baseFontDimensions.Height;
             }
             return 1.0f;
         }
 
-        public static int GetFontHeight(System.Drawing.Font aa)
+        public static int GetFontHeight(System.Drawing.Font font)
         {
-            return System.Windows.Forms.Ribbon.GetTextHeight(aa);
+            return System.Windows.Forms.Ribbon.GetTextHeight(font);
         }
 
-        public static void ScaleColumns(ListView aa, System.Windows.Forms.ContainerControl ab)
+        public static void ScaleColumns(ListView listView, System.Windows.Forms.ContainerControl form)
         {
-            float ac = GetDpiScale(ab);
+            float scale = GetDpiScale(form);
             // Widths are truncated, not rounded, so a 101-pixel column at 1.25 becomes 126.
-            for (int ad = 0; ad < aa.Columns.Count; ad++) aa.Columns[ad].Width = (int)(aa.Columns[ad].Width * ac);
+            for (int i = 0; i < listView.Columns.Count; i++) listView.Columns[i].Width = (int)(listView.Columns[i].Width * scale);
         }
 
-        public static void ScaleGridColumns(FileListView aa, System.Windows.Forms.ContainerControl ab)
+        public static void ScaleGridColumns(FileListView fileList, System.Windows.Forms.ContainerControl form)
         {
-            float ac = GetDpiScale(ab);
-            for (int ad = 0; ad < aa.ListControl().Columns.Count; ad++) aa.ListControl().Columns[ad].Width = (int)(aa.ListControl().Columns[ad].Width * ac);
+            float scale = GetDpiScale(form);
+            for (int i = 0; i < fileList.ListControl().Columns.Count; i++) fileList.ListControl().Columns[i].Width = (int)(fileList.ListControl().Columns[i].Width * scale);
         }
 
-        public static int ScaleIconSize(int aa, System.Windows.Forms.ContainerControl ab)
+        public static int ScaleIconSize(int size, System.Windows.Forms.ContainerControl form)
         {
-            float ac = GetDpiScale(ab);
+            float scale = GetDpiScale(form);
             // The scaled size is snapped to the nearest standard icon size at or above it, e.g. 24
             // at 150% gives 36, which returns 32; anything above 112 returns 128.
-            int ad = (int)(aa * ac);
-            if (ad <= 18)
+            int scaledSize = (int)(size * scale);
+            if (scaledSize <= 18)
                 return 16;
-            else if (ad <= 28)
+            else if (scaledSize <= 28)
                 return 22;
-            else if (ad <= 40)
+            else if (scaledSize <= 40)
                 return 32;
-            else if (ad <= 52)
+            else if (scaledSize <= 52)
                 return 48;
-            else if (ad <= 76)
+            else if (scaledSize <= 76)
                 return 64;
-            else if (ad <= 112)
+            else if (scaledSize <= 112)
                 return 96;
             return 128;
         }
 
-        public static Bitmap LoadScaledIcon(string aa, int ab, System.Windows.Forms.ContainerControl ac, ResourceManager ad)
+        public static Bitmap LoadScaledIcon(string name, int size, System.Windows.Forms.ContainerControl form, ResourceManager resources)
         {
-            int ae = ScaleIconSize(ab, ac);
+            int iconSize = ScaleIconSize(size, form);
             // The resource name is the base name, a separator and the snapped size, so every size
             // ScaleIconSize can return needs a matching resource; a missing one yields null and
             // the cast passes null through.
-            return (Bitmap)ad.GetObject(aa + StringTable.CachedText172() + ae.ToString(), System.Globalization.CultureInfo.InvariantCulture);
+            return (Bitmap)resources.GetObject(name + StringTable.CachedText172() + iconSize.ToString(), System.Globalization.CultureInfo.InvariantCulture);
         }
 
-        public static void ApplyRightToLeft(Control aa, bool ab = false)
+        public static void ApplyRightToLeft(Control control, bool force = false)
         {
             // Layout flips when the UI culture reads right to left, or when the caller forces it;
-            // when only forced, ac is false, so the tree is set back to left-to-right.
-            bool ac = System.Threading.Thread.CurrentThread.CurrentUICulture.TextInfo.IsRightToLeft;
-            if (ac || ab)
-                ApplyRightToLeftRecursive(aa, ac);
+            // when only forced, rightToLeft is false, so the tree is set back to left-to-right.
+            bool rightToLeft = System.Threading.Thread.CurrentThread.CurrentUICulture.TextInfo.IsRightToLeft;
+            if (rightToLeft || force)
+                ApplyRightToLeftRecursive(control, rightToLeft);
         }
 
-        private static void ApplyRightToLeftRecursive(Control aa, bool ab)
+        private static void ApplyRightToLeftRecursive(Control control, bool rightToLeft)
         {
             // Nothing is changed unless Utilities.SuppressConsole is set, the same gate used by
             // the native calls below.
             if (!Utilities.SuppressConsole) return;
-            if (aa is Form)
+            if (control is Form)
             {
-                ((Form)aa).RightToLeftLayout = ab;
-                ((Form)aa).RightToLeft = ab ? RightToLeft.Yes : RightToLeft.No;
+                ((Form)control).RightToLeftLayout = rightToLeft;
+                ((Form)control).RightToLeft = rightToLeft ? RightToLeft.Yes : RightToLeft.No;
             }
-            else if (aa is ListView)
-                ((ListView)aa).RightToLeftLayout = ab;
-            else if (aa is TreeView)
-                ((TreeView)aa).RightToLeftLayout = ab;
-            else if (aa is ProgressBar)
-                ((ProgressBar)aa).RightToLeftLayout = ab;
-            else if (aa is TabControl)
-                ((TabControl)aa).RightToLeftLayout = ab;
-            else if (aa is TrackBar)
-                ((TrackBar)aa).RightToLeftLayout = ab;
-            else if (aa is Ribbon)
-                ((Ribbon)aa).RightToLeft = ab ? RightToLeft.Yes : RightToLeft.No;
+            else if (control is ListView)
+                ((ListView)control).RightToLeftLayout = rightToLeft;
+            else if (control is TreeView)
+                ((TreeView)control).RightToLeftLayout = rightToLeft;
+            else if (control is ProgressBar)
+                ((ProgressBar)control).RightToLeftLayout = rightToLeft;
+            else if (control is TabControl)
+                ((TabControl)control).RightToLeftLayout = rightToLeft;
+            else if (control is TrackBar)
+                ((TrackBar)control).RightToLeftLayout = rightToLeft;
+            else if (control is Ribbon)
+                ((Ribbon)control).RightToLeft = rightToLeft ? RightToLeft.Yes : RightToLeft.No;
             // The recursion stops at FileListView, so its child controls keep their own layout
             // direction.
-            if (aa is FileListView) return;
-            if (aa.Controls.Count > 0) foreach (var c in aa.Controls) ApplyRightToLeftRecursive((Control)c, ab);
+            if (control is FileListView) return;
+            if (control.Controls.Count > 0) foreach (var c in control.Controls) ApplyRightToLeftRecursive((Control)c, rightToLeft);
         }
 
-        public static void ApplyTheme(Control aa)
+        public static void ApplyTheme(Control control)
         {
             if (!Utilities.SuppressConsole)
                 return;
-            SetWindowTheme(aa.Handle, StringTable.CachedText367(), null);
+            SetWindowTheme(control.Handle, StringTable.CachedText367(), null);
         }
 
-        public static void SetFontSize(Control aa, float ab)
+        public static void SetFontSize(Control control, float size)
         {
             try
             {
                 // Font creation failures are swallowed, so the control keeps its previous font.
-                aa.Font = new System.Drawing.Font(System.Drawing.FontFamily.GenericMonospace, ab);
+                control.Font = new System.Drawing.Font(System.Drawing.FontFamily.GenericMonospace, size);
             }
             catch
             {
             }
         }
 
-        public static bool BrowseFolder(Control aa, ref string ab)
+        public static bool BrowseFolder(Control owner, ref string path)
         {
             using (FolderBrowserDialog fbd = new FolderBrowserDialog())
             {
@@ -180,9 +180,9 @@ namespace Core
                 fbd.Description = Localizer.Translate(StringTable.CachedText368());
                 // The last chosen folder is remembered globally and offered again next time.
                 if (GlobalSettings.CurrentPath != null) fbd.SelectedPath = GlobalSettings.CurrentPath;
-                if (fbd.ShowDialog(aa) != System.Windows.Forms.DialogResult.OK) return false;
+                if (fbd.ShowDialog(owner) != System.Windows.Forms.DialogResult.OK) return false;
                 GlobalSettings.CurrentPath = fbd.SelectedPath;
-                ab = fbd.SelectedPath;
+                path = fbd.SelectedPath;
             }
             return true;
         }
@@ -191,11 +191,11 @@ namespace Core
         /// LockWindowUpdate locks only one window at a time, so each call must be paired with
         /// UnlockWindowUpdate.
         /// </summary>
-        public static void LockControlUpdate(Control aa)
+        public static void LockControlUpdate(Control control)
         {
             if (!Utilities.SuppressConsole)
                 return;
-            LockWindowUpdate(aa.Handle);
+            LockWindowUpdate(control.Handle);
         }
 
         public static void UnlockWindowUpdate()
@@ -205,48 +205,48 @@ namespace Core
             LockWindowUpdate(IntPtr.Zero);
         }
 
-        public static void SetVisibleNative(Control aa, bool ab)
+        public static void SetVisibleNative(Control control, bool pause)
         {
             // PBM_SETSTATE (1040, which is WM_USER + 0x10) switches a progress bar between the
             // paused and normal states. Without the native path the control is hidden instead, so
-            // ab == true means paused or hidden.
+            // pause == true means paused or hidden.
             if (Utilities.SuppressConsole)
-                SendMessage(aa.Handle, 1040, ab ? (IntPtr)PBST_PAUSED : (IntPtr)PBST_NORMAL, IntPtr.Zero);
+                SendMessage(control.Handle, 1040, pause ? (IntPtr)PBST_PAUSED : (IntPtr)PBST_NORMAL, IntPtr.Zero);
             else
-                aa.Visible = !ab;
+                control.Visible = !pause;
         }
 
-        public static void NotifyDirectoryUpdate(string aa)
+        public static void NotifyDirectoryUpdate(string path)
         {
             if (!Utilities.SuppressConsole)
                 return;
             // One trailing separator is removed before the path is passed, and the unmanaged copy
             // is freed in the finally block even if the notification throws.
-            var aaa = Marshal.StringToHGlobalUni(aa.EndsWith(StringTable.CachedText101()) || aa.EndsWith(StringTable.CachedText43()) ? aa.Substring(0, aa.Length - 1) : aa);
+            var nativePath = Marshal.StringToHGlobalUni(path.EndsWith(StringTable.CachedText101()) || path.EndsWith(StringTable.CachedText43()) ? path.Substring(0, path.Length - 1) : path);
             try
             {
-                SHChangeNotify(SHCNE_MKDIR, SHCNF_PATHW, aaa, IntPtr.Zero);
+                SHChangeNotify(SHCNE_MKDIR, SHCNF_PATHW, nativePath, IntPtr.Zero);
             }
             finally
             {
-                Marshal.FreeHGlobal(aaa);
+                Marshal.FreeHGlobal(nativePath);
             }
         }
 
-        public static void NotifyFileUpdate(string aa)
+        public static void NotifyFileUpdate(string path)
         {
             if (!Utilities.SuppressConsole)
                 return;
             // Same trailing-separator trim and unmanaged buffer handling as NotifyDirectoryUpdate,
             // but this reports the folder as updated.
-            var aaa = Marshal.StringToHGlobalUni(aa.EndsWith(StringTable.CachedText101()) || aa.EndsWith(StringTable.CachedText43()) ? aa.Substring(0, aa.Length - 1) : aa);
+            var nativePath = Marshal.StringToHGlobalUni(path.EndsWith(StringTable.CachedText101()) || path.EndsWith(StringTable.CachedText43()) ? path.Substring(0, path.Length - 1) : path);
             try
             {
-                SHChangeNotify(SHCNE_UPDATEDIR, SHCNF_PATHW, aaa, IntPtr.Zero);
+                SHChangeNotify(SHCNE_UPDATEDIR, SHCNF_PATHW, nativePath, IntPtr.Zero);
             }
             finally
             {
-                Marshal.FreeHGlobal(aaa);
+                Marshal.FreeHGlobal(nativePath);
             }
         }
     }
@@ -260,12 +260,12 @@ namespace Core
         public virtual void ApplyChanges() { }
         public virtual void DiscardChanges() { }
         public virtual void ValidateInput() { }
-        public virtual void SetTitle(string aa) { }
-        public virtual void SetProgress(int aa) { }
-        public virtual void SetBusy(bool aa) { }
-        public virtual void SetReadOnly(bool aa) { }
-        public virtual void SetEnabledState(bool aa) { }
-        public virtual void SetStatusText(string aa) { }
+        public virtual void SetTitle(string title) { }
+        public virtual void SetProgress(int progress) { }
+        public virtual void SetBusy(bool busy) { }
+        public virtual void SetReadOnly(bool readOnly) { }
+        public virtual void SetEnabledState(bool enabled) { }
+        public virtual void SetStatusText(string text) { }
         public virtual ImageList GetImageList() { return null; }
         public BaseForm()
         {
@@ -289,9 +289,9 @@ namespace Core
             this.Font = System.Drawing.SystemFonts.MessageBoxFont;
         }
 
-        public FileDragPanel(BaseForm aa) : this()
+        public FileDragPanel(BaseForm owner) : this()
         {
-            ownerForm = aa;
+            ownerForm = owner;
             this.Dock = System.Windows.Forms.DockStyle.Fill;
         }
 
@@ -307,7 +307,7 @@ namespace Core
             return true;
         }
 
-        protected void StartFileDrag(global::App.Record aa)
+        protected void StartFileDrag(global::App.Record record)
         {
             try
             {
@@ -315,14 +315,14 @@ namespace Core
                 // CachedText369.
                 tempFilePath = Path.Combine(Path.GetTempPath(), StringTable.CachedText369());
                 TouchFile(tempFilePath);
-                var ac = new string[1] { tempFilePath };
-                DataObject vo = new System.Windows.Forms.DataObject(System.Windows.Forms.DataFormats.FileDrop, ac);
-                DoDragDrop(vo, System.Windows.Forms.DragDropEffects.Copy);
+                var files = new string[1] { tempFilePath };
+                DataObject data = new System.Windows.Forms.DataObject(System.Windows.Forms.DataFormats.FileDrop, files);
+                DoDragDrop(data, System.Windows.Forms.DragDropEffects.Copy);
             }
             catch (System.Exception e) { Utilities.WriteLog(StringTable.CachedText370() + e.Message); }
         }
 
-        protected virtual void OnFileDropped(string aa) { }
+        protected virtual void OnFileDropped(string folder) { }
 
         /// <summary>
         /// One watcher is created per existing logical drive, with subdirectories included, so a
@@ -346,18 +346,18 @@ namespace Core
             }
         }
 
-        void OnWatcherCreated(object aa, FileSystemEventArgs ab)
+        void OnWatcherCreated(object sender, FileSystemEventArgs args)
         {
             try
             {
                 // The original temp file also triggers the watchers, so its own creation event is
                 // ignored.
-                if (tempFilePath.Equals((ab).FullPath))
+                if (tempFilePath.Equals(args.FullPath))
                 {
                     Utilities.WriteLog(StringTable.CachedText371());
                     return;
                 }
-                var dir = Path.GetDirectoryName((ab).FullPath);
+                var dir = Path.GetDirectoryName(args.FullPath);
                 // The dropped copy may still be locked by the shell, so deletion is retried ten
                 // times at 100 ms intervals, with failures ignored. The folder is then refreshed
                 // in the shell.
@@ -368,11 +368,11 @@ namespace Core
                         Thread.Sleep(100);
                         try
                         {
-                            File.Delete(ab.FullPath);
+                            File.Delete(args.FullPath);
                         }
                         catch { }
                     }
-                    WindowUtils.NotifyFileUpdate(Path.GetDirectoryName(ab.FullPath));
+                    WindowUtils.NotifyFileUpdate(Path.GetDirectoryName(args.FullPath));
                 })).Start();
                 // Watcher events arrive on a pool thread, so the drop handler is marshalled to the
                 // UI thread.
@@ -387,12 +387,12 @@ namespace Core
         /// <summary>
         /// Creates or truncates the file to zero length; any failure is ignored.
         /// </summary>
-        protected static void TouchFile(string aa)
+        protected static void TouchFile(string path)
         {
             FileStream fs = null;
             try
             {
-                fs = new FileStream(aa, FileMode.Create);
+                fs = new FileStream(path, FileMode.Create);
                 fs.Flush();
             }
             catch { }
@@ -408,12 +408,12 @@ namespace Core
 {
     public class ReportExporter
     {
-        public static void ExportSelection(List<global::App.Record> aa)
+        public static void ExportSelection(List<global::App.Record> records)
         {
             // An empty selection returns without opening a dialog, because the disk header is read
             // from the first record.
-            if (aa.Count == 0) return;
-            string ab;
+            if (records.Count == 0) return;
+            string path;
             using (SaveFileDialog sfd = new SaveFileDialog())
             {
                 sfd.DefaultExt = StringTable.CachedText373();
@@ -423,36 +423,36 @@ namespace Core
                 sfd.FilterIndex = 1;
                 sfd.FileName = StringTable.CachedText376();
                 if (sfd.ShowDialog() == DialogResult.Cancel) return;
-                ab = sfd.FileName;
+                path = sfd.FileName;
             }
             try
             {
-                using (FileStream vq = new FileStream(ab, FileMode.Create, FileAccess.Write))
+                using (FileStream stream = new FileStream(path, FileMode.Create, FileAccess.Write))
                 {
                     // The writer is not disposed on its own; the final Flush is what pushes
                     // buffered text into the stream before the using block closes it.
-                    StreamWriter cb = new StreamWriter(vq);
-                    cb.WriteLine(StringTable.CachedText377());
-                    cb.WriteLine(StringTable.CachedText378() + DateTime.Now.ToString());
-                    cb.WriteLine(StringTable.CachedText379());
-                    cb.WriteLine(StringTable.CachedText380());
-                    cb.WriteLine(StringTable.CachedText381() + aa[0].Sink.Disk().Label());
-                    cb.WriteLine(StringTable.CachedText382() + aa[0].Sink.Disk().Length().ToString());
-                    cb.WriteLine(StringTable.CachedText383() + aa[0].Sink.Disk().SectorCount().ToString());
-                    cb.WriteLine(StringTable.CachedText379());
-                    string vt = StringTable.CachedText384();
-                    cb.WriteLine(vt);
-                    foreach (global::App.Record c in aa)
+                    StreamWriter writer = new StreamWriter(stream);
+                    writer.WriteLine(StringTable.CachedText377());
+                    writer.WriteLine(StringTable.CachedText378() + DateTime.Now.ToString());
+                    writer.WriteLine(StringTable.CachedText379());
+                    writer.WriteLine(StringTable.CachedText380());
+                    writer.WriteLine(StringTable.CachedText381() + records[0].Sink.Disk().Label());
+                    writer.WriteLine(StringTable.CachedText382() + records[0].Sink.Disk().Length().ToString());
+                    writer.WriteLine(StringTable.CachedText383() + records[0].Sink.Disk().SectorCount().ToString());
+                    writer.WriteLine(StringTable.CachedText379());
+                    string line = StringTable.CachedText384();
+                    writer.WriteLine(line);
+                    foreach (global::App.Record c in records)
                     {
-                        vt = c.Name + StringTable.CachedText385() + c.FileSize.ToString() + StringTable.CachedText385();
-                        vt += c.Created.ToString() + StringTable.CachedText385();
-                        vt += c.Modified.ToString() + StringTable.CachedText385();
-                        vt += c.Accessed.ToString() + StringTable.CachedText385();
-                        vt += c.Label + StringTable.CachedText385();
-                        vt += c.Sink.GetFileOffset(c).ToString();
-                        cb.WriteLine(vt);
+                        line = c.Name + StringTable.CachedText385() + c.FileSize.ToString() + StringTable.CachedText385();
+                        line += c.Created.ToString() + StringTable.CachedText385();
+                        line += c.Modified.ToString() + StringTable.CachedText385();
+                        line += c.Accessed.ToString() + StringTable.CachedText385();
+                        line += c.Label + StringTable.CachedText385();
+                        line += c.Sink.GetFileOffset(c).ToString();
+                        writer.WriteLine(line);
                     }
-                    cb.Flush();
+                    writer.Flush();
                 }
                 MessageBox.Show(Localizer.Translate(StringTable.CachedText386()), 
                     Application.ProductName, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
@@ -464,9 +464,9 @@ namespace Core
             }            
         }
 
-        public static void ExportGrouped(DiskStream aa, Dictionary<FormatDefinition, List<global::App.RecordSnapshot>> ab)
+        public static void ExportGrouped(DiskStream disk, Dictionary<FormatDefinition, List<global::App.RecordSnapshot>> groups)
         {
-            string ac;
+            string path;
             using (SaveFileDialog sfd = new SaveFileDialog())
             {
                 sfd.DefaultExt = StringTable.CachedText373();
@@ -476,34 +476,34 @@ namespace Core
                 sfd.FilterIndex = 1;
                 sfd.FileName = StringTable.CachedText376();
                 if (sfd.ShowDialog() == DialogResult.Cancel) return;
-                ac = sfd.FileName;
+                path = sfd.FileName;
             }
             try
             {
-                using (FileStream vq = new FileStream(ac, FileMode.Create, FileAccess.Write))
+                using (FileStream stream = new FileStream(path, FileMode.Create, FileAccess.Write))
                 {
-                    StreamWriter cb = new StreamWriter(vq);
-                    cb.WriteLine(StringTable.CachedText387());
-                    cb.WriteLine(StringTable.CachedText378() + DateTime.Now.ToString());
-                    cb.WriteLine(StringTable.CachedText379());
-                    cb.WriteLine(StringTable.CachedText380());
-                    cb.WriteLine(StringTable.CachedText381() + aa.Label());
-                    cb.WriteLine(StringTable.CachedText382() + aa.Length().ToString());
-                    cb.WriteLine(StringTable.CachedText383() + aa.SectorCount().ToString());
-                    cb.WriteLine(StringTable.CachedText379());
-                    cb.WriteLine(StringTable.CachedText388());
+                    StreamWriter writer = new StreamWriter(stream);
+                    writer.WriteLine(StringTable.CachedText387());
+                    writer.WriteLine(StringTable.CachedText378() + DateTime.Now.ToString());
+                    writer.WriteLine(StringTable.CachedText379());
+                    writer.WriteLine(StringTable.CachedText380());
+                    writer.WriteLine(StringTable.CachedText381() + disk.Label());
+                    writer.WriteLine(StringTable.CachedText382() + disk.Length().ToString());
+                    writer.WriteLine(StringTable.CachedText383() + disk.SectorCount().ToString());
+                    writer.WriteLine(StringTable.CachedText379());
+                    writer.WriteLine(StringTable.CachedText388());
                     // Rows are grouped by format, in the dictionary's key order; a snapshot with a
                     // null name gets placeholder text.
-                    foreach (var d in ab.Keys)
+                    foreach (var d in groups.Keys)
                     {
-                        foreach (global::App.RecordSnapshot c in ab[d])
+                        foreach (global::App.RecordSnapshot c in groups[d])
                         {
-                            var vt = d.Name() + StringTable.CachedText385() + c.Id.ToString() + StringTable.CachedText385();
-                            vt += c.FileSize.ToString() + StringTable.CachedText385() + (c.Name == null ? StringTable.CachedText15() : c.Name);
-                            cb.WriteLine(vt);
+                            var line = d.Name() + StringTable.CachedText385() + c.Id.ToString() + StringTable.CachedText385();
+                            line += c.FileSize.ToString() + StringTable.CachedText385() + (c.Name == null ? StringTable.CachedText15() : c.Name);
+                            writer.WriteLine(line);
                         }
                     }
-                    cb.Flush();
+                    writer.Flush();
                 }
                 MessageBox.Show(Localizer.Translate(StringTable.CachedText386()), 
                     Application.ProductName, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
