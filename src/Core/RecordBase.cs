@@ -11,30 +11,30 @@ namespace Core {
 		public long Size;
 		public long Checksum;
 
-		public ArchiveHeader(byte[] aa, int ab) {
-			int ac = ab;
-			// The buffer must hold at least ab + 80 bytes once the two marker bytes match; a
+		public ArchiveHeader(byte[] buffer, int start) {
+			int position = start;
+			// The buffer must hold at least start + 80 bytes once the two marker bytes match; a
 			// shorter buffer throws rather than leaving Loaded false.
-			if (aa[ac] != 'P' || aa[ac+1] != 'M') {
+			if (buffer[position] != 'P' || buffer[position+1] != 'M') {
 				return;
 			}
 			// Skips the two marker bytes and two more bytes that are never read.
-			ac += 4;
+			position += 4;
 			// Fields are stored big-endian; each 32-bit value is read then byte-swapped.
-			this.Version = (int) Utilities.ToBigEndian32(BitConverter.ToUInt32(aa, ac));
-			ac += 4;
+			this.Version = (int) Utilities.ToBigEndian32(BitConverter.ToUInt32(buffer, position));
+			position += 4;
 			// The cast to int makes values above 0x7FFFFFFF come out negative even though Revision
 			// and Offset are long.
-			this.Revision = (int) Utilities.ToBigEndian32(BitConverter.ToUInt32(aa, ac));
-			ac += 4;
-			this.Offset = (int) Utilities.ToBigEndian32(BitConverter.ToUInt32(aa, ac));
-			ac += 4;
+			this.Revision = (int) Utilities.ToBigEndian32(BitConverter.ToUInt32(buffer, position));
+			position += 4;
+			this.Offset = (int) Utilities.ToBigEndian32(BitConverter.ToUInt32(buffer, position));
+			position += 4;
 			// Each text field is a fixed 32-byte ASCII slot; text after the first null is dropped
 			// before trimming.
-			this.Title = Utilities.TruncateAtNull(ASCIIEncoding.ASCII.GetString(aa, ac, 32)).Trim();
-			ac += 32;
-			this.Author = Utilities.TruncateAtNull(ASCIIEncoding.ASCII.GetString(aa, ac, 32)).Trim();
-			ac += 32;
+			this.Title = Utilities.TruncateAtNull(ASCIIEncoding.ASCII.GetString(buffer, position, 32)).Trim();
+			position += 32;
+			this.Author = Utilities.TruncateAtNull(ASCIIEncoding.ASCII.GetString(buffer, position, 32)).Trim();
+			position += 32;
 			// Loaded is set only after every field has been read, so a marker mismatch leaves it
 			// false and all fields at defaults.
 			this.Loaded = true;
@@ -54,8 +54,8 @@ namespace Core {
 
 		public RecordBase() {
 		}
-		public RecordBase(long aa) {
-			this.Id = aa;
+		public RecordBase(long id) {
+			this.Id = id;
 		}
 		public bool Visible {
 			get {
