@@ -38,19 +38,19 @@ namespace App {
 		/// name; without an owner the name is returned as is, which may be null.
 		/// </summary>
 		public static string Describe(Record h) {
-			string ab = null;
+			string description = null;
 			if (h.Owner != null) {
 				if (h.Name != null && h.Name.Length > 0) {
-					ab = h.Name + App.Resources.StringTable.CachedText171() + h.Owner.Name();
+					description = h.Name + App.Resources.StringTable.CachedText171() + h.Owner.Name();
 				}
 				else {
-					ab = h.Id.ToString() + App.Resources.StringTable.CachedText171() + h.Owner.Name();
+					description = h.Id.ToString() + App.Resources.StringTable.CachedText171() + h.Owner.Name();
 				}
 			}
 			else {
-				ab = h.Name;
+				description = h.Name;
 			}
-			return ab;
+			return description;
 		}
 	}
 	public class RecordSnapshot : RecordBase {
