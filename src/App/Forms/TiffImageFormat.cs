@@ -418,7 +418,7 @@ namespace App.Forms
             {
                 return 0;
             }
-            if ((depth == 0) || (visitedIfds == null))
+            if (depth == 0 || visitedIfds == null)
             {
                 visitedIfds = new HashSet<uint>();
             }
