@@ -93,20 +93,20 @@ namespace Adapters {
                 this.superBlock = this.ReadSuperblock(0);
 
                 this.Label = this.superBlock.GetVolumeName();
-                this.Index((int)superBlock.ChunkSize);
+                this.Index((int)superBlock.BlockSize);
 
 
                 //Load our cache
-                this.inodeBuffer = new byte[superBlock.MountCount];
+                this.inodeBuffer = new byte[superBlock.InodeSize];
                 this.inodeCache = new List<InodeRecord>();
 
                 //Load block group descriptors
-                long bgcount = this.superBlock.GetLargestSize();
+                long bgcount = this.superBlock.GetGroupCount();
                 this.groupDescriptors = new ObjectHeader[bgcount];
-                byte[] minicacheTemp = new byte[(this.superBlock.EntryCount > 32 ? this.superBlock.EntryCount : 32)]; //We should never get one smaller than 32 bytes. Ext4 standard says so
+                byte[] minicacheTemp = new byte[(this.superBlock.DescriptorSize > 32 ? this.superBlock.DescriptorSize : 32)]; //We should never get one smaller than 32 bytes. Ext4 standard says so
                 //Either way, we need the space
-                if (superBlock.ChunkSize > 2048) {
-                    valet.Seek((long)(this.Offset() + this.superBlock.ChunkSize));
+                if (superBlock.BlockSize > 2048) {
+                    valet.Seek((long)(this.Offset() + this.superBlock.BlockSize));
                 } else {
                     valet.Seek((long)(this.Offset() + 2048));
                 }
@@ -142,7 +142,7 @@ namespace Adapters {
 
         public override long GetSize()
         {
-            return (long)(superBlock.UsedBytes * superBlock.ChunkSize);
+            return (long)(superBlock.BlockCount * superBlock.BlockSize);
         }
 
         public override Record GetNode(long inode)
@@ -169,7 +169,7 @@ namespace Adapters {
             //Memory register our records
             long totalLen = 0;
             foreach (Extent2 l in node.Inode.Extents) {
-                totalLen += l.Length * this.superBlock.ChunkSize;
+                totalLen += l.Length * this.superBlock.BlockSize;
             }
 
             //Clamp to the directory's size
@@ -185,7 +185,7 @@ namespace Adapters {
             lock (this.Disk()) {
                 indexer = 0;
                 foreach (Extent2 s in node.Inode.Extents) {
-                    long extentBytes = (long)(s.Length * superBlock.ChunkSize);
+                    long extentBytes = (long)(s.Length * superBlock.BlockSize);
                     int count = (int)Math.Min(extentBytes, totalLen - indexer);
                     if (count <= 0) {
                         break;
@@ -203,7 +203,7 @@ namespace Adapters {
                 /////Inode is read first because it's a known chunk
                 uint inode = Utilities.ToLittleEndian32(BitConverter.ToUInt32(contents, indexer));       //4 bytes
                 indexer += 4;
-                if (inode > superBlock.TotalBytes) {
+                if (inode > superBlock.InodeCount) {
                     break;  //If this happens, something is really broken with the file system OR it's corrupt
                 }
 
@@ -282,7 +282,7 @@ namespace Adapters {
                 }
                 //for everything else.....
 
-                long seek = (long)(superBlock.ClusterSize * superBlock.ChunkSize * index);
+                long seek = (long)(superBlock.BlocksPerGroup * superBlock.BlockSize * index);
 
                 this.Disk().Seek((long)(this.Offset() + seek));
                 this.Disk().Read(bin, 0, 1024);
@@ -294,7 +294,7 @@ namespace Adapters {
 
         public override int CountItems()
         {
-            return (int)superBlock.TotalBytes;   //inode count
+            return (int)superBlock.InodeCount;   //inode count
         }
 
         public override FileRecord GetRecord(long inode)
@@ -323,7 +323,7 @@ namespace Adapters {
             }
             lock (this.Disk()) {
                 this.Disk().Seek((long)pos);
-                this.Disk().Read(inodeBuffer, 0, (int)superBlock.MountCount);
+                this.Disk().Read(inodeBuffer, 0, (int)superBlock.InodeSize);
             }
             md = new InodeRecord((long)finder.Inode, inodeBuffer, 0, this);
 
@@ -337,27 +337,27 @@ namespace Adapters {
         }
 
         public long GetBlockAddress(long inode) {
-            int pos = (int)((inode - 1) / superBlock.BlockSize);
+            int pos = (int)((inode - 1) / superBlock.InodesPerGroup);
             if (pos >= groupDescriptors.Length) {
                 return 0;   //Impossible
             }
-            long sp = ((inode - 1) % superBlock.BlockSize) * superBlock.MountCount;
+            long sp = ((inode - 1) % superBlock.InodesPerGroup) * superBlock.InodeSize;
 
             return GetBlockOffset(groupDescriptors[pos].ObjectCount) + sp;     //We'll assume that the pos check we did earlier worked
         }
 
         public int GetGroupIndex(long inode) {
-            return (int)((inode - 1) / superBlock.BlockSize);
+            return (int)((inode - 1) / superBlock.InodesPerGroup);
         }
 
         public long GetBlockOffset(long block) {
-            return this.Offset() + block * superBlock.ChunkSize;
+            return this.Offset() + block * superBlock.BlockSize;
         }
 
         public void ReadBlockInto(long block, byte[] d, int dOff) {
             lock (this.Disk()) {
                 this.Disk().Seek((long)(this.GetBlockOffset(block)));
-                this.Disk().Read(d, dOff, (int)superBlock.ChunkSize);
+                this.Disk().Read(d, dOff, (int)superBlock.BlockSize);
             } //end lock
         }
 
@@ -370,7 +370,7 @@ namespace Adapters {
                 if (node.Inode.Extents == null || node.Inode.Extents.Count == 0) {
                     return StringTable.CachedText15();
                 }
-                byte[] foo = new byte[superBlock.ChunkSize];
+                byte[] foo = new byte[superBlock.BlockSize];
                 this.ReadBlockInto(node.Inode.Extents[0].StartBlock, foo, 0);
 
                 int len = (int)Math.Min(Math.Max(node.FileSize, 0L), (long)foo.Length);
@@ -446,7 +446,7 @@ namespace Adapters {
             long remain = 0;
             for (int m = 0; m < i.Inode.Extents.Count; m++) {
                 if (i.Inode.Extents[m].Length > 0) {
-                    remain += (long)(i.Inode.Extents[m].Length * this.superBlock.ChunkSize);
+                    remain += (long)(i.Inode.Extents[m].Length * this.superBlock.BlockSize);
                 }
             }
             //Compensate for extra sectors in there
@@ -465,7 +465,7 @@ namespace Adapters {
                     long seekPos = (long)this.GetBlockOffset(i.Inode.Extents[n].StartBlock);
                     this.Disk().Seek(seekPos);
                     long nr;
-                    nr = (long)(i.Inode.Extents[n].Length * this.superBlock.ChunkSize);
+                    nr = (long)(i.Inode.Extents[n].Length * this.superBlock.BlockSize);
                     
 
                     //If our reads would go past the "end" of the file, force it to be properly cut off

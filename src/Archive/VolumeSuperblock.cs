@@ -15,17 +15,17 @@ namespace Archive
 		/// </summary>
 		private const uint MaxLogChunkSize = 6;
 
-		public long TotalBytes;
-		public long UsedBytes;
+		public long InodeCount;
+		public long BlockCount;
 		private long reservedCount;
 		private long freeCount;
 		private long freeInodes;
 		private long firstDataBlock;
-		public long ChunkSize;
-		private long fragmentSize;
-		public long ClusterSize;
-		private long fragmentsPerGroup;
 		public long BlockSize;
+		private long fragmentSize;
+		public long BlocksPerGroup;
+		private long fragmentsPerGroup;
+		public long InodesPerGroup;
 
 		private DateTime mountTime;
 		private DateTime writeTime;
@@ -44,7 +44,7 @@ namespace Archive
 		private ushort reservedUid;
 		private ushort reservedGid;
 		private long firstInode;
-		public int MountCount;
+		public int InodeSize;
 		private int groupNumber;
 
 		private long compatibleFeatures;
@@ -68,7 +68,7 @@ namespace Archive
 
 		private byte hashVersion;
 		private byte journalBackupType;
-		public int EntryCount;
+		public int DescriptorSize;
 		private long defaultMountOptions;
 		private long firstMetaGroup;
 
@@ -89,10 +89,10 @@ namespace Archive
 		{
 			int offset = start;
 
-			this.TotalBytes = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, offset));
+			this.InodeCount = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, offset));
 			offset += 4;
 
-			this.UsedBytes = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, offset));
+			this.BlockCount = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, offset));
 			offset += 4;
 
 			this.reservedCount = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, offset));
@@ -108,7 +108,7 @@ namespace Archive
 			offset += 4;
 
 			uint logChunkSize = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, offset));
-			this.ChunkSize = logChunkSize <= MaxLogChunkSize
+			this.BlockSize = logChunkSize <= MaxLogChunkSize
 				? (UInt32)(1 << (int)logChunkSize + 10)
 				: DefaultChunkSize;
 			offset += 4;
@@ -116,13 +116,13 @@ namespace Archive
 			this.fragmentSize = (UInt32)(1 << (int)Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, offset)) + 10);
 			offset += 4;
 
-			this.ClusterSize = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, offset));
+			this.BlocksPerGroup = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, offset));
 			offset += 4;
 
 			this.fragmentsPerGroup = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, offset));
 			offset += 4;
 
-			this.BlockSize = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, offset));
+			this.InodesPerGroup = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, offset));
 			offset += 4;
 
 			this.mountTime = UnixFileBase.FromUnixTime(Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, offset)));
@@ -170,7 +170,7 @@ namespace Archive
 			this.firstInode = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, offset));
 			offset += 4;
 
-			this.MountCount = Utilities.ToLittleEndian16(BitConverter.ToUInt16(data, offset));
+			this.InodeSize = Utilities.ToLittleEndian16(BitConverter.ToUInt16(data, offset));
 			offset += 2;
 
 			this.groupNumber = Utilities.ToLittleEndian16(BitConverter.ToUInt16(data, offset));
@@ -227,7 +227,7 @@ namespace Archive
 			this.hashVersion = data[offset++];
 			this.journalBackupType = data[offset++];
 
-			this.EntryCount = Utilities.ToLittleEndian16(BitConverter.ToUInt16(data, offset));
+			this.DescriptorSize = Utilities.ToLittleEndian16(BitConverter.ToUInt16(data, offset));
 			offset += 2;
 
 			this.defaultMountOptions = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, offset));
@@ -256,11 +256,11 @@ namespace Archive
 			return (this.incompatibleFeatures & 0x00000002) != 0;
 		}
 
-		public long GetLargestSize()
+		public long GetGroupCount()
 		{
 			return Math.Max(
-				(this.TotalBytes / this.BlockSize),
-				(this.UsedBytes / this.ClusterSize)
+				(this.InodeCount / this.InodesPerGroup),
+				(this.BlockCount / this.BlocksPerGroup)
 			);
 		}
 
@@ -270,17 +270,17 @@ namespace Archive
 			item.Add3(StringTable.LastMountPathTag(), this.lastMountPath);
 			item.Add3(StringTable.MountTimeTag(), this.mountTime.ToString());
 			item.Add3(StringTable.WriteTimeTag(), this.writeTime.ToString());
-			item.Add4(StringTable.TotalBytesTag(), this.TotalBytes, true);
-			item.Add4(StringTable.UsedBytesTag(), this.UsedBytes, true);
+			item.Add4(StringTable.TotalBytesTag(), this.InodeCount, true);
+			item.Add4(StringTable.UsedBytesTag(), this.BlockCount, true);
 			item.Add4(StringTable.ReservedCountTag(), this.reservedCount, true);
 			item.Add4(StringTable.FreeCountTag(), this.freeCount, true);
             item.Add4(StringTable.FreeInodesTag(), this.freeInodes, true);
             item.Add4(StringTable.FirstDataBlockTag(), this.firstDataBlock, true);
-            item.Add4(StringTable.ChunkSizeTag(), this.ChunkSize, true);
+            item.Add4(StringTable.ChunkSizeTag(), this.BlockSize, true);
             item.Add4(StringTable.FragmentSizeTag(), this.fragmentSize, true);
-            item.Add4(StringTable.ClusterSizeTag(), this.ClusterSize, true);
+            item.Add4(StringTable.ClusterSizeTag(), this.BlocksPerGroup, true);
             item.Add4(StringTable.FragmentsPerGroupTag(), this.fragmentsPerGroup, true);
-            item.Add4(StringTable.BlockSizeTag(), this.BlockSize, true);
+            item.Add4(StringTable.BlockSizeTag(), this.InodesPerGroup, true);
             item.Add4(StringTable.MountsTag(), (long)this.mounts, true);
             item.Add4(StringTable.MaxMountsTag(), (long)this.maxMounts, true);
             item.Add4(StringTable.StateTag(), (long)this.state, true);
@@ -293,7 +293,7 @@ namespace Archive
             item.Add4(StringTable.ReservedUidTag(), (long)this.reservedUid, true);
             item.Add4(StringTable.ReservedGidTag(), (long)this.reservedGid, true);
             item.Add4(StringTable.FirstInodeTag(), this.firstInode, true);
-            item.Add4(StringTable.MountCountTag(), (long)this.MountCount, true);
+            item.Add4(StringTable.MountCountTag(), (long)this.InodeSize, true);
             item.Add4(StringTable.GroupNumberTag(), (long)this.groupNumber, true);
             item.Add4(StringTable.CompatibleFeaturesTag(), this.compatibleFeatures, true);
             item.Add4(StringTable.IncompatibleFeaturesTag(), this.incompatibleFeatures, true);
@@ -309,7 +309,7 @@ namespace Archive
             item.Add4(StringTable.LastOrphanTag(), this.lastOrphan, true);
             item.Add4(StringTable.HashVersionTag(), (long)this.hashVersion, true);
             item.Add4(StringTable.JournalBackupTypeTag(), (long)this.journalBackupType, true);
-            item.Add4(StringTable.EntryCountTag(), (long)this.EntryCount, true);
+            item.Add4(StringTable.EntryCountTag(), (long)this.DescriptorSize, true);
             item.Add4(StringTable.DefaultMountOptionsTag(), this.defaultMountOptions, true);
             item.Add4(StringTable.FirstMetaGroupTag(), this.firstMetaGroup, true);
             item.Add3(StringTable.CreatedTimeTag(), this.createdTime.ToString());

@@ -200,7 +200,7 @@ namespace App.Forms
 				return;
 			}
 
-			byte[] e = new byte[volume.superBlock.ChunkSize];
+			byte[] e = new byte[volume.superBlock.BlockSize];
 			for (int i1 = 0; i1 < usedCount; i1++)
 			{
 				Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, i));
@@ -263,7 +263,7 @@ namespace App.Forms
 						return;
 					}
 
-					byte[] e = new byte[volume.superBlock.ChunkSize];
+					byte[] e = new byte[volume.superBlock.BlockSize];
 					volume.ReadBlockInto(vaddr, e, 0);
 					ParseExtents(L, 1, e, 0, volume);
 
@@ -291,7 +291,7 @@ namespace App.Forms
 			}
 			else if (level2 == 1)
 			{
-				long length = volume.superBlock.ChunkSize / 4;
+				long length = volume.superBlock.BlockSize / 4;
 				for (int j = 0; j < length; j++)
 				{
 					vaddr = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, i));
@@ -319,14 +319,14 @@ namespace App.Forms
 			}
 			else
 			{
-				long length = volume.superBlock.ChunkSize / 4;
+				long length = volume.superBlock.BlockSize / 4;
 				long span = 1;
 				for (int k = 1; k < level2; k++)
 				{
 					span *= length;
 				}
 
-				byte[] e = new byte[volume.superBlock.ChunkSize];
+				byte[] e = new byte[volume.superBlock.BlockSize];
 				for (int j = 0; j < length; j++)
 				{
 					vaddr = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, i));
