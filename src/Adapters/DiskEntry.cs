@@ -11,13 +11,13 @@ namespace Adapters
         public bool isCompressed;
         public ushort flags;
         public byte version;
-        public uint sequenceNumber;
+        public uint fileAttributes;
         public Dictionary<string, DataStream> attributesByName;
         public ClusterRun? singleAttribute;
-        public byte typeCode;
-        public long dataLength;
-        public long compressedSize;
-        public long uncompressedSize;
+        public byte compressionFormat;
+        public long recordNumber;
+        public long parentReference;
+        public long recordModifiedTime;
         public long offset;
         public bool isValid = true;
         public byte maxDepth = 16;
@@ -25,7 +25,7 @@ namespace Adapters
         public DiskEntry(FileSystemBase fileSystem, long entryOffset, long length) : base(fileSystem)
         {
             offset = entryOffset;
-            dataLength = length;
+            recordNumber = length;
         }
 
         public new List<ClusterRun> Visible

@@ -190,12 +190,12 @@ namespace App.Forms
         {
             DiskEntry entry = (DiskEntry)record;
             sink.Add4(StringTable.FlagsLabel(), (long)entry.flags, true);
-            sink.Add4(StringTable.AttributesLabel(), (long)entry.sequenceNumber, true);
-            sink.Add4(StringTable.ParentReferenceLabel(), entry.compressedSize & 0xFFFFFFFF, true);
+            sink.Add4(StringTable.AttributesLabel(), (long)entry.fileAttributes, true);
+            sink.Add4(StringTable.ParentReferenceLabel(), entry.parentReference & 0xFFFFFFFF, true);
             sink.Add3(StringTable.CreatedLabel(), entry.Created.ToString());
             sink.Add3(StringTable.ModifiedLabel(), entry.Modified.ToString());
             sink.Add3(StringTable.AccessedLabel(), entry.Accessed.ToString());
-            sink.Add3(StringTable.RecordModifiedLabel(), Utilities.FromFileTimeToLocal(entry.uncompressedSize).ToString());
+            sink.Add3(StringTable.RecordModifiedLabel(), Utilities.FromFileTimeToLocal(entry.recordModifiedTime).ToString());
             if (entry.attributesByName != null)
             {
                 foreach (string key in entry.attributesByName.Keys)
@@ -414,14 +414,14 @@ namespace App.Forms
                 t += 8;
                 long modified = (long)Utilities.ToLittleEndian64(BitConverter.ToUInt64(data, t));
                 t += 8;
-                entry.uncompressedSize = (long)Utilities.ToLittleEndian64(BitConverter.ToUInt64(data, t));
+                entry.recordModifiedTime = (long)Utilities.ToLittleEndian64(BitConverter.ToUInt64(data, t));
                 t += 8;
                 long accessed = (long)Utilities.ToLittleEndian64(BitConverter.ToUInt64(data, t));
                 t += 8;
                 entry.Created = Utilities.FromFileTimeToLocal(created);
                 entry.Modified = Utilities.FromFileTimeToLocal(modified);
                 entry.Accessed = Utilities.FromFileTimeToLocal(accessed);
-                entry.sequenceNumber = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, t));
+                entry.fileAttributes = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, t));
                 t += 4;
             }
             else if (header.recordKind == AttributeType.Data)
@@ -551,7 +551,7 @@ namespace App.Forms
                     t += 4;
                     Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, t));
                     t += 4;
-                    entry.typeCode = (byte)Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, t));
+                    entry.compressionFormat = (byte)Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, t));
                     t += 4;  // compression algorithm
                 }
             }
@@ -600,7 +600,7 @@ namespace App.Forms
 
                     t = start + entryLength;
 
-                    if (reference != entry.dataLength && depth < 8)
+                    if (reference != entry.recordNumber && depth < 8)
                     {
                         if (type == AttributeType.Data)
                         {
@@ -673,13 +673,13 @@ namespace App.Forms
         private void ParseFileName(DiskEntry entry, byte[] data, int offset)
         {
             int U = offset;
-            entry.compressedSize = (long)Utilities.ToLittleEndian64(BitConverter.ToUInt64(data, U));
+            entry.parentReference = (long)Utilities.ToLittleEndian64(BitConverter.ToUInt64(data, U));
             U += 8;  // file reference to parent
             long ctime = (long)Utilities.ToLittleEndian64(BitConverter.ToUInt64(data, U));
             U += 8;  // creation time
             long mtime = (long)Utilities.ToLittleEndian64(BitConverter.ToUInt64(data, U));
             U += 8;  // modification time
-            entry.uncompressedSize = (long)Utilities.ToLittleEndian64(BitConverter.ToUInt64(data, U));
+            entry.recordModifiedTime = (long)Utilities.ToLittleEndian64(BitConverter.ToUInt64(data, U));
             U += 8;  // record modification time
             long atime = (long)Utilities.ToLittleEndian64(BitConverter.ToUInt64(data, U));
             U += 8;  // last access time
@@ -697,9 +697,9 @@ namespace App.Forms
 
             U += 8;    // real size
 
-            if (entry.sequenceNumber == 0)
+            if (entry.fileAttributes == 0)
             {
-                entry.sequenceNumber = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, U));
+                entry.fileAttributes = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, U));
             }
 
             U += 4;    // flags
@@ -807,7 +807,7 @@ namespace App.Forms
 
                         Record existing = entry.Children.Find(delegate (Record item)
                         {
-                            return ((DiskEntry)item).dataLength == child.dataLength;
+                            return ((DiskEntry)item).recordNumber == child.recordNumber;
                         });
                         if (existing == null)
                         {
@@ -899,7 +899,7 @@ namespace App.Forms
             if (entry.attributesByName != null)
             {
                 if (entry.attributesByName.Count > 1 && entry.attributesByName.ContainsKey(StringTable.CompressedStreamName())
-                    && entry.typeCode >= 0 && entry.typeCode <= 3)
+                    && entry.compressionFormat >= 0 && entry.compressionFormat <= 3)
                 {
                     // file is stored compressed
                     runs = entry.attributesByName[StringTable.CompressedStreamName()].Runs;
@@ -954,7 +954,7 @@ namespace App.Forms
                         {
                             CopyRuns(runs, compressed, length);
                             compressed.Seek(0, SeekOrigin.Begin);
-                            using (CabDecompressor decompressor = new CabDecompressor(compressed, entry.FileSize, (CabDecompressor.WindowSize)entry.typeCode))
+                            using (CabDecompressor decompressor = new CabDecompressor(compressed, entry.FileSize, (CabDecompressor.WindowSize)entry.compressionFormat))
                             {
                                 decompressor.CopyTo(output, (long)maxLength);
                             }
@@ -965,7 +965,7 @@ namespace App.Forms
                         Utilities.LogException(ex);
                     }
                 }
-                else if ((entry.sequenceNumber & 0x800) != 0 && entry.maxDepth > 0)
+                else if ((entry.fileAttributes & 0x800) != 0 && entry.maxDepth > 0)
                 {
                     // file is compressed in units of maxDepth clusters
                     byte[] unitBuffer = new byte[ClustersToBytes(entry.maxDepth + 1)];
@@ -1158,7 +1158,7 @@ namespace App.Forms
         private string BuildPath(DiskEntry entry)
         {
             string path = StringTable.CachedText15();
-            long parent = entry.compressedSize;
+            long parent = entry.parentReference;
             long next;
             bool reachedRoot = false;
             for (int x = 0; x < 24; x++)
@@ -1220,7 +1220,7 @@ namespace App.Forms
 
         public override bool Accepts(Record record)
         {
-            return (((DiskEntry)record).flags & 0x2) != 0 || (((DiskEntry)record).sequenceNumber & 0x10000000) != 0;
+            return (((DiskEntry)record).flags & 0x2) != 0 || (((DiskEntry)record).fileAttributes & 0x10000000) != 0;
         }
 
         public override void OnFileFound(Record record)
@@ -1275,7 +1275,7 @@ namespace App.Forms
                             nameCache.Add(recordNumber & 0xFFFFFFFF, t.Name);
 
                             // store the parent directory too (used in BuildPath)
-                            parentCache.Add(recordNumber & 0xFFFFFFFF, t.compressedSize);
+                            parentCache.Add(recordNumber & 0xFFFFFFFF, t.parentReference);
                         }
                     }
                     else if (t.Name != StringTable.CachedText15())
