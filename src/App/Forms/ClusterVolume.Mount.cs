@@ -97,7 +97,7 @@ namespace App.Forms
                     RecordTable<TimestampRecord> containerTable = new RecordTable<TimestampRecord>(this, buffer, 80, null);
                     foreach (TimestampRecord band in containerTable.items)
                     {
-                        bands[band.createdAt] = band.modifiedAt;
+                        bands[band.bandId] = band.firstCluster;
                     }
                 }
             }
@@ -126,7 +126,7 @@ namespace App.Forms
             }
 
             // object 0x500 holds the volume information; its row 0x510 is the volume label
-            IndirectEntry volumeInformation = this.c(PrimaryHeaderOffset);
+            IndirectEntry volumeInformation = this.FindObject(VolumeInfoObjectId);
             if (volumeInformation != null)
             {
                 buffer = this.ReadBlocks(volumeInformation.block.blockIds);
@@ -139,7 +139,7 @@ namespace App.Forms
                     RecordTable<EntryBase> informationTable = new RecordTable<EntryBase>(this, buffer, 80, null);
                     foreach (EntryBase row in informationTable.items)
                     {
-                        if (row.key == SecondaryHeaderOffset)
+                        if (row.key == VolumeLabelRowKey)
                         {
                             this.volumeLabel = Utilities.TruncateAtNull(Encoding.Unicode.GetString(row.payload));
                             this.Label = this.volumeLabel;
@@ -149,14 +149,14 @@ namespace App.Forms
             }
 
             // object 0x600 is the root directory
-            IndirectEntry rootDirectory = this.c(DirectoryOffset);
+            IndirectEntry rootDirectory = this.FindObject(RootDirectoryObjectId);
             if (rootDirectory != null)
             {
                 this.LoadDirectory(rootDirectory.block, this.rootNodes);
             }
         }
 
-        private IndirectEntry c(long nodeId)
+        private IndirectEntry FindObject(long nodeId)
         {
             IndirectEntry entry;
             this.objectIndex.TryGetValue(nodeId, out entry);

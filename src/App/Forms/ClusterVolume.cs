@@ -11,10 +11,10 @@ namespace App.Forms
 {
     public partial class ClusterVolume : FileSystemBase
     {
-        private const int PrimaryHeaderOffset = 1280;
-        private const int SecondaryHeaderOffset = 1296;
+        private const int VolumeInfoObjectId = 1280;
+        private const int VolumeLabelRowKey = 1296;
         private const int TertiaryHeaderOffset = 1312;
-        private const int DirectoryOffset = 1536;
+        private const int RootDirectoryObjectId = 1536;
         private const int MinimumVersion = 0;
         private const int LegacyMinorVersionLimit = 7;
         private byte[] signature = new byte[] { 65, 84, 65, 84, 55, 48, 48, 48 };
@@ -164,7 +164,7 @@ namespace App.Forms
             {
                 volumeNode.Children = new List<Record>();
             }
-            IndirectEntry entry = this.c(volumeNode.nodeId);
+            IndirectEntry entry = this.FindObject(volumeNode.nodeId);
             this.LoadDirectory(entry.block, volumeNode.Children);
         }
 
@@ -327,7 +327,7 @@ namespace App.Forms
                     }
                     if (volumeNode.Children.Count == 0)
                     {
-                        IndirectEntry entry = this.c(volumeNode.nodeId);
+                        IndirectEntry entry = this.FindObject(volumeNode.nodeId);
                         if (entry != null)
                         {
                             this.LoadDirectory(entry.block, volumeNode.Children);
@@ -690,27 +690,27 @@ namespace App.Forms
 
         private class TimestampRecord : EntryBase
         {
-            public long createdAt;
+            public long bandId;
 
-            public long modifiedAt;
+            public long firstCluster;
 
-            public long accessedAt;
+            public long clusterCount;
 
             public TimestampRecord(ClusterVolume volume, byte[] buffer, int start) : base(volume, buffer, start)
             {
                 int position = 0;
-                this.createdAt = (long)Utilities.ToLittleEndian64(BitConverter.ToUInt64(this.data, position));
+                this.bandId = (long)Utilities.ToLittleEndian64(BitConverter.ToUInt64(this.data, position));
                 position += 8;
                 position = this.payload.Length - 16;
-                this.modifiedAt = (long)Utilities.ToLittleEndian64(BitConverter.ToUInt64(this.payload, position));
+                this.firstCluster = (long)Utilities.ToLittleEndian64(BitConverter.ToUInt64(this.payload, position));
                 position += 8;
-                this.accessedAt = (long)Utilities.ToLittleEndian64(BitConverter.ToUInt64(this.payload, position));
+                this.clusterCount = (long)Utilities.ToLittleEndian64(BitConverter.ToUInt64(this.payload, position));
                 position += 8;
             }
 
             public override string ToString()
             {
-                return this.createdAt.ToString(StringTable.CachedText38()) + StringTable.Yp() + this.modifiedAt.ToString(StringTable.CachedText38()) + StringTable.Yp() + this.accessedAt.ToString(StringTable.CachedText38());
+                return this.bandId.ToString(StringTable.CachedText38()) + StringTable.Yp() + this.firstCluster.ToString(StringTable.CachedText38()) + StringTable.Yp() + this.clusterCount.ToString(StringTable.CachedText38());
             }
         }
 
