@@ -27,21 +27,21 @@ namespace App.Forms
 			string baseName = Path.GetFileNameWithoutExtension(fileName);
 			string baseDir = Path.GetDirectoryName(fileName);
 
-			VolumePart vm0 = new VolumePart(fileName, 0, ref this.offsetTable);
-			blockTotal = vm0.Capacity();
-			this.sectorsPerBlock = vm0.Alignment();
-			this.SetSectorSize(vm0.FirstBlock());
+			VolumePart firstPart = new VolumePart(fileName, 0, ref this.offsetTable);
+			blockTotal = firstPart.TotalBlocks();
+			this.sectorsPerBlock = firstPart.SectorsPerBlock();
+			this.SetSectorSize(firstPart.SectorSize());
 			if (blockTotal <= 0 || this.sectorsPerBlock <= 0 || this.SectorSize() <= 0) throw new ApplicationException(StringTable.FD());
 			if ((long)this.sectorsPerBlock * this.SectorSize() > int.MaxValue) throw new ApplicationException(StringTable.FD());
 
-			this.volumes.Add(vm0);
+			this.volumes.Add(firstPart);
 
 			this.SetSectorCount((long)blockTotal * this.sectorsPerBlock); 
 			this.SetLength(this.SectorCount() * this.SectorSize());
 			this.blockBuffer = new byte[this.sectorsPerBlock * this.SectorSize()];
-            if (vm0.HeaderRead())
+            if (firstPart.HeaderRead())
             {
-                int firstOffset = vm0.BlockCount();
+                int firstOffset = firstPart.BlockCount();
 
                 int i = 1; 
                 while (firstOffset < blockTotal) 
@@ -52,9 +52,9 @@ namespace App.Forms
 
                     if (!File.Exists(vmFile)) break; /*we can work with only one file, too */
 
-                    VolumePart vmi = new VolumePart(vmFile, firstOffset, ref this.offsetTable);
-                    firstOffset += vmi.BlockCount();
-                    this.volumes.Add(vmi);
+                    VolumePart part = new VolumePart(vmFile, firstOffset, ref this.offsetTable);
+                    firstOffset += part.BlockCount();
+                    this.volumes.Add(part);
                 }
 
                 this.SetLabel(StringTable.Wx());
@@ -97,7 +97,7 @@ namespace App.Forms
 				Array.Clear(this.blockBuffer, 0, this.blockBuffer.Length);
                 foreach (VolumePart i in this.volumes)
                 {
-                    if (vm >= i.LastBlock() && vm <= i.LoadedBlockCount())
+                    if (vm >= i.StartBlock() && vm <= i.EndBlock())
                     {
                         i.ReadSegment(this.blockBuffer, vm, this.offsetTable);
                         break;
@@ -130,64 +130,64 @@ namespace App.Forms
 				this.headerRead = value;
 			}
 
-			private int capacity;
+			private int totalBlocks;
 			[System.Runtime.CompilerServices.SpecialName]
-			public int Capacity()
+			public int TotalBlocks()
 			{
-				return this.capacity;
+				return this.totalBlocks;
 			}
 			[System.Runtime.CompilerServices.SpecialName]
-			private void SetCapacity(int value)
+			private void SetTotalBlocks(int value)
 			{
-				this.capacity = value;
-			}
-
-			private int alignment;
-			[System.Runtime.CompilerServices.SpecialName]
-			public int Alignment()
-			{
-				return this.alignment;
-			}
-			[System.Runtime.CompilerServices.SpecialName]
-			private void SetAlignment(int value)
-			{
-				this.alignment = value;
+				this.totalBlocks = value;
 			}
 
-			private int firstBlock;
+			private int sectorsPerBlock;
 			[System.Runtime.CompilerServices.SpecialName]
-			public int FirstBlock()
+			public int SectorsPerBlock()
 			{
-				return this.firstBlock;
+				return this.sectorsPerBlock;
 			}
 			[System.Runtime.CompilerServices.SpecialName]
-			private void SetFirstBlock(int value)
+			private void SetSectorsPerBlock(int value)
 			{
-				this.firstBlock = value;
-			}
-
-			private int lastBlock; 
-			[System.Runtime.CompilerServices.SpecialName]
-			public int LastBlock()
-			{
-				return this.lastBlock;
-			}
-			[System.Runtime.CompilerServices.SpecialName]
-			private void SetLastBlock(int value)
-			{
-				this.lastBlock= value;
+				this.sectorsPerBlock = value;
 			}
 
-			private int loadedBlockCount;
+			private int sectorSize;
 			[System.Runtime.CompilerServices.SpecialName]
-			public int LoadedBlockCount()
+			public int SectorSize()
 			{
-				return this.loadedBlockCount;
+				return this.sectorSize;
 			}
 			[System.Runtime.CompilerServices.SpecialName]
-			private void SetLoadedBlockCount(int value)
+			private void SetSectorSize(int value)
 			{
-				this.loadedBlockCount = value;
+				this.sectorSize = value;
+			}
+
+			private int startBlock; 
+			[System.Runtime.CompilerServices.SpecialName]
+			public int StartBlock()
+			{
+				return this.startBlock;
+			}
+			[System.Runtime.CompilerServices.SpecialName]
+			private void SetStartBlock(int value)
+			{
+				this.startBlock= value;
+			}
+
+			private int endBlock;
+			[System.Runtime.CompilerServices.SpecialName]
+			public int EndBlock()
+			{
+				return this.endBlock;
+			}
+			[System.Runtime.CompilerServices.SpecialName]
+			private void SetEndBlock(int value)
+			{
+				this.endBlock = value;
 			}
 
 			private int blockCount;
@@ -214,7 +214,7 @@ namespace App.Forms
 
 			public VolumePart(string fileName, int firstVmpOffset, ref uint[] offsetTable)
 			{
-				this.SetLastBlock(firstVmpOffset);
+				this.SetStartBlock(firstVmpOffset);
 
 				this.stream = new System.IO.FileStream(fileName,
 					System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
@@ -225,7 +225,7 @@ namespace App.Forms
 				if (this.atomBuffer[8] != 1 || Utilities.ToLittleEndian16(BitConverter.ToUInt16(this.atomBuffer, 9)) == 0 || Utilities.ToLittleEndian16(BitConverter.ToUInt16(this.atomBuffer, 11)) != 0)
 					throw new ApplicationException(StringTable.FD());
 
-				VolumeSegment fat = null;
+				VolumeSegment segment = null;
 				uint headerSize = 76u; this.SetBlockCount(0);
 				while (this.stream.Position < this.stream.Length)
 				{
@@ -251,15 +251,15 @@ namespace App.Forms
 						this.stream.Read(this.atomBuffer, 0, 24);
 						int atomNums = (int)Utilities.ToLittleEndian32(BitConverter.ToUInt32(this.atomBuffer, 0));
 
-						if (this.BlockCount() + atomNums > this.Capacity()) Utilities.WriteLog(StringTable.Yo());
-						if (fat != null)
+						if (this.BlockCount() + atomNums > this.TotalBlocks()) Utilities.WriteLog(StringTable.Yo());
+						if (segment != null)
 						{
 							if (offsetTable == null || atomNums < 0 || firstVmpOffset >= offsetTable.Length
 								|| (long)firstVmpOffset + this.BlockCount() + atomNums > offsetTable.Length)
 								throw new ApplicationException(StringTable.FD());
 
-							fat.startBlock = firstVmpOffset + this.BlockCount();
-							fat.endBlock = fat.startBlock + atomNums - 1;
+							segment.startBlock = firstVmpOffset + this.BlockCount();
+							segment.endBlock = segment.startBlock + atomNums - 1;
 
 							for (int i = 0; i < atomNums; i++)
 							{
@@ -306,12 +306,12 @@ namespace App.Forms
 
 						else if (atomType.Equals(StringTable.Ln()) || atomType.Equals(StringTable.YP()))
 						{
-							pi = 4; this.SetCapacity((int)Utilities.ToLittleEndian32(BitConverter.ToUInt32(this.atomBuffer, pi)));
-							pi += 4; this.SetAlignment((int)Utilities.ToLittleEndian32(BitConverter.ToUInt32(this.atomBuffer, pi)));
-							pi += 4; this.SetFirstBlock((int)Utilities.ToLittleEndian32(BitConverter.ToUInt32(this.atomBuffer, pi)));
+							pi = 4; this.SetTotalBlocks((int)Utilities.ToLittleEndian32(BitConverter.ToUInt32(this.atomBuffer, pi)));
+							pi += 4; this.SetSectorsPerBlock((int)Utilities.ToLittleEndian32(BitConverter.ToUInt32(this.atomBuffer, pi)));
+							pi += 4; this.SetSectorSize((int)Utilities.ToLittleEndian32(BitConverter.ToUInt32(this.atomBuffer, pi)));
 							pi += 4; this.SetHeaderRead(true);
-							if (this.Capacity() < 0) throw new ApplicationException(StringTable.FD());
-							if (offsetTable == null) offsetTable = new uint[this.Capacity()];
+							if (this.TotalBlocks() < 0) throw new ApplicationException(StringTable.FD());
+							if (offsetTable == null) offsetTable = new uint[this.TotalBlocks()];
 
 						}
 						else if (atomType.Equals(StringTable.jL()) && this.HeaderRead() == false)
@@ -319,12 +319,12 @@ namespace App.Forms
 							pi = 4;
 							if (this.HeaderRead() == false)
 							{
-								this.SetCapacity((int)Utilities.ToLittleEndian32(BitConverter.ToUInt32(this.atomBuffer, pi)));
-								pi += 4; this.SetAlignment((int)Utilities.ToLittleEndian32(BitConverter.ToUInt32(this.atomBuffer, pi)));
-								pi += 4; this.SetFirstBlock((int)Utilities.ToLittleEndian32(BitConverter.ToUInt32(this.atomBuffer, pi)));
+								this.SetTotalBlocks((int)Utilities.ToLittleEndian32(BitConverter.ToUInt32(this.atomBuffer, pi)));
+								pi += 4; this.SetSectorsPerBlock((int)Utilities.ToLittleEndian32(BitConverter.ToUInt32(this.atomBuffer, pi)));
+								pi += 4; this.SetSectorSize((int)Utilities.ToLittleEndian32(BitConverter.ToUInt32(this.atomBuffer, pi)));
 								pi += 4;
-								if (this.Capacity() < 0) throw new ApplicationException(StringTable.FD());
-								if (offsetTable == null) offsetTable = new uint[this.Capacity()];
+								if (this.TotalBlocks() < 0) throw new ApplicationException(StringTable.FD());
+								if (offsetTable == null) offsetTable = new uint[this.TotalBlocks()];
 							};
 						}
 
@@ -333,8 +333,8 @@ namespace App.Forms
 					/* large vmps will be processed into the vmp pool */
 					else if (atomType.Equals(StringTable.Lp()))
 					{
-						fat = new VolumeSegment(); this.segments.Add(fat);
-						fat.DataOffset = this.stream.Position - headerSize;
+						segment = new VolumeSegment(); this.segments.Add(segment);
+						segment.DataOffset = this.stream.Position - headerSize;
 						this.stream.Seek(vmp, SeekOrigin.Current);
 					}
 					else
@@ -343,7 +343,7 @@ namespace App.Forms
 					}
 				}
 
-				this.SetLoadedBlockCount(firstVmpOffset + this.BlockCount() - 1);
+				this.SetEndBlock(firstVmpOffset + this.BlockCount() - 1);
 			}
 
 
@@ -355,13 +355,13 @@ namespace App.Forms
 			public void ReadSegment(byte[] buffer, int sector, uint[] offsetTable)
 			{
 				/* find segment */
-				VolumeSegment fat = null;
-				foreach (VolumeSegment fati in this.segments)
-					if (sector >= fati.startBlock && sector <= fati.endBlock)
-					{ fat = fati; break; }
+				VolumeSegment segment = null;
+				foreach (VolumeSegment candidate in this.segments)
+					if (sector >= candidate.startBlock && sector <= candidate.endBlock)
+					{ segment = candidate; break; }
 
 				/* no segment loaded for this block */
-				if (fat == null) return;
+				if (segment == null) return;
 				if (sector < 0 || sector >= offsetTable.Length) return;
 				uint offset = offsetTable[sector];
 				bool compressed = (offset & 0x80000000) != 0;
@@ -369,7 +369,7 @@ namespace App.Forms
 
 				if (compressed)
 				{
-					if (this.relativeOffsets) this.stream.Seek(fat.DataOffset + offset + 2, SeekOrigin.Begin);
+					if (this.relativeOffsets) this.stream.Seek(segment.DataOffset + offset + 2, SeekOrigin.Begin);
 					else this.stream.Seek(offset + 2, SeekOrigin.Begin);
 
 					using (var decompressor = new System.IO.Compression.DeflateStream(this.stream, System.IO.Compression.CompressionMode.Decompress, leaveOpen: true))
@@ -385,7 +385,7 @@ namespace App.Forms
 				}
 				else
 				{
-					if (this.relativeOffsets) this.stream.Seek(fat.DataOffset + offset, SeekOrigin.Begin);
+					if (this.relativeOffsets) this.stream.Seek(segment.DataOffset + offset, SeekOrigin.Begin);
 					else this.stream.Seek(offset, SeekOrigin.Begin);
 
 					this.stream.Read(buffer, 0, buffer.Length);
