@@ -19,11 +19,11 @@ namespace Adapters
 
 		public long BaseOffset;
 
+		public ulong Checksum;
+
 		public ulong ObjectId;
 
-		public ulong ParentId2;
-
-		public ulong Size;
+		public ulong TransactionId;
 
 		public ObjectType KindA;
 
@@ -36,11 +36,11 @@ namespace Adapters
 			BaseOffset = offset;
 			// The header is read from start within the buffer.
 			int num = start;
+			Checksum = Utilities.ToLittleEndian64(BitConverter.ToUInt64(data, num));
+			checked { num += 8; }
 			ObjectId = Utilities.ToLittleEndian64(BitConverter.ToUInt64(data, num));
 			checked { num += 8; }
-			ParentId2 = Utilities.ToLittleEndian64(BitConverter.ToUInt64(data, num));
-			checked { num += 8; }
-			Size = Utilities.ToLittleEndian64(BitConverter.ToUInt64(data, num));
+			TransactionId = Utilities.ToLittleEndian64(BitConverter.ToUInt64(data, num));
 			checked { num += 8; }
 			// Raw 16-bit values are cast straight to the enum. Values with no named member still
 			// display as their number.
@@ -53,13 +53,13 @@ namespace Adapters
 		}
 
 		/// <summary>
-		/// Derived Serialize overrides call this first. ObjectId and BaseOffset are not emitted
+		/// Derived Serialize overrides call this first. Checksum and BaseOffset are not emitted
 		/// here.
 		/// </summary>
 		public virtual void Serialize(MetadataSink sink)
 		{
-			sink.Add4(StringTable.YK(), (long)ParentId2, true);
-			sink.Add4(StringTable.Yk(), (long)Size, true);
+			sink.Add4(StringTable.YK(), (long)ObjectId, true);
+			sink.Add4(StringTable.Yk(), (long)TransactionId, true);
 			sink.Add3(StringTable.YL(), KindA.ToString());
 			sink.Add4(StringTable.Yl(), (long)Reserved, true);
 			sink.Add3(StringTable.YM(), KindB.ToString());
