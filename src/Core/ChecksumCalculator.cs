@@ -29,7 +29,7 @@ namespace Core
 
         public ChecksumCalculator(string devicePath)
         {
-            if (Utilities.SuppressConsole)
+            if (Utilities.IsWindows)
             {
                 handle = NativeMethods2.CreateFile(devicePath, GenericReadWrite, FileShareReadWrite, IntPtr.Zero, OpenExisting, 0, IntPtr.Zero);
 
@@ -59,7 +59,7 @@ namespace Core
         /// </summary>
         public void Prepare(List<string> volumes)
         {
-            if (!Utilities.SuppressConsole)
+            if (!Utilities.IsWindows)
                 return;
 
             foreach (string volume in volumes)
@@ -85,7 +85,7 @@ namespace Core
         {
             int written;
 
-            if (Utilities.SuppressConsole)
+            if (Utilities.IsWindows)
             {
                 overlapped.Offset = offset;
                 Marshal.StructureToPtr(overlapped, overlappedPointer, false);
@@ -117,7 +117,7 @@ namespace Core
         {
             if (handle != NativeMethods2.InvalidHandle)
             {
-                if (Utilities.SuppressConsole)
+                if (Utilities.IsWindows)
                     NativeMethods2.CloseHandle(handle);
                 else
                     NativeMethods2.Close((int)handle);

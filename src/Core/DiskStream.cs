@@ -89,7 +89,7 @@ namespace Core
 
             overlappedPointer = Marshal.AllocHGlobal(Marshal.SizeOf(overlapped));
 
-            if (Utilities.SuppressConsole)
+            if (Utilities.IsWindows)
             {
                 if (drive != null)
                 {
@@ -652,10 +652,10 @@ namespace Core
             //ALWAYS CALL! Close() before Open()
             this.Close();
 
-            if (Utilities.SuppressConsole)
+            if (Utilities.IsWindows)
                 overlapped.Pointer = NativeMethods2.CreateEvent(IntPtr.Zero, false, false, IntPtr.Zero);
 
-            IntPtr newHandle = Utilities.SuppressConsole ? NativeMethods2.CreateFile(this.DevicePath(), GenericRead, FileShareReadWrite, IntPtr.Zero, OpenExisting, FileFlagOverlapped, IntPtr.Zero) : (IntPtr)NativeMethods2.Open(this.DevicePath(), 0);
+            IntPtr newHandle = Utilities.IsWindows ? NativeMethods2.CreateFile(this.DevicePath(), GenericRead, FileShareReadWrite, IntPtr.Zero, OpenExisting, FileFlagOverlapped, IntPtr.Zero) : (IntPtr)NativeMethods2.Open(this.DevicePath(), 0);
 
             if (newHandle == NativeMethods2.InvalidHandle)
                 return false;
@@ -672,7 +672,7 @@ namespace Core
             if (!this.TryOpenHandle())
             {
                 Exception e;
-                if (!Utilities.SuppressConsole)
+                if (!Utilities.IsWindows)
                     e = new ApplicationException(StringTable.CachedText6() + this.DevicePath() + StringTable.CachedText7() + Marshal.GetLastWin32Error().ToString() + StringTable.CachedText8() + NativeMethods2.DescribeStatus(Marshal.GetLastWin32Error()) + StringTable.CachedText9());
                 else
                     e = new Win32Exception(Marshal.GetLastWin32Error());
@@ -708,7 +708,7 @@ namespace Core
             {
                 try
                 {
-                    if (Utilities.SuppressConsole)
+                    if (Utilities.IsWindows)
                     {
                         NativeMethods2.CloseHandle(handle);
                         if (overlapped.Pointer != IntPtr.Zero)
@@ -816,7 +816,7 @@ namespace Core
                 // registered it throws instead.
                 while (true)
                 {
-                    if (Utilities.SuppressConsole)
+                    if (Utilities.IsWindows)
                     {
                         // The overlapped structure carries the file offset, so it must be copied
                         // to unmanaged memory before every read, or the read would use the

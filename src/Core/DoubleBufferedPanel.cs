@@ -7,7 +7,7 @@ namespace Core
   {
     public DiscListView()
     {
-      if (Utilities.SuppressConsole)
+      if (Utilities.IsWindows)
         this.DoubleBuffered = true;
     }
   }
@@ -15,7 +15,7 @@ namespace Core
   {
     public BufferedPanel()
     {
-      if (Utilities.SuppressConsole)
+      if (Utilities.IsWindows)
         this.DoubleBuffered = true;
     }
   }

@@ -504,7 +504,7 @@ namespace Core {
    if(GlobalSettings.RootPrefix!=null&&GlobalSettings.RootPrefix.Length>0) {
     names.Add(GlobalSettings.RootPrefix);
    }
-   if(Utilities.SuppressConsole) {
+   if(Utilities.IsWindows) {
     for(int drive=0;drive<16;drive++)names.Add(App.Resources.StringTable.CachedText91()+drive);
     for(int cdrom=0;cdrom<4;cdrom++)names.Add(App.Resources.StringTable.CachedText92()+cdrom);
     names.Add(App.Resources.StringTable.CachedText93());
@@ -531,7 +531,7 @@ namespace Core {
   /// </summary>
   public static Dictionary<string,List<string>>GroupDriveNames(List<DriveInfo>drives) {
    var groups=new Dictionary<string,List<string>>();
-   if(Utilities.SuppressConsole) {
+   if(Utilities.IsWindows) {
     try {
      foreach(var drive in drives) {
       try {
@@ -550,7 +550,7 @@ namespace Core {
   }
   public static Dictionary<string,long>GetFreeSpaceByDrive(List<DriveInfo>drives) {
    var freeSpace=new Dictionary<string,long>();
-   if(Utilities.SuppressConsole) {
+   if(Utilities.IsWindows) {
     try {
      foreach(var drive in drives) {
       try {

@@ -41,7 +41,7 @@ namespace Core {
             }
         }
         
-        public static bool SuppressConsole=Environment.OSVersion.VersionString.Contains(App.Resources.StringTable.CachedText190());
+        public static bool IsWindows=Environment.OSVersion.VersionString.Contains(App.Resources.StringTable.CachedText190());
         public static char PathSeparator=Path.DirectorySeparatorChar;
         
         public static System.Drawing.Color AccentColor=System.Drawing.Color.FromArgb(115,135,168);
@@ -311,7 +311,7 @@ namespace Core {
         /// by the RecentLog lock. The queue is capped at 256 entries by discarding the oldest one.
         /// </summary>
         public static void WriteLog(string message) {
-            if(!SuppressConsole)Console.WriteLine(message);
+            if(!IsWindows)Console.WriteLine(message);
             lock(RecentLog) {
                 RecentLog.Enqueue(message);
                 if(RecentLog.Count > 256) RecentLog.Dequeue();

@@ -19,8 +19,8 @@ namespace Core
 {
     public static class WindowUtils
     {
-        private static string defaultFontName = Utilities.SuppressConsole ? System.Drawing.SystemFonts.MessageBoxFont.FontFamily.Name : System.Drawing.FontFamily.GenericSansSerif.Name;
-        private static float defaultFontSize = Utilities.SuppressConsole ? System.Drawing.SystemFonts.MessageBoxFont.Size : 9.0f;
+        private static string defaultFontName = Utilities.IsWindows ? System.Drawing.SystemFonts.MessageBoxFont.FontFamily.Name : System.Drawing.FontFamily.GenericSansSerif.Name;
+        private static float defaultFontSize = Utilities.IsWindows ? System.Drawing.SystemFonts.MessageBoxFont.Size : 9.0f;
         private static SizeF baseFontDimensions = new System.Drawing.SizeF(6.0f, 13.0f);
         private static float baseDpi = 96.0f;
 
@@ -127,9 +127,9 @@ namespace Core
 
         private static void ApplyRightToLeftRecursive(Control control, bool rightToLeft)
         {
-            // Nothing is changed unless Utilities.SuppressConsole is set, the same gate used by
+            // Nothing is changed unless Utilities.IsWindows is set, the same gate used by
             // the native calls below.
-            if (!Utilities.SuppressConsole) return;
+            if (!Utilities.IsWindows) return;
             if (control is Form)
             {
                 ((Form)control).RightToLeftLayout = rightToLeft;
@@ -155,7 +155,7 @@ namespace Core
 
         public static void ApplyTheme(Control control)
         {
-            if (!Utilities.SuppressConsole)
+            if (!Utilities.IsWindows)
                 return;
             SetWindowTheme(control.Handle, StringTable.CachedText367(), null);
         }
@@ -193,14 +193,14 @@ namespace Core
         /// </summary>
         public static void LockControlUpdate(Control control)
         {
-            if (!Utilities.SuppressConsole)
+            if (!Utilities.IsWindows)
                 return;
             LockWindowUpdate(control.Handle);
         }
 
         public static void UnlockWindowUpdate()
         {            
-            if (!Utilities.SuppressConsole)
+            if (!Utilities.IsWindows)
                 return;
             LockWindowUpdate(IntPtr.Zero);
         }
@@ -210,7 +210,7 @@ namespace Core
             // PBM_SETSTATE (1040, which is WM_USER + 0x10) switches a progress bar between the
             // paused and normal states. Without the native path the control is hidden instead, so
             // pause == true means paused or hidden.
-            if (Utilities.SuppressConsole)
+            if (Utilities.IsWindows)
                 SendMessage(control.Handle, 1040, pause ? (IntPtr)PBST_PAUSED : (IntPtr)PBST_NORMAL, IntPtr.Zero);
             else
                 control.Visible = !pause;
@@ -218,7 +218,7 @@ namespace Core
 
         public static void NotifyDirectoryUpdate(string path)
         {
-            if (!Utilities.SuppressConsole)
+            if (!Utilities.IsWindows)
                 return;
             // One trailing separator is removed before the path is passed, and the unmanaged copy
             // is freed in the finally block even if the notification throws.
@@ -235,7 +235,7 @@ namespace Core
 
         public static void NotifyFileUpdate(string path)
         {
-            if (!Utilities.SuppressConsole)
+            if (!Utilities.IsWindows)
                 return;
             // Same trailing-separator trim and unmanaged buffer handling as NotifyDirectoryUpdate,
             // but this reports the folder as updated.

@@ -266,7 +266,7 @@ namespace FileFormats
 				Utilities.LogException(ex);
 			}
 			// Icons are turned into bitmaps only when this flag is set.
-			if (Utilities.SuppressConsole)
+			if (Utilities.IsWindows)
 			{
 				if (createThumb)
 				{

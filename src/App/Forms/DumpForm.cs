@@ -218,7 +218,7 @@ namespace App.Forms
                 List<DriveInfo> driveInfos = new List<DriveInfo>();
                 // Drive letters are collected only in this mode. Otherwise the device path is
                 // added to each title instead.
-                if (global::Core.Utilities.SuppressConsole)
+                if (global::Core.Utilities.IsWindows)
                 {
                     driveInfos.AddRange(DriveInfo.GetDrives());
                 }
@@ -246,7 +246,7 @@ namespace App.Forms
                         {
                             title = title + StringTable.CachedText417() + drive.Label();
                         }
-                        if (!global::Core.Utilities.SuppressConsole)
+                        if (!global::Core.Utilities.IsWindows)
                         {
                             title = title + StringTable.CachedText417() + drive.DevicePath();
                         }

@@ -75,7 +75,7 @@ namespace App.Forms
 
             FindEndOffset(stream, ref length, metadata, ref name);
 
-            if (Utilities.SuppressConsole)
+            if (Utilities.IsWindows)
                 RenderPreview(stream, ref img);
         }
 
