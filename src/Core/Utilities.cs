@@ -22,7 +22,7 @@ namespace Core {
     public static class Utilities {
         public class ValueHolder {
             public object Value;
-            public bool HasValue = false;
+            public bool Cancelled = false;
         }
         
         public static void OpenTarget(string target) {

@@ -163,10 +163,10 @@ namespace FileFormats
 		{
 			// Every pending request is cancelled before the stream is released, so no worker that
 			// finishes later calls Invoke on a panel that has left its parent.
-			entryToken.HasValue = true;
-			textToken.HasValue = true;
-			hexToken.HasValue = true;
-			audioToken.HasValue = true;
+			entryToken.Cancelled = true;
+			textToken.Cancelled = true;
+			hexToken.Cancelled = true;
+			audioToken.Cancelled = true;
 			StopSound();
 			Utilities.DisposeQuietly(playSound);
 			Utilities.DisposeQuietly(audioStream);
@@ -193,7 +193,7 @@ namespace FileFormats
 			ownerForm.Cursor = Cursors.AppStarting;
 			// Marking the old holder cancels any load still running for the previous entry. A
 			// fresh holder then carries the new entry, so each worker only checks its own flag.
-			entryToken.HasValue = true;
+			entryToken.Cancelled = true;
 			entryToken = new Utilities.ValueHolder() { Value = pSTD };
 			new System.Threading.Thread(new System.Threading.ParameterizedThreadStart(this.LoadEntryWorker)).Start(entryToken);
 		}
@@ -222,7 +222,7 @@ namespace FileFormats
 				{
 					// Checked inside the lock so a request cancelled while waiting for the lock
 					// does no disk work.
-					if (token.HasValue)
+					if (token.Cancelled)
 						return;
 					if (entry.Owner != null)
 					{
@@ -306,7 +306,7 @@ namespace FileFormats
 			}
 			// Checked again after the work, because a newer request may have arrived while
 			// reading.
-			if (token.HasValue)
+			if (token.Cancelled)
 				return;
 			// Controls may only be touched on the UI thread.
 			this.Invoke(new MethodInvoker(() => ApplyLoadedEntry(entry, startPosition, entryDetails, contentKind, previewImage, previewText, buffer)));
@@ -417,7 +417,7 @@ namespace FileFormats
 		{
 			StopSound();
 			Cursor = Cursors.AppStarting;
-			textToken.HasValue = true;
+			textToken.Cancelled = true;
 			textToken = new Utilities.ValueHolder() { Value = pSTD };
 			new System.Threading.Thread(new System.Threading.ParameterizedThreadStart(this.LoadTextWorker)).Start(textToken);
 		}
@@ -432,7 +432,7 @@ namespace FileFormats
 			{
 				lock (diskStream)
 				{
-					if (token.HasValue)
+					if (token.Cancelled)
 						return;
 					diskStream.Seek(entry.Id);
 					diskStream.Read(buffer, 0, buffer.Length);
@@ -444,7 +444,7 @@ namespace FileFormats
 			{
 				Utilities.WriteLog(StringTable.Io() + eX.Message);
 			}
-			if (token.HasValue)
+			if (token.Cancelled)
 				return;
 			this.Invoke(new MethodInvoker(() => ApplyDecodedText(entry, text)));
 		}
@@ -583,7 +583,7 @@ namespace FileFormats
 		{
 			Cursor = Cursors.WaitCursor;
 			// Cancels any audio load still running before the player and stream are reused.
-			audioToken.HasValue = true;
+			audioToken.Cancelled = true;
 			try
 			{
 				if (playSound == null)
@@ -634,7 +634,7 @@ namespace FileFormats
 			}
 			// A newer click or removal from the parent marks this holder, and playback is then
 			// skipped.
-			if (((Utilities.ValueHolder)state).HasValue)
+			if (((Utilities.ValueHolder)state).Cancelled)
 				return;
 			this.Invoke(new MethodInvoker(this.PlayLoadedAudio));
 		}
@@ -683,7 +683,7 @@ namespace FileFormats
 			{
 				return;
 			}
-			hexToken.HasValue = true;
+			hexToken.Cancelled = true;
 			hexToken = new Utilities.ValueHolder() { Value = numericHexKbyte.Value };
 			new System.Threading.Thread(new System.Threading.ParameterizedThreadStart(this.HexDumpWorker)).Start(hexToken);
 		}
@@ -701,7 +701,7 @@ namespace FileFormats
 			{
 				lock (diskStream)
 				{
-					if (token.HasValue)
+					if (token.Cancelled)
 						return;
 					// Sector number back to byte offset, e.g. sector 3 with 512-byte sectors seeks
 					// to 1536.
@@ -714,7 +714,7 @@ namespace FileFormats
 			{
 				Utilities.WriteLog(StringTable.Ip() + eX.Message);
 			}
-			if (token.HasValue)
+			if (token.Cancelled)
 				return;
 			this.Invoke(new MethodInvoker(() => ApplyHexText(text)));
 		}
