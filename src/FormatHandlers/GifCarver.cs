@@ -16,7 +16,7 @@ namespace FormatHandlers
         /// When no thumbnail is wanted, the file is copied into this stream and kept open, because
         /// a GDI+ Bitmap needs its source stream for as long as it lives.
         /// </summary>
-        private Stream ayt;
+        private Stream thumbnailStream;
 
         private const int MAX_DISPLAY_HEIGHT = 50000000;
 
@@ -43,13 +43,13 @@ namespace FormatHandlers
 
             if (!createThumbnail)
             {
-                Utilities.DisposeQuietly(ayt);
-                ayt = new MemoryStream();
+                Utilities.DisposeQuietly(thumbnailStream);
+                thumbnailStream = new MemoryStream();
                 ws.Position = 0;
                 // The int cast limits the copy to streams shorter than 2 GB.
-                Utilities.CopyBytes(ws, ayt, (int)ws.Length);
-                ayt.Position = 0;
-                thumbnail = new Bitmap(ayt);
+                Utilities.CopyBytes(ws, thumbnailStream, (int)ws.Length);
+                thumbnailStream.Position = 0;
+                thumbnail = new Bitmap(thumbnailStream);
             }
             else
             {
