@@ -489,8 +489,8 @@ namespace Adapters {
         }
         public override long GetFileOffset(Record file)
         {
-            EntryRecord filed = (EntryRecord)file;
-            return ((long)(this.clusterHeapStart + (filed.Size - 2) * this.sectorsPerCluster * this.bytesPerSector));
+            EntryRecord entry = (EntryRecord)file;
+            return ((long)(this.clusterHeapStart + (entry.Size - 2) * this.sectorsPerCluster * this.bytesPerSector));
         }
 
         public override bool Accepts(Record file)
@@ -549,21 +549,21 @@ namespace Adapters {
             }
 
             for (int su = 0; su < dir.Children.Count; su++) {
-                EntryRecord ruffles = (EntryRecord)dir.Children[su];
-                ruffles.Label = dir.Label + dir.Name + Utilities.PathSeparator;
+                EntryRecord entry = (EntryRecord)dir.Children[su];
+                entry.Label = dir.Label + dir.Name + Utilities.PathSeparator;
                 
-                if (ruffles.Label.ToLower().Contains(StringTable.CachedText42())) {
-                    ruffles.Deleted = true;
+                if (entry.Label.ToLower().Contains(StringTable.CachedText42())) {
+                    entry.Deleted = true;
                 }
-                if (ruffles.Attributes == 0) {
-                    this.AddMatchingFile(ruffles);
+                if (entry.Attributes == 0) {
+                    this.AddMatchingFile(entry);
                 }
-                if (ruffles.Attributes == EntryKind.Directory) {
-                    if (!this.progressHandlers(StringTable.uh() + ruffles.Name, su * 100d / dir.Children.Count, ProgressStage.Running)) {
+                if (entry.Attributes == EntryKind.Directory) {
+                    if (!this.progressHandlers(StringTable.uh() + entry.Name, su * 100d / dir.Children.Count, ProgressStage.Running)) {
                         return;
                     }
                     try {
-                        this.TraverseTree(ruffles, depth + 1);
+                        this.TraverseTree(entry, depth + 1);
                     } catch (Exception e) {
                         Utilities.WriteLog(StringTable.YI() + e.Message);
                         Utilities.WriteLog(e.StackTrace);
