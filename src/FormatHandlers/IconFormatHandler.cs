@@ -72,7 +72,7 @@ namespace FormatHandlers
       }
     }
 
-    public override void Extract(Stream figaro, ref Image img, ref string strPreview, ref ExtractStatus group, MetadataSink info, bool includeDetails)
+    public override void Extract(Stream stream, ref Image img, ref string strPreview, ref ExtractStatus group, MetadataSink info, bool includeDetails)
     {
       IconSize icon = new IconSize();
 
@@ -81,7 +81,7 @@ namespace FormatHandlers
 
       // read ICONDIR struct
       byte[] header = new byte[32];
-      figaro.Read(header, 0, 6);
+      stream.Read(header, 0, 6);
       ushort count = Utilities.ToLittleEndian16(BitConverter.ToUInt16(header, 4));
       info.Add3(Localizer.Translate(StringTable.CachedText1217()), count.ToString());
 
@@ -91,7 +91,7 @@ namespace FormatHandlers
       int maxH = 0;
       for (int x = 0; x < count; x++)
       {
-        figaro.Read(header, 0, 16);
+        stream.Read(header, 0, 16);
         icon.Width = header[0];
         icon.Height = header[1];
         if (icon.Width == 0 || icon.Height == 0)
@@ -125,16 +125,16 @@ namespace FormatHandlers
       {
         try
         {
-          figaro.Seek(0, SeekOrigin.Begin);
+          stream.Seek(0, SeekOrigin.Begin);
 
           Icon icon2 = null;
           try
           {
-            icon2 = new Icon(figaro, s);
+            icon2 = new Icon(stream, s);
           }
           catch { }
           if (icon2 == null)
-            icon2 = new Icon(figaro);
+            icon2 = new Icon(stream);
           Graphics graphics = Graphics.FromImage(img);
           graphics.DrawImage(icon2.ToBitmap(), x2, 0);
         }
