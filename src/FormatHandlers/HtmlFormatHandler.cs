@@ -29,12 +29,12 @@ namespace FormatHandlers
       return matchedSignature;
     }
 
-    public override void Extract(Stream figaro, ref Image img, ref string strPreview, ref ExtractStatus group, MetadataSink info, bool includeDetails)
+    public override void Extract(Stream stream, ref Image img, ref string strPreview, ref ExtractStatus group, MetadataSink info, bool includeDetails)
     {
       img = null; // doesn't has a preview image
       group = ExtractStatus.Text;
 
-      StreamReader reader = new StreamReader(figaro);
+      StreamReader reader = new StreamReader(stream);
       strPreview = reader.ReadToEnd();
     }
 
