@@ -72,12 +72,12 @@ namespace FileFormats
             {
                 return;
             }
-            bool valve = false;
+            bool bigEndian = false;
             // Byte 8 selects the byte order of each block's size field, big-endian for 0x56 and
             // little-endian for 0x76.
             if (Carver.SharedBuffer[8] == 0x56)
             {
-                valve = true;
+                bigEndian = true;
             }
             else if (Carver.SharedBuffer[8] != 0x76)
             {
@@ -112,7 +112,7 @@ namespace FileFormats
                 string tagName = Encoding.ASCII.GetString(Carver.SharedBuffer, offset, 4);
                 offset += 4;
                 string realTag = tagName.Replace(StringTable.CachedText22(), StringTable.CachedText15());
-                long tagSize = (valve) ? Utilities.ToBigEndian32(BitConverter.ToUInt32(Carver.SharedBuffer, offset)) : Utilities.ToLittleEndian32(BitConverter.ToUInt32(Carver.SharedBuffer, offset));
+                long tagSize = (bigEndian) ? Utilities.ToBigEndian32(BitConverter.ToUInt32(Carver.SharedBuffer, offset)) : Utilities.ToLittleEndian32(BitConverter.ToUInt32(Carver.SharedBuffer, offset));
                 offset += 4;
 
                 if (tagSize > 0)
