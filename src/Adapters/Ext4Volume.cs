@@ -85,11 +85,11 @@ namespace Adapters {
         }
 
 
-        public Ext4Volume(DiskStream valet, long baseOff) : base(valet, baseOff) {
+        public Ext4Volume(DiskStream disk, long baseOff) : base(disk, baseOff) {
             this.PartitionKind(ObriRa.PartitionType.ext4);
 
 
-            lock (valet) {
+            lock (disk) {
                 this.superBlock = this.ReadSuperblock(0);
 
                 this.Label = this.superBlock.GetVolumeName();
@@ -106,12 +106,12 @@ namespace Adapters {
                 byte[] minicacheTemp = new byte[(this.superBlock.DescriptorSize > 32 ? this.superBlock.DescriptorSize : 32)]; //We should never get one smaller than 32 bytes. Ext4 standard says so
                 //Either way, we need the space
                 if (superBlock.BlockSize > 2048) {
-                    valet.Seek((long)(this.Offset() + this.superBlock.BlockSize));
+                    disk.Seek((long)(this.Offset() + this.superBlock.BlockSize));
                 } else {
-                    valet.Seek((long)(this.Offset() + 2048));
+                    disk.Seek((long)(this.Offset() + 2048));
                 }
                 for (int i = 0; i < bgcount; i++) {
-                    valet.Read(minicacheTemp, 0, minicacheTemp.Length);
+                    disk.Read(minicacheTemp, 0, minicacheTemp.Length);
                     this.groupDescriptors[i] = new ObjectHeader(minicacheTemp, 0);
                 }
 
@@ -370,11 +370,11 @@ namespace Adapters {
                 if (node.Inode.Extents == null || node.Inode.Extents.Count == 0) {
                     return StringTable.CachedText15();
                 }
-                byte[] foo = new byte[superBlock.BlockSize];
-                this.ReadBlockInto(node.Inode.Extents[0].StartBlock, foo, 0);
+                byte[] linkBlock = new byte[superBlock.BlockSize];
+                this.ReadBlockInto(node.Inode.Extents[0].StartBlock, linkBlock, 0);
 
-                int len = (int)Math.Min(Math.Max(node.FileSize, 0L), (long)foo.Length);
-                return Encoding.UTF8.GetString(foo, 0, len).Replace(StringTable.CachedText22(), StringTable.CachedText15()).Trim();
+                int len = (int)Math.Min(Math.Max(node.FileSize, 0L), (long)linkBlock.Length);
+                return Encoding.UTF8.GetString(linkBlock, 0, len).Replace(StringTable.CachedText22(), StringTable.CachedText15()).Trim();
             } //end if symlink
             return Encoding.UTF8.GetString(node.Inode.InlineData, 0, node.Inode.InlineData.Length).Replace(StringTable.CachedText22(), StringTable.CachedText15()).Trim();
         }
@@ -395,8 +395,8 @@ namespace Adapters {
             this.progressHandlers(StringTable.CachedText15(), 100, ProgressStage.Finished);
         }
 
-        private void TraverseDirectory(App.Records.FileEntry stick, int depth) {
-            if (stick.Children == null) {
+        private void TraverseDirectory(App.Records.FileEntry directory, int depth) {
+            if (directory.Children == null) {
                 return;
             }
             //Never traverse beyond 64 folders deep
@@ -405,25 +405,25 @@ namespace Adapters {
                 return;
             }
 
-            for (int i = 0; i < stick.Children.Count; i++) {
-                App.Records.FileEntry adj = (App.Records.FileEntry)stick.Children[i];
-                adj.Label = stick.Label + stick.Name + Utilities.PathSeparator;
+            for (int i = 0; i < directory.Children.Count; i++) {
+                App.Records.FileEntry child = (App.Records.FileEntry)directory.Children[i];
+                child.Label = directory.Label + directory.Name + Utilities.PathSeparator;
 
                 //Descend into directories, register everything else
-                if (this.Accepts((Record)adj))
+                if (this.Accepts((Record)child))
                 {
                     if(progressHandlers != null)
                     {
-                        if (!this.progressHandlers(StringTable.uh() + adj.Name, i * 100d / stick.Children.Count, ProgressStage.Running))
+                        if (!this.progressHandlers(StringTable.uh() + child.Name, i * 100d / directory.Children.Count, ProgressStage.Running))
                         {
                             return;
                         }
                     }
                     
-                    this.ReadDirectoryEntries(adj);
-                    this.TraverseDirectory(adj, depth + 1);
+                    this.ReadDirectoryEntries(child);
+                    this.TraverseDirectory(child, depth + 1);
                 }else{
-                    this.AddMatchingFile(adj);
+                    this.AddMatchingFile(child);
                 }
             }
         }
