@@ -23,10 +23,10 @@ namespace FileFormats
             {
                 // The high nibble of byte 4 must be 3 to 6 and the low nibble 1 to 4; byte 5 is an
                 // ASCII digit that must be '0' to '2'.
-                int webrtti = (bytes[4] >> 4) & 0x0F;
+                int formatNibble = (bytes[4] >> 4) & 0x0F;
                 int acqmode = bytes[4] & 0x0F;
                 int bitsPerPixel = bytes[5] - 48;
-                if (webrtti >= 3 && webrtti <= 6 && acqmode >= 1 && acqmode <= 4 && bitsPerPixel >= 0 && bitsPerPixel <= 2)
+                if (formatNibble >= 3 && formatNibble <= 6 && acqmode >= 1 && acqmode <= 4 && bitsPerPixel >= 0 && bitsPerPixel <= 2)
                 {
                     //match!
                     format = Formats()[0];
