@@ -104,7 +104,7 @@ namespace App.Forms
 		private void LoadBlock(long pBlock)
 
 		{
-			long blocksCotanSection = pBlock % this.l2Size;
+			long l2Index = pBlock % this.l2Size;
 			long section = pBlock / this.l2Size;
 			if (section < 0 || section >= this.l1Table.Length) throw new ApplicationException(StringTable.wa());
 			long positionOfMap = (long)this.l1Table[section] & 0x0FFFFFFFFFFFFE00L;
@@ -112,11 +112,11 @@ namespace App.Forms
 			/* read map */
 			this.LoadMap(positionOfMap);
 
-			long positionOfBlock = (long)this.l2Table[blocksCotanSection] & 0x0FFFFFFFFFFFFE00L;
+			long positionOfBlock = (long)this.l2Table[l2Index] & 0x0FFFFFFFFFFFFE00L;
 			
 			/* an unallocated cluster (no offset) reads as zeros, as a zero cluster does */
-			bool empty = positionOfBlock == 0 || (this.l2Table[blocksCotanSection] & 0x0000000000000001) != 0;
-			bool zeros = (this.l2Table[blocksCotanSection] & 0x4000000000000000) != 0;
+			bool empty = positionOfBlock == 0 || (this.l2Table[l2Index] & 0x0000000000000001) != 0;
+			bool zeros = (this.l2Table[l2Index] & 0x4000000000000000) != 0;
 
 			if (zeros) throw new ApplicationException(StringTable.wB());
 			if (empty) Array.Clear(this.clusterBuffer, 0, this.clusterBuffer.Length);
