@@ -279,12 +279,12 @@ namespace FileFormats
 
             //now walk the audio frames, stopping at the next stream signature or after too many invalid frames
             byte[] headerValue = new byte[4] { 0x66, 0x4C, 0x61, 0x43 };
-            byte[] mp4ASignature = new byte[2] { 0xff, 0xf8 };
-            byte[] mp4BSignature = new byte[2] { 0xff, 0xf9 };
+            byte[] fixedBlockSync = new byte[2] { 0xff, 0xf8 };
+            byte[] variableBlockSync = new byte[2] { 0xff, 0xf9 };
             int intBuffSize = 32768;
             // Five invalid frame headers in a row end the scan; one valid header resets the count.
-            int maxFramesUntilDeath = 5;
-            int mp4SignatureFrames = 0;
+            int maxInvalidFrames = 5;
+            int invalidFrameCount = 0;
             while (true)
             {
                 //read some more bytes
@@ -294,10 +294,10 @@ namespace FileFormats
                     return;
                 }
                 //find the start of the frame
-                int localPos = Utilities.IndexOfBytes(SharedBuffer, mp4ASignature, 0, bytesRead);
+                int localPos = Utilities.IndexOfBytes(SharedBuffer, fixedBlockSync, 0, bytesRead);
                 if (localPos == -1)
                 {
-                    localPos = Utilities.IndexOfBytes(SharedBuffer, mp4BSignature, 0, bytesRead);
+                    localPos = Utilities.IndexOfBytes(SharedBuffer, variableBlockSync, 0, bytesRead);
                     if (localPos == -1)
                     {
                         // If no frame sync is found in a full buffer, that whole buffer is counted
@@ -349,15 +349,15 @@ namespace FileFormats
                 }
                 if (mp4ASignatureFound)
                 {
-                    mp4SignatureFrames++;
-                    if (mp4SignatureFrames >= maxFramesUntilDeath)
+                    invalidFrameCount++;
+                    if (invalidFrameCount >= maxInvalidFrames)
                     {
                         return;
                     }
                 }
                 else
                 {
-                    mp4SignatureFrames = 0;
+                    invalidFrameCount = 0;
                 }
             }
         }
