@@ -206,10 +206,10 @@ namespace Core
                                 {
                                     for (int x = 0; x < imageWidth; x++)
                                     {
-                                        byte poly = (byte)imageStream.ReadByte();
-                                        image32[4 * (y * imageWidth + x)] = poly;
-                                        image32[4 * (y * imageWidth + x) + 1] = poly;
-                                        image32[4 * (y * imageWidth + x) + 2] = poly;
+                                        byte gray = (byte)imageStream.ReadByte();
+                                        image32[4 * (y * imageWidth + x)] = gray;
+                                        image32[4 * (y * imageWidth + x) + 1] = gray;
+                                        image32[4 * (y * imageWidth + x) + 2] = gray;
                                         image32[4 * (y * imageWidth + x) + 3] = 255;
                                     }
                                 }
@@ -239,10 +239,10 @@ namespace Core
                                 {
                                     for (int x = 0; x < imageWidth; x++)
                                     {
-                                        byte poly = (byte)((ibits[olPos++] * scaleFactor) >> 8);
-                                        image32[4 * (y * imageWidth + x)] = poly;
-                                        image32[4 * (y * imageWidth + x) + 1] = poly;
-                                        image32[4 * (y * imageWidth + x) + 2] = poly;
+                                        byte gray = (byte)((ibits[olPos++] * scaleFactor) >> 8);
+                                        image32[4 * (y * imageWidth + x)] = gray;
+                                        image32[4 * (y * imageWidth + x) + 1] = gray;
+                                        image32[4 * (y * imageWidth + x) + 2] = gray;
                                         image32[4 * (y * imageWidth + x) + 3] = 255;
                                     }
                                 }
@@ -253,11 +253,11 @@ namespace Core
                                 {
                                     for (int x = 0; x < imageWidth; x++)
                                     {
-                                        byte poly = (byte)(255 * ReadFloat(bin, 0, bigEndian));
+                                        byte gray = (byte)(255 * ReadFloat(bin, 0, bigEndian));
 
-                                        image32[4 * (y * imageWidth + x)] = poly;
-                                        image32[4 * (y * imageWidth + x) + 1] = poly;
-                                        image32[4 * (y * imageWidth + x) + 2] = poly;
+                                        image32[4 * (y * imageWidth + x)] = gray;
+                                        image32[4 * (y * imageWidth + x) + 1] = gray;
+                                        image32[4 * (y * imageWidth + x) + 2] = gray;
                                         image32[4 * (y * imageWidth + x) + 3] = 255;
                                     }
                                 }
