@@ -149,7 +149,7 @@ namespace App.Forms
 			}
 		}
 
-		private static void ParseExtents(List<Extent2> L, byte[] data, int offset, Ext4Volume volume)
+		private static void ParseExtents(List<Extent2> extents, byte[] data, int offset, Ext4Volume volume)
 		{
 			int i = offset;
 			ushort magic = Utilities.ToLittleEndian16(BitConverter.ToUInt16(data, i));
@@ -176,25 +176,25 @@ namespace App.Forms
 			{
 				for (int i1 = 0; i1 < usedCount; i1++)
 				{
-					Extent2 ze = new Extent2();
-					L.Add(ze);
+					Extent2 extent = new Extent2();
+					extents.Add(extent);
 
-					ze.LogicalBlock = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, i));
+					extent.LogicalBlock = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, i));
 					i += 4;
 
-					ze.Length = Utilities.ToLittleEndian16(BitConverter.ToUInt16(data, i));
+					extent.Length = Utilities.ToLittleEndian16(BitConverter.ToUInt16(data, i));
 					i += 2;
 
-					if (ze.Length > 32768)
+					if (extent.Length > 32768)
 					{
-						ze.Length -= 32768;
+						extent.Length -= 32768;
 					}
 
-					ze.StartBlock = Utilities.ToLittleEndian16(BitConverter.ToUInt16(data, i));
+					extent.StartBlock = Utilities.ToLittleEndian16(BitConverter.ToUInt16(data, i));
 					i += 2;
 
-					ze.StartBlock <<= 32;
-					ze.StartBlock += Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, i));
+					extent.StartBlock <<= 32;
+					extent.StartBlock += Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, i));
 					i += 4;
 				}
 				return;
@@ -218,11 +218,11 @@ namespace App.Forms
 				{
 					return;
 				}
-				ParseExtents(L, e, 0, volume);
+				ParseExtents(extents, e, 0, volume);
 			}
 		}
 
-		private static void ParseExtents(List<Extent2> L, int level2, byte[] data, int offset, Ext4Volume volume)
+		private static void ParseExtents(List<Extent2> extents, int level2, byte[] data, int offset, Ext4Volume volume)
 		{
 			uint vaddr;
 			int i = offset;
@@ -240,17 +240,17 @@ namespace App.Forms
 						continue;
 					}
 
-					if (L.Count > 0 && L[L.Count - 1].StartBlock + L[L.Count - 1].Length == vaddr && L[L.Count - 1].LogicalBlock + L[L.Count - 1].Length == logical)
+					if (extents.Count > 0 && extents[extents.Count - 1].StartBlock + extents[extents.Count - 1].Length == vaddr && extents[extents.Count - 1].LogicalBlock + extents[extents.Count - 1].Length == logical)
 					{
-						L[L.Count - 1].Length += 1;
+						extents[extents.Count - 1].Length += 1;
 					}
 					else
 					{
-						Extent2 ze = new Extent2();
-						L.Add(ze);
-						ze.LogicalBlock = logical;
-						ze.StartBlock = vaddr;
-						ze.Length = 1;
+						Extent2 extent = new Extent2();
+						extents.Add(extent);
+						extent.LogicalBlock = logical;
+						extent.StartBlock = vaddr;
+						extent.Length = 1;
 					}
 				}
 
@@ -265,7 +265,7 @@ namespace App.Forms
 
 					byte[] e = new byte[volume.superBlock.BlockSize];
 					volume.ReadBlockInto(vaddr, e, 0);
-					ParseExtents(L, 1, e, 0, volume);
+					ParseExtents(extents, 1, e, 0, volume);
 
 					vaddr = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, i));
 					i += 4;
@@ -275,7 +275,7 @@ namespace App.Forms
 					}
 
 					volume.ReadBlockInto(vaddr, e, 0);
-					ParseExtents(L, 2, e, 0, volume);
+					ParseExtents(extents, 2, e, 0, volume);
 
 					vaddr = Utilities.ToLittleEndian32(BitConverter.ToUInt32(data, i));
 					i += 4;
@@ -285,7 +285,7 @@ namespace App.Forms
 					}
 
 					volume.ReadBlockInto(vaddr, e, 0);
-					ParseExtents(L, 3, e, 0, volume);
+					ParseExtents(extents, 3, e, 0, volume);
 					return;
 				}
 			}
@@ -303,17 +303,17 @@ namespace App.Forms
 						continue;
 					}
 
-					if (L.Count > 0 && L[L.Count - 1].StartBlock + L[L.Count - 1].Length == vaddr && L[L.Count - 1].LogicalBlock + L[L.Count - 1].Length == logical)
+					if (extents.Count > 0 && extents[extents.Count - 1].StartBlock + extents[extents.Count - 1].Length == vaddr && extents[extents.Count - 1].LogicalBlock + extents[extents.Count - 1].Length == logical)
 					{
-						L[L.Count - 1].Length += 1;
+						extents[extents.Count - 1].Length += 1;
 					}
 					else
 					{
-						Extent2 ze = new Extent2();
-						L.Add(ze);
-						ze.LogicalBlock = logical;
-						ze.StartBlock = vaddr;
-						ze.Length = 1;
+						Extent2 extent = new Extent2();
+						extents.Add(extent);
+						extent.LogicalBlock = logical;
+						extent.StartBlock = vaddr;
+						extent.Length = 1;
 					}
 				}
 			}
@@ -338,7 +338,7 @@ namespace App.Forms
 						continue;
 					}
 					volume.ReadBlockInto(vaddr, e, 0);
-					ParseExtents(L, level2 - 1, e, 0, volume);
+					ParseExtents(extents, level2 - 1, e, 0, volume);
 				}
 			}
 		}
