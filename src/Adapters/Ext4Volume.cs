@@ -464,8 +464,7 @@ namespace Adapters {
 
                     long seekPos = (long)this.GetBlockOffset(i.Inode.Extents[n].StartBlock);
                     this.Disk().Seek(seekPos);
-                    long nr;
-                    nr = (long)(i.Inode.Extents[n].Length * this.superBlock.BlockSize);
+                    long nr = (long)(i.Inode.Extents[n].Length * this.superBlock.BlockSize);
                     
 
                     //If our reads would go past the "end" of the file, force it to be properly cut off

@@ -739,7 +739,7 @@ namespace Core
                         // When the match is at least 16 sectors in, the volume is opened 16
                         // sectors earlier. E.g. a match at 32768 with 2048-byte sectors opens at
                         // 0.
-                        bool hasLeadIn = offset >= 16 * disk.SectorSize() ? true : false;
+                        bool hasLeadIn = offset >= 16 * disk.SectorSize();
                         result = new IsoFileSystem(disk, hasLeadIn ? offset - 16 * disk.SectorSize() : offset, true);
                     }
                     else if (header[0] == 0x00 && header[1] == 0x42 && header[2] == 0x45 && header[3] == 0x41 && header[4] == 0x30 && header[5] == 0x31 && offset == 0x8000) // "BEA01" extended area descriptor (UDF)

@@ -75,7 +75,7 @@ namespace FileFormats
             //skip some more bytes
             int width = readMulti(fs, ref totalread);
             int height = readMulti(fs, ref totalread);
-            int frameDelays = readMulti(fs, ref totalread); ;
+            int frameDelays = readMulti(fs, ref totalread);
 
             if (properties != null)
             {
