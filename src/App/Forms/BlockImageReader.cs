@@ -220,7 +220,7 @@ namespace App.Forms
       }
       SetLength(diskSize);
       SetSectorCount(diskSize / sectorSize);
-      blockCount = diskSize / blockSize + (diskSize % blockSize != 0 ? 1 : 0);
+      blockCount = (diskSize + blockSize - 1) / blockSize;
       sectorsPerBlock = blockSize / sectorSize;
       blockBuffer = new byte[sectorsPerBlock * sectorSize];
       chunkRatio = (int)(ChunkRatioFactor * sectorSize / blockSize);
