@@ -517,8 +517,8 @@ namespace Core
 			public LoadContext Context;
 
 			/// <summary>
-			/// Runs on the UI thread through Invoke, so it can touch the cache and the image list
-			/// without the lock.
+			/// Runs on the UI thread through Invoke, so it can touch the image list without the
+			/// lock; the cache, which the worker reads, is changed under it.
 			/// </summary>
 			internal void Complete()
 			{
@@ -526,15 +526,18 @@ namespace Core
 				{
 					if (this.Thumbnail != null)
 					{
-						this.Context.Owner.cache[this.Context.CurrentEntry.Id] = this.Thumbnail;
-						this.Context.Owner.cacheOrder.Enqueue(this.Context.CurrentEntry.Id);
-						// Once more than 4096 ids are queued, the 100 oldest are evicted in one
-						// batch, so the trim does not run on every insert.
-						if (this.Context.Owner.cacheOrder.Count > 4096)
+						lock (this.Context.Owner)
 						{
-							for (int i = 0; i < 100; i++)
+							this.Context.Owner.cache[this.Context.CurrentEntry.Id] = this.Thumbnail;
+							this.Context.Owner.cacheOrder.Enqueue(this.Context.CurrentEntry.Id);
+							// Once more than 4096 ids are queued, the 100 oldest are evicted in one
+							// batch, so the trim does not run on every insert.
+							if (this.Context.Owner.cacheOrder.Count > 4096)
 							{
-								this.Context.Owner.cache.Remove(this.Context.Owner.cacheOrder.Dequeue());
+								for (int i = 0; i < 100; i++)
+								{
+									this.Context.Owner.cache.Remove(this.Context.Owner.cacheOrder.Dequeue());
+								}
 							}
 						}
 						this.Context.Owner.GetImageList().Images[(int)(this.Context.CurrentEntry.Generation % 256)] = this.Thumbnail;
