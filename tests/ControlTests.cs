@@ -87,6 +87,8 @@ namespace Tests
                 }
             });
             ui.SetApartmentState(ApartmentState.STA);
+            // A body that hangs can't keep the test run alive.
+            ui.IsBackground = true;
             ui.Start();
             Assert.True(ui.Join(60000), "the UI thread did not end");
             if (error != null)
@@ -349,6 +351,21 @@ namespace Tests
                 Assert.Equal(Color.Red.ToArgb() & 0xF0F0F0, Shown(thumbnails, item, 50, 26).ToArgb() & 0xF0F0F0);
                 Assert.Equal(0, Shown(thumbnails, item, 2, 2).A);
             }, carved);
+        }
+
+        [Fact]
+        public void ThumbnailWorkerStoppedBeforeItRunsEnds()
+        {
+            DiskStream disk = OpenImage();
+            OnUiThread(() =>
+            {
+                using (Form window = new Form())
+                {
+                    ThumbnailCache thumbnails = new ThumbnailCache(window, 1f, disk, Solid(Color.Lime), Solid(Color.Blue));
+                    thumbnails.StartWorker();
+                    thumbnails.Stop();
+                }
+            });
         }
 
         [Fact]

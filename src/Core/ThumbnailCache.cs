@@ -166,6 +166,7 @@ namespace Core
 		{
 			if (this.worker == null)
 			{
+				this.stopRequested = false;
 				this.worker = new Thread(new ThreadStart(this.WorkerLoop))
 				{
 					Priority = ThreadPriority.Lowest
@@ -201,7 +202,6 @@ namespace Core
 		{
 			LoadContext context = new LoadContext();
 			context.Owner = this;
-			this.stopRequested = false;
 			try
 			{
 				context.CurrentEntry = null;
