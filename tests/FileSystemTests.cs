@@ -91,6 +91,32 @@ namespace Tests
             return volume.ListFiles().Single(record => record.Name.StartsWith(start));
         }
 
+        /// <summary>
+        /// A disk whose table in sector 0 starts a RecordVolume of 512-byte blocks at sector 1. Block
+        /// 1 is its header, whose one record entry (block 2) puts eight inodes in block 3: the root
+        /// (inode 2) lists hello (inode 3) in block 4, and hello's content is block 5.
+        /// </summary>
+        static byte[] RecordDisk()
+        {
+            byte[] disk = new byte[8 * 512];
+            Encoding.ASCII.GetBytes("xenixbd").CopyTo(disk, 0x180);
+            BitConverter.GetBytes((ushort)512).CopyTo(disk, 0x19C);
+            disk[0x1CE] = 1;
+            disk[2 * 512 + 22] = 8;
+            disk[2 * 512 + 47] = 1;
+            disk[3 * 512 + 4] = 3;
+            BitConverter.GetBytes((ushort)0x41ED).CopyTo(disk, 4 * 512 + 64);
+            disk[4 * 512 + 64 + 8] = 16;
+            disk[4 * 512 + 64 + 12] = 4;
+            BitConverter.GetBytes((ushort)0x81A4).CopyTo(disk, 4 * 512 + 128);
+            disk[4 * 512 + 128 + 8] = (byte)Hello.Length;
+            disk[4 * 512 + 128 + 12] = 5;
+            disk[5 * 512] = 3;
+            Encoding.ASCII.GetBytes("hello").CopyTo(disk, 5 * 512 + 2);
+            Encoding.ASCII.GetBytes(Hello).CopyTo(disk, 6 * 512);
+            return disk;
+        }
+
         public void Dispose()
         {
             disks.ForEach(disk => disk.Close());
@@ -273,6 +299,14 @@ namespace Tests
 
             Assert.Equal(64 * 512, volume.Offset());
             Assert.False(volume.FoundByScan);
+        }
+
+        [Fact]
+        public void ARecordVolumeFileReadUpToItsSizeIsWrittenInFull()
+        {
+            FileSystemBase volume = Scan(RecordDisk()).Single();
+
+            Assert.Equal(Hello, Read(volume, Named(volume, "hello")));
         }
     }
 }

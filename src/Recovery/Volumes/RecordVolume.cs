@@ -190,9 +190,9 @@ namespace Recovery.Volumes {
                     chunk = remaining;
                 this.ReadBlock(entry.Index.PageNumbers[page], buffer, 0, chunk);
                 written += chunk;
+                output.Write(buffer, 0, chunk);
                 if ((limit > 0) && ((ulong) written >= limit))
                     break;
-                output.Write(buffer, 0, chunk);
             }
         }
 
