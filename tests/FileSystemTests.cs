@@ -7,6 +7,7 @@ using System.Text;
 using Adapters;
 using App;
 using App.Forms;
+using App.Resources;
 using Core;
 using Xunit;
 using Record = App.Record;
@@ -307,6 +308,15 @@ namespace Tests
             FileSystemBase volume = Scan(RecordDisk()).Single();
 
             Assert.Equal(Hello, Read(volume, Named(volume, "hello")));
+        }
+
+        [Fact]
+        public void ARecordVolumeRefusesAnInodeBeyondItsRecordEntries()
+        {
+            // The one record entry holds inodes 1 to 8.
+            UnixFileBase volume = (UnixFileBase)Scan(RecordDisk()).Single();
+
+            Assert.Equal(StringTable.CachedText2399(), Assert.Throws<ApplicationException>(() => volume.GetNode(9)).Message);
         }
     }
 }

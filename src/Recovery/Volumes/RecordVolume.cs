@@ -114,7 +114,7 @@ namespace Recovery.Volumes {
                 int entry = position / this.header.FieldWidth;
                 int slot = position % this.header.FieldWidth;
                 if (entry >= this.recordEntries.Count) {
-                    Utilities.WriteLog(StringTable.CachedText2399());
+                    throw new ApplicationException(StringTable.CachedText2399());
                 }
                 address = this.Offset() + (this.recordEntries[entry].EndPosition * this.SectorSize) + (slot * 64);
             }
