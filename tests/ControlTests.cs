@@ -207,6 +207,9 @@ namespace Tests
                 // The character column shows the file's first bytes, 16 a row, control codes as dots.
                 WaitFor(() => hex.Text.Contains("Hello from the r"));
                 Assert.Contains("ecovery window..", hex.Text);
+                // A read still waiting to start when the panel leaves its parent ends quietly.
+                viewer.RemoveFromParent();
+                viewer.HexDumpWorker(new Utilities.ValueHolder { Value = 0m, Cancelled = true });
             });
         }
 

@@ -694,11 +694,11 @@ namespace FileFormats
 			// The holder stores the decimal taken from the NumericUpDown, so it must be unboxed as
 			// decimal before converting to long.
 			long sector = (long)(decimal)token.Value;
-			// The buffer is at least the default sector size even on disks with smaller sectors.
-			byte[] buffer = new byte[diskStream.SectorSize() < DiskStream.DefaultSectorSize ? DiskStream.DefaultSectorSize : diskStream.SectorSize()];
 			string text = StringTable.CachedText15();
 			try
 			{
+				// The buffer is at least the default sector size even on disks with smaller sectors.
+				byte[] buffer = new byte[diskStream.SectorSize() < DiskStream.DefaultSectorSize ? DiskStream.DefaultSectorSize : diskStream.SectorSize()];
 				lock (diskStream)
 				{
 					if (token.Cancelled)
