@@ -215,8 +215,8 @@ namespace FileFormats
 			Stream recordStream = null;
 			try
 			{
-				// The disk stream is shared by the entry, text and hex workers; each seek and read
-				// pair must stay under this lock or another thread could move the position in
+				// The disk stream is shared by the entry, text, hex and audio workers; each seek and
+				// read pair must stay under this lock or another thread could move the position in
 				// between.
 				lock (diskStream)
 				{
@@ -615,16 +615,20 @@ namespace FileFormats
 			{
 				// The audio read is capped at 16 MiB (16777216 bytes).
 				uint maxAudioBytes = 16777216;
-				if (entry.Owner != null)
+				// The disk stream is shared with the entry, text and hex workers.
+				lock (diskStream)
 				{
-					Carver.WriteRange(diskStream, entry, audioStream, Math.Min(entry.FileSize, maxAudioBytes));
-				}
-				else
-				{
-					Record record = entry as Record;
-					if (record != null)
+					if (entry.Owner != null)
 					{
-						record.Sink.Extract(record, audioStream, maxAudioBytes);
+						Carver.WriteRange(diskStream, entry, audioStream, Math.Min(entry.FileSize, maxAudioBytes));
+					}
+					else
+					{
+						Record record = entry as Record;
+						if (record != null)
+						{
+							record.Sink.Extract(record, audioStream, maxAudioBytes);
+						}
 					}
 				}
 			}
