@@ -554,6 +554,13 @@ namespace Tests
             Assert.All(results, record => Assert.Equal(ThumbnailState.None, record.Category));
             index.SortResults(SearchIndex.SortByPath, false);
             Assert.Equal(new[] { FatName("pic", "png"), FatName("notes", "txt"), FatName("_ld", "txt") }, results.Select(record => record.Name));
+            // A carved file has no volume, so it sorts by its label.
+            index.QueueRecord(new RecordSnapshot(new FormatHandlers.PngCarver().Formats()[0], PicOffset) { FileSize = 352 });
+            index.ProcessPending();
+            index.FilterResults(new SearchFilter(), null, true);
+            index.SortResults(SearchIndex.SortByVolume, true);
+            Assert.Equal(4, index.GetResults().Count);
+            Assert.Null(index.GetResults()[0].Sink);
         }
     }
 }

@@ -329,8 +329,8 @@ namespace Core {
   string[]keywordGroup5= {App.Resources.StringTable.CachedText70(),App.Resources.StringTable.CachedText71(),App.Resources.StringTable.CachedText72(),App.Resources.StringTable.CachedText73(),App.Resources.StringTable.CachedText74(),App.Resources.StringTable.CachedText75(),App.Resources.StringTable.CachedText76(),App.Resources.StringTable.CachedText77(),App.Resources.StringTable.CachedText78(),App.Resources.StringTable.CachedText79(),App.Resources.StringTable.CachedText80(),App.Resources.StringTable.CachedText81()};
   string[]keywordGroup6= {App.Resources.StringTable.CachedText82(),App.Resources.StringTable.CachedText83(),App.Resources.StringTable.CachedText84(),App.Resources.StringTable.CachedText85(),App.Resources.StringTable.CachedText86(),App.Resources.StringTable.CachedText87(),App.Resources.StringTable.CachedText88()};
   /// <summary>
-  /// Mode 1 is unhandled and, like any unknown mode, treats all records as equal. Mode 5 assumes
-  /// every record has a Sink.
+  /// Mode 1 is unhandled and, like any unknown mode, treats all records as equal. Mode 5 takes the
+  /// Label of a record without a Sink, as BuildTree does.
   /// </summary>
   class SortComparer:IComparer<global::App.Record> {
    int mode;
@@ -353,8 +353,9 @@ namespace Core {
      if(!ascending)return right.Modified.CompareTo(left.Modified);
      return left.Modified.CompareTo(right.Modified);
     }else if(mode==5) {
-     if(!ascending)return right.Sink.Describe(right).CompareTo(left.Sink.Describe(left));
-     return left.Sink.Describe(left).CompareTo(right.Sink.Describe(right));
+     string leftPath=left.Sink!=null?left.Sink.Describe(left):left.Label,rightPath=right.Sink!=null?right.Sink.Describe(right):right.Label;
+     if(!ascending)return rightPath.CompareTo(leftPath);
+     return leftPath.CompareTo(rightPath);
     }
     return 0;
    }
