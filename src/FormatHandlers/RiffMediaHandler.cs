@@ -242,18 +242,18 @@ namespace FormatHandlers
                     UInt32 displayRate = Utilities.ToLittleEndian32(BitConverter.ToUInt32(SharedBuffer, ptr));
                     ptr += 4;
 
-                    filemetadata.Add3(Localizer.Translate(StringTable.CachedText938()), numSteps.ToString());
-                    filemetadata.Add3(Localizer.Translate(StringTable.CachedText939()), width.ToString());
-                    filemetadata.Add3(Localizer.Translate(StringTable.CachedText1498()), height.ToString());
+                    filemetadata.Add3(Localizer.Translate(StringTable.CachedText938()), width.ToString());
+                    filemetadata.Add3(Localizer.Translate(StringTable.CachedText939()), height.ToString());
+                    filemetadata.Add3(Localizer.Translate(StringTable.CachedText1498()), numBits.ToString());
 
-                    double frameRate = numColor;
+                    double frameRate = displayRate;
                     if (frameRate > 0)
                         frameRate = 60 / frameRate;
 
                     filemetadata.Add3(Localizer.Translate(StringTable.CachedText1442()), frameRate.ToString(StringTable.CachedText156()));
 
                     if (frameRate > 0)
-                        frameRate = difWidthBytesNum / frameRate;
+                        frameRate = numSteps / frameRate;
 
                     filemetadata.Add3(Localizer.Translate(StringTable.CachedText958()), frameRate.ToString(StringTable.CachedText154()) + StringTable.CachedText1539());
                 }
