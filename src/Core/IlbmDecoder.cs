@@ -362,6 +362,7 @@ namespace Core
       catch (Exception ex)
       {
         Utilities.WriteLog(StringTable.CachedText518() + ex.Message);
+        throw;
       }
 
       Bitmap bitmap = new Bitmap(nWidth, nHeight, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
