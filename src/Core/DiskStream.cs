@@ -813,7 +813,7 @@ namespace Core
 
                 // Each pass makes one read attempt. The loop ends on success, or when a retry
                 // handler returns false, which leaves the cache zeroed. When no handler is
-                // registered it throws instead.
+                // registered it marks the cache empty, as Open does, and throws instead.
                 while (true)
                 {
                     if (Utilities.IsWindows)
@@ -850,7 +850,10 @@ namespace Core
                                     this.TryOpenHandle();
                                 }
                                 else
+                                {
+                                    cacheStart = 0x0FFFFFFFFFFFFFFF;
                                     throw new Win32Exception(error);
+                                }
                             }
                             else
                             {
@@ -878,7 +881,10 @@ namespace Core
                                         this.TryOpenHandle();
                                     }
                                     else
+                                    {
+                                        cacheStart = 0x0FFFFFFFFFFFFFFF;
                                         throw new Win32Exception(error);
+                                    }
                                 }
                             }
                         }
@@ -895,7 +901,10 @@ namespace Core
                                 this.TryOpenHandle();
                             }
                             else
+                            {
+                                cacheStart = 0x0FFFFFFFFFFFFFFF;
                                 throw new Win32Exception(error);
+                            }
                         }
                     }
                     else
