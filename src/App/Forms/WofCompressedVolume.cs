@@ -1102,9 +1102,9 @@ namespace App.Forms
                     if (runs[i].Start == -1)
                     {
                         byte[] zeros = new byte[ClustersToBytes(1)];
-                        for (int j = 0; j < runs[i].Length; j++)
+                        for (long j = 0; j < count; j += zeros.Length)
                         {
-                            output.Write(zeros, 0, zeros.Length);
+                            output.Write(zeros, 0, (int)Math.Min(zeros.Length, count - j));
                         }
                     }
                     else
