@@ -835,7 +835,9 @@ namespace App.Forms
                     long vcn = (long)Utilities.ToLittleEndian64(BitConverter.ToUInt64(data, V));
                     V += 8;  // VCN of the sub-node
 
-                    int blockStart = (int)(Index() * vcn);
+                    // VCNs count clusters, or 512-byte units when an index block is smaller than a
+                    // cluster.
+                    int blockStart = (int)((indexBlockSize < Index() ? 512 : Index()) * vcn);
                     int position = blockStart;
                     if (allocationData != null && position >= 0 && position <= allocationData.Length - 4)
                     {
