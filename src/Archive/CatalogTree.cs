@@ -49,7 +49,7 @@ namespace Archive {
       lock (partition.Disk()) {
         long position = 0L;
         // Maps the node index to a byte offset inside the catalog's three extents. If the offset
-        // lies beyond all three, the position stays 0.
+        // lies beyond all three, the position stays 0 and the node can't be read.
         long remaining = (long)index * (long)Header.nodeSize;
         long extentLength = 0L;
         ExtentSet set = extents;
@@ -61,6 +61,9 @@ namespace Archive {
             break;
           }
           remaining -= extentLength;
+        }
+        if (position == 0L) {
+          throw new InvalidDataException();
         }
         partition.Disk().Seek(position);
         partition.Disk().Read(nodeBuffer, 0, Header.nodeSize);
