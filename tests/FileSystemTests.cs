@@ -93,9 +93,10 @@ namespace Tests
         }
 
         /// <summary>
-        /// A disk whose table in sector 0 starts a RecordVolume of 512-byte blocks at sector 1. Block
-        /// 1 is its header, whose one record entry (block 2) puts eight inodes in block 3: the root
-        /// (inode 2) lists hello (inode 3) in block 4, and hello's content is block 5.
+        /// A disk whose table in sector 0 starts a RecordVolume of 512-byte blocks at sector 1, its
+        /// blocks counted from there. Block 1 is its header, whose one record entry (block 2) puts
+        /// eight inodes in block 3: the root (inode 2) lists hello (inode 3) in block 4, and hello's
+        /// content is block 5.
         /// </summary>
         static byte[] RecordDisk()
         {
